@@ -1,0 +1,154 @@
+using System;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Client.Options;
+using TorbeRo.Backup.CommandLine.Properties;
+
+public class AddNetworkCredentialsCommand : CommandBase
+{
+    #region declaration
+    public NetWorkShareEdit ShareEdit = new NetWorkShareEdit();
+
+    private CommandOption sharePathOption; //NetworkPath
+    private CommandOption loginOption; //Login
+    private CommandOption passwordOption; //Password
+    #endregion
+
+    #region methods
+    public CommandOption GetDefaultAccount()
+    {
+        return AccountOption = new CommandOption(StringTable.CachedString508(), Resources.strAddNetworkCredentials_GetParameter_Add_network_credentials);
+    }
+
+    protected override void InitializeCommand()
+    {
+        sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
+        sharePathOption.Aliases().Add(StringTable.CachedString509());
+        base.GetDefaultAccount().AddOption(sharePathOption);
+
+        loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
+        loginOption.Aliases().Add(StringTable.CachedString510());
+        base.GetDefaultAccount().AddOption(loginOption);
+
+        passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
+        passwordOption.Aliases().Add(StringTable.PasswordAlias());
+        passwordOption.SetHidden(true);
+        base.GetDefaultAccount().AddOption(passwordOption);
+
+        base.AddDefaultOptions();
+
+        base.GetDefaultAccount().SetRequired(false);
+        base.InitializeCommand();
+    }
+
+    protected override string GetCommandName()
+    {
+        return Resources.strAddNetworkCredentialsCommandHelp;
+    }
+
+    protected override void OnExecute()
+    {
+        try
+        {
+            // Backslashes are stripped from both ends before the fixed prefix is added, so a path
+            // typed with or without them is stored under the same key.
+            sharePathOption.SetValue(sharePathOption.Value().Trim('\\'));
+            sharePathOption.SetValue(StringTable.CachedString511() + sharePathOption.Value());
+
+            var item = new NetworkCredentialsSettings {Share = sharePathOption.Value(), Login = loginOption.Value(), Password = passwordOption.Value()};
+            ShareEdit.Share.Login = loginOption.Value();
+
+            // Set when an entry with the same share already exists; i then holds that entry's
+            // index.
+            bool isUnique = false;
+            int i = 0;
+            foreach (var n in EngineSettings.Instance.NetworkShares)
+            {
+                if (n.Share.Equals(item.Share))
+                {
+                    isUnique = true;
+                    break;
+                }
+
+                i++;
+            }
+
+            if (isUnique)
+            {
+                // Replacing in place keeps the list order, and only the first matching entry is
+                // replaced.
+                EngineSettings.Instance.NetworkShares[i] = item;
+                WriteFormatted(Resources.strfAddNetworkCredentials_Credentials_replased, item.Share);
+                // Info keeps the unformatted message; the share itself is stored in
+                // ShareEdit.Share.Share.
+                ShareEdit.Info = Resources.strfAddNetworkCredentials_Credentials_replased;
+            }
+            else
+            {
+                EngineSettings.Instance.NetworkShares.Add(item);
+                WriteFormatted(Resources.strfAddNetworkCredentials_Credentials_added, item.Share);
+                ShareEdit.Info = Resources.strfAddNetworkCredentials_Credentials_added;
+            }
+
+            ShareEdit.Share.Share = item.Share;
+
+            // Settings are saved before output is written, and output comes last because it clears
+            // ShareEdit.
+            EngineSettings.Save(false);
+            AddDefaultOptions();
+        }
+        catch (Exception exception)
+        {
+            // Errors are logged and not rethrown, and no structured result is written on this
+            // path.
+            MessageLog.Error(exception.Message);
+            CommandBase.FlushOutput();
+        }
+    }
+
+    protected override bool CanExecute()
+    {
+        // Checks run in order and stop at the first missing value; an empty value counts as
+        // missing.
+        if (!sharePathOption.IsSet() || string.IsNullOrEmpty(sharePathOption.Value()))
+        {
+            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_name);
+            return false;
+        }
+
+        if (!loginOption.IsSet() || string.IsNullOrEmpty(loginOption.Value()))
+        {
+            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_login);
+            return false;
+        }
+
+        if (!passwordOption.IsSet() || string.IsNullOrEmpty(passwordOption.Value()))
+        {
+            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_password);
+            return false;
+        }
+
+         return base.CanExecute();
+    }
+
+    public void AddDefaultOptions()
+    {
+        // When output is disabled nothing is written and ShareEdit is not cleared.
+        if (CommandContext.IsOutputEnabled)
+        {
+            ShareEdit.Result = GetResultMessage();
+            ShareEdit.Errors = CommandContext.OutputResult.Errors;
+            ShareEdit.Warnings = CommandContext.OutputResult.Warnings;
+
+            CommandContext.OutputText = OutputFormatter<NetWorkShareEdit>.GetString(ShareEdit, CommandContext.OutputFormat);
+
+            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+            // Cleared after writing so a later result does not carry these values.
+            ShareEdit.Clear();
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,207 @@
+using System;
+using App.Resources;
+using TorbeRo.Backup.CommandLine;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine.Plan;
+
+/// <summary>
+/// Finds one disk image backup plan by ID or by name, applies the edits given on the command line,
+/// then saves and starts it.
+/// </summary>
+public class BackupDiskImageCommand : CommandBase3
+{
+    public BackupDiskImageCommand()
+    {
+        Mode = PlanSettingsBase.PlanMode.Windows;
+    }
+
+    public CommandOption BuildOptions()
+    {
+        AccountOption = new CommandOption(
+            ConstParameter_Strings.strEncryptionFileparameterName,
+            Resources.BackupEncryptionParameterDescription);
+
+        return AccountOption;
+    }
+
+    protected override void AddExtraOptions()
+    {
+        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
+            "Use Windows Volume Shadow Copy service while doing backup ('true' by default)"));
+        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
+            "Exclude detached volumes ('true' by default)"));
+    }
+
+    protected override string HelpText()
+    {
+        return Resources.BackupDiskImageCommandHelp + Environment.NewLine + Environment.NewLine + Resources.BackupDiskimageCommandNotes + Environment.NewLine;
+    }
+
+    protected override void Execute()
+    {
+        // Only disk image backup plans are considered. The first match wins. With an ID the plan
+        // is matched by ID only; otherwise the name is compared case-insensitively.
+        foreach (BasePlan t in PlanManager.GetPlans())
+        {
+            if (t is BackupDiskImagePlan)
+            {
+                if (ConnectionSetting.IsExists())
+                {
+                    // new Guid throws FormatException for a malformed ID. This happens outside the
+                    // try below, so it is not reported through MessageLog.
+                    if (t.ID.Equals(new Guid(ConnectionSetting.GetValue())))
+                    {
+                        Plan = (BackupDiskImagePlan) t;
+                        break;
+                    }
+                }
+                else if (t.Name.Equals(ActiveSetting.GetValue(), StringComparison.InvariantCultureIgnoreCase))
+                {
+                    Plan = (BackupDiskImagePlan)t;
+                    break;
+                }
+            }
+        }
+
+        if (Plan == null)
+        {
+            // The error names whichever value was used for the lookup, the ID or the name.
+            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            FlushOutput();
+            return;
+        }
+
+        // An exception while editing is reported by its message only, and the plan is neither
+        // saved nor started.
+        try
+        {
+            if (!EditPlan())
+            {
+                FlushOutput();
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageLog.WriteLine(ex.Message, new string[0]);
+            FlushOutput();
+            return;
+        }
+
+        // Reached only when EditPlan returned true, so a failed edit never saves the plan.
+        PlanManager.SetPlan(Plan, true);
+        WritePlanOutput(Plan.ID);
+        WriteMessage(Resources.strBackupDiskimagePlanStarted);
+    }
+
+    /// <summary>
+    /// Name, tag and account are changed on the plan before any check runs. A false result leaves
+    /// those changes unsaved.
+    /// </summary>
+    bool EditPlan()
+    {
+        var curPlan = (BackupDiskImagePlan)Plan;
+
+        var succeeded = true;
+
+        if (CredentialSetting.IsExists())
+        {
+            Plan.Name = CredentialSetting.GetValue();
+
+            WriteMessage(string.Format(Resources.strSetPlanNameSatement, Plan.Name));
+        }
+
+        if (NoCacheOption.IsExists())
+        {
+            Plan.Tag = NoCacheOption.GetValue();
+
+            WriteMessage(string.Format(Resources.strSetPlanTagStatement, Plan.Tag));
+        }
+
+        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+
+        if (TargetAccount != null)
+        {
+            Plan.ConnectionID = TargetAccount.ID;
+
+            WriteMessage(string.Format(Resources.strSetConnectionIDStatement, Plan.ConnectionID));
+        }
+
+        // &= evaluates its right side even after a failure, so every check still runs and reports
+        // its own problems.
+        succeeded &= ((BackupCommandBase)this).IsCommandSelected();
+
+        if (SourceSetting.IsExists())
+        {
+            ((BasePlan)curPlan).Schedule.Enabled = false;
+
+            WriteMessage(Resources.strSucceedBackupDisablingSchedule);
+        }
+
+        if (SourceFolderSetting.IsExists())
+        {
+            curPlan.ForceFullSchedule.Enabled = false;
+
+            WriteMessage(Resources.strSucceedBackupDisablingSchedule);
+        }
+
+        // Unlike the &= checks, a false result here or from ApplySchedule stops the remaining
+        // steps at once.
+        if (!((PlanSettingsBase)this).WriteUsage())
+        {
+            return false;
+        }
+
+        if(!ApplySchedule(curPlan.ForceFullSchedule,
+                            _cbPeriodFullTypes, _cbSubPeriodPartFullTypes, _cbSubPeriodFullTypes, _cbDayOfWeekFullTypes, _cbDayOfMonthFullTypes, 
+                               _ipIntervalPartFull, _ipIntervalFull, _ipRecurrencyFull,
+                               _tbStartTimePartFull, _tbStartTimeFull,
+                               _cbCancelScheduledBackupFullTypes
+            ))
+        {
+            return false;
+        }
+        
+        succeeded &= ((BackupCommandBase)this).WriteUsage();
+        succeeded &= ((BackupCommandBase)this).GetAccountMode();
+        succeeded &= IsCommandSelected();
+
+        // A summary is printed only for a schedule that is still enabled after the edits.
+        if (((BasePlan)curPlan).Schedule.Enabled)
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)curPlan).Schedule });
+
+        if (curPlan.ForceFullSchedule.Enabled)
+            WriteFormatted(!curPlan.UseDifferentialUpload ? StringTable.CachedString440() : StringTable.CachedString439(), new object[] { curPlan.ForceFullSchedule });
+
+        return succeeded;
+    }
+
+    /// <summary>
+    /// Exactly one of the name and ID options must be given. Both or neither is rejected before the
+    /// base checks run.
+    /// </summary>
+    protected override bool Validate()
+    {
+        if (ActiveSetting.IsExists() && ConnectionSetting.IsExists())
+        {
+            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
+            return false;
+        }
+
+        if (!ActiveSetting.IsExists() && !ConnectionSetting.IsExists())
+        {
+            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
+            return false;
+        }
+
+        return base.Validate();
+    }
+
+    protected override void Initialize()
+    {
+        base.Initialize();
+
+        SourceFolderSetting = new CommandOption(ConstParameter_Strings.strDisableFullScheduleParameterName, Resources.BackupPlanBaseDisableFullScheduleParameterDescription, true);
+        ((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);
+    }
+}

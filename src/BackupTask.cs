@@ -1,0 +1,490 @@
+using System.Linq;
+using App.Resources;
+using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.Status;
+
+public class BackupTask : BackupCommandBase
+{
+    protected CommandOption SourcePathItem;
+    protected CommandOption DestinationPathItem;
+    protected CommandOption IncludeFilterItem;
+    protected CommandOption IncludeFolderItem;
+    protected CommandOption ExcludeFilterItem;
+    protected CommandOption FilterTypeItem;
+    protected CommandOption ExcludeFoldersItem;
+    protected CommandOption SystemAndHiddenItem;
+    protected CommandOption AlwaysUseVssItem;
+    protected CommandOption FastNtfsScanItem;
+    protected CommandOption ShareReadWriteItem;
+    protected CommandOption SimpleModeItem;
+    protected CommandOption CustomPathItem;
+    protected CommandOption BackupAfterDateItem;
+    protected CommandOption EmptyFoldersItem;
+    protected IBackupFileSettings settings;
+    protected PlanItems planItems;
+
+    public CommandOption CreateInfoItem()
+    {
+        AccountOption = new CommandOption(StringTable.bb(), StringTable.QD());
+        AccountOption.a().Add(StringTable.nc());
+        AccountOption.a().Add(StringTable.Qd());
+        return AccountOption;
+    }
+
+    protected override string Summary
+    {
+        get
+        {
+            var allowExtendedStorageClasses = GetAccountMode() == AccountMode.Mbs;
+            var allowSSE = allowExtendedStorageClasses && TorbeRo.Backup.Product.Resources.AllowSSE
+                ? StringTable.CachedString386()
+                : StringTable.m();
+            var allowSIA = allowExtendedStorageClasses && TorbeRo.Backup.Product.Resources.AllowStandardIA
+                ? StringTable.CachedString387()
+                : StringTable.m();
+            return StringTable.QE() + System.Environment.NewLine + System.Environment.NewLine + StringTable.Qe() +
+                    allowSSE + allowSIA + StringTable.QF() +
+                    System.Environment.NewLine;
+        }
+    }
+
+    protected override void RunBackup()
+    {
+        TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.ApplyProxy();
+        settings = new BackupSettings { EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.AES128 };
+        TargetAccount = FindAccountByNameOrId(SourcePathItem, DestinationPathItem, false);
+        if (TargetAccount == null)
+        {
+            CommandBase.FlushOutput();
+            return;
+        }
+        try
+        {
+            ApplySettings();
+        }
+        catch (System.Exception exc)
+        {
+            MessageLog.A(exc.Message);
+            CommandBase.FlushOutput();
+            return;
+        }
+
+        // Options must be pushed to the account before the session is built so that the session
+        // sees them.
+        TargetAccount.SetBackupOptions(!settings.IsSimple, settings);
+        var profile = new BackupSession(TargetAccount, true, false);
+        System.Guid token = System.Guid.Empty;
+        var cancelable = new CancellationFlag();
+        var scaner = new BackupSession2(settings, profile, token, cancelable);
+        BackupRunner runner = new ParallelBackupRunner(settings, profile, scaner, token, false, cancelable, null, null);
+        // The handler must be attached before the runner starts, since every file the scan reports
+        // is queued through it.
+        runner.A(new System.EventHandler<TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem>>(scaner_OnCustomFile));
+        runner.A(planItems);
+
+        // An empty queue after scanning means no file qualified, so no copy job is started and
+        // only a notice is printed.
+        if (pendingItems.Count > 0)
+        {
+            var totalSize = 0L;
+            foreach (var item in pendingItems)
+            {
+                // Sizes are summed as long so that large file sets do not overflow.
+                totalSize += item.c();
+            }
+            WriteFormatted(StringTable.NZ(), pendingItems.Count, FilterFormatter.A(totalSize));
+            var status = new PlanStatus();
+            using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).B(), status, false))
+            {
+                ((ICopyJob)copyPath).A(new System.EventHandler<ItemEventArgs>(copyPath_OnCopyEvent));
+                ((ICopyJob)copyPath).A(new CopyEventHandler(copyPath_OnError));
+                // The queue is drained fully before the job is finalized, so every pending item is
+                // submitted before the closing calls.
+                while (pendingItems.Count > 0)
+                {
+                    var task = pendingItems.Dequeue();
+                    ((ICopyJob)copyPath).fG(task);
+                }
+
+                ((ICopyJob)copyPath).fg();
+                ((ICopyJob)copyPath).l();
+            }
+            // The counts are read after the using block, when the job has finished and the status
+            // is complete.
+            var uploaded = StringTable.na();
+            WriteFormatted(uploaded, status.UploadedFileCount);
+            var failedFilesMsg = StringTable.nB();
+            WriteFormatted(failedFilesMsg, status.FailedFileCount);
+            var stat = StringTable.Qf();
+            WriteFormatted(stat, status.ElapsedTime.ToString());
+        }
+        else
+        {
+            WriteMessage(StringTable.Ny());
+        }
+    }
+
+    void copyPath_OnCopyEvent(object sender, ItemEventArgs e)
+    {
+        WriteFormatted(StringTable.Dh(), ((BackupItem)e.A()).b());
+    }
+
+    void scaner_OnCustomFile(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
+    {
+        pendingItems.Enqueue(e.Params);
+    }
+
+    /// <summary>
+    /// Filled by the scan callback and emptied by the copy loop; it persists across runs of the
+    /// same instance.
+    /// </summary>
+    readonly System.Collections.Generic.Queue<BackupItem> pendingItems = new System.Collections.Generic.Queue<BackupItem>();
+
+    protected override void InitializeItems()
+    {
+        base.GetDefaultAccount();
+
+        var sf = new PlanFactory();
+        SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        ((CommandBase)this).GetDefaultAccount().A(SourcePathItem);
+        DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        ((CommandBase)this).GetDefaultAccount().A(DestinationPathItem);
+
+        // Simple mode and custom path exist only when this edition check is false; ApplySettings
+        // guards their use with the same check.
+        if (!EditionInfo.ad())
+        {
+            SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
+            ((CommandBase)this).GetDefaultAccount().A(SimpleModeItem);
+            CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
+            ((CommandBase)this).GetDefaultAccount().A(CustomPathItem);
+        }
+
+        IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
+        ((CommandBase)this).GetDefaultAccount().A(IncludeFolderItem);
+        IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
+        ((CommandBase)this).GetDefaultAccount().A(IncludeFilterItem);
+        FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
+        ((CommandBase)this).GetDefaultAccount().A(FilterTypeItem);
+        ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
+        ((CommandBase)this).GetDefaultAccount().A(ExcludeFilterItem);
+        SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
+        ((CommandBase)this).GetDefaultAccount().A(SystemAndHiddenItem);
+        ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
+        ((CommandBase)this).GetDefaultAccount().A(ExcludeFoldersItem);
+        EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
+        ((CommandBase)this).GetDefaultAccount().A(EmptyFoldersItem);
+        AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
+        ((CommandBase)this).GetDefaultAccount().A(AlwaysUseVssItem);
+        FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
+        ((CommandBase)this).GetDefaultAccount().A(FastNtfsScanItem);
+        ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
+        ((CommandBase)this).GetDefaultAccount().A(ShareReadWriteItem);
+        // The help text shows the current date and time as an example of the expected format.
+        BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
+        ((CommandBase)this).GetDefaultAccount().A(BackupAfterDateItem);
+        ((CommandBase)this).GetDefaultAccount().a(false);
+
+        // The base initialization runs last so that the options added here are registered first.
+        base.InitializeItems();
+    }
+
+    protected override void AddInfoItems()
+    {
+        string text = StringTable.QH();
+        if (EditionInfo.ad())
+        {
+            text = text.Replace(StringTable.Qh(), StringTable.Cy());
+        }
+
+        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(text, StringTable.QI()));
+
+        text = StringTable.Qi();
+        if (EditionInfo.ad())
+        {
+            text = text.Replace(StringTable.Qh(), StringTable.Cy());
+        }
+
+        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(text, StringTable.QJ()));
+    }
+
+    protected override bool Validate()
+    {
+        if (!base.Validate())
+        { return false; }
+
+        // At least one include filter, include folder or previously loaded plan item is required;
+        // otherwise there is nothing to scan.
+        if (!IncludeFilterItem.F() && !IncludeFolderItem.F() && planItems == null)
+        {
+            MessageLog.A(StringTable.CachedString432());
+            return false;
+        }
+
+        // Items from the command line are appended to any existing plan items rather than
+        // replacing them.
+        PlanItems items = GetPlanItems(IncludeFilterItem, IncludeFolderItem);
+        if (planItems != null)
+        {
+            planItems.AddRange(items);
+        }
+        else
+        {
+            planItems = items;
+        }
+
+        // Include-type filtering and exclude filtering cannot be combined, because ApplySettings
+        // would honour only the include branch.
+        if (FilterTypeItem.F() && ExcludeFilterItem.F())
+        {
+            MessageLog.A(StringTable.CachedString431());
+            return false;
+        }
+
+        return this.GetCommandOption();
+    }
+
+    /// <summary>
+    /// Applies the parsed options to settings in a fixed order; failures are logged but processing
+    /// continues, and the method always returns true when it completes. Exceptions are caught by
+    /// RunBackup, which then aborts.
+    /// </summary>
+    public bool ApplySettings()
+    {
+        if (FilterTypeItem.F())
+        {
+            if (string.IsNullOrEmpty(FilterTypeItem.d()) ||
+                string.CompareOrdinal(FilterTypeItem.d().Trim(), StringTable.CachedString689()) == 0)
+            {
+                settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Nothing;
+                WriteMessage(StringTable.Qj());
+            }
+            else
+            {
+                settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Include;
+                var filterInclude = FilterTypeItem.I();
+                settings.BackupFilter.Filters.AddRange(filterInclude);
+                var includedMessage = StringTable.CachedString441();
+                WriteFormatted(includedMessage, string.Join(StringTable.ao(), filterInclude));
+            }
+        }
+        else if (ExcludeFilterItem.F())
+        {
+            settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Exclude;
+            var filterExclude = ExcludeFilterItem.I();
+            settings.BackupFilter.Filters.AddRange(filterExclude);
+            var excludeMessage = StringTable.CachedString442();
+            WriteFormatted(excludeMessage, string.Join(StringTable.ao(), filterExclude));
+        }
+        if (ExcludeFoldersItem.F())
+        {
+            // Folder exclusions replace any earlier list rather than add to it.
+            settings.ExcludeFodlerList.Clear();
+            settings.ExcludeFodlerList.AddRange(ExcludeFoldersItem.I());
+            var excludeFolderMessage = StringTable.CachedString443();
+            WriteFormatted(excludeFolderMessage, string.Join(StringTable.ao(), ExcludeFoldersItem.I()));
+        }
+        if (SystemAndHiddenItem.F() && SystemAndHiddenItem.D(true))
+        {
+            // The stored flag is the inverse of the option's value, and the log reports the
+            // option's own sense again by negating it back.
+            settings.BackupFilter.IncludeSystemAndHidden = !SystemAndHiddenItem.i();
+            var logInclude = StringTable.CachedString446();
+            WriteFormatted(logInclude, !settings.BackupFilter.IncludeSystemAndHidden);
+        }
+        if (Gr.F())
+        {
+            // Setting the compression filter to Nothing means the on/off flag below decides
+            // compression alone.
+            settings.CompressionFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Nothing;
+            settings.UseCompression = Gr.i();
+            WriteMessage(string.Format(StringTable.DD(), settings.UseCompression));
+        }
+        // The algorithm is reset to AES128 on every call, so a failed or absent encryption option
+        // always leaves this default in place.
+        settings.EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.AES128;
+
+        if (Gs.F())
+        {
+            if (Gs.A(Gq, true))
+            {
+                foreach (TorbeRo.Base.Encryption.EncryptionAlgorithm value in System.Enum.GetValues(typeof(TorbeRo.Base.Encryption.EncryptionAlgorithm)))
+                {
+                    var defValue = value == TorbeRo.Base.Encryption.EncryptionAlgorithm.AES256
+                                       ? StringTable.cw()
+                                       : value.ToString();
+                    // Only a match at position zero counts, so the argument must start with the
+                    // algorithm name, compared without regard to case; enumeration order decides
+                    // which prefix wins when one name starts with another.
+                    if (Gs.d().IndexOf(defValue, System.StringComparison.CurrentCultureIgnoreCase) == 0)
+                    {
+                        settings.EncryptionAlgorithm = value;
+                        // The text after the algorithm prefix must be an integer key size; for an
+                        // argument made of the prefix followed by "128", the remainder "128" is
+                        // parsed, and anything non-numeric goes to the failure branch below.
+                        var password = Gs.d().Substring(defValue.Length);
+                        int enKeySize;
+                        if (int.TryParse(password, out enKeySize))
+                        {
+                            if (value == TorbeRo.Base.Encryption.EncryptionAlgorithm.AES256)
+                            {
+                                // For AES256 the parsed size is scaled by 64/56 with integer
+                                // arithmetic, so 56 becomes 64 and 112 becomes 128; other
+                                // algorithms keep the parsed number unchanged.
+                                settings.EncryptionKeySize = enKeySize * 64 / 56;
+                            }
+                            else
+                            {
+                                settings.EncryptionKeySize = enKeySize;
+                            }
+                            var passwordAlgoritmSizeMsg = StringTable.cX();
+                            WriteFormatted(passwordAlgoritmSizeMsg, settings.EncryptionAlgorithm, settings.EncryptionKeySize);
+                            if (DisplayOption.F())
+                            {
+                                settings.EncryptionPassword = DisplayOption.d();
+                                // Encryption is switched on only when an algorithm, a numeric key
+                                // size and a password are all given; any missing piece leaves
+                                // UseEncryption as it was.
+                                settings.UseEncryption = true;
+                                WriteMessage(StringTable.cY());
+                            }
+                            else
+                            {
+                                var noTaskWordMsg = StringTable.cy();
+                                MessageLog.A(noTaskWordMsg);
+                            }
+                        }
+                        else
+                        {
+                            var failToParsePasswordMsg = StringTable.cZ();
+                            MessageLog.A(failToParsePasswordMsg, Gs.d());
+                        }
+                        // The loop stops at the first matching algorithm, whether or not the key
+                        // size parsed.
+                        break;
+                    }
+                }
+            }
+            else
+            {
+                var wrongPasswordmsg = StringTable.cz();
+                MessageLog.A(wrongPasswordmsg, Gs.d());
+            }
+        }
+        if (ShareReadWriteItem.F())
+        {
+            settings.UseShareReadWriteModeOnError = ShareReadWriteItem.i();
+            var readWriteMessage = StringTable.CachedString447();
+            WriteFormatted(readWriteMessage, settings.UseShareReadWriteModeOnError.ToString());
+        }
+        if (EmptyFoldersItem.F())
+        {
+            settings.BackupEmptyFolders = EmptyFoldersItem.i();
+            var backupEmptyFoldersMessage = StringTable.CachedString448();
+            WriteFormatted(backupEmptyFoldersMessage, settings.BackupEmptyFolders.ToString());
+        }
+        if (GT.F())
+        {
+            settings.UseServerSideEncryption = GT.i() && TorbeRo.Backup.Product.Resources.AllowSSE;
+            var sseMessage = StringTable.Da();
+            WriteFormatted(sseMessage, settings.UseServerSideEncryption.ToString());
+        }
+        if (Gt.F())
+        {
+            settings.StorageClass = Gt.i() ? TorbeRo.S3Client.S3.StorageClass.StandardInfrequentAccess : TorbeRo.S3Client.S3.StorageClass.Standard;
+            var storageClassMessage = StringTable.DB();
+            WriteFormatted(storageClassMessage, settings.StorageClass == TorbeRo.S3Client.S3.StorageClass.StandardInfrequentAccess ? StringTable.DC() : StringTable.Db());
+        }
+        if (GU.F())
+        {
+            // The storage class options are applied in sequence, so when several are given the
+            // last one handled here wins.
+            settings.StorageClass = GU.i() ? TorbeRo.S3Client.S3.StorageClass.ReducedRedundancy : TorbeRo.S3Client.S3.StorageClass.Standard;
+            var storageClassMessage = StringTable.DB();
+            WriteFormatted(storageClassMessage, settings.StorageClass == TorbeRo.S3Client.S3.StorageClass.ReducedRedundancy ? StringTable.Dc() : StringTable.Db());
+        }
+
+        if (Gu.F())
+        {
+            // When no entry matches, FirstOrDefault yields a default pair whose Key is the enum
+            // default, so the storage class falls back to that value; the lookup below then uses
+            // that key.
+            var defStorageClass = GR.FirstOrDefault(_ => _.Value.ToLower() == Gu.d().ToLower());
+            settings.StorageClass = defStorageClass.Key;
+            var storageClassMessage = StringTable.DB();
+            WriteFormatted(storageClassMessage, GR[defStorageClass.Key]);
+        }
+        if (!EditionInfo.ad())
+        {
+            if (SimpleModeItem.F())
+            {
+                settings.IsSimple = SimpleModeItem.i();
+                var simpleBackup = StringTable.CachedString449();
+                WriteFormatted(simpleBackup, settings.IsSimple.ToString());
+            }
+            if (CustomPathItem.F())
+            {
+                // A custom path forces simple mode even if simple mode was explicitly turned off;
+                // the warning below reports that conflict.
+                settings.IsSimple = true;
+                settings.CustomPath = CustomPathItem.d();
+                var customPath = StringTable.CachedString450();
+                WriteFormatted(customPath, settings.CustomPath);
+                if (SimpleModeItem.F() && !SimpleModeItem.i())
+                {
+                    var customPathWarning = StringTable.CachedString451();
+                    MessageLog.A(customPathWarning);
+                }
+            }
+            // In simple mode the encryption settings read above are reported as skipped, though
+            // they stay in settings.
+            if (settings.IsSimple && Gs.F())
+            {
+                var passwordSkipped = StringTable.CachedString452();
+                MessageLog.A(passwordSkipped);
+            }
+        }
+        if (AlwaysUseVssItem.F())
+        {
+            settings.AlwaysUseVSS = AlwaysUseVssItem.i();
+            var vssMessage = StringTable.CachedString453();
+            WriteFormatted(vssMessage, settings.AlwaysUseVSS.ToString());
+        }
+        if (FastNtfsScanItem.F())
+        {
+            settings.UseFastNtfsScan = FastNtfsScanItem.i();
+            var fastScanMessage = StringTable.QK();
+            WriteFormatted(fastScanMessage, settings.UseFastNtfsScan.ToString());
+        }
+        if (BackupAfterDateItem.F())
+        {
+            System.DateTime dateTime;
+            if (System.DateTime.TryParse(BackupAfterDateItem.d(), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dateTime))
+            {
+                // The cutoff is parsed in the current culture, treated as local time when no zone
+                // is given, and stored in UTC.
+                settings.BackupOnlyAfterUTC = dateTime.ToUniversalTime();
+                var afterDateMessage = StringTable.CachedString454();
+                WriteFormatted(afterDateMessage, dateTime);
+            }
+            else
+            {
+                var wrongAfterDateMessage = StringTable.CachedString455();
+                MessageLog.A(wrongAfterDateMessage, BackupAfterDateItem.d());
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Copy errors are written to output and logged, and do not stop the remaining uploads.
+    /// </summary>
+    private void copyPath_OnError(object sender, ErrorEventArgs e)
+    {
+        var errorMessage = StringTable.DH();
+        WriteFormatted(errorMessage, e.A().Message);
+        var notCriticalMessage = StringTable.DH();
+        MessageLog.A(notCriticalMessage, e.A().Message);
+    }
+}

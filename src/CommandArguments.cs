@@ -1,0 +1,820 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using TorbeRo.Backup.CommandLine;
+using System.Net.Security;
+using TorbeRo.Backup.Engine.Web;
+using System.Web.Services.Protocols;
+using TorbeRo.Backup.Engine.WebService;
+using TorbeRo.Client.SG.MBS;
+using TorbeRo.Backup.Engine.WebService.MBS;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Base;
+using TorbeRo.Base.CommandLine;
+using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
+using App.Resources;
+
+public static class MbsAccountHelper
+{
+	/// <summary>
+	/// Every out option stays null when the edition lacks the feature, so callers must check for
+	/// null first.
+	/// </summary>
+	public static void BuildMbsOptions( OutputWriter writer, out CommandOption adBridgeOption, out CommandOption adBridgeLessOption, out CommandOption endpointOption, out CommandOption forceOption )
+	{
+		forceOption = null;
+		adBridgeOption = null;
+		adBridgeLessOption = null;
+		endpointOption = null;
+
+		if ( !EditionInfo.ad() )
+			return;
+
+		if ( EditionInfo.c() )
+		{
+			adBridgeOption = new CommandOption( StringTable.A(), StringTable.a(), true );
+			writer.A( adBridgeOption );
+		}
+
+		if ( EditionInfo.D() )
+		{
+			adBridgeLessOption = new CommandOption( StringTable.B(), StringTable.b(), true );
+			writer.A( adBridgeLessOption );
+		}
+
+		if ( EditionInfo.c() )
+		{
+			endpointOption = new CommandOption( StringTable.C(), Resources.strAdBridgeEndpointParameterDescription );
+			writer.A( endpointOption );
+		}
+
+		forceOption = new CommandOption( StringTable.c(), StringTable.D(), true );
+		forceOption.c( false );
+		writer.A( forceOption );
+	}
+
+	public static string ResolveEndpointAndToken( CommandOption endpointOption, out string login, out string password )
+	{
+		string endPoint;
+
+		if ( !endpointOption.F() )
+		{
+			try
+			{
+				// Without an endpoint option, the endpoint is looked up from the owner ID in upper
+				// case. A lookup failure is logged and rethrown with its stack intact.
+				var remoteEndpoint = string.Format( StringTable.d(), EngineSettings.SGOwnerID.ToString().ToUpper() );
+				endPoint = yc.D( remoteEndpoint );
+			}
+			catch
+			{
+				MessageLog.A( StringTable.E() );
+				throw;
+			}
+		}
+		else
+			endPoint = endpointOption.d();
+
+		var helper = new ADBridgeHelper( endPoint );
+
+		login = helper.GetToken( out password );
+
+		return endPoint;
+	}
+
+	public static void ValidateMbsCredentials( CommandOption adBridgeOption, CommandOption adBridgeLessOption, CommandOption userOption, CommandOption passwordOption, CommandOption forceOption )
+	{
+		var isLocalDefined = EngineSettings.Instance.IsMBSConnectionDefined;
+
+		// Both bridge modes at once are rejected first. Each option is null when the edition does
+		// not offer it, and then this check does not apply.
+		if ( adBridgeOption != null && adBridgeLessOption != null && adBridgeOption.F() && adBridgeLessOption.F() )
+			throw new ArgumentException( string.Format( StringTable.e(), adBridgeOption.A(), adBridgeLessOption.A() ) );
+
+		isLocalDefined = EngineSettings.Instance.IsMBSConnectionDefined;
+
+		if ( !isLocalDefined )
+		{
+			// With no stored account and neither bridge mode chosen, both user and password are
+			// required. Missing both gives one combined message. If either bridge option is null,
+			// this whole check is skipped.
+			if ( adBridgeOption != null && !adBridgeOption.F() && adBridgeLessOption != null && !adBridgeLessOption.F() )
+			{
+				if ( !userOption.F() && !passwordOption.F() )
+					throw new ArgumentException( Resources.strAuthMethodNotSpecified );
+				if ( !userOption.F() )
+					throw new ArgumentException( Resources.strUser_email_is_not_specified );
+				if ( !passwordOption.F() )
+					throw new ArgumentException( Resources.strUser_password_is_not_specified );
+			}
+		}
+		else if ( forceOption.F() )
+			MessageLog.a( Resources.strAccountIsAlreadyDefined );
+
+	}
+
+	public static void ConnectMbsAccount( CommandOption endpointOption )
+	{
+		string login;
+		string password;
+		var endPoint = ResolveEndpointAndToken( endpointOption, out login, out password );
+
+		var userDisplayName = System.Environment.UserName;
+
+		var checkLicenseResponse = LicenseApi.a( login, password );
+
+		// A null license response stops the connect before any account is updated.
+		if ( checkLicenseResponse == null )
+			throw new Exception( StringTable.F() );
+
+		var result = MBSWebHelper.UpdateAccount( login, password, null, true );
+		foreach ( var connection in result.Connections )
+		{
+			connection.SGLogin = login;
+			connection.SGPassword = password;
+		}
+
+		// Settings are written only after the license check and the account update have both
+		// succeeded, so a failure leaves the stored account as it was.
+		EngineSettings.Instance.MBSWindowsAuthentication = 1;
+		EngineSettings.Instance.MBSWindowsEndpoint = endPoint;
+		EngineSettings.Instance.MBSUserDisplayName = userDisplayName;
+		EngineSettings.Instance.MBSUser = login;
+		EngineSettings.Instance.MBSPassword = password;
+
+		MBSWebHelper.SaveNewSGConnecetions( result.Connections );
+	}
+	public static void ModifyAccount( CommandOption userOption, CommandOption adBridgeOption, CommandOption passwordOption, CommandOption sslOption, CommandOption endpointOption, CommandOption adBridgeLessOption, CommandOption backupPathOption )
+	{
+		try
+		{
+			// Read before anything changes, so the step after saving runs only when this call
+			// defines the first account.
+			var isLocalDefined = EngineSettings.Instance.IsMBSConnectionDefined;
+
+			EngineSettings.Instance.Proxer.ApplyProxy();
+
+			if ( userOption.F() )
+			{
+				// An explicit user or password cannot be combined with the bridge mode, which
+				// supplies its own token.
+				if ( adBridgeOption != null && adBridgeOption.F() )
+					throw new Exception( string.Format( StringTable.f(), userOption.A(), adBridgeOption.A() ) );
+
+				EngineSettings.Instance.MBSUser = userOption.d();
+			}
+
+			if ( passwordOption.F() )
+			{
+				if ( adBridgeOption != null && adBridgeOption.F() )
+					throw new Exception( string.Format( StringTable.f(), passwordOption.A(), adBridgeOption.A() ) );
+
+				EngineSettings.Instance.MBSPassword = passwordOption.d();
+			}
+
+			// SSL defaults to on when the option is absent, and that value is used by the plain
+			// account update.
+			var useSSL = true;
+			if ( sslOption.F() )
+			{
+				useSSL = sslOption.i();
+			}
+
+			if ( adBridgeOption != null && adBridgeOption.F() )
+			{
+				ConnectMbsAccount( endpointOption );
+			}
+			else if ( adBridgeLessOption != null && adBridgeLessOption.F() )
+			{
+				// A false result has already printed its reason. Returning skips saving and the
+				// success message.
+				if ( !ConnectWithAdBridgeLess() )
+					return;
+			}
+			else
+			{
+				MBSWebHelper.UpdateAccount( null, null, null, useSSL );
+			}
+
+			// Runs after the connect step, so accounts that step adds also get the SSL and path
+			// values.
+			if ( sslOption.F() || backupPathOption.F() )
+			{
+				foreach ( var connection in EngineSettings.Instance.Accounts )
+				{
+					if ( sslOption.F() )
+						connection.UseSSL = useSSL;
+
+					if ( backupPathOption.F() )
+						connection.BackupPath = backupPathOption.d();
+
+					EngineSettings.Instance.UpdateAccounts( connection, false );
+				}
+			}
+
+			EngineSettings.Save( false );
+
+			if ( !isLocalDefined )
+			{
+				Vh.C();
+			}
+
+			OutputWriter2.A( Resources.Account_is_successfully_modified );
+		}
+		catch ( SoapException ex )
+		{
+			// The fault is rethrown with the end-user message when one can be extracted, otherwise
+			// with its own message. The original stays as the inner exception.
+			var ue = EndUserException.GetException( ex );
+
+			if ( ue == null )
+				throw new Exception( ex.Message, ex );
+
+			throw new Exception( ue.Message, ue );
+		}
+		catch
+		{
+			throw;
+		}
+	}
+
+	public static bool ConnectWithAdBridgeLess()
+	{
+		var helper = new ADBridgeLessHelper();
+		string login;
+		string password;
+		List<SGConnection> connections;
+		ADLessResponse adLessResponse;
+		CheckLicenseResponse checkLicenseResponse;
+		UpdateAccountResult updateAccountResult;
+		try
+		{
+			adLessResponse = helper.GetToken();
+			login = adLessResponse.SID;
+			password = adLessResponse.Token;
+
+			checkLicenseResponse = LicenseApi.a( login, password );
+
+			if ( checkLicenseResponse == null )
+				throw new Exception( StringTable.F() );
+
+			// Only the SG connections already stored are passed on, copied into a new list before
+			// any setting changes.
+			connections = new List<SGConnection>( EngineSettings.Instance.Accounts.OfType<SGConnection>() );
+			updateAccountResult = MBSWebHelper.UpdateAccount( login, password, connections, true );
+
+			foreach ( var connection in updateAccountResult.Connections )
+			{
+				connection.SGLogin = login;
+				connection.SGPassword = password;
+			}
+		}
+		catch ( ADBridgeLessHelper.ADBridgeLessException e )
+		{
+			// Only the bridge-less helper's own exception becomes a message and a false result.
+			// License and web-service failures still propagate. On every failure path no setting
+			// has been written yet.
+			OutputWriter2.A( e.Message );
+
+			return false;
+		}
+
+		EngineSettings.Instance.MBSUser = login;
+		EngineSettings.Instance.MBSPassword = password;
+		// 2 marks the bridge-less token mode, as 1 marks the bridge mode in ConnectMbsAccount. The
+		// endpoint is cleared because this mode uses none.
+		EngineSettings.Instance.MBSWindowsAuthentication = 2;
+		EngineSettings.Instance.MBSWindowsEndpoint = string.Empty;
+		EngineSettings.Instance.MBSUserDisplayName = System.Environment.UserName;
+
+		MBSWebHelper.SaveNewSGConnecetions( connections );
+
+		return true;
+	}
+
+}
+
+public class ConnectionResolver
+{
+	public BaseConnection FindAccountByName( CommandOption nameOption )
+	{
+		BaseConnection account = null;
+
+		if ( !nameOption.F() )
+		{
+			if ( EditionInfo.ad() )
+			{
+				if ( EngineSettings.Instance.Accounts.Count == 0 )
+				{
+					MessageLog.A( StringTable.G() );
+					return null;
+				}
+
+				// With no name given, the first account is the default. The loop below can only
+				// replace it with an account whose display name matches.
+				account = EngineSettings.Instance.Accounts[ 0 ];
+			}
+			else
+			{
+				MessageLog.A( StringTable.g() );
+				return null;
+			}
+		}
+
+
+		foreach ( var acc in EngineSettings.Instance.Accounts )
+		{
+			// Display names match case-insensitively.
+			if ( string.Compare( acc.DisplayName, nameOption.d(), true ) == 0 )
+			{
+				account = acc;
+				break;
+			}
+		}
+
+		if ( account == null )
+		{
+			MessageLog.A( StringTable.H(), nameOption.d() );
+			return null;
+		}
+
+		return account;
+	}
+	public BaseConnection FindAccountByNameOrId( CommandOption nameOption, CommandOption idOption, bool isMandatory = false )
+	{
+		BaseConnection account = null;
+
+		// With neither name nor id, a mandatory lookup returns null without logging. Otherwise a
+		// single stored account is used implicitly, and more than one is an error.
+		if ( !nameOption.F() && !idOption.F() )
+		{
+			if ( isMandatory )
+				return null;
+
+			if ( EngineSettings.Instance.Accounts.Count == 1 )
+				return EngineSettings.Instance.Accounts[ 0 ];
+
+			MessageLog.A( StringTable.h() );
+			return null;
+		}
+
+		foreach ( var acc in EngineSettings.Instance.Accounts )
+		{
+			if ( idOption.F() )
+			{
+
+				// An id, when given, wins over a name. A malformed id makes the Guid constructor
+				// throw FormatException.
+				if ( !acc.ID.Equals( new Guid( idOption.d() ) ) )
+					continue;
+
+				account = acc;
+				break;
+			}
+			else if ( string.Compare( acc.DisplayName, nameOption.d(), true, System.Globalization.CultureInfo.CurrentUICulture ) == 0 )
+			{
+				account = acc;
+				break;
+			}
+		}
+
+		if ( account == null )
+		{
+			MessageLog.A( StringTable.H(), idOption.F() ? idOption.d() : nameOption.d() );
+			return null;
+		}
+
+		return account;
+	}
+
+	public BaseConnection GetDefaultAccount()
+	{
+		if ( !EditionInfo.ad() )
+			throw new NotSupportedException();
+
+		BaseConnection account = null;
+
+		if ( EngineSettings.Instance.Accounts.Count == 0 )
+		{
+			MessageLog.A( StringTable.G() );
+			return null;
+		}
+
+		account = EngineSettings.Instance.Accounts[ 0 ];
+
+		return account;
+	}
+	public PlanItems GetPlanItems( CommandOption removeOption, CommandOption addOption )
+	{
+		var addArray = addOption != null && addOption.F() ? addOption.E() : null;
+		var removeArray = removeOption != null && removeOption.F() ? removeOption.E() : null;
+
+		return BuildPlanItems( removeArray, addArray );
+	}
+
+	private PlanItems BuildPlanItems( IEnumerable<string> firstItems, IEnumerable<string> secondItems )
+	{
+		// Remove and add items are merged into one case-insensitive set, so "C:\Data" and
+		// "c:\data" give one entry. The output order need not follow the input.
+		HashSet<string> items = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+
+		if ( firstItems != null )
+		{
+			foreach ( var item in firstItems )
+			{
+				items.Add( item );
+			}
+		}
+
+		if ( secondItems != null )
+		{
+			foreach ( var item in secondItems )
+			{
+				items.Add( item );
+			}
+		}
+
+		PlanItems planItems = new PlanItems();
+
+		foreach ( var item in items )
+		{
+			// Items under the user profile variable are kept verbatim without an existence check.
+			// Any other item must exist as a directory or file; otherwise it is only warned about
+			// and skipped.
+			if ( item.StartsWith( HistoryPathHelper.UserProfileVariable, System.StringComparison.OrdinalIgnoreCase ) )
+			{
+				planItems.Add( item );
+			}
+			else if ( DirectoryHelper.B( item ) )
+			{
+				planItems.Add( us.A( item ) );
+			}
+			else if ( FileHelper.C( item ) )
+			{
+				planItems.Add( us.A( item ) );
+			}
+			else
+			{
+				MessageLog.B( string.Format( StringTable.I(), item ) );
+			}
+		}
+
+		return planItems;
+	}
+}
+
+/// <summary>
+/// Summary description for CommandBase.
+/// </summary>
+public abstract class CommandBase : ConnectionResolver
+{
+	public enum ToggleState
+	{
+		Disabled,
+		Enabled
+	}
+
+	public enum AccountMode
+	{
+		Unknown,
+		Mbs,
+		Standard
+	}
+
+	protected CommandOption AccountOption;
+	protected CommandOption PrimaryOption;
+
+	protected CommandOption SilentOption;
+
+	protected CommandOption YesOption;
+
+	protected CommandOption NoCacheOption;
+
+	protected CommandOption MasterPasswordOption;
+
+	protected CommandOption PasswordOption;
+
+	protected CommandOption UserOption;
+
+	protected CommandOption DisplayOption;
+
+	protected CommandOption PathOption;
+
+	protected CommandOption SslOption;
+
+	protected CommandOption ProxyOption;
+
+
+	protected BackupSession OutputSink;
+
+	protected TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection TargetAccount;
+
+	private OutputWriter outputWriter;
+
+	private AccountMode accountMode;
+
+
+	private readonly CommandOption commandOption = new CommandOption( StringTable.U(), StringTable.u(), StringTable.V() );
+
+
+
+	/// <summary>
+	/// Hides the base GetDefaultAccount and returns the option writer instead, created on first
+	/// use.
+	/// </summary>
+	[System.Runtime.CompilerServices.SpecialName]
+	protected new OutputWriter GetDefaultAccount()
+	{
+		return outputWriter ?? ( outputWriter = new OutputWriter() );
+	}
+
+	protected void AddDefaultOptions()
+	{
+		GetDefaultAccount().A( true );
+		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
+		SilentOption.c( false );
+		GetDefaultAccount().A( SilentOption );
+
+		YesOption = new CommandOption( StringTable.j(), StringTable.K() );
+		YesOption.c( false );
+		GetDefaultAccount().A( YesOption );
+
+		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
+		NoCacheOption.c( false );
+		GetDefaultAccount().A( NoCacheOption );
+	}
+
+	protected bool ParseArguments( string[] args )
+	{
+		GetDefaultAccount().A( args );
+		if ( GetDefaultAccount().E() > 0 )
+		{
+			// The field is read directly; the call above has already created the writer.
+			string sHelpText = string.Format( StringTable.l(), outputWriter.E() );
+			MessageLog.A( sHelpText );
+			return false;
+		}
+		return true;
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	protected CommandOption GetCommandOption()
+	{
+		return
+			commandOption;
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	protected bool IsCommandSelected()
+	{
+		if ( !commandOption.F() )
+			return false;
+
+		return commandOption.d().Equals( StringTable.M(), StringComparison.InvariantCultureIgnoreCase );
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	public AccountMode GetAccountMode()
+	{
+		// Computed once per instance. The result is Mbs if any stored account has the s3 cloud
+		// type, else Standard, including when there are no accounts. Later account changes are not
+		// seen.
+		if ( accountMode == AccountMode.Unknown )
+		{
+			foreach ( var con in EngineSettings.Instance.Accounts )
+			{
+				var type = con.GetSettings().CloudType;
+				if ( type == TorbeRo.Base.CloudType.s3 )
+				{
+					accountMode = AccountMode.Mbs;
+					return accountMode;
+				}
+			}
+
+			accountMode = AccountMode.Standard;
+		}
+		return accountMode;
+	}
+
+	public void WriteFormatted( string format, params object[] args )
+	{
+		WriteMessage( string.Format( format, args ) );
+	}
+	public void WriteMessage( string message )
+	{
+		OutputWriter2.A( IsCommandSelected(), message );
+	}
+
+	public void WriteUsage()
+	{
+		OutputWriter2.A( StringTable.m() );
+	}
+
+	public void WriteOutput( string text )
+	{
+		if ( CommandContext.bZU )
+			return;
+
+		OutputWriter2.a( text );
+	}
+
+	public int GetExitCode()
+	{
+		return OutputWriter2.A();
+	}
+
+	public int GetStatusCode()
+	{
+		return OutputWriter2.a();
+	}
+
+	public void SetProgress( int current, int total )
+	{
+		OutputWriter2.A( current, total );
+	}
+
+	public void ResetOutput()
+	{
+		OutputWriter2.B();
+	}
+
+	public string GetResultMessage()
+	{
+		if ( CommandContext.bZt.Errors.Count != 0 )
+			return StringTable.N();
+		else
+			return StringTable.n();
+	}
+
+	public static void FlushOutput()
+	{
+		// Only in the mode where WriteOutput is silenced. Collected errors are formatted to
+		// standard output, then cleared so a later flush does not repeat them.
+		if ( CommandContext.bZU )
+		{
+			CommandContext.bZt.Result = StringTable.O();
+
+			CommandContext.bZV = OutputFormatter<ErrorOutputObject>.GetString( CommandContext.bZt, CommandContext.bZu );
+
+			CommandOutput.ToOutputContentType( CommandContext.bZu, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
+			CommandOutput.ToOutput( CommandContext.bZV, CommandContext.bZu, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
+			CommandContext.bZt.Clear();
+		}
+	}
+
+	protected virtual void InitializeCommand()
+	{
+		GetDefaultAccount().A( this.GetCommandOption() );
+		if ( UsesHelpOption() == true )
+			AddHelpOption();
+
+		SetCommandOption( StringTable.o() );
+	}
+
+	public static CommandOption CreateCommandOption( string description )
+	{
+		CommandOption option = new CommandOption( StringTable.P(), description );
+		option.a().Add( StringTable.p() );
+		option.a().Add( StringTable.Q() );
+		option.a().Add( StringTable.q() );
+		option.a().Add( StringTable.R() );
+		return option;
+	}
+
+	public void SetCommandOption( string description )
+	{
+		PrimaryOption = CreateCommandOption( description );
+		GetDefaultAccount().A( PrimaryOption );
+	}
+
+	protected virtual bool CanExecute()
+	{
+		return VerifyMasterPassword();
+	}
+
+	protected virtual void OnBeforeExecute()
+	{
+
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	protected virtual bool UsesHelpOption()
+	{
+		return true;
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	protected virtual bool AllowsEmptyArgs()
+	{
+		return false;
+	}
+	protected void RemoveUsedOptions()
+	{
+		if ( GetDefaultAccount().C().Contains( this.GetCommandOption() ) )
+		{
+			GetDefaultAccount().a( this.GetCommandOption() );
+			GetDefaultAccount().A( this.GetCommandOption() );
+		}
+		if ( GetDefaultAccount().C().Contains( MasterPasswordOption ) )
+		{
+			GetDefaultAccount().a( MasterPasswordOption );
+			GetDefaultAccount().A( MasterPasswordOption );
+		}
+
+		if ( GetDefaultAccount().C().Contains( PrimaryOption ) )
+		{
+			GetDefaultAccount().a( PrimaryOption );
+			GetDefaultAccount().A( PrimaryOption );
+		}
+	}
+
+	public virtual void Run( string[] args )
+	{
+		// Options are registered and the pre-execute hook runs before parsing, so both take part
+		// in it. Usage output ends the run before the master password check. A failed parse or
+		// check flushes pending output.
+		GetDefaultAccount().B( GetCommandName() );
+		InitializeCommand();
+		OnBeforeExecute();
+		if ( !ParseArguments( args ) )
+		{
+			FlushOutput();
+			return;
+		}
+
+		if ( HandleArguments( args ) )
+			return;
+
+		if ( !CanExecute() )
+		{
+			FlushOutput();
+			return;
+		}
+
+		OnExecute();
+	}
+
+	[System.Runtime.CompilerServices.SpecialName]
+	protected virtual string GetCommandName()
+	{
+		return StringTable.r();
+	}
+
+	protected virtual void OnExecute()
+	{
+
+	}
+
+	public void AddHelpOption()
+	{
+		MasterPasswordOption = new CommandOption( StringTable.S(), StringTable.s() );
+		GetDefaultAccount().A( MasterPasswordOption );
+	}
+
+	public bool VerifyMasterPassword()
+	{
+		// Enforced only when a master password is set and required for the command line. The
+		// option must then be present and valid.
+		if ( !string.IsNullOrEmpty( EngineSettings.Instance.MasterPassword ) && EngineSettings.Instance.UseMasterPasswordForCLI )
+		{
+			if ( MasterPasswordOption.F() )
+			{
+				if ( !EngineSettings.Instance.IsMasterPasswordValid( MasterPasswordOption.d() ) )
+				{
+					MessageLog.A( StringTable.T() );
+					return false;
+				}
+			}
+			else
+			{
+				MessageLog.A( StringTable.t() );
+				return false;
+			}
+		}
+
+		return true;
+	}
+
+	protected bool HandleArguments( string[] args )
+	{
+		return HandleEmptyArguments( args, true );
+	}
+	protected bool HandleEmptyArguments( string[] args, bool checkEmpty )
+	{
+		// Returning true means the run is handled. Usage is printed for empty arguments unless the
+		// command allows them, or whenever the primary option is given.
+		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( PrimaryOption != null && PrimaryOption.F() ) )
+		{
+			WriteOutput( outputWriter.d() );
+			return true;
+		}
+		return false;
+	}
+
+
+}

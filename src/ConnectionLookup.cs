@@ -1,0 +1,254 @@
+using System;
+using System.Linq;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+
+public class ConnectionLookup : CommandBase
+{
+    private CommandOption listOption;
+    private CommandOption detailsOption;
+    private CommandOption seedOption;
+    private CommandOption renameOption;
+    private CommandOption consoleOption;
+    private CommandOption filterOption;
+
+    /// <summary>
+    /// Hides the base member and replaces AccountOption on every call.
+    /// </summary>
+    public new CommandOption GetDefaultAccount()
+    {
+        AccountOption = new CommandOption(StringTable.v(), StringTable.W());
+        AccountOption.a().Add(StringTable.w());
+        AccountOption.a().Add(StringTable.X());
+        return AccountOption;
+    }
+
+    protected override string GetCommandName
+    {
+        get
+        {
+            return StringTable.x();
+        }
+    }
+
+    /// <summary>
+    /// Only the first option that is set runs, checked in this order: list, details, seed, rename.
+    /// The console option is applied beforehand in every case.
+    /// </summary>
+    protected override void OnExecute()
+    {
+        var accountsList = new AccountsList();
+        if (consoleOption.F())
+        {
+            ConsoleOutput.A(consoleOption.d());
+        }
+        if (listOption.F())
+        {
+            if (EditionInfo.ad())
+            {
+                accountsList.MbsUser = string.Format(StringTable.Y(), EngineSettings.Instance.MBSUser);
+                WriteFormatted(StringTable.Y(), new object[] { EngineSettings.Instance.MBSUser });
+            }
+            WriteMessage(StringTable.y());
+            int index = 1;
+
+            // Non-storage connections are left out of the list. Each remaining account gets its
+            // own session, so one account's failure does not stop the rest.
+            foreach (var account in EngineSettings.Instance.Accounts.Where(op => !op.NonStorageConnection))
+            {
+                var session = new BackupSession(account, true, false);
+                string error = null;
+                bool isValid;
+                try
+                {
+                    // A validity check that throws counts as invalid. Its message is logged and
+                    // kept as the account's error in the serialized output.
+                    isValid = ((BackupTarget)session).a().IsValid();
+                }
+                catch (Exception ex)
+                {
+                    isValid = false;
+                    MessageLog.A(StringTable.Z(), new string[] { ex.Message });
+                    error = string.Format(StringTable.Z(), ex.Message);
+                }
+                var quota = StringTable.m();
+                try
+                {
+                    // A quota failure only replaces the quota text. It does not change validity.
+                    quota = session.H(false).ToString();
+                }
+                catch (Exception ex)
+                {
+                    quota = string.Format(StringTable.z(), ex.Message);
+                }
+                // Quota is shown only for valid accounts that are not restore-only. All other
+                // cases show the same fixed text.
+                var status =
+                    string.Format((account.NonStorageConnection
+                                      ? StringTable.aA()
+                                      : !isValid
+                                            ? StringTable.aA()
+                                            : account.IsRestoreOnly
+                                                  ? StringTable.aA()
+                                                  : quota));
+                var validity = isValid ? string.Format(StringTable.aa(), status) : StringTable.aA();
+                var line = string.Format(
+                                        StringTable.aB() + validity,
+                                        index++,
+                                        account.ID,
+                                        account.DisplayName);
+
+                accountsList.AddAccountToList(account.ID, account.DisplayName, status, error);
+                WriteMessage(line);
+            }
+
+            // With serialized output enabled, the collected list also goes to stdout after the
+            // plain lines, and the method returns.
+            if (CommandContext.bZU)
+            {
+                CommandContext.bZV = OutputFormatter<AccountsList>.GetString(accountsList, CommandContext.bZu);
+                CommandOutput.ToOutputContentType(CommandContext.bZu, OutputType.StdOut);
+                CommandOutput.ToOutput(CommandContext.bZV, CommandContext.bZu, OutputType.StdOut);
+                return;
+            }
+        }
+        else if (detailsOption.F())
+        {
+            // An unknown name is already logged by FindAccountByName, so there is nothing more to
+            // do here.
+            var connection = FindAccountByName(detailsOption.d());
+            if (connection != null)
+            {
+                ShowAccountDetails(filterOption, connection);
+                return;
+            }
+        }
+        else if (seedOption.F())
+        {
+            var connection = FindAccountByName(seedOption.d());
+            if (connection != null)
+            {
+                JobRunner seedingJob = new SeedingJob(connection, filterOption.E());
+                // Job progress is echoed to the console. Details are shown after the job call
+                // returns.
+                seedingJob.A((sender, args) => Console.WriteLine(args.Params));
+                seedingJob.a();
+                ShowAccountDetails(filterOption, connection);
+                return;
+            }
+        }
+        else if (renameOption.F())
+        {
+            var connection = FindAccountByName(renameOption.d());
+            if (connection != null)
+            {
+                // These providers are refused before any job is created. No details are shown for
+                // them.
+                if (connection is MinioConnection || connection is BackblazeConnection ||
+                    connection is OpenStackConnection)
+                {
+                    MessageLog.A(Resources.SeedingRenameFilesInCloudNotSupported, new string[] { connection.DisplayName });
+                    return;
+                }
+
+                JobRunner renameJob = new CloudRenameJob(connection, filterOption.E());
+                renameJob.A((sender, args) => Console.WriteLine(args.Params));
+                renameJob.a();
+                ShowAccountDetails(filterOption, connection);
+            }
+        }
+    }
+
+    protected override void InitializeCommand()
+    {
+        listOption = new CommandOption(StringTable.ab(), StringTable.aC());
+        listOption.a().Add(StringTable.ac());
+        // Options are attached through the base GetDefaultAccount, not the hiding method above.
+        // Base initialization runs only after all of them are registered.
+        base.GetDefaultAccount().A(listOption);
+        AddDefaultOptions();
+        detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
+        detailsOption.a().Add(StringTable.aE());
+        base.GetDefaultAccount().A(detailsOption);
+        seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
+        seedOption.c(EditionInfo.aN());
+        base.GetDefaultAccount().A(seedOption);
+        renameOption = new CommandOption(StringTable.af(), StringTable.aG());
+        base.GetDefaultAccount().A(renameOption);
+        consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
+        consoleOption.a().Add(StringTable.ah());
+        consoleOption.B(true);
+        base.GetDefaultAccount().A(consoleOption);
+        filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
+        filterOption.a().Add(StringTable.aJ());
+        base.GetDefaultAccount().A(filterOption);
+        base.InitializeCommand();
+    }
+
+    private void ShowAccountDetails(CommandOption option, BaseConnection connection)
+    {
+        WriteFormatted(StringTable.aj(), new object[] { connection.DisplayName });
+        // The proxy is applied before any connection testing.
+        EngineSettings.Instance.Proxer.ApplyProxy();
+        // When ConnectionTester.a() is true, only a message is logged. Nothing is tested and no
+        // quota is read.
+        if (ConnectionTester.a())
+        {
+            MessageLog.a(StringTable.aK(), new string[0]);
+            return;
+        }
+        var tester = new ConnectionTester(connection, null);
+        tester.A(null, option.E(), true);
+        var session = new BackupSession(connection, true, false);
+        WriteFormatted(StringTable.ak(), new object[] { tester.A(), FilterFormatter.A(session.H(false)) });
+    }
+
+    /// <summary>
+    /// Case-insensitive ordinal match across all accounts, including non-storage ones. With
+    /// duplicate names, the first in settings order wins. No match logs the name and returns null.
+    /// </summary>
+    private BaseConnection FindAccountByName(string name)
+    {
+        BaseConnection found = null;
+        foreach (var account in EngineSettings.Instance.Accounts)
+        {
+            if (string.Compare(account.DisplayName, name, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                found = account;
+                break;
+            }
+        }
+        if (found != null)
+        {
+            return found;
+        }
+        MessageLog.a(StringTable.aL(), new string[] { name });
+        return null;
+    }
+
+    /// <summary>
+    /// When the id is unknown, connection comes back null and the description carries only the id.
+    /// </summary>
+    public string GetAccountDescription(Guid accountId, out BaseConnection connection)
+    {
+        string description;
+        if ((connection = EngineSettings.Instance.GetAccountByID(accountId)) != null)
+        {
+            description
+                = string.Format
+                    (
+                    StringTable.al()
+                    , (connection = EngineSettings.Instance.GetAccountByID(accountId)).DisplayName
+                    , accountId
+                    );
+        }
+        else
+        {
+            description = string.Format(StringTable.aM(), accountId);
+        }
+        return description;
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.Plan;
+
+using App.Resources;
+
+public class DatabaseBackupTask : DatabaseBackupCommand {
+
+	protected CommandOption DiffScheduleOption;
+	protected CommandOption LogScheduleOption;
+
+	public DatabaseBackupTask() {
+		Mode = PlanMode.DatabaseBackup;
+	}
+
+	public new CommandOption GetPlan() {
+		AccountOption = new CommandOption(StringTable.DBSwitch(), StringTable.DBSwitchAlias());
+		return AccountOption;
+	}
+
+	protected override string GetUsageText() {
+		string headerLine = StringTable.DBBackupAbbrLine1() + Environment.NewLine + Environment.NewLine;
+		return headerLine + StringTable.PlanActionsBackup() + Environment.NewLine;
+	}
+
+	protected override void AddOutputField() {
+		string note = StringTable.DBBackupNote();
+		GetDefaultAccount().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
+	}
+
+	protected override void ExecuteBackup() {
+
+		EngineSettings.Instance.Proxer.ApplyProxy();
+		// An id, when given, takes priority over a name match (ignoring case); the first matching
+		// database plan wins.
+		foreach (BasePlan plan in PlanManager.GetPlans()) {
+			if (plan is BackupDatabasePlan) {
+				if (ConnectionSetting.IsPresent()) {
+					if (plan.ID.Equals(new Guid(ConnectionSetting.GetValue()))) {
+						Plan = (BackupDatabasePlan)plan;
+						break;
+					}
+				} else {
+					if (plan.Name.Equals(ActiveSetting.GetValue(), StringComparison.InvariantCultureIgnoreCase)) {
+						Plan = (BackupDatabasePlan)plan;
+						break;
+					}
+				}
+			}
+		}
+
+		if (Plan == null) {
+			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsPresent() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+			FlushOutput();
+			return;
+		}
+
+		// Any exception while applying settings is reported as an error and the plan is not run.
+		try {
+			if (!ApplyPlanSettings()) {
+				FlushOutput();
+				return;
+			}
+		} catch(Exception e) {
+			MessageLog.WriteError(e.Message, new string[0]);
+			FlushOutput();
+			return;
+		}
+
+		PlanManager.Run(Plan, true);
+		WriteMessage(StringTable.PlanStarted());
+		WritePlanOutput(Plan.ID);
+	}
+
+	protected override void InitializeFields() {
+		base.InitializeFields();
+
+		GetDefaultAccount().Add(PlanReference);
+
+		int idx = GetDefaultAccount().IndexOf(GetCommandOption());
+
+		DiffScheduleOption = new CommandOption(StringTable.DBDiffSwitch(), StringTable.CachedString671(), true);
+		LogScheduleOption = new CommandOption(StringTable.DBTLogSwitch(), StringTable.CachedString671(), true);
+
+		// If the reference option is not listed, both schedule options go at the end.
+		if (idx < 0) {
+			idx = GetDefaultAccount().GetOptions().Count;
+		}
+
+		// Both options go in at the same index, so LogScheduleOption ends up ahead of
+		// DiffScheduleOption.
+		GetDefaultAccount().Insert(idx, DiffScheduleOption);
+		GetDefaultAccount().Insert(idx, LogScheduleOption);
+	}
+
+	protected override bool ValidatePrerequisites() {
+		if (!ActiveSetting.IsPresent() && ConnectionSetting.IsPresent()) {
+			MessageLog.WriteError(StringTable.ErrInvalidPlanFilter(), new string[0]);
+			return false;
+		}
+
+		return base.ValidatePrerequisites();
+	}
+
+	protected override bool ApplyPlanSettings() {
+		// The schedule switches only act when the plan's main schedule is enabled; otherwise the
+		// diff and log flags are ignored.
+		if (Plan.Schedule.Enabled) {
+			if (SourceSetting.IsPresent()) {
+				Plan.Schedule.Enabled = false;
+				Plan.ScheduleDiff.Enabled = false;
+				Plan.ScheduleTLog.Enabled = false;
+
+				WriteMessage(StringTable.DisableSchedularMessage());
+			}
+
+			if (DiffScheduleOption.IsPresent()) {
+				Plan.ScheduleDiff.Enabled = false;
+				WriteMessage(StringTable.DBDiffScheduleDisabled());
+			}
+
+			if (LogScheduleOption.IsPresent()) {
+				Plan.ScheduleTLog.Enabled = false;
+				WriteMessage(StringTable.DBTLogScheduleDisabled());
+			}
+		}
+
+		// Base settings are applied after the schedule changes; if they fail, the rename, tag and
+		// account steps are skipped.
+		if (!base.ApplyPlanSettings()) {
+			return false;
+		}
+
+		if (CredentialSetting.IsPresent()) {
+			Plan.Name = CredentialSetting.GetValue();
+			WriteMessage(string.Format(StringTable.PlanNameSet(), Plan.Name));
+		}
+
+		if (NoCacheOption.IsPresent()) {
+			Plan.Tag = NoCacheOption.GetValue();
+			WriteMessage(string.Format(StringTable.PlanTagSet(), Plan.Tag));
+		}
+
+		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+
+		// With no account found, the plan keeps its current ConnectionID.
+		if (TargetAccount != null) {
+			Plan.ConnectionID = TargetAccount.ID;
+			WriteMessage(string.Format(StringTable.ConnectionIdSet(), Plan.ConnectionID));
+		}
+
+		return true;
+	}
+}

@@ -1,0 +1,272 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.BackupBrowser.DiskImage;
+
+public class DeleteDiskImageCommand : CommandBase
+{
+    public DeleteIbbInfo Output = new DeleteIbbInfo();
+
+    private bool m_disconnectSharedDrive;
+    private CommandOption m_backupDate;
+    private string backupDate;
+    private DateTime m_backupDatePDT;
+
+    /// <summary>
+    /// This hides the base method and creates a new AccountOption on each call. InitializeCommand
+    /// adds its options through base.GetDefaultAccount(), not through this.
+    /// </summary>
+    public new CommandOption GetDefaultAccount()
+    {
+        AccountOption = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription() + Environment.NewLine);
+        return AccountOption;
+    }
+
+    protected override string GetCommandName()
+    {
+        return StringTable.IbbCommandName();
+    }
+
+    protected override void OnExecute()
+    {
+        // The share is connected when a path override is given or the account or connection is
+        // restore-only, and m_disconnectSharedDrive records that so the share is dropped again at
+        // the end.
+        if (PathOption.IsNotNull || TargetAccount.IsRestoreOnly || OutputSink.Connection.IsRestoreOnly)
+        {
+            var shareName = ShareResolver.GetShareNameInUrl(OutputSink.Connection);
+
+            m_disconnectSharedDrive = true;
+
+            // The credentials are added to NetworkShares before FindShareAndConnect runs, so the
+            // connect step can use them. Without a password option,
+            // StringTable.DefaultSharePassword() is used.
+            if (SslOption.IsNotNull)
+            {
+                var password = ProxyOption.IsNotNull ? ProxyOption.Raw : StringTable.DefaultSharePassword();
+                var share = new TorbeRo.Client.Options.NetworkCredentialsSettings
+                                {
+                                    Share = shareName,
+                                    Login = SslOption.Raw,
+                                    Password = password
+                                };
+
+                EngineSettings.Instance.NetworkShares.Add(share);
+            }
+
+            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(OutputSink.Connection));
+        }
+
+        DiskImageBackup backup = FindBackup(m_backupDatePDT);
+
+        if (backup != null)
+        {
+            Output.Backup = backupDate;
+            var logItems = new List<BackupItem> {};
+
+            logItems.AddRange(backup.StartDelete());
+            using (var factory = new DeleteTask(OutputSink))
+            {
+                factory.NotifyProgressChanged += OnNotifyProgressChanged;
+                factory.CreateCommands(logItems);  
+                // The delete task runs on its own, so this polls every 500 ms until it stops.
+                while (factory.IsRunning())
+                    System.Threading.Thread.Sleep(500);
+                // On failure, the message is logged and the output flushed, and the method returns
+                // before the formatted result is written.
+                if (factory.GetException() != null)
+                {
+                    MessageLog.Write(factory.GetException().Message);
+                    FlushOutput();
+                    return;
+                }
+            }
+
+            AddDefaultOptions();
+            DisconnectSharedDrive(m_disconnectSharedDrive);
+        }
+        else
+        {
+            MessageLog.Write(Resources.strSpecifiedImageBasedBackupIsNotFound);
+            FlushOutput();
+            DisconnectSharedDrive(m_disconnectSharedDrive);
+        }
+    }
+
+    private void DisconnectSharedDrive(bool disconnectSharedDrive)
+    {
+        if (disconnectSharedDrive)
+        {
+            EngineSettings.Instance.DisconnectAllShares();
+        }
+    }
+
+    protected override void InitializeCommand()
+    {
+        var planFactory = new PlanFactory();
+
+        PasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetDefaultAccount().Add(PasswordOption);
+
+        UserOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetDefaultAccount().Add(UserOption);
+
+        PathOption = new CommandOption(StringTable.SharedDiskPathOption(), StringTable.CachedString516());
+        base.GetDefaultAccount().Add(PathOption);
+
+        SslOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
+        SslOption.Aliases.Add(StringTable.CachedString510());
+        base.GetDefaultAccount().Add(SslOption);
+
+        ProxyOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
+        ProxyOption.Aliases.Add(StringTable.SharedDiskPasswordAlias());
+        ProxyOption.IsMasked = true;
+        base.GetDefaultAccount().Add(ProxyOption);
+
+        m_backupDate = new CommandOption(StringTable.IbbDateOption(), StringTable.IbbDateDescription());
+        base.GetDefaultAccount().Add(m_backupDate);
+
+        base.AddDefaultOptions();
+
+        base.InitializeCommand();
+    }
+
+    protected override bool CanExecute()
+    {
+        if (!base.CanExecute())
+            return false;
+
+        // At least one of the two account-selecting options is required.
+        if (!PasswordOption.IsNotNull && !UserOption.IsNotNull)
+        {
+            var taskInfo = new PlanFactory();
+            MessageLog.Write(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
+            return false;
+        }
+
+        var backupConnection = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        if (backupConnection == null)
+        {
+            MessageLog.Write(Resources.strSelectedConnectionIsNotValid);
+            return false;
+        }
+
+        TargetAccount = backupConnection;
+        Output.Account.Name = TargetAccount.DisplayName;
+        Output.Account.ID = TargetAccount.ID;
+        WriteMessage(string.Format(Resources.strAccountId, TargetAccount.ID));
+        WriteMessage(string.Format(Resources.strAccountName, TargetAccount.DisplayName));
+
+        var isWritable = true;
+        if (PathOption.IsNotNull)
+        {
+            // BackupPath is set on the object returned by Clone(), which then replaces
+            // TargetAccount. Output.Account above already holds the ID and name of the account as
+            // it was looked up.
+            var sharedBackup = TargetAccount.Clone();
+            sharedBackup.BackupPath = PathOption.Raw;
+            TargetAccount = sharedBackup;
+            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(sharedBackup));
+            // A session opened on a path override is not writable.
+            isWritable = false;
+        }
+
+        SetSource(TargetAccount, isWritable);
+
+        // The date is checked only after the session is built, so a missing date is reported after
+        // the account lines.
+        if (!m_backupDate.IsNotNull)
+        {
+            MessageLog.Write(Resources.strBackupDateIsNotSpecified);
+            return false;
+        }
+
+        backupDate = m_backupDate.Raw;
+        // Invariant culture reads numeric dates month first, and AssumeLocal treats a value with
+        // no offset as local time. Any unparsable value stops the command here.
+        if (!DateTime.TryParse(backupDate, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out m_backupDatePDT))
+        {
+            MessageLog.Write(Resources.strInvalidValueInParameter, m_backupDate.Name);
+            return false;
+        }
+
+        return true;
+    }
+
+    private void SetSource(TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection backupAccountInfo, bool isWritable)
+    {
+        OutputSink = new BackupSession(backupAccountInfo, isWritable, false);
+        OutputSink.ActionMetadata = false;
+        OutputSink.DefaultDrive = EditionInfo.GetDefaultDrive();
+        OutputSink.DeleteMetadata = false;
+        OutputSink.DeleteVssData = false;
+        OutputSink.IncludeMountedDriveVolumes = false;
+        OutputSink.GetMetadata = false;
+        OutputSink.VerifyMetadata = false;
+        OutputSink.CompressMetadata = EditionInfo.GetCompressProtocol();
+        OutputSink.MetadataCompressMode = EditionInfo.GetCompressLevel();
+    }
+
+    private DiskImageBackup FindBackup(DateTime backupdate)
+    {
+        // ActionMetadata is set to false in SetSource, so true is passed here.
+        var factory = BackupBrowserFactory.Create(OutputSink.Connection, OutputSink.BackupPolicy, !OutputSink.ActionMetadata);
+        DiskImageBackup backup = factory.FindBackupForBackupDate(backupdate);
+
+        return backup;
+    }
+
+    private void OnNotifyProgressChanged(object sender, DeleteEventArgs e)
+    {
+        // One event may carry a batch result. Only its FileDeleteResult entries are counted as
+        // deleted, and every other entry is logged as a failed operation. A single non-batch item
+        // is always counted as deleted.
+        var CollectionDeleteException = e.LogInfo as DeleteOperationResult;
+        if (CollectionDeleteException != null)
+        {
+            foreach (var log in CollectionDeleteException.GetLogInfo())
+            {
+                if (log is FileDeleteResult)
+                {
+                    WriteFormatted(Resources.strFileSuccessfullyDeleted, log.Key);
+                    Output.DeletedFiles.Add(log.Key);
+                }
+                else
+                {
+                    MessageLog.Write(Resources.strInvalidOperationWith, log.Key);
+                }
+            }
+        }
+        else
+        {
+            WriteFormatted(Resources.strFileSuccessfullyDeleted, e.LogInfo.Key);
+            Output.DeletedFiles.Add(e.LogInfo.Key);
+        }
+    }
+
+    /// <summary>
+    /// Structured output is written only when an output type was requested. Output is cleared after
+    /// it is sent to stdout.
+    /// </summary>
+    public new void AddDefaultOptions()
+    {
+        if (CommandContext.outputTypeExist)
+        {
+            Output.Result = GetResultMessage();
+            Output.Errors = CommandContext.commandOutput.Errors;
+            Output.Warnings = CommandContext.commandOutput.Warnings;
+            CommandContext.outputString = OutputFormatter<DeleteIbbInfo>.GetString(Output, CommandContext.outputContentType);
+
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType
+                (CommandContext.outputContentType, OutputType.StdOut);
+
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput
+                (CommandContext.outputString, CommandContext.outputContentType, OutputType.StdOut);
+            Output.Clear();
+        }
+    }
+}

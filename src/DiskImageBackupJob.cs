@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using App.Resources;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.BackupBrowser;
+using TorbeRo.Backup.Engine.BackupBrowser.DiskImage;
+using TorbeRo.Backup.Engine.DiskImage;
+using TorbeRo.Base.Encryption;
+
+/// <summary>
+/// Command that exports every non-broken block-level version of each disk image file, for every
+/// configured account and backup path, into folders under the path given by the input option.
+/// </summary>
+class  DiskImageBackupJob : BackupPlanHolder
+	{
+
+	private CommandOption _input;
+
+    public CommandOption GetPlan()
+    {
+      this.AccountOption = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
+      this.AccountOption.c(false);
+      return this.AccountOption;
+    }
+
+    public string SanitizeFileName(string directoryName)
+    {
+      foreach (char ch in PathCombiner.a())
+        directoryName = directoryName.Contains(ch.ToString()) ? directoryName.Replace(ch, '_') : directoryName;
+      return directoryName;
+    }
+
+    protected override bool CanExecute()
+    {
+      if (!this._input.F())
+      {
+        MessageLog.A(StringTable.CachedString679(), new string[0]);
+        return false;
+      }
+      return base.CanExecute();
+    }
+
+    /// <summary>
+    /// flag1 becomes true once the user enters an empty password at the prompt; after that,
+    /// encrypted versions are skipped without another attempt.
+    /// </summary>
+    protected override void OnExecute()
+    {
+      bool flag1 = false;
+      string pwd = StringTable.m();
+      // The decryption password is set before the first export, so the first attempt at an
+      // encrypted version always runs with this value.
+      AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+      int num = 0;
+      foreach (BaseConnection account in EngineSettings.Instance.Accounts)
+      {
+        this.WriteFormatted(StringTable.CachedString680(), new object[2]
+                {
+                  (object) num++,
+                  (object) account.DisplayName
+                });
+        string[] backupPaths = account.GetAllBackupPaths();
+        foreach (string path in backupPaths)
+        {
+          this.WriteFormatted(StringTable.CachedString681(), new object[1]{ (object) path });
+          // The account's BackupPath is overwritten for each path in turn, so the session and
+          // browser below read from that path only.
+          account.BackupPath = path;
+          BackupSession engine = new BackupSession(account, true, false);
+          // The same file can appear in several backups; Distinct makes each history path get
+          // exported once per backup path.
+          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).a().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
+          {
+            List<BackupVersion> list = (from j in engine.C(diskImageFile.HistoryPath).HP()
+                      where j.IsBlockLevel2 && !j.IsBroken
+                      select j).ToList<BackupVersion>();
+            // A file is exported only if at least one of its versions is not a full version; a
+            // file holding only full versions is skipped. A null full-version flag counts as not
+            // full.
+            if (list.Where<BackupVersion>((Func<BackupVersion, bool>) (j => !j.IsBlockLevelFullVersion.GetValueOrDefault(false))).Count<BackupVersion>() != 0)
+            {
+              this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
+              // Account name and prefix go through SanitizeFileName so characters rejected in
+              // paths become '_' before the folder is created.
+              string path2 = PathCombiner.A(this._input.d(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
+              DirectoryHelper.A(path2, false);
+              foreach (BackupVersion backup in list)
+              {
+                if (!flag1 || !backup.IsEncrypted.GetValueOrDefault())
+                {
+                  bool flag2 = false;
+                  // The same version is retried only while flag2 is true. That happens when a
+                  // newly entered password differs from the previous value; otherwise the loop
+                  // exits after a single failed attempt.
+                  do
+                  {
+                    try
+                    {
+                      this.ExportVersion(backup, engine, account, path2);
+                      break;
+                    }
+                    catch (InvalidKeyException ex)
+                    {
+                      if (!flag1)
+                      {
+                        this.WriteMessage(StringTable.m());
+                        this.WriteMessage(backup.HistoryPath);
+                        this.WriteMessage(StringTable.CachedString683());
+                        pwd = this.ReadPasswordFromConsole();
+                        AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+                        // An unchanged password would fail the same way again, so no retry is made
+                        // for it.
+                        flag2 = pwd != StringTable.m();
+                        flag1 = string.IsNullOrEmpty(pwd);
+                      }
+                      else
+                        flag2 = false;
+                    }
+                    catch (Exception ex)
+                    {
+                      Log.Error2((object)StringTable.CachedString684(), ex);
+                      MessageLog.A(string.Format(StringTable.CachedString685(), (object) ex.GetType(), (object) ex.Message), new string[0]);
+                      flag2 = false;
+                    }
+                  }
+                  while (flag2);
+                }
+              }
+            }
+          }
+        }
+      }
+    }
+
+    protected override void InitializeCommand()
+    {
+      this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
+      this._input.a().Add(StringTable.CachedString687());
+      base.GetDefaultAccount().A(this._input);
+      base.InitializeCommand();
+    }
+
+    /// <summary>
+    /// Reads keys without echoing them. Backspace on an empty buffer does nothing, and every other
+    /// key, including control keys, is appended by its KeyChar.
+    /// </summary>
+    public string ReadPasswordFromConsole()
+    {
+      StringBuilder stringBuilder = new StringBuilder();
+      while (true)
+      {
+        ConsoleKeyInfo consoleKeyInfo = Console.ReadKey(true);
+        if (consoleKeyInfo.Key != ConsoleKey.Enter)
+        {
+          if (consoleKeyInfo.Key == ConsoleKey.Backspace)
+          {
+            if (stringBuilder.Length > 0)
+            {
+              stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
+              this.WriteOutput(StringTable.CachedString688());
+            }
+          }
+          else
+          {
+            stringBuilder.Append(consoleKeyInfo.KeyChar);
+            this.WriteOutput(StringTable.CachedString689());
+          }
+        }
+        else
+          break;
+      }
+      return stringBuilder.ToString();
+    }
+
+    protected override string GetCommandName()
+    {
+      return StringTable.CachedString678();
+    }
+
+    /// <summary>
+    /// Writes a revision marker file and the data stream into a subfolder named from the version's
+    /// UTC modify date. The data file name depends on whether the version is full.
+    /// </summary>
+    private void ExportVersion(BackupVersion item, BackupSession engine, BaseConnection account, string basePath)
+    {
+      this.WriteFormatted(StringTable.CachedString690(), new object[1]{ (object) item.ModifyDateUTC });
+      VersionWrapper backupInfo = (VersionWrapper) item;
+      Stream fileStream = ((BackupTarget) engine).B().n(backupInfo.A().DBId);
+      // When the session returns no stream for the version's DBId, the data is fetched through the
+      // fallback call with the account instead.
+      if (fileStream == null)
+      {
+        this.WriteMessage(StringTable.CachedString691());
+        fileStream = PM.A((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (abD) null, true);
+      }
+      string path1 = PathCombiner.a(basePath, FilterFormatter.a(((BackupVersion) backupInfo).ModifyDateUTC));
+      DirectoryHelper.A(path1, false);
+      string path2_1 = PathCombiner.a(path1, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
+      File.WriteAllText(path2_1, StringTable.CachedString693());
+      string path2_2 = PathCombiner.a(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
+      this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) path2_2 });
+      // FileMode.Create overwrites an earlier export of the same version.
+      using (FileHandle local = new FileHandle(path2_2, FileMode.Create))
+        fileStream.CopyTo((Stream) local);
+    }
+	}

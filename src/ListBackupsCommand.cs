@@ -1,0 +1,446 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Collections.Generic;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.BackupBrowser.DiskImage;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.DiskImage.data;
+using TorbeRo.Base.CommandLine;
+
+/// <summary>
+/// Lists the disk-image backups of one account, or of a path given with the full-path option.
+/// Output is console text, or one structured BackupIbbInfo written after all backups are processed.
+/// CanExecute must succeed first, because it sets m_source and m_connectionHandler.
+/// </summary>
+public class ListBackupsCommand : CommandBase
+{
+    protected CommandOption sourceOption;
+    protected CommandOption targetOption;
+    private CommandOption arg_Folder;
+    protected CommandOption backupNameOption;
+    protected CommandOption restoreTypeOption;
+    private BackupSession m_connectionHandler;
+    private BaseConnection m_source;
+    protected CommandOption requiredVolumesOnly;
+    protected CommandOption diskIdOption;
+    protected CommandOption loginOption;
+    protected CommandOption passwordOption;
+    private bool _connected;
+
+    /// <summary>
+    /// Each call replaces AccountOption with a new option, so earlier references to it are not
+    /// updated. InitializeCommand calls base.GetDefaultAccount, not this method.
+    /// </summary>
+    public CommandOption GetDefaultAccount()
+    {
+        AccountOption = new CommandOption(Localization.StringTable.ListBackupsAccountName(), Localization.StringTable.ListBackupsAccountDescription() + Environment.NewLine);
+        return AccountOption;
+    }
+
+    /// <summary>
+    /// Collects every backup of one run for structured output; AddDefaultOptions clears it after
+    /// writing.
+    /// </summary>
+    public BackupIbbInfo BackupOutput = new BackupIbbInfo();
+
+    protected override string GetCommandName()
+    {
+        return Localization.StringTable.ImageCommandName();
+    }
+
+    protected override void OnExecute()
+    {
+        // A share is connected when a path override is given or either connection is restore-only.
+        // _connected makes both exit paths disconnect all shares afterwards.
+        if (PathOption.IsDefined() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
+        {
+            _connected = true;
+            if (loginOption.IsDefined())
+            {
+                var networkShare = ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection());
+                // Without the password option, a default string from the table is used.
+                var password = passwordOption.IsDefined() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
+                var settings = new TorbeRo.Client.Options.NetworkCredentialsSettings()
+                                   {
+                                       Share = networkShare,
+                                       Login = loginOption.GetValue(),
+                                       Password = password
+                                   };
+                // Registered before FindShareAndConnect below runs, so the credentials are in
+                // place when the share is connected.
+                EngineSettings.Instance.NetworkShares.Add(settings);
+            }
+            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection()));
+        }
+
+        // Without a restore type, all backups are listed. CanExecute lets through only the
+        // all-disks and to-disk values, so ImagesAsVhd is reached only for the all-disks value and
+        // yields just the last complete image.
+        var restoreType = RestoreType.ImagesByDiskId;
+        if (restoreTypeOption.IsDefined())
+        {
+            if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
+                restoreType = RestoreType.ImagesToDisk;
+            else
+                restoreType = RestoreType.ImagesAsVhd;
+        }
+
+        var ibbBackups = GetIbbBackups(restoreType); 
+
+        // A null or empty result writes a notice instead, and no structured result object is
+        // produced on that path.
+        if (ibbBackups != null && ibbBackups.Count > 0)
+        {
+            foreach (var ibbBackup in ibbBackups)
+            {
+                // Used as a line break, as in WriteTable, so each backup's block starts on a fresh
+                // line.
+                WriteUsage();
+
+                // Disabled disks never reach output. The disk-id filter is applied later, inside
+                // DisplayBackupInfo.
+                var disksToRestore = ibbBackup.DiskInfo.Where(x => x.Enabled);
+                // The date goes in as local time; DisplayBackupInfo converts it back to UTC for
+                // structured output.
+                DisplayBackupInfo(disksToRestore, ibbBackup.IsFull, ibbBackup.ModifyDateUTC.ToLocalTime());
+            }
+            // Called once after the loop so the structured result holds every backup; it also
+            // clears BackupOutput.
+            AddDefaultOptions();
+            DisconnectShare(_connected);
+            return;
+        }
+
+        MessageLog.WriteNotice(Localization.StringTable.CachedString569(), new string[0]);
+        FlushOutput();
+        DisconnectShare(_connected);
+    }
+
+    private void DisconnectShare(bool connected)
+    {
+        if (connected)
+            EngineSettings.Instance.DisconnectAllShares();
+    }
+
+    /// <summary>
+    /// Writes one backup's header and disks, and appends a matching ImageBackup with its disks and
+    /// volumes to BackupOutput. Volume rows appear only when the volumes option is defined.
+    /// </summary>
+    private void DisplayBackupInfo(IEnumerable<DiskInfoCommunication> disks, bool isFull, DateTime backupDate)
+    {
+        // The order must match the values array built per volume. WriteTable pairs labels and
+        // values by index and throws when their counts differ.
+        var displayNames = new[]
+                            {
+                                Localization.StringTable.MountPointsLabel(),
+                                Localization.StringTable.SupportedLabel(),
+                                Localization.StringTable.RequiredBySystemLabel(),
+                                Localization.StringTable.DriveTypeLabel(),
+                                Localization.StringTable.FileSystemLabel(),
+                                Localization.StringTable.VolumeIdentityLabel(),
+                                Localization.StringTable.LengthLabel(),
+                                Localization.StringTable.UsedSpaceLabel()
+                            };
+
+        var strBackupType = isFull ? Localization.StringTable.FullBackupType() : Localization.StringTable.IncrementalBackupType();
+
+        if (diskIdOption.IsDefined())
+        {
+            // Guid.Parse throws FormatException for a value that is not a GUID. If no disk
+            // matches, the header and an ImageBackup with no disks are still produced.
+            var backupSetId = Guid.Parse(diskIdOption.GetValue());
+            disks = disks.Where(x => x.DiskId == backupSetId);
+        }
+        var backupName = DiskInfoHelper.GetBackupName(disks, false);
+        // backup header
+        WriteMessage(string.Format(Resources.strBackupName, backupName));
+        // The invariant culture gives month/day/year with 24-hour time, whatever the machine
+        // culture.
+        WriteMessage(string.Format(Resources.strBackupDate, backupDate.ToString(CultureInfo.InvariantCulture)));
+        WriteMessage(string.Format(Resources.strBackupType, strBackupType));
+       
+        // add to output
+        BackupOutput.Backups.Add(new BackupIbbInfo.ImageBackup(strBackupType, backupName, backupDate.ToUniversalTime().ToString(Localization.StringTable.OutputDateFormat())));
+        // Index of the entry just added; each disk below is appended to it.
+        var backupitem = BackupOutput.Backups.Count - 1;
+
+
+        foreach (var disk in disks)
+        {
+            // filter volumes
+            IEnumerable<VolumeInfoCommunication> volumes = disk.Volumes;
+            // This filter combines with the Enabled check further down, so only volumes that are
+            // both required by the system and enabled are shown.
+            if (requiredVolumesOnly.IsDefined())
+                volumes = volumes.Where(x => x.RequiredBySystem);
+
+            var volumesToDisplay = volumes.ToList();      
+
+            // backup disk header
+            WriteMessage(Localization.StringTable.DiskPrefix() + disk.ToString() + Localization.StringTable.DiskIdSeparator() + disk.DiskId);
+            // The disk entry is added even when none of its volumes passes the filters.
+            BackupOutput.Backups[backupitem].Disks.Add(new ListIbbInfo.IbbDisk
+                                                            (disk.DiskNumber, disk.DriveType, disk.Capacity,
+                                                             disk.Model, disk.DiskId));
+
+            if (arg_Folder.IsDefined())
+            {
+                foreach (var volumeInfoCommunication in volumesToDisplay)
+                {
+                    if (volumeInfoCommunication.Enabled)
+                    {
+                        var prefix = Localization.StringTable.CachedString546();
+                        const char paddingChar = ' ';
+                        var names = displayNames;
+                        var values = new string[]
+                                         {
+                                             volumeInfoCommunication.MountPointsInfo,
+                                             volumeInfoCommunication.Supported.ToString(),
+                                             volumeInfoCommunication.RequiredBySystem.ToString(),
+                                             volumeInfoCommunication.DriveType,
+                                             volumeInfoCommunication.FileSystemType.ToString(),
+                                             volumeInfoCommunication.WindowsVolumeIdentity.ToString(),
+                                             volumeInfoCommunication.LengthString,
+                                             volumeInfoCommunication.UsedSpaceString
+                                         };
+                        
+                        // Returns at once in structured mode, so only the structured entry below
+                        // is produced then.
+                        WriteTable(prefix, paddingChar, names, values);
+                        
+                        // Count - 1 is the disk added in this iteration. The structured entry
+                        // takes raw mount points, length and used space, while the table uses
+                        // their display strings.
+                        BackupOutput.Backups[backupitem].Disks[BackupOutput.Backups[backupitem].Disks.Count - 1].Volumes.Add(new ListIbbInfo.Volume(volumeInfoCommunication.MountPoints, volumeInfoCommunication.Supported, volumeInfoCommunication.RequiredBySystem, volumeInfoCommunication.DriveType, volumeInfoCommunication.FileSystemType, volumeInfoCommunication.WindowsVolumeIdentity, volumeInfoCommunication.Length, volumeInfoCommunication.UsedSpace));
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// base. is needed here: this class declares its own GetDefaultAccount and AddDefaultOptions,
+    /// which build a new account option and write the structured result instead.
+    /// </summary>
+    protected override void InitializeCommand()
+    {
+        var factory = new PlanFactory();
+
+        sourceOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetDefaultAccount().Add(sourceOption);
+        targetOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetDefaultAccount().Add(targetOption);
+
+        AddOptions(base.GetDefaultAccount());
+
+        PathOption = new CommandOption(Localization.StringTable.FullPathOptionName(), Localization.StringTable.CachedString516());
+        base.GetDefaultAccount().Add(PathOption);
+
+        arg_Folder = new CommandOption(Localization.StringTable.VolumesOptionName(), Localization.StringTable.VolumesOptionDescription());
+        base.GetDefaultAccount().Add(arg_Folder);
+
+        diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdOptionDescription());
+        diskIdOption.GetAllowedValues().Add(Localization.StringTable.CachedString535());
+        base.GetDefaultAccount().Add(diskIdOption);
+
+        requiredVolumesOnly =
+            new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
+        requiredVolumesOnly.GetAllowedValues().Add(Localization.StringTable.RequiredVolumesValue());
+        base.GetDefaultAccount().Add(requiredVolumesOnly);
+
+        loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
+        loginOption.GetAllowedValues().Add(Localization.StringTable.CachedString510());
+        // Hidden from help; the password option is also marked secret.
+        loginOption.SetVisible(false);
+        base.GetDefaultAccount().Add(loginOption);
+
+        passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
+        passwordOption.GetAllowedValues().Add(Localization.StringTable.PasswordValueTip());
+        passwordOption.SetVisible(false);
+        passwordOption.SetSecret(true);
+        base.GetDefaultAccount().Add(passwordOption);
+
+        base.AddDefaultOptions();
+        base.InitializeCommand();
+    }
+
+    /// <summary>
+    /// Besides validating, this sets m_source, may connect a share for the path override, and
+    /// creates the session OnExecute relies on.
+    /// </summary>
+    protected override bool CanExecute()
+    {
+        if (!sourceOption.IsDefined() && !targetOption.IsDefined())
+        {
+            var factory = new PlanFactory();
+            var message = Localization.StringTable.SourceRequiredMessage();
+            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).GetName(), factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).GetName() };
+            MessageLog.WriteError(message, requiredArguments);
+            return false;
+        }
+
+        // The all-disks value needs nothing more. To-disk needs a backup version that is both
+        // given and non-empty. Any other value is rejected with the VHD message.
+        if (restoreTypeOption.IsDefined() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
+        {
+            if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
+            {
+                if (!backupNameOption.IsDefined())
+                {
+                    MessageLog.WriteError(Localization.StringTable.BackupVersionRequiredMessage(), new string[0]);
+                    return false;
+                }
+                if (!backupNameOption.HasValue())
+                {
+                    MessageLog.WriteError(Localization.StringTable.BackupVersionEmptyMessage(), new string[0]);
+                    return false;
+                }
+            }
+            else
+            {
+                MessageLog.WriteError(Localization.StringTable.RestoreToVhdNotSupportedMessage(), new string[0]);
+                return false;
+            }
+        }
+
+        // m_source changes only when an account is found; with none, the command does not run.
+        var source = FindAccountByNameOrId(sourceOption, targetOption, false);
+        if (source != null)
+        {
+            m_source = source;
+        }
+
+        if (m_source != null)
+        {
+            var checkNetworkShare = true;
+            // With a path override, the share is connected here and the session skips its own
+            // share check. OnExecute connects again because the path option is defined, and sets
+            // _connected so the shares are disconnected at the end.
+            if (PathOption.IsDefined())
+            {
+                var fullPathConnection = m_source.Clone();
+                fullPathConnection.BackupPath = PathOption.GetValue();
+                m_source = fullPathConnection;
+                EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetNetworkShare(fullPathConnection));
+                checkNetworkShare = false;
+            }
+            InitConnectionHandler(m_source, checkNetworkShare);
+        }
+        else
+            return false;
+
+        return base.CanExecute();
+    }
+
+    /// <summary>
+    /// Every request and prompt flag is set false for a non-interactive console run; the credential
+    /// requirement, limits and features come from the edition.
+    /// </summary>
+    private void InitConnectionHandler(BaseConnection connection, bool checkNetworkShare)
+    {
+        m_connectionHandler = new BackupSession(connection, checkNetworkShare, false);
+        m_connectionHandler.SetAllowConnectOffline(false);
+        m_connectionHandler.SetNetworkCredentialRequired(EditionInfo.DefaultNetworkCredentialRequired());
+        m_connectionHandler.SetNeedChangePassword(false);
+        m_connectionHandler.SetRequestNetworkCredentials(false);
+        m_connectionHandler.SetDiscloseDecrypt(false);
+        m_connectionHandler.SetVerifyGoogleAuth(false);
+        m_connectionHandler.SetInteractive(false);
+        m_connectionHandler.SetLicenseLimits(EditionInfo.GetLicenseLimits());
+        m_connectionHandler.SetEditionFeatures(EditionInfo.GetEditionFeatures());
+    }
+
+    /// <summary>
+    /// The all-backups case returns the browser's list as is, which the caller checks for null. The
+    /// other two cases return a list of zero or one backup. Any other restore type throws
+    /// ArgumentOutOfRangeException.
+    /// </summary>
+    private List<DiskImageBackup> GetIbbBackups(RestoreType restoreType)
+    {
+        var backupBrowser = BackupBrowserFactory.Create(m_connectionHandler.GetConnection(),
+            m_connectionHandler.GetPassword(), !m_connectionHandler.IsPasswordEncoded());
+
+        switch (restoreType)
+        {
+            case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
+            case  RestoreType.ImagesToDisk:
+                var backupsToRestore = new List<DiskImageBackup>();
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetRawValue());
+                if (ibbBackup != null)
+                    backupsToRestore.Add(ibbBackup);
+                return backupsToRestore;
+            case  RestoreType.ImagesAsVhd:
+                var backupsToRestore2 = new List<DiskImageBackup>();
+                var ibbBackup2 = backupBrowser.GetLastCompleteDiskImage();
+                if (ibbBackup2 != null)
+                    backupsToRestore2.Add(ibbBackup2);
+                return backupsToRestore2;
+            default: throw new ArgumentOutOfRangeException("restoreType");
+        }
+    }
+
+    /// <summary>
+    /// The version help embeds the current local date and time, in short and long time form. It is
+    /// fixed when the command is initialized and follows the machine culture.
+    /// </summary>
+    public void AddOptions(OutputWriter writer)
+    {
+        restoreTypeOption = new CommandOption(Localization.StringTable.CachedString512(), Localization.StringTable.RestoreTypeDescription(), Localization.StringTable.RestoreTypeValues());
+        writer.Add(restoreTypeOption);
+
+        var shortDateTime = DateTime.Now.ToShortDateString() + Localization.StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString();
+        var longDateTime = DateTime.Now.ToShortDateString() + Localization.StringTable.DateTimeSeparator() + DateTime.Now.ToLongTimeString();
+        backupNameOption = new CommandOption(Localization.StringTable.BackupVersionOptionName(), string.Format(Localization.StringTable.BackupVersionDescriptionFormat(), shortDateTime, longDateTime));
+        writer.Add(backupNameOption);
+    }
+
+    /// <summary>
+    /// Pads each name to the longest name plus one, so values align. Example: names of 6 and 11
+    /// characters give nameWidth 11, so the first gets 6 padding chars and the second gets 1. names
+    /// must be non-empty, since Max throws on an empty sequence.
+    /// </summary>
+    public void WriteTable(string prefix, char paddingChar, string[] names, params string[] values)
+    {
+        if (CommandContext.IsStructuredOutput)
+            return;
+
+        if (values.Length != names.Length)
+            throw new InvalidOperationException(Localization.StringTable.ColumnCountMismatchMessage());
+
+        var nameWidth = names.Max(x => x.Length);
+        for (var index = 0; index < names.Length; index++)
+        {
+            var name = names[index];
+            WriteOutput(prefix);
+            WriteOutput(name);
+            WriteOutput(new string(paddingChar, nameWidth - name.Length + 1));
+            WriteOutput(values[index]);
+            WriteUsage();
+        }
+        WriteUsage();
+    }
+
+    /// <summary>
+    /// Does nothing in text mode. Errors and warnings are copied from CommandContext.Output, which
+    /// must be an OutputObjectBase or the cast throws. Clearing afterwards keeps a later call from
+    /// repeating entries.
+    /// </summary>
+    public void AddDefaultOptions()
+    {
+        if (!CommandContext.IsStructuredOutput)
+            return;
+
+        BackupOutput.Result = GetResultMessage();
+        BackupOutput.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
+        BackupOutput.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
+        CommandContext.OutputText = OutputFormatter<BackupIbbInfo>.GetString(BackupOutput, CommandContext.OutputFormat);
+        CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+        BackupOutput.Clear();
+    }
+}

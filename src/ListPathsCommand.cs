@@ -1,0 +1,551 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Base.CommandLine;
+using TorbeRo.Client.SG.MBS;
+
+/// <summary>
+/// Licensing command covering trial, product-trial and key activation, each online or offline.
+/// Every error path logs to MessageLog and calls FlushOutput before returning. Success paths only
+/// write messages.
+/// </summary>
+public class ListPathsCommand : CommandBase
+{
+    private readonly IList<string> editionNames;
+    private CommandOption emailOption;
+    private CommandOption keyOption;
+    private CommandOption trialOption;
+    private CommandOption trialCodeOption;
+    private CommandOption productTrialOption;
+    private CommandOption editionOption;
+    private CommandOption offlineRequestOption;
+    private CommandOption offlineResponseOption;
+
+    public LicenseInfo LicenseDetails = new LicenseInfo();
+
+    public ListPathsCommand() {
+        // Edition names are built once, at construction. They feed the edition option's help text
+        // and the validation of a requested edition.
+        IList<ProductItem> availableEditions = LicenseProduct.A().B();
+        editionNames = availableEditions.Select(edition => GetProductName(edition)).ToList();
+    }
+
+    public new CommandOption GetDefaultAccount() {
+        var licenseOption = new CommandOption(Localization.StringTable.MJ(), Localization.StringTable.Mj());
+        return licenseOption;
+    }
+
+    protected override string GetCommandName() {
+        return Localization.StringTable.MK();
+    }
+
+    protected override void InitializeCommand() {
+        emailOption = new CommandOption(Localization.StringTable.BJ(), Localization.StringTable.Mk());
+        emailOption.a().Add(Localization.StringTable.ML());
+        base.GetDefaultAccount().A(emailOption);
+
+        keyOption = new CommandOption(Localization.StringTable.Ml(), Localization.StringTable.MM());
+        keyOption.a().Add(Localization.StringTable.Mm());
+        base.GetDefaultAccount().A(keyOption);
+
+        trialOption = new CommandOption(Localization.StringTable.MN(), Localization.StringTable.Mn());
+        trialOption.a().Add(Localization.StringTable.MO());
+        base.GetDefaultAccount().A(trialOption);
+        
+        trialCodeOption = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.MP());
+        base.GetDefaultAccount().A(trialCodeOption);
+
+        productTrialOption = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.Mp());
+        productTrialOption.a().Add(Localization.StringTable.MQ());
+        base.GetDefaultAccount().A(productTrialOption);
+
+        // The help text lists every entry of editionNames joined by one separator. An empty list
+        // gives an empty string.
+        editionOption = new CommandOption(Localization.StringTable.Mq(), Localization.StringTable.MR(), string.Join(Localization.StringTable.Bh(), editionNames));
+        base.GetDefaultAccount().A(editionOption);
+
+        offlineRequestOption = new CommandOption(Localization.StringTable.Mr(), string.Format(Localization.StringTable.MS(), EngineSettings.SupportEmail), true);
+        offlineRequestOption.a().Add(Localization.StringTable.Ms());
+        base.GetDefaultAccount().A(offlineRequestOption);
+
+        offlineResponseOption = new CommandOption(Localization.StringTable.CachedString414(), Localization.StringTable.MT());
+        offlineResponseOption.a().Add(Localization.StringTable.Mt());
+        base.GetDefaultAccount().A(offlineResponseOption);
+
+        base.InitializeCommand();
+    }
+
+    protected override void OnExecute() {
+        // This check runs before email validation, so a request that has neither an email nor a
+        // trial code gets its own message.
+        if (trialOption.F() || productTrialOption.F()) {
+            if (!emailOption.F() && !trialCodeOption.F()) {
+                MessageLog.A(Localization.StringTable.MU(), new string[0]);
+                FlushOutput();
+                return;
+            }
+        }
+
+        // The email is validated only when the email option is given. A trial code alone skips
+        // this check.
+        if (emailOption.F() && !LicenseService<LicenseProduct>.A(emailOption.d())) {
+            MessageLog.A(Localization.StringTable.Mu(), new string[0]);
+            FlushOutput();
+            return;
+        }
+
+        if (trialOption.F() || productTrialOption.F()) {
+            // If LicenseService B() is true, both trial paths stop here. The key path applies the
+            // same check, and the reset in ParseArguments requires B() to be true.
+            if (LicenseService<LicenseProduct>.B()) {
+                MessageLog.A(Localization.StringTable.MV(), new string[0]);
+                FlushOutput();
+                return;
+            }
+
+            LicensedProduct edition = null;
+
+            if (trialOption.F()) {
+                // With exactly one edition and no explicit choice, that edition is used. With
+                // several editions, the edition option is required.
+                if (editionNames.Count == 1 && !editionOption.F()) {
+                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.a()).hK().FirstOrDefault(MatchesOnlyEdition);
+                }
+                else if (editionOption.F()) {
+                    // The input is lowercased before an ordinal Contains check, so only lowercase
+                    // entries in editionNames can match. The lookup below then compares ignoring
+                    // case.
+                    if (!editionNames.Contains(editionOption.d().ToLowerInvariant())) {
+                        MessageLog.A(Localization.StringTable.MW(), new[] { editionOption.d() });
+                        FlushOutput();
+                        return;
+                    }
+
+                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.a()).hK().FirstOrDefault(MatchesRequestedEdition);
+                }
+                else {
+                    MessageLog.A(Localization.StringTable.Mv(), new string[0]);
+                    FlushOutput();
+                    return;
+                }
+            }
+            else {
+                // A product trial builds its edition from hj() instead of looking one up, so the
+                // null check below applies only to the trial lookup.
+                edition = new ProductItem();
+                edition.A(((LicenseDetails)LicenseService<LicenseProduct>.a()).hj());
+            }
+
+            if (edition == null) {
+                MessageLog.A(Localization.StringTable.MW(), new[] { editionOption.d() });
+                FlushOutput();
+                return;
+            }
+
+            // Becomes an empty string, never null, when no trial code is given.
+            var trialCode = trialCodeOption.F() ? trialCodeOption.d() : string.Empty;
+
+            // An offline request only prints text to send to support. Nothing is activated and no
+            // proxy is applied.
+            if (offlineRequestOption.F()) {
+                WriteMessage(Resources.strOfflineRequest);
+                LicenseProduct product = LicenseProduct.A();
+                var request = new OfflineRequest();
+                request.A(emailOption.d());
+                request.B(edition.A());
+                request.a(keyOption.d());
+                request.A(productTrialOption.F());
+                request.b(trialCode);
+                var message = ((LicenseDetails)product).B(request);
+                WriteFormatted(Resources.strPleaseSendTheFollowingTo, new object[] { EngineSettings.SupportEmail });
+                WriteMessage(message);
+                return;
+            }
+            else if (offlineResponseOption.F()) {
+                WriteMessage(Resources.strOfflineActivation);
+                if (string.IsNullOrEmpty(offlineResponseOption.d())) {
+                    MessageLog.A(Localization.StringTable.Mw(), new[] { offlineResponseOption.A() });
+                    FlushOutput();
+                    return;
+                }
+
+                string errorMessage;
+                var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.d(), keyOption.d(), offlineResponseOption.d(), out errorMessage);
+
+                if (isActivated) {
+                    WriteMessage(Resources.strTtrialLicenseHasBeenActivated);
+                    FlushOutput();
+                    return;
+                }
+
+
+                // When the activator returns no error text, a generic message containing the
+                // support address is used.
+                if (string.IsNullOrEmpty(errorMessage)) {
+                    errorMessage = string.Format(Localization.StringTable.MX(), EngineSettings.SupportEmail);
+                }
+
+                MessageLog.A(errorMessage, new string[0]);
+                FlushOutput();
+                return;
+            }
+            else {
+                WriteMessage(trialOption.F() ? Resources.strRequestingTrial : Localization.StringTable.Mx());
+                // The proxy is applied only on the online path. Both offline branches return
+                // before reaching it.
+                EngineSettings.Instance.Proxer.ApplyProxy();
+
+                if (productTrialOption.F()) {
+                    var request = new ActivationRequest();
+                    request.A(emailOption.d());
+                    request.C(trialCode);
+                    request.a(((LicenseDetails)LicenseService<LicenseProduct>.a()).hj());
+                    request.a(true);
+                    request.A(true);
+
+                    // request.C() carries the result text in both cases: it is logged on failure
+                    // and written on success.
+                    var licenseTrialResult = LicenseService<LicenseProduct>.a().A(request);
+
+                    if (!licenseTrialResult) {
+                        MessageLog.A(request.C(), new string[0]);
+                        FlushOutput();
+                    }
+                    else {
+                        WriteMessage(request.C());
+                    }
+
+                    return;
+                }
+
+                string errorMessage;
+                DateTime? trialExpirationDate;
+
+                var licenseTrialGenerated = LicenseService<LicenseProduct>.a().A(emailOption.d(), edition.A(), string.Empty, true, out errorMessage, out trialExpirationDate, trialCode);
+
+                if (!licenseTrialGenerated) {
+                    MessageLog.A(errorMessage, new string[0]);
+                    FlushOutput();
+                    return;
+                }
+
+                // A successful call is not enough on its own. The stored state must also read
+                // TrialLicense, otherwise message MY is reported.
+                var restoredLicenseType = ((LicenseDetails)LicenseService<LicenseProduct>.a()).kN();
+
+                if (restoredLicenseType == TrialState.TrialLicense) {
+                    WriteMessage(Resources.strTtrialLicenseHasBeenActivated);
+                }
+                else {
+                    MessageLog.A(Localization.StringTable.MY(), new[] { EngineSettings.SupportEmail });
+                    FlushOutput();
+                    return;
+                }
+            }
+        }
+        else {
+            // Key activation requires B() to be false, an email, and c() to be true, checked in
+            // that order. Each failure returns before LicenseData is touched.
+            if (keyOption.F()) {
+                if (LicenseService<LicenseProduct>.B()) {
+                    MessageLog.A(Localization.StringTable.MV(), new string[0]);
+                    FlushOutput();
+                    return;
+                }
+
+                if (!emailOption.F()) {
+                    MessageLog.A(Localization.StringTable.My(), new string[0]);
+                    FlushOutput();
+                    return;
+                }
+
+                if (!LicenseService<LicenseProduct>.c()) {
+                    MessageLog.A(Localization.StringTable.MZ(), new string[0]);
+                    FlushOutput();
+                    return;
+                }
+
+                // Email and key are set on LicenseData before any activation attempt, so they stay
+                // set even if activation fails.
+                LicenseData.Instance.UserEmail = emailOption.d();
+                LicenseData.Instance.ActivateKey = keyOption.d();
+
+                if (offlineRequestOption.F()) {
+                    WriteMessage(Resources.strOfflineRequest);
+
+                    LicenseProduct product = LicenseProduct.A();
+                    // Unlike the trial offline request, this one carries only the email and key:
+                    // no edition, product-trial flag or trial code.
+                    var request = new OfflineRequest();
+                    request.A(emailOption.d());
+                    request.a(keyOption.d());
+
+                    var message = ((LicenseDetails)product).B(request);
+                    WriteFormatted(Resources.strPleaseSendTheFollowingTo, new object[] { EngineSettings.SupportEmail });
+                    WriteMessage(message);
+
+                    return;
+                }
+
+                if (offlineResponseOption.F()) {
+                    WriteMessage(Resources.strOfflineActivation);
+
+                    if (string.IsNullOrEmpty(offlineResponseOption.d())) {
+                        MessageLog.A(Localization.StringTable.Mw(), new[] { offlineResponseOption.A() });
+                        FlushOutput();
+                        return;
+                    }
+
+                    string errorMessage;
+                    var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.d(), keyOption.d(), offlineResponseOption.d(), out errorMessage);
+
+                    if (isActivated) {
+                        WriteMessage(Resources.strLicenseSuccessfullyActivated);
+                        return;
+                    }
+
+
+                    if (string.IsNullOrEmpty(errorMessage)) {
+                        // Same fallback as in the trial branch, but the address is passed as a
+                        // format argument here instead of being formatted in advance.
+                        MessageLog.A(Localization.StringTable.MX(), new[] { EngineSettings.SupportEmail });
+                    }
+                    else {
+                        MessageLog.A(errorMessage, new string[0]);
+                    }
+
+                    FlushOutput();
+                    return;
+                }
+
+                WriteMessage(Resources.strActivatingLicense);
+                string activateError;
+
+                bool licenseActivated = LicenseService<LicenseProduct>.A(emailOption.d(), keyOption.d(), out activateError);
+                if (licenseActivated) {
+                    WriteMessage(Resources.strLicenseSuccessfullyActivated);
+                }
+                else {
+                    MessageLog.A(activateError, new string[0]);
+                    FlushOutput();
+                }
+            }
+            else {
+                // Reached when neither a trial option nor the key option is given.
+                MessageLog.A(Localization.StringTable.Mz(), new string[0]);
+                FlushOutput();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reset flow. It hides the base ParseArguments and returns nothing, so all results go to
+    /// output or MessageLog.
+    /// </summary>
+    public new void ParseArguments(string[] parameters) {
+        base.GetDefaultAccount().B(Localization.StringTable.Mh() + Environment.NewLine);
+
+        base.GetDefaultAccount().A(GetCommandOption());
+
+        SetCommandOption(Localization.StringTable.mA());
+        base.GetDefaultAccount().a(false);
+
+        if (!base.ParseArguments(parameters)) {
+            FlushOutput();
+            return;
+        }
+
+        if (PrimaryOption.F()) {
+            WriteOutput(base.GetDefaultAccount().d());
+            return;
+        }
+
+        // Reset is allowed only while B() is true. Otherwise message MI is logged.
+        if (!LicenseService<LicenseProduct>.B()) {
+            MessageLog.A(Localization.StringTable.MI(), new string[0]);
+            FlushOutput();
+            return;
+        }
+
+        if (!IsCommandSelected()) {
+            // string.Empty.Split() yields [""], so HandleArguments joins it to an empty string and
+            // prints no error line before the status.
+            HandleArguments(string.Empty.Split());
+        }
+
+        WriteMessage(Resources.strResettingLicense);
+        EngineSettings.Instance.Proxer.ApplyProxy();
+        var resetLicense = LicenseService<LicenseProduct>.G();
+
+        var errCode = resetLicense;
+
+        // UNKNOWN_ERROR is reported as a successful reset, the same as OK.
+        if (errCode == ResetResult.OK || errCode == ResetResult.UNKNOWN_ERROR) {
+            WriteMessage(Resources.strLicenseSuccesfullyResetted);
+            return;
+        }
+
+        // The failure text goes both to normal output and to MessageLog.
+        WriteFormatted(Localization.StringTable.Mi(), new object[] { EngineSettings.SupportEmail });
+        MessageLog.A(Localization.StringTable.Mi(), new[] { EngineSettings.SupportEmail });
+        FlushOutput();
+    }
+
+    /// <summary>
+    /// Status display. When EditionInfo.ad() is true, it shows the user and license id returned by
+    /// LicenseApi. Otherwise it shows the local license state.
+    /// </summary>
+    public new void HandleArguments(string[] parameters) {
+        if (EditionInfo.ad()) {
+            base.GetDefaultAccount().B(Localization.StringTable.Me() + Environment.NewLine);
+
+            base.GetDefaultAccount().A(GetCommandOption());
+
+            SetCommandOption(Localization.StringTable.ma());
+
+            var userOption = new CommandOption(Localization.StringTable.bJ(), Localization.StringTable.ME());
+
+            base.GetDefaultAccount().A(userOption);
+
+            base.AddDefaultOptions();
+            base.GetDefaultAccount().a(false);
+
+            if (!base.ParseArguments(parameters)) {
+                FlushOutput();
+                return;
+            }
+
+            if (base.HandleArguments(parameters)) {
+                WriteOutput(base.GetDefaultAccount().d());
+                return;
+            }
+
+            try {
+                string user = EngineSettings.Instance.MBSUser;
+                string ps = EngineSettings.Instance.MBSPassword;
+
+                // LicenseDetails is filled as values arrive, so the AddDefaultOptions call below
+                // serialises them.
+                LicenseDetails.User = user;
+
+                CheckLicenseResponse response = LicenseApi.a(user, ps);
+
+                WriteMessage(Localization.StringTable.MF() + user);
+
+                WriteMessage(Localization.StringTable.Mf() + response.LicenseId);
+
+                LicenseDetails.Id = response.LicenseId;
+
+                AddDefaultOptions();
+            }
+            catch (Exception ex) {
+                // The full exception goes to the log. The user sees only ex.Message.
+                Log.ErrorFormat4(Localization.StringTable.MG(), (object)ex);
+                MessageLog.A(string.Format(Localization.StringTable.MG(), ex.Message), new string[0]);
+                FlushOutput();
+            }
+
+            return;
+        }
+
+        // Leftover parameters are joined and echoed as an error. For example, [""] joins to "" and
+        // prints nothing.
+        string error = string.Join(Localization.StringTable.Cy(), parameters);
+
+        if (!string.IsNullOrEmpty(error)) {
+            WriteMessage(error);
+            MessageLog.A(error, new string[0]);
+        }
+
+        if (LicenseService<LicenseProduct>.B()) {
+            WriteFormatted(Resources.strLicensedTo, new object[] { LicenseData.Instance.UserEmail });
+            WriteFormatted(Resources.strLicenseKey, new object[] { LicenseData.Instance.ActivateKey });
+            DateTime? trialExpirationDate = LicenseService<LicenseProduct>.D();
+
+            if (trialExpirationDate != null) {
+                WriteFormatted(Resources.strLicenseExpiresOn, new object[] { LicenseService<LicenseProduct>.D().Value.ToLongDateString() });
+                WriteMessage(Resources.strLicenseNotForResell);
+            }
+        }
+        else {
+            // Restore-only mode is checked first, then freeware, then the trial state. The first
+            // match returns.
+            if (LicenseApi.K()) {
+                WriteMessage(Resources.strRestoreOnlyMode);
+                return;
+            }
+
+            if (LicenseService<LicenseProduct>.b()) {
+                WriteMessage(Resources.strFreewareMode);
+                return;
+            }
+
+            TrialState type = ((LicenseDetails)LicenseService<LicenseProduct>.a()).kN();
+            switch (type) {
+                case TrialState.TrialLicense:
+                case TrialState.TimeTrialLicense:
+                    WriteFormatted(Resources.strTrialVersionExpiresOn, new object[] { LicenseService<LicenseProduct>.D().Value.ToLongDateString() });
+                    break;
+                default:
+                    WriteMessage(Resources.strNotLicensed);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Save runs even when the option is absent, writing LicenseData unchanged.
+    /// </summary>
+    public void SaveTrialCode(string[] parameters) {
+        var addAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
+
+        addAction.c(false);
+        base.GetDefaultAccount().A(addAction);
+
+        if (!base.ParseArguments(parameters)) {
+            FlushOutput();
+            return;
+        }
+
+        if (addAction.F()) {
+            LicenseData.Instance.TrialActivationCode = addAction.d();
+        }
+
+        LicenseData.Instance.Save();
+    }
+
+    public new void AddDefaultOptions() {
+        // Output happens only when CommandContext.bZU is true. LicenseDetails is cleared
+        // afterwards, so the next use starts empty.
+        if (CommandContext.bZU) {
+            LicenseDetails.Result = GetResultMessage();
+            LicenseDetails.Errors = ((OutputObjectBase)CommandContext.bZt).Errors;
+            LicenseDetails.Warnings = ((OutputObjectBase)CommandContext.bZt).Warnings;
+
+            CommandContext.bZV = OutputFormatter<LicenseInfo>.GetString(LicenseDetails, CommandContext.bZu);
+            CommandOutput.ToOutputContentType(CommandContext.bZu, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.bZV, CommandContext.bZu, OutputType.StdOut);
+            LicenseDetails.Clear();
+        }
+    }
+
+    private static string GetProductName(ProductItem edition) {
+        return ((LicensedProduct)edition).b();
+    }
+
+    /// <summary>
+    /// Compares only against editionNames[0]. The caller uses this only when editionNames has
+    /// exactly one entry.
+    /// </summary>
+    private bool MatchesOnlyEdition(LicensedProduct edition) {
+        return string.Compare(edition.b(), editionNames[0], StringComparison.OrdinalIgnoreCase) == 0;
+    }
+
+    private bool MatchesRequestedEdition(LicensedProduct edition) {
+        return string.Equals(edition.b(), editionOption.d(), StringComparison.InvariantCultureIgnoreCase);
+    }
+}

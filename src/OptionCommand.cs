@@ -1,0 +1,15 @@
+using App.Resources;
+
+/// <summary>
+/// Builds its single option with one parameter and keeps it in AccountOption.
+/// </summary>
+public class OptionCommand : SimpleCommandBase
+{
+    public CommandOption BuildOptions()
+    {
+        AccountOption = new CommandOption(StringTable.OptionCommandName(), StringTable.OptionCommandDescription());
+        AccountOption.GetParameters().Add(StringTable.OptionCommandParameter());
+
+        return AccountOption;
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine.Plan;
+
+public abstract class PlanCommandBase2 : PlanSettingsBase
+{
+    #region methods
+
+    protected CommandOption pointInTime;
+    protected CommandOption deletePlan;
+
+    /// <summary>
+    /// Plan must be a BaseRestorePlan; any other type makes this cast throw InvalidCastException.
+    /// </summary>
+    protected BaseRestorePlan GetDefaultAccount()
+    {
+        return (BaseRestorePlan) Plan;
+    }
+
+    public void AddDefaultOptions()
+    {
+        // The third argument is formatted with the local time at the moment options are built, not
+        // when the value is parsed.
+        pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
+        pointInTime.Aliases().Add(StringTable.CachedString515());
+        ((CommandBase)this).GetDefaultAccount().AddOption(pointInTime);
+
+        PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
+        ((CommandBase)this).GetDefaultAccount().AddOption(PathOption);
+
+        deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
+        deletePlan.Aliases().Add(StringTable.CachedString519());
+        ((CommandBase)this).GetDefaultAccount().AddOption(deletePlan);
+    }
+
+
+    public bool GetCommandOption()
+    {
+        // The path prefix is applied whether or not either branch below runs.
+        if (PathOption.IsSet())
+        {
+            GetDefaultAccount().RestoreSourcePrefix = PathOption.Value();
+        }
+
+        // Options that are not set get fixed defaults here: no sync before run and no plan
+        // deletion.
+        if (base.AddDefaultOptions())
+        {
+            if (ActiveSetting.IsSet())
+            {
+                GetDefaultAccount().Name = ActiveSetting.Value();
+            }
+
+            if (!RetentionSetting.IsSet())
+            {
+                GetDefaultAccount().SyncBeforeRun = false;
+            }
+            else
+            {
+                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+            }
+
+            if (!deletePlan.IsSet())
+            {
+                GetDefaultAccount().DeletePlan = DeletePlan.None;
+            }
+            else
+            {
+                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+            }
+        }
+
+        // Only options actually given are applied here, so unset ones keep the plan's current
+        // values; both branches may run.
+        if (base.GetCommandOption())
+        {
+            if (RetentionSetting.IsSet())
+            {
+                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+            }
+            if (deletePlan.IsSet())
+            {
+                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+            }
+            if (DestinationSetting.IsSet())
+            {
+                Plan.UseEncryption = false;
+            }
+        }
+
+        return IsCommandSelected();
+    }
+
+    /// <summary>
+    /// Keywords are checked before date parsing. An unset point in time leaves RestoreType
+    /// unchanged unless base.AddDefaultOptions() is true, and only an unparseable value returns
+    /// false.
+    /// </summary>
+    protected bool IsCommandSelected()
+    {
+        if (pointInTime.IsSet())
+        {
+            if (pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522()))
+            {
+                GetDefaultAccount().RestoreType = RestoreType.Latest;
+                WriteMessage(StringTable.CachedString523());
+                return true;
+            }
+
+            DateTime dt;
+            // Parsed with the current culture; the time of day is stored but only the date is
+            // printed.
+            if (DateTime.TryParse(pointInTime.Value(), out dt))
+            {
+                GetDefaultAccount().RestoreType = RestoreType.CustomPoint;
+                GetDefaultAccount().PointInTime = dt;
+                WriteFormatted(StringTable.CachedString524(), GetDefaultAccount().PointInTime.ToShortDateString());
+                return true;
+            }
+
+            return false;
+        }
+        else if (base.AddDefaultOptions())
+        {
+            GetDefaultAccount().RestoreType = RestoreType.Latest;
+            WriteMessage(StringTable.CachedString523());
+            return true;
+        }
+
+        return true;
+    }
+
+    protected bool GetAccountMode()
+    {
+        // DisplayOption may be null; when it is absent or unset, the existing encryption settings
+        // are kept.
+        if (DisplayOption != null && DisplayOption.IsSet())
+        {
+            GetDefaultAccount().EncryptionPassword = DisplayOption.Value();
+            GetDefaultAccount().UseEncryption = true;
+
+            WriteMessage(StringTable.CachedString525());
+        }
+        return true;
+    }
+
+    protected bool WriteUsage()
+    {
+        if (SuccessLogSetting.IsSet())
+        {
+            GetDefaultAccount().Actions.Pre = new BackupActionPre
+                                      {
+                                          Enabled = true,
+                                          FullCommandLine = SuccessLogSetting.Value()
+                                      };
+
+            // By default a failing pre action stops the run; passing true for
+            // SuccessLogPathSetting lets the run continue.
+            bool terminateOnFailuare = true;
+            if (SuccessLogPathSetting.IsSet())
+            {
+                terminateOnFailuare = !SuccessLogPathSetting.BoolValue();
+            }
+            GetDefaultAccount().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
+        }
+        else if (GetDefaultAccount().Actions.Pre != null)
+        {
+            // Without the option an existing pre action is disabled but not removed, so its
+            // command line is kept.
+            GetDefaultAccount().Actions.Pre.Enabled = false;
+        }
+
+        if (ErrorLogSetting.IsSet())
+        {
+            GetDefaultAccount().Actions.Post = new BackupActionPost
+                                        {
+                                            Enabled = true,
+                                            FullCommandLine = ErrorLogSetting.Value()
+                                        };
+            // By default the post action does not run after a failed backup.
+            bool runOnBackupFail = false;
+            if (ErrorLogPathSetting.IsSet())
+            {
+                runOnBackupFail = ErrorLogPathSetting.BoolValue();
+            }
+            GetDefaultAccount().Actions.Post.RunOnBackupFailure = runOnBackupFail;
+        }
+        else if (GetDefaultAccount().Actions.Post != null)
+        {
+            GetDefaultAccount().Actions.Post.Enabled = false;
+        }
+
+        return true;
+    }
+
+    protected bool ValidatePointInTime()
+    {
+        if (pointInTime.IsSet())
+        {
+            // This uses the same acceptance rule as IsCommandSelected, so a value that passes here
+            // also selects a restore type there.
+            if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value(), out _))
+            {
+                MessageLog.Error(StringTable.CachedString526(), pointInTime.RawValue());
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    #endregion
+}

@@ -1,0 +1,734 @@
+#region
+
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using App.Resources;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.Status.Monitoring;
+using TorbeRo.Base;
+
+#endregion
+
+// ReSharper disable once CheckNamespace
+
+internal class CommandLineRunner
+{
+    #region Methods
+
+    private static int Main(string[] args)
+    {
+        // Set before any output, so the banner, help text and messages all go out as UTF-8.
+        Console.OutputEncoding = Encoding.UTF8;
+
+        try
+        {
+            AppInitializer.Initialize();
+
+            try
+            {
+                // Replaces the arguments given to Main. If reading them fails, the original args
+                // are kept and the raw command line is logged for diagnosis.
+                args = EnvironmentManager.GetArgs();
+            }
+            catch (Exception ex)
+            {
+                MessageLog.Warning("CmdLine.Warning.ReadingProvided", new[] { ex.Message });
+                MessageLog.Warning("CmdLine.RawCommandLine", new[] { Environment.CommandLine });
+            }
+
+            // The -engineconfigfile pair is taken only when it is not the first argument and a
+            // value follows it. Both words are removed at the same index. For example, [backup,
+            // -engineconfigfile, c.xml, -a] becomes [backup, -a] with c.xml as the file.
+            var indexConfigArg = Array.IndexOf(args, "-engineconfigfile");
+            var engineconfigFile = string.Empty;
+
+            if (indexConfigArg > 0 && indexConfigArg + 1 < args.Length)
+            {
+                engineconfigFile = args.GetValue(indexConfigArg+1).ToString();
+
+                var list = args.ToList();
+                list.RemoveAt(indexConfigArg); list.RemoveAt(indexConfigArg);
+                args = list.ToArray(); 
+
+            }
+
+            // The decrypt check ignores case. It skips launcher protection here and the logger
+            // start below.
+            var isDecrypter = false;
+            if (args != null && args.Length > 0 )
+                isDecrypter = args[0].ToLowerInvariant() == "decrypt";
+
+            if (!isDecrypter)
+            {
+                LicenseManager.ApplicationLauncherProtection();
+            }
+
+            if (!string.IsNullOrEmpty(engineconfigFile))
+            {
+                // Loaded before the logger block reads EngineSettings.Instance, so the log path,
+                // roll-backups and level come from this file when it is given.
+                EngineSettings.LoadUserEngineSettings(engineconfigFile);
+            }
+            var isSyncCommand = false;
+            if ((args != null) && (args.Length > 0))
+            {
+                // This check is case-sensitive, unlike the decrypt and version checks.
+                isSyncCommand = args[0] == "sync";
+            }
+            var isVersion = false;
+            if ((args != null) && (args.Length > 0))
+            {
+                isVersion = args[0].ToLowerInvariant() == "version";
+            }
+
+            if (!isSyncCommand && !isDecrypter)
+            {
+                // The roll-backup limit is set before Start and set to -1 once the logger runs.
+                // Keep Start between the two calls.
+                TordaFenLogger.SetMaxSizeRollBackups(EngineSettings.Instance.LogMaxSizeRollBackups);
+                TordaFenLogger.LogFileName = EngineSettings.Instance.CommandLineLogFilePath;
+                TordaFenLogger.Start(EngineSettings.Instance.LogMaxSizeRollBackups);
+                TordaFenLogger.SetMaxSizeRollBackups(-1);
+                TordaFenLogger.LoggingLevel = EngineSettings.Instance.LoggingLevel;
+                EngineSettings.UIInitWaitNoMoreRequired();
+
+                Log.NoticeFormat("CmdLine.Start", new object[0]);
+                Log.NoticeFormat("CmdLine.Version", new object[] { EngineSettings.ProductName,
+                    FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion });
+
+                EngineSettings.Instance.SslCertificateSubscribe();
+            }
+
+            // The arguments are joined with no separator, so the -silentmode test below is a
+            // substring match. For example, [plan, -silentmode] becomes "plan-silentmode".
+            var commandLine = string.Concat(args);
+            var isNetCommands = args.Contains("-proxyhost") || args.Contains("-proxyhost");
+            // -httpTraceLog only has an effect together with -proxyhost.
+            var httpMiniLog = isNetCommands && args.Contains("-httpTraceLog");
+            if (!isSyncCommand)
+            {
+                // Registers the monitoring sink for every command except sync. With the HTTP trace
+                // it writes HttpMiniLog events to "<app>.httpTrace.log". Otherwise it writes
+                // PrettyLog events to the monitoring log.
+                var socket = new SystemMessage(httpMiniLog
+                    ? EngineSettings.ApplicationName + ".httpTrace.log"
+                    : EngineSettings.ApplicationName + CommandMonitoring.PostfixMonitoringLog,
+                    httpMiniLog
+                        ? CallBackEventTypes.HttpMiniLog
+                        : CallBackEventTypes.PrettyLog, false);
+                PlanManager.Add(socket);
+            }
+
+            // No banner is printed in silent mode, for proxy commands or for sync.
+            if (!commandLine.Contains("-silentmode") && !isNetCommands && !isSyncCommand)
+            {
+                Console.WriteLine(Resources.strCommandLineStarted, EngineSettings.ProductName);
+            }
+
+            if (!isSyncCommand && !isDecrypter && !isVersion)
+            {
+                string serviceName;
+                bool machineBackupMigrated;
+                // If this reports no backup present, the arguments go to CommandDispatcher under
+                // the returned service name. Main then returns 1 without registering any command.
+                // Sync, decrypt and version never reach this check.
+                if (!((ILicenseActivator)LicenseProduct.GetLicenseActivator()).BackupPresent(out serviceName, out machineBackupMigrated))
+                {
+                    var dispatcher = new CommandDispatcher();
+
+                    dispatcher.GetDefaultAccount();
+
+                    dispatcher.Dispatch(serviceName, args);
+                    return 1;
+                }
+            }
+
+
+            // Every command object is built even when its edition gate skips registration. The
+            // option variables left null here mark commands that dispatch below must skip.
+            var commands = new OutputWriter();
+            commands.SetHelpText(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
+
+            var backupTask = new BackupTask();
+            var backupTaskItem = backupTask.CreateInfoItem();
+            commands.AddCommand(backupTaskItem);
+
+            var backupListCommand = new BackupListCommand();
+            var backupList = backupListCommand.GetDefaultAccount();
+            commands.AddCommand(backupList);
+
+            var restoreCommand2 = new RestoreCommand2();
+            var restore2 = restoreCommand2.GetDefaultAccount();
+            commands.AddCommand(restore2);
+
+            var deleteFilesCommand = new DeleteFilesCommand();
+            var deleteFiles = deleteFilesCommand.GetDefaultAccount();
+            commands.AddCommand(deleteFiles);
+
+            var planCommand = new PlanCommandBase();
+            var plan = planCommand.GetPlan();
+            commands.AddCommand(plan);
+
+            var savePlanCommand = new SavePlanCommand();
+            var savePlan = savePlanCommand.CreateOptionSet();
+            commands.AddCommand(savePlan);
+
+            var restoreCommand = new RestoreCommand();
+            var restore = restoreCommand.CreateOptions();
+            commands.AddCommand(restore);
+
+            var restorePlanCommand = new RestorePlanCommand();
+            var restorePlan = restorePlanCommand.CreateOptions();
+            commands.AddCommand(restorePlan);
+
+            var commandBase3 = new CommandBase3();
+            var command3 = commandBase3.GetDefaultAccount();
+            var backupDiskImageCommand = new BackupDiskImageCommand();
+            var backupDiskImage = backupDiskImageCommand.BuildOptions();
+            // Image-based commands are registered only in editions that support them. The options
+            // themselves are built either way.
+            if (EditionInfo.SupportsImageBased())
+            {
+                commands.AddCommand(command3);
+                commands.AddCommand(backupDiskImage);
+            }
+
+            var simpleCommand = new SimpleCommandBase();
+            CommandOption simple = null;
+            if (EditionInfo.SupportsImageBased())
+            {
+                simple = simpleCommand.GetDefaultAccount();
+                commands.AddCommand(simple);
+            }
+
+            var databaseBackupCommand = new DatabaseBackupCommand();
+            CommandOption databaseBackup = null;
+            var databaseBackupTask = new DatabaseBackupTask();
+            CommandOption databaseTask = null;
+            var restoreDatabaseTask = new RestoreDatabaseTask();
+            CommandOption restoreDatabase = null;
+            if (EditionInfo.SupportsDatabase())
+            {
+                databaseBackup = databaseBackupCommand.GetPlan();
+                commands.AddCommand(databaseBackup);
+                databaseTask = databaseBackupTask.GetPlan();
+                commands.AddCommand(databaseTask);
+                restoreDatabase = restoreDatabaseTask.CreateConnectionOption();
+                commands.AddCommand(restoreDatabase);
+            }
+
+            var deleteBackupPlanCommand = new DeleteBackupPlanCommand();
+            var deleteBackupPlan = deleteBackupPlanCommand.GetPlan();
+            commands.AddCommand(deleteBackupPlan);
+
+            var planDetailsWriter = new PlanDetailsWriter();
+            var planDetails = planDetailsWriter.GetDefaultAccount();
+            commands.AddCommand(planDetails);
+
+            var planManagementCommand = new PlanManagementCommand();
+            var planManagement = planManagementCommand.GetDefaultAccount();
+            commands.AddCommand(planManagement);
+
+            var settingsPage = new SettingsPage();
+            var settings = settingsPage.GetDefaultAccount();
+            commands.AddCommand(settings);
+
+            var advancedSettingsPage = new SettingsPage();
+            var advancedSettings = advancedSettingsPage.AddDefaultOptions();
+            if (EditionInfo.SupportsSettings())
+            {
+                commands.AddCommand(advancedSettings);
+            }
+
+            var adminCommandRunner = new AdminCommandRunner();
+            var admin = adminCommandRunner.AddDefaultOptions();
+            commands.AddCommand(admin);
+
+            var backupPlanCommand = new BackupPlanCommand();
+            var backupPlan = backupPlanCommand.GetDefaultAccount();
+            commands.AddCommand(backupPlan);
+
+            var resetSettingsCommand = new ResetSettingsCommand();
+            var resetSettings = resetSettingsCommand.GetDefaultAccount();
+            commands.AddCommand(resetSettings);
+
+            var backupPrefixesCommand = new BackupPrefixesCommand();
+            var backupPrefixes = backupPrefixesCommand.GetDefaultAccount();
+            commands.AddCommand(backupPrefixes);
+
+            var consoleManagementCommand = new ConsoleManagementCommand();
+            var consoleManagement = consoleManagementCommand.GetDefaultAccount();
+            commands.AddCommand(consoleManagement);
+
+            var networkCredentialsListCommand = new NetworkCredentialsListCommand();
+            var networkCredentialsList = networkCredentialsListCommand.GetDefaultAccount();
+            commands.AddCommand(networkCredentialsList);
+
+            var addNetworkCredentialsCommand = new AddNetworkCredentialsCommand();
+            var addNetworkCredentials = addNetworkCredentialsCommand.GetDefaultAccount();
+            commands.AddCommand(addNetworkCredentials);
+
+            var deleteNetworkCredentialsCommand = new DeleteNetworkCredentialsCommand();
+            var deleteNetworkCredentials = deleteNetworkCredentialsCommand.GetDefaultAccount();
+            commands.AddCommand(deleteNetworkCredentials);
+
+            var connectionLookup = new ConnectionLookup();
+            var connection = connectionLookup.GetDefaultAccount();
+            commands.AddCommand(connection);
+
+            CommandOption addAccount = null;
+            var addAccountCommand = new AddAccountCommand();
+            // Account creation is offered in unmanaged editions and in managed editions that allow
+            // it.
+            if (!EditionInfo.IsManaged() || EditionInfo.AllowsAccountCreation())
+            {
+                addAccount = addAccountCommand.GetDefaultAccount();
+                commands.AddCommand(addAccount);
+            }
+
+            var editMbsAccountCommand = new EditMbsAccountCommand();
+            var editAccountCommand = new EditAccountCommand();
+            // Managed editions use the Mbs editor. Dispatch repeats the same IsManaged test, so
+            // the registered option and the runner always agree.
+            var editAccount = EditionInfo.IsManaged()
+                ? editMbsAccountCommand.GetDefaultAccount()
+                : editAccountCommand.GetDefaultAccount();
+            commands.AddCommand(editAccount);
+
+            var deleteAccountCommand = new DeleteAccountCommand();
+            var deleteAccount = deleteAccountCommand.GetDefaultAccount();
+            if (!EditionInfo.IsManaged())
+            {
+                commands.AddCommand(deleteAccount);
+            }
+
+            var listPathsCommand = new ListPathsCommand();
+            var listPaths = listPathsCommand.GetDefaultAccount();
+            var resetLicenseCommand = new ResetLicenseCommand();
+            var resetLicense = resetLicenseCommand.GetDefaultAccount();
+            var licenseInfoCommand = new LicenseInfoCommand();
+            var licenseInfo = licenseInfoCommand.GetDefaultAccount();
+            // The paths and license-reset commands need licensing. Dispatch also requires an
+            // unmanaged edition, so a managed edition registers them but never runs them.
+            if (EditionInfo.HasLicensing())
+            {
+                commands.AddCommand(listPaths);
+                commands.AddCommand(resetLicense);
+            }
+            // License info is registered in every edition.
+            commands.AddCommand(licenseInfo);
+
+            var removeCommand = new RemoveCommand();
+            var remove = removeCommand.GetDefaultAccount();
+            commands.AddCommand(remove);
+
+            var restartAppCommand = new RestartAppCommand();
+            var restartApp = restartAppCommand.GetDefaultAccount();
+            if (!EditionInfo.IsManaged())
+            {
+                commands.AddCommand(restartApp);
+            }
+
+            CommandOption recovery = null;
+            var recoveryCommand = new RecoveryCommand();
+            CommandOption backup = null;
+            var backupCommand = new BackupCommand();
+            CommandOption diskImageRestore = null;
+            var diskImageRestorer = new DiskImageRestorer();
+            CommandOption diskDump = null;
+            var diskDumpCommand = new DiskDumpCommand();
+            if (EditionInfo.SupportsImageBased())
+            {
+                recovery = recoveryCommand.GetDefaultAccount();
+                commands.AddCommand(recovery);
+                backup = backupCommand.GetDefaultAccount();
+                commands.AddCommand(backup);
+                diskImageRestore = diskImageRestorer.GetDefaultAccount();
+                commands.AddCommand(diskImageRestore);
+                diskDump = diskDumpCommand.GetDefaultAccount();
+                commands.AddCommand(diskDump);
+            }
+
+            var versionCommand = new VersionCommand();
+            var version = versionCommand.GetDefaultAccount();
+            commands.AddCommand(version);
+
+            CommandOption diskList = null;
+            var diskListCommand = new DiskListCommand();
+            CommandOption listDisks = null;
+            var listDisksCommand = new ListDisksCommand();
+            CommandOption listBackups = null;
+            var listBackupsCommand = new ListBackupsCommand();
+            CommandOption deleteDiskImage = null;
+            var deleteDiskImageCommand = new DeleteDiskImageCommand();
+            CommandOption diskImageBackup = null;
+            var diskImageBackupJob = new DiskImageBackupJob();
+            if (EditionInfo.SupportsImageBased())
+            {
+                diskList = diskListCommand.GetDefaultAccount();
+                commands.AddCommand(diskList);
+                listDisks = listDisksCommand.GetDefaultAccount();
+                commands.AddCommand(listDisks);
+                listBackups = listBackupsCommand.GetDefaultAccount();
+                commands.AddCommand(listBackups);
+                deleteDiskImage = deleteDiskImageCommand.GetDefaultAccount();
+                commands.AddCommand(deleteDiskImage);
+                diskImageBackup = diskImageBackupJob.GetPlan();
+                commands.AddCommand(diskImageBackup);
+            }
+
+            var databaseCommand = new DatabaseCommand();
+            var database = databaseCommand.GetDefaultAccount();
+            commands.AddCommand(database);
+
+            var planCopyCommand = new PlanCopyCommand();
+            var planCopy = planCopyCommand.GetDefaultAccount();
+            commands.AddCommand(planCopy);
+
+            var accountUpdateCommand = new AccountUpdateCommand();
+            var accountUpdate = accountUpdateCommand.GetDefaultAccount();
+            commands.AddCommand(accountUpdate);
+
+            var diagnosticEmailSender = new DiagnosticEmailSender();
+            var diagnosticEmail = diagnosticEmailSender.GetDefaultAccount();
+            commands.AddCommand(diagnosticEmail);
+
+            var supportLogUploader = new SupportLogUploader();
+            var supportLog = supportLogUploader.GetDefaultAccount();
+            commands.AddCommand(supportLog);
+
+            var statusCommand = new StatusCommand();
+            var status = statusCommand.GetDefaultAccount();
+            commands.AddCommand(status);
+
+            var savePlansTask = new SavePlansTask();
+            var savePlans = savePlansTask.GetDefaultAccount();
+            commands.AddCommand(savePlans);
+
+            var machineNameMigrationJob = new MachineNameMigrationJob();
+            var machineNameMigration = machineNameMigrationJob.GetDefaultAccount();
+            commands.AddCommand(machineNameMigration);
+
+            var appCommandHandler = new AppCommandHandler();
+            var appCommand = appCommandHandler.GetDefaultAccount();
+            commands.AddCommand(appCommand);
+            var appArguments = appCommandHandler.AddDefaultOptions();
+            commands.AddCommand(appArguments);
+            var restartRm = appCommandHandler.GetCommandOption();
+            commands.AddCommand(restartRm);
+
+            var accountUpdateHandler = accountUpdateCommand.AddDefaultOptions();
+            commands.AddCommand(accountUpdateHandler);
+
+            var engineInfoCommand = new EngineInfoCommand();
+            var engineInfo = engineInfoCommand.GetDefaultAccount();
+            commands.AddCommand(engineInfo);
+
+            // Help is registered last. Its name comes from StringTable, so the check below matches
+            // whatever that returns.
+            var help = CommandBase.CreateCommandOption(StringTable.HelpCommandName());
+            commands.AddCommand(help);
+
+            commands.SetShowCommandWithoutHelp(false);
+
+            // && binds tighter than ||. This reads as "no arguments, or a valid first argument
+            // that is the help command", and both cases print help and exit with 0.
+            if (args.Length == 0 || commands.IsValidArgument(args[0]) && commands.getCommand(args[0]) == help)
+            {
+                Console.WriteLine(commands.getHelpForCommands());
+
+                return 0;
+            }
+
+            // An unregistered command name prints a message and still exits with 0. This check is
+            // what keeps unregistered names away from the dispatch chain, because some gated
+            // options below are built non-null.
+            if (!commands.IsValidArgument(args[0]))
+            {
+                Console.WriteLine(Resources.strUnexpectedArgument, args[0]);
+                return 0; 
+            }
+
+            // Handlers receive the arguments without the command name.
+            var arguments = new List<string>(args);
+            arguments.RemoveAt(0);
+
+            if (args.Length > 0)
+                Log.InfoFormat4("CmdLine.Command", String.Join(" ", args));
+            // Dispatch on the first argument. The first matching branch wins, so if two options
+            // accept the same name, the order here decides which handler runs. Settings runs in
+            // advanced mode.
+            if (settings.IsCommand(args[0]))
+            {
+                settingsPage.ApplyAdvancedMode(true, arguments.ToArray());
+            }
+            else if (diskList != null && diskList.IsCommand(args[0]))
+            {
+                diskListCommand.Run(arguments.ToArray());
+            }
+            else if (listDisks != null && listDisks.IsCommand(args[0]))
+            {
+                listDisksCommand.Run(arguments.ToArray());
+            }
+            else if (listBackups != null && listBackups.IsCommand(args[0]))
+            {
+                listBackupsCommand.Run(arguments.ToArray());
+            }
+            else if (deleteDiskImage != null && deleteDiskImage.IsCommand(args[0]))
+            {
+                deleteDiskImageCommand.Run(arguments.ToArray());
+            }
+            else if (diskImageBackup != null && diskImageBackup.IsCommand(args[0]))
+            {
+                diskImageBackupJob.Run(arguments.ToArray());
+            }
+            else if (plan.IsCommand(args[0]))
+            {
+                planCommand.Run(arguments.ToArray());
+            }
+            else if (savePlan.IsCommand(args[0]))
+            {
+                savePlanCommand.Run(arguments.ToArray());
+            }
+            else if (command3 != null && command3.IsCommand(args[0]))
+            {
+                commandBase3.Run(arguments.ToArray());
+            }
+            else if (backupDiskImage != null && backupDiskImage.IsCommand(args[0]))
+            {
+                backupDiskImageCommand.Run(arguments.ToArray());
+            }
+            else if (databaseBackup != null && databaseBackup.IsCommand(args[0]))
+            {
+                databaseBackupCommand.Run(arguments.ToArray());
+            }
+            else if (databaseTask != null && databaseTask.IsCommand(args[0]))
+            {
+                databaseBackupTask.Run(arguments.ToArray());
+            }
+            else if (restore.IsCommand(args[0]))
+            {
+                restoreCommand.Run(arguments.ToArray());
+            }
+            else if (restorePlan.IsCommand(args[0]))
+            {
+                restorePlanCommand.Run(arguments.ToArray());
+            }
+            else if (simple != null && simple.IsCommand(args[0]))
+            {
+                simpleCommand.Run(arguments.ToArray());
+            }
+            else if (restoreDatabase != null && restoreDatabase.IsCommand(args[0]))
+            {
+                restoreDatabaseTask.Run(arguments.ToArray());
+            }
+            else if (deleteBackupPlan.IsCommand(args[0]))
+            {
+                deleteBackupPlanCommand.Run(arguments.ToArray());
+            }
+            else if (planDetails.IsCommand(args[0]))
+            {
+                planDetailsWriter.Run(arguments.ToArray());
+            }
+            else if (version != null && version.IsCommand(args[0]))
+            {
+                // Version and several other commands are driven through ParseArguments instead of
+                // Run.
+                versionCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (recovery != null && recovery.IsCommand(args[0]))
+            {
+                recoveryCommand.Run(arguments.ToArray());
+            }
+            else if (diskImageRestore != null && diskImageRestore.IsCommand(args[0]))
+            {
+                diskImageRestorer.ParseArguments(arguments.ToArray());
+            }
+            else if (diskDump != null && diskDump.IsCommand(args[0]))
+            {
+                diskDumpCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (backup != null && backup.IsCommand(args[0]))
+            {
+                backupCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (backupTaskItem.IsCommand(args[0]))
+            {
+                backupTask.Run(arguments.ToArray());
+            }
+            else if (restore2.IsCommand(args[0]))
+            {
+                restoreCommand2.Run(arguments.ToArray());
+            }
+            else if (resetSettings != null && resetSettings.IsCommand(args[0]))
+            {
+                resetSettingsCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (backupPlan != null && backupPlan.IsCommand(args[0]))
+            {
+                backupPlanCommand.Run(arguments.ToArray());
+            }
+            else if (backupPrefixes != null && backupPrefixes.IsCommand(args[0]))
+            {
+                backupPrefixesCommand.Run(arguments.ToArray());
+            }
+            else if (consoleManagement != null && consoleManagement.IsCommand(args[0]))
+            {
+                consoleManagementCommand.Run(arguments.ToArray());
+            }
+            else if (addNetworkCredentials != null && addNetworkCredentials.IsCommand(args[0]))
+            {
+                addNetworkCredentialsCommand.Run(arguments.ToArray());
+            }
+            else if (deleteNetworkCredentials != null && deleteNetworkCredentials.IsCommand(args[0]))
+            {
+                deleteNetworkCredentialsCommand.Run(arguments.ToArray());
+            }
+            else if (addAccount != null && addAccount.IsCommand(args[0]))
+            {
+                addAccountCommand.Run(arguments.ToArray());
+            }
+            else if (editAccount.IsCommand(args[0]))
+            {
+                // Repeats the registration test, so the runner matches the editor whose option was
+                // registered.
+                if (EditionInfo.IsManaged())
+                {
+                    editMbsAccountCommand.Run(arguments.ToArray());
+                }
+                else
+                {
+                    editAccountCommand.Run(arguments.ToArray());
+                }
+            }
+            else if (deleteAccount.IsCommand(args[0]))
+            {
+                deleteAccountCommand.Run(arguments.ToArray());
+            }
+            else if (database.IsCommand(args[0]))
+            {
+                databaseCommand.Run(arguments.ToArray());
+            }
+            else if (deleteFiles.IsCommand(args[0]))
+            {
+                deleteFilesCommand.Run(arguments.ToArray());
+            }
+            else if (backupList.IsCommand(args[0]))
+            {
+                backupListCommand.Run(arguments.ToArray());
+            }
+            else if (planManagement.IsCommand(args[0]))
+            {
+                planManagementCommand.Run(arguments.ToArray());
+            }
+            else if (networkCredentialsList.IsCommand(args[0]))
+            {
+                networkCredentialsListCommand.Run(arguments.ToArray());
+            }
+            else if (connection.IsCommand(args[0]))
+            {
+                connectionLookup.Run(arguments.ToArray());
+            }
+            else if (!EditionInfo.IsManaged() && EditionInfo.HasLicensing() && listPaths.IsCommand(args[0]))
+            {
+                listPathsCommand.Run(arguments.ToArray());
+            }
+            else if (!EditionInfo.IsManaged() && EditionInfo.HasLicensing() && resetLicense.IsCommand(args[0]))
+            {
+                resetLicenseCommand.Run(arguments.ToArray());
+            }
+            else if (licenseInfo.IsCommand(args[0]))
+            {
+                licenseInfoCommand.Run(arguments.ToArray());
+            }
+            else if (remove.IsCommand(args[0]))
+            {
+                removeCommand.Run(arguments.ToArray());
+            }
+            else if (!EditionInfo.IsManaged() && restartApp.IsCommand(args[0]))
+            {
+                restartAppCommand.Run(arguments.ToArray());
+            }
+            else if (supportLog.IsCommand(args[0]))
+            {
+                supportLogUploader.ParseArguments(arguments.ToArray());
+            }
+            else if (diagnosticEmail.IsCommand(args[0]))
+            {
+                diagnosticEmailSender.ParseArguments(arguments.ToArray());
+            }
+            else if (status.IsCommand(args[0]))
+            {
+                statusCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (advancedSettings.IsCommand(args[0]))
+            {
+                advancedSettingsPage.ParseArguments(arguments.ToArray());
+            }
+            else if (savePlans.IsCommand(args[0]))
+            {
+                savePlansTask.Run(arguments.ToArray());
+            }
+            else if (machineNameMigration.IsCommand(args[0]))
+            {
+                machineNameMigrationJob.Run(arguments.ToArray());
+            }
+            else if (appCommand != null && appCommand.IsCommand(args[0]))
+            {
+                appCommandHandler.ParseArguments(arguments.ToArray());
+            }
+            else if (appArguments != null && appArguments.IsCommand(args[0]))
+            {
+                appCommandHandler.HandleArguments(arguments.ToArray());
+            }
+            else if (restartRm != null && restartRm.IsCommand(args[0]))
+            {
+                appCommandHandler.RestartRmService(arguments.ToArray());
+            }
+            else if (accountUpdateHandler != null && accountUpdateHandler.IsCommand(args[0]))
+            {
+                accountUpdateCommand.HandleArguments(arguments.ToArray());
+            }
+            else if (engineInfo.IsCommand(args[0]))
+            {
+                engineInfoCommand.Run(arguments.ToArray());
+            }
+            else if (planCopy.IsCommand(args[0]))
+            {
+                planCopyCommand.Run(arguments.ToArray());
+            }
+            else if (accountUpdate.IsCommand(args[0]))
+            {
+                accountUpdateCommand.ParseArguments(arguments.ToArray());
+            }
+            else if (admin.IsCommand(args[0]))
+            {
+                adminCommandRunner.Run(arguments.ToArray());
+            }
+
+            // Logged only when dispatch returns normally. An exception skips this and goes to the
+            // handler below.
+            if (args.Length > 0)
+                Log.InfoFormat4("CmdLine.ExitCommand", args[0]);
+
+            // Returns 0 after dispatch, even if no branch matched.
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            // The error goes to both the log and the message log. Buffered command output is
+            // flushed before exiting with 1, the same code used when no backup is present.
+            Log.ErrorFormat4(StringTable.UnhandledErrorMessage(), ex);
+            MessageLog.Error(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
+            CommandBase.FlushOutput();
+            return 1;
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,39 @@
+using App.Resources;
+using TorbeRo.Backup.Engine;
+
+public class RemoveCommand : CommandBase
+{
+    private CommandOption AddAction;
+
+    /// <summary>
+    /// The local AddAction shadows the field. This method returns a fresh option and leaves the
+    /// field untouched.
+    /// </summary>
+    public new CommandOption GetDefaultAccount() {
+        var AddAction = new CommandOption(Localization.StringTable.mb(), Localization.StringTable.mC());
+        AddAction.c(false);
+        return AddAction;
+    }
+
+    protected override void InitializeCommand() {
+        AddAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
+
+        AddAction.c(false);
+        base.GetDefaultAccount().A(AddAction);
+        base.InitializeCommand();
+    }
+
+    protected override void OnExecute() {
+        // Save runs whether or not a value was stored, so an unchanged LicenseData is still
+        // written.
+        if (AddAction.F()) {
+            LicenseData.Instance.TrialActivationCode = AddAction.d();
+        }
+
+        LicenseData.Instance.Save();
+    }
+
+    protected override bool UsesHelpOption() {
+        return false;
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using App.Resources;
+using TorbeRo.Backup.Engine.Plan;
+
+/// <summary>
+/// Command that builds a restore-database plan from command-line options and saves it through
+/// PlanManager.
+/// </summary>
+public class RestoreDatabaseTask : PlanCommandBase2
+{
+
+    private CommandOption destinationInstanceOption;
+    private CommandOption secureConnectionOption;
+    private CommandOption windowsAuthenticationOption;
+    private CommandOption userNameOption;
+    private CommandOption passwordOption;
+    private CommandOption dataPathOption;
+    private CommandOption logPathOption;
+    private CommandOption fileMaskOption;
+    private CommandOption overwriteOption;
+    private CommandOption closeConnectionOption;
+    private CommandOption instanceNameOption;
+    private CommandOption databaseNameOption;
+    private CommandOption newDatabaseNameOption;
+
+    protected List<RestoreDatabase> restoreDatabases;
+
+    /// <summary>
+    /// Creates the account option.
+    /// </summary>
+    /// <returns></returns>
+    public CommandOption CreateConnectionOption()
+    {
+        AccountOption = new CommandOption(StringTable.oQ(), StringTable.oq() + Environment.NewLine);
+        return AccountOption;
+    }
+    /// <summary>
+    /// Gets the description of the plan.
+    /// </summary>
+    /// <returns>The description of the plan.</returns>
+    protected override string GetCommandName()
+    {
+        return StringTable.oR() + Environment.NewLine +
+                Environment.NewLine +
+                StringTable.or() + Environment.NewLine;
+    }
+    /// <summary>
+    /// Fill data in plan
+    /// </summary>
+    protected override void OnExecute()
+    {
+        // The plan object must exist before BuildPlan, which casts Plan to RestoreDatabasePlan and
+        // fills it.
+        Plan = new RestoreDatabasePlan();
+        try
+        {
+            // A false result means the account lookup or the final usage check failed; nothing is
+            // saved in that case.
+            if (!BuildPlan())
+            {
+                CommandBase.FlushOutput();
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            // Any exception while building is logged by message only and the plan is not saved.
+            MessageLog.A(ex.Message, new string[0]);
+            CommandBase.FlushOutput();
+            return;
+        }
+        // Saving happens only after BuildPlan returned true without throwing.
+        PlanManager.A((RestoreDatabasePlan)Plan, true);
+        WriteMessage(StringTable.oS());
+    }
+    /// <summary>
+    /// Does the creation.
+    /// </summary>
+    public bool BuildPlan()
+    {
+        // Returns null when no account matches, which stops the build before any plan field is
+        // set.
+        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, TargetAccount != null);
+        if (TargetAccount == null)
+        {
+            return false;
+        }
+
+        RestoreDatabasePlan helper = (RestoreDatabasePlan)Plan;
+        helper.ConnectionID = TargetAccount.ID;
+        // restoreDatabases is filled by CanExecute, so this relies on CanExecute having run and
+        // returned true first.
+        helper.A(restoreDatabases);
+
+        // Must run before the option checks below, which read the option fields directly.
+        GetCommandOption();
+        if (destinationInstanceOption.F())
+            helper.DestinationInstanceName = destinationInstanceOption.d();
+        // Each setting is copied only when its option was given, so unset options keep the plan's
+        // own defaults.
+        if (passwordOption.F())
+            helper.Password = passwordOption.d();
+        if (userNameOption.F())
+            helper.UserName = userNameOption.d();
+        if (secureConnectionOption.F())
+            helper.SecureConnection = secureConnectionOption.i();
+        if (windowsAuthenticationOption.F())
+            helper.WindowsAuthentication = windowsAuthenticationOption.i();
+        if (dataPathOption.F())
+            helper.DataPath = dataPathOption.d();
+        if (logPathOption.F())
+            helper.LogPath = logPathOption.d();
+
+        // Unlike the other settings, the file mask always gets a value, falling back to a fixed
+        // default when the option is absent.
+        if (fileMaskOption.F())
+            helper.FileMask = fileMaskOption.d();
+        else
+            helper.FileMask = StringTable.os();
+
+        if (overwriteOption.F())
+            helper.Overwrite = overwriteOption.i();
+        if (closeConnectionOption.F())
+            helper.CloseConnection = closeConnectionOption.i();
+
+        GetAccountMode();
+        // Runs after every field is set, so its check sees the finished plan.
+        if (!WriteUsage())
+            return false;
+        return true;
+    }
+    /// <summary>
+    /// Add options
+    /// </summary>
+    protected override void InitializeCommand()
+    {
+        ((PlanSettingsBase)this).GetDefaultAccount();
+        // Options are registered in this order, which is the order they are added to the command.
+        destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
+        ((CommandBase)this).GetDefaultAccount().A(destinationInstanceOption);
+
+        secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
+        ((CommandBase)this).GetDefaultAccount().A(secureConnectionOption);
+        windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
+        ((CommandBase)this).GetDefaultAccount().A(windowsAuthenticationOption);
+
+        userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
+        ((CommandBase)this).GetDefaultAccount().A(userNameOption);
+        passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
+        ((CommandBase)this).GetDefaultAccount().A(passwordOption);
+
+        dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
+        ((CommandBase)this).GetDefaultAccount().A(dataPathOption);
+        logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
+        ((CommandBase)this).GetDefaultAccount().A(logPathOption);
+        fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
+        ((CommandBase)this).GetDefaultAccount().A(fileMaskOption);
+        overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
+        ((CommandBase)this).GetDefaultAccount().A(overwriteOption);
+        closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
+        ((CommandBase)this).GetDefaultAccount().A(closeConnectionOption);
+
+        instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
+        ((CommandBase)this).GetDefaultAccount().A(instanceNameOption);
+        databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
+        ((CommandBase)this).GetDefaultAccount().A(databaseNameOption);
+        newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
+        ((CommandBase)this).GetDefaultAccount().A(newDatabaseNameOption);
+
+        PlanFactory planFactory = new PlanFactory();
+        // The restore template is added as one more option alongside the fixed ones.
+        DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        (DisplayOption).B(true);
+        ((CommandBase)this).GetDefaultAccount().A(DisplayOption);
+
+        // Schedule settings are added after the default options and before the common options from
+        // the base class.
+        base.AddDefaultOptions();
+        AddReportSettings(out ScheduleTypeSetting,
+            out DailyTimeSetting,
+            out DayOfMonthSetting,
+            out WeekDaysSetting,
+            out WeekNumberSetting,
+            out DailyFromSetting,
+            out DailyTillSetting,
+            out DailyRecurrenceSetting,
+            out DailyPeriodSetting,
+            out RepeatEverySetting,
+            out OnceDateSetting, StringTable.m());
+        base.InitializeCommand();  //common options
+    }
+    /// <summary>
+    /// Add additional note
+    /// </summary>
+    protected override void OnBeforeExecute()
+    {
+        string setting = StringTable.Pd();
+        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(setting, StringTable.PE()));
+    }
+    /// <summary>
+    /// Checks arguments
+    /// </summary>
+    protected override bool CanExecute()
+    {
+        // Checks run cheapest first; each failure stops with false and leaves restoreDatabases
+        // unset.
+        if (!base.CanExecute())
+            return false;
+        if (!IsCommandSelected())
+            return false;
+        if (!GetExitCode())
+            return false;
+
+        // Instance name and database name are both required; an option given with an empty value
+        // counts as missing.
+        if (!instanceNameOption.F() || string.IsNullOrEmpty(instanceNameOption.d()))
+        {
+            MessageLog.A(StringTable.Pe(), new string[0]);
+            return false;
+        }
+        if (!databaseNameOption.F() || string.IsNullOrEmpty(databaseNameOption.d()))
+        {
+            MessageLog.A(StringTable.PF(), new string[0]);
+            return false;
+        }
+        if (!newDatabaseNameOption.F() || string.IsNullOrEmpty(newDatabaseNameOption.d()))
+        {
+            // Reuses the database-name option so the restored database keeps its original name
+            // when no new name is given.
+            newDatabaseNameOption = databaseNameOption;
+        }
+        // Built here so BuildPlan can hand the list to the plan later.
+        restoreDatabases = CreateRestoreDatabases();
+        return true;
+    }
+
+    /// <summary>
+    /// Fill databases
+    /// </summary>
+    private List<RestoreDatabase> CreateRestoreDatabases()
+    {
+        // The list always holds exactly one entry, taken from the three name options.
+        List<RestoreDatabase> rdbList = new List<RestoreDatabase>();
+        var rdb = new RestoreDatabase();
+        rdb.DatabaseName = databaseNameOption.d();
+        rdb.InstanceName = instanceNameOption.d();
+        rdb.NewDatabaseName = newDatabaseNameOption.d();
+        rdbList.Add(rdb);
+        return rdbList;
+    }
+}
