@@ -38,31 +38,31 @@ public static class MbsAccountHelper
 		if ( EditionInfo.c() )
 		{
 			adBridgeOption = new CommandOption( StringTable.A(), StringTable.a(), true );
-			writer.A( adBridgeOption );
+			writer.AddOption( adBridgeOption );
 		}
 
 		if ( EditionInfo.D() )
 		{
 			adBridgeLessOption = new CommandOption( StringTable.B(), StringTable.b(), true );
-			writer.A( adBridgeLessOption );
+			writer.AddOption( adBridgeLessOption );
 		}
 
 		if ( EditionInfo.c() )
 		{
 			endpointOption = new CommandOption( StringTable.C(), Resources.strAdBridgeEndpointParameterDescription );
-			writer.A( endpointOption );
+			writer.AddOption( endpointOption );
 		}
 
 		forceOption = new CommandOption( StringTable.c(), StringTable.D(), true );
-		forceOption.c( false );
-		writer.A( forceOption );
+		forceOption.SetVisible( false );
+		writer.AddOption( forceOption );
 	}
 
 	public static string ResolveEndpointAndToken( CommandOption endpointOption, out string login, out string password )
 	{
 		string endPoint;
 
-		if ( !endpointOption.F() )
+		if ( !endpointOption.IsSpecified() )
 		{
 			try
 			{
@@ -73,12 +73,12 @@ public static class MbsAccountHelper
 			}
 			catch
 			{
-				MessageLog.A( StringTable.E() );
+				MessageLog.WriteError( StringTable.E() );
 				throw;
 			}
 		}
 		else
-			endPoint = endpointOption.d();
+			endPoint = endpointOption.GetValue();
 
 		var helper = new ADBridgeHelper( endPoint );
 
@@ -93,8 +93,8 @@ public static class MbsAccountHelper
 
 		// Both bridge modes at once are rejected first. Each option is null when the edition does
 		// not offer it, and then this check does not apply.
-		if ( adBridgeOption != null && adBridgeLessOption != null && adBridgeOption.F() && adBridgeLessOption.F() )
-			throw new ArgumentException( string.Format( StringTable.e(), adBridgeOption.A(), adBridgeLessOption.A() ) );
+		if ( adBridgeOption != null && adBridgeLessOption != null && adBridgeOption.IsSpecified() && adBridgeLessOption.IsSpecified() )
+			throw new ArgumentException( string.Format( StringTable.e(), adBridgeOption.Name, adBridgeLessOption.Name ) );
 
 		isLocalDefined = EngineSettings.Instance.IsMBSConnectionDefined;
 
@@ -103,18 +103,18 @@ public static class MbsAccountHelper
 			// With no stored account and neither bridge mode chosen, both user and password are
 			// required. Missing both gives one combined message. If either bridge option is null,
 			// this whole check is skipped.
-			if ( adBridgeOption != null && !adBridgeOption.F() && adBridgeLessOption != null && !adBridgeLessOption.F() )
+			if ( adBridgeOption != null && !adBridgeOption.IsSpecified() && adBridgeLessOption != null && !adBridgeLessOption.IsSpecified() )
 			{
-				if ( !userOption.F() && !passwordOption.F() )
+				if ( !userOption.IsSpecified() && !passwordOption.IsSpecified() )
 					throw new ArgumentException( Resources.strAuthMethodNotSpecified );
-				if ( !userOption.F() )
+				if ( !userOption.IsSpecified() )
 					throw new ArgumentException( Resources.strUser_email_is_not_specified );
-				if ( !passwordOption.F() )
+				if ( !passwordOption.IsSpecified() )
 					throw new ArgumentException( Resources.strUser_password_is_not_specified );
 			}
 		}
-		else if ( forceOption.F() )
-			MessageLog.a( Resources.strAccountIsAlreadyDefined );
+		else if ( forceOption.IsSpecified() )
+			MessageLog.WriteNotice( Resources.strAccountIsAlreadyDefined );
 
 	}
 
@@ -126,7 +126,7 @@ public static class MbsAccountHelper
 
 		var userDisplayName = System.Environment.UserName;
 
-		var checkLicenseResponse = LicenseApi.a( login, password );
+		var checkLicenseResponse = LicenseApi.CheckLicense( login, password );
 
 		// A null license response stops the connect before any account is updated.
 		if ( checkLicenseResponse == null )
@@ -159,37 +159,37 @@ public static class MbsAccountHelper
 
 			EngineSettings.Instance.Proxer.ApplyProxy();
 
-			if ( userOption.F() )
+			if ( userOption.IsSpecified() )
 			{
 				// An explicit user or password cannot be combined with the bridge mode, which
 				// supplies its own token.
-				if ( adBridgeOption != null && adBridgeOption.F() )
-					throw new Exception( string.Format( StringTable.f(), userOption.A(), adBridgeOption.A() ) );
+				if ( adBridgeOption != null && adBridgeOption.IsSpecified() )
+					throw new Exception( string.Format( StringTable.f(), userOption.Name, adBridgeOption.Name ) );
 
-				EngineSettings.Instance.MBSUser = userOption.d();
+				EngineSettings.Instance.MBSUser = userOption.GetValue();
 			}
 
-			if ( passwordOption.F() )
+			if ( passwordOption.IsSpecified() )
 			{
-				if ( adBridgeOption != null && adBridgeOption.F() )
-					throw new Exception( string.Format( StringTable.f(), passwordOption.A(), adBridgeOption.A() ) );
+				if ( adBridgeOption != null && adBridgeOption.IsSpecified() )
+					throw new Exception( string.Format( StringTable.f(), passwordOption.Name, adBridgeOption.Name ) );
 
-				EngineSettings.Instance.MBSPassword = passwordOption.d();
+				EngineSettings.Instance.MBSPassword = passwordOption.GetValue();
 			}
 
 			// SSL defaults to on when the option is absent, and that value is used by the plain
 			// account update.
 			var useSSL = true;
-			if ( sslOption.F() )
+			if ( sslOption.IsSpecified() )
 			{
-				useSSL = sslOption.i();
+				useSSL = sslOption.GetBoolValue();
 			}
 
-			if ( adBridgeOption != null && adBridgeOption.F() )
+			if ( adBridgeOption != null && adBridgeOption.IsSpecified() )
 			{
 				ConnectMbsAccount( endpointOption );
 			}
-			else if ( adBridgeLessOption != null && adBridgeLessOption.F() )
+			else if ( adBridgeLessOption != null && adBridgeLessOption.IsSpecified() )
 			{
 				// A false result has already printed its reason. Returning skips saving and the
 				// success message.
@@ -203,15 +203,15 @@ public static class MbsAccountHelper
 
 			// Runs after the connect step, so accounts that step adds also get the SSL and path
 			// values.
-			if ( sslOption.F() || backupPathOption.F() )
+			if ( sslOption.IsSpecified() || backupPathOption.IsSpecified() )
 			{
 				foreach ( var connection in EngineSettings.Instance.Accounts )
 				{
-					if ( sslOption.F() )
+					if ( sslOption.IsSpecified() )
 						connection.UseSSL = useSSL;
 
-					if ( backupPathOption.F() )
-						connection.BackupPath = backupPathOption.d();
+					if ( backupPathOption.IsSpecified() )
+						connection.BackupPath = backupPathOption.GetValue();
 
 					EngineSettings.Instance.UpdateAccounts( connection, false );
 				}
@@ -224,7 +224,7 @@ public static class MbsAccountHelper
 				Vh.C();
 			}
 
-			OutputWriter2.A( Resources.Account_is_successfully_modified );
+			OutputWriter2.WriteMessage( Resources.Account_is_successfully_modified );
 		}
 		catch ( SoapException ex )
 		{
@@ -258,7 +258,7 @@ public static class MbsAccountHelper
 			login = adLessResponse.SID;
 			password = adLessResponse.Token;
 
-			checkLicenseResponse = LicenseApi.a( login, password );
+			checkLicenseResponse = LicenseApi.CheckLicense( login, password );
 
 			if ( checkLicenseResponse == null )
 				throw new Exception( StringTable.F() );
@@ -279,7 +279,7 @@ public static class MbsAccountHelper
 			// Only the bridge-less helper's own exception becomes a message and a false result.
 			// License and web-service failures still propagate. On every failure path no setting
 			// has been written yet.
-			OutputWriter2.A( e.Message );
+			OutputWriter2.WriteMessage( e.Message );
 
 			return false;
 		}
@@ -305,13 +305,13 @@ public class ConnectionResolver
 	{
 		BaseConnection account = null;
 
-		if ( !nameOption.F() )
+		if ( !nameOption.IsSpecified() )
 		{
 			if ( EditionInfo.ad() )
 			{
 				if ( EngineSettings.Instance.Accounts.Count == 0 )
 				{
-					MessageLog.A( StringTable.G() );
+					MessageLog.WriteError( StringTable.G() );
 					return null;
 				}
 
@@ -321,7 +321,7 @@ public class ConnectionResolver
 			}
 			else
 			{
-				MessageLog.A( StringTable.g() );
+				MessageLog.WriteError( StringTable.g() );
 				return null;
 			}
 		}
@@ -330,7 +330,7 @@ public class ConnectionResolver
 		foreach ( var acc in EngineSettings.Instance.Accounts )
 		{
 			// Display names match case-insensitively.
-			if ( string.Compare( acc.DisplayName, nameOption.d(), true ) == 0 )
+			if ( string.Compare( acc.DisplayName, nameOption.GetValue(), true ) == 0 )
 			{
 				account = acc;
 				break;
@@ -339,7 +339,7 @@ public class ConnectionResolver
 
 		if ( account == null )
 		{
-			MessageLog.A( StringTable.H(), nameOption.d() );
+			MessageLog.WriteError( StringTable.H(), nameOption.GetValue() );
 			return null;
 		}
 
@@ -351,7 +351,7 @@ public class ConnectionResolver
 
 		// With neither name nor id, a mandatory lookup returns null without logging. Otherwise a
 		// single stored account is used implicitly, and more than one is an error.
-		if ( !nameOption.F() && !idOption.F() )
+		if ( !nameOption.IsSpecified() && !idOption.IsSpecified() )
 		{
 			if ( isMandatory )
 				return null;
@@ -359,24 +359,24 @@ public class ConnectionResolver
 			if ( EngineSettings.Instance.Accounts.Count == 1 )
 				return EngineSettings.Instance.Accounts[ 0 ];
 
-			MessageLog.A( StringTable.h() );
+			MessageLog.WriteError( StringTable.h() );
 			return null;
 		}
 
 		foreach ( var acc in EngineSettings.Instance.Accounts )
 		{
-			if ( idOption.F() )
+			if ( idOption.IsSpecified() )
 			{
 
 				// An id, when given, wins over a name. A malformed id makes the Guid constructor
 				// throw FormatException.
-				if ( !acc.ID.Equals( new Guid( idOption.d() ) ) )
+				if ( !acc.ID.Equals( new Guid( idOption.GetValue() ) ) )
 					continue;
 
 				account = acc;
 				break;
 			}
-			else if ( string.Compare( acc.DisplayName, nameOption.d(), true, System.Globalization.CultureInfo.CurrentUICulture ) == 0 )
+			else if ( string.Compare( acc.DisplayName, nameOption.GetValue(), true, System.Globalization.CultureInfo.CurrentUICulture ) == 0 )
 			{
 				account = acc;
 				break;
@@ -385,7 +385,7 @@ public class ConnectionResolver
 
 		if ( account == null )
 		{
-			MessageLog.A( StringTable.H(), idOption.F() ? idOption.d() : nameOption.d() );
+			MessageLog.WriteError( StringTable.H(), idOption.IsSpecified() ? idOption.GetValue() : nameOption.GetValue() );
 			return null;
 		}
 
@@ -401,7 +401,7 @@ public class ConnectionResolver
 
 		if ( EngineSettings.Instance.Accounts.Count == 0 )
 		{
-			MessageLog.A( StringTable.G() );
+			MessageLog.WriteError( StringTable.G() );
 			return null;
 		}
 
@@ -411,8 +411,8 @@ public class ConnectionResolver
 	}
 	public PlanItems GetPlanItems( CommandOption removeOption, CommandOption addOption )
 	{
-		var addArray = addOption != null && addOption.F() ? addOption.E() : null;
-		var removeArray = removeOption != null && removeOption.F() ? removeOption.E() : null;
+		var addArray = addOption != null && addOption.IsSpecified() ? addOption.GetValues() : null;
+		var removeArray = removeOption != null && removeOption.IsSpecified() ? removeOption.GetValues() : null;
 
 		return BuildPlanItems( removeArray, addArray );
 	}
@@ -450,17 +450,17 @@ public class ConnectionResolver
 			{
 				planItems.Add( item );
 			}
-			else if ( DirectoryHelper.B( item ) )
+			else if ( DirectoryHelper.Exists( item ) )
 			{
-				planItems.Add( us.A( item ) );
+				planItems.Add( PathNormalizer.Normalize( item ) );
 			}
-			else if ( FileHelper.C( item ) )
+			else if ( FileHelper.Exists( item ) )
 			{
-				planItems.Add( us.A( item ) );
+				planItems.Add( PathNormalizer.Normalize( item ) );
 			}
 			else
 			{
-				MessageLog.B( string.Format( StringTable.I(), item ) );
+				MessageLog.WriteWarning( string.Format( StringTable.I(), item ) );
 			}
 		}
 
@@ -535,28 +535,29 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected void AddDefaultOptions()
 	{
-		GetDefaultAccount().A( true );
+		GetDefaultAccount().SetRequiredList( true );
 		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
-		SilentOption.c( false );
-		GetDefaultAccount().A( SilentOption );
+		SilentOption.SetVisible( false );
+		GetDefaultAccount().AddOption( SilentOption );
 
 		YesOption = new CommandOption( StringTable.j(), StringTable.K() );
-		YesOption.c( false );
-		GetDefaultAccount().A( YesOption );
+		YesOption.SetVisible( false );
+		GetDefaultAccount().AddOption( YesOption );
 
 		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
-		NoCacheOption.c( false );
-		GetDefaultAccount().A( NoCacheOption );
+		NoCacheOption.SetVisible( false );
+		GetDefaultAccount().AddOption( NoCacheOption );
 	}
 
 	protected bool ParseArguments( string[] args )
 	{
-		GetDefaultAccount().A( args );
-		if ( GetDefaultAccount().E() > 0 )
+		GetDefaultAccount().Parse( args );
+		CommandContext.SetFormat( SilentOption );
+		if ( GetDefaultAccount().ErrorCount > 0 )
 		{
 			// The field is read directly; the call above has already created the writer.
-			string sHelpText = string.Format( StringTable.l(), outputWriter.E() );
-			MessageLog.A( sHelpText );
+			string sHelpText = string.Format( StringTable.l(), outputWriter.ErrorCount );
+			MessageLog.WriteError( sHelpText );
 			return false;
 		}
 		return true;
@@ -572,10 +573,10 @@ public abstract class CommandBase : ConnectionResolver
 	[System.Runtime.CompilerServices.SpecialName]
 	protected bool IsCommandSelected()
 	{
-		if ( !commandOption.F() )
+		if ( !commandOption.IsSpecified() )
 			return false;
 
-		return commandOption.d().Equals( StringTable.M(), StringComparison.InvariantCultureIgnoreCase );
+		return commandOption.GetValue().Equals( StringTable.M(), StringComparison.InvariantCultureIgnoreCase );
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
@@ -607,45 +608,45 @@ public abstract class CommandBase : ConnectionResolver
 	}
 	public void WriteMessage( string message )
 	{
-		OutputWriter2.A( IsCommandSelected(), message );
+		OutputWriter2.WriteMessage( IsCommandSelected(), message );
 	}
 
 	public void WriteUsage()
 	{
-		OutputWriter2.A( StringTable.m() );
+		OutputWriter2.WriteMessage( StringTable.m() );
 	}
 
 	public void WriteOutput( string text )
 	{
-		if ( CommandContext.bZU )
+		if ( CommandContext.IsStructuredOutput )
 			return;
 
-		OutputWriter2.a( text );
+		OutputWriter2.WriteText( text );
 	}
 
 	public int GetExitCode()
 	{
-		return OutputWriter2.A();
+		return OutputWriter2.CursorTop();
 	}
 
 	public int GetStatusCode()
 	{
-		return OutputWriter2.a();
+		return OutputWriter2.CursorLeft();
 	}
 
 	public void SetProgress( int current, int total )
 	{
-		OutputWriter2.A( current, total );
+		OutputWriter2.SetCursorPosition( current, total );
 	}
 
 	public void ResetOutput()
 	{
-		OutputWriter2.B();
+		OutputWriter2.ResetColor();
 	}
 
 	public string GetResultMessage()
 	{
-		if ( CommandContext.bZt.Errors.Count != 0 )
+		if ( CommandContext.ErrorOutput.Errors.Count != 0 )
 			return StringTable.N();
 		else
 			return StringTable.n();
@@ -655,21 +656,21 @@ public abstract class CommandBase : ConnectionResolver
 	{
 		// Only in the mode where WriteOutput is silenced. Collected errors are formatted to
 		// standard output, then cleared so a later flush does not repeat them.
-		if ( CommandContext.bZU )
+		if ( CommandContext.IsStructuredOutput )
 		{
-			CommandContext.bZt.Result = StringTable.O();
+			CommandContext.ErrorOutput.Result = StringTable.O();
 
-			CommandContext.bZV = OutputFormatter<ErrorOutputObject>.GetString( CommandContext.bZt, CommandContext.bZu );
+			CommandContext.OutputText = OutputFormatter<ErrorOutputObject>.GetString( CommandContext.ErrorOutput, CommandContext.IsJsonFormat );
 
-			CommandOutput.ToOutputContentType( CommandContext.bZu, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
-			CommandOutput.ToOutput( CommandContext.bZV, CommandContext.bZu, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
-			CommandContext.bZt.Clear();
+			CommandOutput.ToOutputContentType( CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
+			CommandOutput.ToOutput( CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut );
+			CommandContext.ErrorOutput.Clear();
 		}
 	}
 
 	protected virtual void InitializeCommand()
 	{
-		GetDefaultAccount().A( this.GetCommandOption() );
+		GetDefaultAccount().AddOption( this.GetCommandOption() );
 		if ( UsesHelpOption() == true )
 			AddHelpOption();
 
@@ -679,17 +680,17 @@ public abstract class CommandBase : ConnectionResolver
 	public static CommandOption CreateCommandOption( string description )
 	{
 		CommandOption option = new CommandOption( StringTable.P(), description );
-		option.a().Add( StringTable.p() );
-		option.a().Add( StringTable.Q() );
-		option.a().Add( StringTable.q() );
-		option.a().Add( StringTable.R() );
+		option.Aliases.Add( StringTable.p() );
+		option.Aliases.Add( StringTable.Q() );
+		option.Aliases.Add( StringTable.q() );
+		option.Aliases.Add( StringTable.R() );
 		return option;
 	}
 
 	public void SetCommandOption( string description )
 	{
 		PrimaryOption = CreateCommandOption( description );
-		GetDefaultAccount().A( PrimaryOption );
+		GetDefaultAccount().AddOption( PrimaryOption );
 	}
 
 	protected virtual bool CanExecute()
@@ -715,21 +716,21 @@ public abstract class CommandBase : ConnectionResolver
 	}
 	protected void RemoveUsedOptions()
 	{
-		if ( GetDefaultAccount().C().Contains( this.GetCommandOption() ) )
+		if ( GetDefaultAccount().Options.Contains( this.GetCommandOption() ) )
 		{
-			GetDefaultAccount().a( this.GetCommandOption() );
-			GetDefaultAccount().A( this.GetCommandOption() );
+			GetDefaultAccount().RemoveOption( this.GetCommandOption() );
+			GetDefaultAccount().AddOption( this.GetCommandOption() );
 		}
-		if ( GetDefaultAccount().C().Contains( MasterPasswordOption ) )
+		if ( GetDefaultAccount().Options.Contains( MasterPasswordOption ) )
 		{
-			GetDefaultAccount().a( MasterPasswordOption );
-			GetDefaultAccount().A( MasterPasswordOption );
+			GetDefaultAccount().RemoveOption( MasterPasswordOption );
+			GetDefaultAccount().AddOption( MasterPasswordOption );
 		}
 
-		if ( GetDefaultAccount().C().Contains( PrimaryOption ) )
+		if ( GetDefaultAccount().Options.Contains( PrimaryOption ) )
 		{
-			GetDefaultAccount().a( PrimaryOption );
-			GetDefaultAccount().A( PrimaryOption );
+			GetDefaultAccount().RemoveOption( PrimaryOption );
+			GetDefaultAccount().AddOption( PrimaryOption );
 		}
 	}
 
@@ -738,7 +739,7 @@ public abstract class CommandBase : ConnectionResolver
 		// Options are registered and the pre-execute hook runs before parsing, so both take part
 		// in it. Usage output ends the run before the master password check. A failed parse or
 		// check flushes pending output.
-		GetDefaultAccount().B( GetCommandName() );
+		GetDefaultAccount().SetDescription( GetCommandName() );
 		InitializeCommand();
 		OnBeforeExecute();
 		if ( !ParseArguments( args ) )
@@ -773,7 +774,7 @@ public abstract class CommandBase : ConnectionResolver
 	public void AddHelpOption()
 	{
 		MasterPasswordOption = new CommandOption( StringTable.S(), StringTable.s() );
-		GetDefaultAccount().A( MasterPasswordOption );
+		GetDefaultAccount().AddOption( MasterPasswordOption );
 	}
 
 	public bool VerifyMasterPassword()
@@ -782,17 +783,17 @@ public abstract class CommandBase : ConnectionResolver
 		// option must then be present and valid.
 		if ( !string.IsNullOrEmpty( EngineSettings.Instance.MasterPassword ) && EngineSettings.Instance.UseMasterPasswordForCLI )
 		{
-			if ( MasterPasswordOption.F() )
+			if ( MasterPasswordOption.IsSpecified() )
 			{
-				if ( !EngineSettings.Instance.IsMasterPasswordValid( MasterPasswordOption.d() ) )
+				if ( !EngineSettings.Instance.IsMasterPasswordValid( MasterPasswordOption.GetValue() ) )
 				{
-					MessageLog.A( StringTable.T() );
+					MessageLog.WriteError( StringTable.T() );
 					return false;
 				}
 			}
 			else
 			{
-				MessageLog.A( StringTable.t() );
+				MessageLog.WriteError( StringTable.t() );
 				return false;
 			}
 		}
@@ -808,9 +809,9 @@ public abstract class CommandBase : ConnectionResolver
 	{
 		// Returning true means the run is handled. Usage is printed for empty arguments unless the
 		// command allows them, or whenever the primary option is given.
-		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( PrimaryOption != null && PrimaryOption.F() ) )
+		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( PrimaryOption != null && PrimaryOption.IsSpecified() ) )
 		{
-			WriteOutput( outputWriter.d() );
+			WriteOutput( outputWriter.GetHelpText() );
 			return true;
 		}
 		return false;

@@ -15,8 +15,8 @@ public class EngineInfoCommand : CommandBase
     /// </summary>
     public new CommandOption GetDefaultAccount() {
         AccountOption = new CommandOption(Localization.StringTable.lz(), Localization.StringTable.MA());
-        AccountOption.a().Add(Localization.StringTable.CachedString468());
-        AccountOption.a().Add(Localization.StringTable.Ma());
+        AccountOption.Aliases.Add(Localization.StringTable.CachedString468());
+        AccountOption.Aliases.Add(Localization.StringTable.Ma());
         return AccountOption;
     }
 
@@ -27,7 +27,7 @@ public class EngineInfoCommand : CommandBase
     public override void Run(string[] parameters) {
         // Calls the base accessor explicitly, so the command name goes to the base object and not
         // to a new option from the hiding method above.
-        base.GetDefaultAccount().B(GetCommandName());
+        base.GetDefaultAccount().SetDescription(GetCommandName());
 
         InitializeCommand();
 
@@ -46,7 +46,7 @@ public class EngineInfoCommand : CommandBase
 
         // The null check is needed because the build option is only created when EditionInfo.ad()
         // is true during InitializeCommand.
-        if (buildInfoOption != null && buildInfoOption.F()) {
+        if (buildInfoOption != null && buildInfoOption.IsSpecified()) {
             var sgBuildType = EngineSettings.GetMBSProductType();
             WriteMessage(sgBuildType.ToString());
             WriteMessage(Localization.StringTable.Mb() + EngineSettings.SGOwnerID);
@@ -61,7 +61,7 @@ public class EngineInfoCommand : CommandBase
         // The build option is registered before base.InitializeCommand runs.
         if (EditionInfo.ad()) {
             buildInfoOption = new CommandOption(Localization.StringTable.MC(), Localization.StringTable.Mc());
-            base.GetDefaultAccount().A(buildInfoOption);
+            base.GetDefaultAccount().AddOption(buildInfoOption);
         }
         base.InitializeCommand();
     }

@@ -31,7 +31,7 @@ public class PlanCommandBase : BackupPlanHolder {
   protected CommandOption RetentionDays;
   protected CommandOption RetentionCount;
   private CommandOption BackupNtfsPermissions;
-  public TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject PlanOutput = new TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
+  public TorbeRo.Backup.CommandLine.Output.PlanOutputObject PlanOutput = new TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
   public PlanCommandBase() {
     Mode = PlanSettingsBase.PlanMode.FileBackup;
   }
@@ -399,7 +399,7 @@ public class PlanCommandBase : BackupPlanHolder {
       PlanOutput.Errors = CommandContext.Result.Errors;
       PlanOutput.Warnings = CommandContext.Result.Warnings;
       PlanOutput.Id = h;
-      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.OutputFormat);
+      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.OutputFormat);
       TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
       TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
       // Cleared after writing so a reused instance does not carry the previous result, errors or

@@ -3,7 +3,7 @@ using App.Resources;
 using TorbeRo.Backup.CommandLine.Output;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Plan;
-using PlanOutputObject = TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject;
+using PlanOutputObject = TorbeRo.Backup.CommandLine.Output.PlanOutputObject;
 
 public class RestoreCommand : CommandBase2
 {

@@ -67,7 +67,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
     private CommandOption tLogLimitToAvailableStorageOption;
     #endregion
 
-    public TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject planOutput = new TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
+    public TorbeRo.Backup.CommandLine.Output.PlanOutputObject planOutput = new TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
 
     public DatabaseBackupCommand()
     {
@@ -184,7 +184,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
             // The output type chooses both the formatter and the content-type header written to
             // standard output.
-            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
+            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
             CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
             CommandOutput.ToOutput(CommandContext.OutputString, CommandContext.OutputType, OutputType.StdOut);
             planOutput.Clear();

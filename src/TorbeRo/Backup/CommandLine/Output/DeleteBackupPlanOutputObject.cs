@@ -2,7 +2,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using TorbeRo.Base.CommandLine;
 
-namespace TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output
+namespace TorbeRo.Backup.CommandLine.Output
 {
     /// <summary>
     /// Adds no members; its serialized form holds only what OutputObjectBase carries.

@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 
 #endregion
 
-namespace TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output
+namespace TorbeRo.Backup.CommandLine.Output
 {
     /// <summary>
     /// Prefix listing for one account. Both members start non-null, so an unset listing serializes

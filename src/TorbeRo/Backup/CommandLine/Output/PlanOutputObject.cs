@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 
 #endregion
 
-namespace TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output
+namespace TorbeRo.Backup.CommandLine.Output
 {
     /// <summary>
     /// Output object for one plan id. new Guid() yields the empty Guid rather than a generated one,

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using TorbeRo.Base.CommandLine;
 
-namespace TorbeRo.Backup.CommandLine.Output.TorbeRo.Backup.CommandLine.Output
+namespace TorbeRo.Backup.CommandLine.Output
 {
     [DataContract]
     [Serializable]

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+/// <summary>
+/// One option of a command, or one command word in a command registry. It is given on the command
+/// line as -name (or /name) followed by its value, unless it is a switch.
+/// </summary>
+public class CommandOption
+{
+	private static readonly string[] TrueWords = { "true", "yes", "on", "1" };
+	private static readonly string[] FalseWords = { "false", "no", "off", "0" };
+
+	private readonly string name;
+	private readonly string description;
+	private readonly string valueHint;
+	private readonly bool isSwitch;
+	private readonly List<string> aliases = new List<string>();
+	private readonly List<string> values = new List<string>();
+	private bool specified;
+	private bool enabled = true;
+	private bool visible = true;
+	private bool masked;
+
+	public CommandOption( string name, string description )
+	{
+		this.name = name;
+		this.description = description;
+	}
+
+	public CommandOption( string name, string description, bool isSwitch ) : this( name, description )
+	{
+		this.isSwitch = isSwitch;
+	}
+
+	public CommandOption( string name, string description, string valueHint ) : this( name, description )
+	{
+		this.valueHint = valueHint;
+	}
+
+	public string Name { get { return name; } }
+
+	public string GetName() { return Name; }
+
+	public string Description { get { return description; } }
+
+	public string ValueHint { get { return valueHint; } }
+
+	public bool IsSwitch { get { return isSwitch; } }
+
+	public bool IsVisible { get { return visible; } }
+
+	public bool IsMasked { get { return masked; } set { masked = value; } }
+
+	/// <summary>
+	/// The other words that name this option or command.
+	/// </summary>
+	public List<string> Aliases { get { return aliases; } }
+
+	public List<string> GetValueNames() { return aliases; }
+	public List<string> Values() { return aliases; }
+	public List<string> GetArguments() { return aliases; }
+	public List<string> GetAllowedValues() { return aliases; }
+	public List<string> GetAliases() { return aliases; }
+	public List<string> GetParameters() { return aliases; }
+	public List<string> GetSynonyms() { return aliases; }
+
+	public void SetVisible( bool isVisible ) { visible = isVisible; }
+	public void SetShowingValuesNeeded( bool isVisible ) { SetVisible( isVisible ); }
+	public void SetListed( bool isVisible ) { SetVisible( isVisible ); }
+	public bool IsSecure { set { SetVisible( value ); } }
+
+	/// <summary>
+	/// A masked option's value is a secret: it is never written to the log.
+	/// </summary>
+	public void SetMasked( bool isMasked ) { masked = isMasked; }
+	public void SetEncrypted( bool isMasked ) { SetMasked( isMasked ); }
+	public void SetSecret( bool isMasked ) { SetMasked( isMasked ); }
+	public void SetHidden( bool isMasked ) { SetMasked( isMasked ); }
+	public void SetValueNeeded( bool isMasked ) { SetMasked( isMasked ); }
+	public void SetRequired( bool isMasked ) { SetMasked( isMasked ); }
+
+	/// <summary>
+	/// A disabled option is not taken from the command line and never reads as specified.
+	/// </summary>
+	public void SetEnabled( bool isEnabled ) { enabled = isEnabled; }
+
+	public void SetSpecified( bool isSpecified ) { specified = isSpecified; }
+
+	public void SetValue( string value )
+	{
+		values.Clear();
+		values.Add( value );
+		specified = true;
+	}
+
+	/// <summary>
+	/// True when the word is this option's name or one of its aliases, with or without a leading
+	/// - or /, in any case.
+	/// </summary>
+	public bool IsCommand( string word )
+	{
+		if ( word == null )
+			return false;
+		var bare = Strip( word );
+		return string.Equals( Strip( name ), bare, StringComparison.OrdinalIgnoreCase )
+			|| aliases.Any( a => string.Equals( Strip( a ), bare, StringComparison.OrdinalIgnoreCase ) );
+	}
+
+	public bool Matches( string word ) { return IsCommand( word ); }
+
+	internal static string Strip( string word )
+	{
+		return word.TrimStart( '-', '/' );
+	}
+
+	internal bool Accept( string value )
+	{
+		if ( !enabled )
+			return false;
+		specified = true;
+		if ( value != null )
+			values.Add( value );
+		return true;
+	}
+
+	internal bool TakesValue { get { return !isSwitch; } }
+
+	internal bool NeedsValue { get { return !isSwitch && valueHint != null; } }
+
+	public bool IsSpecified() { return enabled && specified; }
+	public bool IsSet() { return IsSpecified(); }
+	public bool IsDefined() { return IsSpecified(); }
+	public bool WasReceived() { return IsSpecified(); }
+	public bool IsExists { get { return IsSpecified(); } }
+	public bool IsPresent { get { return IsSpecified(); } }
+	public bool IsNotNull { get { return IsSpecified(); } }
+
+	public bool HasValue() { return IsSpecified() && values.Count > 0; }
+
+	/// <summary>
+	/// The first value given, or an empty string.
+	/// </summary>
+	public string GetValue() { return values.Count > 0 ? values[ 0 ] : string.Empty; }
+	public string Value { get { return GetValue(); } }
+	public string Raw { get { return GetValue(); } }
+	public string RawValue() { return GetValue(); }
+
+	/// <summary>
+	/// Every value given, in order, when the option is repeated.
+	/// </summary>
+	public string[] GetValues() { return values.ToArray(); }
+
+	public bool IsOneOf( params string[] allowed ) { return IsOneOf( allowed, false ); }
+
+	public bool IsOneOf( string[] allowed, bool reportError )
+	{
+		var ok = allowed.Any( a => string.Equals( a, GetValue(), StringComparison.OrdinalIgnoreCase ) );
+		if ( !ok && reportError )
+			MessageLog.WriteError( "Invalid value '{0}' for option {1}. Allowed values: {2}", GetValue(), name, string.Join( ", ", allowed ) );
+		return ok;
+	}
+
+	public bool Matches( string[] allowed ) { return IsOneOf( allowed ); }
+	public bool SetAllowedValues( string[] allowed ) { return IsOneOf( allowed, true ); }
+
+	public void ReportInvalid()
+	{
+		MessageLog.WriteError( "Invalid value '{0}' for option {1}", GetValue(), name );
+	}
+
+	/// <summary>
+	/// A switch, or an option given without a value, reads as true.
+	/// </summary>
+	public bool GetBoolValue()
+	{
+		if ( !HasValue() )
+			return IsSpecified();
+		return TrueWords.Contains( GetValue().Trim().ToLowerInvariant() );
+	}
+
+	public bool IsYes() { return GetBoolValue(); }
+	public bool IsEnabled() { return GetBoolValue(); }
+	public bool BoolValue() { return GetBoolValue(); }
+	public bool ToBool() { return GetBoolValue(); }
+	public bool IsTrue() { return GetBoolValue(); }
+	public bool GetBool() { return GetBoolValue(); }
+
+	public bool IsFalseValue()
+	{
+		return HasValue() && FalseWords.Contains( GetValue().Trim().ToLowerInvariant() );
+	}
+
+	public bool IsBooleanValue( bool reportError = false )
+	{
+		var word = GetValue().Trim().ToLowerInvariant();
+		if ( !HasValue() || TrueWords.Contains( word ) || FalseWords.Contains( word ) )
+			return true;
+		if ( reportError )
+			ReportInvalid();
+		return false;
+	}
+
+	public bool IsValid( bool reportError = false ) { return IsBooleanValue( reportError ); }
+	public bool IsAvailable( bool reportError = false ) { return IsBooleanValue( reportError ); }
+	public bool IsValidToggle( bool reportError = false ) { return IsBooleanValue( reportError ); }
+	public bool Validate( bool reportError = false ) { return IsBooleanValue( reportError ); }
+	public bool ToBool( bool reportError ) { return IsBooleanValue( reportError ); }
+
+	public bool TryParseInt( bool reportError = false )
+	{
+		int result;
+		if ( int.TryParse( GetValue(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result ) )
+			return true;
+		if ( reportError )
+			ReportInvalid();
+		return false;
+	}
+
+	public int GetIntValue() { return int.Parse( GetValue(), NumberStyles.Integer, CultureInfo.InvariantCulture ); }
+	public int ToInt() { return GetIntValue(); }
+	public int IntValue { get { return GetIntValue(); } }
+	public int GetInt() { return GetIntValue(); }
+
+	/// <summary>
+	/// A period as TimeSpan writes it: a plain number is a number of days, d.hh:mm:ss is exact.
+	/// </summary>
+	public bool TryParseTimeSpan( bool reportError = false )
+	{
+		TimeSpan result;
+		if ( TimeSpan.TryParse( GetValue(), CultureInfo.InvariantCulture, out result ) )
+			return true;
+		if ( reportError )
+			ReportInvalid();
+		return false;
+	}
+
+	public TimeSpan GetTimeSpan() { return TimeSpan.Parse( GetValue(), CultureInfo.InvariantCulture ); }
+
+	public Guid GetGuidValue() { return new Guid( GetValue() ); }
+
+	public DateTime ToDate() { return DateTime.Parse( GetValue(), CultureInfo.CurrentCulture ); }
+
+	public override string ToString()
+	{
+		return masked ? name + " ***" : name + " " + string.Join( " ", values );
+	}
+}

@@ -1,0 +1,50 @@
+using System;
+
+/// <summary>
+/// Errors, warnings and notices of a command run: written to the console (unless the run gives
+/// structured output), kept in CommandContext for that output, and logged.
+/// </summary>
+public static class MessageLog
+{
+	public static void WriteError( string format, params object[] args )
+	{
+		var text = Format( format, args );
+		CommandContext.ErrorOutput.Errors.Add( text );
+		Log.Error( text );
+		if ( !CommandContext.IsStructuredOutput )
+			ConsoleOutput.WriteLine( text );
+	}
+
+	public static void WriteWarning( string format, params object[] args )
+	{
+		var text = Format( format, args );
+		CommandContext.ErrorOutput.Warnings.Add( text );
+		Log.Warn( text );
+		if ( !CommandContext.IsStructuredOutput )
+			ConsoleOutput.WriteLine( text );
+	}
+
+	public static void WriteNotice( string format, params object[] args )
+	{
+		var text = Format( format, args );
+		Log.Info( text );
+		if ( !CommandContext.IsStructuredOutput )
+			ConsoleOutput.WriteLine( text );
+	}
+
+	public static void ShowError( string format, params object[] args ) { WriteError( format, args ); }
+	public static void Error( string format, params object[] args ) { WriteError( format, args ); }
+	public static void AddError( string format, params object[] args ) { WriteError( format, args ); }
+	public static void Write( string format, params object[] args ) { WriteError( format, args ); }
+	public static void WriteLine( string format, params object[] args ) { WriteError( format, args ); }
+	public static void ShowOutput( string format, params object[] args ) { WriteError( format, args ); }
+
+	public static void AddWarning( string format, params object[] args ) { WriteWarning( format, args ); }
+	public static void Warning( string format, params object[] args ) { WriteWarning( format, args ); }
+	public static void ShowWarning( string format, params object[] args ) { WriteWarning( format, args ); }
+
+	private static string Format( string format, object[] args )
+	{
+		return args == null || args.Length == 0 ? format : string.Format( format, args );
+	}
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+/// <summary>
+/// A command's set of options: it parses the command's arguments into them, counts the errors and
+/// builds the help text. Main also uses one as the registry of command words.
+/// </summary>
+public class OutputWriter
+{
+	private readonly List<CommandOption> options = new List<CommandOption>();
+	private readonly List<CommandNote> notes = new List<CommandNote>();
+	private string description = string.Empty;
+	private bool requiredList;
+	private bool showCommandWithoutHelp = true;
+	private int errorCount;
+
+	public List<CommandOption> Options { get { return options; } }
+
+	public List<CommandNote> GetNotes() { return notes; }
+
+	public int ErrorCount { get { return errorCount; } }
+
+	/// <summary>
+	/// Whether the command's options are listed as required in its usage line.
+	/// </summary>
+	public bool RequiredList { get { return requiredList; } }
+
+	public void AddOption( CommandOption option ) { options.Add( option ); }
+	public void Add( CommandOption option ) { AddOption( option ); }
+	public void AddCommand( CommandOption option ) { AddOption( option ); }
+	public void AddItem( CommandOption option ) { AddOption( option ); }
+	public void AddArgument( CommandOption option ) { AddOption( option ); }
+	public void AddSubOption( CommandOption option ) { AddOption( option ); }
+
+	public void RemoveOption( CommandOption option ) { options.Remove( option ); }
+
+	public void InsertOption( int index, CommandOption option ) { options.Insert( index, option ); }
+
+	public int IndexOfOption( CommandOption option ) { return options.IndexOf( option ); }
+
+	public void SetDescription( string text ) { description = text ?? string.Empty; }
+
+	public void SetRequiredList( bool isRequired ) { requiredList = isRequired; }
+
+	/// <summary>
+	/// With false, the help leaves out the entries that have no description.
+	/// </summary>
+	public void SetShowCommandWithoutHelp( bool show ) { showCommandWithoutHelp = show; }
+
+	public CommandOption FindCommand( string word )
+	{
+		return options.FirstOrDefault( o => o.IsCommand( word ) );
+	}
+
+	public bool IsValidArgument( string word ) { return FindCommand( word ) != null; }
+
+	/// <summary>
+	/// Reads -name value pairs and switches. A word that starts with - or / and names no option of
+	/// this set is an error, and so is a value that no option takes or a required value left out.
+	/// </summary>
+	public void Parse( string[] args )
+	{
+		errorCount = 0;
+		for ( int i = 0; i < args.Length; i++ )
+		{
+			var option = IsOptionWord( args[ i ] ) ? FindCommand( args[ i ] ) : null;
+			if ( option == null )
+			{
+				ReportError( IsOptionWord( args[ i ] ) ? "Unknown option: {0}" : "Unexpected argument: {0}", args[ i ] );
+				continue;
+			}
+
+			string value = null;
+			if ( option.TakesValue && i + 1 < args.Length && FindOptionWord( args[ i + 1 ] ) == null )
+				value = args[ ++i ];
+			if ( value == null && option.NeedsValue )
+			{
+				ReportError( "Option {0} needs a value", args[ i ] );
+				continue;
+			}
+			if ( !option.Accept( value ) )
+				ReportError( "Option {0} is not available here", args[ i ] );
+			else
+				Log.Info( "CmdLine.Option " + option );
+		}
+	}
+
+	private static bool IsOptionWord( string word )
+	{
+		return word.Length > 1 && ( word[ 0 ] == '-' || word[ 0 ] == '/' );
+	}
+
+	private CommandOption FindOptionWord( string word )
+	{
+		return IsOptionWord( word ) ? FindCommand( word ) : null;
+	}
+
+	private void ReportError( string format, string word )
+	{
+		errorCount++;
+		MessageLog.WriteError( format, word );
+	}
+
+	public string GetHelpText()
+	{
+		var text = new StringBuilder();
+		if ( description.Length > 0 )
+			text.AppendLine( description );
+		var shown = options.Where( o => o.IsVisible && ( showCommandWithoutHelp || !string.IsNullOrEmpty( o.Description ) ) ).ToList();
+		if ( shown.Count > 0 )
+			text.AppendLine( requiredList ? "Options (required):" : "Options:" );
+		foreach ( var option in shown )
+		{
+			var head = option.Name + ( option.ValueHint != null ? " <" + option.ValueHint + ">" : string.Empty );
+			if ( option.Aliases.Count > 0 )
+				head += " (" + string.Join( ", ", option.Aliases ) + ")";
+			text.AppendLine( "  " + head.PadRight( 30 ) + " " + ( option.Description ?? string.Empty ).TrimEnd() );
+		}
+		foreach ( var note in notes )
+			text.AppendLine( "  " + note.Name.PadRight( 30 ) + " " + note.Text );
+		return text.ToString();
+	}
+}
+
+/// <summary>
+/// A named note printed at the end of a command's help.
+/// </summary>
+public class CommandNote
+{
+	public CommandNote( string name, string text )
+	{
+		Name = name;
+		Text = text;
+	}
+
+	public string Name { get; private set; }
+
+	public string Text { get; private set; }
+}

@@ -1,0 +1,12 @@
+namespace TorbeRo.Base
+{
+	/// <summary>
+	/// The storage services an account can use; s3 is the managed backup service's own storage.
+	/// </summary>
+	public enum CloudType
+	{
+		s3,
+		AmazonS3,
+		AmazonS3Managed
+	}
+}
