@@ -2,15 +2,12 @@ using System;
 using System.Text;
 
 using App.Resources;
-using TorbeRo.Backup.Admin.PowerShell;
 using TorbeRo.Backup.CommandLine.Properties;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 using TorbeRo.Backup.Engine.WebService.MBS;
 using TorbeRo.Base;
 using TorbeRo.Base.CommandLine;
-using TorbeRo.Base.Configuration;
-using TorbeRo.Base.CryptoHelper;
 using TorbeRo.Base.IO;
 
 public class AccountUpdateCommand : CommandBase
@@ -18,8 +15,8 @@ public class AccountUpdateCommand : CommandBase
 	public CommandOption GetDefaultAccount()
 	{
 		AccountOption = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
-		AccountOption.Values.Add(StringTable.ConnectionValue1());
-		AccountOption.Values.Add(StringTable.ConnectionValue2());
+		AccountOption.Values().Add(StringTable.ConnectionValue1());
+		AccountOption.Values().Add(StringTable.ConnectionValue2());
 		return AccountOption;
 	}
 	public CommandOption AddDefaultOptions()
@@ -34,7 +31,7 @@ public class AccountUpdateCommand : CommandBase
 	/// <param name="_args"></param>
 	public void ParseArguments(string[] _args)
 	{
-		base.GetDefaultAccount().SetCommand(StringTable.MbsCommandName());
+		base.GetDefaultAccount().SetDescription(StringTable.MbsCommandName());
 		SetCommandOption(StringTable.MbsOptionNames());
 		base.AddDefaultOptions();
 		// When argument parsing fails, buffered output is flushed and nothing else runs, so no
@@ -68,12 +65,12 @@ public class AccountUpdateCommand : CommandBase
 				{
 					EngineSettings.Save(false);
 					ConsoleWriter.Write(StringTable.AccountsUpdated());
-					Log.Info3(StringTable.AccountsUpdated());
+					Log.Info(StringTable.AccountsUpdated());
 				}
 				else
 				{
 					ConsoleWriter.Write(StringTable.NoAccountUpdates());
-					Log.Info3(StringTable.NoAccountUpdates());
+					Log.Info(StringTable.NoAccountUpdates());
 				}
 				// The formatted result is emitted only after a successful update, never from the
 				// catch branch.
@@ -97,7 +94,7 @@ public class AccountUpdateCommand : CommandBase
 			Output.Errors = CommandContext.ErrorOutput.Errors;
 			Output.Warnings = CommandContext.ErrorOutput.Warnings;
 			CommandContext.ResultText = OutputFormatter<OutputObjectBase>.GetString(Output, CommandContext.OutputFormat);
-			var type = TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat,
+			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat,
 				TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
 			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ResultText,
 				CommandContext.OutputFormat,
@@ -122,7 +119,7 @@ public class AccountUpdateCommand : CommandBase
 		{
 			// A failed uninstall notification is logged and swallowed, so the caller never sees
 			// the exception.
-			Log.Error2(StringTable.ErrorOnNotifyingMbs(), e);
+			Log.Error(StringTable.ErrorOnNotifyingMbs(), e);
 		}
 	}
 

@@ -917,7 +917,7 @@ public class AddAccountCommand : CommandBase
         MbsAccountHelper.BuildMbsOptions(base.GetDefaultAccount(), out mbsServerParam, out mbsAuthParam, out mbsOptionsParam, out mbsTokenParam);
         // Option checking is turned off, so options that do not apply to the chosen storage type
         // are accepted and ignored.
-        base.GetDefaultAccount().SetOptionCheck(false);
+        base.GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 

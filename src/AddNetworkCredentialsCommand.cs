@@ -24,21 +24,21 @@ public class AddNetworkCredentialsCommand : CommandBase
     protected override void InitializeCommand()
     {
         sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
-        sharePathOption.Aliases().Add(StringTable.CachedString509());
+        sharePathOption.Aliases.Add(StringTable.CachedString509());
         base.GetDefaultAccount().AddOption(sharePathOption);
 
         loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
-        loginOption.Aliases().Add(StringTable.CachedString510());
+        loginOption.Aliases.Add(StringTable.CachedString510());
         base.GetDefaultAccount().AddOption(loginOption);
 
         passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
-        passwordOption.Aliases().Add(StringTable.PasswordAlias());
+        passwordOption.Aliases.Add(StringTable.PasswordAlias());
         passwordOption.SetHidden(true);
         base.GetDefaultAccount().AddOption(passwordOption);
 
         base.AddDefaultOptions();
 
-        base.GetDefaultAccount().SetRequired(false);
+        base.GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -53,11 +53,11 @@ public class AddNetworkCredentialsCommand : CommandBase
         {
             // Backslashes are stripped from both ends before the fixed prefix is added, so a path
             // typed with or without them is stored under the same key.
-            sharePathOption.SetValue(sharePathOption.Value().Trim('\\'));
-            sharePathOption.SetValue(StringTable.CachedString511() + sharePathOption.Value());
+            sharePathOption.SetValue(sharePathOption.Value.Trim('\\'));
+            sharePathOption.SetValue(StringTable.CachedString511() + sharePathOption.Value);
 
-            var item = new NetworkCredentialsSettings {Share = sharePathOption.Value(), Login = loginOption.Value(), Password = passwordOption.Value()};
-            ShareEdit.Share.Login = loginOption.Value();
+            var item = new NetworkCredentialsSettings {Share = sharePathOption.Value, Login = loginOption.Value, Password = passwordOption.Value};
+            ShareEdit.Share.Login = loginOption.Value;
 
             // Set when an entry with the same share already exists; i then holds that entry's
             // index.
@@ -111,19 +111,19 @@ public class AddNetworkCredentialsCommand : CommandBase
     {
         // Checks run in order and stop at the first missing value; an empty value counts as
         // missing.
-        if (!sharePathOption.IsSet() || string.IsNullOrEmpty(sharePathOption.Value()))
+        if (!sharePathOption.IsSet() || string.IsNullOrEmpty(sharePathOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_name);
             return false;
         }
 
-        if (!loginOption.IsSet() || string.IsNullOrEmpty(loginOption.Value()))
+        if (!loginOption.IsSet() || string.IsNullOrEmpty(loginOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_login);
             return false;
         }
 
-        if (!passwordOption.IsSet() || string.IsNullOrEmpty(passwordOption.Value()))
+        if (!passwordOption.IsSet() || string.IsNullOrEmpty(passwordOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_password);
             return false;

@@ -14,7 +14,7 @@ public class AppCommandHandler : CommandBase
   public CommandOption GetDefaultAccount()
   {
     this.AccountOption = new CommandOption(StringTable.nU(), StringTable.nu());
-    this.AccountOption.c(false);
+    this.AccountOption.SetVisible(false);
     
     return this.AccountOption;
   }
@@ -22,14 +22,14 @@ public class AppCommandHandler : CommandBase
   public CommandOption AddDefaultOptions()
   {
     CommandOption command = new CommandOption(StringTable.nV(), StringTable.nv(), true);
-    command.c(false);
+    command.SetVisible(false);
     return command;
   }
 
   public CommandOption GetCommandOption()
   {
     CommandOption command = new CommandOption(StringTable.nW(), StringTable.nw(), true);
-    command.c(false);
+    command.SetVisible(false);
     return command;
   }
 
@@ -40,13 +40,13 @@ public class AppCommandHandler : CommandBase
   {
     bool isServerOS = LicenseService<LicenseProduct>.C() || EditionInfo.ad();
 
-    base.GetDefaultAccount().B((isServerOS ? 
+    base.GetDefaultAccount().SetDescription((isServerOS ? 
       StringTable.nX() + Environment.NewLine + Environment.NewLine + StringTable.nx() + Environment.NewLine : 
       StringTable.nX() + Environment.NewLine + Environment.NewLine + StringTable.nY() + Environment.NewLine));
 
     SetCommandOption(StringTable.ny());
     CommandOption edition = new CommandOption(StringTable.CachedString397(), StringTable.nZ());
-    base.GetDefaultAccount().A(edition);
+    base.GetDefaultAccount().AddOption(edition);
     CommandOption productOption = null;
 
     List<string> available = null;
@@ -56,7 +56,7 @@ public class AppCommandHandler : CommandBase
       // throws.
       available = (from o in alist where o.B() select ((LicensedProduct)o).b()).ToList<string>();
       productOption = new CommandOption(StringTable.BJ(), string.Format(StringTable.nz(), String.Join(StringTable.Bh(), available)));
-      base.GetDefaultAccount().A(productOption);
+      base.GetDefaultAccount().AddOption(productOption);
     }
 
     // A parse failure flushes pending output before returning, so its messages are shown.
@@ -72,20 +72,20 @@ public class AppCommandHandler : CommandBase
 
     // The edition file takes precedence: this branch always returns, so a product option given
     // with it is ignored.
-    if (edition.F())
+    if (edition.IsSpecified())
     {
-      if (string.IsNullOrWhiteSpace(edition.d()))
+      if (string.IsNullOrWhiteSpace(edition.GetValue()))
       {
-        MessageLog.A(StringTable.OA(), new string[0]);
+        MessageLog.WriteError(StringTable.OA(), new string[0]);
         FlushOutput();
         return;
       }
 
-      var file = edition.d();
+      var file = edition.GetValue();
 
       if (!File.Exists(file))
       {
-        MessageLog.A(StringTable.CachedString734(), new string[] { file });
+        MessageLog.WriteError(StringTable.CachedString734(), new string[] { file });
         FlushOutput();
         return;    
       }
@@ -95,7 +95,7 @@ public class AppCommandHandler : CommandBase
       Regex regex = new Regex(StringTable.Oa());
       var configString = File.ReadAllText(file);
       if (!regex.IsMatch(configString)){
-        MessageLog.A(StringTable.OB(), new string[0]);
+        MessageLog.WriteError(StringTable.OB(), new string[0]);
         FlushOutput();
         return;    
       }
@@ -114,12 +114,12 @@ public class AppCommandHandler : CommandBase
         }
         else
         {
-          MessageLog.A(StringTable.MW(), new string[] { (TordaFenBackupConfig.Edition).ToString() });
+          MessageLog.WriteError(StringTable.MW(), new string[] { (TordaFenBackupConfig.Edition).ToString() });
         }
       }
       catch (Exception ex)
       {
-        MessageLog.A(StringTable.OC(), new string[] { ex.Message });
+        MessageLog.WriteError(StringTable.OC(), new string[] { ex.Message });
         FlushOutput();
       }
       finally
@@ -133,17 +133,17 @@ public class AppCommandHandler : CommandBase
 
     // productOption is only created on server systems, so this branch never runs elsewhere, and
     // available is always set when it does.
-    if (productOption != null && productOption.F())
+    if (productOption != null && productOption.IsSpecified())
     {
-      if (string.IsNullOrWhiteSpace(productOption.d()))
+      if (string.IsNullOrWhiteSpace(productOption.GetValue()))
       {
-        MessageLog.A(StringTable.Oc(), new string[0]);
+        MessageLog.WriteError(StringTable.Oc(), new string[0]);
         FlushOutput();
         return;    
       }
-      if (!available.Contains(productOption.d()))
+      if (!available.Contains(productOption.GetValue()))
       {
-        MessageLog.A(StringTable.OD(), new string[] { productOption.d() });
+        MessageLog.WriteError(StringTable.OD(), new string[] { productOption.GetValue() });
         FlushOutput();
         return;    
       }
@@ -151,7 +151,7 @@ public class AppCommandHandler : CommandBase
       // Names are matched exactly and case-sensitively; if two products share a name, the first in
       // the list wins.
       var product = ((IEnumerable<ProductItem>)LicenseProduct.A().a()).FirstOrDefault<ProductItem>((Func<ProductItem, bool>)(o =>
-      string.Equals(((LicensedProduct)o).b(), productOption.d())));
+      string.Equals(((LicensedProduct)o).b(), productOption.GetValue())));
       if (product != null)
       {
         LicenseData.Instance.DefaultProductID = ((LicensedProduct)product).A();
@@ -166,7 +166,7 @@ public class AppCommandHandler : CommandBase
 
         string activeProdName = null;
         DateTime? expiryTime = null;
-        bool proResult = ((ILicenseActivator)LicenseProduct.A()).A(((LicenseDetails)LicenseProduct.A()).c(), ((LicensedProduct)product).A(), string.Empty, false, out activeProdName, out expiryTime, string.Empty);
+        bool proResult = ((ILicenseActivator)LicenseProduct.A()).Activate(((LicenseDetails)LicenseProduct.A()).c(), ((LicensedProduct)product).A(), string.Empty, false, out activeProdName, out expiryTime, string.Empty);
         if (!proResult)
         {
           // The activation call may leave activeProdName null, so an empty string is printed in
@@ -185,7 +185,7 @@ public class AppCommandHandler : CommandBase
       }
       else
       {
-        MessageLog.A(StringTable.MW(), new string[] { (TordaFenBackupConfig.Edition).ToString() });              
+        MessageLog.WriteError(StringTable.MW(), new string[] { (TordaFenBackupConfig.Edition).ToString() });              
       }
     }
   }

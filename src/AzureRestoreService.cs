@@ -138,7 +138,7 @@ internal class AzureRestoreService
         }
         catch (Exception exception)
         {
-            Log.Error3(exception);
+            Log.Error(exception);
             Console.WriteLine(exception.Message);
         }
         if (storage == null)
@@ -197,7 +197,7 @@ internal class AzureRestoreService
         }
         catch (Exception exception)
         {
-            Log.Error3(exception);
+            Log.Error(exception);
             Console.WriteLine(exception.Message);
         }
         // Network not found (or the lookup failed): the heading and the network and subnet names
@@ -256,7 +256,7 @@ internal class AzureRestoreService
         }
         catch (Exception exception)
         {
-            Log.Error3(exception);
+            Log.Error(exception);
             Console.WriteLine(exception.Message);
         }
 

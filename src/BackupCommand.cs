@@ -21,12 +21,12 @@ internal class BackupCommand : CommandBase {
     /// </summary>
     public CommandOption GetDefaultAccount() {
         var option = new CommandOption(StringTable.hW(), StringTable.hw());
-        option.c(false);
+        option.SetVisible(false);
         AccountOption = option;
         return AccountOption;
     }
-    protected override bool UsesHelpOption {
-        get { return false; }
+    protected override bool UsesHelpOption() {
+        return false;
     }
     /// <summary>
     /// Order matters: base parsing, then the AddDefaultOptions check, then the report. If either

@@ -100,7 +100,7 @@ public class BackupCommandBase : PlanSettingsBase
         retentionDelayOption = new CommandOption(StringTable.RetentionDelayOptionName(), StringTable.RetentionDelayDescription(), StringTable.PeriodValues());
         ((CommandBase)this).GetDefaultAccount().AddOption(retentionDelayOption);
 
-        ((CommandBase)this).GetDefaultAccount().SetRequired(false);
+        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
 
         ForceMissedScheduleSetting = new CommandOption(StringTable.ForceMissedScheduleOptionName(), StringTable.ForceMissedScheduleDescription(), StringTable.ForceMissedScheduleValues());
         ((CommandBase)this).GetDefaultAccount().AddOption(ForceMissedScheduleSetting);

@@ -24,7 +24,7 @@ public class BackupDiskImageCommand : CommandBase3
         return AccountOption;
     }
 
-    protected override void AddExtraOptions()
+    protected override void OnBeforeExecute()
     {
         ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
             "Use Windows Volume Shadow Copy service while doing backup ('true' by default)"));
@@ -32,12 +32,12 @@ public class BackupDiskImageCommand : CommandBase3
             "Exclude detached volumes ('true' by default)"));
     }
 
-    protected override string HelpText()
+    protected override string GetCommandName()
     {
         return Resources.BackupDiskImageCommandHelp + Environment.NewLine + Environment.NewLine + Resources.BackupDiskimageCommandNotes + Environment.NewLine;
     }
 
-    protected override void Execute()
+    protected override void OnExecute()
     {
         // Only disk image backup plans are considered. The first match wins. With an ID the plan
         // is matched by ID only; otherwise the name is compared case-insensitively.
@@ -45,7 +45,7 @@ public class BackupDiskImageCommand : CommandBase3
         {
             if (t is BackupDiskImagePlan)
             {
-                if (ConnectionSetting.IsExists())
+                if (ConnectionSetting.IsExists)
                 {
                     // new Guid throws FormatException for a malformed ID. This happens outside the
                     // try below, so it is not reported through MessageLog.
@@ -66,7 +66,7 @@ public class BackupDiskImageCommand : CommandBase3
         if (Plan == null)
         {
             // The error names whichever value was used for the lookup, the ID or the name.
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             FlushOutput();
             return;
         }
@@ -104,14 +104,14 @@ public class BackupDiskImageCommand : CommandBase3
 
         var succeeded = true;
 
-        if (CredentialSetting.IsExists())
+        if (CredentialSetting.IsExists)
         {
             Plan.Name = CredentialSetting.GetValue();
 
             WriteMessage(string.Format(Resources.strSetPlanNameSatement, Plan.Name));
         }
 
-        if (NoCacheOption.IsExists())
+        if (NoCacheOption.IsExists)
         {
             Plan.Tag = NoCacheOption.GetValue();
 
@@ -131,14 +131,14 @@ public class BackupDiskImageCommand : CommandBase3
         // its own problems.
         succeeded &= ((BackupCommandBase)this).IsCommandSelected();
 
-        if (SourceSetting.IsExists())
+        if (SourceSetting.IsExists)
         {
             ((BasePlan)curPlan).Schedule.Enabled = false;
 
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
-        if (SourceFolderSetting.IsExists())
+        if (SourceFolderSetting.IsExists)
         {
             curPlan.ForceFullSchedule.Enabled = false;
 
@@ -180,26 +180,26 @@ public class BackupDiskImageCommand : CommandBase3
     /// Exactly one of the name and ID options must be given. Both or neither is rejected before the
     /// base checks run.
     /// </summary>
-    protected override bool Validate()
+    protected override bool CanExecute()
     {
-        if (ActiveSetting.IsExists() && ConnectionSetting.IsExists())
+        if (ActiveSetting.IsExists && ConnectionSetting.IsExists)
         {
             MessageLog.WriteLine(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
             return false;
         }
 
-        if (!ActiveSetting.IsExists() && !ConnectionSetting.IsExists())
+        if (!ActiveSetting.IsExists && !ConnectionSetting.IsExists)
         {
             MessageLog.WriteLine(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
             return false;
         }
 
-        return base.Validate();
+        return base.CanExecute();
     }
 
-    protected override void Initialize()
+    protected override void InitializeCommand()
     {
-        base.Initialize();
+        base.InitializeCommand();
 
         SourceFolderSetting = new CommandOption(ConstParameter_Strings.strDisableFullScheduleParameterName, Resources.BackupPlanBaseDisableFullScheduleParameterDescription, true);
         ((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);

@@ -112,7 +112,7 @@ public class BackupListCommand : CommandBase {
 		// credentials are registered before FindShareAndConnect so that call can find them.
 		// Without a password option the default text is used.
 		if (m_remotePathArg.IsDefined() || TargetAccount.IsRestoreOnly || fileManager.GetConnection().IsRestoreOnly)  {
-			var bucket = ShareResolver.GetShareName(fileManager.GetConnection());
+			var bucket = ShareResolver.GetNetworkShare(fileManager.GetConnection());
 			connected = true;
 
 			if (m_browseShare.IsDefined()) {
@@ -139,7 +139,7 @@ public class BackupListCommand : CommandBase {
 				var client = fileManager.GetPublicFolder();
 				files = client.GetFolders();
 			} catch (Exception ex) {
-				Log.ErrorFormat4(StringTable.GetPublicUrlErrorMessage(), ex);
+				Log.ErrorFormat(StringTable.GetPublicUrlErrorMessage(), ex);
 				MessageLog.WriteError(StringTable.GetPublicUrlErrorMessage(), new[] { ex.Message });
 				FlushOutput();
 				DisconnectIfNeeded(connected);
@@ -147,7 +147,7 @@ public class BackupListCommand : CommandBase {
 			}
 
 			if (files == null) {
-				Log.ErrorFormat6(StringTable.GetUrlErrorLabel(), new object[0]);
+				Log.ErrorFormat(StringTable.GetUrlErrorLabel(), new object[0]);
 				MessageLog.WriteError(StringTable.GetUrlErrorLabel(), new string[0]);
 				FlushOutput();
 				DisconnectIfNeeded(connected);

@@ -1,13 +1,126 @@
 using System;
+using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
 /// <summary>
 /// A connection to an account's storage, for browsing, deleting and copying what it holds.
 /// </summary>
-public class BackupSession
+public class BackupSession : BackupTarget
 {
-	public BackupSession( BaseConnection connection, bool readOnly, bool useCache )
+	private readonly bool readOnly;
+	private readonly bool useCache;
+	private bool allowConnectOffline;
+	private bool networkCredentialRequired;
+	private bool needChangePassword;
+	private bool requestNetworkCredentials;
+	private bool discloseDecrypt;
+	private bool verifyGoogleAuth;
+	private bool interactive;
+	private bool licenseLimits;
+	private ProductItem editionFeatures;
+	private string password;
+	private bool passwordEncoded;
+
+	public BackupSession( BaseConnection connection, bool readOnly, bool useCache ) : base( connection )
+	{
+		this.readOnly = readOnly;
+		this.useCache = useCache;
+	}
+
+	/// <summary>
+	/// The file at the given path, with its versions, or null when storage holds none.
+	/// </summary>
+	public FileItem GetFile( string path )
 	{
 		throw new NotImplementedException();
 	}
+
+	/// <summary>
+	/// The folder at the given path, or null when storage holds none.
+	/// </summary>
+	public FolderItem GetFolder( string path )
+	{
+		throw new NotImplementedException();
+	}
+
+	/// <summary>
+	/// The stored files whose names match the wildcard mask, as one item, or null when none match.
+	/// </summary>
+	public DeletableItem GetFileByMask( string mask )
+	{
+		throw new NotImplementedException();
+	}
+
+	/// <summary>
+	/// The folder that holds the account's public folders.
+	/// </summary>
+	public FolderItem GetPublicFolder()
+	{
+		throw new NotImplementedException();
+	}
+
+	/// <summary>
+	/// The quota figure of the account in bytes, as the account list shows it.
+	/// </summary>
+	public long H( bool cached )
+	{
+		throw new NotImplementedException();
+	}
+
+	public void SetAllowConnectOffline( bool value ) { allowConnectOffline = value; }
+
+	public void SetNetworkCredentialRequired( bool value ) { networkCredentialRequired = value; }
+
+	public void SetNeedChangePassword( bool value ) { needChangePassword = value; }
+
+	public void SetRequestNetworkCredentials( bool value ) { requestNetworkCredentials = value; }
+
+	/// <summary>
+	/// Whether the session may show the decryption password it was given.
+	/// </summary>
+	public void SetDiscloseDecrypt( bool value ) { discloseDecrypt = value; }
+
+	public void SetVerifyGoogleAuth( bool value ) { verifyGoogleAuth = value; }
+
+	/// <summary>
+	/// Whether the session may prompt the user.
+	/// </summary>
+	public void SetInteractive( bool value ) { interactive = value; }
+
+	public void SetLicenseLimits( bool value ) { licenseLimits = value; }
+
+	public void SetEditionFeatures( ProductItem value ) { editionFeatures = value; }
+
+	/// <summary>
+	/// The password that opens the encrypted backups read through this session.
+	/// </summary>
+	public string GetPassword() { return password; }
+
+	/// <summary>
+	/// Whether <see cref="GetPassword"/> gives the password encoded rather than as typed.
+	/// </summary>
+	public bool IsPasswordEncoded() { return passwordEncoded; }
+
+	public bool ActionMetadata { get; set; }
+
+	public string DefaultDrive { get; set; }
+
+	public bool DeleteMetadata { get; set; }
+
+	public bool DeleteVssData { get; set; }
+
+	public bool IncludeMountedDriveVolumes { get; set; }
+
+	public bool GetMetadata { get; set; }
+
+	public bool VerifyMetadata { get; set; }
+
+	public bool CompressMetadata { get; set; }
+
+	public System.IO.Compression.CompressionLevel MetadataCompressMode { get; set; }
+
+	/// <summary>
+	/// The password that opens the image backups read through this session.
+	/// </summary>
+	public string BackupPolicy { get { return password; } }
 }

@@ -26,16 +26,14 @@ public class BackupTask : BackupCommandBase
     public CommandOption CreateInfoItem()
     {
         AccountOption = new CommandOption(StringTable.bb(), StringTable.QD());
-        AccountOption.a().Add(StringTable.nc());
-        AccountOption.a().Add(StringTable.Qd());
+        AccountOption.Aliases.Add(StringTable.nc());
+        AccountOption.Aliases.Add(StringTable.Qd());
         return AccountOption;
     }
 
-    protected override string Summary
+    protected override string GetCommandName()
     {
-        get
-        {
-            var allowExtendedStorageClasses = GetAccountMode() == AccountMode.Mbs;
+            var allowExtendedStorageClasses = ((CommandBase)this).GetAccountMode() == AccountMode.Mbs;
             var allowSSE = allowExtendedStorageClasses && TorbeRo.Backup.Product.Resources.AllowSSE
                 ? StringTable.CachedString386()
                 : StringTable.m();
@@ -45,10 +43,9 @@ public class BackupTask : BackupCommandBase
             return StringTable.QE() + System.Environment.NewLine + System.Environment.NewLine + StringTable.Qe() +
                     allowSSE + allowSIA + StringTable.QF() +
                     System.Environment.NewLine;
-        }
     }
 
-    protected override void RunBackup()
+    protected override void OnExecute()
     {
         TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.ApplyProxy();
         settings = new BackupSettings { EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.AES128 };
@@ -64,7 +61,7 @@ public class BackupTask : BackupCommandBase
         }
         catch (System.Exception exc)
         {
-            MessageLog.A(exc.Message);
+            MessageLog.WriteError(exc.Message);
             CommandBase.FlushOutput();
             return;
         }
@@ -92,7 +89,7 @@ public class BackupTask : BackupCommandBase
                 // Sizes are summed as long so that large file sets do not overflow.
                 totalSize += item.c();
             }
-            WriteFormatted(StringTable.NZ(), pendingItems.Count, FilterFormatter.A(totalSize));
+            WriteFormatted(StringTable.NZ(), pendingItems.Count, FilterFormatter.Format(totalSize));
             var status = new PlanStatus();
             using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).B(), status, false))
             {
@@ -126,7 +123,7 @@ public class BackupTask : BackupCommandBase
 
     void copyPath_OnCopyEvent(object sender, ItemEventArgs e)
     {
-        WriteFormatted(StringTable.Dh(), ((BackupItem)e.A()).b());
+        WriteFormatted(StringTable.Dh(), ((BackupItem)e.A()).GetName());
     }
 
     void scaner_OnCustomFile(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
@@ -140,56 +137,56 @@ public class BackupTask : BackupCommandBase
     /// </summary>
     readonly System.Collections.Generic.Queue<BackupItem> pendingItems = new System.Collections.Generic.Queue<BackupItem>();
 
-    protected override void InitializeItems()
+    protected override void InitializeCommand()
     {
         base.GetDefaultAccount();
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        ((CommandBase)this).GetDefaultAccount().A(SourcePathItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(SourcePathItem);
         DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().A(DestinationPathItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(DestinationPathItem);
 
         // Simple mode and custom path exist only when this edition check is false; ApplySettings
         // guards their use with the same check.
         if (!EditionInfo.ad())
         {
             SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
-            ((CommandBase)this).GetDefaultAccount().A(SimpleModeItem);
+            ((CommandBase)this).GetDefaultAccount().AddOption(SimpleModeItem);
             CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
-            ((CommandBase)this).GetDefaultAccount().A(CustomPathItem);
+            ((CommandBase)this).GetDefaultAccount().AddOption(CustomPathItem);
         }
 
         IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-        ((CommandBase)this).GetDefaultAccount().A(IncludeFolderItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFolderItem);
         IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
-        ((CommandBase)this).GetDefaultAccount().A(IncludeFilterItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFilterItem);
         FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-        ((CommandBase)this).GetDefaultAccount().A(FilterTypeItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(FilterTypeItem);
         ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-        ((CommandBase)this).GetDefaultAccount().A(ExcludeFilterItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFilterItem);
         SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-        ((CommandBase)this).GetDefaultAccount().A(SystemAndHiddenItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(SystemAndHiddenItem);
         ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-        ((CommandBase)this).GetDefaultAccount().A(ExcludeFoldersItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFoldersItem);
         EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().A(EmptyFoldersItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(EmptyFoldersItem);
         AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().A(AlwaysUseVssItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(AlwaysUseVssItem);
         FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
-        ((CommandBase)this).GetDefaultAccount().A(FastNtfsScanItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(FastNtfsScanItem);
         ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().A(ShareReadWriteItem);
+        ((CommandBase)this).GetDefaultAccount().AddOption(ShareReadWriteItem);
         // The help text shows the current date and time as an example of the expected format.
         BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
-        ((CommandBase)this).GetDefaultAccount().A(BackupAfterDateItem);
-        ((CommandBase)this).GetDefaultAccount().a(false);
+        ((CommandBase)this).GetDefaultAccount().AddOption(BackupAfterDateItem);
+        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
 
         // The base initialization runs last so that the options added here are registered first.
-        base.InitializeItems();
+        base.InitializeCommand();
     }
 
-    protected override void AddInfoItems()
+    protected override void OnBeforeExecute()
     {
         string text = StringTable.QH();
         if (EditionInfo.ad())
@@ -197,7 +194,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(text, StringTable.QI()));
+        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QI()));
 
         text = StringTable.Qi();
         if (EditionInfo.ad())
@@ -205,19 +202,19 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(text, StringTable.QJ()));
+        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
     }
 
-    protected override bool Validate()
+    protected override bool CanExecute()
     {
-        if (!base.Validate())
+        if (!base.CanExecute())
         { return false; }
 
         // At least one include filter, include folder or previously loaded plan item is required;
         // otherwise there is nothing to scan.
-        if (!IncludeFilterItem.F() && !IncludeFolderItem.F() && planItems == null)
+        if (!IncludeFilterItem.IsSpecified() && !IncludeFolderItem.IsSpecified() && planItems == null)
         {
-            MessageLog.A(StringTable.CachedString432());
+            MessageLog.WriteError(StringTable.CachedString432());
             return false;
         }
 
@@ -235,9 +232,9 @@ public class BackupTask : BackupCommandBase
 
         // Include-type filtering and exclude filtering cannot be combined, because ApplySettings
         // would honour only the include branch.
-        if (FilterTypeItem.F() && ExcludeFilterItem.F())
+        if (FilterTypeItem.IsSpecified() && ExcludeFilterItem.IsSpecified())
         {
-            MessageLog.A(StringTable.CachedString431());
+            MessageLog.WriteError(StringTable.CachedString431());
             return false;
         }
 
@@ -251,10 +248,10 @@ public class BackupTask : BackupCommandBase
     /// </summary>
     public bool ApplySettings()
     {
-        if (FilterTypeItem.F())
+        if (FilterTypeItem.IsSpecified())
         {
-            if (string.IsNullOrEmpty(FilterTypeItem.d()) ||
-                string.CompareOrdinal(FilterTypeItem.d().Trim(), StringTable.CachedString689()) == 0)
+            if (string.IsNullOrEmpty(FilterTypeItem.GetValue()) ||
+                string.CompareOrdinal(FilterTypeItem.GetValue().Trim(), StringTable.CachedString689()) == 0)
             {
                 settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Nothing;
                 WriteMessage(StringTable.Qj());
@@ -262,51 +259,51 @@ public class BackupTask : BackupCommandBase
             else
             {
                 settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Include;
-                var filterInclude = FilterTypeItem.I();
+                var filterInclude = FilterTypeItem.GetValues();
                 settings.BackupFilter.Filters.AddRange(filterInclude);
                 var includedMessage = StringTable.CachedString441();
                 WriteFormatted(includedMessage, string.Join(StringTable.ao(), filterInclude));
             }
         }
-        else if (ExcludeFilterItem.F())
+        else if (ExcludeFilterItem.IsSpecified())
         {
             settings.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Exclude;
-            var filterExclude = ExcludeFilterItem.I();
+            var filterExclude = ExcludeFilterItem.GetValues();
             settings.BackupFilter.Filters.AddRange(filterExclude);
             var excludeMessage = StringTable.CachedString442();
             WriteFormatted(excludeMessage, string.Join(StringTable.ao(), filterExclude));
         }
-        if (ExcludeFoldersItem.F())
+        if (ExcludeFoldersItem.IsSpecified())
         {
             // Folder exclusions replace any earlier list rather than add to it.
             settings.ExcludeFodlerList.Clear();
-            settings.ExcludeFodlerList.AddRange(ExcludeFoldersItem.I());
+            settings.ExcludeFodlerList.AddRange(ExcludeFoldersItem.GetValues());
             var excludeFolderMessage = StringTable.CachedString443();
-            WriteFormatted(excludeFolderMessage, string.Join(StringTable.ao(), ExcludeFoldersItem.I()));
+            WriteFormatted(excludeFolderMessage, string.Join(StringTable.ao(), ExcludeFoldersItem.GetValues()));
         }
-        if (SystemAndHiddenItem.F() && SystemAndHiddenItem.D(true))
+        if (SystemAndHiddenItem.IsSpecified() && SystemAndHiddenItem.IsBooleanValue(true))
         {
             // The stored flag is the inverse of the option's value, and the log reports the
             // option's own sense again by negating it back.
-            settings.BackupFilter.IncludeSystemAndHidden = !SystemAndHiddenItem.i();
+            settings.BackupFilter.IncludeSystemAndHidden = !SystemAndHiddenItem.GetBoolValue();
             var logInclude = StringTable.CachedString446();
             WriteFormatted(logInclude, !settings.BackupFilter.IncludeSystemAndHidden);
         }
-        if (Gr.F())
+        if (CompressionToggle.IsSpecified())
         {
             // Setting the compression filter to Nothing means the on/off flag below decides
             // compression alone.
             settings.CompressionFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Nothing;
-            settings.UseCompression = Gr.i();
+            settings.UseCompression = CompressionToggle.GetBoolValue();
             WriteMessage(string.Format(StringTable.DD(), settings.UseCompression));
         }
         // The algorithm is reset to AES128 on every call, so a failed or absent encryption option
         // always leaves this default in place.
         settings.EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.AES128;
 
-        if (Gs.F())
+        if (EncryptionToggle.IsSpecified())
         {
-            if (Gs.A(Gq, true))
+            if (EncryptionToggle.IsOneOf(EncryptionNames, true))
             {
                 foreach (TorbeRo.Base.Encryption.EncryptionAlgorithm value in System.Enum.GetValues(typeof(TorbeRo.Base.Encryption.EncryptionAlgorithm)))
                 {
@@ -316,13 +313,13 @@ public class BackupTask : BackupCommandBase
                     // Only a match at position zero counts, so the argument must start with the
                     // algorithm name, compared without regard to case; enumeration order decides
                     // which prefix wins when one name starts with another.
-                    if (Gs.d().IndexOf(defValue, System.StringComparison.CurrentCultureIgnoreCase) == 0)
+                    if (EncryptionToggle.GetValue().IndexOf(defValue, System.StringComparison.CurrentCultureIgnoreCase) == 0)
                     {
                         settings.EncryptionAlgorithm = value;
                         // The text after the algorithm prefix must be an integer key size; for an
                         // argument made of the prefix followed by "128", the remainder "128" is
                         // parsed, and anything non-numeric goes to the failure branch below.
-                        var password = Gs.d().Substring(defValue.Length);
+                        var password = EncryptionToggle.GetValue().Substring(defValue.Length);
                         int enKeySize;
                         if (int.TryParse(password, out enKeySize))
                         {
@@ -339,9 +336,9 @@ public class BackupTask : BackupCommandBase
                             }
                             var passwordAlgoritmSizeMsg = StringTable.cX();
                             WriteFormatted(passwordAlgoritmSizeMsg, settings.EncryptionAlgorithm, settings.EncryptionKeySize);
-                            if (DisplayOption.F())
+                            if (DisplayOption.IsSpecified())
                             {
-                                settings.EncryptionPassword = DisplayOption.d();
+                                settings.EncryptionPassword = DisplayOption.GetValue();
                                 // Encryption is switched on only when an algorithm, a numeric key
                                 // size and a password are all given; any missing piece leaves
                                 // UseEncryption as it was.
@@ -351,13 +348,13 @@ public class BackupTask : BackupCommandBase
                             else
                             {
                                 var noTaskWordMsg = StringTable.cy();
-                                MessageLog.A(noTaskWordMsg);
+                                MessageLog.WriteError(noTaskWordMsg);
                             }
                         }
                         else
                         {
                             var failToParsePasswordMsg = StringTable.cZ();
-                            MessageLog.A(failToParsePasswordMsg, Gs.d());
+                            MessageLog.WriteError(failToParsePasswordMsg, EncryptionToggle.GetValue());
                         }
                         // The loop stops at the first matching algorithm, whether or not the key
                         // size parsed.
@@ -368,98 +365,98 @@ public class BackupTask : BackupCommandBase
             else
             {
                 var wrongPasswordmsg = StringTable.cz();
-                MessageLog.A(wrongPasswordmsg, Gs.d());
+                MessageLog.WriteError(wrongPasswordmsg, EncryptionToggle.GetValue());
             }
         }
-        if (ShareReadWriteItem.F())
+        if (ShareReadWriteItem.IsSpecified())
         {
-            settings.UseShareReadWriteModeOnError = ShareReadWriteItem.i();
+            settings.UseShareReadWriteModeOnError = ShareReadWriteItem.GetBoolValue();
             var readWriteMessage = StringTable.CachedString447();
             WriteFormatted(readWriteMessage, settings.UseShareReadWriteModeOnError.ToString());
         }
-        if (EmptyFoldersItem.F())
+        if (EmptyFoldersItem.IsSpecified())
         {
-            settings.BackupEmptyFolders = EmptyFoldersItem.i();
+            settings.BackupEmptyFolders = EmptyFoldersItem.GetBoolValue();
             var backupEmptyFoldersMessage = StringTable.CachedString448();
             WriteFormatted(backupEmptyFoldersMessage, settings.BackupEmptyFolders.ToString());
         }
-        if (GT.F())
+        if (ServerSideEncryptionToggle.IsSpecified())
         {
-            settings.UseServerSideEncryption = GT.i() && TorbeRo.Backup.Product.Resources.AllowSSE;
+            settings.UseServerSideEncryption = ServerSideEncryptionToggle.GetBoolValue() && TorbeRo.Backup.Product.Resources.AllowSSE;
             var sseMessage = StringTable.Da();
             WriteFormatted(sseMessage, settings.UseServerSideEncryption.ToString());
         }
-        if (Gt.F())
+        if (StandardIaToggle.IsSpecified())
         {
-            settings.StorageClass = Gt.i() ? TorbeRo.S3Client.S3.StorageClass.StandardInfrequentAccess : TorbeRo.S3Client.S3.StorageClass.Standard;
+            settings.StorageClass = StandardIaToggle.GetBoolValue() ? TorbeRo.S3Client.S3.StorageClass.StandardInfrequentAccess : TorbeRo.S3Client.S3.StorageClass.Standard;
             var storageClassMessage = StringTable.DB();
             WriteFormatted(storageClassMessage, settings.StorageClass == TorbeRo.S3Client.S3.StorageClass.StandardInfrequentAccess ? StringTable.DC() : StringTable.Db());
         }
-        if (GU.F())
+        if (OneZoneIaToggle.IsSpecified())
         {
             // The storage class options are applied in sequence, so when several are given the
             // last one handled here wins.
-            settings.StorageClass = GU.i() ? TorbeRo.S3Client.S3.StorageClass.ReducedRedundancy : TorbeRo.S3Client.S3.StorageClass.Standard;
+            settings.StorageClass = OneZoneIaToggle.GetBoolValue() ? TorbeRo.S3Client.S3.StorageClass.ReducedRedundancy : TorbeRo.S3Client.S3.StorageClass.Standard;
             var storageClassMessage = StringTable.DB();
             WriteFormatted(storageClassMessage, settings.StorageClass == TorbeRo.S3Client.S3.StorageClass.ReducedRedundancy ? StringTable.Dc() : StringTable.Db());
         }
 
-        if (Gu.F())
+        if (StorageClassChoice.IsSpecified())
         {
             // When no entry matches, FirstOrDefault yields a default pair whose Key is the enum
             // default, so the storage class falls back to that value; the lookup below then uses
             // that key.
-            var defStorageClass = GR.FirstOrDefault(_ => _.Value.ToLower() == Gu.d().ToLower());
+            var defStorageClass = StorageClassNames.FirstOrDefault(_ => _.Value.ToLower() == StorageClassChoice.GetValue().ToLower());
             settings.StorageClass = defStorageClass.Key;
             var storageClassMessage = StringTable.DB();
-            WriteFormatted(storageClassMessage, GR[defStorageClass.Key]);
+            WriteFormatted(storageClassMessage, StorageClassNames[defStorageClass.Key]);
         }
         if (!EditionInfo.ad())
         {
-            if (SimpleModeItem.F())
+            if (SimpleModeItem.IsSpecified())
             {
-                settings.IsSimple = SimpleModeItem.i();
+                settings.IsSimple = SimpleModeItem.GetBoolValue();
                 var simpleBackup = StringTable.CachedString449();
                 WriteFormatted(simpleBackup, settings.IsSimple.ToString());
             }
-            if (CustomPathItem.F())
+            if (CustomPathItem.IsSpecified())
             {
                 // A custom path forces simple mode even if simple mode was explicitly turned off;
                 // the warning below reports that conflict.
                 settings.IsSimple = true;
-                settings.CustomPath = CustomPathItem.d();
+                settings.CustomPath = CustomPathItem.GetValue();
                 var customPath = StringTable.CachedString450();
                 WriteFormatted(customPath, settings.CustomPath);
-                if (SimpleModeItem.F() && !SimpleModeItem.i())
+                if (SimpleModeItem.IsSpecified() && !SimpleModeItem.GetBoolValue())
                 {
                     var customPathWarning = StringTable.CachedString451();
-                    MessageLog.A(customPathWarning);
+                    MessageLog.WriteError(customPathWarning);
                 }
             }
             // In simple mode the encryption settings read above are reported as skipped, though
             // they stay in settings.
-            if (settings.IsSimple && Gs.F())
+            if (settings.IsSimple && EncryptionToggle.IsSpecified())
             {
                 var passwordSkipped = StringTable.CachedString452();
-                MessageLog.A(passwordSkipped);
+                MessageLog.WriteError(passwordSkipped);
             }
         }
-        if (AlwaysUseVssItem.F())
+        if (AlwaysUseVssItem.IsSpecified())
         {
-            settings.AlwaysUseVSS = AlwaysUseVssItem.i();
+            settings.AlwaysUseVSS = AlwaysUseVssItem.GetBoolValue();
             var vssMessage = StringTable.CachedString453();
             WriteFormatted(vssMessage, settings.AlwaysUseVSS.ToString());
         }
-        if (FastNtfsScanItem.F())
+        if (FastNtfsScanItem.IsSpecified())
         {
-            settings.UseFastNtfsScan = FastNtfsScanItem.i();
+            settings.UseFastNtfsScan = FastNtfsScanItem.GetBoolValue();
             var fastScanMessage = StringTable.QK();
             WriteFormatted(fastScanMessage, settings.UseFastNtfsScan.ToString());
         }
-        if (BackupAfterDateItem.F())
+        if (BackupAfterDateItem.IsSpecified())
         {
             System.DateTime dateTime;
-            if (System.DateTime.TryParse(BackupAfterDateItem.d(), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dateTime))
+            if (System.DateTime.TryParse(BackupAfterDateItem.GetValue(), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dateTime))
             {
                 // The cutoff is parsed in the current culture, treated as local time when no zone
                 // is given, and stored in UTC.
@@ -470,7 +467,7 @@ public class BackupTask : BackupCommandBase
             else
             {
                 var wrongAfterDateMessage = StringTable.CachedString455();
-                MessageLog.A(wrongAfterDateMessage, BackupAfterDateItem.d());
+                MessageLog.WriteError(wrongAfterDateMessage, BackupAfterDateItem.GetValue());
             }
         }
 
@@ -485,6 +482,6 @@ public class BackupTask : BackupCommandBase
         var errorMessage = StringTable.DH();
         WriteFormatted(errorMessage, e.A().Message);
         var notCriticalMessage = StringTable.DH();
-        MessageLog.A(notCriticalMessage, e.A().Message);
+        MessageLog.WriteError(notCriticalMessage, e.A().Message);
     }
 }

@@ -528,12 +528,17 @@ public abstract class CommandBase : ConnectionResolver
 	/// use.
 	/// </summary>
 	[System.Runtime.CompilerServices.SpecialName]
-	protected new OutputWriter GetDefaultAccount()
+	protected internal new OutputWriter GetDefaultAccount()
 	{
 		return outputWriter ?? ( outputWriter = new OutputWriter() );
 	}
 
-	protected void AddDefaultOptions()
+	protected OutputWriter GetOutputWriter()
+	{
+		return GetDefaultAccount();
+	}
+
+	protected internal void AddDefaultOptions()
 	{
 		GetDefaultAccount().SetRequiredList( true );
 		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
@@ -564,14 +569,14 @@ public abstract class CommandBase : ConnectionResolver
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	protected CommandOption GetCommandOption()
+	protected internal CommandOption GetCommandOption()
 	{
 		return
 			commandOption;
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	protected bool IsCommandSelected()
+	protected internal bool IsCommandSelected()
 	{
 		if ( !commandOption.IsSpecified() )
 			return false;

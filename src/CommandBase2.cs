@@ -20,8 +20,11 @@ public abstract class CommandBase2 : PlanCommandBase2 {
     /// Plan must be a RestorePlan, otherwise the cast throws InvalidCastException. Each call casts
     /// again.
     /// </summary>
-    protected TorbeRo.Backup.Engine.Plan.RestorePlan GetDefaultAccount() {
+    protected internal TorbeRo.Backup.Engine.Plan.RestorePlan GetDefaultAccount() {
         return (TorbeRo.Backup.Engine.Plan.RestorePlan)this.Plan;
+    }
+    protected TorbeRo.Backup.Engine.Plan.RestorePlan GetPlan() {
+        return GetDefaultAccount();
     }
     /// <summary>
     /// This must run before the other methods, which dereference these fields and would throw
@@ -53,7 +56,7 @@ public abstract class CommandBase2 : PlanCommandBase2 {
         this.LimitRestoreOption = new CommandOption(StringTable.CachedString595(), StringTable.CachedString596());
         ((CommandBase)this).GetDefaultAccount().Add(this.LimitRestoreOption);
     }
-    protected bool GetCommandOption() {
+    protected internal bool GetCommandOption() {
         // Each option is checked only when the base check returns true. The first invalid option
         // shows its error and stops the check with false.
         if (((PlanSettingsBase)this).GetCommandOption()) {
@@ -117,24 +120,24 @@ public abstract class CommandBase2 : PlanCommandBase2 {
                 // A missing destination directory is created before any plan field changes. If
                 // creation fails, a warning with the path and the exception text is shown and
                 // false is returned, so no later option is applied.
-                if (!DirectoryHelper.Exists(this.DestinationOption.Value())) {
+                if (!DirectoryHelper.Exists(this.DestinationOption.Value)) {
                     try {
-                        DirectoryHelper.Create(this.DestinationOption.Value());
+                        DirectoryHelper.Create(this.DestinationOption.Value);
                     }
                     catch (System.Exception h) {
                         string t = StringTable.CachedString605();
                         k = new string[2];
-                        k[0] = this.DestinationOption.Value();
+                        k[0] = this.DestinationOption.Value;
                         k[1] = h.Message;
                         MessageLog.ShowWarning(t, k);
                         return false;
                     }
                 }
                 this.GetDefaultAccount().RestoreToOriginalLocation = false;
-                this.GetDefaultAccount().Destination = this.DestinationOption.Value();
+                this.GetDefaultAccount().Destination = this.DestinationOption.Value;
                 string v = StringTable.CachedString606();
                 object[] l = new object[1];
-                l[0] = this.DestinationOption.Value();
+                l[0] = this.DestinationOption.Value;
                 this.WriteFormatted(v, l);
             }
         }

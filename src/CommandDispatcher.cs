@@ -16,7 +16,7 @@ public class CommandDispatcher : CommandBase
 
 	public void Dispatch(string help, string[] args)
 	{
-		base.GetDefaultAccount().ReplaceHelpSurrogatesAtHelp(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
+		base.GetDefaultAccount().SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
 
 		BackupCommand backupCommand = new BackupCommand();
 		ListPathsCommand listPathsCommand = new ListPathsCommand();
@@ -56,22 +56,22 @@ public class CommandDispatcher : CommandBase
 
 		// With no arguments, or when the first argument is the help option, any given error text
 		// is logged and printed, followed by the command list.
-		if (args.Length == 0 || base.GetDefaultAccount().Validate(args[0]) && base.GetDefaultAccount().Find(args[0]) == PrimaryOption)
+		if (args.Length == 0 || base.GetDefaultAccount().IsValidArgument(args[0]) && base.GetDefaultAccount().FindCommand(args[0]) == PrimaryOption)
 		{
 			if (false == string.IsNullOrEmpty(help))
 			{
-				Log.Error3(help);
+				Log.Error(help);
 
 				WriteFormatted(Resources.strError, help);
 			}
 
-			WriteMessage(base.GetDefaultAccount().ForCommandLine());
+			WriteMessage(base.GetDefaultAccount().GetHelpText());
 
 			return;
 		}
 
 		// Anything that is neither help nor a registered command is reported as unexpected.
-		if (false == base.GetDefaultAccount().Validate(args[0]))
+		if (false == base.GetDefaultAccount().IsValidArgument(args[0]))
 		{
 			WriteFormatted(Resources.strUnexpectedArgument, args[0]);
 

@@ -21,17 +21,14 @@ public class ConnectionLookup : CommandBase
     public new CommandOption GetDefaultAccount()
     {
         AccountOption = new CommandOption(StringTable.v(), StringTable.W());
-        AccountOption.a().Add(StringTable.w());
-        AccountOption.a().Add(StringTable.X());
+        AccountOption.Aliases.Add(StringTable.w());
+        AccountOption.Aliases.Add(StringTable.X());
         return AccountOption;
     }
 
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return StringTable.x();
-        }
     }
 
     /// <summary>
@@ -41,11 +38,11 @@ public class ConnectionLookup : CommandBase
     protected override void OnExecute()
     {
         var accountsList = new AccountsList();
-        if (consoleOption.F())
+        if (consoleOption.IsSpecified())
         {
-            ConsoleOutput.A(consoleOption.d());
+            ConsoleOutput.SetEncoding(consoleOption.GetValue());
         }
-        if (listOption.F())
+        if (listOption.IsSpecified())
         {
             if (EditionInfo.ad())
             {
@@ -66,12 +63,12 @@ public class ConnectionLookup : CommandBase
                 {
                     // A validity check that throws counts as invalid. Its message is logged and
                     // kept as the account's error in the serialized output.
-                    isValid = ((BackupTarget)session).a().IsValid();
+                    isValid = ((BackupTarget)session).GetConnection().IsValid();
                 }
                 catch (Exception ex)
                 {
                     isValid = false;
-                    MessageLog.A(StringTable.Z(), new string[] { ex.Message });
+                    MessageLog.WriteError(StringTable.Z(), new string[] { ex.Message });
                     error = string.Format(StringTable.Z(), ex.Message);
                 }
                 var quota = StringTable.m();
@@ -107,31 +104,31 @@ public class ConnectionLookup : CommandBase
 
             // With serialized output enabled, the collected list also goes to stdout after the
             // plain lines, and the method returns.
-            if (CommandContext.bZU)
+            if (CommandContext.IsStructuredOutput)
             {
-                CommandContext.bZV = OutputFormatter<AccountsList>.GetString(accountsList, CommandContext.bZu);
-                CommandOutput.ToOutputContentType(CommandContext.bZu, OutputType.StdOut);
-                CommandOutput.ToOutput(CommandContext.bZV, CommandContext.bZu, OutputType.StdOut);
+                CommandContext.OutputText = OutputFormatter<AccountsList>.GetString(accountsList, CommandContext.IsJsonFormat);
+                CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+                CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
                 return;
             }
         }
-        else if (detailsOption.F())
+        else if (detailsOption.IsSpecified())
         {
             // An unknown name is already logged by FindAccountByName, so there is nothing more to
             // do here.
-            var connection = FindAccountByName(detailsOption.d());
+            var connection = FindAccountByName(detailsOption.GetValue());
             if (connection != null)
             {
                 ShowAccountDetails(filterOption, connection);
                 return;
             }
         }
-        else if (seedOption.F())
+        else if (seedOption.IsSpecified())
         {
-            var connection = FindAccountByName(seedOption.d());
+            var connection = FindAccountByName(seedOption.GetValue());
             if (connection != null)
             {
-                JobRunner seedingJob = new SeedingJob(connection, filterOption.E());
+                JobRunner seedingJob = new SeedingJob(connection, filterOption.GetValues());
                 // Job progress is echoed to the console. Details are shown after the job call
                 // returns.
                 seedingJob.A((sender, args) => Console.WriteLine(args.Params));
@@ -140,9 +137,9 @@ public class ConnectionLookup : CommandBase
                 return;
             }
         }
-        else if (renameOption.F())
+        else if (renameOption.IsSpecified())
         {
-            var connection = FindAccountByName(renameOption.d());
+            var connection = FindAccountByName(renameOption.GetValue());
             if (connection != null)
             {
                 // These providers are refused before any job is created. No details are shown for
@@ -150,11 +147,11 @@ public class ConnectionLookup : CommandBase
                 if (connection is MinioConnection || connection is BackblazeConnection ||
                     connection is OpenStackConnection)
                 {
-                    MessageLog.A(Resources.SeedingRenameFilesInCloudNotSupported, new string[] { connection.DisplayName });
+                    MessageLog.WriteError(Resources.SeedingRenameFilesInCloudNotSupported, new string[] { connection.DisplayName });
                     return;
                 }
 
-                JobRunner renameJob = new CloudRenameJob(connection, filterOption.E());
+                JobRunner renameJob = new CloudRenameJob(connection, filterOption.GetValues());
                 renameJob.A((sender, args) => Console.WriteLine(args.Params));
                 renameJob.a();
                 ShowAccountDetails(filterOption, connection);
@@ -165,26 +162,26 @@ public class ConnectionLookup : CommandBase
     protected override void InitializeCommand()
     {
         listOption = new CommandOption(StringTable.ab(), StringTable.aC());
-        listOption.a().Add(StringTable.ac());
+        listOption.Aliases.Add(StringTable.ac());
         // Options are attached through the base GetDefaultAccount, not the hiding method above.
         // Base initialization runs only after all of them are registered.
-        base.GetDefaultAccount().A(listOption);
+        base.GetDefaultAccount().AddOption(listOption);
         AddDefaultOptions();
         detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
-        detailsOption.a().Add(StringTable.aE());
-        base.GetDefaultAccount().A(detailsOption);
+        detailsOption.Aliases.Add(StringTable.aE());
+        base.GetDefaultAccount().AddOption(detailsOption);
         seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
-        seedOption.c(EditionInfo.aN());
-        base.GetDefaultAccount().A(seedOption);
+        seedOption.SetVisible(EditionInfo.aN());
+        base.GetDefaultAccount().AddOption(seedOption);
         renameOption = new CommandOption(StringTable.af(), StringTable.aG());
-        base.GetDefaultAccount().A(renameOption);
+        base.GetDefaultAccount().AddOption(renameOption);
         consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
-        consoleOption.a().Add(StringTable.ah());
-        consoleOption.B(true);
-        base.GetDefaultAccount().A(consoleOption);
+        consoleOption.Aliases.Add(StringTable.ah());
+        consoleOption.SetMasked(true);
+        base.GetDefaultAccount().AddOption(consoleOption);
         filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
-        filterOption.a().Add(StringTable.aJ());
-        base.GetDefaultAccount().A(filterOption);
+        filterOption.Aliases.Add(StringTable.aJ());
+        base.GetDefaultAccount().AddOption(filterOption);
         base.InitializeCommand();
     }
 
@@ -197,13 +194,13 @@ public class ConnectionLookup : CommandBase
         // quota is read.
         if (ConnectionTester.a())
         {
-            MessageLog.a(StringTable.aK(), new string[0]);
+            MessageLog.WriteNotice(StringTable.aK(), new string[0]);
             return;
         }
         var tester = new ConnectionTester(connection, null);
-        tester.A(null, option.E(), true);
+        tester.Run(null, option.GetValues(), true);
         var session = new BackupSession(connection, true, false);
-        WriteFormatted(StringTable.ak(), new object[] { tester.A(), FilterFormatter.A(session.H(false)) });
+        WriteFormatted(StringTable.ak(), new object[] { tester.GetResult(), FilterFormatter.Format(session.H(false)) });
     }
 
     /// <summary>
@@ -225,7 +222,7 @@ public class ConnectionLookup : CommandBase
         {
             return found;
         }
-        MessageLog.a(StringTable.aL(), new string[] { name });
+        MessageLog.WriteNotice(StringTable.aL(), new string[] { name });
         return null;
     }
 

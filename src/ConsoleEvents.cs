@@ -90,7 +90,7 @@ public class DeleteAccountCommand : CommandBase
         // account display names.
         PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
         base.GetDefaultAccount().Add(PasswordOption);
-        base.GetDefaultAccount().SetMandatory(false);
+        base.GetDefaultAccount().SetRequiredList(false);
         base.OnBeforeExecute();
     }
 

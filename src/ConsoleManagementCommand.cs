@@ -87,7 +87,7 @@ public class ConsoleManagementCommand : CommandBase
             return false;
         }
 
-        if (!consoleOnArg.IsBooleanValue)
+        if (!consoleOnArg.IsBooleanValue())
         {
             MessageLog.WriteError(Localization.StringTable.InvalidBooleanValueMessage(), new string[] { consoleOnArg.Value });
             return false;
@@ -105,7 +105,7 @@ public class ConsoleManagementCommand : CommandBase
         // this run is not saved.
         if (consoleOnArg.IsPresent)
         {
-            bool allowConsole = consoleOnArg.BoolValue;
+            bool allowConsole = consoleOnArg.BoolValue();
             try
             {
                 // When the state does not change, the message reports the current state. When it

@@ -7,6 +7,11 @@ using App.Resources;
 
 public class DatabaseBackupTask : DatabaseBackupCommand {
 
+	/// <summary>
+	/// The plan being edited, as the database plan it is.
+	/// </summary>
+	private new BackupDatabasePlan Plan { get { return (BackupDatabasePlan)base.Plan; } set { base.Plan = value; } }
+
 	protected CommandOption DiffScheduleOption;
 	protected CommandOption LogScheduleOption;
 
@@ -19,24 +24,24 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		return AccountOption;
 	}
 
-	protected override string GetUsageText() {
+	protected override string GetCommandName() {
 		string headerLine = StringTable.DBBackupAbbrLine1() + Environment.NewLine + Environment.NewLine;
 		return headerLine + StringTable.PlanActionsBackup() + Environment.NewLine;
 	}
 
-	protected override void AddOutputField() {
+	protected override void OnBeforeExecute() {
 		string note = StringTable.DBBackupNote();
-		GetDefaultAccount().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
+		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
 	}
 
-	protected override void ExecuteBackup() {
+	protected override void OnExecute() {
 
 		EngineSettings.Instance.Proxer.ApplyProxy();
 		// An id, when given, takes priority over a name match (ignoring case); the first matching
 		// database plan wins.
 		foreach (BasePlan plan in PlanManager.GetPlans()) {
 			if (plan is BackupDatabasePlan) {
-				if (ConnectionSetting.IsPresent()) {
+				if (ConnectionSetting.IsPresent) {
 					if (plan.ID.Equals(new Guid(ConnectionSetting.GetValue()))) {
 						Plan = (BackupDatabasePlan)plan;
 						break;
@@ -51,7 +56,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		}
 
 		if (Plan == null) {
-			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsPresent() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsPresent ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
 			FlushOutput();
 			return;
 		}
@@ -68,46 +73,46 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			return;
 		}
 
-		PlanManager.Run(Plan, true);
+		PlanManager.RunJob(Plan, true);
 		WriteMessage(StringTable.PlanStarted());
 		WritePlanOutput(Plan.ID);
 	}
 
-	protected override void InitializeFields() {
-		base.InitializeFields();
+	protected override void InitializeCommand() {
+		base.InitializeCommand();
 
-		GetDefaultAccount().Add(PlanReference);
+		((CommandBase)this).GetDefaultAccount().Add(PlanReference);
 
-		int idx = GetDefaultAccount().IndexOf(GetCommandOption());
+		int idx = ((CommandBase)this).GetDefaultAccount().IndexOfOption(((CommandBase)this).GetCommandOption());
 
 		DiffScheduleOption = new CommandOption(StringTable.DBDiffSwitch(), StringTable.CachedString671(), true);
 		LogScheduleOption = new CommandOption(StringTable.DBTLogSwitch(), StringTable.CachedString671(), true);
 
 		// If the reference option is not listed, both schedule options go at the end.
 		if (idx < 0) {
-			idx = GetDefaultAccount().GetOptions().Count;
+			idx = ((CommandBase)this).GetDefaultAccount().Options.Count;
 		}
 
 		// Both options go in at the same index, so LogScheduleOption ends up ahead of
 		// DiffScheduleOption.
-		GetDefaultAccount().Insert(idx, DiffScheduleOption);
-		GetDefaultAccount().Insert(idx, LogScheduleOption);
+		((CommandBase)this).GetDefaultAccount().InsertOption(idx, DiffScheduleOption);
+		((CommandBase)this).GetDefaultAccount().InsertOption(idx, LogScheduleOption);
 	}
 
-	protected override bool ValidatePrerequisites() {
-		if (!ActiveSetting.IsPresent() && ConnectionSetting.IsPresent()) {
+	protected override bool CanExecute() {
+		if (!ActiveSetting.IsPresent && ConnectionSetting.IsPresent) {
 			MessageLog.WriteError(StringTable.ErrInvalidPlanFilter(), new string[0]);
 			return false;
 		}
 
-		return base.ValidatePrerequisites();
+		return base.CanExecute();
 	}
 
 	protected override bool ApplyPlanSettings() {
 		// The schedule switches only act when the plan's main schedule is enabled; otherwise the
 		// diff and log flags are ignored.
 		if (Plan.Schedule.Enabled) {
-			if (SourceSetting.IsPresent()) {
+			if (SourceSetting.IsPresent) {
 				Plan.Schedule.Enabled = false;
 				Plan.ScheduleDiff.Enabled = false;
 				Plan.ScheduleTLog.Enabled = false;
@@ -115,12 +120,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 				WriteMessage(StringTable.DisableSchedularMessage());
 			}
 
-			if (DiffScheduleOption.IsPresent()) {
+			if (DiffScheduleOption.IsPresent) {
 				Plan.ScheduleDiff.Enabled = false;
 				WriteMessage(StringTable.DBDiffScheduleDisabled());
 			}
 
-			if (LogScheduleOption.IsPresent()) {
+			if (LogScheduleOption.IsPresent) {
 				Plan.ScheduleTLog.Enabled = false;
 				WriteMessage(StringTable.DBTLogScheduleDisabled());
 			}
@@ -132,12 +137,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			return false;
 		}
 
-		if (CredentialSetting.IsPresent()) {
+		if (CredentialSetting.IsPresent) {
 			Plan.Name = CredentialSetting.GetValue();
 			WriteMessage(string.Format(StringTable.PlanNameSet(), Plan.Name));
 		}
 
-		if (NoCacheOption.IsPresent()) {
+		if (NoCacheOption.IsPresent) {
 			Plan.Tag = NoCacheOption.GetValue();
 			WriteMessage(string.Format(StringTable.PlanTagSet(), Plan.Tag));
 		}

@@ -41,14 +41,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     {
         m_byName = new CommandOption(Resources.strDeleteBackupPlanBy, Resources.strDeleteBackupPlanBy_Help);
         m_byName.GetArguments().Add(Resources.strName);
-        base.GetDefaultAccount().Add(m_byName);
+        ((CommandBase)this).GetDefaultAccount().Add(m_byName);
 
         m_byID = new CommandOption(Resources.strDeleteBackupPlanByID, Resources.strDeleteBackupPlanByID_Help);
         m_byID.GetArguments().Add(Resources.strID);
-        base.GetDefaultAccount().Add(m_byID);
+        ((CommandBase)this).GetDefaultAccount().Add(m_byID);
 
         AddDefaultOptions();
-        base.GetDefaultAccount().SetDependsOnOperation(false);
+        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -72,17 +72,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     /// <summary>
     /// Custom help message.
     /// </summary>
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return string.Concat(
                 Resources.strDeleteBackupPlanCommandHelp,
                 Environment.NewLine,
                 Environment.NewLine, 
                 Resources.strDeleteBackupPlanCommandHelp2,
                 Environment.NewLine);
-        }
     }
 
     /// <summary>
@@ -94,7 +91,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
 
         // The first match wins and the loop stops. If several plans share a name (ignoring case),
         // only the first one returned is deleted.
-        foreach (BasePlan plan in PlanManager.GetBackupPlans())
+        foreach (BasePlan plan in PlanManager.GetAllPlans())
         {
             // When both options are given, the name takes precedence and the ID is ignored. The ID
             // is matched against the plan ID's string form, ignoring case.

@@ -228,7 +228,7 @@ public class DeleteDiskImageCommand : CommandBase
         var CollectionDeleteException = e.LogInfo as DeleteOperationResult;
         if (CollectionDeleteException != null)
         {
-            foreach (var log in CollectionDeleteException.GetLogInfo())
+            foreach (var log in CollectionDeleteException.GetItems())
             {
                 if (log is FileDeleteResult)
                 {

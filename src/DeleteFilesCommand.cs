@@ -39,12 +39,9 @@ public class DeleteFilesCommand : CommandBase
         base.InitializeCommand();
     }
 
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return Resources.strDeleteFilesAndFoldersCommandHelp;
-        }
     }
 
     protected override void OnExecute()

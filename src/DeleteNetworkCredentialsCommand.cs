@@ -54,7 +54,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
         deleteByNameAndLogin.GetArguments().Add(Resources.strNameAndLoginAlias);
         base.GetDefaultAccount().Add(deleteByNameAndLogin);
 
-        base.GetDefaultAccount().SetDependsOnOperation(false);
+        base.GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -82,12 +82,9 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     /// <summary>
     /// Custom help message.
     /// </summary>
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return Resources.strDeleteNetworkCredentialsCommandHelp;
-        }
     }
 
     /// <summary>

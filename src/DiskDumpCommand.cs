@@ -6,13 +6,14 @@ using TorbeRo.Backup.DiskImage.data;
 using App.Resources;
 using DiscUtils;
 using DiscUtils.Ntfs;
+using DiscUtils.Streams;
 
 internal class DiskDumpCommand : CommandBase
 {
     public CommandOption GetDefaultAccount()
     {
         var option = new CommandOption(Localization.StringTable.Jc(), Localization.StringTable.JD());
-        option.c(false);
+        option.SetVisible(false);
         AccountOption = option;
         return AccountOption;
     }
@@ -25,22 +26,22 @@ internal class DiskDumpCommand : CommandBase
 
     public void ParseArguments(string[] args)
     {
-        base.GetDefaultAccount().B(Localization.StringTable.Jf());
+        base.GetDefaultAccount().SetDescription(Localization.StringTable.Jf());
         var optionSource = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.JG());
-        optionSource.a().Add(Localization.StringTable.CachedString580());
-        base.GetDefaultAccount().A(optionSource);
+        optionSource.Aliases.Add(Localization.StringTable.CachedString580());
+        base.GetDefaultAccount().AddOption(optionSource);
 
         var optionTarget = new CommandOption(Localization.StringTable.Jg(), Localization.StringTable.JH());
-        base.GetDefaultAccount().A(optionTarget);
+        base.GetDefaultAccount().AddOption(optionTarget);
 
         var osName = new CommandOption(Localization.StringTable.CachedString533(), Localization.StringTable.Jh());
-        base.GetDefaultAccount().A(osName);
+        base.GetDefaultAccount().AddOption(osName);
 
         var diskVolume = new CommandOption(Localization.StringTable.JI(), Localization.StringTable.Ji());
-        base.GetDefaultAccount().A(diskVolume);
+        base.GetDefaultAccount().AddOption(diskVolume);
 
         var noRemap = new CommandOption(Localization.StringTable.JJ(), Localization.StringTable.Jj());
-        base.GetDefaultAccount().A(noRemap);
+        base.GetDefaultAccount().AddOption(noRemap);
 
         if (!base.ParseArguments(args))
         {
@@ -54,19 +55,19 @@ internal class DiskDumpCommand : CommandBase
         }
 
         // A target file needs no disk or volume, so this branch runs before the checks below.
-        if (optionTarget.F())
+        if (optionTarget.IsSpecified())
         {
-            DumpImageFile(optionTarget.d());
+            DumpImageFile(optionTarget.GetValue());
             return;
         }
 
         // The disk mode needs the OS name, the volume, and either a source or the no-remap switch;
         // otherwise the usage text is printed.
-        if (!osName.F()
-            || !diskVolume.F()
-            || (!optionSource.F() && !noRemap.F()))
+        if (!osName.IsSpecified()
+            || !diskVolume.IsSpecified()
+            || (!optionSource.IsSpecified() && !noRemap.IsSpecified()))
         {
-            Console.Write(base.GetDefaultAccount().d());
+            Console.Write(base.GetDefaultAccount().GetHelpText());
             return;
         }
         var recovery = new RecoveryCommand();
@@ -77,17 +78,17 @@ internal class DiskDumpCommand : CommandBase
         }
 
         var disks = DiskCatalog.d();
-        var disk = disks.FirstOrDefault(h => h.SZ() == osName.j());
+        var disk = disks.FirstOrDefault(h => h.SZ() == osName.GetGuidValue());
         if (disk == null)
         {
-            WriteFormatted(Localization.StringTable.JK(), osName.j());
+            WriteFormatted(Localization.StringTable.JK(), osName.GetGuidValue());
             return;
         }
 
-        var volume = disk.sB().FirstOrDefault(h => h.Identity == diskVolume.j());
+        var volume = disk.sB().FirstOrDefault(h => h.Identity == diskVolume.GetGuidValue());
         if (volume == null)
         {
-            WriteFormatted(Localization.StringTable.Jk(), diskVolume.j());
+            WriteFormatted(Localization.StringTable.Jk(), diskVolume.GetGuidValue());
             return;
         }
 
@@ -101,7 +102,7 @@ internal class DiskDumpCommand : CommandBase
         volume.BackupOptions = new VolumeInfoBackupOptions();
 
         // The log path is the source path plus a suffix; an existing file is overwritten.
-        using (var sw = new StreamWriter(optionSource.d() + Localization.StringTable.JL(), false, Encoding.UTF8))
+        using (var sw = new StreamWriter(optionSource.GetValue() + Localization.StringTable.JL(), false, Encoding.UTF8))
         {
             try
             {
@@ -117,7 +118,7 @@ internal class DiskDumpCommand : CommandBase
                     sw.WriteLine(Localization.StringTable.Jm());
                     var stream = disk.sj(volume);
 
-                    if (noRemap.F())
+                    if (noRemap.IsSpecified())
                     {
                         RunReadBenchmarks(stream);
                     }
@@ -177,7 +178,7 @@ internal class DiskDumpCommand : CommandBase
             stream = new BlockCacheStream(stream, Ownership.None);
 
             WriteMessage(Localization.StringTable.Jo());
-            var fs = new NtfsFileSystem(stream, true);
+            var fs = new NtfsFileSystem(stream);
             WriteMessage(Localization.StringTable.JP());
             var ntfsFileExtents = ExtentReader.A(fs);
             WriteFormatted(Localization.StringTable.hY(), ntfsFileExtents.Count);
@@ -187,7 +188,7 @@ internal class DiskDumpCommand : CommandBase
             fs.NtfsOptions.HideSystemFiles = false;
             fs.NtfsOptions.HideMetafiles = false;
 
-            fs.DumpMFT(sw, Localization.StringTable.Jp());
+            fs.Dump(sw, Localization.StringTable.Jp());
             WriteMessage(Localization.StringTable.JQ());
             snapshots.RevertToSnapshot();
         }
@@ -195,7 +196,7 @@ internal class DiskDumpCommand : CommandBase
 
     private void DumpRemapped(CommandOption optionSource, SparseStream stream, StreamWriter sw)
     {
-        using (var imageStream = new ImageStreamWrapper(optionSource.d(), stream))
+        using (var imageStream = new ImageStreamWrapper(optionSource.GetValue(), stream))
         using (var snapshots = new SnapshotStream(imageStream, Ownership.None))
         {
             // Writes made while the file system is mounted are discarded by RevertToSnapshot.
@@ -207,14 +208,14 @@ internal class DiskDumpCommand : CommandBase
             // Grab the raw NTFS geometry
             var wrapper = new byte[0x1000];
             // The boot sector with the BPB sits at the start of the volume; 0x1000 is 4096 bytes.
-            StreamHelper.A(origStream, wrapper, wrapper.Length);
-            var orig_bpb = DiscUtils.Ntfs.BiosParameterBlock.FromBytes(wrapper, 0);
+            JsonReader.ReadFully(origStream, wrapper, 0, wrapper.Length);
+            var orig_bpb = NtfsBootSector.FromBytes(wrapper, 0);
 
             sw.WriteLine(Localization.StringTable.Jq());
 
             // Cluster numbers are used as offsets only after the BPB is validated. When it is
             // invalid, the NtfsFileSystem below is still built.
-            if (NtfsFileSystem.IsValidBPB(orig_bpb, origStream.Length))
+            if (NtfsFileSystem.Detect(origStream))
             {
                 sw.WriteLine(Localization.StringTable.JR());
                 // Byte offset is cluster times bytes per cluster, e.g. 786432 * 4096 = 3221225472.
@@ -227,14 +228,14 @@ internal class DiskDumpCommand : CommandBase
 
                 // Read both MFT locations
                 origStream.Position = origMft;
-                StreamHelper.A(origStream, buffer, mft);
+                JsonReader.ReadFully(origStream, buffer, 0, mft);
                 origStream.Position = origMftMirr;
-                StreamHelper.A(origStream, buffer, mft);
+                JsonReader.ReadFully(origStream, buffer, 0, mft);
             }
 
             WriteMessage(Localization.StringTable.Jo());
             sw.WriteLine(Localization.StringTable.Jo());
-            var fs = new NtfsFileSystem(origStream, true);
+            var fs = new NtfsFileSystem(origStream);
             WriteMessage(Localization.StringTable.JP());
 
             // This count is taken before the Hide* options below are cleared.
@@ -249,7 +250,7 @@ internal class DiskDumpCommand : CommandBase
             // Flushing before DumpMFT puts the lines above in the file even if the dump throws.
             sw.Flush();
             WriteMessage(Localization.StringTable.JQ());
-            fs.DumpMFT(sw, Localization.StringTable.m());
+            fs.Dump(sw, Localization.StringTable.m());
             sw.WriteLine(Localization.StringTable.JN());
             snapshots.RevertToSnapshot();
 
@@ -321,7 +322,7 @@ internal class DiskDumpCommand : CommandBase
             TimeSpan.FromMilliseconds(end - start),
              ((double)readCount) / (end - start),
              1024.0 * 1024.0 * 1024.0 / TimeSpan.FromMilliseconds(end - start).TotalSeconds / 1024.0 / 1024.0,
-            JsonReader.B(totalRead)
+            FilterFormatter.Format(totalRead)
             );
 
 

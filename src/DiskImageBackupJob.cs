@@ -23,7 +23,7 @@ class  DiskImageBackupJob : BackupPlanHolder
     public CommandOption GetPlan()
     {
       this.AccountOption = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
-      this.AccountOption.c(false);
+      this.AccountOption.SetVisible(false);
       return this.AccountOption;
     }
 
@@ -36,9 +36,9 @@ class  DiskImageBackupJob : BackupPlanHolder
 
     protected override bool CanExecute()
     {
-      if (!this._input.F())
+      if (!this._input.IsSpecified())
       {
-        MessageLog.A(StringTable.CachedString679(), new string[0]);
+        MessageLog.WriteError(StringTable.CachedString679(), new string[0]);
         return false;
       }
       return base.CanExecute();
@@ -73,9 +73,9 @@ class  DiskImageBackupJob : BackupPlanHolder
           BackupSession engine = new BackupSession(account, true, false);
           // The same file can appear in several backups; Distinct makes each history path get
           // exported once per backup path.
-          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).a().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
+          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
           {
-            List<BackupVersion> list = (from j in engine.C(diskImageFile.HistoryPath).HP()
+            List<BackupVersion> list = (from j in engine.GetFile(diskImageFile.HistoryPath).GetVersions()
                       where j.IsBlockLevel2 && !j.IsBroken
                       select j).ToList<BackupVersion>();
             // A file is exported only if at least one of its versions is not a full version; a
@@ -86,7 +86,7 @@ class  DiskImageBackupJob : BackupPlanHolder
               this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
               // Account name and prefix go through SanitizeFileName so characters rejected in
               // paths become '_' before the folder is created.
-              string path2 = PathCombiner.A(this._input.d(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
+              string path2 = PathCombiner.A(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
               DirectoryHelper.A(path2, false);
               foreach (BackupVersion backup in list)
               {
@@ -122,8 +122,8 @@ class  DiskImageBackupJob : BackupPlanHolder
                     }
                     catch (Exception ex)
                     {
-                      Log.Error2((object)StringTable.CachedString684(), ex);
-                      MessageLog.A(string.Format(StringTable.CachedString685(), (object) ex.GetType(), (object) ex.Message), new string[0]);
+                      Log.Error((object)StringTable.CachedString684(), ex);
+                      MessageLog.WriteError(string.Format(StringTable.CachedString685(), (object) ex.GetType(), (object) ex.Message), new string[0]);
                       flag2 = false;
                     }
                   }
@@ -139,8 +139,8 @@ class  DiskImageBackupJob : BackupPlanHolder
     protected override void InitializeCommand()
     {
       this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
-      this._input.a().Add(StringTable.CachedString687());
-      base.GetDefaultAccount().A(this._input);
+      this._input.Aliases.Add(StringTable.CachedString687());
+      ((CommandBase)this).GetDefaultAccount().AddOption(this._input);
       base.InitializeCommand();
     }
 

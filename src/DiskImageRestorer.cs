@@ -5,6 +5,7 @@ using System.IO;
 using DiscUtils;
 using DiscUtils.Raw;
 using DiscUtils.Partitions;
+using DiscUtils.Streams;
 using DiscUtils.LogicalDiskManager;
 using System.Runtime.Serialization.Json;
 using System.Runtime.InteropServices;
@@ -16,13 +17,13 @@ using App.Resources;
 /// </summary>
 internal class DiskImageRestorer : CommandBase
 {
-public override CommandOption GetDefaultAccount()
+public new CommandOption GetDefaultAccount()
 {
            DiskImageRestorer restorer = this;
 
            CommandOption option    = new CommandOption( StringTable.ib() 
        , StringTable.iC());
-        option.c(false);
+        option.SetVisible(false);
         restorer.AccountOption   = option;
 
         return AccountOption;
@@ -39,22 +40,22 @@ protected override bool UsesHelpOption()
 /// </summary>
 public void ParseArguments( string[] args )
 {
-       base.GetDefaultAccount().B( StringTable.ic() );
+       base.GetDefaultAccount().SetDescription( StringTable.ic() );
 
         CommandOption fileOption = new CommandOption(StringTable.CachedString397()
       , StringTable.iD());
 
-       fileOption.a().Add( StringTable.CachedString580());
-       base.GetDefaultAccount().A(fileOption);
+       fileOption.Aliases.Add( StringTable.CachedString580());
+       base.GetDefaultAccount().AddOption(fileOption);
 
         CommandOption dataOption = new CommandOption(StringTable.id()
      , StringTable.iE());
-       base.GetDefaultAccount().A(dataOption);
+       base.GetDefaultAccount().AddOption(dataOption);
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
-       fileOption.a().Add( StringTable.iF());
-       base.GetDefaultAccount().A(sizeOption);
+       fileOption.Aliases.Add( StringTable.iF());
+       base.GetDefaultAccount().AddOption(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already
         // written still appear.
@@ -74,32 +75,32 @@ public void ParseArguments( string[] args )
 
             // A size is required together with either a file or base64 data. Without them, nothing
             // is read.
-            if (!fileOption.F() && !dataOption.F()
-            || !sizeOption.F()) 
+            if (!fileOption.IsSpecified() && !dataOption.IsSpecified()
+            || !sizeOption.IsSpecified()) 
             {
-                    WriteOutput(base.GetDefaultAccount().d());
+                    WriteOutput(base.GetDefaultAccount().GetHelpText());
                     return;
             }
 
             // long.Parse throws on a non-numeric or out-of-range size. Nothing in this method
             // catches it.
-            long diskSize = long.Parse( sizeOption.d() );
+            long diskSize = long.Parse( sizeOption.GetValue() );
                 byte[] data = null;
-                if (fileOption.F())
+                if (fileOption.IsSpecified())
                     {
                     // When both a file and the data option are given, the file content is decoded
                     // as base64 ASCII text, and the data option's own value is not read.
-                    data = File.ReadAllBytes(fileOption.d());
-                    if (dataOption.F())
+                    data = File.ReadAllBytes(fileOption.GetValue());
+                    if (dataOption.IsSpecified())
                         {
                         data = Convert.FromBase64String(Encoding.ASCII.GetString(data));
                         }
                     }
-                else if (dataOption.F())
+                else if (dataOption.IsSpecified())
                     {
                     // Here the option value itself is the base64 text. Malformed input throws
                     // FormatException from Convert.FromBase64String.
-                    data = Convert.FromBase64String(dataOption.d());
+                    data = Convert.FromBase64String(dataOption.GetValue());
                     }
 
                 if (data == null)
@@ -255,8 +256,7 @@ public void ParseArguments( string[] args )
 
                     // This geometry is separate from the one used to parse the tables above and
                     // from the fixed one used for byte figures.
-                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, 512,
-                        true);
+                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, 512);
 
                     // With Ownership.None the Disk leaves the stream open. The finally block below
                     // is what disposes it.
@@ -358,14 +358,14 @@ public void ParseArguments( string[] args )
 
                         base.WriteFormatted(StringTable.iW(),
                             (object)index,
-                        (object)volume.PartitionName);
+                        (object)(volume.Partition as GuidPartitionInfo)?.Name);
 
                         base.WriteFormatted(StringTable.iw(), (object)index,
                             (object)volume.PartitionIdentity);
 
                         base.WriteFormatted(StringTable.iX(),
                             (object)index,
-                            (object)volume.PartitionTypeAsString);
+                            (object)volume.Partition?.TypeAsString);
 
                         base.WriteFormatted(StringTable.ix(), (object)index,
                             (object)VolumeIdentityHelper.A(volume));

@@ -25,7 +25,7 @@ public class Ec2RestoreWriter
         ConnectionLookup lookup = new ConnectionLookup();
 
         RestoreToEC2Args restoreArgs = plan.RestoreToEC2;
-        connectionName = lookup.GetConnectionName(restoreArgs.EC2ConnectionId, out restoreConnection);
+        connectionName = lookup.GetAccountDescription(restoreArgs.EC2ConnectionId, out restoreConnection);
 
         switch (restoreArgs.EC2RestoreType)
         {
@@ -48,7 +48,7 @@ public class Ec2RestoreWriter
         RestoreToEC2Args temporaryArgs = plan.RestoreToEC2TemporaryInstance;
         if (temporaryArgs != null)
         {
-            connectionName = lookup.GetConnectionName(temporaryArgs.EC2ConnectionId, out temporaryConnection);
+            connectionName = lookup.GetAccountDescription(temporaryArgs.EC2ConnectionId, out temporaryConnection);
             // A temporary instance with no resolvable connection falls back to the main restore
             // connection for region lookup.
             BaseConnection connection = temporaryConnection ?? restoreConnection;
@@ -98,7 +98,7 @@ public class Ec2RestoreWriter
         catch (Exception ex)
         {
             Console.WriteLine(StringTable.RegionLookupErrorFormat(), ex.Message);
-            Log.Error2(StringTable.RegionLookupError(), ex);
+            Log.Error(StringTable.RegionLookupError(), ex);
         }
         finally
         {

@@ -58,7 +58,7 @@ public class EditAccountCommand : CommandBase
 
         // Turns off the option set's defaults, so an omitted option stays unspecified and is
         // skipped in OnExecute instead of overwriting a stored field.
-        base.GetDefaultAccount().SetDefaultsEnabled(false);
+        base.GetDefaultAccount().SetRequiredList(false);
 
         base.InitializeCommand();
     }
@@ -67,7 +67,7 @@ public class EditAccountCommand : CommandBase
     {
         // Without the account name there is nothing to look up, so the command stops before the
         // base checks run.
-        if (!arAccountName.IsSpecified)
+        if (!arAccountName.IsSpecified())
         {
             MessageLog.Error(Resources.strAccountNameIsNotSpecifed);
             return false;
@@ -102,12 +102,12 @@ public class EditAccountCommand : CommandBase
                 return;
             }
 
-            if (arNewAccountName.IsSpecified)
+            if (arNewAccountName.IsSpecified())
                 currentAccount.DisplayName = arNewAccountName.Value;
 
             // The same /key value lands in a different field per connection type; file system
             // accounts take no key and ignore it.
-            if (arAccessKey.IsSpecified)
+            if (arAccessKey.IsSpecified())
             {
                 if (currentAccount is S3Connection)
                     ((S3Connection)currentAccount).Key = arAccessKey.Value;
@@ -130,7 +130,7 @@ public class EditAccountCommand : CommandBase
                     ((S3CommonConnection)currentAccount).Key = arAccessKey.Value;
             }
 
-            if (arSecretKey.IsSpecified)
+            if (arSecretKey.IsSpecified())
             {
                 if (currentAccount is S3Connection)
                     ((S3Connection)currentAccount).SecretKey = arSecretKey.Value;
@@ -151,11 +151,11 @@ public class EditAccountCommand : CommandBase
                 {
                     // Unlike the access key branch, an unknown type only logs here and the
                     // remaining edits still proceed.
-                    Log.ErrorFormat4("Unsupported connection type:", currentAccount.GetType());
+                    Log.ErrorFormat("Unsupported connection type:", currentAccount.GetType());
                 }
             }
 
-            if (arServicePoint.IsSpecified)
+            if (arServicePoint.IsSpecified())
             {
                 // Walrus is tested first, so a Walrus account gets its own ServicePoint setter
                 // even if it also derives from S3CommonConnection; other types ignore the option.
@@ -166,15 +166,15 @@ public class EditAccountCommand : CommandBase
             }
 
             // File system accounts have no bucket, so /bucket is ignored for them.
-            if (arBackupName.IsSpecified && !(currentAccount is FileSystemConnection))
+            if (arBackupName.IsSpecified() && !(currentAccount is FileSystemConnection))
                 currentAccount.Bucket = arBackupName.Value;
 
-            if (arBackupPrefix.IsSpecified)
+            if (arBackupPrefix.IsSpecified())
                 currentAccount.BackupPath = arBackupPrefix.Value;
 
             // /ssl is silently ignored for accounts that do not support SSL.
-            if (arUseSsl.IsSpecified && currentAccount.IsSupportSSL)
-                currentAccount.UseSSL = arUseSsl.BoolValue;
+            if (arUseSsl.IsSpecified() && currentAccount.IsSupportSSL)
+                currentAccount.UseSSL = arUseSsl.BoolValue();
 
             // The in-memory list is updated before saving, so Save writes the edited account.
             EngineSettings.Instance.UpdateAccounts(currentAccount, false);

@@ -52,7 +52,7 @@ public class EditMbsAccountCommand : CommandBase
         // The server, port, account type and validation options come back through out parameters.
         // SetRequired(false) runs after every option has been added.
         MbsAccountHelper.BuildMbsOptions(base.GetDefaultAccount(), out _prMBSServer, out _prMBSPort, out _prMBSAccountType, out _prMBSValidation);
-        base.GetDefaultAccount().SetRequired(false);
+        base.GetDefaultAccount().SetRequiredList(false);
 
         base.InitializeCommand();
     }
@@ -62,7 +62,7 @@ public class EditMbsAccountCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (_prLtsDefaultAccount.IsExists())
+        if (_prLtsDefaultAccount.IsExists)
         {
             return true;
         }
@@ -79,7 +79,7 @@ public class EditMbsAccountCommand : CommandBase
     {
         // Each check throws, so a refused set-default request never reaches credential validation
         // or account modification.
-        if (_prLtsDefaultAccount.IsExists())
+        if (_prLtsDefaultAccount.IsExists)
         {
             if (WindowsIdentity.GetCurrent().IsSystem)
             {

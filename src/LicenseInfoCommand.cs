@@ -18,12 +18,9 @@ public class LicenseInfoCommand : CommandBase
         return option;
     }
 
-    protected override bool AllowsEmptyArgs
+    protected override bool AllowsEmptyArgs()
     {
-        get
-        {
             return true;
-        }
     }
 
     /// <summary>
@@ -37,17 +34,14 @@ public class LicenseInfoCommand : CommandBase
             CommandOption option = new CommandOption(StringTable.CloudOptionName(), StringTable.CloudOptionDescription());
             base.GetDefaultAccount().AddOption(option);
             base.AddDefaultOptions();
-            base.GetDefaultAccount().SetRequired(false);
+            base.GetDefaultAccount().SetRequiredList(false);
         }
         base.InitializeCommand();
     }
 
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return StringTable.LicenseCommandUsage() + Environment.NewLine;
-        }
     }
 
     /// <summary>
@@ -90,7 +84,7 @@ public class LicenseInfoCommand : CommandBase
             {
                 // Any failure of the check is logged and reported as an error rather than ending
                 // the command.
-                Log.ErrorFormat4(StringTable.LicenseCheckError(), ex);
+                Log.ErrorFormat(StringTable.LicenseCheckError(), ex);
                 MessageLog.AddError(String.Format(StringTable.LicenseCheckError(), ex.Message), new string[0]);
                 FlushOutput();
             }
@@ -124,7 +118,7 @@ public class LicenseInfoCommand : CommandBase
         {
             // Expired and locked trials read MaintenanceExpiryDate().Value without a null check,
             // so they rely on a date being present.
-            switch (((LicenseDetails)LicenseService<LicenseProduct>.ActivationStateData()).LicenseCheckResult())
+            switch (((LicenseDetails)LicenseService<LicenseProduct>.Instance()).LicenseCheckResult())
             {
                 case TrialState.Expired:
                 case TrialState.Locked:

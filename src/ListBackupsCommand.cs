@@ -370,7 +370,7 @@ public class ListBackupsCommand : CommandBase
             case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
             case  RestoreType.ImagesToDisk:
                 var backupsToRestore = new List<DiskImageBackup>();
-                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetRawValue());
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.RawValue());
                 if (ibbBackup != null)
                     backupsToRestore.Add(ibbBackup);
                 return backupsToRestore;

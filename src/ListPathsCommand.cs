@@ -45,36 +45,36 @@ public class ListPathsCommand : CommandBase
 
     protected override void InitializeCommand() {
         emailOption = new CommandOption(Localization.StringTable.BJ(), Localization.StringTable.Mk());
-        emailOption.a().Add(Localization.StringTable.ML());
-        base.GetDefaultAccount().A(emailOption);
+        emailOption.Aliases.Add(Localization.StringTable.ML());
+        base.GetDefaultAccount().AddOption(emailOption);
 
         keyOption = new CommandOption(Localization.StringTable.Ml(), Localization.StringTable.MM());
-        keyOption.a().Add(Localization.StringTable.Mm());
-        base.GetDefaultAccount().A(keyOption);
+        keyOption.Aliases.Add(Localization.StringTable.Mm());
+        base.GetDefaultAccount().AddOption(keyOption);
 
         trialOption = new CommandOption(Localization.StringTable.MN(), Localization.StringTable.Mn());
-        trialOption.a().Add(Localization.StringTable.MO());
-        base.GetDefaultAccount().A(trialOption);
+        trialOption.Aliases.Add(Localization.StringTable.MO());
+        base.GetDefaultAccount().AddOption(trialOption);
         
         trialCodeOption = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.MP());
-        base.GetDefaultAccount().A(trialCodeOption);
+        base.GetDefaultAccount().AddOption(trialCodeOption);
 
         productTrialOption = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.Mp());
-        productTrialOption.a().Add(Localization.StringTable.MQ());
-        base.GetDefaultAccount().A(productTrialOption);
+        productTrialOption.Aliases.Add(Localization.StringTable.MQ());
+        base.GetDefaultAccount().AddOption(productTrialOption);
 
         // The help text lists every entry of editionNames joined by one separator. An empty list
         // gives an empty string.
         editionOption = new CommandOption(Localization.StringTable.Mq(), Localization.StringTable.MR(), string.Join(Localization.StringTable.Bh(), editionNames));
-        base.GetDefaultAccount().A(editionOption);
+        base.GetDefaultAccount().AddOption(editionOption);
 
         offlineRequestOption = new CommandOption(Localization.StringTable.Mr(), string.Format(Localization.StringTable.MS(), EngineSettings.SupportEmail), true);
-        offlineRequestOption.a().Add(Localization.StringTable.Ms());
-        base.GetDefaultAccount().A(offlineRequestOption);
+        offlineRequestOption.Aliases.Add(Localization.StringTable.Ms());
+        base.GetDefaultAccount().AddOption(offlineRequestOption);
 
         offlineResponseOption = new CommandOption(Localization.StringTable.CachedString414(), Localization.StringTable.MT());
-        offlineResponseOption.a().Add(Localization.StringTable.Mt());
-        base.GetDefaultAccount().A(offlineResponseOption);
+        offlineResponseOption.Aliases.Add(Localization.StringTable.Mt());
+        base.GetDefaultAccount().AddOption(offlineResponseOption);
 
         base.InitializeCommand();
     }
@@ -82,9 +82,9 @@ public class ListPathsCommand : CommandBase
     protected override void OnExecute() {
         // This check runs before email validation, so a request that has neither an email nor a
         // trial code gets its own message.
-        if (trialOption.F() || productTrialOption.F()) {
-            if (!emailOption.F() && !trialCodeOption.F()) {
-                MessageLog.A(Localization.StringTable.MU(), new string[0]);
+        if (trialOption.IsSpecified() || productTrialOption.IsSpecified()) {
+            if (!emailOption.IsSpecified() && !trialCodeOption.IsSpecified()) {
+                MessageLog.WriteError(Localization.StringTable.MU(), new string[0]);
                 FlushOutput();
                 return;
             }
@@ -92,43 +92,43 @@ public class ListPathsCommand : CommandBase
 
         // The email is validated only when the email option is given. A trial code alone skips
         // this check.
-        if (emailOption.F() && !LicenseService<LicenseProduct>.A(emailOption.d())) {
-            MessageLog.A(Localization.StringTable.Mu(), new string[0]);
+        if (emailOption.IsSpecified() && !LicenseService<LicenseProduct>.A(emailOption.GetValue())) {
+            MessageLog.WriteError(Localization.StringTable.Mu(), new string[0]);
             FlushOutput();
             return;
         }
 
-        if (trialOption.F() || productTrialOption.F()) {
+        if (trialOption.IsSpecified() || productTrialOption.IsSpecified()) {
             // If LicenseService B() is true, both trial paths stop here. The key path applies the
             // same check, and the reset in ParseArguments requires B() to be true.
-            if (LicenseService<LicenseProduct>.B()) {
-                MessageLog.A(Localization.StringTable.MV(), new string[0]);
+            if (LicenseService<LicenseProduct>.IsLicensed()) {
+                MessageLog.WriteError(Localization.StringTable.MV(), new string[0]);
                 FlushOutput();
                 return;
             }
 
             LicensedProduct edition = null;
 
-            if (trialOption.F()) {
+            if (trialOption.IsSpecified()) {
                 // With exactly one edition and no explicit choice, that edition is used. With
                 // several editions, the edition option is required.
-                if (editionNames.Count == 1 && !editionOption.F()) {
-                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.a()).hK().FirstOrDefault(MatchesOnlyEdition);
+                if (editionNames.Count == 1 && !editionOption.IsSpecified()) {
+                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.Instance()).hK().FirstOrDefault(MatchesOnlyEdition);
                 }
-                else if (editionOption.F()) {
+                else if (editionOption.IsSpecified()) {
                     // The input is lowercased before an ordinal Contains check, so only lowercase
                     // entries in editionNames can match. The lookup below then compares ignoring
                     // case.
-                    if (!editionNames.Contains(editionOption.d().ToLowerInvariant())) {
-                        MessageLog.A(Localization.StringTable.MW(), new[] { editionOption.d() });
+                    if (!editionNames.Contains(editionOption.GetValue().ToLowerInvariant())) {
+                        MessageLog.WriteError(Localization.StringTable.MW(), new[] { editionOption.GetValue() });
                         FlushOutput();
                         return;
                     }
 
-                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.a()).hK().FirstOrDefault(MatchesRequestedEdition);
+                    edition = ((LicenseDetails)LicenseService<LicenseProduct>.Instance()).hK().FirstOrDefault(MatchesRequestedEdition);
                 }
                 else {
-                    MessageLog.A(Localization.StringTable.Mv(), new string[0]);
+                    MessageLog.WriteError(Localization.StringTable.Mv(), new string[0]);
                     FlushOutput();
                     return;
                 }
@@ -137,44 +137,44 @@ public class ListPathsCommand : CommandBase
                 // A product trial builds its edition from hj() instead of looking one up, so the
                 // null check below applies only to the trial lookup.
                 edition = new ProductItem();
-                edition.A(((LicenseDetails)LicenseService<LicenseProduct>.a()).hj());
+                edition.A(((LicenseDetails)LicenseService<LicenseProduct>.Instance()).hj());
             }
 
             if (edition == null) {
-                MessageLog.A(Localization.StringTable.MW(), new[] { editionOption.d() });
+                MessageLog.WriteError(Localization.StringTable.MW(), new[] { editionOption.GetValue() });
                 FlushOutput();
                 return;
             }
 
             // Becomes an empty string, never null, when no trial code is given.
-            var trialCode = trialCodeOption.F() ? trialCodeOption.d() : string.Empty;
+            var trialCode = trialCodeOption.IsSpecified() ? trialCodeOption.GetValue() : string.Empty;
 
             // An offline request only prints text to send to support. Nothing is activated and no
             // proxy is applied.
-            if (offlineRequestOption.F()) {
+            if (offlineRequestOption.IsSpecified()) {
                 WriteMessage(Resources.strOfflineRequest);
                 LicenseProduct product = LicenseProduct.A();
                 var request = new OfflineRequest();
-                request.A(emailOption.d());
+                request.A(emailOption.GetValue());
                 request.B(edition.A());
-                request.a(keyOption.d());
-                request.A(productTrialOption.F());
+                request.a(keyOption.GetValue());
+                request.A(productTrialOption.IsSpecified());
                 request.b(trialCode);
                 var message = ((LicenseDetails)product).B(request);
                 WriteFormatted(Resources.strPleaseSendTheFollowingTo, new object[] { EngineSettings.SupportEmail });
                 WriteMessage(message);
                 return;
             }
-            else if (offlineResponseOption.F()) {
+            else if (offlineResponseOption.IsSpecified()) {
                 WriteMessage(Resources.strOfflineActivation);
-                if (string.IsNullOrEmpty(offlineResponseOption.d())) {
-                    MessageLog.A(Localization.StringTable.Mw(), new[] { offlineResponseOption.A() });
+                if (string.IsNullOrEmpty(offlineResponseOption.GetValue())) {
+                    MessageLog.WriteError(Localization.StringTable.Mw(), new[] { offlineResponseOption.Name });
                     FlushOutput();
                     return;
                 }
 
                 string errorMessage;
-                var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.d(), keyOption.d(), offlineResponseOption.d(), out errorMessage);
+                var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.GetValue(), keyOption.GetValue(), offlineResponseOption.GetValue(), out errorMessage);
 
                 if (isActivated) {
                     WriteMessage(Resources.strTtrialLicenseHasBeenActivated);
@@ -189,30 +189,30 @@ public class ListPathsCommand : CommandBase
                     errorMessage = string.Format(Localization.StringTable.MX(), EngineSettings.SupportEmail);
                 }
 
-                MessageLog.A(errorMessage, new string[0]);
+                MessageLog.WriteError(errorMessage, new string[0]);
                 FlushOutput();
                 return;
             }
             else {
-                WriteMessage(trialOption.F() ? Resources.strRequestingTrial : Localization.StringTable.Mx());
+                WriteMessage(trialOption.IsSpecified() ? Resources.strRequestingTrial : Localization.StringTable.Mx());
                 // The proxy is applied only on the online path. Both offline branches return
                 // before reaching it.
                 EngineSettings.Instance.Proxer.ApplyProxy();
 
-                if (productTrialOption.F()) {
+                if (productTrialOption.IsSpecified()) {
                     var request = new ActivationRequest();
-                    request.A(emailOption.d());
+                    request.A(emailOption.GetValue());
                     request.C(trialCode);
-                    request.a(((LicenseDetails)LicenseService<LicenseProduct>.a()).hj());
+                    request.a(((LicenseDetails)LicenseService<LicenseProduct>.Instance()).hj());
                     request.a(true);
                     request.A(true);
 
                     // request.C() carries the result text in both cases: it is logged on failure
                     // and written on success.
-                    var licenseTrialResult = LicenseService<LicenseProduct>.a().A(request);
+                    var licenseTrialResult = LicenseService<LicenseProduct>.Instance().A(request);
 
                     if (!licenseTrialResult) {
-                        MessageLog.A(request.C(), new string[0]);
+                        MessageLog.WriteError(request.C(), new string[0]);
                         FlushOutput();
                     }
                     else {
@@ -225,23 +225,23 @@ public class ListPathsCommand : CommandBase
                 string errorMessage;
                 DateTime? trialExpirationDate;
 
-                var licenseTrialGenerated = LicenseService<LicenseProduct>.a().A(emailOption.d(), edition.A(), string.Empty, true, out errorMessage, out trialExpirationDate, trialCode);
+                var licenseTrialGenerated = LicenseService<LicenseProduct>.Instance().Activate(emailOption.GetValue(), edition.A(), string.Empty, true, out errorMessage, out trialExpirationDate, trialCode);
 
                 if (!licenseTrialGenerated) {
-                    MessageLog.A(errorMessage, new string[0]);
+                    MessageLog.WriteError(errorMessage, new string[0]);
                     FlushOutput();
                     return;
                 }
 
                 // A successful call is not enough on its own. The stored state must also read
                 // TrialLicense, otherwise message MY is reported.
-                var restoredLicenseType = ((LicenseDetails)LicenseService<LicenseProduct>.a()).kN();
+                var restoredLicenseType = ((LicenseDetails)LicenseService<LicenseProduct>.Instance()).LicenseCheckResult();
 
                 if (restoredLicenseType == TrialState.TrialLicense) {
                     WriteMessage(Resources.strTtrialLicenseHasBeenActivated);
                 }
                 else {
-                    MessageLog.A(Localization.StringTable.MY(), new[] { EngineSettings.SupportEmail });
+                    MessageLog.WriteError(Localization.StringTable.MY(), new[] { EngineSettings.SupportEmail });
                     FlushOutput();
                     return;
                 }
@@ -250,39 +250,39 @@ public class ListPathsCommand : CommandBase
         else {
             // Key activation requires B() to be false, an email, and c() to be true, checked in
             // that order. Each failure returns before LicenseData is touched.
-            if (keyOption.F()) {
-                if (LicenseService<LicenseProduct>.B()) {
-                    MessageLog.A(Localization.StringTable.MV(), new string[0]);
+            if (keyOption.IsSpecified()) {
+                if (LicenseService<LicenseProduct>.IsLicensed()) {
+                    MessageLog.WriteError(Localization.StringTable.MV(), new string[0]);
                     FlushOutput();
                     return;
                 }
 
-                if (!emailOption.F()) {
-                    MessageLog.A(Localization.StringTable.My(), new string[0]);
+                if (!emailOption.IsSpecified()) {
+                    MessageLog.WriteError(Localization.StringTable.My(), new string[0]);
                     FlushOutput();
                     return;
                 }
 
                 if (!LicenseService<LicenseProduct>.c()) {
-                    MessageLog.A(Localization.StringTable.MZ(), new string[0]);
+                    MessageLog.WriteError(Localization.StringTable.MZ(), new string[0]);
                     FlushOutput();
                     return;
                 }
 
                 // Email and key are set on LicenseData before any activation attempt, so they stay
                 // set even if activation fails.
-                LicenseData.Instance.UserEmail = emailOption.d();
-                LicenseData.Instance.ActivateKey = keyOption.d();
+                LicenseData.Instance.UserEmail = emailOption.GetValue();
+                LicenseData.Instance.ActivateKey = keyOption.GetValue();
 
-                if (offlineRequestOption.F()) {
+                if (offlineRequestOption.IsSpecified()) {
                     WriteMessage(Resources.strOfflineRequest);
 
                     LicenseProduct product = LicenseProduct.A();
                     // Unlike the trial offline request, this one carries only the email and key:
                     // no edition, product-trial flag or trial code.
                     var request = new OfflineRequest();
-                    request.A(emailOption.d());
-                    request.a(keyOption.d());
+                    request.A(emailOption.GetValue());
+                    request.a(keyOption.GetValue());
 
                     var message = ((LicenseDetails)product).B(request);
                     WriteFormatted(Resources.strPleaseSendTheFollowingTo, new object[] { EngineSettings.SupportEmail });
@@ -291,17 +291,17 @@ public class ListPathsCommand : CommandBase
                     return;
                 }
 
-                if (offlineResponseOption.F()) {
+                if (offlineResponseOption.IsSpecified()) {
                     WriteMessage(Resources.strOfflineActivation);
 
-                    if (string.IsNullOrEmpty(offlineResponseOption.d())) {
-                        MessageLog.A(Localization.StringTable.Mw(), new[] { offlineResponseOption.A() });
+                    if (string.IsNullOrEmpty(offlineResponseOption.GetValue())) {
+                        MessageLog.WriteError(Localization.StringTable.Mw(), new[] { offlineResponseOption.Name });
                         FlushOutput();
                         return;
                     }
 
                     string errorMessage;
-                    var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.d(), keyOption.d(), offlineResponseOption.d(), out errorMessage);
+                    var isActivated = ((ILicenseActivator)LicenseProduct.A()).A(emailOption.GetValue(), keyOption.GetValue(), offlineResponseOption.GetValue(), out errorMessage);
 
                     if (isActivated) {
                         WriteMessage(Resources.strLicenseSuccessfullyActivated);
@@ -312,10 +312,10 @@ public class ListPathsCommand : CommandBase
                     if (string.IsNullOrEmpty(errorMessage)) {
                         // Same fallback as in the trial branch, but the address is passed as a
                         // format argument here instead of being formatted in advance.
-                        MessageLog.A(Localization.StringTable.MX(), new[] { EngineSettings.SupportEmail });
+                        MessageLog.WriteError(Localization.StringTable.MX(), new[] { EngineSettings.SupportEmail });
                     }
                     else {
-                        MessageLog.A(errorMessage, new string[0]);
+                        MessageLog.WriteError(errorMessage, new string[0]);
                     }
 
                     FlushOutput();
@@ -325,18 +325,18 @@ public class ListPathsCommand : CommandBase
                 WriteMessage(Resources.strActivatingLicense);
                 string activateError;
 
-                bool licenseActivated = LicenseService<LicenseProduct>.A(emailOption.d(), keyOption.d(), out activateError);
+                bool licenseActivated = LicenseService<LicenseProduct>.A(emailOption.GetValue(), keyOption.GetValue(), out activateError);
                 if (licenseActivated) {
                     WriteMessage(Resources.strLicenseSuccessfullyActivated);
                 }
                 else {
-                    MessageLog.A(activateError, new string[0]);
+                    MessageLog.WriteError(activateError, new string[0]);
                     FlushOutput();
                 }
             }
             else {
                 // Reached when neither a trial option nor the key option is given.
-                MessageLog.A(Localization.StringTable.Mz(), new string[0]);
+                MessageLog.WriteError(Localization.StringTable.Mz(), new string[0]);
                 FlushOutput();
             }
         }
@@ -347,26 +347,26 @@ public class ListPathsCommand : CommandBase
     /// output or MessageLog.
     /// </summary>
     public new void ParseArguments(string[] parameters) {
-        base.GetDefaultAccount().B(Localization.StringTable.Mh() + Environment.NewLine);
+        base.GetDefaultAccount().SetDescription(Localization.StringTable.Mh() + Environment.NewLine);
 
-        base.GetDefaultAccount().A(GetCommandOption());
+        base.GetDefaultAccount().AddOption(GetCommandOption());
 
         SetCommandOption(Localization.StringTable.mA());
-        base.GetDefaultAccount().a(false);
+        base.GetDefaultAccount().SetRequiredList(false);
 
         if (!base.ParseArguments(parameters)) {
             FlushOutput();
             return;
         }
 
-        if (PrimaryOption.F()) {
-            WriteOutput(base.GetDefaultAccount().d());
+        if (PrimaryOption.IsSpecified()) {
+            WriteOutput(base.GetDefaultAccount().GetHelpText());
             return;
         }
 
         // Reset is allowed only while B() is true. Otherwise message MI is logged.
-        if (!LicenseService<LicenseProduct>.B()) {
-            MessageLog.A(Localization.StringTable.MI(), new string[0]);
+        if (!LicenseService<LicenseProduct>.IsLicensed()) {
+            MessageLog.WriteError(Localization.StringTable.MI(), new string[0]);
             FlushOutput();
             return;
         }
@@ -379,7 +379,7 @@ public class ListPathsCommand : CommandBase
 
         WriteMessage(Resources.strResettingLicense);
         EngineSettings.Instance.Proxer.ApplyProxy();
-        var resetLicense = LicenseService<LicenseProduct>.G();
+        var resetLicense = LicenseService<LicenseProduct>.Reset();
 
         var errCode = resetLicense;
 
@@ -391,7 +391,7 @@ public class ListPathsCommand : CommandBase
 
         // The failure text goes both to normal output and to MessageLog.
         WriteFormatted(Localization.StringTable.Mi(), new object[] { EngineSettings.SupportEmail });
-        MessageLog.A(Localization.StringTable.Mi(), new[] { EngineSettings.SupportEmail });
+        MessageLog.WriteError(Localization.StringTable.Mi(), new[] { EngineSettings.SupportEmail });
         FlushOutput();
     }
 
@@ -401,18 +401,18 @@ public class ListPathsCommand : CommandBase
     /// </summary>
     public new void HandleArguments(string[] parameters) {
         if (EditionInfo.ad()) {
-            base.GetDefaultAccount().B(Localization.StringTable.Me() + Environment.NewLine);
+            base.GetDefaultAccount().SetDescription(Localization.StringTable.Me() + Environment.NewLine);
 
-            base.GetDefaultAccount().A(GetCommandOption());
+            base.GetDefaultAccount().AddOption(GetCommandOption());
 
             SetCommandOption(Localization.StringTable.ma());
 
             var userOption = new CommandOption(Localization.StringTable.bJ(), Localization.StringTable.ME());
 
-            base.GetDefaultAccount().A(userOption);
+            base.GetDefaultAccount().AddOption(userOption);
 
             base.AddDefaultOptions();
-            base.GetDefaultAccount().a(false);
+            base.GetDefaultAccount().SetRequiredList(false);
 
             if (!base.ParseArguments(parameters)) {
                 FlushOutput();
@@ -420,7 +420,7 @@ public class ListPathsCommand : CommandBase
             }
 
             if (base.HandleArguments(parameters)) {
-                WriteOutput(base.GetDefaultAccount().d());
+                WriteOutput(base.GetDefaultAccount().GetHelpText());
                 return;
             }
 
@@ -432,7 +432,7 @@ public class ListPathsCommand : CommandBase
                 // serialises them.
                 LicenseDetails.User = user;
 
-                CheckLicenseResponse response = LicenseApi.a(user, ps);
+                CheckLicenseResponse response = LicenseApi.CheckLicense(user, ps);
 
                 WriteMessage(Localization.StringTable.MF() + user);
 
@@ -444,8 +444,8 @@ public class ListPathsCommand : CommandBase
             }
             catch (Exception ex) {
                 // The full exception goes to the log. The user sees only ex.Message.
-                Log.ErrorFormat4(Localization.StringTable.MG(), (object)ex);
-                MessageLog.A(string.Format(Localization.StringTable.MG(), ex.Message), new string[0]);
+                Log.ErrorFormat(Localization.StringTable.MG(), (object)ex);
+                MessageLog.WriteError(string.Format(Localization.StringTable.MG(), ex.Message), new string[0]);
                 FlushOutput();
             }
 
@@ -458,37 +458,37 @@ public class ListPathsCommand : CommandBase
 
         if (!string.IsNullOrEmpty(error)) {
             WriteMessage(error);
-            MessageLog.A(error, new string[0]);
+            MessageLog.WriteError(error, new string[0]);
         }
 
-        if (LicenseService<LicenseProduct>.B()) {
+        if (LicenseService<LicenseProduct>.IsLicensed()) {
             WriteFormatted(Resources.strLicensedTo, new object[] { LicenseData.Instance.UserEmail });
             WriteFormatted(Resources.strLicenseKey, new object[] { LicenseData.Instance.ActivateKey });
-            DateTime? trialExpirationDate = LicenseService<LicenseProduct>.D();
+            DateTime? trialExpirationDate = LicenseService<LicenseProduct>.MaintenanceExpiryDate();
 
             if (trialExpirationDate != null) {
-                WriteFormatted(Resources.strLicenseExpiresOn, new object[] { LicenseService<LicenseProduct>.D().Value.ToLongDateString() });
+                WriteFormatted(Resources.strLicenseExpiresOn, new object[] { LicenseService<LicenseProduct>.MaintenanceExpiryDate().Value.ToLongDateString() });
                 WriteMessage(Resources.strLicenseNotForResell);
             }
         }
         else {
             // Restore-only mode is checked first, then freeware, then the trial state. The first
             // match returns.
-            if (LicenseApi.K()) {
+            if (LicenseApi.IsRestoreOnly()) {
                 WriteMessage(Resources.strRestoreOnlyMode);
                 return;
             }
 
-            if (LicenseService<LicenseProduct>.b()) {
+            if (LicenseService<LicenseProduct>.IsFreeware()) {
                 WriteMessage(Resources.strFreewareMode);
                 return;
             }
 
-            TrialState type = ((LicenseDetails)LicenseService<LicenseProduct>.a()).kN();
+            TrialState type = ((LicenseDetails)LicenseService<LicenseProduct>.Instance()).LicenseCheckResult();
             switch (type) {
                 case TrialState.TrialLicense:
                 case TrialState.TimeTrialLicense:
-                    WriteFormatted(Resources.strTrialVersionExpiresOn, new object[] { LicenseService<LicenseProduct>.D().Value.ToLongDateString() });
+                    WriteFormatted(Resources.strTrialVersionExpiresOn, new object[] { LicenseService<LicenseProduct>.MaintenanceExpiryDate().Value.ToLongDateString() });
                     break;
                 default:
                     WriteMessage(Resources.strNotLicensed);
@@ -503,16 +503,16 @@ public class ListPathsCommand : CommandBase
     public void SaveTrialCode(string[] parameters) {
         var addAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
-        addAction.c(false);
-        base.GetDefaultAccount().A(addAction);
+        addAction.SetVisible(false);
+        base.GetDefaultAccount().AddOption(addAction);
 
         if (!base.ParseArguments(parameters)) {
             FlushOutput();
             return;
         }
 
-        if (addAction.F()) {
-            LicenseData.Instance.TrialActivationCode = addAction.d();
+        if (addAction.IsSpecified()) {
+            LicenseData.Instance.TrialActivationCode = addAction.GetValue();
         }
 
         LicenseData.Instance.Save();
@@ -521,14 +521,14 @@ public class ListPathsCommand : CommandBase
     public new void AddDefaultOptions() {
         // Output happens only when CommandContext.bZU is true. LicenseDetails is cleared
         // afterwards, so the next use starts empty.
-        if (CommandContext.bZU) {
+        if (CommandContext.IsStructuredOutput) {
             LicenseDetails.Result = GetResultMessage();
-            LicenseDetails.Errors = ((OutputObjectBase)CommandContext.bZt).Errors;
-            LicenseDetails.Warnings = ((OutputObjectBase)CommandContext.bZt).Warnings;
+            LicenseDetails.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            LicenseDetails.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
-            CommandContext.bZV = OutputFormatter<LicenseInfo>.GetString(LicenseDetails, CommandContext.bZu);
-            CommandOutput.ToOutputContentType(CommandContext.bZu, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.bZV, CommandContext.bZu, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<LicenseInfo>.GetString(LicenseDetails, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             LicenseDetails.Clear();
         }
     }
@@ -546,6 +546,6 @@ public class ListPathsCommand : CommandBase
     }
 
     private bool MatchesRequestedEdition(LicensedProduct edition) {
-        return string.Equals(edition.b(), editionOption.d(), StringComparison.InvariantCultureIgnoreCase);
+        return string.Equals(edition.b(), editionOption.GetValue(), StringComparison.InvariantCultureIgnoreCase);
     }
 }

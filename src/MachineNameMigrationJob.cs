@@ -27,9 +27,9 @@ public class  MachineNameMigrationJob : CommandBase
     protected override void InitializeCommand()
     {
       this._confPathUi = new CommandOption(StringTable.CachedString397(), StringTable.CachedString728());
-      base.GetDefaultAccount().A(this._confPathUi);
+      base.GetDefaultAccount().AddOption(this._confPathUi);
       this._renameMachineQuestion = new CommandOption(StringTable.CachedString729(), StringTable.CachedString730());
-      base.GetDefaultAccount().A(this._renameMachineQuestion);
+      base.GetDefaultAccount().AddOption(this._renameMachineQuestion);
       base.InitializeCommand();
     }
 
@@ -37,34 +37,34 @@ public class  MachineNameMigrationJob : CommandBase
     {
       if (!base.CanExecute())
         return false;
-      if (!this._confPathUi.F())
+      if (!this._confPathUi.IsSpecified())
       {
-        MessageLog.A(StringTable.CachedString731(), new string[0]);
+        MessageLog.WriteError(StringTable.CachedString731(), new string[0]);
         return false;
       }
       // Checking for presence alone lets an empty or whitespace value through, so it is rejected
       // here.
-      if (string.IsNullOrWhiteSpace(this._confPathUi.d()))
+      if (string.IsNullOrWhiteSpace(this._confPathUi.GetValue()))
       {
-        MessageLog.A(StringTable.CachedString732(), new string[0]);
+        MessageLog.WriteError(StringTable.CachedString732(), new string[0]);
         return false;
       }
       try
       {
         // The result is ignored; the call only serves to reject paths with invalid characters by
         // throwing.
-        Path.GetPathRoot(this._confPathUi.d());
+        Path.GetPathRoot(this._confPathUi.GetValue());
       }
       catch
       {
-        MessageLog.A(StringTable.CachedString733(), new string[0]);
+        MessageLog.WriteError(StringTable.CachedString733(), new string[0]);
         return false;
       }
-      if (!File.Exists(this._confPathUi.d()))
+      if (!File.Exists(this._confPathUi.GetValue()))
       {
-        MessageLog.A(StringTable.CachedString734(), new string[1]
+        MessageLog.WriteError(StringTable.CachedString734(), new string[1]
                {
-                 this._confPathUi.d()
+                 this._confPathUi.GetValue()
                });
         return false;
       }
@@ -75,7 +75,7 @@ public class  MachineNameMigrationJob : CommandBase
     {
       try
       {
-        ud.A(this._confPathUi.d(), false);
+        EngineSettings.LoadUserEngineSettings(this._confPathUi.GetValue());
         List<string> stringList = new List<string>();
         foreach (TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection account in EngineSettings.Instance.Accounts)
         {
@@ -84,13 +84,13 @@ public class  MachineNameMigrationJob : CommandBase
           if (string.Compare(account.BackupPath, Environment.MachineName, StringComparison.OrdinalIgnoreCase) != 0)
           {
             stringList.Add(account.DisplayName);
-            if (this._renameMachineQuestion.F())
+            if (this._renameMachineQuestion.IsSpecified())
               account.BackupPath = Environment.MachineName;
           }
         }
         // Settings are saved only when at least one account differs; when all already match, only
         // the final message is written.
-        if (this._renameMachineQuestion.F())
+        if (this._renameMachineQuestion.IsSpecified())
         {
           if (stringList.Count > 0)
           {
@@ -116,7 +116,7 @@ public class  MachineNameMigrationJob : CommandBase
       }
       catch (Exception ex)
       {
-        MessageLog.A(StringTable.CachedString738(), new string[1]{ ex.Message });
+        MessageLog.WriteError(StringTable.CachedString738(), new string[1]{ ex.Message });
         CommandBase.FlushOutput();
       }
     }

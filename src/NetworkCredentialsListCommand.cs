@@ -48,7 +48,7 @@ public class NetworkCredentialsListCommand : CommandBase
 		if (false == _simple.WasReceived() && false == _compatibility.WasReceived())
 		{
 			MessageLog.AddError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
-			WriteMessage(base.GetDefaultAccount().ForCommandLine()); FlushOutput();
+			WriteMessage(base.GetDefaultAccount().GetHelpText()); FlushOutput();
 			return false;
 		}
 
@@ -66,7 +66,7 @@ public class NetworkCredentialsListCommand : CommandBase
 		WriteMessage(Resources.strListNetworkCredentials_Credentials_existing);
 		WriteUsage();
 
-		foreach (NetworkCredentialsSettings share in EngineSettings.Instance.GetAllNetworkShares)
+		foreach (NetworkCredentialsSettings share in EngineSettings.Instance.NetworkShares)
 		{
 			WriteFormatted(Resources.strfListNetworkCredentials_Credentials_share, share.Share);
 			WriteFormatted(Resources.strfListNetworkCredentials_Credentials_login, share.Login);

@@ -25,4 +25,16 @@ public static class OutputFormatter<T>
 			return Encoding.UTF8.GetString( stream.ToArray() );
 		}
 	}
+
+	/// <summary>
+	/// Writes the object as its own runtime type, labelled with the given type name.
+	/// </summary>
+	public static string Format( T value, string typeName, bool json )
+	{
+		var serializer = typeof( OutputFormatter<> ).MakeGenericType( value.GetType() ).GetMethod( "GetString" );
+		var body = (string)serializer.Invoke( null, new object[] { value, json } );
+		if ( json )
+			return "{\"Type\":\"" + typeName + "\",\"Plan\":" + body + "}";
+		return body;
+	}
 }

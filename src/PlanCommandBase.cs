@@ -18,6 +18,7 @@ public class PlanCommandBase : BackupPlanHolder {
   protected CommandOption BackupEmptyFolders;
   protected CommandOption IgnoreErrorsOnPathNotFound;
   protected CommandOption UseRansomwareDetection;
+  protected CommandOption KeepDeletedData;
   protected TorbeRo.Backup.Engine.Plan.PlanItems PlanItemList;
   protected CommandOption DailySchedule;
   protected CommandOption WeeklySchedule;
@@ -40,7 +41,7 @@ public class PlanCommandBase : BackupPlanHolder {
     return AccountOption;
   }
 
-  protected override string BuildDescription() {
+  protected override string GetCommandName() {
     // The optional description parts appear only in Mbs account mode with the matching product
     // flag.
     bool h = ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs;
@@ -48,7 +49,7 @@ public class PlanCommandBase : BackupPlanHolder {
     string j = h && TorbeRo.Backup.Product.Resources.AllowStandardIA ? StringTable.CachedString387() : StringTable.CachedString25();
     return StringTable.CachedString388() + System.Environment.NewLine + System.Environment.NewLine + StringTable.CachedString389() + i + j + StringTable.CachedString390() + System.Environment.NewLine;
   }
-  protected override void ExecuteBackupPlan() {
+  protected override void OnExecute() {
     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.ApplyProxy();
     TorbeRo.Backup.Engine.Plan.PlanItems h = GetPlanItems(ItemsSelector, SourceItems);
     // Items from the selector options are appended to a list that is already set, or become the
@@ -115,7 +116,7 @@ public class PlanCommandBase : BackupPlanHolder {
     // Reached only on the success path; every early return flushes output without a plan result.
     OutputPlanResult(Plan.ID);
   }
-  protected override void InitializeControls() {
+  protected override void InitializeCommand() {
     ((PlanSettingsBase)this).GetDefaultAccount();
     base.AddDefaultOptions();
     UseRansomwareDetection = new CommandOption(StringTable.CachedString392(), StringTable.CachedString393(), StringTable.CachedString179());
@@ -170,14 +171,14 @@ public class PlanCommandBase : BackupPlanHolder {
     // The retention outputs are passed in a different order here than in ApplySchedule; each is
     // bound by parameter position.
     AddReportSettings(out DailySchedule, out WeeklySchedule, out MonthlySchedule, out YearlySchedule, out RetentionMonths, out RetentionPeriod, out RetentionWeeks, out RetentionDays, out RetentionCount, out RetentionYears, out RetentionMax, StringTable.CachedString248());
-    base.InitializeControls();
+    base.InitializeCommand();
   }
   
-  protected override void AddSummaryItem() {
+  protected override void OnBeforeExecute() {
     string h = StringTable.CachedString429();
     ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
   }
-  protected override bool ValidateInput() {
+  protected override bool CanExecute() {
     if(!((PlanSettingsBase)this).IsCommandSelected()) {
       return false;
     }
@@ -197,7 +198,7 @@ public class PlanCommandBase : BackupPlanHolder {
     if(!base.GetCommandOption()) {
       return false;
     }
-    return base.ValidateInput();
+    return base.CanExecute();
   }
   protected bool ValidateDeleteOptions() {
     GetAccountMode();
@@ -317,7 +318,7 @@ public class PlanCommandBase : BackupPlanHolder {
       h.BackupFilter.IncludeSystemAndHidden = !SaveDeletedData.GetBoolValue();
       WriteFormatted(StringTable.CachedString446(), new object[] {!h.BackupFilter.IncludeSystemAndHidden} );
     }
-    if(CompressionOption.IsSet()) {
+    if(CompressionToggle.IsSet()) {
       // Any compression option clears the compression filter type to None.
       h.CompressionFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.None;
     }
@@ -345,7 +346,7 @@ public class PlanCommandBase : BackupPlanHolder {
         }
       }
       // Encryption with simple mode is logged as an error but does not stop the save.
-      if(h.IsSimple && EncryptionOption.IsSet()) {
+      if(h.IsSimple && EncryptionToggle.IsSet()) {
         MessageLog.WriteError(StringTable.CachedString452());
       }
     }

@@ -13,7 +13,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     /// <summary>
     /// Plan must be a BaseRestorePlan; any other type makes this cast throw InvalidCastException.
     /// </summary>
-    protected BaseRestorePlan GetDefaultAccount()
+    protected internal BaseRestorePlan GetDefaultAccount()
     {
         return (BaseRestorePlan) Plan;
     }
@@ -23,14 +23,14 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // The third argument is formatted with the local time at the moment options are built, not
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
-        pointInTime.Aliases().Add(StringTable.CachedString515());
+        pointInTime.Aliases.Add(StringTable.CachedString515());
         ((CommandBase)this).GetDefaultAccount().AddOption(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
         ((CommandBase)this).GetDefaultAccount().AddOption(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
-        deletePlan.Aliases().Add(StringTable.CachedString519());
+        deletePlan.Aliases.Add(StringTable.CachedString519());
         ((CommandBase)this).GetDefaultAccount().AddOption(deletePlan);
     }
 
@@ -40,7 +40,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // The path prefix is applied whether or not either branch below runs.
         if (PathOption.IsSet())
         {
-            GetDefaultAccount().RestoreSourcePrefix = PathOption.Value();
+            GetDefaultAccount().RestoreSourcePrefix = PathOption.Value;
         }
 
         // Options that are not set get fixed defaults here: no sync before run and no plan
@@ -49,7 +49,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         {
             if (ActiveSetting.IsSet())
             {
-                GetDefaultAccount().Name = ActiveSetting.Value();
+                GetDefaultAccount().Name = ActiveSetting.Value;
             }
 
             if (!RetentionSetting.IsSet())
@@ -97,7 +97,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     /// unchanged unless base.AddDefaultOptions() is true, and only an unparseable value returns
     /// false.
     /// </summary>
-    protected bool IsCommandSelected()
+    protected internal bool IsCommandSelected()
     {
         if (pointInTime.IsSet())
         {
@@ -111,7 +111,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             DateTime dt;
             // Parsed with the current culture; the time of day is stored but only the date is
             // printed.
-            if (DateTime.TryParse(pointInTime.Value(), out dt))
+            if (DateTime.TryParse(pointInTime.Value, out dt))
             {
                 GetDefaultAccount().RestoreType = RestoreType.CustomPoint;
                 GetDefaultAccount().PointInTime = dt;
@@ -137,7 +137,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // are kept.
         if (DisplayOption != null && DisplayOption.IsSet())
         {
-            GetDefaultAccount().EncryptionPassword = DisplayOption.Value();
+            GetDefaultAccount().EncryptionPassword = DisplayOption.Value;
             GetDefaultAccount().UseEncryption = true;
 
             WriteMessage(StringTable.CachedString525());
@@ -152,7 +152,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             GetDefaultAccount().Actions.Pre = new BackupActionPre
                                       {
                                           Enabled = true,
-                                          FullCommandLine = SuccessLogSetting.Value()
+                                          FullCommandLine = SuccessLogSetting.Value
                                       };
 
             // By default a failing pre action stops the run; passing true for
@@ -176,7 +176,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             GetDefaultAccount().Actions.Post = new BackupActionPost
                                         {
                                             Enabled = true,
-                                            FullCommandLine = ErrorLogSetting.Value()
+                                            FullCommandLine = ErrorLogSetting.Value
                                         };
             // By default the post action does not run after a failed backup.
             bool runOnBackupFail = false;
@@ -200,7 +200,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         {
             // This uses the same acceptance rule as IsCommandSelected, so a value that passes here
             // also selects a restore type there.
-            if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value(), out _))
+            if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value, out _))
             {
                 MessageLog.Error(StringTable.CachedString526(), pointInTime.RawValue());
                 return false;

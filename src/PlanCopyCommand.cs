@@ -43,15 +43,15 @@ public class PlanCopyCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!this.destinationOption.F())
+        if (!this.destinationOption.IsSpecified())
         {
-            MessageLog.A(StringTable.NT(), new string[0]);
+            MessageLog.WriteError(StringTable.NT(), new string[0]);
             CommandBase.FlushOutput();
             return false;
         }
-        if (!this.WriteOutput(this.destinationOption.d()))
+        if (!this.WriteOutput(this.destinationOption.GetValue()))
         {
-            MessageLog.A(StringTable.Nt(), new string[] { this.destinationOption.d() });
+            MessageLog.WriteError(StringTable.Nt(), new string[] { this.destinationOption.GetValue() });
             CommandBase.FlushOutput();
             return false;
         }
@@ -76,7 +76,7 @@ public class PlanCopyCommand : CommandBase
     private void OnItemCopied(object sender, ItemEventArgs e)
     {
         this.processedItems++;
-        this.ReportProgress(((BackupItem) e.A()).b());
+        this.ReportProgress(((BackupItem) e.A()).GetName());
     }
 
     /// <summary>
@@ -170,11 +170,11 @@ public class PlanCopyCommand : CommandBase
                 CommandBase.FlushOutput();
                 return;
             }
-            string destinationPath = this.destinationOption.d();
-            string bucket = this.bucketOption.d();
-            string displayValue = this.DisplayOption.d();
+            string destinationPath = this.destinationOption.GetValue();
+            string bucket = this.bucketOption.GetValue();
+            string displayValue = this.DisplayOption.GetValue();
             // Encrypted-name items are kept unless the option is given with a true value.
-            bool skipEncrypted = this.skipEncryptedOption.g() ? this.skipEncryptedOption.i() : false;
+            bool skipEncrypted = this.skipEncryptedOption.HasValue() ? this.skipEncryptedOption.GetBoolValue() : false;
             var dictionary = new Dictionary<string, PlanItemMigration>();
             var d = SqliteDatabaseAccessor.GetDatabaseUtil(this.TargetAccount, false);
             int planId = d.a(this.TargetAccount);
@@ -201,7 +201,7 @@ public class PlanCopyCommand : CommandBase
                     string historyFullPath = backupRoot + StringTable.NW() + version.HistoryPath;
                     if (hasEncryptedName && skipEncrypted)
                     {
-                        Log.InfoFormat4(StringTable.Nw(), version.HistoryPath);
+                        Log.InfoFormat(StringTable.Nw(), version.HistoryPath);
                         continue;
                     }
                     FileVersion diskImageForDiff = null;
@@ -232,7 +232,7 @@ public class PlanCopyCommand : CommandBase
                     {
                         suffix = StringTable.NW();
                     }
-                    path = PathNormalizer.A(path) + suffix;
+                    path = PathNormalizer.Normalize(path) + suffix;
                     long fileSize = 0L;
                     long? originalSize = version.OriginalSize;
                     if (originalSize != null)
@@ -241,15 +241,15 @@ public class PlanCopyCommand : CommandBase
                     }
                     // The size total includes versions that are later skipped as duplicates.
                     totalSize += version.CompressedSize;
-                    Log.InfoFormat6(StringTable.NX(), new object[] { version.HistoryPath, path, context.a(), version.IsBroken });
+                    Log.InfoFormat(StringTable.NX(), new object[] { version.HistoryPath, path, context.a(), version.IsBroken });
                     // The first version seen for a path wins. Later ones with the same path are
                     // only logged.
                     if (dictionary.ContainsKey(path))
                     {
                         PlanItemMigration migration = dictionary[path];
-                        Log.InfoFormat6(StringTable.Nx(), new object[] { path, version.HistoryPath, version.IsBroken,
+                        Log.InfoFormat(StringTable.Nx(), new object[] { path, version.HistoryPath, version.IsBroken,
                             version.ModifyDateUTC, migration.IsBroken, migration.ModifiedDateTimeUTC });
-                        Log.InfoFormat4(StringTable.NY(), version.HistoryPath);
+                        Log.InfoFormat(StringTable.NY(), version.HistoryPath);
                     }
                     else
                     {
@@ -313,7 +313,7 @@ public class PlanCopyCommand : CommandBase
                 // saved value.
                 AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing = true;
                 this.WriteUsage();
-                base.WriteFormatted(StringTable.NZ(), new object[] { items.Count, FilterFormatter.A(totalSize) });
+                base.WriteFormatted(StringTable.NZ(), new object[] { items.Count, FilterFormatter.Format(totalSize) });
                 var statsDummy = new CancellationFlag();
                 var connectionCopy = this.TargetAccount.Clone();
                 connectionCopy.BackupPath = destinationPath;
@@ -356,7 +356,7 @@ public class PlanCopyCommand : CommandBase
         catch (Exception exception)
         {
             this.WriteUsage();
-            MessageLog.A(exception.Message, new string[0]);
+            MessageLog.WriteError(exception.Message, new string[0]);
             CommandBase.FlushOutput();
         }
         finally
@@ -384,21 +384,21 @@ public class PlanCopyCommand : CommandBase
     {
         PlanFactory factory = new PlanFactory();
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().A(this.PasswordOption);
+        base.GetDefaultAccount().AddOption(this.PasswordOption);
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().A(this.UserOption);
+        base.GetDefaultAccount().AddOption(this.UserOption);
 
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
-        base.GetDefaultAccount().A(this.destinationOption);
+        base.GetDefaultAccount().AddOption(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
-        this.bucketOption.a().Add(StringTable.nd());
-        base.GetDefaultAccount().A(this.bucketOption);
+        this.bucketOption.Aliases.Add(StringTable.nd());
+        base.GetDefaultAccount().AddOption(this.bucketOption);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        this.DisplayOption.B(true);
-        base.GetDefaultAccount().A(this.DisplayOption);
+        this.DisplayOption.SetMasked(true);
+        base.GetDefaultAccount().AddOption(this.DisplayOption);
 
         this.skipEncryptedOption = new CommandOption(StringTable.nE(), StringTable.ne(), StringTable.bl());
-        base.GetDefaultAccount().A(this.skipEncryptedOption);
+        base.GetDefaultAccount().AddOption(this.skipEncryptedOption);
         // Base initialization runs after all options are registered.
         base.InitializeCommand();
     }
@@ -407,9 +407,9 @@ public class PlanCopyCommand : CommandBase
     {
         string input = StringTable.nF();
         string s = StringTable.Ns();
-        base.GetDefaultAccount().c().Add(new CommandNote(input, s));
+        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
         input = StringTable.nf();
         s = StringTable.nG();
-        base.GetDefaultAccount().c().Add(new CommandNote(input, s));
+        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
     }
 }

@@ -37,7 +37,7 @@ public class PlanDetailsWriter : CommandBase
         AddDefaultOptions();
         // The account option is made optional here, after the default options are added;
         // AddDefaultOptions runs first so this setting is not undone by it.
-        base.GetDefaultAccount().SetRequired(false);
+        base.GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -1146,7 +1146,7 @@ public class PlanDetailsWriter : CommandBase
             WriteMessage(StringTable.NextPlanCaption());
             // A missing next plan falls back to printing just the uid, so a stale link does not
             // fail the command.
-            var nextPlan = PlanManager.GetPlan(plan.NextExectutionPlan.Value);
+            var nextPlan = PlanManager.FindPlan(plan.NextExectutionPlan.Value);
             var uid = StringTable.PlanUidCaption() + plan.NextExectutionPlan.Value;
             var info = nextPlan == null
                 ? uid :

@@ -23,19 +23,19 @@ public class PlanManagementCommand : CommandBase
     protected override void InitializeCommand()
     {
         this.startPlanOption = new CommandOption(StringTable.CachedString410(), StringTable.nL());
-        this.startPlanOption.a().Add(StringTable.nl());
-        base.GetDefaultAccount().A(this.startPlanOption);
+        this.startPlanOption.Aliases.Add(StringTable.nl());
+        base.GetDefaultAccount().AddOption(this.startPlanOption);
         this.startModeOption = new CommandOption(StringTable.CachedString397(), StringTable.nM(), true);
-        this.startModeOption.a().Add(StringTable.nm());
-        this.startModeOption.a().Add(StringTable.nN());
-        base.GetDefaultAccount().A(this.startModeOption);
+        this.startModeOption.Aliases.Add(StringTable.nm());
+        this.startModeOption.Aliases.Add(StringTable.nN());
+        base.GetDefaultAccount().AddOption(this.startModeOption);
         this.listPlansOption = new CommandOption(StringTable.ab(), StringTable.nn());
-        this.listPlansOption.a().Add(StringTable.ac());
-        base.GetDefaultAccount().A(this.listPlansOption);
+        this.listPlansOption.Aliases.Add(StringTable.ac());
+        base.GetDefaultAccount().AddOption(this.listPlansOption);
         this.AddDefaultOptions();
         this.stopPlanOption = new CommandOption(StringTable.aD(), StringTable.nO());
-        this.stopPlanOption.a().Add(StringTable.no());
-        base.GetDefaultAccount().A(this.stopPlanOption);
+        this.stopPlanOption.Aliases.Add(StringTable.no());
+        base.GetDefaultAccount().AddOption(this.stopPlanOption);
         base.InitializeCommand();
     }
 
@@ -46,7 +46,7 @@ public class PlanManagementCommand : CommandBase
 
     protected override void OnBeforeExecute()
     {
-        base.GetDefaultAccount().c().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
+        base.GetDefaultAccount().GetNotes().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
         base.OnBeforeExecute();
     }
 
@@ -57,11 +57,11 @@ public class PlanManagementCommand : CommandBase
     protected override void OnExecute()
     {
         var list = new PlansList();
-        if (this.listPlansOption.F())
+        if (this.listPlansOption.IsSpecified())
         {
             base.WriteMessage(StringTable.nq());
             int num = 1;
-            foreach (BasePlan q in PlanManager.F())
+            foreach (BasePlan q in PlanManager.GetAllPlans())
             {
                 string str;
                 str = string.Empty;
@@ -84,7 +84,7 @@ public class PlanManagementCommand : CommandBase
                 }
                 // Structured output is built only when bZU is set. The plain console lines are
                 // always written.
-                if (CommandContext.bZU)
+                if (CommandContext.IsStructuredOutput)
                 {
                     list.AddPlanToList(q.Name, q.ID, q.Tag, str);
                 }
@@ -93,35 +93,35 @@ public class PlanManagementCommand : CommandBase
                 this.WriteFormatted(StringTable.ns(), new object[] { str });
                 num++;
             }
-            if (CommandContext.bZU)
+            if (CommandContext.IsStructuredOutput)
             {
-                CommandContext.bZV = OutputFormatter<PlansList>.GetString(list, CommandContext.bZu);
-                CommandOutput.ToOutputContentType(CommandContext.bZu, OutputType.StdOut);
-                CommandOutput.ToOutput(CommandContext.bZV, CommandContext.bZu, OutputType.StdOut);
+                CommandContext.OutputText = OutputFormatter<PlansList>.GetString(list, CommandContext.IsJsonFormat);
+                CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+                CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             }
         }
         else
         {
-            if (this.startPlanOption.F())
+            if (this.startPlanOption.IsSpecified())
             {
                 BasePlan plan = this.FindPlan(this.startPlanOption);
                 if (plan == null)
                 {
-                    MessageLog.A(StringTable.nT(), new string[] {this.startPlanOption.d()});
+                    MessageLog.WriteError(StringTable.nT(), new string[] {this.startPlanOption.GetValue()});
                     CommandBase.FlushOutput();
                     return;
                 }
                 // The mode option's presence alone is passed as the start flag.
-                plan.Start(this.startModeOption.F(), false);
+                plan.Start(this.startModeOption.IsSpecified(), false);
                 base.WriteMessage(StringTable.CachedString391());
                 return;
             }
-            if (this.stopPlanOption.F())
+            if (this.stopPlanOption.IsSpecified())
             {
                 BasePlan plan2 = this.FindPlan(this.stopPlanOption);
                 if (plan2 == null)
                 {
-                    MessageLog.A(StringTable.nT(), new string[] {this.stopPlanOption.d()});
+                    MessageLog.WriteError(StringTable.nT(), new string[] {this.stopPlanOption.GetValue()});
                     CommandBase.FlushOutput();
                     return;
                 }
@@ -142,20 +142,20 @@ public class PlanManagementCommand : CommandBase
         {
             // Input that is not a GUID leaves Guid.Empty, so lookup falls through to name
             // matching.
-            empty = new Guid(option.d());
+            empty = new Guid(option.GetValue());
         }
         catch
         {
         }
         BasePlan plan = null;
-        foreach (BasePlan plan2 in PlanManager.F())
+        foreach (BasePlan plan2 in PlanManager.GetAllPlans())
         {
             if (plan2.ID.Equals(empty))
             {
                 plan = plan2;
                 break;
             }
-            if (string.CompareOrdinal(plan2.Name, option.d()) == 0)
+            if (string.CompareOrdinal(plan2.Name, option.GetValue()) == 0)
             {
                 plan = plan2;
                 break;

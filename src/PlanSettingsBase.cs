@@ -14,6 +14,11 @@ public abstract class PlanSettingsBase : CommandBase
     {
         Backup2,
         Restore,
+        Create = Backup2,
+        FileBackup = Backup2,
+        Edit = Restore,
+        Windows = Restore,
+        DatabaseBackup = Restore,
     }
 
     public const string FirstOrdinal = "First";
@@ -66,7 +71,7 @@ public abstract class PlanSettingsBase : CommandBase
     {
     }
 
-    protected void AddLogSettings(ToggleState state)
+    protected internal void AddLogSettings(ToggleState state)
     {
         // The choice between the two names depends only on whether state is its default value.
         string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
@@ -88,7 +93,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// Registers the common options. Which extra options exist depends on Mode, so Mode must be set
     /// before this runs. Fields for the other mode stay null.
     /// </summary>
-    protected new void GetDefaultAccount()
+    protected internal new void GetDefaultAccount()
     {
         PlanFactory factory = new PlanFactory();
 
@@ -113,7 +118,7 @@ public abstract class PlanSettingsBase : CommandBase
             this.ConnectionSetting = new CommandOption(Localization.StringTable.CachedString174(), Localization.StringTable.CachedString175());
             // The connection option is inserted at position 1 rather than appended, so it is
             // listed near the top.
-            base.GetDefaultAccount().InsertItem(1, this.ConnectionSetting);
+            base.GetDefaultAccount().InsertOption(1, this.ConnectionSetting);
 
             this.CredentialSetting = new CommandOption(Localization.StringTable.CachedString176(), Localization.StringTable.CachedString177());
             base.GetDefaultAccount().AddItem(this.CredentialSetting);
@@ -136,12 +141,12 @@ public abstract class PlanSettingsBase : CommandBase
     /// These mode checks decide which options are created and which checks IsCommandSelected
     /// applies.
     /// </summary>
-    protected new bool AddDefaultOptions()
+    protected internal new bool AddDefaultOptions()
     {
         return this.Mode == PlanMode.Backup2;
     }
 
-    protected new bool GetCommandOption()
+    protected internal new bool GetCommandOption()
     {
         return this.Mode == PlanMode.Restore;
     }
@@ -150,7 +155,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// Requires a plan to act on. In Backup2 mode that is ActiveSetting or a plan reference. In
     /// Restore mode it is ActiveSetting or a connection. Each failure shows its own message.
     /// </summary>
-    protected new bool IsCommandSelected()
+    protected internal new bool IsCommandSelected()
     {
         if (this.AddDefaultOptions() && !this.ActiveSetting.IsExists && !this.PlanReference.IsExists)
         {
@@ -232,7 +237,7 @@ public abstract class PlanSettingsBase : CommandBase
         // field to have been set elsewhere.
         if (this.PlanReference.IsExists)
         {
-            BasePlan cloningPlan = PlanManager.GetPlan(this.PlanReference.Value);
+            BasePlan cloningPlan = PlanManager.FindPlan(this.PlanReference.Value);
             if (cloningPlan == null)
             {
                 MessageLog.ShowError(Localization.StringTable.CachedString210(), this.PlanReference.Value);
@@ -263,7 +268,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// settings objects with new ones. It returns false before touching Plan when notifications are
     /// requested but the mail settings they need are empty.
     /// </summary>
-    protected new bool GetAccountMode()
+    protected internal new bool GetAccountMode()
     {
         bool sendNotification = false;
         bool onlyOnFailure = false;
@@ -810,7 +815,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// Applies the schedule options stored in fields to Plan.Schedule. Plan must be set before this
     /// runs.
     /// </summary>
-    protected new bool WriteUsage()
+    protected internal new bool WriteUsage()
     {
         bool result = this.ApplySchedule(this.Plan.Schedule, this.ScheduleTypeSetting, this.DailyTimeSetting, this.DailyRecurrenceSetting,
             this.DailyPeriodSetting, this.DailyFromSetting, this.DailyTillSetting, this.WeekDaysSetting, this.WeekNumberSetting,

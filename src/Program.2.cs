@@ -152,7 +152,7 @@ internal class CommandLineRunner
             // Every command object is built even when its edition gate skips registration. The
             // option variables left null here mark commands that dispatch below must skip.
             var commands = new OutputWriter();
-            commands.SetHelpText(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
+            commands.SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
 
             var backupTask = new BackupTask();
             var backupTaskItem = backupTask.CreateInfoItem();
@@ -438,9 +438,9 @@ internal class CommandLineRunner
 
             // && binds tighter than ||. This reads as "no arguments, or a valid first argument
             // that is the help command", and both cases print help and exit with 0.
-            if (args.Length == 0 || commands.IsValidArgument(args[0]) && commands.getCommand(args[0]) == help)
+            if (args.Length == 0 || commands.IsValidArgument(args[0]) && commands.FindCommand(args[0]) == help)
             {
-                Console.WriteLine(commands.getHelpForCommands());
+                Console.WriteLine(commands.GetHelpText());
 
                 return 0;
             }
@@ -459,7 +459,7 @@ internal class CommandLineRunner
             arguments.RemoveAt(0);
 
             if (args.Length > 0)
-                Log.InfoFormat4("CmdLine.Command", String.Join(" ", args));
+                Log.InfoFormat("CmdLine.Command", String.Join(" ", args));
             // Dispatch on the first argument. The first matching branch wins, so if two options
             // accept the same name, the order here decides which handler runs. Settings runs in
             // advanced mode.
@@ -714,7 +714,7 @@ internal class CommandLineRunner
             // Logged only when dispatch returns normally. An exception skips this and goes to the
             // handler below.
             if (args.Length > 0)
-                Log.InfoFormat4("CmdLine.ExitCommand", args[0]);
+                Log.InfoFormat("CmdLine.ExitCommand", args[0]);
 
             // Returns 0 after dispatch, even if no branch matched.
             return 0;
@@ -723,7 +723,7 @@ internal class CommandLineRunner
         {
             // The error goes to both the log and the message log. Buffered command output is
             // flushed before exiting with 1, the same code used when no backup is present.
-            Log.ErrorFormat4(StringTable.UnhandledErrorMessage(), ex);
+            Log.ErrorFormat(StringTable.UnhandledErrorMessage(), ex);
             MessageLog.Error(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
             CommandBase.FlushOutput();
             return 1;

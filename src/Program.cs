@@ -13,7 +13,6 @@ using TorbeRo.Backup.Engine.Status;
 using TorbeRo.Backup.Engine.Status.Error;
 using TorbeRo.Backup.Engine.Status.Monitoring;
 using TorbeRo.Backup.Engine.Utils;
-using TorbeRo.Backup.Engine.Utils.Report;
 using TorbeRo.Backup.Engine.WebService;
 using TorbeRo.Backup.Engine.WebService.MBS;
 using TorbeRo.Base;
@@ -37,13 +36,13 @@ internal class VersionCommand : CommandBase
         var planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionHelp());
         base.GetDefaultAccount().AddOption(planIdOption);
         var userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionHelp());
-        userOption.Aliases().Add(StringTable.UserOptionAlias());
+        userOption.Aliases.Add(StringTable.UserOptionAlias());
         base.GetDefaultAccount().AddOption(userOption);
         var passwordOption = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionHelp());
-        passwordOption.Aliases().Add(StringTable.PasswordOptionAlias());
+        passwordOption.Aliases.Add(StringTable.PasswordOptionAlias());
         base.GetDefaultAccount().AddOption(passwordOption);
         var serviceOption = new CommandOption(StringTable.ServiceOption(), StringTable.ServiceOptionHelp());
-        serviceOption.Aliases().Add(StringTable.ServiceOptionAlias());
+        serviceOption.Aliases.Add(StringTable.ServiceOptionAlias());
         base.GetDefaultAccount().AddOption(serviceOption);
         var endpointOption = new CommandOption(StringTable.MbsEndpointOption(), StringTable.MbsEndpointOptionHelp());
         base.GetDefaultAccount().AddOption(endpointOption);
@@ -60,7 +59,7 @@ internal class VersionCommand : CommandBase
         // edition. A missing option writes the option value and exits without running.
         if (!planIdOption.IsSpecified() || (EditionInfo.IsMbs() && (!userOption.IsSpecified() || !passwordOption.IsSpecified())) || !serviceOption.IsSpecified())
         {
-            WriteOutput(base.GetDefaultAccount().GetValue());
+            WriteOutput(base.GetDefaultAccount().GetHelpText());
             return;
         }
 
@@ -79,7 +78,7 @@ internal class VersionCommand : CommandBase
         }
         catch (Exception error)
         {
-            Log.Error3(error);
+            Log.Error(error);
             RestoreRemoteReport(userOption.GetValue(),
                 StringTable.RestoreFailedReport() + ((_plan != null) ? _plan.Name : StringTable.NoPlanName()));
         }
@@ -106,7 +105,7 @@ internal class VersionCommand : CommandBase
         }
         catch (Exception error)
         {
-            Log.Error2(StringTable.ImportAccountsFailed(), error);
+            Log.Error(StringTable.ImportAccountsFailed(), error);
         }
     }
 
@@ -161,7 +160,7 @@ internal class VersionCommand : CommandBase
 
             if (!DatabaseLock.IsServiceRunning(EngineSettings.ServiceName))
             {
-                Log.Error3(StringTable.ServiceNotRunning());
+                Log.Error(StringTable.ServiceNotRunning());
                 return false;
             }
 
@@ -213,7 +212,7 @@ internal class VersionCommand : CommandBase
             }
 
             WriteMessage(StringTable.AddingPlan());
-            PlanManager.AddPlan(plan, true);
+            PlanManager.SavePlan(plan, true);
 
             WriteMessage(StringTable.LookingForPlan());
             // From here on the instance held by PlanManager is used, so the status handler and
@@ -361,11 +360,11 @@ internal class VersionCommand : CommandBase
         }
         catch (TimeoutException error)
         {
-            Log.WarnFormat5(StringTable.CancelCheckTimeout(), error.Message);
+            Log.WarnFormat(StringTable.CancelCheckTimeout(), error.Message);
         }
         catch (Exception error)
         {
-            Log.Error2(StringTable.CancelCheckFailed(), error);
+            Log.Error(StringTable.CancelCheckFailed(), error);
         }
 
         return false;
@@ -416,7 +415,7 @@ internal class VersionCommand : CommandBase
             }
             catch (Exception error)
             {
-                Log.Error2(StringTable.MbsWebServiceError(), error);
+                Log.Error(StringTable.MbsWebServiceError(), error);
                 Thread.Sleep(TimeSpan.FromSeconds(10 * (attempt + 1)));
                 continue;
             }
@@ -467,7 +466,7 @@ internal class VersionCommand : CommandBase
         }
         catch (InvalidKeyException error)
         {
-            Log.Error2(StringTable.InvalidLicenseKey(), error);
+            Log.Error(StringTable.InvalidLicenseKey(), error);
         }
         finally
         {

@@ -11,23 +11,23 @@ public class RemoveCommand : CommandBase
     /// </summary>
     public new CommandOption GetDefaultAccount() {
         var AddAction = new CommandOption(Localization.StringTable.mb(), Localization.StringTable.mC());
-        AddAction.c(false);
+        AddAction.SetVisible(false);
         return AddAction;
     }
 
     protected override void InitializeCommand() {
         AddAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
-        AddAction.c(false);
-        base.GetDefaultAccount().A(AddAction);
+        AddAction.SetVisible(false);
+        base.GetDefaultAccount().AddOption(AddAction);
         base.InitializeCommand();
     }
 
     protected override void OnExecute() {
         // Save runs whether or not a value was stored, so an unchanged LicenseData is still
         // written.
-        if (AddAction.F()) {
-            LicenseData.Instance.TrialActivationCode = AddAction.d();
+        if (AddAction.IsSpecified()) {
+            LicenseData.Instance.TrialActivationCode = AddAction.GetValue();
         }
 
         LicenseData.Instance.Save();

@@ -11,26 +11,20 @@ public class ResetLicenseCommand : LicenseInfoCommand
         return option;
     }
 
-    protected override string GetCommandName
+    protected override string GetCommandName()
     {
-        get
-        {
             return StringTable.ResetCommandUsage() + Environment.NewLine;
-        }
     }
 
     protected override void InitializeCommand()
     {
-        ((CommandBase)this).GetDefaultAccount().SetRequired(false);
+        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }
 
-    protected override bool AllowsEmptyArgs
+    protected override bool AllowsEmptyArgs()
     {
-        get
-        {
             return true;
-        }
     }
 
     /// <summary>

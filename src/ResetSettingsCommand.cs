@@ -23,12 +23,9 @@ public class ResetSettingsCommand : CommandBase
         return AccountOption;
     }
 
-    protected override bool UsesHelpOption
+    protected override bool UsesHelpOption()
     {
-        get
-        {
             return false;
-        }
     }
 
     /// <summary>
@@ -38,7 +35,7 @@ public class ResetSettingsCommand : CommandBase
     public new void ParseArguments(string[] args)
     {
         // Options are registered here at parse time, not in InitializeCommand.
-        base.GetDefaultAccount().SetUsage(Resources.strDeleteSettingsCommandUsage);
+        base.GetDefaultAccount().SetDescription(Resources.strDeleteSettingsCommandUsage);
         var resetOption = new CommandOption(Resources.strDeleteSettingsOption, Resources.strDeleteSettingsOption_Help);
         base.GetDefaultAccount().Add(resetOption);
 

@@ -27,7 +27,7 @@ public class RestartAppCommand : CommandBase
     {
         _backupStatusFile = new CommandOption(StringTable.RestartServiceAlias(), StringTable.RestartServiceHelp());
         GetOutputWriter().AddOption(_backupStatusFile);
-        GetOutputWriter().SetDefaultOptions(false);
+        GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -63,7 +63,7 @@ public class RestartAppCommand : CommandBase
         catch (Exception e)
         {
             // A failure is logged and its message shown; the command does not throw.
-            Log.Error2(StringTable.RestartFailedMessage(), e);
+            Log.Error(StringTable.RestartFailedMessage(), e);
             WriteMessage(e.Message);
         }
     }

@@ -156,7 +156,7 @@ public class RestoreCommand : CommandBase2
         {
             return false;
         }
-        if (!GetExitCode())
+        if (!ValidatePointInTime())
         {
             return false;
         }
@@ -177,9 +177,9 @@ public class RestoreCommand : CommandBase2
         {
             return;
         }
-        if (RestoreItemsSetting.IsSet())
+        if (SelectionOption.IsSet())
         {
-            foreach (string item in RestoreItemsSetting.GetValues())
+            foreach (string item in SelectionOption.GetValues())
             {
                 GetPlan().Items.Add(item);
                 WriteFormatted(Localization.StringTable.CachedString622(), new object[] { item });

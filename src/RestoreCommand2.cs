@@ -60,7 +60,7 @@ public class RestoreCommand2 : CommandBase2
         try {
             // Connection is filled only when IsValid returns true; on false, execution continues
             // with it unset. Any exception ends the command.
-            if (((BackupTarget)session).GetAccount().IsValid()) {
+            if (((BackupTarget)session).GetConnection().IsValid()) {
                 RestoreOutput.Account.Connection = StringTable.ConnectionSuccessText();
                 WriteMessage(StringTable.ConnectionSuccessMessage());
             }
@@ -77,11 +77,11 @@ public class RestoreCommand2 : CommandBase2
         if (this.SelectionOption.IsSet())
             foreach (string path in this.SelectionOption.GetValues())
             {
-                FileItem file = session.FindFile(path); 
+                FileItem file = session.GetFile(path); 
                 if (file != null) { files.Add(file); this.RestoreOutput.RestoreList.Files.Add(path); 
                 base.WriteFormatted(StringTable.FileFoundFormat(), new object[1] { (object)path }); 
                 continue; } 
-                FolderItem folder = session.FindFolder(path); if (folder != null) { folders.Add(folder); this.RestoreOutput.RestoreList.Folders.Add(path); 
+                FolderItem folder = session.GetFolder(path); if (folder != null) { folders.Add(folder); this.RestoreOutput.RestoreList.Folders.Add(path); 
                 base.WriteFormatted(StringTable.FolderFoundFormat(), new object[1] { (object)path }); 
                 continue; } 
                 this.RestoreOutput.NotFoundList.Items.Add(path); 
@@ -145,7 +145,7 @@ public class RestoreCommand2 : CommandBase2
                 this.RestoreOutput.Properties.RestoreToPointInTime = DateTime.MaxValue; }
                 else if (DateTime.TryParse(this.pointInTime.GetValue(), out DateTime result)) { job.SetPointInTime(result); 
                 this.RestoreOutput.Properties.RestoreToPointInTime = result; }
-                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.GetText(), new string[0]); 
+                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.RawValue(), new string[0]); 
                 CommandBase.FlushOutput(); 
                 return; }
             // All statistics below are read from the job status after Run returns.

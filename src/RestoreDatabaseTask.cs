@@ -66,12 +66,12 @@ public class RestoreDatabaseTask : PlanCommandBase2
         catch (Exception ex)
         {
             // Any exception while building is logged by message only and the plan is not saved.
-            MessageLog.A(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             CommandBase.FlushOutput();
             return;
         }
         // Saving happens only after BuildPlan returned true without throwing.
-        PlanManager.A((RestoreDatabasePlan)Plan, true);
+        PlanManager.SavePlan((RestoreDatabasePlan)Plan, true);
         WriteMessage(StringTable.oS());
     }
     /// <summary>
@@ -91,38 +91,38 @@ public class RestoreDatabaseTask : PlanCommandBase2
         helper.ConnectionID = TargetAccount.ID;
         // restoreDatabases is filled by CanExecute, so this relies on CanExecute having run and
         // returned true first.
-        helper.A(restoreDatabases);
+        helper.DatabaseRestores = restoreDatabases;
 
         // Must run before the option checks below, which read the option fields directly.
         GetCommandOption();
-        if (destinationInstanceOption.F())
-            helper.DestinationInstanceName = destinationInstanceOption.d();
+        if (destinationInstanceOption.IsSpecified())
+            helper.DestinationInstanceName = destinationInstanceOption.GetValue();
         // Each setting is copied only when its option was given, so unset options keep the plan's
         // own defaults.
-        if (passwordOption.F())
-            helper.Password = passwordOption.d();
-        if (userNameOption.F())
-            helper.UserName = userNameOption.d();
-        if (secureConnectionOption.F())
-            helper.SecureConnection = secureConnectionOption.i();
-        if (windowsAuthenticationOption.F())
-            helper.WindowsAuthentication = windowsAuthenticationOption.i();
-        if (dataPathOption.F())
-            helper.DataPath = dataPathOption.d();
-        if (logPathOption.F())
-            helper.LogPath = logPathOption.d();
+        if (passwordOption.IsSpecified())
+            helper.Password = passwordOption.GetValue();
+        if (userNameOption.IsSpecified())
+            helper.UserName = userNameOption.GetValue();
+        if (secureConnectionOption.IsSpecified())
+            helper.SecureConnection = secureConnectionOption.GetBoolValue();
+        if (windowsAuthenticationOption.IsSpecified())
+            helper.WindowsAuthentication = windowsAuthenticationOption.GetBoolValue();
+        if (dataPathOption.IsSpecified())
+            helper.DataPath = dataPathOption.GetValue();
+        if (logPathOption.IsSpecified())
+            helper.LogPath = logPathOption.GetValue();
 
         // Unlike the other settings, the file mask always gets a value, falling back to a fixed
         // default when the option is absent.
-        if (fileMaskOption.F())
-            helper.FileMask = fileMaskOption.d();
+        if (fileMaskOption.IsSpecified())
+            helper.FileMask = fileMaskOption.GetValue();
         else
             helper.FileMask = StringTable.os();
 
-        if (overwriteOption.F())
-            helper.Overwrite = overwriteOption.i();
-        if (closeConnectionOption.F())
-            helper.CloseConnection = closeConnectionOption.i();
+        if (overwriteOption.IsSpecified())
+            helper.Overwrite = overwriteOption.GetBoolValue();
+        if (closeConnectionOption.IsSpecified())
+            helper.CloseConnection = closeConnectionOption.GetBoolValue();
 
         GetAccountMode();
         // Runs after every field is set, so its check sees the finished plan.
@@ -138,41 +138,41 @@ public class RestoreDatabaseTask : PlanCommandBase2
         ((PlanSettingsBase)this).GetDefaultAccount();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
-        ((CommandBase)this).GetDefaultAccount().A(destinationInstanceOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(destinationInstanceOption);
 
         secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().A(secureConnectionOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(secureConnectionOption);
         windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().A(windowsAuthenticationOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(windowsAuthenticationOption);
 
         userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
-        ((CommandBase)this).GetDefaultAccount().A(userNameOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(userNameOption);
         passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
-        ((CommandBase)this).GetDefaultAccount().A(passwordOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(passwordOption);
 
         dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
-        ((CommandBase)this).GetDefaultAccount().A(dataPathOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(dataPathOption);
         logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
-        ((CommandBase)this).GetDefaultAccount().A(logPathOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(logPathOption);
         fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
-        ((CommandBase)this).GetDefaultAccount().A(fileMaskOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(fileMaskOption);
         overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().A(overwriteOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(overwriteOption);
         closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().A(closeConnectionOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(closeConnectionOption);
 
         instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
-        ((CommandBase)this).GetDefaultAccount().A(instanceNameOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(instanceNameOption);
         databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
-        ((CommandBase)this).GetDefaultAccount().A(databaseNameOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(databaseNameOption);
         newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
-        ((CommandBase)this).GetDefaultAccount().A(newDatabaseNameOption);
+        ((CommandBase)this).GetDefaultAccount().AddOption(newDatabaseNameOption);
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
         DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        (DisplayOption).B(true);
-        ((CommandBase)this).GetDefaultAccount().A(DisplayOption);
+        (DisplayOption).SetMasked(true);
+        ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.
@@ -196,7 +196,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
     protected override void OnBeforeExecute()
     {
         string setting = StringTable.Pd();
-        ((CommandBase)this).GetDefaultAccount().c().Add(new CommandNote(setting, StringTable.PE()));
+        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
     }
     /// <summary>
     /// Checks arguments
@@ -209,22 +209,22 @@ public class RestoreDatabaseTask : PlanCommandBase2
             return false;
         if (!IsCommandSelected())
             return false;
-        if (!GetExitCode())
+        if (!ValidatePointInTime())
             return false;
 
         // Instance name and database name are both required; an option given with an empty value
         // counts as missing.
-        if (!instanceNameOption.F() || string.IsNullOrEmpty(instanceNameOption.d()))
+        if (!instanceNameOption.IsSpecified() || string.IsNullOrEmpty(instanceNameOption.GetValue()))
         {
-            MessageLog.A(StringTable.Pe(), new string[0]);
+            MessageLog.WriteError(StringTable.Pe(), new string[0]);
             return false;
         }
-        if (!databaseNameOption.F() || string.IsNullOrEmpty(databaseNameOption.d()))
+        if (!databaseNameOption.IsSpecified() || string.IsNullOrEmpty(databaseNameOption.GetValue()))
         {
-            MessageLog.A(StringTable.PF(), new string[0]);
+            MessageLog.WriteError(StringTable.PF(), new string[0]);
             return false;
         }
-        if (!newDatabaseNameOption.F() || string.IsNullOrEmpty(newDatabaseNameOption.d()))
+        if (!newDatabaseNameOption.IsSpecified() || string.IsNullOrEmpty(newDatabaseNameOption.GetValue()))
         {
             // Reuses the database-name option so the restored database keeps its original name
             // when no new name is given.
@@ -243,9 +243,9 @@ public class RestoreDatabaseTask : PlanCommandBase2
         // The list always holds exactly one entry, taken from the three name options.
         List<RestoreDatabase> rdbList = new List<RestoreDatabase>();
         var rdb = new RestoreDatabase();
-        rdb.DatabaseName = databaseNameOption.d();
-        rdb.InstanceName = instanceNameOption.d();
-        rdb.NewDatabaseName = newDatabaseNameOption.d();
+        rdb.DatabaseName = databaseNameOption.GetValue();
+        rdb.InstanceName = instanceNameOption.GetValue();
+        rdb.NewDatabaseName = newDatabaseNameOption.GetValue();
         rdbList.Add(rdb);
         return rdbList;
     }

@@ -19,6 +19,16 @@ public class SavePlanCommand : PlanCommandBase
     protected CommandOption ReBackupModifiedSince;
     #endregion
 
+    /// <summary>
+    /// The plan being edited, as the file plan it is.
+    /// </summary>
+    private new Plan Plan { get { return (Plan)base.Plan; } set { base.Plan = value; } }
+
+    /// <summary>
+    /// The command word of this command.
+    /// </summary>
+    private const string CommandLiteral = "editPlan";
+
     public SavePlanCommand()
     {
         Mode = PlanMode.Edit;
@@ -41,7 +51,7 @@ public class SavePlanCommand : PlanCommandBase
 
 		// The help text embeds the current local date and time as a sample value for the option.
 		ReBackupModifiedSince = new CommandOption(@"/ReBackupSinceDate", string.Format(Resources.strEditPlanSinceParameterDescription, DateTime.Now.ToShortDateString() + StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString()));
-		((CommandBase)this).GetDefaultAccount().InsertArgument(((CommandBase)this).GetDefaultAccount().IndexOfArgument(SourceFolderSetting), ReBackupModifiedSince);
+		((CommandBase)this).GetDefaultAccount().InsertOption(((CommandBase)this).GetDefaultAccount().IndexOfOption(SourceFolderSetting), ReBackupModifiedSince);
 
 		RemoveUsedOptions();
 	}
@@ -57,7 +67,7 @@ public class SavePlanCommand : PlanCommandBase
 
 	protected override bool CanExecute()
 	{
-		if (!ActiveSetting.IsSpecified && !ConnectionSetting.IsSpecified)
+		if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
 		{
 			MessageLog.Error(Resources.strplanNameIsNotSpecifed);
 			return false;
@@ -76,13 +86,13 @@ public class SavePlanCommand : PlanCommandBase
 
 	private bool ProcessArgs() 
 	{
-		if (CredentialSetting.IsSpecified)
+		if (CredentialSetting.IsSpecified())
 		{
 			Plan.Name = CredentialSetting.Value;
 			WriteMessage(string.Format(Resources.strPlanNameWillBeSetTo, Plan.Name));
 		}
 
-		if (NoCacheOption.IsSpecified)
+		if (NoCacheOption.IsSpecified())
 		{
 			Plan.Tag = NoCacheOption.Value;
 			WriteMessage(string.Format(Resources.strPlanTagWillBeSetTo, Plan.Tag));
@@ -96,12 +106,12 @@ public class SavePlanCommand : PlanCommandBase
 			WriteMessage(string.Format(Resources.strPlanAccountWillBeSetTo, Plan.ConnectionID));
 		}
 
-		if (PlanItemsToBackup != null && PlanItemsToBackup.Count > 0)
+		if (PlanItemList != null && PlanItemList.Count > 0)
 		{
-			Plan.Items = PlanItemsToBackup;
+			Plan.Items = PlanItemList;
 
 			WriteMessage(StringTable.IncludedItemsHeader());
-			foreach (PlanItem item in PlanItemsToBackup)
+			foreach (PlanItem item in PlanItemList)
 				WriteMessage(StringTable.ItemLinePrefix() + item.Path);
 
 			((CommandBase)this).WriteUsage();
@@ -113,18 +123,18 @@ public class SavePlanCommand : PlanCommandBase
 
 		// Giving either filter option drops all stored filters first, so new filters replace the
 		// old ones instead of adding to them.
-		if (arFilter.IsSpecified || arExcludeFilter.IsSpecified)
+		if (IncludeFilters.IsSpecified() || ExcludeFilters.IsSpecified())
 			Plan.BackupFilter.Filters.Clear();
 
 		base.AddDefaultOptions();
 
-		if (DestinationSetting.IsSpecified)
+		if (DestinationSetting.IsSpecified())
 		{
 			Plan.UseEncryption = false;
 			WriteMessage(Resources.strEncryptionIsNotSupportedInFreeVersion);
 		}
 
-        if (ReBackupModifiedSince.IsSpecified)
+        if (ReBackupModifiedSince.IsSpecified())
 		{
             DateTime date;
 			// The date is read in the current culture and taken as local time, then stored as UTC;
@@ -142,13 +152,13 @@ public class SavePlanCommand : PlanCommandBase
 
 		IsCommandSelected();
 
-		if (SourceSetting.IsSpecified)
+		if (SourceSetting.IsSpecified())
 		{
 			Plan.Schedule.Enabled = false;
 			WriteMessage(Resources.strScheduleDisabled);
 		}
 
-		if (SourceFolderSetting.IsSpecified)
+		if (SourceFolderSetting.IsSpecified())
 		{
             Plan.ForceFullSchedule.Enabled = false;
 			WriteMessage(Resources.strFullBackupScheduleDisabled);
@@ -157,7 +167,7 @@ public class SavePlanCommand : PlanCommandBase
 		if (!((PlanSettingsBase)this).WriteUsage())
 			return false;
 
-		if (!ApplySchedule(Plan.ForceFullSchedule, arFullScheduleType, arFullScheduleAt, arFullScheduleDayOfMonth, arFullScheduleDayOfWeek, arFullScheduleWeekNumber, arFullScheduleOccurs, arFullScheduleEvery, arFullScheduleFrom, arFullScheduleTill, arFullScheduleRepeat, arFullScheduleWeekDays))
+		if (!ApplySchedule(Plan.ForceFullSchedule, DailySchedule, WeeklySchedule, RetentionDays, RetentionCount, RetentionPeriod, RetentionWeeks, YearlySchedule, RetentionMonths, MonthlySchedule, RetentionYears, RetentionMax))
 			return false;
 
 		if (Plan.Schedule.Enabled)
@@ -212,17 +222,17 @@ public class SavePlanCommand : PlanCommandBase
 
 		// Included items given on the command line replace the plan's items; when none are given
 		// the plan's current items are kept and extended.
-		PlanItems includedItems = GetPlanItems(arIncludeItems, arIncludeItemsList);
+		PlanItems includedItems = GetPlanItems(ItemsSelector, SourceItems);
 		if (includedItems.Count > 0)
-			PlanItemsToBackup = includedItems;
+			PlanItemList = includedItems;
 		else
-			PlanItemsToBackup = Plan.Items;
+			PlanItemList = Plan.Items;
 
 		PlanItems includedFiles = GetPlanItems(LogFolderSetting, LogFileSetting);
 		foreach (PlanItem item in includedFiles)
 		{
-			if (!PlanItemsToBackup.Contains(item))
-				PlanItemsToBackup.Add(item);
+			if (!PlanItemList.Contains(item))
+				PlanItemList.Add(item);
 		}
 
 		PlanItems excludeItems = GetPlanItems(HistorySetting, StatusSetting);
@@ -230,16 +240,16 @@ public class SavePlanCommand : PlanCommandBase
 		{
 			// An exclusion that matches an included item just removes it; otherwise it is stored
 			// only if it lies under some included path.
-			if (PlanItemsToBackup.Contains(item))
+			if (PlanItemList.Contains(item))
 			{
-				PlanItemsToBackup.Remove(item);
+				PlanItemList.Remove(item);
 			}
 			else
 			{
 				//now make sure excluded items are subset of included
 				string path = item.ComparablePath.TrimEnd('\\');
 				// Both the current list and the freshly given items count as scopes.
-				foreach (var plan1 in PlanItemsToBackup.Union(includedItems))
+				foreach (var plan1 in PlanItemList.Union(includedItems))
 				{ 
 					string scope = plan1.ComparablePath.TrimEnd('\\');
 					int index = path.IndexOf(scope, StringComparison.OrdinalIgnoreCase);
@@ -261,14 +271,14 @@ public class SavePlanCommand : PlanCommandBase
 			}
 		}
 
-		Plan.Items = PlanItemsToBackup;
+		Plan.Items = PlanItemList;
 
-		PlanManager.Save(Plan, true);
+		PlanManager.SavePlan(Plan, true);
 		WriteMessage(Resources.strNewPlanCreated);
 
-		WriteId(Plan.ID);
+		OutputPlanResult(Plan.ID);
 
-		if (arStartAfterCreation.IsSpecified)
+		if (PlanSource.IsSpecified())
 		{
 			Plan.Start(false, false);
 			WriteMessage(Resources.strNewPlanStarted);
@@ -278,11 +288,11 @@ public class SavePlanCommand : PlanCommandBase
 
     private bool ReadPlan()
     {
-        foreach (BasePlan plan in PlanManager.Plans)
+        foreach (BasePlan plan in PlanManager.GetAllPlans())
         {
             if (plan is Plan)
             {
-                if (ConnectionSetting.IsSpecified)
+                if (ConnectionSetting.IsSpecified())
                 {
                     // new Guid throws FormatException on a malformed ID, which escapes from
                     // CanExecute.
@@ -305,7 +315,7 @@ public class SavePlanCommand : PlanCommandBase
 
         if (Plan == null)
         {
-            MessageLog.Error(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified ? ConnectionSetting.Value : ActiveSetting.Value);
+            MessageLog.Error(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified() ? ConnectionSetting.Value : ActiveSetting.Value);
             return false;
         }
 

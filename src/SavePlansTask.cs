@@ -37,9 +37,9 @@ public class SavePlansTask : CommandBase
     protected override void InitializeCommand()
     {
         scriptPathOption = new CommandOption(StringTable.CachedString397(), StringTable.Ph());
-        base.GetDefaultAccount().A(scriptPathOption);
+        base.GetDefaultAccount().AddOption(scriptPathOption);
         closeConnectionOption = new CommandOption(StringTable.PI(), StringTable.Pi());
-        base.GetDefaultAccount().A(closeConnectionOption);
+        base.GetDefaultAccount().AddOption(closeConnectionOption);
         base.InitializeCommand();  //common options
     }
     /// <summary>
@@ -49,9 +49,9 @@ public class SavePlansTask : CommandBase
     {
         // An option given with only whitespace is rejected here, before the path checks in
         // OnExecute.
-        if (scriptPathOption.F() && string.IsNullOrWhiteSpace(scriptPathOption.d()))
+        if (scriptPathOption.IsSpecified() && string.IsNullOrWhiteSpace(scriptPathOption.GetValue()))
         {
-            MessageLog.A(StringTable.CachedString732(), new string[0]);
+            MessageLog.WriteError(StringTable.CachedString732(), new string[0]);
             return false;
         }
 
@@ -65,27 +65,27 @@ public class SavePlansTask : CommandBase
         string scriptPath;
         Sql2008RestoreDatabaseTailPlan tailPlan;
 
-        if (scriptPathOption.F())
+        if (scriptPathOption.IsSpecified())
         {
             try
             {
                 // Called only to find out whether the path can be parsed; the result is discarded
                 // and any exception becomes an invalid-path message.
-                Path.GetPathRoot(scriptPathOption.d());
+                Path.GetPathRoot(scriptPathOption.GetValue());
             }
             catch
             {
-                MessageLog.A(StringTable.CachedString733(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString733(), new string[0]);
                 CommandBase.FlushOutput();
                 return;
             }
 
-            scriptPath = scriptPathOption.d();
+            scriptPath = scriptPathOption.GetValue();
 
             // check that file name not exists
             if (File.Exists(scriptPath))
             {
-                MessageLog.A(StringTable.PJ(), new[] { scriptPath });
+                MessageLog.WriteError(StringTable.PJ(), new[] { scriptPath });
                 CommandBase.FlushOutput();
                 return;
             }
@@ -96,7 +96,7 @@ public class SavePlansTask : CommandBase
             // does not exist.
             if (string.IsNullOrEmpty(folder) || !System.IO.Directory.Exists(folder))
             {
-                MessageLog.A(StringTable.Pj(), new[] { folder });
+                MessageLog.WriteError(StringTable.Pj(), new[] { folder });
                 CommandBase.FlushOutput();
                 return;
             }
@@ -112,9 +112,9 @@ public class SavePlansTask : CommandBase
             tailPlan = new Sql2008RestoreDatabaseTailPlan();
             // The flag is true only when the option appears on the command line; its value is not
             // read.
-            tailPlan.A(closeConnectionOption.F());
+            tailPlan.A(closeConnectionOption.IsSpecified());
             // Every plan PlanManager returns is added, whatever its kind.
-            foreach (BasePlan plan in PlanManager.F())
+            foreach (BasePlan plan in PlanManager.GetAllPlans())
             {
                 tailPlan.A().Add(plan);
             }
@@ -126,7 +126,7 @@ public class SavePlansTask : CommandBase
         catch (Exception ex)
         {
             // Failures while building or writing the script are logged with the exception message.
-            MessageLog.A(StringTable.OC(), new[] { ex.Message });
+            MessageLog.WriteError(StringTable.OC(), new[] { ex.Message });
             CommandBase.FlushOutput();
         }
     }

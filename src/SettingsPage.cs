@@ -51,8 +51,8 @@ public class SettingsPage : CommandBase
     public CommandOption GetDefaultAccount()
     {
         AccountOption = new CommandOption(StringTable.Qk(), StringTable.QL());
-        AccountOption.a().Add(StringTable.CachedString588());
-        AccountOption.a().Add(StringTable.Ql());
+        AccountOption.Aliases.Add(StringTable.CachedString588());
+        AccountOption.Aliases.Add(StringTable.Ql());
         return AccountOption;
     }
 
@@ -68,37 +68,37 @@ public class SettingsPage : CommandBase
                 var rtlistTrimmed = rtllist.Select((ProductItem p) => (p.b())).ToList();
 
                 editionOption = new CommandOption(StringTable.Mq(), StringTable.QM(), string.Join(StringTable.Bh(), rtlistTrimmed));
-                base.GetDefaultAccount().A(editionOption);
+                base.GetDefaultAccount().AddOption(editionOption);
             }
         }
 
         if (advancedMode)
         {
             bandwidthOption = new CommandOption(StringTable.Qm(), StringTable.QN(), StringTable.Qn());
-            bandwidthOption.a().Add(StringTable.QO());
-            base.GetDefaultAccount().A(bandwidthOption);
+            bandwidthOption.Aliases.Add(StringTable.QO());
+            base.GetDefaultAccount().AddOption(bandwidthOption);
         }
 
         proxyTypeOption = new CommandOption(StringTable.Qo(), StringTable.QP(), StringTable.Qp());
-        base.GetDefaultAccount().A(proxyTypeOption);
+        base.GetDefaultAccount().AddOption(proxyTypeOption);
 
         proxyAddressOption = new CommandOption(StringTable.QQ(), StringTable.Qq());
-        base.GetDefaultAccount().A(proxyAddressOption);
+        base.GetDefaultAccount().AddOption(proxyAddressOption);
 
         proxyPortOption = new CommandOption(StringTable.QR(), StringTable.Qr());
-        base.GetDefaultAccount().A(proxyPortOption);
+        base.GetDefaultAccount().AddOption(proxyPortOption);
 
         proxyAuthOption = new CommandOption(StringTable.QS(), StringTable.Qs(), StringTable.BX());
-        base.GetDefaultAccount().A(proxyAuthOption);
+        base.GetDefaultAccount().AddOption(proxyAuthOption);
 
         proxyDomainOption = new CommandOption(StringTable.CachedString540(), StringTable.QT());
-        base.GetDefaultAccount().A(proxyDomainOption);
+        base.GetDefaultAccount().AddOption(proxyDomainOption);
 
         proxyUserOption = new CommandOption(StringTable.Qt(), StringTable.QU());
-        base.GetDefaultAccount().A(proxyUserOption);
+        base.GetDefaultAccount().AddOption(proxyUserOption);
 
         proxyPasswordOption = new CommandOption(StringTable.Qu(), StringTable.QV());
-        base.GetDefaultAccount().A(proxyPasswordOption);
+        base.GetDefaultAccount().AddOption(proxyPasswordOption);
 
         // These options stay null when advancedMode is false. Every use in OnExecute is therefore
         // guarded by advancedMode, and that flag must not change between initialization and
@@ -106,39 +106,39 @@ public class SettingsPage : CommandBase
         if (advancedMode)
         {
             chunkSizeOption = new CommandOption(StringTable.Qv(), StringTable.QW(), StringTable.Qw());
-            base.GetDefaultAccount().A(chunkSizeOption);
+            base.GetDefaultAccount().AddOption(chunkSizeOption);
 
             simultaneousTransfersOption = new CommandOption(StringTable.MN(), StringTable.QX(), StringTable.Qx());
-            simultaneousTransfersOption.a().Add(StringTable.QY());
-            base.GetDefaultAccount().A(simultaneousTransfersOption);
+            simultaneousTransfersOption.Aliases.Add(StringTable.QY());
+            base.GetDefaultAccount().AddOption(simultaneousTransfersOption);
 
             retentionTimeOption = new CommandOption(StringTable.cN(), StringTable.cn(), StringTable.cO());
-            base.GetDefaultAccount().A(retentionTimeOption);
+            base.GetDefaultAccount().AddOption(retentionTimeOption);
 
             retentionDelayOption = new CommandOption(StringTable.cR(), StringTable.cr(), StringTable.cO());
-            base.GetDefaultAccount().A(retentionDelayOption);
+            base.GetDefaultAccount().AddOption(retentionDelayOption);
 
             retentionVersionsOption = new CommandOption(StringTable.co(), StringTable.cP(), StringTable.cp());
-            base.GetDefaultAccount().A(retentionVersionsOption);
+            base.GetDefaultAccount().AddOption(retentionVersionsOption);
 
             historyRetentionTimeOption = new CommandOption(StringTable.Qy(), StringTable.QZ(), StringTable.cO());
-            base.GetDefaultAccount().A(historyRetentionTimeOption);
+            base.GetDefaultAccount().AddOption(historyRetentionTimeOption);
 
             historyRecordsOption = new CommandOption(StringTable.Qz(), StringTable.qA(), StringTable.cp());
-            base.GetDefaultAccount().A(historyRecordsOption);
+            base.GetDefaultAccount().AddOption(historyRecordsOption);
         }
 
         loggingOption = new CommandOption(StringTable.ab(), StringTable.qa(), StringTable.qB());
-        loggingOption.a().Add(StringTable.qb());
-        base.GetDefaultAccount().A(loggingOption);
+        loggingOption.Aliases.Add(StringTable.qb());
+        base.GetDefaultAccount().AddOption(loggingOption);
 
         userModeOption = new CommandOption(StringTable.qC(), StringTable.qc(), StringTable.qD());
-        userModeOption.c(false);
-        base.GetDefaultAccount().A(userModeOption);
+        userModeOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(userModeOption);
 
         databaseFolderOption = new CommandOption(StringTable.qd(), StringTable.qE());
-        databaseFolderOption.a().Add(StringTable.qe());
-        base.GetDefaultAccount().A(databaseFolderOption);
+        databaseFolderOption.Aliases.Add(StringTable.qe());
+        base.GetDefaultAccount().AddOption(databaseFolderOption);
 
         // The option is always constructed, even when it is not registered, so OnExecute can use
         // it without a null check.
@@ -146,32 +146,32 @@ public class SettingsPage : CommandBase
 
         if (EditionInfo.aC())
         {
-            base.GetDefaultAccount().A(mssqlFolderOption);
+            base.GetDefaultAccount().AddOption(mssqlFolderOption);
         }
 
         // Registered with c(false), like the other options that follow it.
         reservedOption = new CommandOption(StringTable.qG(), StringTable.qg(), true);
-        reservedOption.c(false);
-        base.GetDefaultAccount().A(reservedOption);
+        reservedOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(reservedOption);
 
         settingsFolderOption = new CommandOption(StringTable.qH(), StringTable.qh());
-        settingsFolderOption.c(false);
-        base.GetDefaultAccount().A(settingsFolderOption);
+        settingsFolderOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(settingsFolderOption);
 
         loadEngineOption = new CommandOption(StringTable.qI(), StringTable.qi());
-        loadEngineOption.c(false);
-        base.GetDefaultAccount().A(loadEngineOption);
+        loadEngineOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(loadEngineOption);
 
         defaultProductOption = new CommandOption(StringTable.qJ(), StringTable.qj());
-        defaultProductOption.c(false);
-        base.GetDefaultAccount().A(defaultProductOption);
+        defaultProductOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(defaultProductOption);
 
         ignoreSslOption = new CommandOption(StringTable.qK(), StringTable.qk(), StringTable.bl());
-        base.GetDefaultAccount().A(ignoreSslOption);
+        base.GetDefaultAccount().AddOption(ignoreSslOption);
 
         licenseInfoOption = new CommandOption(StringTable.qL(), StringTable.ql());
-        licenseInfoOption.c(false);
-        base.GetDefaultAccount().A(licenseInfoOption);
+        licenseInfoOption.SetVisible(false);
+        base.GetDefaultAccount().AddOption(licenseInfoOption);
 
         base.InitializeCommand();
     }
@@ -179,7 +179,7 @@ public class SettingsPage : CommandBase
     protected override bool CanExecute()
     {
         // When the default product option is present, execution is allowed without the base check.
-        if (defaultProductOption.F() == true)
+        if (defaultProductOption.IsSpecified() == true)
         {
             return true;
         }
@@ -196,7 +196,7 @@ public class SettingsPage : CommandBase
     {
         if (advancedMode)
         {
-            base.GetDefaultAccount().c().Add(
+            base.GetDefaultAccount().GetNotes().Add(
                 new CommandNote(StringTable.qm(), StringTable.qN()));
         }
     }
@@ -205,17 +205,17 @@ public class SettingsPage : CommandBase
     {
         // The default product path returns before any other option is read and saves only the
         // license data, not the engine settings.
-        if (defaultProductOption.F() == true)
+        if (defaultProductOption.IsSpecified() == true)
         {
-            TorbeRo.Backup.Engine.LicenseData.Instance.DefaultProductID = defaultProductOption.d();
+            TorbeRo.Backup.Engine.LicenseData.Instance.DefaultProductID = defaultProductOption.GetValue();
             TorbeRo.Backup.Engine.LicenseData.Instance.Save();
             return;
         }
 
-        if (userModeOption.F() == true)
+        if (userModeOption.IsSpecified() == true)
         {
             bool? isCommonUserMode = null;
-            if (string.Compare(userModeOption.d(), StringTable.qn(), StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(userModeOption.GetValue(), StringTable.qn(), StringComparison.OrdinalIgnoreCase) == 0)
             {
                 if (TorbeRo.Backup.Engine.LicenseData.Instance.CommonUserMode == true)
                 {
@@ -227,7 +227,7 @@ public class SettingsPage : CommandBase
                 }
             }
             else
-                if (string.Compare(userModeOption.d(), StringTable.qo(), StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(userModeOption.GetValue(), StringTable.qo(), StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     if (TorbeRo.Backup.Engine.LicenseData.Instance.CommonUserMode == false)
                     {
@@ -240,7 +240,7 @@ public class SettingsPage : CommandBase
                 }
                 else
                 {
-                    WriteFormatted(StringTable.qp(), userModeOption.D());
+                    WriteFormatted(StringTable.qp(), userModeOption.RawValue());
                 }
 
             // isCommonUserMode stays null when the requested mode is already active or the value
@@ -272,7 +272,7 @@ public class SettingsPage : CommandBase
             return;
         }
 
-        if (loadEngineOption.F() == true)
+        if (loadEngineOption.IsSpecified() == true)
         {
             try
             {
@@ -284,8 +284,8 @@ public class SettingsPage : CommandBase
             }
             catch (Exception ex)
             {
-                MessageLog.A(ex.GetType().ToString());
-                MessageLog.A(ex.Message);
+                MessageLog.WriteError(ex.GetType().ToString());
+                MessageLog.WriteError(ex.Message);
 
                 // Both branches return, so every exception is swallowed after its type and message
                 // are logged. The success message appears only when the load does not throw. Like
@@ -298,51 +298,51 @@ public class SettingsPage : CommandBase
             return;
         }
 
-        if (settingsFolderOption.F() == true)
+        if (settingsFolderOption.IsSpecified() == true)
         {
             // Assigned to the static default folder before any instance setting is changed or
             // saved.
-            TorbeRo.Backup.Engine.EngineSettings.DefaultSettingsFolder = settingsFolderOption.d();
+            TorbeRo.Backup.Engine.EngineSettings.DefaultSettingsFolder = settingsFolderOption.GetValue();
         }
 
         if (advancedMode == true)
         {
-            if (bandwidthOption.F())
+            if (bandwidthOption.IsSpecified())
             {
-                if (bandwidthOption.H())
+                if (bandwidthOption.IsFalseValue())
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.BandwidthLimitEnabled = false;
                     WriteMessage(StringTable.qs());
                 }
                 else
-                    if (bandwidthOption.h())
+                    if (bandwidthOption.TryParseInt())
                     {
                         TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.BandwidthLimitEnabled = true;
-                        TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.BandwidthLimit = bandwidthOption.K();
+                        TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.BandwidthLimit = bandwidthOption.GetIntValue();
                         WriteFormatted(StringTable.qT(), 
                             TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.BandwidthLimit);
                     }
                     else
                     {
-                        bandwidthOption.G();
+                        bandwidthOption.ReportInvalid();
                     }
             }
 
-            if (chunkSizeOption.F())
+            if (chunkSizeOption.IsSpecified())
             {
-                if (chunkSizeOption.h())
+                if (chunkSizeOption.TryParseInt())
                 {
-                    int i = chunkSizeOption.K();
+                    int i = chunkSizeOption.GetIntValue();
                     // Values from 1024 to 5242880 inclusive are accepted. The accepted value is
                     // then raised to at least 5120. For example, 2000 is stored as 5120, while
                     // 6000 is stored unchanged.
                     if (i < 1024 || i > 1024 * 1024 * 5)
                     {
-                        chunkSizeOption.G();
+                        chunkSizeOption.ReportInvalid();
                     }
                     else
                     {
-                        int chunkSize = chunkSizeOption.K();
+                        int chunkSize = chunkSizeOption.GetIntValue();
                         chunkSize = Math.Max(1024 * 5, chunkSize);
                         chunkSize = Math.Min(1024 * 1024 * 5, chunkSize);
 
@@ -354,121 +354,121 @@ public class SettingsPage : CommandBase
                 }
                 else
                 {
-                    chunkSizeOption.G();
+                    chunkSizeOption.ReportInvalid();
                 }
             }
 
-            if (simultaneousTransfersOption.F())
+            if (simultaneousTransfersOption.IsSpecified())
             {
-                if (simultaneousTransfersOption.h())
+                if (simultaneousTransfersOption.TryParseInt())
                 {
-                    int i = simultaneousTransfersOption.K();
+                    int i = simultaneousTransfersOption.GetIntValue();
                     // Accepts 1 to 99 inclusive. Anything outside that range is passed to G() and
                     // nothing is stored.
                     if (i < 1 || i > 99)
                     {
-                        simultaneousTransfersOption.G();
+                        simultaneousTransfersOption.ReportInvalid();
                     }
                     else
                     {
-                        TorbeRo.Backup.Engine.EngineSettings.Instance.RealSimultaneousTransfers = simultaneousTransfersOption.K();
+                        TorbeRo.Backup.Engine.EngineSettings.Instance.RealSimultaneousTransfers = simultaneousTransfersOption.GetIntValue();
                         WriteFormatted(StringTable.qU(),
                             TorbeRo.Backup.Engine.EngineSettings.Instance.RealSimultaneousTransfers);
                     }
                 }
                 else
                 {
-                    simultaneousTransfersOption.G();
+                    simultaneousTransfersOption.ReportInvalid();
                 }
             }
         }
 
-        if (proxyTypeOption.F())
+        if (proxyTypeOption.IsSpecified())
         {
             string[] validSets = new string[] { StringTable.KT(), StringTable.qu(), StringTable.qV() };
             // Values outside the three accepted entries leave the proxy settings untouched and
             // print nothing.
-            if (proxyTypeOption.A(validSets, true))
+            if (proxyTypeOption.IsOneOf(validSets, true))
             {
-                if (string.Compare(proxyTypeOption.d(), StringTable.KT(), true) == 0)
+                if (string.Compare(proxyTypeOption.GetValue(), StringTable.KT(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseProxy = false;
                 }
-                else if (string.Compare(proxyTypeOption.d(), StringTable.qu(), true) == 0)
+                else if (string.Compare(proxyTypeOption.GetValue(), StringTable.qu(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseProxy = true;
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseDefault = true;
                 }
-                else if (string.Compare(proxyTypeOption.d(), StringTable.qV(), true) == 0)
+                else if (string.Compare(proxyTypeOption.GetValue(), StringTable.qV(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseProxy = true;
                     TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseDefault = false;
                 }
 
                 // The value is echoed in lower case, whatever case was typed.
-                WriteFormatted(StringTable.qv(), proxyTypeOption.d().ToLower());
+                WriteFormatted(StringTable.qv(), proxyTypeOption.GetValue().ToLower());
             }
         }
 
-        if (proxyAddressOption.F())
+        if (proxyAddressOption.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Address = proxyAddressOption.d();
-            WriteFormatted(StringTable.qW(), proxyAddressOption.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Address = proxyAddressOption.GetValue();
+            WriteFormatted(StringTable.qW(), proxyAddressOption.GetValue());
         }
 
-        if (proxyPortOption.F() && proxyPortOption.E(true))
+        if (proxyPortOption.IsSpecified() && proxyPortOption.TryParseInt(true))
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Port = proxyPortOption.K();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Port = proxyPortOption.GetIntValue();
             WriteFormatted(StringTable.qw(), TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Port);
         }
 
-        if (proxyAuthOption.F() && proxyAuthOption.D(true))
+        if (proxyAuthOption.IsSpecified() && proxyAuthOption.IsBooleanValue(true))
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseAuthentication = proxyAuthOption.i();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseAuthentication = proxyAuthOption.GetBoolValue();
             WriteFormatted(StringTable.qX(), TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.UseAuthentication);
         }
 
-        if (proxyDomainOption.F())
+        if (proxyDomainOption.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Domain = proxyDomainOption.d();
-            WriteFormatted(StringTable.qx(), proxyDomainOption.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Domain = proxyDomainOption.GetValue();
+            WriteFormatted(StringTable.qx(), proxyDomainOption.GetValue());
         }
 
-        if (proxyUserOption.F())
+        if (proxyUserOption.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.User = proxyUserOption.d();
-            WriteFormatted(StringTable.qY(), proxyUserOption.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.User = proxyUserOption.GetValue();
+            WriteFormatted(StringTable.qY(), proxyUserOption.GetValue());
         }
 
-        if (proxyPasswordOption.F())
+        if (proxyPasswordOption.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Password = proxyPasswordOption.d();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.Password = proxyPasswordOption.GetValue();
             // The password is never echoed. Only a fixed message is written.
             WriteMessage(StringTable.qy());
         }
 
         if (advancedMode)
         {
-            if (retentionTimeOption.F() && retentionTimeOption.e(true))
+            if (retentionTimeOption.IsSpecified() && retentionTimeOption.TryParseTimeSpan(true))
             {
-                TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionTime = retentionTimeOption.J();
+                TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionTime = retentionTimeOption.GetTimeSpan();
                 // TimeSpan.MaxValue is printed as a text entry instead of as a duration.
                 WriteFormatted(StringTable.qZ(), 
                     TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionTime == TimeSpan.MaxValue ? 
                         StringTable.DE() : TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionTime.ToString());
             }
 
-            if (retentionDelayOption.F() && retentionDelayOption.e(true))
+            if (retentionDelayOption.IsSpecified() && retentionDelayOption.TryParseTimeSpan(true))
             {
-                TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionDelay = retentionDelayOption.J();
+                TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionDelay = retentionDelayOption.GetTimeSpan();
                 WriteFormatted(StringTable.De(), 
                     TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionDelay == TimeSpan.MaxValue ?
                         StringTable.DF() : TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionDelay.ToString());
             }
 
-            if (retentionVersionsOption.F())
+            if (retentionVersionsOption.IsSpecified())
             {
-                if (string.Compare(retentionVersionsOption.d(), StringTable.Df(), true) == 0)
+                if (string.Compare(retentionVersionsOption.GetValue(), StringTable.Df(), true) == 0)
                 {
                     // The keyword value is stored as int.MaxValue. Any other value must pass h()
                     // to be stored.
@@ -476,57 +476,57 @@ public class SettingsPage : CommandBase
                     WriteMessage(StringTable.qz());
                 }
                 else
-                    if (retentionVersionsOption.h())
+                    if (retentionVersionsOption.TryParseInt())
                     {
-                        TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfVersions = retentionVersionsOption.K();
+                        TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfVersions = retentionVersionsOption.GetIntValue();
                         WriteFormatted(StringTable.RA(), TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfVersions);
                     }
                     else
                     {
-                        retentionVersionsOption.G();
+                        retentionVersionsOption.ReportInvalid();
                     }
             }
 
-            if (historyRetentionTimeOption.F() && historyRetentionTimeOption.e(true))
+            if (historyRetentionTimeOption.IsSpecified() && historyRetentionTimeOption.TryParseTimeSpan(true))
             {
-                TorbeRo.Backup.Engine.EngineSettings.Instance.HistoryDefaultRetentionTime = historyRetentionTimeOption.J();
+                TorbeRo.Backup.Engine.EngineSettings.Instance.HistoryDefaultRetentionTime = historyRetentionTimeOption.GetTimeSpan();
                 WriteFormatted(StringTable.Ra(),
                     TorbeRo.Backup.Engine.EngineSettings.Instance.HistoryDefaultRetentionTime == TimeSpan.MaxValue ?
                         StringTable.DE() : TorbeRo.Backup.Engine.EngineSettings.Instance.HistoryDefaultRetentionTime.ToString());
             }
 
-            if (historyRecordsOption.F())
+            if (historyRecordsOption.IsSpecified())
             {
-                if (string.Compare(historyRecordsOption.d(), StringTable.Df(), true) == 0)
+                if (string.Compare(historyRecordsOption.GetValue(), StringTable.Df(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfHistoryRecords
                         = int.MaxValue;
                     WriteMessage(StringTable.RB());
                 }
                 else
-                    if (historyRecordsOption.h())
+                    if (historyRecordsOption.TryParseInt())
                     {
                         TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfHistoryRecords 
-                            = historyRecordsOption.K();
+                            = historyRecordsOption.GetIntValue();
                         WriteFormatted(StringTable.Rb(), TorbeRo.Backup.Engine.EngineSettings.Instance.DefaultRetentionNumberOfHistoryRecords);
                     }
                     else
                     {
-                        historyRecordsOption.G();
+                        historyRecordsOption.ReportInvalid();
                     }
             }
         }
 
         // editionOption is created only when InitializeCommand found more than one product, so it
         // may be null here.
-        if (editionOption != null && editionOption.F() == true)
+        if (editionOption != null && editionOption.IsSpecified() == true)
         {
             var rtllist = LicenseProduct.A();
             // The match is case-insensitive and only considers items for which p.B() holds.
             // Without a match, nothing is saved and the value is logged.
             ProductItem rtl =
                 rtllist.a().FirstOrDefault((ProductItem p) => (p.B() && 
-                string.Compare(editionOption.d(), p.b(), StringComparison.OrdinalIgnoreCase) == 0));
+                string.Compare(editionOption.GetValue(), p.b(), StringComparison.OrdinalIgnoreCase) == 0));
             if (rtl != null)
             {
                 TorbeRo.Backup.Engine.LicenseData.Instance.DefaultProductID = rtl.A();
@@ -535,33 +535,33 @@ public class SettingsPage : CommandBase
             }
             else
             {
-                MessageLog.A(StringTable.MW(), editionOption.d());
+                MessageLog.WriteError(StringTable.MW(), editionOption.GetValue());
             }
         }
 
-        if (loggingOption.F() == true)
+        if (loggingOption.IsSpecified() == true)
         {
             string[] validSets = new string[] { 
                 StringTable.KT(), StringTable.RC(), StringTable.Rc(), 
                 StringTable.RD(), StringTable.Rd(), StringTable.RE(), StringTable.Re() };
-            if (loggingOption.A(validSets, true))
+            if (loggingOption.IsOneOf(validSets, true))
             {
-                if (string.Compare(loggingOption.d(), StringTable.KT(), true) == 0)
+                if (string.Compare(loggingOption.GetValue(), StringTable.KT(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.LoggingLevel =
                         TorbeRo.Base.LoggingLevel.NoLog;
                 }
-                else if (string.Compare(loggingOption.d(), StringTable.RC(), true) == 0 || string.Compare(loggingOption.d(), StringTable.Rd(), true) == 0)
+                else if (string.Compare(loggingOption.GetValue(), StringTable.RC(), true) == 0 || string.Compare(loggingOption.GetValue(), StringTable.Rd(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.LoggingLevel =
                         TorbeRo.Base.LoggingLevel.Info;
                 }
-                else if (string.Compare(loggingOption.d(), StringTable.Rc(), true) == 0 || string.Compare(loggingOption.d(), StringTable.RE(), true) == 0)
+                else if (string.Compare(loggingOption.GetValue(), StringTable.Rc(), true) == 0 || string.Compare(loggingOption.GetValue(), StringTable.RE(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.LoggingLevel =
                         TorbeRo.Base.LoggingLevel.Warning;
                 }
-                else if (string.Compare(loggingOption.d(), StringTable.RD(), true) == 0 || string.Compare(loggingOption.d(), StringTable.Re(), true) == 0)
+                else if (string.Compare(loggingOption.GetValue(), StringTable.RD(), true) == 0 || string.Compare(loggingOption.GetValue(), StringTable.Re(), true) == 0)
                 {
                     TorbeRo.Backup.Engine.EngineSettings.Instance.LoggingLevel =
                         TorbeRo.Base.LoggingLevel.Error;
@@ -570,20 +570,20 @@ public class SettingsPage : CommandBase
             }
         }
 
-        if (databaseFolderOption.F())
+        if (databaseFolderOption.IsSpecified())
         {
             // The same empty-value and directory checks apply to the SQL folder below.
-            if (string.IsNullOrEmpty(databaseFolderOption.d()))
+            if (string.IsNullOrEmpty(databaseFolderOption.GetValue()))
             {
                 WriteMessage(StringTable.Rf());
             }
-            else if (!DirectoryHelper.B(databaseFolderOption.d()))
+            else if (!DirectoryHelper.Exists(databaseFolderOption.GetValue()))
             {
-                WriteFormatted(StringTable.RG(), databaseFolderOption.d());
+                WriteFormatted(StringTable.RG(), databaseFolderOption.GetValue());
             }
             else
             {
-                WriteFormatted(StringTable.Rg(), databaseFolderOption.d());
+                WriteFormatted(StringTable.Rg(), databaseFolderOption.GetValue());
                 try
                 {
                     // Paired with the call in the finally block below, so that second call runs
@@ -592,7 +592,7 @@ public class SettingsPage : CommandBase
 
                     bool copiedSuccessfully = true;
 
-                    if (FileHelper.C(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath))
+                    if (FileHelper.Exists(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath))
                     {
                         try
                         {
@@ -606,7 +606,7 @@ public class SettingsPage : CommandBase
                         }
                         catch (Exception ex)
                         {
-                            Log.Error2(StringTable.RH(), ex);
+                            Log.Error(StringTable.RH(), ex);
                             WriteFormatted(StringTable.Rh(), ex.Message);
                             copiedSuccessfully = false;
                         }
@@ -615,13 +615,13 @@ public class SettingsPage : CommandBase
                         {
                             try
                             {
-                                DirectoryHelper.A(databaseFolderOption.d(), true);
+                                DirectoryHelper.A(databaseFolderOption.GetValue(), true);
                                 FileHelper.A(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath,
-                                    PathCombiner.a(databaseFolderOption.d(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
+                                    PathCombiner.a(databaseFolderOption.GetValue(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
                             }
                             catch (Exception ex)
                             {
-                                Log.Error2(StringTable.RI(), ex);
+                                Log.Error(StringTable.RI(), ex);
                                 WriteFormatted(StringTable.Ri(), ex.Message);
                                 copiedSuccessfully = false;
                             }
@@ -638,7 +638,7 @@ public class SettingsPage : CommandBase
                             }
                             catch (Exception ex)
                             {
-                                Log.Warn2(StringTable.RJ(), ex);
+                                Log.Warn(StringTable.RJ(), ex);
                                 WriteFormatted(StringTable.Rj(), ex.Message, TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath);
                             }
                         }
@@ -648,7 +648,7 @@ public class SettingsPage : CommandBase
                     // new folder is saved without anything being copied.
                     if (copiedSuccessfully)
                     {
-                        TorbeRo.Backup.Engine.EngineSettings.Instance.DatabaseFilePath = databaseFolderOption.d();
+                        TorbeRo.Backup.Engine.EngineSettings.Instance.DatabaseFilePath = databaseFolderOption.GetValue();
                         // Saved here as soon as the move succeeds, and again by the general save
                         // near the end of OnExecute.
                         TorbeRo.Backup.Engine.EngineSettings.Save(false);
@@ -662,24 +662,24 @@ public class SettingsPage : CommandBase
             }
         }
 
-        if (mssqlFolderOption.F() == true)
+        if (mssqlFolderOption.IsSpecified() == true)
         {
-            if (string.IsNullOrEmpty(mssqlFolderOption.d()))
+            if (string.IsNullOrEmpty(mssqlFolderOption.GetValue()))
             {
                 WriteMessage(StringTable.Rf());
             }
-            else if (!DirectoryHelper.B(mssqlFolderOption.d()))
+            else if (!DirectoryHelper.Exists(mssqlFolderOption.GetValue()))
             {
-                WriteFormatted(StringTable.RG(), mssqlFolderOption.d());
+                WriteFormatted(StringTable.RG(), mssqlFolderOption.GetValue());
             }
             else
             {
-                WriteFormatted(StringTable.Rk(), mssqlFolderOption.d());
+                WriteFormatted(StringTable.Rk(), mssqlFolderOption.GetValue());
                 try
                 {
                     // A failure is reported on the console and not rethrown, so the later options
                     // and the final save still run.
-                    TorbeRo.Backup.Engine.EngineSettings.Instance.ChangeMSSQLLocalFolder(mssqlFolderOption.d());
+                    TorbeRo.Backup.Engine.EngineSettings.Instance.ChangeMSSQLLocalFolder(mssqlFolderOption.GetValue());
                     WriteMessage(StringTable.RL());
                 }
                 catch (Exception ex)
@@ -689,11 +689,11 @@ public class SettingsPage : CommandBase
             }
         }
 
-        if (ignoreSslOption.F())
+        if (ignoreSslOption.IsSpecified())
         {
-            if (ignoreSslOption.D(true))
+            if (ignoreSslOption.IsBooleanValue(true))
             {
-                bool ignoreSsl = ignoreSslOption.i();
+                bool ignoreSsl = ignoreSslOption.GetBoolValue();
                 TorbeRo.Backup.Engine.EngineSettings.Instance.IgnoreSSLValidation = ignoreSsl;
                 // Prints one of two fixed entries in place of the boolean.
                 WriteFormatted(StringTable.Rl(), ignoreSsl == true ? StringTable.Kt() : StringTable.KT());
@@ -702,7 +702,7 @@ public class SettingsPage : CommandBase
 
         // Warnings are counted after every option has been processed. They are reported, but the
         // save below still runs.
-        int warnings = base.GetDefaultAccount().E();
+        int warnings = base.GetDefaultAccount().ErrorCount;
         if (warnings > 0)
         {
             WriteFormatted(StringTable.l(), warnings);
@@ -721,7 +721,7 @@ public class SettingsPage : CommandBase
             WriteMessage(ex.Message);
         }
 
-        if (licenseInfoOption.F() == true)
+        if (licenseInfoOption.IsSpecified() == true)
         {
             LicenseApi.L();
         }
@@ -745,90 +745,90 @@ public class SettingsPage : CommandBase
         // The notification options are registered on this writer, not in InitializeCommand, so
         // they exist only for this call.
         var writer = new OutputWriter();
-        writer.B(StringTable.RO());
+        writer.SetDescription(StringTable.RO());
 
         //Notification engine settings
         var email = new CommandOption(StringTable.ML(), StringTable.Ro());
-        writer.A(email);
+        writer.AddOption(email);
 
         var notificationUser = new CommandOption(StringTable.dC(), StringTable.RP());
-        writer.A(notificationUser);
+        writer.AddOption(notificationUser);
 
         var notificationUseSMTPServer = new CommandOption(StringTable.Rp(), StringTable.RQ(), StringTable.BX());
-        writer.A(notificationUseSMTPServer);
+        writer.AddOption(notificationUseSMTPServer);
 
         var notificationServer = new CommandOption(StringTable.Rq(), StringTable.RR());
-        writer.A(notificationServer);
+        writer.AddOption(notificationServer);
 
         var notificationServerPort = new CommandOption(StringTable.Rr(), StringTable.RS());
-        writer.A(notificationServerPort);
+        writer.AddOption(notificationServerPort);
 
         var notificationServerSender = new CommandOption(StringTable.Rs(), StringTable.RT());
-        writer.A(notificationServerSender);
+        writer.AddOption(notificationServerSender);
 
         var notificationServerUseSSL = new CommandOption(StringTable.Rt(), StringTable.RU(), StringTable.bl());
-        writer.A(notificationServerUseSSL);
+        writer.AddOption(notificationServerUseSSL);
 
         var notificationServerRequiresAuthentication = new CommandOption(StringTable.Ru(), StringTable.RV(), StringTable.bl());
-        writer.A(notificationServerRequiresAuthentication);
+        writer.AddOption(notificationServerRequiresAuthentication);
 
         var notificationServerUser = new CommandOption(StringTable.Rv(), StringTable.RW());
-        writer.A(notificationServerUser);
+        writer.AddOption(notificationServerUser);
 
         var notificationServerPassword = new CommandOption(StringTable.Rw(), StringTable.RX());
-        writer.A(notificationServerPassword);
+        writer.AddOption(notificationServerPassword);
 
         SetCommandOption(StringTable.Rx());
 
-        writer.A(args);
+        writer.Parse(args);
 
         // When HandleArguments returns true, the writer's output is printed and no setting is
         // touched.
         if (base.HandleArguments(args))
         {
-            base.WriteOutput(writer.d());
+            base.WriteOutput(writer.GetHelpText());
             return;
         }
 
         // The e-mail value is required. Without it, or when it fails the pattern, no notification
         // setting is changed.
-        if (!email.F())
+        if (!email.IsSpecified())
         {
-            MessageLog.A(StringTable.My());
+            MessageLog.WriteError(StringTable.My());
             return;
         }
-        bool isValidEmail = IsValidEmail(email.d());
-        if (email.F() && !isValidEmail)
+        bool isValidEmail = IsValidEmail(email.GetValue());
+        if (email.IsSpecified() && !isValidEmail)
         {
-            MessageLog.A(StringTable.RY());
+            MessageLog.WriteError(StringTable.RY());
             return;
         }
 
         // This is the effective SMTP flag: the new value when given, otherwise the current one. It
         // is checked before anything is assigned, so a rejected run changes nothing.
         bool notificationUseSMTPServerROV = TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UseSMTPServer;
-        if (notificationUseSMTPServer.F())
+        if (notificationUseSMTPServer.IsSpecified())
         {
-            notificationUseSMTPServerROV = notificationUseSMTPServer.i();
+            notificationUseSMTPServerROV = notificationUseSMTPServer.GetBoolValue();
         }
 
         if (EditionInfo.m() && !notificationUseSMTPServerROV)
         {
-            MessageLog.A(StringTable.Ry());
+            MessageLog.WriteError(StringTable.Ry());
             return;
         }
 
         // The e-mail address is stored before the optional settings that follow.
-        TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Email = email.d();
-        WriteFormatted(StringTable.RZ(), email.d());
+        TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Email = email.GetValue();
+        WriteFormatted(StringTable.RZ(), email.GetValue());
 
-        if (notificationUser.F())
+        if (notificationUser.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UserName = notificationUser.d();
-            WriteFormatted(StringTable.Rz(), notificationUser.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UserName = notificationUser.GetValue();
+            WriteFormatted(StringTable.Rz(), notificationUser.GetValue());
         }
 
-        if (notificationUseSMTPServer.F())
+        if (notificationUseSMTPServer.IsSpecified())
         {
             // Assigned only when given explicitly. Otherwise the value read earlier is left as it
             // was.
@@ -836,45 +836,45 @@ public class SettingsPage : CommandBase
             WriteFormatted(StringTable.rA(), notificationUseSMTPServerROV);
         }
 
-        if (notificationServer.F())
+        if (notificationServer.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Server = notificationServer.d();
-            WriteFormatted(StringTable.ra(), notificationServer.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Server = notificationServer.GetValue();
+            WriteFormatted(StringTable.ra(), notificationServer.GetValue());
         }
 
-        if (notificationServerPort.F() && notificationServerPort.E(true))
+        if (notificationServerPort.IsSpecified() && notificationServerPort.TryParseInt(true))
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Port = notificationServerPort.K();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Port = notificationServerPort.GetIntValue();
             WriteFormatted(StringTable.rB(), TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Port);
         }
 
-        if (notificationServerSender.F())
+        if (notificationServerSender.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.EmailFrom = notificationServerSender.d();
-            WriteFormatted(StringTable.rb(), notificationServerSender.d());
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.EmailFrom = notificationServerSender.GetValue();
+            WriteFormatted(StringTable.rb(), notificationServerSender.GetValue());
         }
 
-        if (notificationServerUseSSL.F() && notificationServerUseSSL.D(true))
+        if (notificationServerUseSSL.IsSpecified() && notificationServerUseSSL.IsBooleanValue(true))
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UseSSL = notificationServerUseSSL.i();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UseSSL = notificationServerUseSSL.GetBoolValue();
             WriteFormatted(StringTable.rC(), TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.UseSSL);
         }
 
-        if (notificationServerRequiresAuthentication.F() && notificationServerRequiresAuthentication.D(true))
+        if (notificationServerRequiresAuthentication.IsSpecified() && notificationServerRequiresAuthentication.IsBooleanValue(true))
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPRequiresAuthentication = notificationServerRequiresAuthentication.i();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPRequiresAuthentication = notificationServerRequiresAuthentication.GetBoolValue();
             WriteFormatted(StringTable.rc(), TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPRequiresAuthentication);
         }
 
-        if (notificationServerUser.F())
+        if (notificationServerUser.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPUser = notificationServerUser.d();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPUser = notificationServerUser.GetValue();
             WriteFormatted(StringTable.rD(), TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPUser);
         }
 
-        if (notificationServerPassword.F())
+        if (notificationServerPassword.IsSpecified())
         {
-            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPPassword = notificationServerPassword.d();
+            TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.SMTPPassword = notificationServerPassword.GetValue();
             // The SMTP password is never echoed.
             WriteMessage(StringTable.rd());
         }

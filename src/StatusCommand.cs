@@ -15,7 +15,7 @@ public class StatusCommand : CommandBase
     public void ParseArguments(string[] args)
     {
         OutputWriter help = GetOutputWriter();
-        help.FooterWriteLine((StringTable.StatusUsage() + Environment.NewLine + Environment.NewLine + StringTable.StatusUsageDetails() + Environment.NewLine));
+        help.SetDescription((StringTable.StatusUsage() + Environment.NewLine + Environment.NewLine + StringTable.StatusUsageDetails() + Environment.NewLine));
         SetCommandOption(StringTable.StatusCommandName());
         _uploadPath = new CommandOption(StringTable.OutputAlias(), StringTable.StatusOutputHelp());
         _uploadPath.GetAliases().Add(StringTable.StatusOutputShortAlias());

@@ -7,7 +7,6 @@ using TorbeRo.Backup.Engine.Utils;
 using TorbeRo.Backup.CommandLine.Output;
 using TorbeRo.Base;
 using TorbeRo.Base.CommandLine;
-using TorbeRo.Base.Helpers;
 using TorbeRo.Base.Encryption;
 
 // Base class for commands for creating and setting plans
@@ -22,6 +21,31 @@ public abstract class BackupPlanHolder : BackupCommandBase
 	{
 		this.Plan = plan;
 	}
+
+    public TorbeRo.Backup.CommandLine.Output.PlanOutputObject planOutput = new TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
+
+    /// <summary>
+    /// Structured output is produced only when the caller asked for it. Errors and warnings come
+    /// from the shared context object, and planOutput is cleared after writing so the instance can
+    /// be reused.
+    /// </summary>
+    public void WritePlanOutput(Guid id)
+    {
+        if (CommandContext.OutputRequested)
+        {
+            planOutput.Result = this.GetResultMessage();
+            planOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
+            planOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+            planOutput.Id = id;
+
+            // The output type chooses both the formatter and the content-type header written to
+            // standard output.
+            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
+            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputString, CommandContext.OutputType, OutputType.StdOut);
+            planOutput.Clear();
+        }
+    }
 }
 
 
@@ -67,7 +91,6 @@ public class DatabaseBackupCommand : BackupPlanHolder
     private CommandOption tLogLimitToAvailableStorageOption;
     #endregion
 
-    public TorbeRo.Backup.CommandLine.Output.PlanOutputObject planOutput = new TorbeRo.Backup.CommandLine.Output.PlanOutputObject();
 
     public DatabaseBackupCommand()
     {
@@ -96,13 +119,13 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	{
 		if (this.PlanReference.HasValue())
 		{
-			BasePlan copyPlan = PlanManager.FindPlan(this.PlanReference.Value());
+			BasePlan copyPlan = PlanManager.FindPlan(this.PlanReference.Value);
 
 			// An unknown ID is reported with the ID that was searched for, and the command stops
 			// without creating anything.
 			if (copyPlan == null)
 			{
-				MessageLog.ShowOutput(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value() });
+				MessageLog.ShowOutput(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value });
 				CommandBase.FlushOutput();
 
 				return;
@@ -161,34 +184,11 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
 		// Saving happens only after the account lookup and every setting and schedule have been
 		// applied without error; any earlier return leaves the stored plans untouched.
-		PlanManager.InsertOrUpdatePlan((BackupDatabasePlan)this.Plan, true);
+		PlanManager.SavePlan((BackupDatabasePlan)this.Plan, true);
 
 		this.WriteMessage(StringTable.PlanHasBeenCreated());
 
         WritePlanOutput(this.Plan.ID);
-    }
-
-    /// <summary>
-    /// Structured output is produced only when the caller asked for it. Errors and warnings come
-    /// from the shared context object, and planOutput is cleared after writing so the instance can
-    /// be reused.
-    /// </summary>
-    public void WritePlanOutput(Guid id)
-    {
-        if (CommandContext.OutputRequested)
-        {
-            planOutput.Result = this.GetResultMessage();
-            planOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-            planOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
-            planOutput.Id = id;
-
-            // The output type chooses both the formatter and the content-type header written to
-            // standard output.
-            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputString, CommandContext.OutputType, OutputType.StdOut);
-            planOutput.Clear();
-        }
     }
 
 	/// <summary>
@@ -223,24 +223,24 @@ public class DatabaseBackupCommand : BackupPlanHolder
         
         if (this.ActiveSetting.HasValue())
         {
-	        sqlPlan.Name = this.ActiveSetting.Value();
+	        sqlPlan.Name = this.ActiveSetting.Value;
         }
 
 		// Each plan setting below is changed only when its option was given. A copied plan keeps
 		// its source values for any option that was left out.
 		if (this.instanceOption.HasValue())
 		{
-	        sqlPlan.InstanceName = this.instanceOption.Value();
+	        sqlPlan.InstanceName = this.instanceOption.Value;
 		}
 
 		if (this.passwordOptions.HasValue())
 		{
-	        sqlPlan.Password = this.passwordOptions.Value();
+	        sqlPlan.Password = this.passwordOptions.Value;
 		}
 
 		if (this.userOption.HasValue())
 		{
-	        sqlPlan.UserName = this.userOption.Value();
+	        sqlPlan.UserName = this.userOption.Value;
 		}
 
 		if (this.useSecuredConnectionOption.HasValue())
@@ -257,7 +257,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         {
 	        // Enum.Parse throws on a name that matches no DatabaseSelectionType member. The catch
 	        // in OnExecute turns that into a message and stops before saving.
-	        sqlPlan.DatabaseSelectionType = (DatabaseSelectionType)Enum.Parse(typeof(DatabaseSelectionType), this.databasesSelectionTypeOption.Value());
+	        sqlPlan.DatabaseSelectionType = (DatabaseSelectionType)Enum.Parse(typeof(DatabaseSelectionType), this.databasesSelectionTypeOption.Value);
         }
 
 	    if (this.databasesOption.HasValue())
@@ -350,7 +350,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
         if (this.NoCacheOption.HasValue())
         {
-			sqlPlan.Tag = this.NoCacheOption.Value();
+			sqlPlan.Tag = this.NoCacheOption.Value;
         }
 
 		return true;

@@ -26,6 +26,11 @@ namespace TorbeRo.Client.SG.MBS
 	public class UpdateAccountResult
 	{
 		public List<SGConnection> Connections { get; set; }
+
+		/// <summary>
+		/// True when the update changed the stored accounts, so the settings need saving.
+		/// </summary>
+		public bool NeedToSaveSettings { get; set; }
 	}
 
 	public class ADLessResponse
@@ -79,6 +84,22 @@ public static class LicenseApi
 	public static CheckLicenseResponse CheckLicense( string user, string password )
 	{
 		return null;
+	}
+
+	/// <summary>
+	/// Whether the service grants this machine a restore-only licence; it grants none.
+	/// </summary>
+	public static bool IsRestoreOnly()
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// Sends this machine's licence information to the service.
+	/// </summary>
+	public static void L()
+	{
+		throw new NotImplementedException();
 	}
 }
 

@@ -895,6 +895,7 @@ namespace App.Resources
 		public static string Ie() { return "Ie"; }
 		public static string iE() { return "iE"; }
 		public static string ie() { return "ie"; }
+		public static string @if() { return "if"; }
 		public static string IF() { return "IF"; }
 		public static string If() { return "If"; }
 		public static string iF() { return "iF"; }
@@ -930,6 +931,7 @@ namespace App.Resources
 		public static string ImageCommandName() { return "ImageCommandName"; }
 		public static string ImageFormat() { return "ImageFormat"; }
 		public static string ImportAccountsFailed() { return "ImportAccountsFailed"; }
+		public static string @in() { return "in"; }
 		public static string IN() { return "IN"; }
 		public static string In() { return "In"; }
 		public static string iN() { return "iN"; }
@@ -974,6 +976,7 @@ namespace App.Resources
 		public static string Ir() { return "Ir"; }
 		public static string iR() { return "iR"; }
 		public static string ir() { return "ir"; }
+		public static string @is() { return "is"; }
 		public static string IS() { return "IS"; }
 		public static string Is() { return "Is"; }
 		public static string iS() { return "iS"; }

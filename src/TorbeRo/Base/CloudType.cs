@@ -7,6 +7,30 @@ namespace TorbeRo.Base
 	{
 		s3,
 		AmazonS3,
-		AmazonS3Managed
+		AmazonS3Managed,
+		Glacier,
+		GlacierChinese,
+		FileSystem,
+		Azure,
+		Google,
+		Backblaze,
+		Minio,
+		Scality,
+		S3Compatible,
+		IDCFrontier,
+		Dunkel,
+		Wasabi,
+		Tiscali,
+		HostEurope,
+		DreamObjects,
+		Seeweb,
+		Connectria,
+		Walrus,
+		GreenQloud,
+		OpenStack,
+		Rackspace,
+		Clodo,
+		HPCloud,
+		HPHelion
 	}
 }

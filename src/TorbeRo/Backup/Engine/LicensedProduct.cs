@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using TorbeRo.Backup.Engine.Utils;
 
 namespace TorbeRo.Backup.Engine
 {
@@ -16,14 +17,20 @@ namespace TorbeRo.Backup.Engine
 			new ProductItem { Code = "FULL", Name = "full", Offered = true, ImageBased = true, Databases = true },
 			new ProductItem { Code = "FREE", Name = "free", Offered = true, Limited = true },
 			new ProductItem { Code = "MANAGED", Name = "managed", Managed = true, ImageBased = true, Databases = true },
+			new ProductItem { Code = "SystemImage", Name = "systemimage", ImageBased = true },
 		};
 
 		/// <summary>
-		/// The edition the program's own commands stored, or the default one.
+		/// The edition the program's own commands stored, else the one the installed configuration
+		/// names, else the default one.
 		/// </summary>
 		public static ProductItem Current
 		{
-			get { return Editions.FirstOrDefault( e => e.Code == LicenseData.Instance.DefaultProductID ) ?? Editions[ 0 ]; }
+			get
+			{
+				return Editions.FirstOrDefault( e => e.Code == LicenseData.Instance.DefaultProductID )
+					?? Editions.FirstOrDefault( e => e.Code == TordaFenBackupConfig.Edition ) ?? Editions[ 0 ];
+			}
 		}
 
 		public string Code { get; set; }

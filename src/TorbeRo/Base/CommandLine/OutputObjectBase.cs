@@ -21,8 +21,15 @@ namespace TorbeRo.Base.CommandLine
 		[DataMember]
 		public List<string> Warnings { get; set; }
 
+		/// <summary>
+		/// The run's result text.
+		/// </summary>
+		[DataMember]
+		public string Result { get; set; }
+
 		public virtual void Clear()
 		{
+			Result = null;
 			Errors.Clear();
 			Warnings.Clear();
 		}
@@ -34,13 +41,5 @@ namespace TorbeRo.Base.CommandLine
 	[DataContract]
 	public class ErrorOutputObject : OutputObjectBase
 	{
-		[DataMember]
-		public string Result { get; set; }
-
-		public override void Clear()
-		{
-			Result = null;
-			base.Clear();
-		}
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Xml.Serialization;
 
 namespace TorbeRo.Backup.Engine.Plan
 {
@@ -13,8 +14,45 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 	}
 
+	/// <summary>
+	/// One file or folder of a plan. Two items are equal when their paths are, whatever the case.
+	/// </summary>
 	public class PlanItem
 	{
+		public PlanItem()
+		{
+		}
+
+		public PlanItem( string path )
+		{
+			Path = path;
+		}
+
 		public string Path { get; set; }
+
+		/// <summary>
+		/// The path in the form paths are compared in.
+		/// </summary>
+		[XmlIgnore]
+		public string ComparablePath
+		{
+			get { return ( Path ?? string.Empty ).ToLowerInvariant(); }
+		}
+
+		public override bool Equals( object obj )
+		{
+			var other = obj as PlanItem;
+			return other != null && other.ComparablePath == ComparablePath;
+		}
+
+		public override int GetHashCode()
+		{
+			return ComparablePath.GetHashCode();
+		}
+
+		public override string ToString()
+		{
+			return Path;
+		}
 	}
 }

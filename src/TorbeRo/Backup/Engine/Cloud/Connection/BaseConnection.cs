@@ -1,5 +1,8 @@
 using System;
 using System.Xml.Serialization;
+using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Backup.Engine.Status;
 using TorbeRo.Base;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
@@ -8,8 +11,41 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 	/// A storage account: where backups are written. Each storage type derives from it.
 	/// </summary>
 	[XmlInclude( typeof( SGConnection ) )]
+	[XmlInclude( typeof( FileSystemConnection ) )]
+	[XmlInclude( typeof( AzureConnection ) )]
+	[XmlInclude( typeof( GoogleConnection ) )]
+	[XmlInclude( typeof( BackblazeConnection ) )]
+	[XmlInclude( typeof( S3CommonConnection ) )]
+	[XmlInclude( typeof( S3Connection ) )]
+	[XmlInclude( typeof( GlacierConnection ) )]
+	[XmlInclude( typeof( GlacierChineseConnection ) )]
+	[XmlInclude( typeof( MinioConnection ) )]
+	[XmlInclude( typeof( ScalityConnection ) )]
+	[XmlInclude( typeof( S3CompatibleConnection ) )]
+	[XmlInclude( typeof( IDCFrontierConnection ) )]
+	[XmlInclude( typeof( DunkelConnection ) )]
+	[XmlInclude( typeof( WasabiConnection ) )]
+	[XmlInclude( typeof( TiscaliConnection ) )]
+	[XmlInclude( typeof( HostEuropeConnection ) )]
+	[XmlInclude( typeof( DreamObjectsConnection ) )]
+	[XmlInclude( typeof( SeewebConnection ) )]
+	[XmlInclude( typeof( ConnectriaConnection ) )]
+	[XmlInclude( typeof( WalrusConnection ) )]
+	[XmlInclude( typeof( GreenQloudConnection ) )]
+	[XmlInclude( typeof( OpenStackConnection ) )]
+	[XmlInclude( typeof( RackspaceConnection ) )]
+	[XmlInclude( typeof( ClodoConnection ) )]
+	[XmlInclude( typeof( HPCloudConnection ) )]
+	[XmlInclude( typeof( HPHelionConnection ) )]
 	public abstract class BaseConnection
 	{
+		/// <summary>
+		/// Appended to a stored file's path to name the file that holds its differential data.
+		/// </summary>
+		public const string DifferentialDataFileName = "$diffdata";
+
+		private string backupPrefix;
+
 		protected BaseConnection()
 		{
 			ID = Guid.NewGuid();
@@ -17,17 +53,155 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 
 		public Guid ID { get; set; }
 
+		/// <summary>
+		/// The account's ID as text, as the account ID option gives it.
+		/// </summary>
+		[XmlIgnore]
+		public string AccountID { get { return ID.ToString(); } }
+
 		public string DisplayName { get; set; }
 
 		public bool UseSSL { get; set; }
 
+		/// <summary>
+		/// The bucket (or container) the backups go to; file system accounts have none.
+		/// </summary>
+		public string Bucket { get; set; }
+
+		/// <summary>
+		/// The folder under the bucket that holds this machine's backups (by default the machine
+		/// name).
+		/// </summary>
 		public string BackupPath { get; set; }
+
+		/// <summary>
+		/// The storage prefix of the backups: the engine's folder prefix, BackupPath and the
+		/// delimiter, unless set otherwise.
+		/// </summary>
+		[XmlIgnore]
+		public string BackupPrefix
+		{
+			get { return backupPrefix ?? EngineSettings.S3FolderPrefix + BackupPath + Delimeter; }
+			set { backupPrefix = value; }
+		}
+
+		/// <summary>
+		/// The separator of folders in the storage's paths.
+		/// </summary>
+		[XmlIgnore]
+		public virtual string Delimeter { get { return "/"; } }
+
+		/// <summary>
+		/// True for an account whose backups may be read but not written.
+		/// </summary>
+		public bool IsRestoreOnly { get; set; }
+
+		/// <summary>
+		/// True for an account that holds no backups (a cloud it restores machines to).
+		/// </summary>
+		[XmlIgnore]
+		public virtual bool NonStorageConnection { get { return false; } }
+
+		[XmlIgnore]
+		public virtual bool IsSupportSSL { get { return true; } }
+
+		/// <summary>
+		/// Opens stored files in shared mode even when another program holds them.
+		/// </summary>
+		[XmlIgnore]
+		public bool ForceSharing { get; set; }
+
+		/// <summary>
+		/// The file settings that sessions on this account use, as SetBackupOptions left them.
+		/// </summary>
+		[XmlIgnore]
+		public IBackupFileSettings BackupOptions { get; private set; }
+
+		/// <summary>
+		/// Whether sessions on this account use the advanced backup format.
+		/// </summary>
+		[XmlIgnore]
+		public bool UseAdvancedFormat { get; private set; }
+
+		/// <summary>
+		/// True for an account read from an export of accounts rather than from the settings.
+		/// </summary>
+		[XmlIgnore]
+		public bool FromExport { get; set; }
 
 		public abstract CloudType Type { get; }
 
 		public virtual ConnectionSettings GetSettings()
 		{
 			return new ConnectionSettings { CloudType = Type };
+		}
+
+		/// <summary>
+		/// Decrypts the account's secret properties, which an export keeps encrypted.
+		/// </summary>
+		public virtual void LoadEncryptedProperties()
+		{
+			throw new NotImplementedException();
+		}
+
+		public override string ToString()
+		{
+			return DisplayName;
+		}
+
+		/// <summary>
+		/// A copy of the account (same ID) whose fields can be changed without touching this one.
+		/// </summary>
+		public BaseConnection Clone()
+		{
+			return (BaseConnection)MemberwiseClone();
+		}
+
+		public void SetBackupOptions( bool useAdvancedFormat, IBackupFileSettings settings )
+		{
+			UseAdvancedFormat = useAdvancedFormat;
+			BackupOptions = settings;
+		}
+
+		/// <summary>
+		/// Whether the storage can be reached with the account's credentials.
+		/// </summary>
+		public virtual bool IsValid()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// Every backup folder (BackupPath value) found in the bucket.
+		/// </summary>
+		public virtual string[] GetAllBackupPaths()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// The storage service that holds the account's files.
+		/// </summary>
+		public virtual IStorageServer GetServer()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// Where in the storage the file version the context describes is kept.
+		/// </summary>
+		public virtual CloudPath GetCloudPath( CloudFileContext context )
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// The client of the account's cloud that virtual machines are restored with; its type
+		/// depends on the cloud.
+		/// </summary>
+		public virtual object CreateCloudInstance()
+		{
+			throw new NotImplementedException();
 		}
 	}
 

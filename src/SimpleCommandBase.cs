@@ -1,0 +1,6 @@
+/// <summary>
+/// The simple command Main registers for the image-based editions: the encrypted-file splitter.
+/// </summary>
+public class SimpleCommandBase : EncryptFileCommand
+{
+}

@@ -1,0 +1,16 @@
+using TorbeRo.Base;
+
+namespace TorbeRo.Backup.Engine.Cloud.Connection
+{
+	/// <summary>
+	/// A Microsoft Azure blob storage account.
+	/// </summary>
+	public class AzureConnection : BaseConnection
+	{
+		public string AccountName { get; set; }
+
+		public string SharedKey { get; set; }
+
+		public override CloudType Type { get { return CloudType.Azure; } }
+	}
+}

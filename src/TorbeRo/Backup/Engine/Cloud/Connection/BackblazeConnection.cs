@@ -1,0 +1,35 @@
+using System;
+using TorbeRo.Base;
+
+namespace TorbeRo.Backup.Engine.Cloud.Connection
+{
+	/// <summary>
+	/// A Backblaze B2 account; the bucket is addressed by its ID.
+	/// </summary>
+	public class BackblazeConnection : BaseConnection
+	{
+		public string BackblazeAccountId { get; set; }
+
+		public string ApplicationKey { get; set; }
+
+		public string BucketID { get; set; }
+
+		public override CloudType Type { get { return CloudType.Backblaze; } }
+
+		/// <summary>
+		/// Asks the service for the ID of the named bucket.
+		/// </summary>
+		public string GetBucketID( string bucketName )
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// Keeps the bucket's details from the service for later sessions.
+		/// </summary>
+		public void CacheBucket()
+		{
+			throw new NotImplementedException();
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using TorbeRo.Base;
+
+namespace TorbeRo.Backup.Engine.Cloud.Connection
+{
+	/// <summary>
+	/// An account that stores backups in a folder: a local one or one on a network share.
+	/// </summary>
+	public class FileSystemConnection : BaseConnection
+	{
+		/// <summary>
+		/// The folder the backups go to.
+		/// </summary>
+		public string Path { get; set; }
+
+		public override CloudType Type { get { return CloudType.FileSystem; } }
+
+		public override string Delimeter { get { return System.IO.Path.DirectorySeparatorChar.ToString(); } }
+
+		public override bool IsSupportSSL { get { return false; } }
+	}
+}

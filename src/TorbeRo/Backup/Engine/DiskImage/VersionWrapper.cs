@@ -1,0 +1,25 @@
+using TorbeRo.Backup.Engine.PlanHistory;
+
+namespace TorbeRo.Backup.Engine.DiskImage
+{
+	/// <summary>
+	/// A block-level version of a disk-image file together with its history record.
+	/// </summary>
+	public class VersionWrapper : BackupVersion
+	{
+		private readonly FileVersion record;
+
+		public VersionWrapper(FileVersion record)
+		{
+			this.record = record;
+		}
+
+		/// <summary>
+		/// The history record of this version; its DBId keys the version's stored data.
+		/// </summary>
+		public FileVersion A()
+		{
+			return record;
+		}
+	}
+}

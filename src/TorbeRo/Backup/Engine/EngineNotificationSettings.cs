@@ -1,0 +1,58 @@
+namespace TorbeRo.Backup.Engine
+{
+	/// <summary>
+	/// Where notifications go and the mail server they are sent through.
+	/// </summary>
+	public class EngineNotificationSettings
+	{
+		public EngineNotificationSettings()
+		{
+			Port = 25;
+		}
+
+		/// <summary>
+		/// The address notifications are sent to.
+		/// </summary>
+		public string Email { get; set; }
+
+		/// <summary>
+		/// The name notifications address the user by.
+		/// </summary>
+		public string UserName { get; set; }
+
+		/// <summary>
+		/// Send through the mail server below rather than the product's own mail service.
+		/// </summary>
+		public bool UseSMTPServer { get; set; }
+
+		public string Server { get; set; }
+
+		public int Port { get; set; }
+
+		/// <summary>
+		/// The sender address; empty sends from the recipient's address.
+		/// </summary>
+		public string EmailFrom { get; set; }
+
+		public bool UseSSL { get; set; }
+
+		public bool SMTPRequiresAuthentication { get; set; }
+
+		public string SMTPUser { get; set; }
+
+		public string SMTPPassword { get; set; }
+	}
+
+	/// <summary>
+	/// The limit on the upload speed.
+	/// </summary>
+	public class BandwidthSettings
+	{
+		public bool BandwidthLimitEnabled { get; set; }
+
+		/// <summary>
+		/// The limit in kilobytes per second.
+		/// </summary>
+		public int BandwidthLimit { get; set; }
+	}
+}

@@ -1,0 +1,40 @@
+using System;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+
+namespace TorbeRo.Backup.Engine.PlanHistory
+{
+	/// <summary>
+	/// Opens the local history databases, kept in SQLite.
+	/// </summary>
+	public static class SqliteDatabaseAccessor
+	{
+		/// <summary>
+		/// The history database of the engine.
+		/// </summary>
+		public static DatabaseUtil BaseDatabaseUtil
+		{
+			get { throw new NotImplementedException(); }
+		}
+
+		/// <summary>
+		/// The history database that records the account's backups.
+		/// </summary>
+		public static DatabaseUtil GetDatabaseUtil( BaseConnection connection, bool flag )
+		{
+			throw new NotImplementedException();
+		}
+	}
+
+	/// <summary>
+	/// A progress message of work on a history database.
+	/// </summary>
+	public class DatabaseEventArgs : EventArgs
+	{
+		public DatabaseEventArgs( string message )
+		{
+			Message = message;
+		}
+
+		public string Message { get; }
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace TorbeRo.Base
+{
+	/// <summary>
+	/// Makes the process ready before anything else runs.
+	/// </summary>
+	public static class AppInitializer
+	{
+		/// <summary>
+		/// Has an exception that ends the process, from any thread (plans run on their own), logged.
+		/// </summary>
+		public static void Initialize()
+		{
+			AppDomain.CurrentDomain.UnhandledException += ( sender, e ) =>
+				TordaFenLogger.Write( LoggingLevel.Error, "FATAL", Convert.ToString( e.ExceptionObject ) );
+		}
+	}
+}

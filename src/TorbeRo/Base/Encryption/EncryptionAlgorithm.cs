@@ -1,0 +1,10 @@
+namespace TorbeRo.Base.Encryption
+{
+	public enum EncryptionAlgorithm
+	{
+		None,
+		AES128,
+		AES256,
+		TripleDES
+	}
+}
