@@ -257,6 +257,12 @@ namespace TorbeRo.Backup.Engine
 		[XmlIgnore]
 		public string LogFolder { get { return Path.Combine( DefaultSettingsFolder, "Logs" ); } }
 
+		/// <summary>
+		/// The folder the cloud-storage stand-in keeps its buckets in; empty means the data folder's
+		/// CloudStorage folder.
+		/// </summary>
+		public string CloudStorageRoot { get; set; }
+
 		[XmlIgnore]
 		public string CommandLineLogFilePath { get { return Path.Combine( LogFolder, "CommandLine.log" ); } }
 

@@ -164,6 +164,14 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		}
 
 		/// <summary>
+		/// The account's storage: the cloud's bucket, or a folder for a file system account.
+		/// </summary>
+		public virtual IAccountStorage OpenStorage()
+		{
+			return CloudStorage.Open( this );
+		}
+
+		/// <summary>
 		/// Whether the storage can be reached with the account's credentials.
 		/// </summary>
 		public virtual bool IsValid()

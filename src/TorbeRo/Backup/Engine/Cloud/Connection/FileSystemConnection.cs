@@ -17,5 +17,10 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public override string Delimeter { get { return System.IO.Path.DirectorySeparatorChar.ToString(); } }
 
 		public override bool IsSupportSSL { get { return false; } }
+
+		public override IAccountStorage OpenStorage()
+		{
+			return new FolderStorage( Path );
+		}
 	}
 }
