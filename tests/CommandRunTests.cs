@@ -8,30 +8,14 @@ using Xunit;
 /// <summary>
 /// CommandBase.Run's flow, through EngineInfoCommand as Main creates and calls it.
 /// </summary>
-public class CommandRunTests : IDisposable
+public class CommandRunTests : CommandTest
 {
-	private readonly StringWriter console = new StringWriter();
-	private readonly TextWriter original = Console.Out;
-
-	public CommandRunTests()
-	{
-		Console.SetOut( console );
-		CommandContext.IsStructuredOutput = false;
-		CommandContext.IsJsonFormat = false;
-		CommandContext.ErrorOutput.Clear();
-	}
-
-	public void Dispose()
-	{
-		Console.SetOut( original );
-	}
-
 	private string Run( params string[] args )
 	{
 		var command = new EngineInfoCommand();
 		command.GetDefaultAccount();
 		command.Run( args );
-		return console.ToString();
+		return Output;
 	}
 
 	[Fact]
@@ -66,7 +50,7 @@ public class CommandRunTests : IDisposable
 	{
 		CommandContext.IsStructuredOutput = true;
 		Run( "extra" );
-		var xml = console.ToString();
+		var xml = Output;
 		Assert.Contains( "Content-Type: application/xml", xml );
 		Assert.Contains( "Unexpected argument: extra", xml );
 		Assert.Contains( "<Result>O</Result>", xml );
@@ -74,6 +58,6 @@ public class CommandRunTests : IDisposable
 
 		CommandContext.IsJsonFormat = true;
 		Run( "extra" );
-		Assert.Contains( "\"Errors\":[\"Unexpected argument: extra\"", console.ToString() );
+		Assert.Contains( "\"Errors\":[\"Unexpected argument: extra\"", Output );
 	}
 }
