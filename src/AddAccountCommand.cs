@@ -351,14 +351,17 @@ public class AddAccountCommand : CommandBase
         }
         else
         {
-            // A given backup name still produces an error unless the validation below clears
-            // strData, so every accepted name path must leave it empty.
+            // The validation below clears strData for every accepted name.
             strData = StringTable.DefaultBackupNameMessage();
             // For the file system type the backup name is the target path, so it must pass path
             // validation.
             if (accountType == StringTable.CachedString84() && !PathCombiner.IsValidPath(this.backupNameParam.GetValue()))
             {
                 strData = Resources.Invalid_path_specified;
+            }
+            else
+            {
+                strData = string.Empty;
             }
 
             if (!string.IsNullOrEmpty(strData))

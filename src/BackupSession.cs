@@ -60,12 +60,17 @@ public class BackupSession : BackupTarget
 	}
 
 	/// <summary>
-	/// The quota figure of the account in bytes, as the account list shows it.
+	/// The account's used space in bytes, as the account list shows it; cached gives the figure
+	/// this session read before, if any.
 	/// </summary>
 	public long H( bool cached )
 	{
-		throw new NotImplementedException();
+		if ( !cached || usedSpace == null )
+			usedSpace = Connection.GetUsedSpace();
+		return usedSpace.Value;
 	}
+
+	private long? usedSpace;
 
 	public void SetAllowConnectOffline( bool value ) { allowConnectOffline = value; }
 

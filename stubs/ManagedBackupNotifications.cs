@@ -1,7 +1,5 @@
 // Stand-in for the managed-backup web service's notifications and its client factory: outside
 // systems this program talks to.
-using System;
-
 namespace TorbeRo.Backup.Engine.WebService.MBS
 {
 	/// <summary>
@@ -21,9 +19,12 @@ namespace TorbeRo.Backup.Engine.WebService.MBS
 	/// </summary>
 	public static class BackupNotification2Proxy
 	{
+		/// <summary>
+		/// Tells the service (ManagedServiceState) that the program is being removed from a machine.
+		/// </summary>
 		public static void OnBackupClientUninstall( BackupClientBaseInfo info, string comment )
 		{
-			throw new NotImplementedException();
+			ManagedServiceState.Notify( string.Format( "uninstall: {0}, version {1}, edition {2}, {3}", info.ComputerName, info.Version, info.Edition, comment ) );
 		}
 	}
 

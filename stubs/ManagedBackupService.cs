@@ -1,7 +1,15 @@
 // Stand-in for the managed-backup web service, its AD bridges and its licence side: outside
-// systems this program talks to. The licence side always refuses.
+// systems this program talks to. The service keeps its state (its users, the storage it gives each
+// of them, the notifications it got) in ManagedService.xml in the data folder; a user it does not
+// know yet is signed up with the password given, and a bucket of the cloud-storage stand-in is made
+// for them. The licence side always refuses.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Web.Services.Protocols;
+using System.Xml.Serialization;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 using TorbeRo.Client.SG.MBS;
 
@@ -9,15 +17,126 @@ namespace TorbeRo.Backup.Engine.WebService.MBS
 {
 	public static class MBSWebHelper
 	{
+		/// <summary>
+		/// Signs in (login and password, or the stored ones when null) and brings the given
+		/// connections (null: the stored accounts) in line with the storage the service gives the
+		/// user: new storage is added, SSL set to useSSL.
+		/// </summary>
 		public static UpdateAccountResult UpdateAccount( string login, string password, List<SGConnection> connections, bool useSSL )
 		{
-			throw new NotImplementedException();
+			var settings = EngineSettings.Instance;
+			var user = ManagedServiceState.SignIn( login ?? settings.MBSUser, password ?? settings.MBSPassword );
+			var list = connections ?? settings.Accounts.OfType<SGConnection>().ToList();
+			bool changed = false;
+			foreach ( var offered in user.Storage )
+			{
+				var stored = list.FirstOrDefault( c => c.ID == offered.ID );
+				if ( stored == null )
+				{
+					stored = (SGConnection)offered.Clone();
+					stored.BackupPath = Environment.MachineName;
+					list.Add( stored );
+					if ( connections == null )
+						settings.Accounts.Add( stored );
+					changed = true;
+				}
+				if ( stored.UseSSL != useSSL || stored.Bucket != offered.Bucket || stored.SGLogin != user.User )
+				{
+					stored.UseSSL = useSSL;
+					stored.Bucket = offered.Bucket;
+					stored.SGLogin = user.User;
+					stored.SGPassword = user.Password;
+					changed = true;
+				}
+			}
+			return new UpdateAccountResult { Connections = list, NeedToSaveSettings = changed };
 		}
 
+		/// <summary>
+		/// Stores the connections among the accounts (replacing those of the same ID) and saves.
+		/// </summary>
 		public static void SaveNewSGConnecetions( List<SGConnection> connections )
 		{
-			throw new NotImplementedException();
+			foreach ( var connection in connections )
+				EngineSettings.Instance.UpdateAccounts( connection, false );
+			EngineSettings.Save( false );
 		}
+	}
+
+	/// <summary>
+	/// The service's state, kept in the data folder.
+	/// </summary>
+	public class ManagedServiceState
+	{
+		public List<ManagedUser> Users { get; set; } = new List<ManagedUser>();
+
+		/// <summary>
+		/// The notifications the service got, oldest first.
+		/// </summary>
+		public List<string> Events { get; set; } = new List<string>();
+
+		private static string FilePath { get { return Path.Combine( EngineSettings.DefaultSettingsFolder, "ManagedService.xml" ); } }
+
+		public static ManagedServiceState Load()
+		{
+			if ( !File.Exists( FilePath ) )
+				return new ManagedServiceState();
+			using ( var stream = File.OpenRead( FilePath ) )
+				return (ManagedServiceState)new XmlSerializer( typeof( ManagedServiceState ) ).Deserialize( stream );
+		}
+
+		public void Save()
+		{
+			Directory.CreateDirectory( EngineSettings.DefaultSettingsFolder );
+			using ( var stream = File.Create( FilePath ) )
+				new XmlSerializer( typeof( ManagedServiceState ) ).Serialize( stream, this );
+		}
+
+		/// <summary>
+		/// The user with this login and password; an unknown login is signed up with a storage
+		/// bucket of its own. A SOAP fault tells a missing login or a wrong password.
+		/// </summary>
+		public static ManagedUser SignIn( string login, string password )
+		{
+			if ( string.IsNullOrEmpty( login ) )
+				throw new SoapException( "No user is given.", SoapException.ClientFaultCode );
+			var state = Load();
+			var user = state.Users.FirstOrDefault( u => u.User == login );
+			if ( user == null )
+			{
+				var bucket = "mbs-" + new string( login.Select( c => char.IsLetterOrDigit( c ) ? char.ToLowerInvariant( c ) : '-' ).ToArray() );
+				CloudStorage.CreateBucket( bucket );
+				user = new ManagedUser { User = login, Password = password };
+				user.Storage.Add( new SGConnection { DisplayName = login, Bucket = bucket } );
+				state.Users.Add( user );
+				state.Save();
+			}
+			else if ( user.Password != password )
+				throw new SoapException( "The user name or password is wrong.", SoapException.ClientFaultCode );
+			return user;
+		}
+
+		/// <summary>
+		/// Records a notification the service got.
+		/// </summary>
+		public static void Notify( string text )
+		{
+			var state = Load();
+			state.Events.Add( DateTime.UtcNow.ToString( "s" ) + " " + text );
+			state.Save();
+		}
+	}
+
+	/// <summary>
+	/// A user of the service and the storage it gives them.
+	/// </summary>
+	public class ManagedUser
+	{
+		public string User { get; set; }
+
+		public string Password { get; set; }
+
+		public List<SGConnection> Storage { get; set; } = new List<SGConnection>();
 	}
 }
 
@@ -48,23 +167,43 @@ namespace TorbeRo.Client.SG.MBS
 
 namespace TorbeRo.Backup.Engine.Web
 {
+	/// <summary>
+	/// The AD bridge at an endpoint: gives a token for the signed-in Windows user.
+	/// </summary>
 	public class ADBridgeHelper
 	{
+		private readonly string endpoint;
+
 		public ADBridgeHelper( string endpoint )
 		{
+			this.endpoint = endpoint;
 		}
 
+		/// <summary>
+		/// The signed-in user's login, and a new token as the password; fails when the endpoint is
+		/// not an address.
+		/// </summary>
 		public string GetToken( out string password )
 		{
-			throw new NotImplementedException();
+			Uri address;
+			if ( !Uri.TryCreate( endpoint, UriKind.Absolute, out address ) )
+				throw new ArgumentException( string.Format( "The AD bridge endpoint '{0}' is not an address.", endpoint ) );
+			password = Guid.NewGuid().ToString( "N" );
+			return WindowsIdentity.GetCurrent().Name;
 		}
 	}
 
+	/// <summary>
+	/// Signs the Windows user in to the service without an AD bridge.
+	/// </summary>
 	public class ADBridgeLessHelper
 	{
+		/// <summary>
+		/// The signed-in user's name and a new token.
+		/// </summary>
 		public ADLessResponse GetToken()
 		{
-			throw new NotImplementedException();
+			return new ADLessResponse { SID = WindowsIdentity.GetCurrent().Name, Token = Guid.NewGuid().ToString( "N" ) };
 		}
 
 		public class ADBridgeLessException : Exception
@@ -95,22 +234,26 @@ public static class LicenseApi
 	}
 
 	/// <summary>
-	/// Sends this machine's licence information to the service.
+	/// Sends this machine's licence information to the service, which refuses it.
 	/// </summary>
 	public static void L()
 	{
-		throw new NotImplementedException();
+		throw new InvalidOperationException( "The licence service refused the request." );
 	}
 }
 
 /// <summary>
-/// Looks up the AD bridge's endpoint by the owner's name.
+/// Looks up the AD bridge's endpoint by the owner's name: the service knows the endpoint the last
+/// bridge sign-in used.
 /// </summary>
 public static class yc
 {
 	public static string D( string name )
 	{
-		throw new NotImplementedException();
+		var endpoint = TorbeRo.Backup.Engine.EngineSettings.Instance.MBSWindowsEndpoint;
+		if ( string.IsNullOrEmpty( endpoint ) )
+			throw new InvalidOperationException( string.Format( "No AD bridge endpoint is known for {0}.", name ) );
+		return endpoint;
 	}
 }
 
@@ -121,6 +264,6 @@ public static class Vh
 {
 	public static void C()
 	{
-		throw new NotImplementedException();
+		TorbeRo.Backup.Engine.WebService.MBS.ManagedServiceState.Notify( string.Format( "first account: {0} on {1}", TorbeRo.Backup.Engine.EngineSettings.Instance.MBSUser, Environment.MachineName ) );
 	}
 }

@@ -401,15 +401,16 @@ namespace TorbeRo.Backup.Engine
 		}
 
 		/// <summary>
-		/// Replaces the stored account of the same ID, or adds the account.
+		/// Replaces the stored account of the same ID, or adds the account. The list is left as it
+		/// is when it holds this very account, so callers may pass the accounts they enumerate.
 		/// </summary>
 		public void UpdateAccounts( BaseConnection account, bool notify )
 		{
 			var index = Accounts.FindIndex( a => a.ID == account.ID );
-			if ( index >= 0 )
-				Accounts[ index ] = account;
-			else
+			if ( index < 0 )
 				Accounts.Add( account );
+			else if ( !ReferenceEquals( Accounts[ index ], account ) )
+				Accounts[ index ] = account;
 		}
 	}
 }

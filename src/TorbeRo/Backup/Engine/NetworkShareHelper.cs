@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
 using System.Linq;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
@@ -18,17 +21,46 @@ namespace TorbeRo.Backup.Engine
 			return account != null && ShareResolver.GetNetworkShare( account ) != null;
 		}
 
+		private static readonly HashSet<string> connected = new HashSet<string>( StringComparer.OrdinalIgnoreCase );
+
 		/// <summary>
-		/// Opens the share with its stored credentials.
+		/// Opens the share with its stored credentials: a login must be stored, and the share must be
+		/// reachable (a \\server\share path: the server answers on the file-sharing port; any
+		/// other path: a folder that can be listed). Throws with the reason otherwise; a share
+		/// already open is left as it is.
 		/// </summary>
 		public static void Connect( TorbeRo.Client.Options.NetworkCredentialsSettings share )
 		{
-			throw new NotImplementedException();
+			if ( connected.Contains( share.Share ) )
+				return;
+			if ( string.IsNullOrEmpty( share.Login ) )
+				throw new UnauthorizedAccessException( string.Format( "No login is stored for {0}.", share.Share ) );
+			string unc = share.Share.Replace( '/', '\\' );
+			if ( unc.StartsWith( @"\\" ) )
+			{
+				string server = unc.Substring( 2 ).Split( '\\' )[ 0 ];
+				try
+				{
+					using ( var client = new TcpClient() )
+						if ( !client.ConnectAsync( server, 445 ).Wait( 5000 ) )
+							throw new TimeoutException( "no answer" );
+				}
+				catch ( Exception e )
+				{
+					throw new IOException( string.Format( "The server of {0} cannot be reached: {1}", share.Share, ( e.InnerException ?? e ).Message ) );
+				}
+			}
+			else
+				Directory.GetFileSystemEntries( share.Share );
+			connected.Add( share.Share );
 		}
 
+		/// <summary>
+		/// Closes the share, so the next Connect checks it again.
+		/// </summary>
 		public static void Disconnect( TorbeRo.Client.Options.NetworkCredentialsSettings share )
 		{
-			throw new NotImplementedException();
+			connected.Remove( share.Share );
 		}
 	}
 }

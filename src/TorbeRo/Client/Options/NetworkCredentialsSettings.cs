@@ -1,5 +1,3 @@
-using System;
-
 namespace TorbeRo.Client.Options
 {
 	/// <summary>
@@ -21,7 +19,7 @@ namespace TorbeRo.Client.Options
 		/// </summary>
 		public void Disconnect()
 		{
-			throw new NotImplementedException();
+			TorbeRo.Backup.Engine.NetworkShareHelper.Disconnect( this );
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System;
 using TorbeRo.Base;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
@@ -17,19 +16,20 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public override CloudType Type { get { return CloudType.Backblaze; } }
 
 		/// <summary>
-		/// Asks the service for the ID of the named bucket.
+		/// Asks the service for the ID of the named bucket; fails when there is no such bucket.
 		/// </summary>
 		public string GetBucketID( string bucketName )
 		{
-			throw new NotImplementedException();
+			return CloudStorage.GetBucketId( bucketName );
 		}
 
 		/// <summary>
-		/// Keeps the bucket's details from the service for later sessions.
+		/// Keeps the name of the bucket with BucketID, as the service gives it, in Bucket for later
+		/// sessions.
 		/// </summary>
 		public void CacheBucket()
 		{
-			throw new NotImplementedException();
+			Bucket = CloudStorage.GetBucketName( BucketID );
 		}
 	}
 }

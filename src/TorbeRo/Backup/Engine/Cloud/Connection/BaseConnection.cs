@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 using TorbeRo.Backup.Engine.Plan;
 using TorbeRo.Backup.Engine.PlanHistory;
@@ -172,11 +174,50 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		}
 
 		/// <summary>
-		/// Whether the storage can be reached with the account's credentials.
+		/// Whether the storage can be reached with the account's credentials: the bucket must exist,
+		/// and a probe written to it must read back (a restore-only account is only listed).
+		/// Throws with the reason when the bucket is missing.
 		/// </summary>
 		public virtual bool IsValid()
 		{
-			throw new NotImplementedException();
+			if ( !CloudStorage.BucketExists( Bucket ) )
+				throw new InvalidOperationException( string.Format( "The bucket '{0}' does not exist.", Bucket ) );
+			return ProbeStorage();
+		}
+
+		/// <summary>
+		/// The bytes the files in the account's storage take.
+		/// </summary>
+		public long GetUsedSpace()
+		{
+			var storage = OpenStorage();
+			return storage.List( string.Empty ).Sum( k => storage.GetSize( k ) );
+		}
+
+		/// <summary>
+		/// Lists the storage and, unless the account is restore-only, writes, reads back and deletes
+		/// a probe at its top.
+		/// </summary>
+		protected bool ProbeStorage()
+		{
+			var storage = OpenStorage();
+			storage.List( BackupPrefix );
+			if ( IsRestoreOnly )
+				return true;
+			var key = ".connection-test-" + Guid.NewGuid().ToString( "N" );
+			var probe = Guid.NewGuid().ToByteArray();
+			storage.Write( key, new MemoryStream( probe ) );
+			try
+			{
+				var read = new MemoryStream();
+				using ( var stream = storage.OpenRead( key ) )
+					stream.CopyTo( read );
+				return read.ToArray().SequenceEqual( probe );
+			}
+			finally
+			{
+				storage.Delete( key );
+			}
 		}
 
 		/// <summary>

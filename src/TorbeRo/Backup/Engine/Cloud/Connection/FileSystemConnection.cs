@@ -22,5 +22,16 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		{
 			return new FolderStorage( Path );
 		}
+
+		/// <summary>
+		/// Whether the folder exists and a probe written to it reads back; throws with the reason
+		/// when the folder is missing.
+		/// </summary>
+		public override bool IsValid()
+		{
+			if ( string.IsNullOrEmpty( Path ) || !System.IO.Directory.Exists( Path ) )
+				throw new System.IO.DirectoryNotFoundException( string.Format( "The folder '{0}' does not exist.", Path ) );
+			return ProbeStorage();
+		}
 	}
 }

@@ -1,4 +1,3 @@
-using System;
 using TorbeRo.Base;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
@@ -28,7 +27,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public void ResolveRegion()
 		{
-			throw new NotImplementedException();
+			Region = CloudStorage.GetRegion( Bucket );
 		}
 	}
 
