@@ -87,6 +87,7 @@ public class BackupCommandBase : PlanSettingsBase
 
         // retention policy
         useDefaultRetentionToggle = new CommandOption(StringTable.UseDefaultRetentionOptionName(), StringTable.UseDefaultRetentionDescription(), StringTable.YesNoValues());
+        ((CommandBase)this).GetDefaultAccount().AddOption(useDefaultRetentionToggle);
 
         retentionByAgeOption = new CommandOption(StringTable.RetentionByAgeOptionName(), StringTable.RetentionByAgeDescription(), StringTable.PeriodValues());
         ((CommandBase)this).GetDefaultAccount().AddOption(retentionByAgeOption);

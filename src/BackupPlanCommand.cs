@@ -1,15 +1,46 @@
-using System;
+using TorbeRo.Backup.Engine.Plan;
 
+/// <summary>
+/// Runs a stored backup plan, chosen by name or ID, and waits until its run ends.
+/// </summary>
 public class BackupPlanCommand : CommandBase
 {
-    public CommandOption GetDefaultAccount()
-    {
-        AccountOption = new CommandOption("backupPlan", string.Empty);
-        return AccountOption;
-    }
+	private CommandOption planOption;
 
-    protected override void OnExecute()
-    {
-        throw new NotImplementedException();
-    }
+	public CommandOption GetDefaultAccount()
+	{
+		AccountOption = new CommandOption( "backupPlan", "Runs a backup plan now and waits until it ends." );
+		return AccountOption;
+	}
+
+	protected override void InitializeCommand()
+	{
+		planOption = new CommandOption( "plan", "The name or ID of the backup plan.", "name|id" );
+		base.GetDefaultAccount().AddOption( planOption );
+		AddDefaultOptions();
+		base.InitializeCommand();
+	}
+
+	protected override bool CanExecute()
+	{
+		if ( !planOption.IsSpecified() )
+		{
+			MessageLog.WriteError( "No plan given: -plan <name|id>." );
+			return false;
+		}
+		return base.CanExecute();
+	}
+
+	protected override void OnExecute()
+	{
+		BasePlan plan = PlanManager.FindPlan( planOption.GetValue() );
+		if ( !( plan is BaseBackupPlan ) )
+		{
+			MessageLog.WriteError( plan == null ? "Plan not found: {0}" : "Not a backup plan: {0}", planOption.GetValue() );
+			FlushOutput();
+			return;
+		}
+		PlanManager.RunJob( plan, true );
+		WriteFormatted( "The run of backup plan {0} has ended.", plan.Name );
+	}
 }

@@ -47,7 +47,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         m_byID.GetArguments().Add(Resources.strID);
         ((CommandBase)this).GetDefaultAccount().Add(m_byID);
 
-        AddDefaultOptions();
+        ((CommandBase)this).AddDefaultOptions();
         ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
         base.InitializeCommand();
     }

@@ -65,7 +65,8 @@ public class OutputWriter
 		errorCount = 0;
 		for ( int i = 0; i < args.Length; i++ )
 		{
-			var option = IsOptionWord( args[ i ] ) ? FindCommand( args[ i ] ) : null;
+			// Options of one name (a schedule's options for each schedule) take the word in turn.
+			var option = IsOptionWord( args[ i ] ) ? options.FirstOrDefault( o => o.IsCommand( args[ i ] ) && !o.IsSpecified() ) ?? FindCommand( args[ i ] ) : null;
 			if ( option == null )
 			{
 				ReportError( IsOptionWord( args[ i ] ) ? "Unknown option: {0}" : "Unexpected argument: {0}", args[ i ] );

@@ -498,6 +498,9 @@ public class PlanDetailsWriter : CommandBase
                 WriteFormatted(StringTable.RestoreTarget(), StringTable.RestoreTargetAzurePageBlob());
                 break;
 
+            case DiskImageRestoreTypeEnum.GCE:
+                break;
+
             // An unknown restore type prints a notice and returns, skipping the schedule and
             // actions. The second switch below can therefore throw only if a new enum value is
             // added to this switch without being added there.
@@ -636,6 +639,10 @@ public class PlanDetailsWriter : CommandBase
                 WriteMessage(StringTable.AzureExistingDiskDetails());
                 break;
             case DiskImageRestoreTypeEnum.AzurePageBlob:
+                break;
+            case DiskImageRestoreTypeEnum.GCE:
+                new RestoreToGceHandler().RestoreToGce(plan);
+                WriteUsage();
                 break;
             // The first switch has already returned for any value not listed, so this branch is
             // reached only if the two switches fall out of step.

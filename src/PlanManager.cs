@@ -26,8 +26,8 @@ public static class PlanManager
 	}
 
 	/// <summary>
-	/// The plans, read from the Plans folder the first time (again when the folder changed). The
-	/// instances are the ones later calls return and save.
+	/// The plans, read from the Plans folder the first time (again when the folder changed), each
+	/// with its saved status. The instances are the ones later calls return and save.
 	/// </summary>
 	public static IEnumerable<BasePlan> GetAllPlans()
 	{
@@ -138,8 +138,11 @@ public static class PlanManager
 			Guid id;
 			if ( !Guid.TryParse( Path.GetFileNameWithoutExtension( file ), out id ) )
 				continue;
+			BasePlan plan;
 			using ( var stream = File.OpenRead( file ) )
-				plans.Add( (BasePlan)Serializer.Deserialize( stream ) );
+				plan = (BasePlan)Serializer.Deserialize( stream );
+			plan.RefreshStatus();
+			plans.Add( plan );
 		}
 		return plans;
 	}

@@ -126,7 +126,9 @@ public class SavePlanCommand : PlanCommandBase
 		if (IncludeFilters.IsSpecified() || ExcludeFilters.IsSpecified())
 			Plan.BackupFilter.Filters.Clear();
 
-		base.AddDefaultOptions();
+		if (!ValidateDeleteOptions())
+			return false;
+		ApplyPlanOptions();
 
 		if (DestinationSetting.IsSpecified())
 		{

@@ -1,5 +1,6 @@
 // Stand-in for the Azure Resource Manager API that virtual machines are restored to Azure with:
-// its client and the JSON shapes of its answers. Calls are not made yet.
+// its client and the JSON shapes of its answers. No account is signed in to it, so a session has
+// no tenant or subscription, and the service answers no list call.
 using System;
 using System.Collections.Generic;
 
@@ -10,9 +11,12 @@ namespace TorbeRo.AzureClient.AzureVM.JsonSyntax
 	/// </summary>
 	public class AzureConnectionInstance
 	{
+		/// <summary>
+		/// The tenant and subscription the session is signed in to; null, as no account is.
+		/// </summary>
 		public AzureVMSettings GetSettings()
 		{
-			throw new NotImplementedException();
+			return null;
 		}
 	}
 
@@ -31,33 +35,35 @@ namespace TorbeRo.AzureClient.AzureVM.JsonSyntax
 	/// </summary>
 	public class AzureVmClient
 	{
+		private const string NotReachable = "The Azure Resource Manager API cannot be reached from here.";
+
 		public AzureVmClient( AzureConnectionInstance connection )
 		{
 		}
 
 		public AzureVMList<AzureVMListTenantItem> ListTenants( string nextLink )
 		{
-			throw new NotImplementedException();
+			throw new InvalidOperationException( NotReachable );
 		}
 
 		public AzureVMList<AzureVMListSubscriptionItem> ListSubscriptions( string nextLink )
 		{
-			throw new NotImplementedException();
+			throw new InvalidOperationException( NotReachable );
 		}
 
 		public AzureVMList<AzureVMStorage> ListStorage( string resourceGroup, string nextLink )
 		{
-			throw new NotImplementedException();
+			throw new InvalidOperationException( NotReachable );
 		}
 
 		public AzureVMList<AzureVMVirtualNetwork> ListVirtualNetworks( string resourceGroup, string nextLink )
 		{
-			throw new NotImplementedException();
+			throw new InvalidOperationException( NotReachable );
 		}
 
 		public AzureVMList<AzureVMSize> ListVMSizes( string location, string nextLink )
 		{
-			throw new NotImplementedException();
+			throw new InvalidOperationException( NotReachable );
 		}
 	}
 

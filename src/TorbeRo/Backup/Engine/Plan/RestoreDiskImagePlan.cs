@@ -49,7 +49,8 @@ namespace TorbeRo.Backup.Engine.Plan
 		EC2,
 		AzureCreateNewVM,
 		AzureApplyToExistingDisk,
-		AzurePageBlob
+		AzurePageBlob,
+		GCE
 	}
 
 	/// <summary>

@@ -1,10 +1,11 @@
-using System;
 using System.Collections.Generic;
+using System.Xml;
 
 namespace TorbeRo.Backup.Engine.Plan
 {
 	/// <summary>
-	/// Writes a restore script for a set of plans into one file.
+	/// Writes a set of plans into one file: a Plans element holding each plan as PlanManager
+	/// stores it.
 	/// </summary>
 	public class Sql2008RestoreDatabaseTailPlan
 	{
@@ -12,7 +13,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		private bool closeConnections;
 
 		/// <summary>
-		/// The folder the script goes to when no path is given.
+		/// The folder the file goes to when no path is given.
 		/// </summary>
 		public static string c()
 		{
@@ -20,15 +21,16 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
-		/// The script's file name when no path is given.
+		/// The file's name when no path is given.
 		/// </summary>
 		public static string C()
 		{
-			return "RestoreDatabaseTail.sql";
+			return "Plans.xml";
 		}
 
 		/// <summary>
-		/// Sets whether the script closes the open connections of a database before restoring it.
+		/// Sets the flag the file keeps as its closeConnections attribute: whether open database
+		/// connections are closed before the file's database plans restore.
 		/// </summary>
 		public void A( bool closeConnections )
 		{
@@ -36,7 +38,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
-		/// The plans the script is written for.
+		/// The plans the file is written for.
 		/// </summary>
 		public IList<BasePlan> A()
 		{
@@ -44,11 +46,18 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
-		/// Writes the script to the file at path.
+		/// Writes the file at path, replacing any file there.
 		/// </summary>
 		public void A( string path )
 		{
-			throw new NotImplementedException();
+			using ( XmlWriter writer = XmlWriter.Create( path, new XmlWriterSettings { Indent = true } ) )
+			{
+				writer.WriteStartElement( "Plans" );
+				writer.WriteAttributeString( "closeConnections", XmlConvert.ToString( closeConnections ) );
+				foreach ( BasePlan plan in plans )
+					PlanManager.Serializer.Serialize( writer, plan );
+				writer.WriteEndElement();
+			}
 		}
 	}
 }

@@ -12,5 +12,10 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public string SharedKey { get; set; }
 
 		public override CloudType Type { get { return CloudType.Azure; } }
+
+		public override object CreateCloudInstance()
+		{
+			return new TorbeRo.AzureClient.AzureVM.JsonSyntax.AzureConnectionInstance();
+		}
 	}
 }

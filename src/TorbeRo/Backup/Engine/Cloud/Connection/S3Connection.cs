@@ -9,6 +9,14 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 	public class S3Connection : S3CommonConnection
 	{
 		public override CloudType Type { get { return CloudType.AmazonS3; } }
+
+		/// <summary>
+		/// The account's storage server, which also knows the EC2 regions the account can reach.
+		/// </summary>
+		public override IStorageServer GetServer()
+		{
+			return new ServerRegistry( base.GetServer );
+		}
 	}
 
 	/// <summary>
