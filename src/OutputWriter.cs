@@ -51,9 +51,17 @@ public class OutputWriter
 
 	public CommandOption FindCommand( string word )
 	{
-		// A name typed in its exact case wins over one that matches in another case.
-		return options.FirstOrDefault( o => new[] { o.Name }.Concat( o.Aliases ).Any( a => CommandOption.Strip( a ) == CommandOption.Strip( word ) ) )
-			?? options.FirstOrDefault( o => o.IsCommand( word ) );
+		return Matches( word ).FirstOrDefault();
+	}
+
+	/// <summary>
+	/// The entries the word names: those whose name is typed in its exact case, or else those that
+	/// match it in another case.
+	/// </summary>
+	private List<CommandOption> Matches( string word )
+	{
+		var exact = options.Where( o => new[] { o.Name }.Concat( o.Aliases ).Any( a => CommandOption.Strip( a ) == CommandOption.Strip( word ) ) ).ToList();
+		return exact.Count > 0 ? exact : options.Where( o => o.IsCommand( word ) ).ToList();
 	}
 
 	public bool IsValidArgument( string word ) { return FindCommand( word ) != null; }
@@ -68,7 +76,8 @@ public class OutputWriter
 		for ( int i = 0; i < args.Length; i++ )
 		{
 			// Options of one name (a schedule's options for each schedule) take the word in turn.
-			var option = IsOptionWord( args[ i ] ) ? options.FirstOrDefault( o => o.IsCommand( args[ i ] ) && !o.IsSpecified() ) ?? FindCommand( args[ i ] ) : null;
+			var matches = IsOptionWord( args[ i ] ) ? Matches( args[ i ] ) : new List<CommandOption>();
+			var option = matches.FirstOrDefault( o => !o.IsSpecified() ) ?? matches.FirstOrDefault();
 			if ( option == null )
 			{
 				ReportError( IsOptionWord( args[ i ] ) ? "Unknown option: {0}" : "Unexpected argument: {0}", args[ i ] );

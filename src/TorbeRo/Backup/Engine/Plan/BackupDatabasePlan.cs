@@ -21,6 +21,7 @@ namespace TorbeRo.Backup.Engine.Plan
 
 		public string UserName { get; set; }
 
+		[System.Runtime.Serialization.IgnoreDataMember]
 		public string Password { get; set; }
 
 		public bool SecureConnection { get; set; }

@@ -51,6 +51,7 @@ namespace TorbeRo.Backup.Engine.Plan
 
 		public bool UseEncryption { get; set; }
 
+		[System.Runtime.Serialization.IgnoreDataMember]
 		public string EncryptionPassword { get; set; }
 
 		public PlanActions Actions { get; set; }
