@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
@@ -28,35 +30,62 @@ public class BackupSession : BackupTarget
 	}
 
 	/// <summary>
-	/// The file at the given path, with its versions, or null when storage holds none.
+	/// The file at the given path (its source path), with its versions, or null when storage holds none.
 	/// </summary>
 	public FileItem GetFile( string path )
 	{
-		throw new NotImplementedException();
+		BackupStorage storage = B();
+		string fileKey = storage.FileKey( path ) + "/";
+		List<BackupVersion> versions = storage.ListParts( fileKey )
+			.Where( parts => parts.Length == 1 && BackupStorage.IsVersionName( parts[ 0 ] ) )
+			.Select( parts => storage.ReadVersion( this, path, fileKey + parts[ 0 ] ) )
+			.ToList();
+		return versions.Count == 0 ? null : new FileItem( this, path, versions );
 	}
 
 	/// <summary>
-	/// The folder at the given path, or null when storage holds none.
+	/// The folder at the given path (a source folder; empty or "/" for the top of the backups), or
+	/// null when storage holds none.
 	/// </summary>
 	public FolderItem GetFolder( string path )
 	{
-		throw new NotImplementedException();
+		BackupStorage storage = B();
+		string keyPrefix = BackupStorage.KeyOf( path ).Length == 0 ? storage.Prefix : storage.FileKey( path ) + "/";
+		return storage.Storage.List( keyPrefix ).Count == 0 ? null : new FolderItem( this, path, keyPrefix );
 	}
 
 	/// <summary>
-	/// The stored files whose names match the wildcard mask, as one item, or null when none match.
+	/// The stored files whose names match the wildcard mask (whose source paths do, when the mask
+	/// holds a separator), as one item, or null when none match.
 	/// </summary>
 	public DeletableItem GetFileByMask( string mask )
 	{
-		throw new NotImplementedException();
+		BackupStorage storage = B();
+		bool byPath = mask.IndexOfAny( new[] { '/', '\\' } ) >= 0;
+		string pattern = byPath ? BackupStorage.KeyOf( mask ) : mask;
+		List<FileItem> files = storage.ListParts( storage.Prefix )
+			.Where( parts => parts.Length > 1 && BackupStorage.IsVersionName( parts[ parts.Length - 1 ] ) )
+			.GroupBy( parts => string.Join( "/", parts, 0, parts.Length - 1 ) )
+			.Where( group => Wildcard.Matches( pattern, byPath ? group.Key : group.Key.Substring( group.Key.LastIndexOf( '/' ) + 1 ) ) )
+			.Select( group => ReadFile( storage, group.Key, group.Select( parts => parts[ parts.Length - 1 ] ) ) )
+			.ToList();
+		return files.Count == 0 ? null : new FolderItem( this, mask, files );
+	}
+
+	private FileItem ReadFile( BackupStorage storage, string relativeKey, IEnumerable<string> versionNames )
+	{
+		string fileKey = storage.Prefix + relativeKey + "/";
+		string path = storage.ReadVersion( this, null, fileKey + versionNames.First() ).HistoryPath;
+		path = string.IsNullOrEmpty( path ) ? "/" + relativeKey : path;
+		return new FileItem( this, path, versionNames.Select( name => storage.ReadVersion( this, path, fileKey + name ) ).ToList() );
 	}
 
 	/// <summary>
-	/// The folder that holds the account's public folders.
+	/// The folder that holds the account's public folders: the top of its bucket or folder.
 	/// </summary>
 	public FolderItem GetPublicFolder()
 	{
-		throw new NotImplementedException();
+		return new FolderItem( this, string.Empty, string.Empty );
 	}
 
 	/// <summary>

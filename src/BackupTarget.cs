@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Base.StreamImpl;
 
 /// <summary>
 /// An account's storage as the engine reads and writes it: what sessions browse, delete from and
@@ -8,6 +14,8 @@ using TorbeRo.Backup.Engine.Cloud.Connection;
 /// </summary>
 public abstract class BackupTarget
 {
+	private BackupStorage storage;
+
 	protected BackupTarget( BaseConnection connection )
 	{
 		Connection = connection;
@@ -38,28 +46,156 @@ public abstract class BackupTarget
 	/// </summary>
 	public BackupStorage B()
 	{
-		throw new NotImplementedException();
+		return storage ?? ( storage = new BackupStorage( Connection ) );
 	}
 
 	/// <summary>
-	/// Prepares the storage before a plan copy reads from it.
+	/// Opens the storage before a plan copy reads from it.
 	/// </summary>
 	public void en()
 	{
-		throw new NotImplementedException();
+		B().Storage.List( B().Prefix );
 	}
 }
 
 /// <summary>
-/// The stored objects of a target's account.
+/// The stored objects of an account. A file version is the object PrefixOf(account) + the source
+/// path ('/'-separated, ':' dropped, no leading '/') + "/" + <see cref="VersionPrefix"/> + the backup
+/// time (UTC, yyyyMMddHHmmssfff), holding a <see cref="StoredVersion"/>; each is recorded in history.
+/// A simple backup keeps plain copies under the custom path (or the prefix) + the source path.
 /// </summary>
 public class BackupStorage
 {
+	public const string VersionPrefix = "$v";
+
+	private readonly BaseConnection connection;
+	private IAccountStorage storage;
+	private int? destinationId;
+
+	public BackupStorage( BaseConnection connection )
+	{
+		this.connection = connection;
+		History = SqliteDatabaseAccessor.GetDatabaseUtil( connection, false );
+	}
+
+	public BaseConnection Connection { get { return connection; } }
+
+	public IAccountStorage Storage { get { return storage ?? ( storage = connection.OpenStorage() ); } }
+
 	/// <summary>
-	/// Opens the stored data of the file version with the given history id.
+	/// The history database that records what is stored here.
+	/// </summary>
+	public DatabaseUtil History { get; }
+
+	/// <summary>
+	/// The history id of this storage's destination.
+	/// </summary>
+	public int DestinationId
+	{
+		get { return ( destinationId ?? ( destinationId = History.a( connection ) ) ).Value; }
+	}
+
+	/// <summary>
+	/// The key prefix of the account's backups.
+	/// </summary>
+	public string Prefix { get { return PrefixOf( connection ); } }
+
+	/// <summary>
+	/// The account's BackupPrefix as a key prefix: '/'-separated, ending with '/'.
+	/// </summary>
+	public static string PrefixOf( BaseConnection account )
+	{
+		string prefix = ( account.BackupPrefix ?? string.Empty ).Replace( '\\', '/' );
+		return prefix.Length == 0 || prefix.EndsWith( "/", StringComparison.Ordinal ) ? prefix : prefix + "/";
+	}
+
+	/// <summary>
+	/// A local path as a part of a key: '/'-separated, without drive colons and outer separators.
+	/// </summary>
+	public static string KeyOf( string path )
+	{
+		return path.Replace( '\\', '/' ).Replace( ":", string.Empty ).Trim( '/' );
+	}
+
+	/// <summary>
+	/// The key under which the versions of the file at the source path are stored.
+	/// </summary>
+	public string FileKey( string sourcePath )
+	{
+		return Prefix + KeyOf( sourcePath );
+	}
+
+	public static string NewVersionName( DateTime backupTimeUtc )
+	{
+		return VersionPrefix + backupTimeUtc.ToString( "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture );
+	}
+
+	public static bool IsVersionName( string name )
+	{
+		return name.Length == VersionPrefix.Length + 17 && name.StartsWith( VersionPrefix, StringComparison.Ordinal )
+			&& name.Skip( VersionPrefix.Length ).All( char.IsDigit );
+	}
+
+	/// <summary>
+	/// The stored version under the key, as the target's item of the file at the path.
+	/// </summary>
+	public BackupVersion ReadVersion( BackupTarget target, string path, string key )
+	{
+		StoredVersionHeader header;
+		using ( Stream stored = Storage.OpenRead( key ) )
+		{
+			header = StoredVersionHeader.Read( stored );
+		}
+		return new BackupVersion( target, path )
+		{
+			StorageKey = key,
+			CompressedSize = Storage.GetSize( key ),
+			ModifyDateUTC = header?.ModifyDateUTC,
+			IsCompressed = header?.IsCompressed,
+			IsEncrypted = header?.IsEncrypted,
+			HistoryPath = header?.SourcePath,
+			IsBroken = header == null
+		};
+	}
+
+	/// <summary>
+	/// Opens the stored data of the file version with the given history id: its content, unless
+	/// <see cref="AdvancedOptions.DoNotDecompressDecrypt"/> asks for the object as stored.
 	/// </summary>
 	public Stream n( long versionId )
 	{
-		throw new NotImplementedException();
+		FileVersion version = History.g( versionId );
+		if ( version == null )
+		{
+			throw new FileNotFoundException( "History holds no file version " + versionId + "." );
+		}
+		Stream stored = Storage.OpenRead( version.StorageKey );
+		if ( AdvancedOptions.Instance.DoNotDecompressDecrypt )
+		{
+			return stored;
+		}
+		StoredVersionHeader header;
+		return StoredVersion.OpenContent( stored, AdvancedOptions.Instance.DecryptionPassword, out header );
+	}
+
+	/// <summary>
+	/// The backup folders (BackupPath values) at the top of the storage: the folders whose names start
+	/// with the engine's prefix, without it.
+	/// </summary>
+	public string[] GetBackupPaths()
+	{
+		return Storage.List( EngineSettings.S3FolderPrefix )
+			.Where( key => key.IndexOf( '/' ) > 0 )
+			.Select( key => key.Substring( EngineSettings.S3FolderPrefix.Length, key.IndexOf( '/' ) - EngineSettings.S3FolderPrefix.Length ) )
+			.Distinct()
+			.ToArray();
+	}
+
+	/// <summary>
+	/// The keys under the key prefix, each split into the parts after the prefix.
+	/// </summary>
+	public IEnumerable<string[]> ListParts( string keyPrefix )
+	{
+		return Storage.List( keyPrefix ).Select( key => key.Substring( keyPrefix.Length ).Split( '/' ) );
 	}
 }

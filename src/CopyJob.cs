@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Threading;
 using TorbeRo.Backup.Engine.Status;
 
 /// <summary>
@@ -30,16 +33,43 @@ public class ItemEventArgs : EventArgs
 public class ErrorEventArgs : EventArgs
 {
 	private readonly Exception error;
+	private readonly BackupItem item;
 
 	public ErrorEventArgs( Exception error )
 	{
 		this.error = error;
 	}
 
+	public ErrorEventArgs( Exception error, BackupItem item ) : this( error )
+	{
+		this.item = item;
+	}
+
 	/// <summary>
 	/// The error.
 	/// </summary>
 	public Exception A() { return error; }
+
+	/// <summary>
+	/// The item that failed; null when not told.
+	/// </summary>
+	public BackupItem GetItem() { return item; }
+}
+
+/// <summary>
+/// An item a copy job copies: a local file to upload or a stored object to copy.
+/// </summary>
+public abstract class CopyItem : BackupItem
+{
+	protected CopyItem( string path, long size ) : base( path, size )
+	{
+	}
+
+	/// <summary>
+	/// Copies the item with the job's storage and records it in history for the plan; returns the
+	/// bytes written.
+	/// </summary>
+	public abstract long Copy( BackupStorage storage, Guid planId );
 }
 
 /// <summary>
@@ -74,17 +104,37 @@ public interface ICopyJob : IDisposable
 }
 
 /// <summary>
-/// Copies items to a target's storage and counts uploads and failures in its status.
+/// Copies items with a target's storage, one after another on a thread of its own, and counts
+/// copies, failures, bytes and time in its status.
 /// </summary>
 public class CopyJob : ICopyJob
 {
+	private readonly Guid planId;
+	private readonly BackupStorage storage;
+	private readonly CopyStatus status;
+	private readonly BlockingCollection<BackupItem> queue = new BlockingCollection<BackupItem>();
+	private readonly Stopwatch watch = Stopwatch.StartNew();
+	private readonly Thread worker;
 	private EventHandler<ItemEventArgs> itemCopied;
 	private CopyEventHandler itemFailed;
+	private bool disposed;
 
+	/// <summary>
+	/// A job that records what it copies for the plan (Guid.Empty for none); flag is not used.
+	/// </summary>
 	public CopyJob( Guid planId, BackupStorage storage, CopyStatus status, bool flag )
 	{
-		throw new NotImplementedException();
+		this.planId = planId;
+		this.storage = storage;
+		this.status = status;
+		worker = new Thread( Work ) { IsBackground = true, Name = "Copy job" };
+		worker.Start();
 	}
+
+	/// <summary>
+	/// When set and canceled, the items still queued are dropped uncopied.
+	/// </summary>
+	public ICancelable Cancelable { get; set; }
 
 	void ICopyJob.A( EventHandler<ItemEventArgs> handler )
 	{
@@ -98,21 +148,70 @@ public class CopyJob : ICopyJob
 
 	void ICopyJob.fG( BackupItem item )
 	{
-		throw new NotImplementedException();
+		queue.Add( item );
 	}
 
 	void ICopyJob.fg()
 	{
-		throw new NotImplementedException();
+		queue.CompleteAdding();
 	}
 
 	void ICopyJob.l()
 	{
-		throw new NotImplementedException();
+		worker.Join();
+	}
+
+	private void Work()
+	{
+		foreach ( BackupItem item in queue.GetConsumingEnumerable() )
+		{
+			if ( Cancelable != null && Cancelable.IsCanceled )
+			{
+				continue;
+			}
+			Exception error = null;
+			try
+			{
+				var copyItem = item as CopyItem;
+				if ( copyItem == null )
+				{
+					throw new InvalidOperationException( "A copy job cannot copy " + item.GetPath() + "." );
+				}
+				status.DataSize += copyItem.Copy( storage, planId );
+				status.UploadedFileCount++;
+			}
+			catch ( Exception e )
+			{
+				Log.Error( "Copy of " + item.GetPath() + " failed.", e );
+				status.FailedFileCount++;
+				error = e;
+			}
+			status.ElapsedTime = watch.Elapsed;
+			status.Speed = (long)( status.DataSize / Math.Max( watch.Elapsed.TotalSeconds, 0.001 ) );
+			if ( error == null )
+			{
+				itemCopied?.Invoke( this, new ItemEventArgs( item ) );
+			}
+			else
+			{
+				itemFailed?.Invoke( this, new ErrorEventArgs( error, item ) );
+			}
+		}
+		status.ElapsedTime = watch.Elapsed;
 	}
 
 	public void Dispose()
 	{
-		throw new NotImplementedException();
+		if ( disposed )
+		{
+			return;
+		}
+		disposed = true;
+		if ( !queue.IsAddingCompleted )
+		{
+			queue.CompleteAdding();
+		}
+		worker.Join();
+		queue.Dispose();
 	}
 }

@@ -102,7 +102,11 @@ public static class PlanManager
 	/// </summary>
 	public static void RunJob( BasePlan plan, bool wait )
 	{
-		throw new NotImplementedException();
+		plan.Start( false, false );
+		if ( wait )
+		{
+			PlanRunner.Wait( plan.ID );
+		}
 	}
 
 	/// <summary>

@@ -16,6 +16,11 @@ namespace TorbeRo.Backup.Engine
 		{
 		}
 
+		/// <summary>
+		/// The key of the stored object in the account's storage.
+		/// </summary>
+		public string StorageKey { get; set; }
+
 		public DateTime? ModifyDateUTC { get; set; }
 
 		public long CompressedSize { get; set; }

@@ -1,17 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
 namespace TorbeRo.Backup.Engine
 {
 	/// <summary>
-	/// Deletes items from a target's storage in the background and reports each deletion.
+	/// Deletes items from a target's storage on a thread of its own and reports the deletions.
 	/// </summary>
 	public class DeleteTask : IDisposable
 	{
+		private readonly BackupTarget target;
+		private Thread worker;
+		private Exception exception;
+
 		public DeleteTask( BackupTarget target )
 		{
-			throw new NotImplementedException();
+			this.target = target;
 		}
 
 		/// <summary>
@@ -25,11 +31,41 @@ namespace TorbeRo.Backup.Engine
 		}
 
 		/// <summary>
-		/// Starts deleting the versions from the account's storage.
+		/// Starts deleting the versions from the account's storage and history; when done, raises one
+		/// <see cref="DeleteOperationResult"/> with a <see cref="FileDeleteResult"/> for each version
+		/// deleted (its storage path) and a plain item for each that could not be.
 		/// </summary>
 		public void Start( BaseConnection connection, List<BackupVersion> versions )
 		{
-			throw new NotImplementedException();
+			worker = new Thread( () =>
+			{
+				try
+				{
+					BackupStorage storage = target.B();
+					var results = new List<BackupItem>();
+					foreach ( BackupVersion version in versions )
+					{
+						try
+						{
+							storage.Storage.Delete( version.StorageKey );
+							storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey );
+							results.Add( new FileDeleteResult( "/" + version.StorageKey, version.c() ) );
+						}
+						catch ( Exception e ) when ( e is IOException || e is UnauthorizedAccessException )
+						{
+							Log.Error( "Deleting " + version.StorageKey + " failed.", e );
+							results.Add( new BackupItem( "/" + version.StorageKey, version.c() ) );
+						}
+					}
+					NotifyProgressChanged?.Invoke( this, new DeleteEventArgs( new DeleteOperationResult( connection.BackupPrefix, results ) ) );
+				}
+				catch ( Exception e )
+				{
+					Log.Error( "The delete task failed.", e );
+					exception = e;
+				}
+			} ) { Name = "Delete task" };
+			worker.Start();
 		}
 
 		/// <summary>
@@ -42,7 +78,7 @@ namespace TorbeRo.Backup.Engine
 
 		public bool IsRunning()
 		{
-			throw new NotImplementedException();
+			return worker != null && worker.IsAlive;
 		}
 
 		/// <summary>
@@ -50,12 +86,15 @@ namespace TorbeRo.Backup.Engine
 		/// </summary>
 		public Exception GetException()
 		{
-			throw new NotImplementedException();
+			return exception;
 		}
 
+		/// <summary>
+		/// Waits for the task to end.
+		/// </summary>
 		public void Dispose()
 		{
-			throw new NotImplementedException();
+			worker?.Join();
 		}
 	}
 

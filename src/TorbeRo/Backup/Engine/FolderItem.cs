@@ -1,35 +1,78 @@
-using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace TorbeRo.Backup.Engine
 {
 	/// <summary>
-	/// A folder in an account's storage.
+	/// A folder in an account's storage: the objects under a key prefix, or a set of files found.
 	/// </summary>
 	public class FolderItem : DeletableItem
 	{
-		public FolderItem( BackupTarget target, string path ) : base( target, path, 0 )
+		private readonly string keyPrefix;
+		private readonly FileItem[] files;
+
+		/// <summary>
+		/// The folder of the objects under the key prefix ('' or ending with '/'), shown as the path.
+		/// </summary>
+		public FolderItem( BackupTarget target, string path, string keyPrefix ) : base( target, path, 0 )
 		{
+			this.keyPrefix = keyPrefix;
 		}
 
 		/// <summary>
-		/// The files directly in the folder.
+		/// A folder that holds the files given and no subfolders.
+		/// </summary>
+		public FolderItem( BackupTarget target, string path, IEnumerable<FileItem> files ) : base( target, path, 0 )
+		{
+			this.files = files.ToArray();
+		}
+
+		/// <summary>
+		/// The files directly in the folder, by name.
 		/// </summary>
 		public FileItem[] GetFiles()
 		{
-			throw new NotImplementedException();
+			if ( files != null )
+			{
+				return files;
+			}
+			BackupStorage storage = GetTarget().B();
+			return storage.ListParts( keyPrefix )
+				.Where( parts => parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) )
+				.GroupBy( parts => parts[ 0 ] )
+				.OrderBy( group => group.Key, System.StringComparer.Ordinal )
+				.Select( group => new FileItem( GetTarget(), Join( group.Key ),
+					group.Select( parts => storage.ReadVersion( GetTarget(), Join( group.Key ), keyPrefix + parts[ 0 ] + "/" + parts[ 1 ] ) ).ToList() ) )
+				.ToArray();
 		}
 
 		/// <summary>
-		/// The folders directly in the folder.
+		/// The folders directly in the folder, by name.
 		/// </summary>
 		public FolderItem[] GetSubfolders()
 		{
-			throw new NotImplementedException();
+			if ( files != null )
+			{
+				return new FolderItem[ 0 ];
+			}
+			return GetTarget().B().ListParts( keyPrefix )
+				.Where( parts => parts.Length > 2 || parts.Length == 2 && !BackupStorage.IsVersionName( parts[ 1 ] ) )
+				.Select( parts => parts[ 0 ] )
+				.Distinct()
+				.OrderBy( name => name, System.StringComparer.Ordinal )
+				.Select( name => new FolderItem( GetTarget(), Join( name ), keyPrefix + name + "/" ) )
+				.ToArray();
 		}
 
 		/// <summary>
 		/// Same as <see cref="GetSubfolders"/>.
 		/// </summary>
 		public FolderItem[] GetFolders() { return GetSubfolders(); }
+
+		private string Join( string name )
+		{
+			string path = GetPath();
+			return path.Length == 0 || path.EndsWith( "/" ) || path.EndsWith( "\\" ) ? path + name : path + "/" + name;
+		}
 	}
 }

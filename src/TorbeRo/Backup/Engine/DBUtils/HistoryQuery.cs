@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.PlanHistory;
 using TorbeRo.Backup.Engine.Status;
 
 namespace TorbeRo.Backup.Engine.DBUtils
@@ -12,12 +14,17 @@ namespace TorbeRo.Backup.Engine.DBUtils
 	{
 		/// <summary>
 		/// The item records of the plan's runs of the given kind since the given time, with the fields
-		/// in the set (all when it is empty).
+		/// in the set (all when it is empty). The three flags select nothing: history keeps one kind of
+		/// item record.
 		/// </summary>
 		public static IEnumerable<HistoryRecord> GetRecords( Guid planId, OperationTypes operation, bool flag1, bool flag2,
 			bool flag3, DateTime since, HistoryFieldSet<HistoryFields> fields )
 		{
-			throw new NotImplementedException();
+			bool all = fields.Count == 0;
+			return SqliteDatabaseAccessor.GetDatabaseUtil( null, false ).GetHistoryRecords( planId, operation, since )
+				.Select( record => new HistoryRecord( all || fields.Contains( HistoryFields.Path ) ? record.GetPath() : null,
+					all || fields.Contains( HistoryFields.Error ) ? record.GetError() : null ) )
+				.ToList();
 		}
 	}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TorbeRo.Backup.Engine.Utils;
 using TorbeRo.Base.Encryption;
 
@@ -80,6 +81,42 @@ namespace TorbeRo.Backup.Engine.Plan
 			BackupFilter = new FilterSettings();
 			CompressionFilter = new FilterSettings();
 			ExcludeFodlerList = new List<string>();
+		}
+
+		/// <summary>
+		/// The settings of a run of the plan; its excluded items join the folder exclusions.
+		/// </summary>
+		public BackupSettings( Plan plan ) : this()
+		{
+			Copy( plan.BackupFilter, BackupFilter );
+			Copy( plan.CompressionFilter, CompressionFilter );
+			ExcludeFodlerList.AddRange( plan.ExcludeFodlerList );
+			ExcludeFodlerList.AddRange( plan.ExcludedItems.Select( item => item.Path ) );
+			UseCompression = plan.UseCompression;
+			UseEncryption = plan.UseEncryption;
+			EncryptionAlgorithm = plan.EncryptionAlgorithm;
+			EncryptionKeySize = plan.EncryptionKeySize;
+			EncryptionPassword = plan.EncryptionPassword;
+			UseServerSideEncryption = plan.UseServerSideEncryption;
+			StorageClass = plan.StorageClass;
+			UseShareReadWriteModeOnError = plan.UseShareReadWriteModeOnError;
+			BackupEmptyFolders = plan.BackupEmptyFolders;
+			IsSimple = plan.IsSimple;
+			CustomPath = plan.CustomPath;
+			AlwaysUseVSS = plan.AlwaysUseVSS;
+			UseFastNtfsScan = plan.UseFastNtfsScan;
+			BackupOnlyAfterUTC = plan.BackupOnlyAfterUTC == DateTime.MinValue ? (DateTime?)null : plan.GetRealBackupOnlyAfterUTC();
+			UseDifferentialUpload = plan.UseDifferentialUpload;
+		}
+
+		private static void Copy( FilterSettings source, FilterSettings target )
+		{
+			if ( source != null )
+			{
+				target.FilterType = source.FilterType;
+				target.Filters.AddRange( source.Filters );
+				target.IncludeSystemAndHidden = source.IncludeSystemAndHidden;
+			}
 		}
 
 		public FilterSettings BackupFilter { get; }

@@ -75,12 +75,12 @@ namespace TorbeRo.Backup.Engine.Plan
 
 		public void Start( bool forceFull, bool silent )
 		{
-			throw new NotImplementedException();
+			PlanRunner.Start( this, forceFull, status => StatusChanged?.Invoke( this, new PlanStatusEventArgs( status ) ) );
 		}
 
 		public void Stop( bool force )
 		{
-			throw new NotImplementedException();
+			PlanRunner.Stop( ID );
 		}
 
 		/// <summary>

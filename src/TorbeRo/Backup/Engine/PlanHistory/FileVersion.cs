@@ -34,6 +34,15 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		public bool IsBroken { get; set; }
 
 		/// <summary>
+		/// The key of the stored object in the account's storage.
+		/// </summary>
+		public string StorageKey { get; set; }
+
+		public bool IsCompressed { get; set; }
+
+		public bool IsEncrypted { get; set; }
+
+		/// <summary>
 		/// Whether the version holds only the pages changed since its parent version.
 		/// </summary>
 		public bool IsDifferential { get; set; }

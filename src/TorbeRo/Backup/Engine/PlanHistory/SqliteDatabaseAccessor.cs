@@ -17,11 +17,12 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		}
 
 		/// <summary>
-		/// The history database that records the account's backups.
+		/// The history database that records the account's backups: the engine's database file, which
+		/// keeps every account's destinations apart.
 		/// </summary>
 		public static DatabaseUtil GetDatabaseUtil( BaseConnection connection, bool flag )
 		{
-			throw new NotImplementedException();
+			return new DatabaseUtil( EngineSettings.CurrentDatabaseFilePath );
 		}
 	}
 

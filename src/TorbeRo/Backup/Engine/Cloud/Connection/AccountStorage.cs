@@ -83,4 +83,26 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 			return new FileInfo( FileOf( key ) ).Length;
 		}
 	}
+
+	/// <summary>
+	/// The storage service of an account whose storage is an <see cref="IAccountStorage"/>: its files
+	/// are named by their storage paths, a key with a leading '/'.
+	/// </summary>
+	public class AccountStorageServer : IStorageServer
+	{
+		private readonly StorageFeatures features = new StorageFeatures();
+
+		public StorageFeatures A()
+		{
+			return features;
+		}
+
+		/// <summary>
+		/// The stored file at the storage path; its size is set by the caller.
+		/// </summary>
+		public TorbeRo.Base.StreamImpl.FileSource a( string path, bool create )
+		{
+			return new TorbeRo.Base.StreamImpl.FileSource( path );
+		}
+	}
 }

@@ -176,7 +176,8 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual bool IsValid()
 		{
-			throw new NotImplementedException();
+			OpenStorage().List( BackupPrefix );
+			return true;
 		}
 
 		/// <summary>
@@ -184,7 +185,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual string[] GetAllBackupPaths()
 		{
-			throw new NotImplementedException();
+			return new BackupStorage( this ).GetBackupPaths();
 		}
 
 		/// <summary>
@@ -192,7 +193,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual IStorageServer GetServer()
 		{
-			throw new NotImplementedException();
+			return new AccountStorageServer();
 		}
 
 		/// <summary>
@@ -200,7 +201,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual CloudPath GetCloudPath( CloudFileContext context )
 		{
-			throw new NotImplementedException();
+			return new CloudPath( "/" + context.a() );
 		}
 
 		/// <summary>

@@ -1,4 +1,3 @@
-using System;
 using TorbeRo.Backup.Engine.PlanHistory;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
@@ -14,65 +13,83 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 	}
 
 	/// <summary>
-	/// Where a file version recorded in history lives in an account's storage.
+	/// Where a file version recorded in history lives in an account's storage: every version is an
+	/// object of its own (see <see cref="BackupStorage"/>), named by its history record.
 	/// </summary>
 	public class CloudFileContext
 	{
+		private readonly FileVersion version;
+
 		/// <summary>
 		/// The version, the password its name is encrypted with, and the version it builds on (null
-		/// unless differential).
+		/// unless differential); names are stored as they are, so neither is needed.
 		/// </summary>
 		public CloudFileContext( FileVersion version, string password, FileVersion parent )
 		{
-			throw new NotImplementedException();
+			this.version = version;
 		}
 
 		/// <summary>
-		/// Sets the storage prefix of the account's backups.
+		/// The storage prefix of the account's backups, as the caller gave it.
+		/// </summary>
+		public string BackupRoot { get; private set; }
+
+		/// <summary>
+		/// The version's full history path, storage prefix included, as the caller gave it.
+		/// </summary>
+		public string HistoryFullPath { get; private set; }
+
+		/// <summary>
+		/// Whether the version is marked for copying to its new path.
+		/// </summary>
+		public bool IsMarkedForCopy { get; private set; }
+
+		/// <summary>
+		/// Sets <see cref="BackupRoot"/>.
 		/// </summary>
 		public void b( string backupRoot )
 		{
-			throw new NotImplementedException();
+			BackupRoot = backupRoot;
 		}
 
 		/// <summary>
-		/// The object name of the version, as logged.
+		/// The object name (key) of the version, as logged.
 		/// </summary>
 		public string a()
 		{
-			throw new NotImplementedException();
+			return version.StorageKey;
 		}
 
 		/// <summary>
-		/// The kind of object that holds the version.
+		/// The kind of object that holds the version: always a file of its own.
 		/// </summary>
 		public ItemType D()
 		{
-			throw new NotImplementedException();
+			return ItemType.File;
 		}
 
 		/// <summary>
-		/// The revision of an index container.
+		/// The revision of an index container; 0, as versions are never kept in containers.
 		/// </summary>
 		public int e()
 		{
-			throw new NotImplementedException();
+			return 0;
 		}
 
 		/// <summary>
-		/// Sets the version's full history path, storage prefix included.
+		/// Sets <see cref="HistoryFullPath"/>.
 		/// </summary>
 		public void A( string historyFullPath )
 		{
-			throw new NotImplementedException();
+			HistoryFullPath = historyFullPath;
 		}
 
 		/// <summary>
-		/// Marks the version for copying to its new path.
+		/// Sets <see cref="IsMarkedForCopy"/>.
 		/// </summary>
 		public void C( bool value )
 		{
-			throw new NotImplementedException();
+			IsMarkedForCopy = value;
 		}
 	}
 }

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.DBUtils;
+using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Backup.Engine.Status;
+using TorbeRo.Backup.Engine.Status.Error;
+
+namespace TorbeRo.Backup.Engine.Plan
+{
+	/// <summary>
+	/// Runs plans in this process, each on a foreground thread of its own (so the process ends only
+	/// when the run does), keeping the plan's status saved beside it and writing its log file.
+	/// A stop asked by another process is a file beside the status, which the run polls.
+	/// BasePlan.Start's silent and Stop's force change nothing here.
+	/// </summary>
+	public static class PlanRunner
+	{
+		private static readonly Dictionary<Guid, PlanRun> runs = new Dictionary<Guid, PlanRun>();
+		private static readonly object logLock = new object();
+
+		/// <summary>
+		/// Starts a run of the plan unless one runs in this process; its status is set and saved as
+		/// running before this returns, and statusChanged hears of each later change.
+		/// </summary>
+		public static void Start( BasePlan plan, bool forceFull, Action<PlanStatus> statusChanged )
+		{
+			lock ( runs )
+			{
+				PlanRun running;
+				if ( runs.TryGetValue( plan.ID, out running ) && running.Thread.IsAlive )
+				{
+					WriteLog( plan, "The plan is running already." );
+					return;
+				}
+				File.Delete( StopFile( plan.ID ) );
+				var status = new PlanStatus( plan.ID );
+				status.SaveAlways( ExecutionStatus.Running );
+				plan.Status = status;
+				statusChanged( status );
+				var run = new PlanRun( plan.ID );
+				run.Thread = new Thread( () => Execute( plan, status, forceFull, run, statusChanged ) ) { IsBackground = false, Name = "Plan " + plan.ID };
+				runs[ plan.ID ] = run;
+				run.Thread.Start();
+			}
+		}
+
+		/// <summary>
+		/// Waits for the plan's run in this process to end, if there is one.
+		/// </summary>
+		public static void Wait( Guid planId )
+		{
+			PlanRun run;
+			lock ( runs )
+			{
+				runs.TryGetValue( planId, out run );
+			}
+			run?.Thread.Join();
+		}
+
+		/// <summary>
+		/// Asks the plan's run to stop after the file it is at: the run in this process, or else one
+		/// that the saved status shows running.
+		/// </summary>
+		public static void Stop( Guid planId )
+		{
+			lock ( runs )
+			{
+				PlanRun run;
+				if ( runs.TryGetValue( planId, out run ) && run.Thread.IsAlive )
+				{
+					run.Cancel();
+					return;
+				}
+			}
+			PlanStatus saved = PlanStatus.Load( planId );
+			if ( saved != null && saved.IsRunning )
+			{
+				File.WriteAllText( StopFile( planId ), DateTime.UtcNow.ToString( "o" ) );
+			}
+		}
+
+		private static string StopFile( Guid planId )
+		{
+			return PlanStatus.GetFileName( planId ) + ".stop";
+		}
+
+		private static void Execute( BasePlan plan, PlanStatus status, bool forceFull, PlanRun run, Action<PlanStatus> statusChanged )
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			WriteLog( plan, "Run of plan " + plan.Name + " started." );
+			try
+			{
+				var filePlan = plan as Plan;
+				if ( filePlan == null )
+				{
+					throw new NotImplementedException( "This engine runs file backup plans; a " + plan.GetType().Name + " is run elsewhere." );
+				}
+				RunFileBackup( filePlan, status, forceFull, run, statusChanged );
+			}
+			catch ( Exception e )
+			{
+				Log.Error( "Run of plan " + plan.Name + " failed.", e );
+				status.Error = new BaseError( e.Message );
+			}
+			if ( status.Error == null && run.IsCanceled )
+			{
+				status.Error = new BaseError( "The run was stopped." );
+			}
+			status.ElapsedTime = watch.Elapsed;
+			status.Description = string.Format( "{0} files backed up, {1} failed, {2} skipped.", status.UploadedFileCount, status.FailedFileCount, status.ExistingFilesSkipCount );
+			status.SaveAlways( status.Error == null ? ExecutionStatus.Idle : ExecutionStatus.Failed );
+			File.Delete( StopFile( plan.ID ) );
+			WriteLog( plan, status.Description + ( status.Error == null ? string.Empty : " " + status.Error.Message ) );
+			statusChanged( status );
+		}
+
+		private static void RunFileBackup( Plan plan, PlanStatus status, bool forceFull, PlanRun run, Action<PlanStatus> statusChanged )
+		{
+			BaseConnection account = plan.GetActualConnection();
+			if ( account == null )
+			{
+				throw new InvalidOperationException( "The plan's account no longer exists." );
+			}
+			if ( account.IsRestoreOnly )
+			{
+				throw new InvalidOperationException( "The plan's account " + account.DisplayName + " is restore-only." );
+			}
+			account = account.Clone();
+			var settings = new BackupSettings( plan );
+			account.SetBackupOptions( !settings.IsSimple, settings );
+			var target = new BackupSession( account, false, false );
+			var scanner = new BackupSession2( settings, target, plan.ID, run ) { ForceFull = forceFull };
+			BackupRunner runner = new ParallelBackupRunner( settings, target, scanner, plan.ID, false, run, null, null );
+			DatabaseUtil history = target.B().History;
+			var errors = new List<string>();
+			int scanFailures = 0;
+			DateTime lastSave = DateTime.UtcNow;
+			Action<string, string> record = ( path, error ) =>
+			{
+				history.AddHistoryRecord( plan.ID, OperationTypes.Backup, path, error );
+				WriteLog( plan, ( error == null ? "Backed up " : "Failed " ) + path + ( error == null ? string.Empty : ": " + error ) );
+				if ( error != null )
+				{
+					lock ( errors )
+					{
+						errors.Add( path + ": " + error );
+					}
+				}
+			};
+			using ( var job = new CopyJob( plan.ID, target.B(), status, false ) { Cancelable = run } )
+			{
+				ICopyJob copy = job;
+				copy.A( new EventHandler<ItemEventArgs>( ( sender, e ) =>
+				{
+					record( ( (BackupItem)e.A() ).GetPath(), null );
+					if ( DateTime.UtcNow - lastSave > TimeSpan.FromSeconds( 1 ) )
+					{
+						lastSave = DateTime.UtcNow;
+						status.SaveAlways( ExecutionStatus.Running );
+						statusChanged( status );
+					}
+				} ) );
+				copy.A( new CopyEventHandler( ( sender, e ) => record( e.GetItem().GetPath(), e.A().Message ) ) );
+				runner.ItemFailed += ( sender, e ) =>
+				{
+					scanFailures++;
+					record( e.GetItem().GetPath(), e.GetError().Message );
+				};
+				runner.A( ( sender, e ) => copy.fG( e.Params ) );
+				runner.A( plan.Items );
+				copy.fg();
+				copy.l();
+			}
+			status.FailedFileCount += scanFailures;
+			if ( errors.Count > 0 )
+			{
+				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
+			}
+		}
+
+		private static void WriteLog( BasePlan plan, string line )
+		{
+			lock ( logLock )
+			{
+				string file = plan.GetLogFileName();
+				Directory.CreateDirectory( Path.GetDirectoryName( file ) );
+				File.AppendAllText( file, DateTime.Now.ToString( "yyyy-MM-dd HH:mm:ss" ) + " " + line + Environment.NewLine );
+			}
+		}
+
+		/// <summary>
+		/// A run of a plan in this process, and the stop asked of it here or by another process.
+		/// </summary>
+		private class PlanRun : ICancelable
+		{
+			private readonly CancellationFlag flag = new CancellationFlag();
+			private readonly string stopFile;
+
+			public PlanRun( Guid planId )
+			{
+				stopFile = StopFile( planId );
+			}
+
+			public Thread Thread { get; set; }
+
+			public bool IsCanceled
+			{
+				get { return flag.IsCanceled || File.Exists( stopFile ); }
+			}
+
+			public void Cancel()
+			{
+				flag.Cancel();
+			}
+		}
+	}
+}
