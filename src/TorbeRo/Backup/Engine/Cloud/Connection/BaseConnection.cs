@@ -225,7 +225,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual string[] GetAllBackupPaths()
 		{
-			throw new NotImplementedException();
+			return new BackupStorage( this ).GetBackupPaths();
 		}
 
 		/// <summary>
@@ -233,7 +233,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual IStorageServer GetServer()
 		{
-			throw new NotImplementedException();
+			return new AccountStorageServer();
 		}
 
 		/// <summary>
@@ -241,7 +241,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual CloudPath GetCloudPath( CloudFileContext context )
 		{
-			throw new NotImplementedException();
+			return new CloudPath( "/" + context.a() );
 		}
 
 		/// <summary>
