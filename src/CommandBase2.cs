@@ -142,22 +142,20 @@ public abstract class CommandBase2 : PlanCommandBase2 {
             }
         }
         if (this.SkipExistingOption.IsSpecified()) {
-            // When both base checks hold, the block below overwrites this fixed false, so it must
+            // When both base checks hold, the block below overwrites this fixed true, so it must
             // stay after this one. The fixed value remains only when just this check holds.
             if (((PlanSettingsBase)this).AddDefaultOptions()) {
-                this.GetDefaultAccount().SkipExistingFiles = false;
+                this.GetDefaultAccount().SkipExistingFiles = true;
                 this.WriteMessage(StringTable.CachedString607());
             }
         }
         if (this.SkipExistingOption.IsSpecified()) {
             if (((PlanSettingsBase)this).GetCommandOption()) {
-                // The plan value is the inverse of the option. For example, an enabled option sets
-                // SkipExistingFiles to false, and the log then prints true because it shows the
-                // negation.
-                this.GetDefaultAccount().SkipExistingFiles = !this.SkipExistingOption.IsEnabled();
+                // The plan value is the option's state, and the log prints it.
+                this.GetDefaultAccount().SkipExistingFiles = this.SkipExistingOption.IsEnabled();
                 string x = StringTable.CachedString608();
                 object[] m = new object[1];
-                m[0] = !this.GetDefaultAccount().SkipExistingFiles;
+                m[0] = this.GetDefaultAccount().SkipExistingFiles;
                 this.WriteFormatted(x, m);
             }
         }

@@ -318,6 +318,7 @@ internal class VersionCommand : CommandBase
                 _UpdateStatus(planStatusClient, failedErrorStatus, planIdOption.GetGuidValue());
             }
 
+            _UpdateBackupPlanLog(planStatusClient, plan);
             WriteMessage(StringTable.FinalStatusUpdate());
             // Only a final Idle mode counts as success. A plan that never produced a status, or
             // timed out while still running, returns false, which triggers the failure email in

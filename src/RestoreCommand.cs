@@ -62,12 +62,14 @@ public class RestoreCommand : CommandBase2
             return;
         }
 
+        PlanManager.SavePlan(GetPlan(), true);
         PlanManager.RunJob(GetPlan(), true);
+        WritePlanOutput(GetPlan().ID);
     }
 
     protected override void InitializeCommand()
     {
-        GetDefaultAccount();
+        ((PlanSettingsBase)this).GetDefaultAccount();
         ((PlanCommandBase2)this).AddDefaultOptions();
         base.AddDefaultOptions();
         PlanFactory factory = new PlanFactory();

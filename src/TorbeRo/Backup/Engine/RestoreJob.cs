@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using TorbeRo.Backup.Engine.Status;
+using TorbeRo.Base.StreamImpl;
 
 namespace TorbeRo.Backup.Engine
 {
@@ -63,18 +67,112 @@ namespace TorbeRo.Backup.Engine
 		public void SetPointInTime( DateTime value ) { pointInTime = value; }
 
 		/// <summary>
-		/// Restores the added files and folders, counting the results in <see cref="GetStatus"/>.
+		/// Polled before each file; when it tells to stop, the files left are not restored.
+		/// </summary>
+		public ICancelable Cancelable { get; set; }
+
+		/// <summary>
+		/// Called with the file restored and the path it was written to.
+		/// </summary>
+		public Action<FileItem, string> FileRestored { get; set; }
+
+		/// <summary>
+		/// Restores the added files and folders, counting the results in <see cref="GetStatus"/>:
+		/// of each file the version modified last at the point in time (in local time, unless its
+		/// kind says otherwise), written to its source path, or else under the destination by its
+		/// path from the item selected (a folder keeps its name, the top of the backups gives the
+		/// whole source path), with its modify time. A file that exists there is replaced when
+		/// overwrite is on; with only-new files when the version is newer than it; else it is skipped.
 		/// </summary>
 		public void Run()
 		{
-			throw new NotImplementedException();
+			Stopwatch watch = Stopwatch.StartNew();
+			foreach ( FileItem file in files )
+			{
+				RestoreFile( file, file.GetName() );
+			}
+			foreach ( FolderItem folder in folders )
+			{
+				RestoreFolder( folder, folder.GetName() );
+			}
+			status.ElapsedTime = watch.Elapsed;
+			status.Speed = (long)( status.DataSize / Math.Max( watch.Elapsed.TotalSeconds, 0.001 ) );
+		}
+
+		private void RestoreFolder( FolderItem folder, string relativePath )
+		{
+			foreach ( FileItem file in folder.GetFiles() )
+			{
+				RestoreFile( file, Path.Combine( relativePath, file.GetName() ) );
+			}
+			foreach ( FolderItem subfolder in folder.GetSubfolders() )
+			{
+				RestoreFolder( subfolder, Path.Combine( relativePath, subfolder.GetName() ) );
+			}
+		}
+
+		private void RestoreFile( FileItem file, string relativePath )
+		{
+			if ( Cancelable != null && Cancelable.IsCanceled )
+			{
+				return;
+			}
+			DateTime limit = pointInTime == DateTime.MaxValue ? DateTime.MaxValue : pointInTime.ToUniversalTime();
+			BackupVersion version = file.GetVersions()
+				.Where( candidate => candidate.ModifyDateUTC == null || candidate.ModifyDateUTC <= limit )
+				.OrderByDescending( candidate => candidate.ModifyDateUTC ?? DateTime.MinValue )
+				.ThenByDescending( candidate => candidate.StorageKey, StringComparer.Ordinal )
+				.FirstOrDefault();
+			if ( version == null )
+			{
+				return;
+			}
+			string target = restoreToOriginalLocation ? version.HistoryPath ?? file.GetPath() : Path.Combine( destination, relativePath );
+			string temp = target + ".restoring";
+			try
+			{
+				if ( File.Exists( target ) && !overwrite && ( !onlyNewFiles || File.GetLastWriteTimeUtc( target ) >= version.ModifyDateUTC ) )
+				{
+					status.ExistingFilesSkipCount++;
+					return;
+				}
+				Directory.CreateDirectory( Path.GetDirectoryName( Path.GetFullPath( target ) ) );
+				StoredVersionHeader header;
+				using ( Stream stored = file.GetTarget().B().Storage.OpenRead( version.StorageKey ) )
+				using ( Stream content = StoredVersion.OpenContent( stored, decryptionPassword, out header ) )
+				using ( Stream output = File.Create( temp ) )
+				{
+					content.CopyTo( output );
+					status.DataSize += output.Length;
+				}
+				File.Delete( target );
+				File.Move( temp, target );
+				File.SetLastWriteTimeUtc( target, header.ModifyDateUTC );
+				status.UploadedFileCount++;
+				FileRestored?.Invoke( file, target );
+			}
+			catch ( Exception e )
+			{
+				if ( File.Exists( temp ) )
+				{
+					File.Delete( temp );
+				}
+				status.FailedFileCount++;
+				itemFailed?.Invoke( this, new ItemErrorEventArgs( file, e ) );
+			}
 		}
 
 		public CopyStatus GetStatus() { return status; }
 
+		/// <summary>
+		/// Forgets the items and handlers added.
+		/// </summary>
 		public void Dispose()
 		{
-			throw new NotImplementedException();
+			files.Clear();
+			folders.Clear();
+			itemFailed = null;
+			FileRestored = null;
 		}
 	}
 

@@ -95,11 +95,12 @@ namespace TorbeRo.Backup.Engine.Plan
 			try
 			{
 				var filePlan = plan as Plan;
-				if ( filePlan == null )
+				if ( plan is RestorePlan ) RestorePlanRunner.Run( (RestorePlan)plan, status, run );
+				else if ( filePlan == null )
 				{
 					throw new NotImplementedException( "This engine runs file backup plans; a " + plan.GetType().Name + " is run elsewhere." );
 				}
-				RunFileBackup( filePlan, status, forceFull, run, statusChanged );
+				else RunFileBackup( filePlan, status, forceFull, run, statusChanged );
 			}
 			catch ( Exception e )
 			{
@@ -182,7 +183,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			}
 		}
 
-		private static void WriteLog( BasePlan plan, string line )
+		internal static void WriteLog( BasePlan plan, string line )
 		{
 			lock ( logLock )
 			{
