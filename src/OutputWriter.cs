@@ -51,7 +51,9 @@ public class OutputWriter
 
 	public CommandOption FindCommand( string word )
 	{
-		return options.FirstOrDefault( o => o.IsCommand( word ) );
+		// A name typed in its exact case wins over one that matches in another case.
+		return options.FirstOrDefault( o => new[] { o.Name }.Concat( o.Aliases ).Any( a => CommandOption.Strip( a ) == CommandOption.Strip( word ) ) )
+			?? options.FirstOrDefault( o => o.IsCommand( word ) );
 	}
 
 	public bool IsValidArgument( string word ) { return FindCommand( word ) != null; }

@@ -51,9 +51,7 @@ public class RestartAppCommand : CommandBase
             WriteMessage(StringTable.RestartingMessage());
 
             Process p = new Process();
-            // With the default shell execute, WorkingDirectory is where the executable is looked
-            // up, so the bare name is enough.
-            p.StartInfo.FileName = fi.Name;
+            p.StartInfo.FileName = fi.FullName;
             p.StartInfo.WorkingDirectory = fi.DirectoryName;
             // Quoted so a location with spaces stays one argument in the format.
             string execLocation = PathCombiner.QuotePath(Assembly.GetExecutingAssembly().Location);

@@ -779,6 +779,7 @@ public class SettingsPage : CommandBase
         writer.AddOption(notificationServerPassword);
 
         SetCommandOption(StringTable.Rx());
+        writer.AddOption(PrimaryOption);
 
         writer.Parse(args);
 

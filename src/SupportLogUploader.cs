@@ -1,5 +1,11 @@
 using System;
+using System.IO;
+using TorbeRo.Base;
 
+/// <summary>
+/// Uploads the status archive (settings and logs) to support's upload service, named for a
+/// support case.
+/// </summary>
 public class SupportLogUploader : CommandBase
 {
     public CommandOption GetDefaultAccount()
@@ -10,6 +16,32 @@ public class SupportLogUploader : CommandBase
 
     public new void ParseArguments(string[] args)
     {
-        throw new NotImplementedException();
+        GetOutputWriter().SetDescription("Uploads the settings and logs to support.");
+        SetCommandOption("Prints this help.");
+        var ticket = new CommandOption("ticket", "The support case the logs belong to.", "number");
+        GetOutputWriter().AddOption(ticket);
+
+        if (!base.ParseArguments(args))
+        {
+            FlushOutput();
+            return;
+        }
+
+        if (HandleEmptyArguments(args, false))
+        {
+            return;
+        }
+
+        string archive = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid().ToString("N") + ".zip");
+        try
+        {
+            TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+            ((IEmailSender)new EmailSender()).SaveToFile(archive, true);
+            WriteFormatted("The settings and logs are uploaded as {0}.", SupportUpload.Upload(archive, ticket.GetValue()));
+        }
+        finally
+        {
+            File.Delete(archive);
+        }
     }
 }

@@ -1,19 +1,25 @@
 // Stands in for Windows service control: stopping, starting and querying the engine's services,
-// which the program does around work on their database and on a restart.
-using System;
+// which the program does around work on their database and on a restart. It keeps each service's
+// state in the data folder's Services.txt; a service it has not stopped counts as running.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TorbeRo.Backup.Engine;
 
 /// <summary>
-/// Stops and starts the engine's services.
+/// Stops and starts the engine's services. The flag of the calls plays no part here.
 /// </summary>
 public static class DatabaseLock
 {
+	private static string StateFile { get { return Path.Combine( EngineSettings.DefaultSettingsFolder, "Services.txt" ); } }
+
 	/// <summary>
 	/// Stops the service (the engine's own when serviceName is null) before its database is moved;
 	/// <see cref="a"/> starts it again.
 	/// </summary>
 	public static void B( bool flag, string serviceName )
 	{
-		throw new NotImplementedException();
+		SetRunning( serviceName ?? EngineSettings.ServiceName, false );
 	}
 
 	/// <summary>
@@ -21,7 +27,7 @@ public static class DatabaseLock
 	/// </summary>
 	public static void a( bool flag, string serviceName )
 	{
-		throw new NotImplementedException();
+		SetRunning( serviceName ?? EngineSettings.ServiceName, true );
 	}
 
 	/// <summary>
@@ -29,19 +35,37 @@ public static class DatabaseLock
 	/// </summary>
 	public static void b( bool flag, string serviceName )
 	{
-		throw new NotImplementedException();
+		SetRunning( serviceName ?? EngineSettings.ServiceName, false );
 	}
 
 	/// <summary>
-	/// Starts the named services.
+	/// Starts the named services (on this machine whatever machineName says).
 	/// </summary>
 	public static void A( string[] serviceNames, string machineName )
 	{
-		throw new NotImplementedException();
+		foreach ( var name in serviceNames )
+			SetRunning( name, true );
 	}
 
 	public static bool IsServiceRunning( string serviceName )
 	{
-		throw new NotImplementedException();
+		string state;
+		return !ReadStates().TryGetValue( serviceName, out state ) || state == "Running";
+	}
+
+	private static Dictionary<string, string> ReadStates()
+	{
+		if ( !File.Exists( StateFile ) )
+			return new Dictionary<string, string>();
+		return File.ReadAllLines( StateFile ).Select( l => l.Split( '=' ) ).Where( p => p.Length == 2 ).ToDictionary( p => p[ 0 ], p => p[ 1 ] );
+	}
+
+	private static void SetRunning( string serviceName, bool running )
+	{
+		var states = ReadStates();
+		states[ serviceName ] = running ? "Running" : "Stopped";
+		Directory.CreateDirectory( EngineSettings.DefaultSettingsFolder );
+		File.WriteAllLines( StateFile, states.Select( s => s.Key + "=" + s.Value ) );
+		Log.InfoFormat( "Service {0}: {1}", serviceName, states[ serviceName ] );
 	}
 }

@@ -27,6 +27,13 @@ namespace TorbeRo.Base
 
 			public bool HighPriority { get; private set; }
 
+			public string Body { get; set; }
+
+			/// <summary>
+			/// The files sent with the message.
+			/// </summary>
+			public System.Collections.Generic.List<string> Attachments { get; } = new System.Collections.Generic.List<string>();
+
 			public void SetIsHtml( bool isHtml ) { IsHtml = isHtml; }
 
 			public void SetRecipient( string recipient ) { Recipient = recipient; }

@@ -1,4 +1,5 @@
-using System;
+using System.IO;
+using TorbeRo.Backup.Engine.Utils;
 
 namespace TorbeRo.Backup.Engine
 {
@@ -16,11 +17,17 @@ namespace TorbeRo.Backup.Engine
 		}
 
 		/// <summary>
-		/// Applies the default names kept in the given program folder.
+		/// Applies the defaults kept in the given program folder: stores the edition its installation
+		/// configuration names. Nothing changes when the folder has none.
 		/// </summary>
 		public static void A( string folder )
 		{
-			throw new NotImplementedException();
+			var file = Path.Combine( folder, TordaFenBackupConfig.ConfigFileName );
+			if ( !File.Exists( file ) )
+				return;
+			TordaFenBackupConfig.LoadConfig( file );
+			LicenseData.Instance.DefaultProductID = TordaFenBackupConfig.Edition;
+			LicenseData.Instance.Save();
 		}
 	}
 }

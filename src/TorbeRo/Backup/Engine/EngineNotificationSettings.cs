@@ -41,6 +41,12 @@ namespace TorbeRo.Backup.Engine
 		public string SMTPUser { get; set; }
 
 		public string SMTPPassword { get; set; }
+
+		/// <summary>
+		/// The folder mail is delivered into (this machine has no mail delivery); empty means the
+		/// data folder's Mail folder.
+		/// </summary>
+		public string PickupFolder { get; set; }
 	}
 
 	/// <summary>

@@ -92,12 +92,17 @@ namespace TorbeRo.Backup.Engine
 		}
 
 		/// <summary>
-		/// The engine's data folder: settings, plans, licence data, history and logs live here.
+		/// The engine's data folder: settings, plans, licence data, history and logs live here. Setting
+		/// it moves the settings file there too.
 		/// </summary>
 		public static string DefaultSettingsFolder
 		{
 			get { return dataFolder ?? Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), ApplicationName ); }
-			set { dataFolder = value; }
+			set
+			{
+				dataFolder = value;
+				settingsFile = null;
+			}
 		}
 
 		public static string FileName { get { return settingsFile ?? Path.Combine( DefaultSettingsFolder, SettingsFileName ); } }
@@ -231,11 +236,26 @@ namespace TorbeRo.Backup.Engine
 		/// </summary>
 		public string MasterPassword { get; set; }
 
+		/// <summary>
+		/// Whether commands need the master password, once one is set (an option of the desktop
+		/// program; no command of this one sets it).
+		/// </summary>
 		public bool UseMasterPasswordForCLI { get; set; }
 
+		/// <summary>
+		/// Whether the password decrypts the stored master password value.
+		/// </summary>
 		public bool IsMasterPasswordValid( string password )
 		{
-			throw new NotImplementedException();
+			try
+			{
+				JsonReader.DecryptByPassword( MasterPassword, password );
+				return true;
+			}
+			catch ( System.Security.Cryptography.CryptographicException )
+			{
+				return false;
+			}
 		}
 
 		public List<NetworkCredentialsSettings> NetworkShares { get; set; }
@@ -262,6 +282,12 @@ namespace TorbeRo.Backup.Engine
 		/// CloudStorage folder.
 		/// </summary>
 		public string CloudStorageRoot { get; set; }
+
+		/// <summary>
+		/// The folder support's upload stand-in stores uploads in; empty means the data folder's
+		/// SupportUploads folder.
+		/// </summary>
+		public string SupportUploadFolder { get; set; }
 
 		[XmlIgnore]
 		public string CommandLineLogFilePath { get { return Path.Combine( LogFolder, "CommandLine.log" ); } }

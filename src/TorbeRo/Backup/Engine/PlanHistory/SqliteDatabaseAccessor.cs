@@ -13,7 +13,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// </summary>
 		public static DatabaseUtil BaseDatabaseUtil
 		{
-			get { throw new NotImplementedException(); }
+			get { return new DatabaseUtil( EngineSettings.CurrentDatabaseFilePath ); }
 		}
 
 		/// <summary>
