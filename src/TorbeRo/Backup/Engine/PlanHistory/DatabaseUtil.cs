@@ -208,7 +208,20 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// </summary>
 		public void ShrinkDatabase( EventHandler<DatabaseEventArgs> progress )
 		{
-			throw new NotImplementedException();
+			if ( !File.Exists( databaseFile ) )
+			{
+				progress( this, new DatabaseEventArgs( "There is no history database at " + databaseFile + "." ) );
+				return;
+			}
+			long before = new FileInfo( databaseFile ).Length;
+			progress( this, new DatabaseEventArgs( "Shrinking the history database " + databaseFile + " (" + before + " bytes)..." ) );
+			using ( SqliteConnection connection = Open() )
+			using ( SqliteCommand command = connection.CreateCommand() )
+			{
+				command.CommandText = "VACUUM";
+				command.ExecuteNonQuery();
+			}
+			progress( this, new DatabaseEventArgs( "The history database is shrunk from " + before + " to " + new FileInfo( databaseFile ).Length + " bytes." ) );
 		}
 	}
 }
