@@ -127,7 +127,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 
 		public static JobRunner CreateDefaultJob( BaseConnection connection )
 		{
-			throw new NotImplementedException();
+			return new RestoreCheckJob( connection );
 		}
 	}
 }

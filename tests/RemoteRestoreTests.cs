@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using TorbeRo.Backup.Engine;
+using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.RemoteExecService;
+using Xunit;
+
+/// <summary>
+/// Remote restore (VersionCommand.ParseArguments, as Main and the unlicensed start call it) against
+/// the remote management service's stand-in on 127.0.0.1, serving a restore plan of the backed-up
+/// source.
+/// </summary>
+public class RemoteRestoreTests : BackupTest
+{
+	private readonly string serviceFolder;
+	private readonly RemoteManagementService service;
+	private readonly string address;
+	private readonly RestorePlan plan;
+	private readonly string target;
+
+	public RemoteRestoreTests()
+	{
+		serviceFolder = Folder( "rm" );
+		service = new RemoteManagementService( serviceFolder );
+		var free = new TcpListener( IPAddress.Loopback, 0 );
+		free.Start();
+		int port = ( (IPEndPoint)free.LocalEndpoint ).Port;
+		free.Stop();
+		address = service.Start( port );
+		RunPlan( SavePlan( "enc", Local ) );
+		target = Path.Combine( DataFolder, "restored" );
+		plan = new RestorePlan { Name = "remote", ConnectionID = Local.ID, RestoreToOriginalLocation = false, Destination = target, EncryptionPassword = "secret" };
+		plan.Items.Add( Source );
+		using ( var writer = new StringWriter() )
+		{
+			PlanManager.Serializer.Serialize( writer, plan );
+			File.WriteAllText( Path.Combine( serviceFolder, plan.ID + ".xml" ), writer.ToString() );
+		}
+	}
+
+	public override void Dispose()
+	{
+		service.Dispose();
+		base.Dispose();
+	}
+
+	private string RemoteRestore()
+	{
+		var command = new VersionCommand();
+		command.GetDefaultAccount();
+		command.ParseArguments( new[] { "-PlanIdOption", plan.ID.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address } );
+		string calls = Path.Combine( serviceFolder, plan.ID + ".calls" );
+		return File.Exists( calls ) ? File.ReadAllText( calls ) : string.Empty;
+	}
+
+	private static void Managed()
+	{
+		LicenseData.Instance.DefaultProductID = "MANAGED";
+		LicenseData.Instance.Save();
+	}
+
+	[Fact]
+	public void InTheManagedEditionTheServicesPlanIsFetchedRunAndReported()
+	{
+		Managed();
+
+		string calls = RemoteRestore();
+
+		Assert.Equal( "alpha", File.ReadAllText( Path.Combine( target, "source", "a.txt" ) ) );
+		Assert.Equal( "delta", File.ReadAllText( Path.Combine( target, "source", "sub", "d.txt" ) ) );
+		Assert.Contains( "GetPlan", calls );
+		Assert.Contains( "SetStatus Running", calls );
+		Assert.Matches( "SetStatus Idle [^\n]*\n[^\n]*SaveLog", calls );
+		Assert.Contains( "Restored " + Path.Combine( target, "source", "a.txt" ), File.ReadAllText( Path.Combine( serviceFolder, plan.ID + ".log" ) ) );
+		Assert.Empty( Directory.GetFiles( Folder( "Mail" ) ) );
+	}
+
+	[Fact]
+	public void TheRefusedLicenceActivationEndsTheRunWithTheFailureMail()
+	{
+		string calls = RemoteRestore();
+
+		Assert.Equal( string.Empty, calls );
+		Assert.False( Directory.Exists( target ) );
+		Assert.Contains( "ActivatingLicense", Output );
+		Assert.Contains( "Subject: RestoreFailedReportNoPlanName", File.ReadAllText( Directory.GetFiles( Folder( "Mail" ) )[ 0 ] ) );
+	}
+
+	[Fact]
+	public void ACancelledPlanIsNotFetched()
+	{
+		Managed();
+		File.WriteAllText( Path.Combine( serviceFolder, plan.ID + ".cancel" ), string.Empty );
+
+		string calls = RemoteRestore();
+
+		Assert.Equal( "IsPlanCancelled True" + Environment.NewLine, calls );
+		Assert.Contains( "ExecutionCanceled", Output );
+		Assert.False( Directory.Exists( target ) );
+	}
+}
