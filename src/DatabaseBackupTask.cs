@@ -73,6 +73,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			return;
 		}
 
+		PlanManager.SavePlan(Plan, true);
 		PlanManager.RunJob(Plan, true);
 		WriteMessage(StringTable.PlanStarted());
 		WritePlanOutput(Plan.ID);
@@ -80,8 +81,6 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 
 	protected override void InitializeCommand() {
 		base.InitializeCommand();
-
-		((CommandBase)this).GetDefaultAccount().Add(PlanReference);
 
 		int idx = ((CommandBase)this).GetDefaultAccount().IndexOfOption(((CommandBase)this).GetCommandOption());
 

@@ -126,7 +126,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
 
         GetAccountMode();
         // Runs after every field is set, so its check sees the finished plan.
-        if (!WriteUsage())
+        if (!((PlanSettingsBase)this).WriteUsage())
             return false;
         return true;
     }
@@ -207,7 +207,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
         // unset.
         if (!base.CanExecute())
             return false;
-        if (!IsCommandSelected())
+        if (!((PlanSettingsBase)this).IsCommandSelected())
             return false;
         if (!ValidatePointInTime())
             return false;

@@ -269,7 +269,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
             // an empty list, so the selection type must be applied before this step.
             if (sqlPlan.DatabaseSelectionType == DatabaseSelectionType.UserSelected)
             {
-	            sqlPlan.Databases.AddRange(this.databasesOption.Values());
+	            sqlPlan.Databases.AddRange(this.databasesOption.GetValues());
             }
 	    }
 

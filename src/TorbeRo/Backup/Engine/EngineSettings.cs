@@ -263,6 +263,12 @@ namespace TorbeRo.Backup.Engine
 		/// </summary>
 		public string CloudStorageRoot { get; set; }
 
+		/// <summary>
+		/// The folder the SQL Server stand-in keeps its instances in; empty means the data folder's
+		/// SqlServer folder.
+		/// </summary>
+		public string SqlServerRoot { get; set; }
+
 		[XmlIgnore]
 		public string CommandLineLogFilePath { get { return Path.Combine( LogFolder, "CommandLine.log" ); } }
 

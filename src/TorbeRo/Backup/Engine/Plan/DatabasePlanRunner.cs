@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.DBUtils;
+using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Backup.Engine.Sql;
+using TorbeRo.Backup.Engine.Status;
+using TorbeRo.Backup.Engine.Status.Error;
+using TorbeRo.Base.Encryption;
+using TorbeRo.Base.StreamImpl;
+
+namespace TorbeRo.Backup.Engine.Plan
+{
+	/// <summary>
+	/// Runs database plans against SQL Server (the stand-in). A backup stores each file of each
+	/// selected database as a version of the source path SqlServer/instance/database/file name, all
+	/// files of a run under the run's time; a restore writes back the files of the database's latest
+	/// backup, or of the latest not after the plan's point in time.
+	/// </summary>
+	public static class DatabasePlanRunner
+	{
+		public const string KeyRoot = "SqlServer";
+
+		public static void Run( BasePlan plan, PlanStatus status, ICancelable cancelable )
+		{
+			BaseConnection account = plan.GetActualConnection();
+			if ( account == null )
+			{
+				throw new InvalidOperationException( "The plan's account no longer exists." );
+			}
+			var errors = new List<string>();
+			var backup = plan as BackupDatabasePlan;
+			if ( backup != null )
+			{
+				Backup( backup, account, status, cancelable, errors );
+			}
+			else
+			{
+				Restore( (RestoreDatabasePlan)plan, account, status, cancelable, errors );
+			}
+			status.FailedFileCount += errors.Count;
+			if ( errors.Count > 0 )
+			{
+				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
+			}
+		}
+
+		/// <summary>
+		/// The source path under which the file of the database is stored.
+		/// </summary>
+		public static string SourcePath( string instanceName, string database, string fileName )
+		{
+			return KeyRoot + "/" + SqlServerInstance.FolderName( instanceName ) + "/" + database + "/" + fileName;
+		}
+
+		private static void Backup( BackupDatabasePlan plan, BaseConnection account, PlanStatus status, ICancelable cancelable, List<string> errors )
+		{
+			if ( account.IsRestoreOnly )
+			{
+				throw new InvalidOperationException( "The plan's account " + account.DisplayName + " is restore-only." );
+			}
+			if ( plan.UseEncryption && string.IsNullOrEmpty( plan.EncryptionPassword ) )
+			{
+				throw new InvalidKeyException( "Encryption is on but no encryption password is set." );
+			}
+			SqlServerInstance instance = SqlServerInstance.Connect( plan.InstanceName, plan.WindowsAuthentication, plan.UserName );
+			IList<string> databases = plan.DatabaseSelectionType == DatabaseSelectionType.AllDatabases ? instance.GetDatabases() : plan.Databases;
+			if ( databases.Count == 0 )
+			{
+				throw new InvalidOperationException( "No databases are selected for backup." );
+			}
+			var storage = new BackupStorage( account );
+			string runTime = BackupStorage.NewVersionName( DateTime.UtcNow );
+			foreach ( string database in databases.TakeWhile( database => !cancelable.IsCanceled ) )
+			{
+				string current = SourcePath( instance.Name, database, string.Empty );
+				try
+				{
+					foreach ( string file in instance.GetFiles( database ) )
+					{
+						current = SourcePath( instance.Name, database, Path.GetFileName( file ) );
+						status.DataSize += Store( plan, storage, file, current, runTime );
+						status.UploadedFileCount++;
+						storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, null );
+					}
+				}
+				catch ( Exception e ) when ( e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException || e is InvalidDataException )
+				{
+					errors.Add( current + ": " + e.Message );
+					storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, e.Message );
+				}
+			}
+		}
+
+		/// <summary>
+		/// Stores the file as a version of the source path, with the plan's compression and encryption,
+		/// and records it in history; with Verify, reads the stored version back and compares. Returns
+		/// the bytes stored.
+		/// </summary>
+		private static long Store( BackupDatabasePlan plan, BackupStorage storage, string file, string sourcePath, string runTime )
+		{
+			var info = new FileInfo( file );
+			var version = new FileVersion
+			{
+				HistoryPath = sourcePath,
+				StorageKey = storage.FileKey( sourcePath ) + "/" + runTime,
+				ModifyDateUTC = info.LastWriteTimeUtc,
+				OriginalSize = info.Length,
+				IsCompressed = plan.UseCompression,
+				IsEncrypted = plan.UseEncryption
+			};
+			EncryptionSettings encryption = plan.UseEncryption ? new EncryptionSettings
+			{
+				Algorithm = plan.EncryptionAlgorithm == EncryptionAlgorithm.None ? EncryptionAlgorithm.AES128 : plan.EncryptionAlgorithm,
+				KeySize = plan.EncryptionKeySize
+			} : null;
+			byte[] hash;
+			string temp = Path.GetTempFileName();
+			try
+			{
+				using ( Stream source = info.OpenRead() )
+				using ( var stored = new FileStream( temp, FileMode.Create, FileAccess.ReadWrite ) )
+				{
+					hash = Hash( source );
+					source.Position = 0;
+					var header = new StoredVersionHeader { IsCompressed = version.IsCompressed, ModifyDateUTC = version.ModifyDateUTC, OriginalSize = info.Length, SourcePath = sourcePath };
+					StoredVersion.Write( source, stored, header, encryption, plan.EncryptionPassword );
+					version.CompressedSize = stored.Length;
+					stored.Position = 0;
+					storage.Storage.Write( version.StorageKey, stored );
+				}
+			}
+			finally
+			{
+				File.Delete( temp );
+			}
+			if ( plan.Verify )
+			{
+				StoredVersionHeader header;
+				using ( Stream content = StoredVersion.OpenContent( storage.Storage.OpenRead( version.StorageKey ), plan.EncryptionPassword, out header ) )
+				{
+					if ( !Hash( content ).SequenceEqual( hash ) )
+					{
+						throw new InvalidDataException( "The stored copy does not match the database file." );
+					}
+				}
+			}
+			storage.History.AddFileVersion( storage.DestinationId, plan.ID, version );
+			return version.CompressedSize;
+		}
+
+		private static byte[] Hash( Stream content )
+		{
+			using ( SHA256 sha = SHA256.Create() )
+			{
+				return sha.ComputeHash( content );
+			}
+		}
+
+		private static void Restore( RestoreDatabasePlan plan, BaseConnection account, PlanStatus status, ICancelable cancelable, List<string> errors )
+		{
+			if ( !string.IsNullOrEmpty( plan.RestoreSourcePrefix ) )
+			{
+				account = account.Clone();
+				account.BackupPath = plan.RestoreSourcePrefix;
+			}
+			IAccountStorage storage = account.OpenStorage();
+			string prefix = BackupStorage.PrefixOf( account );
+			DatabaseUtil history = SqliteDatabaseAccessor.GetDatabaseUtil( account, false );
+			foreach ( RestoreDatabase restore in plan.DatabaseRestores.TakeWhile( restore => !cancelable.IsCanceled ) )
+			{
+				string source = SourcePath( restore.InstanceName, restore.DatabaseName, string.Empty );
+				try
+				{
+					status.UploadedFileCount += RestoreDatabase( plan, restore, storage, prefix + source, status );
+					history.AddHistoryRecord( plan.ID, OperationTypes.Restore, source, null );
+				}
+				catch ( Exception e ) when ( e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException || e is InvalidDataException || e is InvalidKeyException )
+				{
+					errors.Add( source + ": " + e.Message );
+					history.AddHistoryRecord( plan.ID, OperationTypes.Restore, source, e.Message );
+				}
+			}
+		}
+
+		/// <summary>
+		/// Restores the database's chosen backup, stored under the key prefix, into the target instance
+		/// under its new name; returns the number of files written.
+		/// </summary>
+		private static int RestoreDatabase( RestoreDatabasePlan plan, RestoreDatabase restore, IAccountStorage storage, string keyPrefix, PlanStatus status )
+		{
+			DateTime? until = plan.RestoreType == RestoreType.CustomPoint ? plan.PointInTime.ToUniversalTime() : (DateTime?)null;
+			List<string[]> versions = storage.List( keyPrefix ).Select( key => key.Substring( keyPrefix.Length ).Split( '/' ) )
+				.Where( parts => parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) ).ToList();
+			string chosen = versions.Select( parts => parts[ 1 ] )
+				.Where( version => until == null || string.CompareOrdinal( version, BackupStorage.NewVersionName( until.Value ) ) <= 0 )
+				.OrderBy( version => version, StringComparer.Ordinal ).LastOrDefault();
+			if ( chosen == null )
+			{
+				throw new InvalidOperationException( "The storage holds no backup of database " + restore.DatabaseName + " of instance " + restore.InstanceName + ( until == null ? "." : " up to " + plan.PointInTime + "." ) );
+			}
+			string instanceName = string.IsNullOrEmpty( plan.DestinationInstanceName ) ? restore.InstanceName : plan.DestinationInstanceName;
+			string name = string.IsNullOrEmpty( restore.NewDatabaseName ) ? restore.DatabaseName : restore.NewDatabaseName;
+			SqlServerInstance target = SqlServerInstance.Connect( instanceName, plan.WindowsAuthentication, plan.UserName );
+			if ( target.Exists( name ) )
+			{
+				if ( !plan.Overwrite )
+				{
+					throw new InvalidOperationException( "Database " + name + " exists on instance " + instanceName + " and the plan does not overwrite it." );
+				}
+				if ( target.GetConnectionCount( name ) > 0 )
+				{
+					if ( !plan.CloseConnection )
+					{
+						throw new InvalidOperationException( "Database " + name + " is in use and the plan does not close its connections." );
+					}
+					target.CloseConnections( name );
+				}
+				target.Drop( name );
+			}
+			var files = new List<string>();
+			try
+			{
+				foreach ( string fileName in versions.Where( parts => parts[ 1 ] == chosen ).Select( parts => parts[ 0 ] ) )
+				{
+					string folder = SqlServerInstance.IsLogFile( fileName ) ? plan.LogPath : plan.DataPath;
+					string newFileName = fileName.StartsWith( restore.DatabaseName, StringComparison.OrdinalIgnoreCase ) ? name + fileName.Substring( restore.DatabaseName.Length ) : fileName;
+					string path = Path.Combine( string.IsNullOrEmpty( folder ) ? target.DatabaseFolder( name ) : folder, newFileName );
+					if ( File.Exists( path ) )
+					{
+						throw new IOException( "The file " + path + " exists already." );
+					}
+					StoredVersionHeader header;
+					using ( Stream content = StoredVersion.OpenContent( storage.OpenRead( keyPrefix + fileName + "/" + chosen ), plan.EncryptionPassword, out header ) )
+					{
+						Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+						files.Add( path );
+						using ( Stream written = File.Create( path ) )
+						{
+							content.CopyTo( written );
+							status.DataSize += written.Length;
+						}
+					}
+					File.SetLastWriteTimeUtc( path, header.ModifyDateUTC );
+				}
+			}
+			catch
+			{
+				// A restore that fails part way leaves no part of the database behind.
+				files.ForEach( File.Delete );
+				if ( Directory.Exists( target.DatabaseFolder( name ) ) && !Directory.EnumerateFileSystemEntries( target.DatabaseFolder( name ) ).Any() )
+				{
+					Directory.Delete( target.DatabaseFolder( name ) );
+				}
+				throw;
+			}
+			target.Attach( name, files );
+			return files.Count;
+		}
+	}
+}
