@@ -96,6 +96,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				var filePlan = plan as Plan;
 				if ( plan is RestorePlan ) RestorePlanRunner.Run( (RestorePlan)plan, status, run );
+				else if ( plan is BackupDatabasePlan || plan is RestoreDatabasePlan ) DatabasePlanRunner.Run( plan, status, run );
 				else if ( filePlan == null )
 				{
 					throw new NotImplementedException( "This engine runs file backup plans; a " + plan.GetType().Name + " is run elsewhere." );
