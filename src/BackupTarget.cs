@@ -137,7 +137,8 @@ public class BackupStorage
 	}
 
 	/// <summary>
-	/// The stored version under the key, as the target's item of the file at the path.
+	/// The stored version under the key, as the target's item of the file at the path (a disk-image
+	/// version as its block-level version).
 	/// </summary>
 	public BackupVersion ReadVersion( BackupTarget target, string path, string key )
 	{
@@ -146,7 +147,7 @@ public class BackupStorage
 		{
 			header = StoredVersionHeader.Read( stored );
 		}
-		return new BackupVersion( target, path )
+		return TorbeRo.Backup.Engine.DiskImage.DiskImageStore.Wrap( this, target, new BackupVersion( target, path )
 		{
 			StorageKey = key,
 			CompressedSize = Storage.GetSize( key ),
@@ -155,7 +156,7 @@ public class BackupStorage
 			IsEncrypted = header?.IsEncrypted,
 			HistoryPath = header?.SourcePath,
 			IsBroken = header == null
-		};
+		} );
 	}
 
 	/// <summary>

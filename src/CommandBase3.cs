@@ -1,5 +1,8 @@
 using System;
 using App.Resources;
+using TorbeRo.Backup.CommandLine.Properties;
+using TorbeRo.Backup.DiskImage.data;
+using TorbeRo.Backup.Engine.Cloud.Connection;
 using TorbeRo.Backup.Engine.Plan;
 
 /// <summary>
@@ -44,8 +47,112 @@ public class CommandBase3 : BackupPlanHolder
         base.InitializeCommand();
     }
 
+    /// <summary>
+    /// A name or a plan to copy is needed, and the storage-class options must fit the account.
+    /// </summary>
+    protected override bool CanExecute()
+    {
+        if (!((PlanSettingsBase)this).IsCommandSelected())
+        {
+            return false;
+        }
+
+        if (!((BackupCommandBase)this).GetCommandOption())
+        {
+            return false;
+        }
+
+        return base.CanExecute();
+    }
+
+    /// <summary>
+    /// Starts from a copy of the plan given to copy, or from a new plan of every disk of this machine
+    /// with its mounted or system volumes; then applies the options and saves the plan.
+    /// </summary>
     protected override void OnExecute()
     {
-        throw new NotImplementedException();
+        BaseConnection copiedAccount = null;
+        BackupDiskImagePlan plan = LoadPlan<BackupDiskImagePlan>(ref copiedAccount);
+        if (plan == null)
+        {
+            FlushOutput();
+            return;
+        }
+
+        if (!PlanReference.IsExists)
+        {
+            plan.EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.None;
+            plan.DiskInfo.AddRange(new DiskInfoProvider().GetDisks(null));
+            DiskInfoHelper.SelectDefaultVolumes(plan.DiskInfo);
+        }
+        SetPlan(plan);
+
+        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        if (TargetAccount == null)
+        {
+            FlushOutput();
+            return;
+        }
+
+        try
+        {
+            if (!ApplyPlanSettings(plan))
+            {
+                FlushOutput();
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageLog.ShowOutput(ex.Message, new string[0]);
+            FlushOutput();
+            return;
+        }
+
+        PlanManager.SavePlan(plan, true);
+        WriteMessage(StringTable.PlanHasBeenCreated());
+        WritePlanOutput(plan.ID);
+    }
+
+    private bool ApplyPlanSettings(BackupDiskImagePlan plan)
+    {
+        plan.ConnectionID = TargetAccount.ID;
+
+        if (ActiveSetting.IsExists)
+        {
+            plan.Name = ActiveSetting.GetValue();
+        }
+
+        if (NoCacheOption.IsExists)
+        {
+            plan.Tag = NoCacheOption.GetValue();
+        }
+
+        if (!((BackupCommandBase)this).IsCommandSelected() || !((PlanSettingsBase)this).WriteUsage())
+        {
+            return false;
+        }
+
+        if (!ApplySchedule(plan.ForceFullSchedule,
+                _cbPeriodFullTypes, _cbSubPeriodPartFullTypes, _cbSubPeriodFullTypes, _cbDayOfWeekFullTypes, _cbDayOfMonthFullTypes,
+                _ipIntervalPartFull, _ipIntervalFull, _ipRecurrencyFull,
+                _tbStartTimePartFull, _tbStartTimeFull,
+                _cbCancelScheduledBackupFullTypes))
+        {
+            return false;
+        }
+
+        if (!((BackupCommandBase)this).WriteUsage() || !((BackupCommandBase)this).GetAccountMode())
+        {
+            return false;
+        }
+
+        if (plan.Schedule.Enabled)
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { plan.Schedule });
+
+        if (plan.ForceFullSchedule.Enabled)
+            WriteFormatted(!plan.UseDifferentialUpload ? StringTable.CachedString440() : StringTable.CachedString439(), new object[] { plan.ForceFullSchedule });
+
+        return true;
     }
 }

@@ -202,7 +202,7 @@ public class CommandOption
 		return false;
 	}
 
-	public bool IsValid( bool reportError = false ) { return IsBooleanValue( reportError ); }
+	public bool IsValid( bool reportError = false ) { return TryParseInt( reportError ); }
 	public bool IsAvailable( bool reportError = false ) { return IsBooleanValue( reportError ); }
 	public bool IsValidToggle( bool reportError = false ) { return IsBooleanValue( reportError ); }
 	public bool Validate( bool reportError = false ) { return IsBooleanValue( reportError ); }

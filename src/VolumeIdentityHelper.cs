@@ -7,10 +7,19 @@ using DiscUtils;
 public static class VolumeIdentityHelper
 {
 	/// <summary>
-	/// The identity a disk-image backup gives this volume (VolumeInfo.Identity).
+	/// The identity a disk-image backup gives this volume (VolumeInfo.Identity): a GPT partition's
+	/// unique GUID; otherwise the disk signature (bytes 0-3) and the volume's byte offset on the disk
+	/// (bytes 4-11).
 	/// </summary>
 	public static Guid A(PhysicalVolumeInfo volume)
 	{
-		throw new NotImplementedException();
+		if (volume.VolumeType == PhysicalVolumeType.GptPartition)
+		{
+			return volume.PartitionIdentity;
+		}
+		byte[] bytes = new byte[16];
+		BitConverter.GetBytes(volume.DiskSignature).CopyTo(bytes, 0);
+		BitConverter.GetBytes(volume.PhysicalStartSector * DiskImageReader.SectorSize).CopyTo(bytes, 4);
+		return new Guid(bytes);
 	}
 }

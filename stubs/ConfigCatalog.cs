@@ -1,7 +1,8 @@
 // Stand-in for the operating system's list of volumes (volume names, devices, extents and mount
-// points) on this machine.
-using System;
+// points) on this machine: the volumes DiskInfoProvider finds on the disk-image files, numbered as
+// devices in that order.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace TorbeRo.Backup.DiskImage.data
 {
@@ -15,7 +16,16 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// </summary>
 		public static List<ConfigEntry> A()
 		{
-			throw new NotImplementedException();
+			var entries = new List<ConfigEntry>();
+			foreach (VolumeInfoCommunication volume in new DiskInfoProvider().GetDisks(null).SelectMany(disk => disk.Volumes))
+			{
+				string fileSystem = volume.FileSystemType == FileSystemType.Unknown ? "RAW" : volume.FileSystemType.ToString().ToUpperInvariant();
+				entries.Add(new ConfigEntry("\\\\?\\Volume{" + volume.Identity + "}\\", "\\Device\\HarddiskVolume" + (entries.Count + 1), volume.DriveType, fileSystem,
+					volume.Label, volume.Length,
+					volume.Extent.Select(extent => new ConfigModels.ConfigRange { EMM = extent.DiskNumber, EMm = extent.StartOffset, EMN = extent.Length }).ToList(),
+					volume.MountPoints.ToList()));
+			}
+			return entries;
 		}
 
 		/// <summary>

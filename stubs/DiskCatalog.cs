@@ -1,10 +1,18 @@
-// Stand-in for the machine's physical disks opened as devices. Later it presents the disk-image
-// files of a folder as the machine's disks.
+// Stand-in for the machine's physical disks opened as devices: the disk-image files (raw .img or
+// .vhd, as DiscUtils opens them) in the folder EngineSettings.DiskImageFolder names (default: the
+// data folder's Disks folder) are the machine's disks, numbered in the order of their file names.
+// Like the operating system, it gives a disk whose MBR has no signature one (from its file name)
+// without writing it.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using DiscUtils;
 using DiscUtils.Streams;
+using TorbeRo.Backup.DiskImage;
+using TorbeRo.Backup.Engine;
 
 namespace TorbeRo.Backup.DiskImage.data
 {
@@ -14,19 +22,51 @@ namespace TorbeRo.Backup.DiskImage.data
 	public static class DiskCatalog
 	{
 		/// <summary>
+		/// The folder whose disk-image files are this machine's disks.
+		/// </summary>
+		public static string Folder
+		{
+			get
+			{
+				string folder = EngineSettings.Instance.DiskImageFolder;
+				return string.IsNullOrEmpty( folder ) ? Path.Combine( EngineSettings.DefaultSettingsFolder, "Disks" ) : folder;
+			}
+		}
+
+		/// <summary>
 		/// Every disk of this machine, opened for reading.
 		/// </summary>
 		public static List<DiskSource> E()
 		{
-			throw new NotImplementedException();
+			DiscUtilsSetup.Register();
+			if ( !Directory.Exists( Folder ) )
+			{
+				return new List<DiskSource>();
+			}
+			var formats = new HashSet<string>( a(), StringComparer.OrdinalIgnoreCase );
+			return Directory.GetFiles( Folder )
+				.Where( file => formats.Contains( Path.GetExtension( file ).TrimStart( '.' ) ) )
+				.OrderBy( file => file, StringComparer.Ordinal )
+				.Select( file => new DiskSource( VirtualDisk.OpenDisk( file, FileAccess.Read ), file ) )
+				.ToList();
 		}
 
 		/// <summary>
-		/// Every disk of this machine with its volume layout.
+		/// Every disk of this machine with its volume layout; the extents carry the disk numbers.
 		/// </summary>
 		public static List<DiskImageInfo> d()
 		{
-			throw new NotImplementedException();
+			var disks = new List<DiskImageInfo>();
+			foreach ( DiskSource source in E() )
+			{
+				DiskImageInfo disk = DiskImageReader.A( source );
+				foreach ( Extent extent in disk.sB().SelectMany( volume => volume.Extent ) )
+				{
+					extent.DiskNumber = (uint)disks.Count;
+				}
+				disks.Add( disk );
+			}
+			return disks;
 		}
 
 		/// <summary>
@@ -34,6 +74,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// </summary>
 		public static IEnumerable<string> a()
 		{
+			DiscUtilsSetup.Register();
 			return VirtualDisk.SupportedDiskFormats;
 		}
 
@@ -42,6 +83,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// </summary>
 		public static IEnumerable<string> A()
 		{
+			DiscUtilsSetup.Register();
 			return VirtualDisk.SupportedDiskTypes;
 		}
 
@@ -50,7 +92,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// </summary>
 		public static IEnumerable<uint> C()
 		{
-			throw new NotImplementedException();
+			return DiskImageReader.SupportedBiosTypes;
 		}
 	}
 
@@ -104,7 +146,27 @@ namespace TorbeRo.Backup.DiskImage.data
 		}
 
 		/// <summary>
-		/// The disk's device name.
+		/// The MBR signature, or for a disk that has none, one made from its file name.
+		/// </summary>
+		public override int Signature
+		{
+			get
+			{
+				int signature = disk.Signature;
+				if ( signature != 0 )
+				{
+					return signature;
+				}
+				using ( MD5 md5 = MD5.Create() )
+				{
+					return BitConverter.ToInt32( md5.ComputeHash( Encoding.UTF8.GetBytes( Path.GetFileName( name ) ) ), 0 ) | 1;
+				}
+			}
+			set { disk.Signature = value; }
+		}
+
+		/// <summary>
+		/// The disk's device name: its image file.
 		/// </summary>
 		public string a()
 		{

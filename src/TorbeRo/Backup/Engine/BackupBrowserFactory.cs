@@ -1,4 +1,3 @@
-using System;
 using TorbeRo.Backup.Engine.BackupBrowser;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
@@ -10,25 +9,21 @@ namespace TorbeRo.Backup.Engine
 	public static class BackupBrowserFactory
 	{
 		/// <summary>
-		/// A browser that opens encrypted images with the password; an encoded password
-		/// (passwordIsPlain false) is not supported yet.
+		/// A browser of the account's disk-image backups. Their manifests are stored unencrypted, so
+		/// the browser reads them whatever the password and its form.
 		/// </summary>
 		public static DiskImageBrowser Create( BaseConnection connection, string password, bool passwordIsPlain )
 		{
-			if ( !passwordIsPlain )
-			{
-				throw new NotImplementedException();
-			}
 			return new DiskImageBrowser( connection, password );
 		}
 
 		/// <summary>
-		/// A browser for the export of block-level versions, opened with the flags of a
-		/// <see cref="BackupSession"/>.
+		/// A browser for the export of block-level versions, with the decryption password of the
+		/// engine's advanced options; the session flags change nothing in what it finds.
 		/// </summary>
 		public static DiskImageBrowser A( BaseConnection connection, bool readOnly, bool useCache )
 		{
-			throw new NotImplementedException();
+			return new DiskImageBrowser( connection, AdvancedOptions.Instance.DecryptionPassword );
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
@@ -69,11 +70,13 @@ namespace TorbeRo.Backup.Engine
 		}
 
 		/// <summary>
-		/// Starts deleting the items.
+		/// Starts deleting the items: the versions among them, and every version of the files.
 		/// </summary>
 		public void CreateCommands( List<BackupItem> items )
 		{
-			throw new NotImplementedException();
+			var versions = new List<BackupVersion>( items.OfType<BackupVersion>() );
+			versions.AddRange( items.OfType<FileItem>().SelectMany( file => file.GetVersions() ) );
+			Start( target.Connection, versions );
 		}
 
 		public bool IsRunning()

@@ -263,6 +263,12 @@ namespace TorbeRo.Backup.Engine
 		/// </summary>
 		public string CloudStorageRoot { get; set; }
 
+		/// <summary>
+		/// The folder whose disk-image files the disk stand-in presents as this machine's disks; empty
+		/// means the data folder's Disks folder.
+		/// </summary>
+		public string DiskImageFolder { get; set; }
+
 		[XmlIgnore]
 		public string CommandLineLogFilePath { get { return Path.Combine( LogFolder, "CommandLine.log" ); } }
 

@@ -20,11 +20,20 @@ namespace TorbeRo.Base.Encryption
 		}
 
 		/// <summary>
-		/// Reads the header at the stream's position; null when the signature does not match.
-		/// headerBytes receives the bytes read.
+		/// Reads the header at the stream's position, past a stored version's header that comes first
+		/// (as in the files the engine stores); null when the signature does not match. headerBytes
+		/// receives the bytes read.
 		/// </summary>
 		public static EncryptedHeader Read( Stream input, string signature, out byte[] headerBytes )
 		{
+			if ( input.CanSeek )
+			{
+				long start = input.Position;
+				if ( TorbeRo.Base.StreamImpl.StoredVersionHeader.Read( input ) == null )
+				{
+					input.Position = start;
+				}
+			}
 			byte[] expected = Encoding.UTF8.GetBytes( signature );
 			headerBytes = new BinaryReader( input, Encoding.UTF8, true ).ReadBytes( expected.Length + 4 );
 			for ( int i = 0; i < expected.Length; i++ )

@@ -46,6 +46,22 @@ namespace TorbeRo.Backup.DiskImage.data
 		}
 
 		/// <summary>
+		/// Chooses what a new image plan backs up: every supported volume that is mounted or that the
+		/// system needs (detached volumes are left out), and every disk with such a volume.
+		/// </summary>
+		public static void SelectDefaultVolumes(IEnumerable<DiskInfoCommunication> disks)
+		{
+			foreach (DiskInfoCommunication disk in disks)
+			{
+				foreach (VolumeInfoCommunication volume in disk.Volumes)
+				{
+					volume.Enabled = volume.Supported && (volume.RequiredBySystem || (volume.MountPoints != null && volume.MountPoints.Length > 0));
+				}
+				disk.Enabled = disk.Volumes.Any(volume => volume.Enabled);
+			}
+		}
+
+		/// <summary>
 		/// The disks in disk-number order.
 		/// </summary>
 		public static IEnumerable<DiskInfoCommunication> GetOrderedDisks(DiskInfo disks)

@@ -29,6 +29,28 @@ namespace TorbeRo.Backup.DiskImage.data
 
 		public VolumeInfoBackupOptions BackupOptions { get; set; }
 
+		public long UsedSpace { get; set; }
+
+		/// <summary>
+		/// Whether the volume holds what the machine starts from: an active MBR partition or an EFI
+		/// system partition.
+		/// </summary>
+		public bool IsBoot { get; set; }
+
+		/// <summary>
+		/// Whether the volume can be backed up; see <see cref="DiskImageReader"/> for the rule.
+		/// </summary>
+		public bool Supported { get; set; }
+
+		/// <summary>
+		/// Whether the volume lies on a dynamic (LDM) disk.
+		/// </summary>
+		public bool Dynamic { get; set; }
+
+		public string GuidName { get; set; }
+
+		public long GuidAttributes { get; set; }
+
 		public List<Extent> Extent { get; set; } = new List<Extent>();
 	}
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using TorbeRo.Backup.Engine.BackupBrowser.DiskImage;
 using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.DiskImage;
 
 namespace TorbeRo.Backup.Engine.BackupBrowser
 {
@@ -22,11 +23,41 @@ namespace TorbeRo.Backup.Engine.BackupBrowser
 		}
 
 		/// <summary>
-		/// Every disk-image backup in the account, oldest first.
+		/// Every disk-image backup in the account, oldest first. An incremental backup builds on the
+		/// plan's backup before it, so deleting a backup deletes the incremental ones after it up to
+		/// the plan's next full backup too.
 		/// </summary>
 		public List<DiskImageBackup> GetDiskImageBackups()
 		{
-			throw new NotImplementedException();
+			var backups = new List<DiskImageBackup>();
+			var storage = new BackupStorage( connection );
+			foreach ( DiskImageManifest manifest in DiskImageStore.ReadManifests( storage, password ) )
+			{
+				var backup = new DiskImageBackup { DiskInfo = manifest.DiskInfo, IsFull = manifest.IsFull, ModifyDateUTC = manifest.BackupDateUTC };
+				backup.Items.Add( new BackupVersion( null, DiskImageStore.ManifestFile( manifest.PlanId ) ) { StorageKey = manifest.StorageKey, CompressedSize = manifest.StoredSize } );
+				foreach ( DiskImageManifestFile file in manifest.Files )
+				{
+					backup.Data().Files.Add( new DiskImageFile { HistoryPath = file.HistoryPath } );
+					backup.Items.Add( new BackupVersion( null, file.HistoryPath ) { StorageKey = file.StorageKey, CompressedSize = file.StoredSize } );
+				}
+				foreach ( DiskImageBackup earlier in manifest.IsFull ? new DiskImageBackup[ 0 ] : Chain( backups, manifest.PlanId ) )
+				{
+					earlier.Dependents.Add( backup );
+				}
+				backup.PlanId = manifest.PlanId;
+				backups.Add( backup );
+			}
+			return backups;
+		}
+
+		/// <summary>
+		/// The plan's backups that a new incremental one builds on: its last full one and those after.
+		/// </summary>
+		private static IEnumerable<DiskImageBackup> Chain( List<DiskImageBackup> backups, Guid planId )
+		{
+			List<DiskImageBackup> plans = backups.Where( backup => backup.PlanId == planId ).ToList();
+			int lastFull = plans.FindLastIndex( backup => backup.IsFull );
+			return lastFull < 0 ? plans : plans.Skip( lastFull );
 		}
 
 		/// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 using TorbeRo.Backup.Engine.PlanHistory;
@@ -11,12 +10,19 @@ namespace TorbeRo.Backup.Engine.DiskImage
 	public static class PM
 	{
 		/// <summary>
-		/// Opens the stored data of a version in the account; progress goes to the listener when
-		/// one is given.
+		/// Opens the stored data of a version in the account, decoded (decompressed and decrypted with
+		/// the decryption password of the engine's advanced options) or as stored; this download
+		/// reports no progress.
 		/// </summary>
 		public static Stream A(IBackupVersion version, BaseConnection account, abD progress, bool decode)
 		{
-			throw new NotImplementedException();
+			Stream stored = new BackupStorage(account).Storage.OpenRead(((BackupVersion)version).StorageKey);
+			if (!decode)
+			{
+				return stored;
+			}
+			TorbeRo.Base.StreamImpl.StoredVersionHeader header;
+			return TorbeRo.Base.StreamImpl.StoredVersion.OpenContent(stored, AdvancedOptions.Instance.DecryptionPassword, out header);
 		}
 	}
 

@@ -9,7 +9,7 @@ namespace TorbeRo.Backup.Engine.DiskImage
 	{
 		private readonly FileVersion record;
 
-		public VersionWrapper(FileVersion record)
+		public VersionWrapper(BackupTarget target, string path, FileVersion record) : base(target, path)
 		{
 			this.record = record;
 		}

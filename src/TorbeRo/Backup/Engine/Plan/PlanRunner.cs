@@ -95,11 +95,12 @@ namespace TorbeRo.Backup.Engine.Plan
 			try
 			{
 				var filePlan = plan as Plan;
-				if ( filePlan == null )
+				if ( plan is BackupDiskImagePlan ) DiskImagePlanRun.Run( (BackupDiskImagePlan)plan, status, forceFull, run );
+				else if ( filePlan == null )
 				{
 					throw new NotImplementedException( "This engine runs file backup plans; a " + plan.GetType().Name + " is run elsewhere." );
 				}
-				RunFileBackup( filePlan, status, forceFull, run, statusChanged );
+				else RunFileBackup( filePlan, status, forceFull, run, statusChanged );
 			}
 			catch ( Exception e )
 			{

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TorbeRo.Backup.DiskImage.data;
 using TorbeRo.Backup.Engine.DiskImage;
 
@@ -25,6 +26,21 @@ namespace TorbeRo.Backup.Engine.BackupBrowser.DiskImage
 		public DateTime ModifyDateUTC { get; set; }
 
 		/// <summary>
+		/// The plan that made the backup.
+		/// </summary>
+		public Guid PlanId { get; set; }
+
+		/// <summary>
+		/// The stored versions that make up the backup, its manifest first.
+		/// </summary>
+		public List<BackupItem> Items { get; } = new List<BackupItem>();
+
+		/// <summary>
+		/// The incremental backups that build on this one.
+		/// </summary>
+		public List<DiskImageBackup> Dependents { get; } = new List<DiskImageBackup>();
+
+		/// <summary>
 		/// The files that make up the backup in storage.
 		/// </summary>
 		public DiskImageBackupData Data()
@@ -33,11 +49,12 @@ namespace TorbeRo.Backup.Engine.BackupBrowser.DiskImage
 		}
 
 		/// <summary>
-		/// The stored items to delete to remove this backup.
+		/// The stored items to delete to remove this backup: its own and those of the backups that
+		/// build on it.
 		/// </summary>
 		public List<BackupItem> StartDelete()
 		{
-			throw new NotImplementedException();
+			return Items.Concat( Dependents.SelectMany( dependent => dependent.Items ) ).ToList();
 		}
 	}
 }
