@@ -105,7 +105,7 @@ class RecoveryCommand : CommandBase
             return false;
         }
 
-        if (sizeArg.IsPresent && sizeArg.IsValid(true))
+        if (sizeArg.IsPresent && sizeArg.TryParseInt(true))
         {
             // Only 0, 256 and 512 are accepted, so 128 or 1024 fail here. The check runs only when
             // the option is present and valid. When the option is absent, OnExecute passes 0.
