@@ -100,7 +100,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				else if ( plan is BackupDiskImagePlan ) DiskImagePlanRun.Run( (BackupDiskImagePlan)plan, status, forceFull, run );
 				else if ( filePlan == null )
 				{
-					throw new NotImplementedException( "This engine runs file backup plans; a " + plan.GetType().Name + " is run elsewhere." );
+					throw new NotSupportedException( "This program has no engine for a " + plan.GetType().Name + "." );
 				}
 				else RunFileBackup( filePlan, status, forceFull, run, statusChanged );
 			}
@@ -114,7 +114,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				status.Error = new BaseError( "The run was stopped." );
 			}
 			status.ElapsedTime = watch.Elapsed;
-			status.Description = string.Format( "{0} files backed up, {1} failed, {2} skipped.", status.UploadedFileCount, status.FailedFileCount, status.ExistingFilesSkipCount );
+			status.Description = string.Format( plan is BaseRestorePlan ? "{0} files restored, {1} failed, {2} skipped." : "{0} files backed up, {1} failed, {2} skipped.", status.UploadedFileCount, status.FailedFileCount, status.ExistingFilesSkipCount );
 			status.SaveAlways( status.Error == null ? ExecutionStatus.Idle : ExecutionStatus.Failed );
 			File.Delete( StopFile( plan.ID ) );
 			WriteLog( plan, status.Description + ( status.Error == null ? string.Empty : " " + status.Error.Message ) );

@@ -250,7 +250,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual object CreateCloudInstance()
 		{
-			throw new NotImplementedException();
+			throw new NotSupportedException( "The account " + DisplayName + " is not one virtual machines are restored to." );
 		}
 	}
 
