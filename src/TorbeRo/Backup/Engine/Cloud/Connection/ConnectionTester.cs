@@ -117,12 +117,12 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 
 		public static JobRunner CreateVmRestoreJob( BaseConnection connection )
 		{
-			throw new NotImplementedException();
+			throw new NotSupportedException( "This program does not restore virtual machines to a cloud." );
 		}
 
 		public static JobRunner CreateEc2RestoreJob( BaseConnection connection )
 		{
-			throw new NotImplementedException();
+			throw new NotSupportedException( "This program does not restore virtual machines to a cloud." );
 		}
 
 		public static JobRunner CreateDefaultJob( BaseConnection connection )
