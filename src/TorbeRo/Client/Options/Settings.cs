@@ -50,11 +50,12 @@ namespace TorbeRo.Client.Options
 		}
 
 		/// <summary>
-		/// Decrypts an account list that the managed backup service exported.
+		/// Decrypts an account list that the managed backup service exported. Its stand-in exports
+		/// none, so no such list can be read here.
 		/// </summary>
 		public static string Decrypt( string text )
 		{
-			throw new NotImplementedException();
+			throw new NotSupportedException( "Account lists exported by the managed backup service cannot be read here." );
 		}
 
 		/// <summary>

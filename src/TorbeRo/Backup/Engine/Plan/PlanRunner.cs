@@ -95,6 +95,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			try
 			{
 				var filePlan = plan as Plan;
+				RunPreAction( plan );
 				if ( plan is RestorePlan ) RestorePlanRunner.Run( (RestorePlan)plan, status, run );
 				else if ( plan is BackupDatabasePlan || plan is RestoreDatabasePlan ) DatabasePlanRunner.Run( plan, status, run );
 				else if ( plan is BackupDiskImagePlan ) DiskImagePlanRun.Run( (BackupDiskImagePlan)plan, status, forceFull, run );
@@ -113,12 +114,96 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				status.Error = new BaseError( "The run was stopped." );
 			}
+			RunPostAction( plan, status );
 			status.ElapsedTime = watch.Elapsed;
 			status.Description = string.Format( plan is BaseRestorePlan ? "{0} files restored, {1} failed, {2} skipped." : "{0} files backed up, {1} failed, {2} skipped.", status.UploadedFileCount, status.FailedFileCount, status.ExistingFilesSkipCount );
 			status.SaveAlways( status.Error == null ? ExecutionStatus.Idle : ExecutionStatus.Failed );
 			File.Delete( StopFile( plan.ID ) );
 			WriteLog( plan, status.Description + ( status.Error == null ? string.Empty : " " + status.Error.Message ) );
+			Notify( plan, status );
+			if ( plan is BaseRestorePlan && ( (BaseRestorePlan)plan ).DeletePlan == DeletePlan.Purge )
+			{
+				PlanManager.DeleteBackupPlan( plan );
+			}
 			statusChanged( status );
+		}
+
+		/// <summary>
+		/// Runs the plan's pre action; when it fails and the plan says to stop then, the run ends
+		/// with that error.
+		/// </summary>
+		private static void RunPreAction( BasePlan plan )
+		{
+			BackupActionPre pre = plan.Actions == null ? null : plan.Actions.Pre;
+			if ( pre == null || !pre.Enabled )
+				return;
+			string error = RunAction( plan, pre.FullCommandLine, pre.Timeout );
+			if ( error != null && pre.TerminateOnFailure )
+				throw new InvalidOperationException( "The pre action failed: " + error );
+		}
+
+		private static void RunPostAction( BasePlan plan, PlanStatus status )
+		{
+			BackupActionPost post = plan.Actions == null ? null : plan.Actions.Post;
+			if ( post == null || !post.Enabled || ( status.Error != null && !post.RunOnBackupFailure ) )
+				return;
+			string error = RunAction( plan, post.FullCommandLine, post.Timeout );
+			if ( error != null && status.Error == null )
+				status.Error = new BaseError( "The post action failed: " + error );
+		}
+
+		/// <summary>
+		/// Runs a command line with the system's shell, written to the plan's log; the error, or null
+		/// when it ended with exit code 0 within the timeout (seconds; 0 waits as long as it takes).
+		/// </summary>
+		private static string RunAction( BasePlan plan, string commandLine, int timeout )
+		{
+			WriteLog( plan, "Running " + commandLine );
+			bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+			var info = new ProcessStartInfo( windows ? "cmd.exe" : "/bin/sh", ( windows ? "/c " : "-c " ) + ( windows ? commandLine : "\"" + commandLine.Replace( "\"", "\\\"" ) + "\"" ) ) { UseShellExecute = false };
+			try
+			{
+				using ( Process process = Process.Start( info ) )
+				{
+					if ( !process.WaitForExit( timeout > 0 ? timeout * 1000 : -1 ) )
+					{
+						process.Kill();
+						return "it did not end within " + timeout + " seconds";
+					}
+					return process.ExitCode == 0 ? null : "exit code " + process.ExitCode;
+				}
+			}
+			catch ( Exception e )
+			{
+				return e.Message;
+			}
+		}
+
+		/// <summary>
+		/// Mails the run's result to the notification address when the plan asks for it (on every
+		/// run or only on a failed one), with the plan's log when it asks for a report.
+		/// </summary>
+		private static void Notify( BasePlan plan, PlanStatus status )
+		{
+			NotificationSettings notification = plan.Notification;
+			string recipient = EngineSettings.Instance.NotificationSettings.Email;
+			if ( notification == null || !notification.SendNotification || ( notification.OnlyOnFailure && status.Error == null ) || string.IsNullOrEmpty( recipient ) )
+				return;
+			var message = new TorbeRo.Base.IEmailSender.EmailMessage();
+			message.SetRecipient( recipient );
+			message.SetSubject( string.IsNullOrEmpty( notification.Subject ) ? plan.Name + ": " + ( status.Error == null ? "succeeded" : "failed" ) : notification.Subject );
+			message.SetHighPriority( status.Error != null );
+			message.Body = status.Description + ( status.Error == null ? string.Empty : Environment.NewLine + status.Error.Message );
+			if ( notification.GenerateReport )
+				message.Attachments.Add( plan.GetLogFileName() );
+			try
+			{
+				new TorbeRo.Base.EmailSender().Send( message );
+			}
+			catch ( Exception e )
+			{
+				Log.Error( "The notification of plan " + plan.Name + " was not sent.", e );
+			}
 		}
 
 		private static void RunFileBackup( Plan plan, PlanStatus status, bool forceFull, PlanRun run, Action<PlanStatus> statusChanged )

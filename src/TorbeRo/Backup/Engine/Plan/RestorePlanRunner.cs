@@ -83,10 +83,6 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
 			}
-			if ( plan.DeletePlan == DeletePlan.Purge )
-			{
-				PlanManager.DeleteBackupPlan( plan );
-			}
 		}
 	}
 }

@@ -143,7 +143,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual void LoadEncryptedProperties()
 		{
-			throw new NotImplementedException();
+			throw new NotSupportedException( "Accounts exported by the managed backup service cannot be read here." );
 		}
 
 		public override string ToString()
