@@ -41,6 +41,11 @@ public class BackupPlanCommand : CommandBase
 			return;
 		}
 		PlanManager.RunJob( plan, true );
-		WriteFormatted( "The run of backup plan {0} has ended.", plan.Name );
+		WriteFormatted( "The run of backup plan {0} has ended: {1}", plan.Name, plan.Status?.Description );
+		if ( plan.Status?.Error != null )
+		{
+			MessageLog.WriteError( "The run of backup plan {0} failed: {1}", plan.Name, plan.Status.Error.Message );
+			FlushOutput();
+		}
 	}
 }

@@ -9,8 +9,6 @@ using TorbeRo.Backup.Engine.Cloud.Connection;
 /// </summary>
 public class BackupSession : BackupTarget
 {
-	private readonly bool readOnly;
-	private readonly bool useCache;
 	private bool allowConnectOffline;
 	private bool networkCredentialRequired;
 	private bool needChangePassword;
@@ -25,12 +23,11 @@ public class BackupSession : BackupTarget
 
 	public BackupSession( BaseConnection connection, bool readOnly, bool useCache ) : base( connection )
 	{
-		this.readOnly = readOnly;
-		this.useCache = useCache;
 	}
 
 	/// <summary>
-	/// The file at the given path (its source path), with its versions, or null when storage holds none.
+	/// The file at the given path (its source path), with its versions (a plain copy as its one
+	/// version), or null when storage holds none.
 	/// </summary>
 	public FileItem GetFile( string path )
 	{
@@ -40,6 +37,11 @@ public class BackupSession : BackupTarget
 			.Where( parts => parts.Length == 1 && BackupStorage.IsVersionName( parts[ 0 ] ) )
 			.Select( parts => storage.ReadVersion( this, path, fileKey + parts[ 0 ] ) )
 			.ToList();
+		if ( versions.Count == 0 && storage.Storage.Exists( storage.FileKey( path ) ) )
+		{
+			// A simple backup's plain copy: a file with one version.
+			versions.Add( storage.ReadVersion( this, path, storage.FileKey( path ) ) );
+		}
 		return versions.Count == 0 ? null : new FileItem( this, path, versions );
 	}
 

@@ -6,7 +6,6 @@ using TorbeRo.Backup.Engine.PlanHistory;
 using TorbeRo.Backup.Engine.Plan;
 using TorbeRo.Backup.Engine.Utils;
 using TorbeRo.Base.Encryption;
-using TorbeRo.Base.StreamImpl;
 
 /// <summary>
 /// Receives what a scan or copy reports as it goes.
@@ -178,53 +177,31 @@ public class FileUploadItem : CopyItem
 
 	public override long Copy( BackupStorage storage, Guid planId )
 	{
-		bool encrypt = settings.UseEncryption && !settings.IsSimple;
 		var version = new FileVersion
 		{
 			HistoryPath = GetPath(),
 			ModifyDateUTC = modifyDateUtc,
 			OriginalSize = c(),
-			IsCompressed = compress && !settings.IsSimple,
-			IsEncrypted = encrypt
+			IsCompressed = compress && !settings.IsSimple
 		};
-		string temp = Path.GetTempFileName();
-		try
+		using ( Stream source = OpenSource() )
 		{
-			using ( Stream source = OpenSource() )
-			using ( var stored = new FileStream( temp, FileMode.Create, FileAccess.ReadWrite ) )
+			if ( settings.IsSimple )
 			{
-				if ( settings.IsSimple )
-				{
-					string root = string.IsNullOrEmpty( settings.CustomPath ) ? storage.Prefix : BackupStorage.KeyOf( settings.CustomPath ) + "/";
-					version.StorageKey = root + BackupStorage.KeyOf( GetPath() );
-					source.CopyTo( stored );
-				}
-				else
-				{
-					version.StorageKey = storage.FileKey( GetPath() ) + "/" + BackupStorage.NewVersionName( DateTime.UtcNow );
-					var header = new StoredVersionHeader { IsCompressed = version.IsCompressed, ModifyDateUTC = modifyDateUtc, OriginalSize = c(), SourcePath = GetPath() };
-					EncryptionSettings encryption = encrypt ? new EncryptionSettings
-					{
-						Algorithm = settings.EncryptionAlgorithm == EncryptionAlgorithm.None ? EncryptionAlgorithm.AES128 : settings.EncryptionAlgorithm,
-						KeySize = settings.EncryptionKeySize
-					} : null;
-					if ( encrypt && string.IsNullOrEmpty( settings.EncryptionPassword ) )
-					{
-						throw new InvalidKeyException( "Encryption is on but no encryption password is set." );
-					}
-					StoredVersion.Write( source, stored, header, encryption, settings.EncryptionPassword );
-				}
-				version.CompressedSize = stored.Length;
-				stored.Position = 0;
-				storage.Storage.Write( version.StorageKey, stored );
+				string root = string.IsNullOrEmpty( settings.CustomPath ) ? storage.Prefix : BackupStorage.KeyOf( settings.CustomPath ) + "/";
+				version.StorageKey = root + BackupStorage.KeyOf( GetPath() );
+				version.CompressedSize = source.Length;
+				storage.Storage.Write( version.StorageKey, source );
+				storage.History.AddFileVersion( storage.DestinationId, planId, version );
+				return version.CompressedSize;
 			}
+			if ( settings.UseEncryption && string.IsNullOrEmpty( settings.EncryptionPassword ) )
+			{
+				throw new InvalidKeyException( "Encryption is on but no encryption password is set." );
+			}
+			version.StorageKey = storage.FileKey( GetPath() ) + "/" + BackupStorage.NewVersionName( DateTime.UtcNow );
+			return storage.Store( planId, version, source, BackupStorage.EncryptionOf( settings.UseEncryption, settings.EncryptionAlgorithm, settings.EncryptionKeySize ), settings.EncryptionPassword ).CompressedSize;
 		}
-		finally
-		{
-			File.Delete( temp );
-		}
-		storage.History.AddFileVersion( storage.DestinationId, planId, version );
-		return version.CompressedSize;
 	}
 
 	private Stream OpenSource()

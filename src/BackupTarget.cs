@@ -6,6 +6,7 @@ using System.Linq;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 using TorbeRo.Backup.Engine.PlanHistory;
+using TorbeRo.Base.Encryption;
 using TorbeRo.Base.StreamImpl;
 
 /// <summary>
@@ -155,20 +156,57 @@ public class BackupStorage
 			IsCompressed = header?.IsCompressed,
 			IsEncrypted = header?.IsEncrypted,
 			HistoryPath = header?.SourcePath,
-			IsBroken = header == null
+			IsBroken = header == null && IsVersionName( key.Substring( key.LastIndexOf( '/' ) + 1 ) )
 		} );
 	}
 
 	/// <summary>
+	/// Stores the content as the version (its key, source path, modify time, size and compression
+	/// set; encryption null stores it unencrypted) through a temporary file, and records it in
+	/// history for the plan.
+	/// </summary>
+	public FileVersion Store( Guid planId, FileVersion version, Stream content, EncryptionSettings encryption, string password )
+	{
+		version.IsEncrypted = encryption != null;
+		string temp = Path.GetTempFileName();
+		try
+		{
+			using ( var stored = new FileStream( temp, FileMode.Create, FileAccess.ReadWrite ) )
+			{
+				var header = new StoredVersionHeader { IsCompressed = version.IsCompressed, ModifyDateUTC = version.ModifyDateUTC, OriginalSize = version.OriginalSize.GetValueOrDefault(), SourcePath = version.HistoryPath };
+				StoredVersion.Write( content, stored, header, encryption, password );
+				version.CompressedSize = stored.Length;
+				stored.Position = 0;
+				Storage.Write( version.StorageKey, stored );
+			}
+		}
+		finally
+		{
+			File.Delete( temp );
+		}
+		History.AddFileVersion( DestinationId, planId, version );
+		return version;
+	}
+
+	/// <summary>
+	/// The encryption of a backup: none when it is off, AES-128 when no algorithm is chosen.
+	/// </summary>
+	public static EncryptionSettings EncryptionOf( bool useEncryption, EncryptionAlgorithm algorithm, int keySize )
+	{
+		return useEncryption ? new EncryptionSettings { Algorithm = algorithm == EncryptionAlgorithm.None ? EncryptionAlgorithm.AES128 : algorithm, KeySize = keySize } : null;
+	}
+
+	/// <summary>
 	/// Opens the stored data of the file version with the given history id: its content, unless
-	/// <see cref="AdvancedOptions.DoNotDecompressDecrypt"/> asks for the object as stored.
+	/// <see cref="AdvancedOptions.DoNotDecompressDecrypt"/> asks for the object as stored; null when
+	/// history holds no such version.
 	/// </summary>
 	public Stream n( long versionId )
 	{
 		FileVersion version = History.g( versionId );
 		if ( version == null )
 		{
-			throw new FileNotFoundException( "History holds no file version " + versionId + "." );
+			return null;
 		}
 		Stream stored = Storage.OpenRead( version.StorageKey );
 		if ( AdvancedOptions.Instance.DoNotDecompressDecrypt )

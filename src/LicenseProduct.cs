@@ -37,7 +37,7 @@ public class LicenseProduct : LicenseDetails, ILicenseActivator
 	/// </summary>
 	public IList<ProductItem> B()
 	{
-		return LicensedProduct.Editions.Where( e => e.Offered ).ToList();
+		return hK().ToList();
 	}
 
 	/// <summary>

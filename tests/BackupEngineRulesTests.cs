@@ -73,7 +73,9 @@ public class BackupEngineRulesTests : BackupTest
 			Assert.True( read.IsEncrypted && read.IsCompressed );
 			Assert.Equal( "/x/y.txt", read.SourcePath );
 			Assert.Equal( header.ModifyDateUTC, read.ModifyDateUTC );
-			Assert.Throws<InvalidKeyException>( () => StoredVersion.OpenContent( new MemoryStream( stored.ToArray() ), "wrong", out read ) );
+			var input = new MemoryStream( stored.ToArray() );
+			Assert.Throws<InvalidKeyException>( () => StoredVersion.OpenContent( input, "wrong", out read ) );
+			Assert.False( input.CanRead );
 		}
 
 		var plain = new MemoryStream();

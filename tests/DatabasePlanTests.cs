@@ -258,8 +258,24 @@ public class DatabasePlanTests : PlanTest
 
 		CreateRestore( Restore( "Wrong", "hr", "-Pc", "hr2", "-CachedString660", "guess" ) );
 		Assert.Contains( "password", Run<RestoreDatabasePlan>( "Wrong" ).Status.Error.Message );
+		byte[] hr = File.ReadAllBytes( SqlFile( "SQL1", "hr", "hr.mdf" ) );
+		CreateRestore( Restore( "Over", "hr", "-oy", "yes", "-CachedString660", "guess" ) );
+		Assert.Contains( "password", Run<RestoreDatabasePlan>( "Over" ).Status.Error.Message );
+		Assert.Equal( hr, File.ReadAllBytes( SqlFile( "SQL1", "hr", "hr.mdf" ) ) );
 		CreateRestore( Restore( "Right", "hr", "-Pc", "hr2", "-CachedString660", "secret" ) );
 		Run<RestoreDatabasePlan>( "Right" );
 		Assert.Equal( File.ReadAllBytes( SqlFile( "SQL1", "hr", "hr.mdf" ) ), File.ReadAllBytes( SqlFile( "SQL1", "hr2", "hr2.mdf" ) ) );
+	}
+
+	[Fact]
+	public void ADatabaseWhoseFilesAreNotAllStoredLeavesNoBackupOfIt()
+	{
+		File.WriteAllLines( SqlFile( "SQL1", "hr", "files.txt" ), new[] { SqlFile( "SQL1", "hr", "hr.mdf" ), SqlFile( "SQL1", "hr", "gone.ldf" ) } );
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "hr" ) );
+		Assert.Contains( "gone.ldf", Run<BackupDatabasePlan>( "Db" ).Status.Error.Message );
+		Assert.Empty( Versions() );
+
+		CreateRestore( Restore( "R", "hr", "-Pc", "hr2" ) );
+		Assert.Contains( "holds no backup", Run<RestoreDatabasePlan>( "R" ).Status.Error.Message );
 	}
 }

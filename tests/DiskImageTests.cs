@@ -223,6 +223,9 @@ public class DiskImageTests : DiskImageTest
 		Assert.Contains( "Disk " + plan.DiskInfo[ 1 ].DiskId + " is not on this machine.", PlanStatus.Load( plan.ID ).Error.Message );
 		string[] mbr = Stored( plan, MbrDiskId.ToString() );
 		Assert.Equal( Blocks( mbr[ 0 ] ), Blocks( mbr[ 1 ] ) );
+		var records = new BackupStorage( Local ).History.GetHistoryRecords( plan.ID, TorbeRo.Backup.Engine.DBUtils.OperationTypes.Backup, DateTime.MinValue );
+		Assert.Contains( records, record => record.GetPath() == DiskImageStore.DiskFile( plan.ID, MbrDiskId ) && record.GetError() == null );
+		Assert.Contains( records, record => record.GetPath() == DiskImageStore.DiskFile( plan.ID, plan.DiskInfo[ 1 ].DiskId ) && record.GetError() != null );
 	}
 
 	[Fact]
@@ -307,6 +310,24 @@ public class DiskImageTests : DiskImageTest
 			stored.CopyTo( content );
 			Assert.Equal( content.ToArray(), File.ReadAllBytes( Path.Combine( versions[ 1 ], "CachedString694" ) ) );
 		}
+	}
+
+	[Fact]
+	public void ExportingAVersionThatHistoryLacksReadsItFromStorage()
+	{
+		BackupDiskImagePlan plan = CreateAndRun( 1 );
+		ChangeSystemVolume( "docs\\b.txt", 5000 );
+		PlanManager.RunJob( plan, true );
+		var storage = new BackupStorage( Local );
+		storage.History.f( storage.DestinationId ).ToList().ForEach( version => storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey ) );
+		string export = Folder( "export" );
+		var command = new DiskImageBackupJob();
+		command.GetPlan();
+		command.Run( new[] { "-Bg", export } );
+
+		Assert.Contains( "CachedString691", Output );
+		string disk = Path.Combine( export, "local", "TorbeRo_host1_", DiskImageStore.Root, plan.ID.ToString(), MbrDiskId.ToString() );
+		Assert.Equal( 2, Directory.GetDirectories( disk ).Length );
 	}
 
 	[Fact]

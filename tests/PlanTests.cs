@@ -210,6 +210,20 @@ public class PlanTests : PlanTest
 	}
 
 	[Fact]
+	public void BackupPlanCommandTellsHowTheRunEnded()
+	{
+		Create( Docs() );
+		EngineSettings.Instance.Accounts.Clear();
+		Fresh();
+		var command = new BackupPlanCommand();
+		command.GetDefaultAccount();
+		command.Run( new[] { "-plan", "Docs" } );
+
+		Assert.Contains( "The run of backup plan Docs has ended: 0 files backed up", Output );
+		Assert.Contains( "The run of backup plan Docs failed: The plan's account no longer exists.", Output );
+	}
+
+	[Fact]
 	public void DeletesAPlanByNameOrId()
 	{
 		Create( Docs() );

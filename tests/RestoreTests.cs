@@ -114,4 +114,19 @@ public class RestoreTests : BackupTest
 		Assert.True( saved.SkipExistingFiles );
 		Assert.True( saved.OnlyNewFiles );
 	}
+
+	[Fact]
+	public void ASimpleBackupsPlainCopiesAreRestoredAsFilesWithOneVersion()
+	{
+		var plan = new Plan { Name = "simple", ConnectionID = Local.ID, IsSimple = true };
+		plan.Items.Add( Source );
+		PlanManager.SavePlan( plan, true );
+		RunPlan( plan );
+		string target = Path.Combine( DataFolder, "restored" );
+
+		RestoreNow( "-VerifyOptionName", "local", "-CachedString397", Source, "-CachedString575", target );
+		Assert.Equal( "delta", File.ReadAllText( Path.Combine( target, "source", "sub", "d.txt" ) ) );
+		RestoreNow( "-VerifyOptionName", "local", "-CachedString397", Path.Combine( Source, "a.txt" ), "-CachedString575", target );
+		Assert.Equal( "alpha", File.ReadAllText( Path.Combine( target, "a.txt" ) ) );
+	}
 }

@@ -37,12 +37,13 @@ namespace TorbeRo.Backup.Engine
 				return files;
 			}
 			BackupStorage storage = GetTarget().B();
+			// A simple backup's plain copy (an object right under the prefix) is a file with one version.
 			return storage.ListParts( keyPrefix )
-				.Where( parts => parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) )
+				.Where( parts => parts.Length == 1 || parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) )
 				.GroupBy( parts => parts[ 0 ] )
 				.OrderBy( group => group.Key, System.StringComparer.Ordinal )
 				.Select( group => new FileItem( GetTarget(), Join( group.Key ),
-					group.Select( parts => storage.ReadVersion( GetTarget(), Join( group.Key ), keyPrefix + parts[ 0 ] + "/" + parts[ 1 ] ) ).ToList() ) )
+					group.Select( parts => storage.ReadVersion( GetTarget(), Join( group.Key ), keyPrefix + string.Join( "/", parts ) ) ).ToList() ) )
 				.ToArray();
 		}
 

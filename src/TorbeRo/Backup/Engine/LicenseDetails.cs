@@ -13,7 +13,7 @@ namespace TorbeRo.Backup.Engine
 		/// <summary>
 		/// The editions a trial can be asked for.
 		/// </summary>
-		public IEnumerable<LicensedProduct> hK()
+		public IEnumerable<ProductItem> hK()
 		{
 			return LicensedProduct.Editions.Where( e => e.Offered );
 		}

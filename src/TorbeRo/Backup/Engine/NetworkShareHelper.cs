@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Linq;
 using TorbeRo.Backup.Engine.Cloud.Connection;
 
@@ -37,19 +36,7 @@ namespace TorbeRo.Backup.Engine
 				throw new UnauthorizedAccessException( string.Format( "No login is stored for {0}.", share.Share ) );
 			string unc = share.Share.Replace( '/', '\\' );
 			if ( unc.StartsWith( @"\\" ) )
-			{
-				string server = unc.Substring( 2 ).Split( '\\' )[ 0 ];
-				try
-				{
-					using ( var client = new TcpClient() )
-						if ( !client.ConnectAsync( server, 445 ).Wait( 5000 ) )
-							throw new TimeoutException( "no answer" );
-				}
-				catch ( Exception e )
-				{
-					throw new IOException( string.Format( "The server of {0} cannot be reached: {1}", share.Share, ( e.InnerException ?? e ).Message ) );
-				}
-			}
+				NetworkShare.Connect( unc );
 			else
 				Directory.GetFileSystemEntries( share.Share );
 			connected.Add( share.Share );

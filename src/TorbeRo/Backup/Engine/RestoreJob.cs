@@ -137,17 +137,25 @@ namespace TorbeRo.Backup.Engine
 					return;
 				}
 				Directory.CreateDirectory( Path.GetDirectoryName( Path.GetFullPath( target ) ) );
-				StoredVersionHeader header;
+				StoredVersionHeader header = null;
 				using ( Stream stored = file.GetTarget().B().Storage.OpenRead( version.StorageKey ) )
-				using ( Stream content = StoredVersion.OpenContent( stored, decryptionPassword, out header ) )
-				using ( Stream output = File.Create( temp ) )
 				{
-					content.CopyTo( output );
-					status.DataSize += output.Length;
+					// A simple backup's plain copy has no header: it is restored as it is.
+					bool plain = StoredVersionHeader.Read( stored ) == null;
+					stored.Position = 0;
+					using ( Stream content = plain ? stored : StoredVersion.OpenContent( stored, decryptionPassword, out header ) )
+					using ( Stream output = File.Create( temp ) )
+					{
+						content.CopyTo( output );
+						status.DataSize += output.Length;
+					}
 				}
 				File.Delete( target );
 				File.Move( temp, target );
-				File.SetLastWriteTimeUtc( target, header.ModifyDateUTC );
+				if ( header != null )
+				{
+					File.SetLastWriteTimeUtc( target, header.ModifyDateUTC );
+				}
 				status.UploadedFileCount++;
 				FileRestored?.Invoke( file, target );
 			}

@@ -124,39 +124,48 @@ namespace TorbeRo.Base.StreamImpl
 		/// <summary>
 		/// The content of the stored version, decrypted with the password and decompressed; reading
 		/// the returned stream reads the stored one, and closing it closes that too. Throws an
-		/// <see cref="InvalidKeyException"/> when the password does not open it.
+		/// <see cref="InvalidKeyException"/> when the password does not open it; when it throws, the
+		/// stored stream is closed.
 		/// </summary>
 		public static Stream OpenContent( Stream stored, string password, out StoredVersionHeader header )
 		{
-			header = StoredVersionHeader.Read( stored );
-			if ( header == null )
+			try
 			{
-				throw new InvalidDataException( "The stored object is not a file version." );
+				header = StoredVersionHeader.Read( stored );
+				if ( header == null )
+				{
+					throw new InvalidDataException( "The stored object is not a file version." );
+				}
+				Stream chain = stored;
+				if ( header.IsEncrypted )
+				{
+					byte[] headerBytes;
+					EncryptedHeader encrypted = EncryptedHeader.Read( stored, Localization.StringTable.HeaderSignature(), out headerBytes );
+					if ( encrypted == null || encrypted.Version != 1 )
+					{
+						throw new InvalidDataException( "The encryption header of the stored version is damaged." );
+					}
+					HeaderReader keys = HeaderReader.Read( stored, encrypted );
+					SymmetricAlgorithm cipher = CipherFactory.Create( keys.Algorithm, CipherMode.CBC, PaddingMode.PKCS7 );
+					cipher.KeySize = keys.KeySize;
+					byte[] key;
+					byte[] check;
+					DeriveKey( password ?? string.Empty, keys.Salt, keys.KeySize / 8, out key, out check );
+					if ( !StructuralEqual( check, keys.KeyData ) )
+					{
+						throw new InvalidKeyException( "The password does not open the encrypted file." );
+					}
+					byte[] iv = new byte[ cipher.BlockSize / 8 ];
+					JsonReader.ReadFully( stored, iv, 0, iv.Length );
+					chain = new CryptoStream( stored, cipher.CreateDecryptor( key, iv ), CryptoStreamMode.Read );
+				}
+				return header.IsCompressed ? new GZipStream( chain, CompressionMode.Decompress ) : chain;
 			}
-			Stream chain = stored;
-			if ( header.IsEncrypted )
+			catch
 			{
-				byte[] headerBytes;
-				EncryptedHeader encrypted = EncryptedHeader.Read( stored, Localization.StringTable.HeaderSignature(), out headerBytes );
-				if ( encrypted == null || encrypted.Version != 1 )
-				{
-					throw new InvalidDataException( "The encryption header of the stored version is damaged." );
-				}
-				HeaderReader keys = HeaderReader.Read( stored, encrypted );
-				SymmetricAlgorithm cipher = CipherFactory.Create( keys.Algorithm, CipherMode.CBC, PaddingMode.PKCS7 );
-				cipher.KeySize = keys.KeySize;
-				byte[] key;
-				byte[] check;
-				DeriveKey( password ?? string.Empty, keys.Salt, keys.KeySize / 8, out key, out check );
-				if ( !StructuralEqual( check, keys.KeyData ) )
-				{
-					throw new InvalidKeyException( "The password does not open the encrypted file." );
-				}
-				byte[] iv = new byte[ cipher.BlockSize / 8 ];
-				JsonReader.ReadFully( stored, iv, 0, iv.Length );
-				chain = new CryptoStream( stored, cipher.CreateDecryptor( key, iv ), CryptoStreamMode.Read );
+				stored.Dispose();
+				throw;
 			}
-			return header.IsCompressed ? new GZipStream( chain, CompressionMode.Decompress ) : chain;
 		}
 
 		private static void DeriveKey( string password, byte[] salt, int keyBytes, out byte[] key, out byte[] check )

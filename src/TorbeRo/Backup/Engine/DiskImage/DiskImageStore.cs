@@ -74,33 +74,14 @@ namespace TorbeRo.Backup.Engine.DiskImage
 		public static FileVersion Store( BackupStorage storage, Guid planId, string sourcePath, DateTime backupTimeUtc, Stream content,
 			bool compress, EncryptionSettings encryption, string password )
 		{
-			var version = new FileVersion
+			return storage.Store( planId, new FileVersion
 			{
 				HistoryPath = sourcePath,
 				StorageKey = storage.FileKey( sourcePath ) + "/" + BackupStorage.NewVersionName( backupTimeUtc ),
 				ModifyDateUTC = backupTimeUtc,
 				OriginalSize = content.Length,
-				IsCompressed = compress,
-				IsEncrypted = encryption != null
-			};
-			string temp = Path.GetTempFileName();
-			try
-			{
-				using ( var stored = new FileStream( temp, FileMode.Create, FileAccess.ReadWrite ) )
-				{
-					var header = new StoredVersionHeader { IsCompressed = compress, ModifyDateUTC = backupTimeUtc, OriginalSize = content.Length, SourcePath = sourcePath };
-					StoredVersion.Write( content, stored, header, encryption, password );
-					version.CompressedSize = stored.Length;
-					stored.Position = 0;
-					storage.Storage.Write( version.StorageKey, stored );
-				}
-			}
-			finally
-			{
-				File.Delete( temp );
-			}
-			storage.History.AddFileVersion( storage.DestinationId, planId, version );
-			return version;
+				IsCompressed = compress
+			}, content, encryption, password );
 		}
 
 		/// <summary>

@@ -77,18 +77,26 @@ namespace TorbeRo.Backup.Engine.Plan
 			foreach ( string database in databases.TakeWhile( database => !cancelable.IsCanceled ) )
 			{
 				string current = SourcePath( instance.Name, database, string.Empty );
+				var keys = new List<string>();
 				try
 				{
 					foreach ( string file in instance.GetFiles( database ) )
 					{
 						current = SourcePath( instance.Name, database, Path.GetFileName( file ) );
-						status.DataSize += Store( plan, storage, file, current, runTime );
+						keys.Add( storage.FileKey( current ) + "/" + runTime );
+						status.DataSize += Store( plan, storage, file, current, keys[ keys.Count - 1 ] );
 						status.UploadedFileCount++;
 						storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, null );
 					}
 				}
 				catch ( Exception e ) when ( e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException || e is InvalidDataException )
 				{
+					// A backup of a database is complete or not there: the files stored of it go.
+					foreach ( string key in keys.Where( storage.Storage.Exists ) )
+					{
+						storage.Storage.Delete( key );
+						storage.History.DeleteFileVersion( storage.DestinationId, key );
+					}
 					errors.Add( current + ": " + e.Message );
 					storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, e.Message );
 				}
@@ -100,42 +108,23 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// and records it in history; with Verify, reads the stored version back and compares. Returns
 		/// the bytes stored.
 		/// </summary>
-		private static long Store( BackupDatabasePlan plan, BackupStorage storage, string file, string sourcePath, string runTime )
+		private static long Store( BackupDatabasePlan plan, BackupStorage storage, string file, string sourcePath, string key )
 		{
 			var info = new FileInfo( file );
 			var version = new FileVersion
 			{
 				HistoryPath = sourcePath,
-				StorageKey = storage.FileKey( sourcePath ) + "/" + runTime,
+				StorageKey = key,
 				ModifyDateUTC = info.LastWriteTimeUtc,
 				OriginalSize = info.Length,
-				IsCompressed = plan.UseCompression,
-				IsEncrypted = plan.UseEncryption
+				IsCompressed = plan.UseCompression
 			};
-			EncryptionSettings encryption = plan.UseEncryption ? new EncryptionSettings
-			{
-				Algorithm = plan.EncryptionAlgorithm == EncryptionAlgorithm.None ? EncryptionAlgorithm.AES128 : plan.EncryptionAlgorithm,
-				KeySize = plan.EncryptionKeySize
-			} : null;
 			byte[] hash;
-			string temp = Path.GetTempFileName();
-			try
+			using ( Stream source = info.OpenRead() )
 			{
-				using ( Stream source = info.OpenRead() )
-				using ( var stored = new FileStream( temp, FileMode.Create, FileAccess.ReadWrite ) )
-				{
-					hash = Hash( source );
-					source.Position = 0;
-					var header = new StoredVersionHeader { IsCompressed = version.IsCompressed, ModifyDateUTC = version.ModifyDateUTC, OriginalSize = info.Length, SourcePath = sourcePath };
-					StoredVersion.Write( source, stored, header, encryption, plan.EncryptionPassword );
-					version.CompressedSize = stored.Length;
-					stored.Position = 0;
-					storage.Storage.Write( version.StorageKey, stored );
-				}
-			}
-			finally
-			{
-				File.Delete( temp );
+				hash = Hash( source );
+				source.Position = 0;
+				storage.Store( plan.ID, version, source, BackupStorage.EncryptionOf( plan.UseEncryption, plan.EncryptionAlgorithm, plan.EncryptionKeySize ), plan.EncryptionPassword );
 			}
 			if ( plan.Verify )
 			{
@@ -148,7 +137,6 @@ namespace TorbeRo.Backup.Engine.Plan
 					}
 				}
 			}
-			storage.History.AddFileVersion( storage.DestinationId, plan.ID, version );
 			return version.CompressedSize;
 		}
 
@@ -211,21 +199,39 @@ namespace TorbeRo.Backup.Engine.Plan
 				{
 					throw new InvalidOperationException( "Database " + name + " exists on instance " + instanceName + " and the plan does not overwrite it." );
 				}
-				if ( target.GetConnectionCount( name ) > 0 )
+				if ( target.GetConnectionCount( name ) > 0 && !plan.CloseConnection )
 				{
-					if ( !plan.CloseConnection )
-					{
-						throw new InvalidOperationException( "Database " + name + " is in use and the plan does not close its connections." );
-					}
-					target.CloseConnections( name );
+					throw new InvalidOperationException( "Database " + name + " is in use and the plan does not close its connections." );
 				}
-				target.Drop( name );
 			}
+			// Every file of the backup is read first: one that cannot be (a wrong password, damaged
+			// data) leaves the existing database as it is.
+			List<string> fileNames = versions.Where( parts => parts[ 1 ] == chosen ).Select( parts => parts[ 0 ] ).ToList();
+			var temps = new List<string>();
+			var headers = new List<StoredVersionHeader>();
 			var files = new List<string>();
 			try
 			{
-				foreach ( string fileName in versions.Where( parts => parts[ 1 ] == chosen ).Select( parts => parts[ 0 ] ) )
+				foreach ( string fileName in fileNames )
 				{
+					StoredVersionHeader header;
+					temps.Add( Path.GetTempFileName() );
+					using ( Stream content = StoredVersion.OpenContent( storage.OpenRead( keyPrefix + fileName + "/" + chosen ), plan.EncryptionPassword, out header ) )
+					using ( Stream written = File.Create( temps[ temps.Count - 1 ] ) )
+					{
+						content.CopyTo( written );
+						status.DataSize += written.Length;
+					}
+					headers.Add( header );
+				}
+				if ( target.Exists( name ) )
+				{
+					target.CloseConnections( name );
+					target.Drop( name );
+				}
+				for ( int i = 0; i < fileNames.Count; i++ )
+				{
+					string fileName = fileNames[ i ];
 					string folder = SqlServerInstance.IsLogFile( fileName ) ? plan.LogPath : plan.DataPath;
 					string newFileName = fileName.StartsWith( restore.DatabaseName, StringComparison.OrdinalIgnoreCase ) ? name + fileName.Substring( restore.DatabaseName.Length ) : fileName;
 					string path = Path.Combine( string.IsNullOrEmpty( folder ) ? target.DatabaseFolder( name ) : folder, newFileName );
@@ -233,18 +239,10 @@ namespace TorbeRo.Backup.Engine.Plan
 					{
 						throw new IOException( "The file " + path + " exists already." );
 					}
-					StoredVersionHeader header;
-					using ( Stream content = StoredVersion.OpenContent( storage.OpenRead( keyPrefix + fileName + "/" + chosen ), plan.EncryptionPassword, out header ) )
-					{
-						Directory.CreateDirectory( Path.GetDirectoryName( path ) );
-						files.Add( path );
-						using ( Stream written = File.Create( path ) )
-						{
-							content.CopyTo( written );
-							status.DataSize += written.Length;
-						}
-					}
-					File.SetLastWriteTimeUtc( path, header.ModifyDateUTC );
+					Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+					File.Move( temps[ i ], path );
+					files.Add( path );
+					File.SetLastWriteTimeUtc( path, headers[ i ].ModifyDateUTC );
 				}
 			}
 			catch
@@ -256,6 +254,10 @@ namespace TorbeRo.Backup.Engine.Plan
 					Directory.Delete( target.DatabaseFolder( name ) );
 				}
 				throw;
+			}
+			finally
+			{
+				temps.ForEach( File.Delete );
 			}
 			target.Attach( name, files );
 			return files.Count;

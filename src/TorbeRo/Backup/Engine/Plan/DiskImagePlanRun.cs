@@ -8,6 +8,7 @@ using DiscUtils.Partitions;
 using DiscUtils.Streams;
 using TorbeRo.Backup.DiskImage.data;
 using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Backup.Engine.DBUtils;
 using TorbeRo.Backup.Engine.DiskImage;
 using TorbeRo.Backup.Engine.PlanHistory;
 using TorbeRo.Backup.Engine.Status;
@@ -92,6 +93,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				if ( disk == null )
 				{
 					errors.Add( "Disk " + planDisk.DiskId + " is not on this machine." );
+					storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, DiskImageStore.DiskFile( plan.ID, planDisk.DiskId ), errors[ errors.Count - 1 ] );
 					status.FailedFileCount++;
 					continue;
 				}
@@ -113,11 +115,13 @@ namespace TorbeRo.Backup.Engine.Plan
 							break;
 						}
 						content.Position = 0;
-						FileVersion stored = DiskImageStore.Store( storage, plan.ID, file.HistoryPath, manifest.BackupDateUTC, content, plan.UseCompression, EncryptionOf( plan ), plan.EncryptionPassword );
+						FileVersion stored = DiskImageStore.Store( storage, plan.ID, file.HistoryPath, manifest.BackupDateUTC, content, plan.UseCompression,
+							BackupStorage.EncryptionOf( plan.UseEncryption, plan.EncryptionAlgorithm, plan.EncryptionKeySize ), plan.EncryptionPassword );
 						file.StorageKey = stored.StorageKey;
 						file.StoredSize = stored.CompressedSize;
 						status.DataSize += stored.CompressedSize;
 						status.UploadedFileCount++;
+						storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, file.HistoryPath, null );
 					}
 				}
 				finally
@@ -262,19 +266,6 @@ namespace TorbeRo.Backup.Engine.Plan
 				hashes[ offset ] = BitConverter.GetBytes( length ).Concat( reader.ReadBytes( HashSize ) ).ToArray();
 			}
 			return hashes;
-		}
-
-		private static EncryptionSettings EncryptionOf( BackupDiskImagePlan plan )
-		{
-			if ( !plan.UseEncryption )
-			{
-				return null;
-			}
-			return new EncryptionSettings
-			{
-				Algorithm = plan.EncryptionAlgorithm == EncryptionAlgorithm.None ? EncryptionAlgorithm.AES128 : plan.EncryptionAlgorithm,
-				KeySize = plan.EncryptionKeySize
-			};
 		}
 
 		/// <summary>

@@ -16,14 +16,11 @@ namespace TorbeRo.Backup.Engine.Status.Monitoring
 		{
 			Text = text;
 			EventType = eventType;
-			Broadcast = broadcast;
 		}
 
 		public string Text { get; private set; }
 
 		public CallBackEventTypes EventType { get; private set; }
-
-		public bool Broadcast { get; private set; }
 
 		/// <summary>
 		/// Appends one timestamped line to the sink's log file.
