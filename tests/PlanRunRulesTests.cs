@@ -45,4 +45,18 @@ public class PlanRunRulesTests : BackupTest
 		Assert.Contains( "ops@example.com", mail );
 		Assert.Contains( "exit code 3", mail );
 	}
+
+	[Fact]
+	public void RetentionKeepsTheNewestVersionsThePlanAsksFor()
+	{
+		Plan plan = SavePlan( "kept", Local );
+		plan.RetentionNumberOfVersions = 1;
+		PlanManager.SavePlan( plan, true );
+		RunPlan( plan );
+		File.WriteAllText( Path.Combine( Source, "a.txt" ), "alpha, changed" );
+		RunPlan( plan );
+		string[] versions = System.Array.FindAll( StoredFiles( Store ), f => f.Contains( "/a.txt/" ) );
+		Assert.Single( versions );
+		Assert.Contains( "Retention deleted " + Path.Combine( Source, "a.txt" ), File.ReadAllText( plan.GetLogFileName() ) );
+	}
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Threading;
 using TorbeRo.Backup.Engine.Cloud.Connection;
@@ -263,10 +265,47 @@ namespace TorbeRo.Backup.Engine.Plan
 				copy.fg();
 				copy.l();
 			}
+			if ( !settings.IsSimple && !run.IsCanceled )
+			{
+				ApplyRetention( plan, target.B() );
+			}
 			status.FailedFileCount += scanFailures;
 			if ( errors.Count > 0 )
 			{
 				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
+			}
+		}
+
+		/// <summary>
+		/// Deletes the stored versions of the plan's files that its retention (or the engine's
+		/// default retention) no longer keeps: beyond the number of versions, and older than the
+		/// retention time (the newest version of a file only when the plan says so).
+		/// </summary>
+		private static void ApplyRetention( Plan plan, BackupStorage storage )
+		{
+			bool useDefault = plan.RetentionUseDefaultSettings;
+			TimeSpan age = useDefault ? EngineSettings.Instance.DefaultRetentionTime : plan.RetentionTime;
+			int count = useDefault ? EngineSettings.Instance.DefaultRetentionNumberOfVersions : plan.RetentionNumberOfVersions;
+			bool deleteLast = !useDefault && plan.RetentionDeleteLastVersion;
+			var items = plan.Items.Select( item => item.Path.TrimEnd( '/', '\\' ) ).ToList();
+			var versions = storage.History.f( storage.DestinationId )
+				.Where( v => items.Any( item => v.HistoryPath == item || v.HistoryPath.StartsWith( item + "/", StringComparison.Ordinal ) || v.HistoryPath.StartsWith( item + "\\", StringComparison.Ordinal ) ) );
+			foreach ( var file in versions.GroupBy( v => v.HistoryPath ) )
+			{
+				int index = 0;
+				foreach ( FileVersion version in file.OrderByDescending( v => v.DBId ) )
+				{
+					string name = version.StorageKey.Substring( version.StorageKey.LastIndexOf( '/' ) + 1 );
+					DateTime stored = DateTime.ParseExact( name.Substring( BackupStorage.VersionPrefix.Length ), "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal );
+					bool tooMany = count > 0 && index >= count;
+					bool tooOld = age > TimeSpan.Zero && age != TimeSpan.MaxValue && DateTime.UtcNow - stored > age && ( index > 0 || deleteLast );
+					index++;
+					if ( !tooMany && !tooOld )
+						continue;
+					storage.Storage.Delete( version.StorageKey );
+					storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey );
+					WriteLog( plan, "Retention deleted " + version.HistoryPath + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
+				}
 			}
 		}
 
