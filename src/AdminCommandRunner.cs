@@ -11,7 +11,7 @@ public class AdminCommandRunner : CommandBase
 
     public CommandOption AddDefaultOptions()
     {
-        AccountOption = new CommandOption("admin", string.Empty);
+        AccountOption = new CommandOption("admin", "Run a command of this program on the same settings, as the administrator.");
         return AccountOption;
     }
 

@@ -556,8 +556,8 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected bool ParseArguments( string[] args )
 	{
+		GetDefaultAccount().FormatOption = SilentOption;
 		GetDefaultAccount().Parse( args );
-		CommandContext.SetFormat( SilentOption );
 		if ( GetDefaultAccount().ErrorCount > 0 )
 		{
 			// The field is read directly; the call above has already created the writer.

@@ -187,6 +187,14 @@ public class CommandOption
 	public bool IsTrue() { return GetBoolValue(); }
 	public bool GetBool() { return GetBoolValue(); }
 
+	/// <summary>
+	/// True for a word that reads as yes or no.
+	/// </summary>
+	public static bool IsBooleanWord( string word )
+	{
+		return word != null && ( TrueWords.Contains( word.Trim().ToLowerInvariant() ) || FalseWords.Contains( word.Trim().ToLowerInvariant() ) );
+	}
+
 	public bool IsFalseValue()
 	{
 		return HasValue() && FalseWords.Contains( GetValue().Trim().ToLowerInvariant() );

@@ -11,7 +11,7 @@ public class DiagnosticEmailSender : CommandBase
 {
     public CommandOption GetDefaultAccount()
     {
-        AccountOption = new CommandOption("sendDiagnostic", string.Empty);
+        AccountOption = new CommandOption("sendDiagnostic", "Mail the settings and logs to support.");
         return AccountOption;
     }
 

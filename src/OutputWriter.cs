@@ -67,12 +67,20 @@ public class OutputWriter
 	public bool IsValidArgument( string word ) { return FindCommand( word ) != null; }
 
 	/// <summary>
-	/// Reads -name value pairs and switches. A word that starts with - or / and names no option of
-	/// this set is an error, and so is a value that no option takes or a required value left out.
+	/// The option that asks for XML or JSON output (a command's first default option), if any.
+	/// </summary>
+	public CommandOption FormatOption { get; set; }
+
+	/// <summary>
+	/// Reads -name value pairs and switches (a switch also takes a yes/no word). A word that starts
+	/// with - or / and names no option of this set is an error (with its value), and so is a value
+	/// that no option takes or a required value left out. The errors are reported once the output
+	/// format the arguments ask for is known.
 	/// </summary>
 	public void Parse( string[] args )
 	{
 		errorCount = 0;
+		var errors = new List<string>();
 		for ( int i = 0; i < args.Length; i++ )
 		{
 			// Options of one name (a schedule's options for each schedule) take the word in turn.
@@ -80,23 +88,27 @@ public class OutputWriter
 			var option = matches.FirstOrDefault( o => !o.IsSpecified() ) ?? matches.FirstOrDefault();
 			if ( option == null )
 			{
-				ReportError( IsOptionWord( args[ i ] ) ? "Unknown option: {0}" : "Unexpected argument: {0}", args[ i ] );
+				errors.Add( string.Format( IsOptionWord( args[ i ] ) ? "Unknown option: {0}" : "Unexpected argument: {0}", args[ i ] ) );
+				if ( IsOptionWord( args[ i ] ) && i + 1 < args.Length && !IsOptionWord( args[ i + 1 ] ) )
+					i++;
 				continue;
 			}
 
 			string value = null;
-			if ( option.TakesValue && i + 1 < args.Length && FindOptionWord( args[ i + 1 ] ) == null )
+			bool takesNext = option.TakesValue || CommandOption.IsBooleanWord( i + 1 < args.Length ? args[ i + 1 ] : null );
+			if ( takesNext && i + 1 < args.Length && FindOptionWord( args[ i + 1 ] ) == null )
 				value = args[ ++i ];
 			if ( value == null && option.NeedsValue )
-			{
-				ReportError( "Option {0} needs a value", args[ i ] );
-				continue;
-			}
-			if ( !option.Accept( value ) )
-				ReportError( "Option {0} is not available here", args[ i ] );
+				errors.Add( string.Format( "Option {0} needs a value", args[ i ] ) );
+			else if ( !option.Accept( value ) )
+				errors.Add( string.Format( "Option {0} is not available here", args[ i ] ) );
 			else
-				Log.Info( "CmdLine.Option " + option );
+				Log.Info( "CmdLine.Option " + option.Name );
 		}
+		CommandContext.SetFormat( FormatOption );
+		errorCount = errors.Count;
+		foreach ( var error in errors )
+			MessageLog.WriteError( error );
 	}
 
 	private static bool IsOptionWord( string word )
@@ -107,12 +119,6 @@ public class OutputWriter
 	private CommandOption FindOptionWord( string word )
 	{
 		return IsOptionWord( word ) ? FindCommand( word ) : null;
-	}
-
-	private void ReportError( string format, string word )
-	{
-		errorCount++;
-		MessageLog.WriteError( format, word );
 	}
 
 	public string GetHelpText()

@@ -453,6 +453,9 @@ internal class CommandLineRunner
                 Console.WriteLine(Resources.strUnexpectedArgument, args[0]);
                 return 0; 
             }
+            // The word names the command whose name it matches in case first (command words that
+            // differ only in case are different commands); the branches below match ignoring case.
+            args[0] = commands.FindCommand(args[0]).Name;
 
             // Handlers receive the arguments without the command name.
             var arguments = new List<string>(args);

@@ -26,7 +26,7 @@ internal class VersionCommand : CommandBase
     public new CommandOption GetDefaultAccount()
     {
         AccountOption = new CommandOption(StringTable.RemoteRestoreCommand(), StringTable.RemoteRestoreCommandHelp());
-        AccountOption.SetRequired(false);
+        AccountOption.SetVisible(false);
         return AccountOption;
     }
 

@@ -10,7 +10,7 @@ public class SupportLogUploader : CommandBase
 {
     public CommandOption GetDefaultAccount()
     {
-        AccountOption = new CommandOption("uploadLogs", string.Empty);
+        AccountOption = new CommandOption("uploadLogs", "Upload the settings and logs to support.");
         return AccountOption;
     }
 

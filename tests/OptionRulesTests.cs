@@ -42,11 +42,16 @@ public class OptionRulesTests : IDisposable
 	}
 
 	[Fact]
-	public void ASwitchTakesNoValueAndAMissingRequiredValueIsAnError()
+	public void ASwitchTakesOnlyAYesNoWordAndAMissingRequiredValueIsAnError()
 	{
-		writer.Parse( new[] { "-flag", "yes", "-count" } );
-		Assert.Equal( 2, writer.ErrorCount );
-		Assert.Contains( "Unexpected argument: yes", console.ToString() );
+		writer.Parse( new[] { "-flag", "no" } );
+		Assert.True( flag.IsSpecified() );
+		Assert.False( flag.GetBoolValue() );
+
+		writer.Parse( new[] { "-flag", "maybe", "-nosuch", "5", "-count" } );
+		Assert.Equal( 3, writer.ErrorCount );
+		Assert.Contains( "Unexpected argument: maybe", console.ToString() );
+		Assert.DoesNotContain( "Unexpected argument: 5", console.ToString() );
 		Assert.Contains( "Option -count needs a value", console.ToString() );
 	}
 

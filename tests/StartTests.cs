@@ -45,7 +45,8 @@ public class StartTests : IDisposable
 		Assert.Equal( 1, Start( out output ) );
 		Assert.Contains( "TorbeRo Backup command line started", output );
 		Assert.Contains( "LicenseCommandName", output );
-		Assert.Contains( "RemoteRestoreCommand", output );
+		Assert.Contains( "StatusAccountAlias", output );
+		Assert.DoesNotContain( "RemoteRestoreCommand", output );
 		Assert.DoesNotContain( "CachedString384", output );
 		var log = File.ReadAllText( Path.Combine( home, ".local/share/TorbeRo.Backup/Logs/CommandLine.log" ) );
 		Assert.Contains( "CmdLine.Start", log );

@@ -50,12 +50,12 @@ namespace TorbeRo.Backup.Engine
 						{
 							storage.Storage.Delete( version.StorageKey );
 							storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey );
-							results.Add( new FileDeleteResult( "/" + version.StorageKey, version.c() ) );
+							results.Add( new FileDeleteResult( "/" + version.StorageKey, version.CompressedSize ) );
 						}
 						catch ( Exception e ) when ( e is IOException || e is UnauthorizedAccessException )
 						{
 							Log.Error( "Deleting " + version.StorageKey + " failed.", e );
-							results.Add( new BackupItem( "/" + version.StorageKey, version.c() ) );
+							results.Add( new BackupItem( "/" + version.StorageKey, version.CompressedSize ) );
 						}
 					}
 					NotifyProgressChanged?.Invoke( this, new DeleteEventArgs( new DeleteOperationResult( connection.BackupPrefix, results ) ) );

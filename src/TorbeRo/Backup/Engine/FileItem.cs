@@ -36,7 +36,7 @@ namespace TorbeRo.Backup.Engine
 		public override long c()
 		{
 			BackupVersion latest = GetLatestVersion();
-			return latest == null ? 0 : latest.c();
+			return latest == null ? 0 : latest.CompressedSize;
 		}
 	}
 }
