@@ -90,6 +90,7 @@ public class BackupDiskImageCommand : CommandBase3
 
         // Reached only when EditPlan returned true, so a failed edit never saves the plan.
         PlanManager.SetPlan(Plan, true);
+        PlanManager.RunJob(Plan, false);
         WritePlanOutput(Plan.ID);
         WriteMessage(Resources.strBackupDiskimagePlanStarted);
     }

@@ -11,7 +11,7 @@ public class EditMbsAccountCommand : CommandBase
 {
     public new CommandOption GetDefaultAccount()
     {
-        AccountOption = new CommandOption(ConstParameter_Strings.strNameParameterName,
+        AccountOption = new CommandOption("-x",
             Resources.EditAccount_GetParameter_Edit_account_command);
         AccountOption.GetParameters().Add(Resources.Name);
 

@@ -2,7 +2,7 @@ using System.IO;
 
 public static class FileHelper
 {
-	public static bool Exists( string path ) { return File.Exists( path ); }
+	public static bool Exists( string path ) { return File.Exists( path ) || Directory.Exists( path ); }
 
 	/// <summary>
 	/// The whole text of the file, read even while another program writes to it.

@@ -189,6 +189,8 @@ public class DiskImageTests : DiskImageTest
 		var plan = (BackupDiskImagePlan)PlanManager.FindPlan( "img2" );
 		Assert.False( plan.UseCompression );
 		Assert.Contains( "Backup diskimage plan started", Output );
+		PlanRunner.Wait( plan.ID );
+		Assert.Single( Stored( plan, DiskImageStore.ManifestName ) );
 	}
 
 	[Fact]
@@ -390,10 +392,11 @@ public class DiskImageTests : DiskImageTest
 	[Fact]
 	public void RecoveryMediaAreBuiltIntoTheDestinationFolder()
 	{
-		string media = Path.Combine( DataFolder, "media" );
+		string media = Path.Combine( DataFolder, "media" ), drivers = Folder( "drivers" );
+		File.WriteAllText( Path.Combine( drivers, "net.inf" ), "driver" );
 		var command = new RecoveryCommand();
 		command.GetDefaultAccount();
-		command.Run( new[] { "-DestinationOptionName", media, "-PasswordOptionLongName", "pw", "-CachedString709", "256" } );
+		command.Run( new[] { "-DestinationOptionName", media, "-PasswordOptionLongName", "pw", "-CachedString709", "256", "-CachedString716", drivers } );
 
 		if ( !command.AddDefaultOptions() )
 		{
@@ -405,6 +408,7 @@ public class DiskImageTests : DiskImageTest
 		Assert.Contains( "MediaSizeMB=256", ini );
 		Assert.Contains( "PasswordHash=", ini );
 		Assert.True( File.Exists( Path.Combine( media, "Settings", EngineSettings.SettingsFileName ) ) );
+		Assert.True( File.Exists( Path.Combine( media, "Drivers", "net.inf" ) ) );
 
 		command = new RecoveryCommand();
 		command.GetDefaultAccount();

@@ -45,6 +45,14 @@ public class ManagedAccountTests : CommandTest
 	}
 
 	[Fact]
+	public void TheManagedEditorIsTypedWithTheEditAccountWordThatNoEarlierCommandTakes()
+	{
+		CommandOption word = new EditMbsAccountCommand().GetDefaultAccount();
+		Assert.True( word.IsCommand( new EditAccountCommand().GetDefaultAccount().Name ) );
+		Assert.False( new RestorePlanCommand().CreateOptions().IsCommand( word.Name ) );
+	}
+
+	[Fact]
 	public void EditReportsMissingOrWrongCredentialsAndTheLicenceRefusal()
 	{
 		Assert.Equal( Resources.strUser_password_is_not_specified, Assert.Throws<ArgumentException>( () => Edit( "-mbsemail", "u@x.example" ) ).Message );

@@ -170,12 +170,18 @@ public class SettingsTests : CommandTest
 		EngineSettings.Save( false );
 		File.WriteAllText( db, "history" );
 		File.WriteAllText( Path.Combine( Folder( "Plans" ), "plan.xml" ), "<plan/>" );
+		TordaFenLogger.LogFileName = EngineSettings.Instance.CommandLineLogFilePath;
+		TordaFenLogger.Start( -1 );
 		var reset = new ResetSettingsCommand();
 		reset.GetDefaultAccount();
 		reset.ParseArguments( new[] { "-nosuch" } );
 		Assert.True( File.Exists( db ) );
 		reset = new ResetSettingsCommand();
 		reset.ParseArguments( new[] { "-deleteSettingsOption" } );
+		// Main's next log line, with the log's folder gone.
+		Exception exit = Record.Exception( () => Log.InfoFormat( "CmdLine.ExitCommand" ) );
+		TordaFenLogger.Stop();
+		Assert.Null( exit );
 		Assert.False( File.Exists( db ) );
 		Assert.False( Directory.Exists( DataFolder ) );
 	}

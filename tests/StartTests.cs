@@ -59,4 +59,12 @@ public class StartTests : IDisposable
 		Start( out output, "nosuchcommand" );
 		Assert.Contains( "Unexpected argument: nosuchcommand", output );
 	}
+
+	[Fact]
+	public void SilentModeLeavesOutTheBannerAndRunsTheCommand()
+	{
+		string output;
+		Start( out output, "LicenseCommandName", "-silentmode" );
+		Assert.Equal( "Not licensed", output.Trim( '\uFEFF', '\r', '\n' ) );
+	}
 }

@@ -108,9 +108,12 @@ namespace TorbeRo.Base
 			}
 		}
 
+		/// <summary>
+		/// Appends to the log file; once its folder is gone (the settings were reset), nothing is written.
+		/// </summary>
 		private static void Append( string line )
 		{
-			if ( string.IsNullOrEmpty( LogFileName ) )
+			if ( string.IsNullOrEmpty( LogFileName ) || !Directory.Exists( Path.GetDirectoryName( Path.GetFullPath( LogFileName ) ) ) )
 				return;
 			File.AppendAllText( LogFileName, line + Environment.NewLine );
 			written.Add( line );
