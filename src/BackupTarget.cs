@@ -138,6 +138,23 @@ public class BackupStorage
 	}
 
 	/// <summary>
+	/// The backup time (UTC) of the version stored under the key, or of the version name.
+	/// </summary>
+	public static DateTime VersionTime( string key )
+	{
+		return DateTime.ParseExact( key.Substring( key.LastIndexOf( '/' ) + 1 + VersionPrefix.Length ), "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal );
+	}
+
+	/// <summary>
+	/// Deletes the version stored under the key from storage and history.
+	/// </summary>
+	public void Delete( string key )
+	{
+		Storage.Delete( key );
+		History.DeleteFileVersion( DestinationId, key );
+	}
+
+	/// <summary>
 	/// The stored version under the key, as the target's item of the file at the path (a disk-image
 	/// version as its block-level version).
 	/// </summary>

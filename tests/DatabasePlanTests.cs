@@ -91,6 +91,11 @@ public class DatabasePlanTests : PlanTest
 		return Directory.GetFiles( store, "*", SearchOption.AllDirectories ).Select( file => file.Substring( store.Length + 1 ) ).OrderBy( file => file, StringComparer.Ordinal ).ToArray();
 	}
 
+	private BackupStorage Storage()
+	{
+		return new BackupStorage( EngineSettings.Instance.Accounts.Single( a => a.DisplayName == "Local" ) );
+	}
+
 	[Fact]
 	public void CreateSavesTheSettingsAndSchedulesAndPrintsTheId()
 	{
@@ -272,10 +277,56 @@ public class DatabasePlanTests : PlanTest
 	{
 		File.WriteAllLines( SqlFile( "SQL1", "hr", "files.txt" ), new[] { SqlFile( "SQL1", "hr", "hr.mdf" ), SqlFile( "SQL1", "hr", "gone.ldf" ) } );
 		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "hr" ) );
-		Assert.Contains( "gone.ldf", Run<BackupDatabasePlan>( "Db" ).Status.Error.Message );
+		var plan = Run<BackupDatabasePlan>( "Db" );
+		Assert.Contains( "gone.ldf", plan.Status.Error.Message );
+		Assert.Equal( 0, plan.Status.UploadedFileCount );
 		Assert.Empty( Versions() );
+		var records = Storage().History.GetHistoryRecords( plan.ID, TorbeRo.Backup.Engine.DBUtils.OperationTypes.Backup, DateTime.MinValue );
+		Assert.EndsWith( "gone.ldf", Assert.Single( records, record => record.GetError() != null ).GetPath() );
+		Assert.Single( records );
 
 		CreateRestore( Restore( "R", "hr", "-Pc", "hr2" ) );
 		Assert.Contains( "holds no backup", Run<RestoreDatabasePlan>( "R" ).Status.Error.Message );
+	}
+
+	[Fact]
+	public void RetentionKeepsTheNewestBackupsOfADatabaseWithAllTheirFiles()
+	{
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales", "-RetentionVersionsOptionName", "1" ) );
+		Run<BackupDatabasePlan>( "Db" );
+		string[] first = Versions();
+		Thread.Sleep( 20 );
+		Run<BackupDatabasePlan>( "Db" );
+
+		Assert.Equal( 2, Versions().Length );
+		Assert.Empty( Versions().Intersect( first ) );
+		var storage = Storage();
+		Assert.Equal( 2, storage.History.G( storage.DestinationId ) );
+	}
+
+	[Fact]
+	public void ARestoreOntoAFileThatIsThereAlreadyKeepsTheDatabaseItWouldReplace()
+	{
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales" ) );
+		Run<BackupDatabasePlan>( "Db" );
+		string data = Folder( "data" );
+		File.WriteAllText( Path.Combine( data, "hr.mdf" ), "stray" );
+
+		CreateRestore( Restore( "Over", "sales", "-Pc", "hr", "-oV", data, "-oy", "yes" ) );
+		Assert.Contains( "hr.mdf exists already", Run<RestoreDatabasePlan>( "Over" ).Status.Error.Message );
+		Assert.Equal( "log of hr", File.ReadAllText( SqlFile( "SQL1", "hr", "hr_log.ldf" ) ) );
+	}
+
+	[Fact]
+	public void TheFileMaskPicksTheFilesThatAreRestored()
+	{
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales" ) );
+		Run<BackupDatabasePlan>( "Db" );
+
+		CreateRestore( Restore( "Data", "sales", "-Pc", "s2", "-oX", "*.MDF" ) );
+		Assert.Null( Run<RestoreDatabasePlan>( "Data" ).Status.Error );
+		Assert.Equal( new[] { "s2.mdf" }, Directory.GetFiles( Path.Combine( DataFolder, "SqlServer", "SQL1", "s2" ) ).Select( Path.GetFileName ) );
+		CreateRestore( Restore( "None", "sales", "-Pc", "s3", "-oX", "*.bak" ) );
+		Assert.Contains( "matches the file mask *.bak", Run<RestoreDatabasePlan>( "None" ).Status.Error.Message );
 	}
 }

@@ -92,9 +92,9 @@ public abstract class DiskImageTest : CommandTest
 		command.Run( args );
 	}
 
-	protected BackupDiskImagePlan CreateAndRun( int runs )
+	protected BackupDiskImagePlan CreateAndRun( int runs, params string[] more )
 	{
-		Create( "-VerifyOptionName", "local", "-CachedString169", "img" );
+		Create( new[] { "-VerifyOptionName", "local", "-CachedString169", "img" }.Concat( more ).ToArray() );
 		var plan = (BackupDiskImagePlan)PlanManager.FindPlan( "img" );
 		for ( int run = 0; run < runs; run++ )
 		{
@@ -226,6 +226,20 @@ public class DiskImageTests : DiskImageTest
 		var records = new BackupStorage( Local ).History.GetHistoryRecords( plan.ID, TorbeRo.Backup.Engine.DBUtils.OperationTypes.Backup, DateTime.MinValue );
 		Assert.Contains( records, record => record.GetPath() == DiskImageStore.DiskFile( plan.ID, MbrDiskId ) && record.GetError() == null );
 		Assert.Contains( records, record => record.GetPath() == DiskImageStore.DiskFile( plan.ID, plan.DiskInfo[ 1 ].DiskId ) && record.GetError() != null );
+	}
+
+	[Fact]
+	public void RetentionKeepsTheFullBackupThatAKeptIncrementalOneBuildsOn()
+	{
+		BackupDiskImagePlan plan = CreateAndRun( 2, "-RetentionVersionsOptionName", "1" );
+		Assert.Equal( 2, Stored( plan, DiskImageStore.ManifestName ).Length );
+		plan.Start( true, false );
+		PlanRunner.Wait( plan.ID );
+
+		Assert.Single( Stored( plan, DiskImageStore.ManifestName ) );
+		Assert.Single( Stored( plan, MbrDiskId.ToString() ) );
+		var storage = new BackupStorage( Local );
+		Assert.Equal( 3, storage.History.G( storage.DestinationId ) );
 	}
 
 	[Fact]

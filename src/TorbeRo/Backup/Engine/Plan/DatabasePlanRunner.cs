@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -76,31 +77,57 @@ namespace TorbeRo.Backup.Engine.Plan
 			string runTime = BackupStorage.NewVersionName( DateTime.UtcNow );
 			foreach ( string database in databases.TakeWhile( database => !cancelable.IsCanceled ) )
 			{
-				string current = SourcePath( instance.Name, database, string.Empty );
-				var keys = new List<string>();
+				string source = SourcePath( instance.Name, database, string.Empty ), current = source;
+				var paths = new List<string>();
+				long size = 0;
 				try
 				{
 					foreach ( string file in instance.GetFiles( database ) )
 					{
 						current = SourcePath( instance.Name, database, Path.GetFileName( file ) );
-						keys.Add( storage.FileKey( current ) + "/" + runTime );
-						status.DataSize += Store( plan, storage, file, current, keys[ keys.Count - 1 ] );
-						status.UploadedFileCount++;
-						storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, null );
+						paths.Add( current );
+						size += Store( plan, storage, file, current, storage.FileKey( current ) + "/" + runTime );
 					}
+					// A backup of a database is complete or not there: it counts once all its files are stored.
+					status.DataSize += size;
+					status.UploadedFileCount += paths.Count;
+					paths.ForEach( path => storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, path, null ) );
 				}
 				catch ( Exception e ) when ( e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException || e is InvalidDataException )
 				{
-					// A backup of a database is complete or not there: the files stored of it go.
-					foreach ( string key in keys.Where( storage.Storage.Exists ) )
-					{
-						storage.Storage.Delete( key );
-						storage.History.DeleteFileVersion( storage.DestinationId, key );
-					}
+					paths.Select( path => storage.FileKey( path ) + "/" + runTime ).Where( storage.Storage.Exists ).ToList().ForEach( storage.Delete );
 					errors.Add( current + ": " + e.Message );
 					storage.History.AddHistoryRecord( plan.ID, OperationTypes.Backup, current, e.Message );
 				}
+				ApplyRetention( plan, storage, source );
 			}
+		}
+
+		/// <summary>
+		/// Deletes the backups of the database stored under the source path, each with all its files,
+		/// that the plan's retention no longer keeps.
+		/// </summary>
+		private static void ApplyRetention( BackupDatabasePlan plan, BackupStorage storage, string source )
+		{
+			List<string[]> versions = StoredVersions( storage.Storage, storage.Prefix + source );
+			List<string> backups = versions.Select( parts => parts[ 1 ] ).Distinct().OrderByDescending( name => name, StringComparer.Ordinal ).ToList();
+			foreach ( string[] parts in versions )
+			{
+				DateTime stored = BackupStorage.VersionTime( parts[ 1 ] );
+				if ( !PlanRunner.IsDropped( plan, backups.IndexOf( parts[ 1 ] ), stored ) )
+					continue;
+				storage.Delete( storage.Prefix + source + string.Join( "/", parts ) );
+				PlanRunner.WriteLog( plan, "Retention deleted " + source + parts[ 0 ] + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
+			}
+		}
+
+		/// <summary>
+		/// The versions stored under the key prefix of a database, each as its file name and version name.
+		/// </summary>
+		private static List<string[]> StoredVersions( IAccountStorage storage, string keyPrefix )
+		{
+			return storage.List( keyPrefix ).Select( key => key.Substring( keyPrefix.Length ).Split( '/' ) )
+				.Where( parts => parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) ).ToList();
 		}
 
 		/// <summary>
@@ -181,8 +208,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		private static int RestoreDatabase( RestoreDatabasePlan plan, RestoreDatabase restore, IAccountStorage storage, string keyPrefix, PlanStatus status )
 		{
 			DateTime? until = plan.RestoreType == RestoreType.CustomPoint ? plan.PointInTime.ToUniversalTime() : (DateTime?)null;
-			List<string[]> versions = storage.List( keyPrefix ).Select( key => key.Substring( keyPrefix.Length ).Split( '/' ) )
-				.Where( parts => parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) ).ToList();
+			List<string[]> versions = StoredVersions( storage, keyPrefix );
 			string chosen = versions.Select( parts => parts[ 1 ] )
 				.Where( version => until == null || string.CompareOrdinal( version, BackupStorage.NewVersionName( until.Value ) ) <= 0 )
 				.OrderBy( version => version, StringComparer.Ordinal ).LastOrDefault();
@@ -204,9 +230,29 @@ namespace TorbeRo.Backup.Engine.Plan
 					throw new InvalidOperationException( "Database " + name + " is in use and the plan does not close its connections." );
 				}
 			}
-			// Every file of the backup is read first: one that cannot be (a wrong password, damaged
-			// data) leaves the existing database as it is.
-			List<string> fileNames = versions.Where( parts => parts[ 1 ] == chosen ).Select( parts => parts[ 0 ] ).ToList();
+			// The plan's file mask picks the files; the command's default mask restores them all.
+			string mask = string.IsNullOrEmpty( plan.FileMask ) || plan.FileMask == App.Resources.StringTable.os() ? "*" : plan.FileMask;
+			List<string> fileNames = versions.Where( parts => parts[ 1 ] == chosen && Wildcard.Matches( mask, parts[ 0 ] ) ).Select( parts => parts[ 0 ] ).ToList();
+			if ( fileNames.Count == 0 )
+			{
+				throw new InvalidOperationException( "No file of the backup of database " + restore.DatabaseName + " matches the file mask " + mask + "." );
+			}
+			// A target file that is there already, not one of the files of the database replaced,
+			// leaves the existing database as it is; so does a file of the backup that cannot be read
+			// (a wrong password, damaged data), as every file is read first.
+			var paths = new List<string>();
+			foreach ( string fileName in fileNames )
+			{
+				string folder = SqlServerInstance.IsLogFile( fileName ) ? plan.LogPath : plan.DataPath;
+				string newFileName = fileName.StartsWith( restore.DatabaseName, StringComparison.OrdinalIgnoreCase ) ? name + fileName.Substring( restore.DatabaseName.Length ) : fileName;
+				paths.Add( Path.GetFullPath( Path.Combine( string.IsNullOrEmpty( folder ) ? target.DatabaseFolder( name ) : folder, newFileName ) ) );
+			}
+			IEnumerable<string> replaced = target.Exists( name ) ? target.GetFiles( name ).Select( Path.GetFullPath ) : new string[ 0 ];
+			string taken = paths.FirstOrDefault( path => File.Exists( path ) && !replaced.Contains( path ) );
+			if ( taken != null )
+			{
+				throw new IOException( "The file " + taken + " exists already." );
+			}
 			var temps = new List<string>();
 			var headers = new List<StoredVersionHeader>();
 			var files = new List<string>();
@@ -231,14 +277,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				}
 				for ( int i = 0; i < fileNames.Count; i++ )
 				{
-					string fileName = fileNames[ i ];
-					string folder = SqlServerInstance.IsLogFile( fileName ) ? plan.LogPath : plan.DataPath;
-					string newFileName = fileName.StartsWith( restore.DatabaseName, StringComparison.OrdinalIgnoreCase ) ? name + fileName.Substring( restore.DatabaseName.Length ) : fileName;
-					string path = Path.Combine( string.IsNullOrEmpty( folder ) ? target.DatabaseFolder( name ) : folder, newFileName );
-					if ( File.Exists( path ) )
-					{
-						throw new IOException( "The file " + path + " exists already." );
-					}
+					string path = paths[ i ];
 					Directory.CreateDirectory( Path.GetDirectoryName( path ) );
 					File.Move( temps[ i ], path );
 					files.Add( path );

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -63,6 +64,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				manifest.IsFull = manifest.Files.All( file => file.IsFull );
 				DiskImageStore.StoreManifest( storage, manifest, plan.UseCompression );
+				ApplyRetention( plan, storage );
 			}
 			else if ( !cancel.IsCanceled )
 			{
@@ -71,6 +73,26 @@ namespace TorbeRo.Backup.Engine.Plan
 			if ( errors.Count > 0 )
 			{
 				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
+			}
+		}
+
+		/// <summary>
+		/// Deletes the plan's backups that its retention no longer keeps, manifest first, from storage
+		/// and history; a kept incremental backup keeps those it builds on, back to the full one.
+		/// </summary>
+		private static void ApplyRetention( BackupDiskImagePlan plan, BackupStorage storage )
+		{
+			List<DiskImageManifest> backups = DiskImageStore.ReadManifests( storage, null ).Where( stored => stored.PlanId == plan.ID ).Reverse().ToList();
+			bool needed = false;
+			for ( int index = 0; index < backups.Count; index++ )
+			{
+				DateTime stored = BackupStorage.VersionTime( backups[ index ].StorageKey );
+				bool keep = needed || !PlanRunner.IsDropped( plan, index, stored );
+				needed = keep && !backups[ index ].IsFull;
+				if ( keep )
+					continue;
+				new[] { backups[ index ].StorageKey }.Concat( backups[ index ].Files.Select( file => file.StorageKey ) ).ToList().ForEach( storage.Delete );
+				PlanRunner.WriteLog( plan, "Retention deleted the backup of " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
 			}
 		}
 

@@ -283,10 +283,6 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// </summary>
 		private static void ApplyRetention( Plan plan, BackupStorage storage )
 		{
-			bool useDefault = plan.RetentionUseDefaultSettings;
-			TimeSpan age = useDefault ? EngineSettings.Instance.DefaultRetentionTime : plan.RetentionTime;
-			int count = useDefault ? EngineSettings.Instance.DefaultRetentionNumberOfVersions : plan.RetentionNumberOfVersions;
-			bool deleteLast = !useDefault && plan.RetentionDeleteLastVersion;
 			var items = plan.Items.Select( item => item.Path.TrimEnd( '/', '\\' ) ).ToList();
 			var versions = storage.History.f( storage.DestinationId )
 				.Where( v => items.Any( item => v.HistoryPath == item || v.HistoryPath.StartsWith( item + "/", StringComparison.Ordinal ) || v.HistoryPath.StartsWith( item + "\\", StringComparison.Ordinal ) ) );
@@ -295,18 +291,28 @@ namespace TorbeRo.Backup.Engine.Plan
 				int index = 0;
 				foreach ( FileVersion version in file.OrderByDescending( v => v.DBId ) )
 				{
-					string name = version.StorageKey.Substring( version.StorageKey.LastIndexOf( '/' ) + 1 );
-					DateTime stored = DateTime.ParseExact( name.Substring( BackupStorage.VersionPrefix.Length ), "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal );
-					bool tooMany = count > 0 && index >= count;
-					bool tooOld = age > TimeSpan.Zero && age != TimeSpan.MaxValue && DateTime.UtcNow - stored > age && ( index > 0 || deleteLast );
-					index++;
-					if ( !tooMany && !tooOld )
+					DateTime stored = BackupStorage.VersionTime( version.StorageKey );
+					if ( !IsDropped( plan, index++, stored ) )
 						continue;
 					storage.Storage.Delete( version.StorageKey );
 					storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey );
 					WriteLog( plan, "Retention deleted " + version.HistoryPath + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
 				}
 			}
+		}
+
+		/// <summary>
+		/// Whether the plan's retention (or the engine's default retention) drops a version stored at
+		/// the time, the index-th newest (from 0) of its file or backup: beyond the number of versions,
+		/// or older than the retention time (the newest only when the plan says so).
+		/// </summary>
+		internal static bool IsDropped( BaseBackupPlan plan, int index, DateTime stored )
+		{
+			bool useDefault = plan.RetentionUseDefaultSettings;
+			TimeSpan age = useDefault ? EngineSettings.Instance.DefaultRetentionTime : plan.RetentionTime;
+			int count = useDefault ? EngineSettings.Instance.DefaultRetentionNumberOfVersions : plan.RetentionNumberOfVersions;
+			bool deleteLast = !useDefault && plan.RetentionDeleteLastVersion;
+			return count > 0 && index >= count || age > TimeSpan.Zero && age != TimeSpan.MaxValue && DateTime.UtcNow - stored > age && ( index > 0 || deleteLast );
 		}
 
 		internal static void WriteLog( BasePlan plan, string line )
