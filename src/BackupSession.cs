@@ -26,10 +26,18 @@ public class BackupSession : BackupTarget
 	}
 
 	/// <summary>
+	/// The file at the given path, or else the folder; null when storage holds neither.
+	/// </summary>
+	public DeletableItem GetFile( string path )
+	{
+		return (DeletableItem)FindFile( path ) ?? GetFolder( path );
+	}
+
+	/// <summary>
 	/// The file at the given path (its source path), with its versions (a plain copy as its one
 	/// version), or null when storage holds none.
 	/// </summary>
-	public FileItem GetFile( string path )
+	public FileItem FindFile( string path )
 	{
 		BackupStorage storage = B();
 		string fileKey = storage.FileKey( path ) + "/";

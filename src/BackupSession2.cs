@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TorbeRo.Backup.Engine.PlanHistory;
 using TorbeRo.Backup.Engine.Plan;
+using TorbeRo.Backup.Engine.Status;
 using TorbeRo.Backup.Engine.Utils;
 using TorbeRo.Base.Encryption;
 
@@ -36,6 +37,16 @@ public class BackupSession2 : IStatusSink
 	/// Whether files are reported even when their latest version is current.
 	/// </summary>
 	public bool ForceFull { get; set; }
+
+	/// <summary>
+	/// Files modified since this time are reported even when their latest version is current.
+	/// </summary>
+	public DateTime ReBackupModifiedSinceUTC { get; set; } = DateTime.MaxValue;
+
+	/// <summary>
+	/// Counts the files left out as unchanged.
+	/// </summary>
+	public CopyStatus Status { get; set; } = new CopyStatus();
 
 	/// <summary>
 	/// Walks the item, a file or a folder, reporting each file to upload to found and each path that
@@ -144,9 +155,10 @@ public class BackupSession2 : IStatusSink
 				return;
 			}
 			BackupStorage storage = target.B();
-			FileVersion latest = ForceFull ? null : storage.History.GetLatestVersion( storage.DestinationId, file.FullName );
+			FileVersion latest = ForceFull || modified >= ReBackupModifiedSinceUTC ? null : storage.History.GetLatestVersion( storage.DestinationId, file.FullName );
 			if ( latest != null && latest.ModifyDateUTC.Ticks == modified.Ticks && latest.OriginalSize == file.Length )
 			{
+				Status.ExistingFilesSkipCount++;
 				return;
 			}
 			bool compress = settings.UseCompression && Wildcard.Passes( settings.CompressionFilter, file.Name );
@@ -191,7 +203,7 @@ public class FileUploadItem : CopyItem
 				string root = string.IsNullOrEmpty( settings.CustomPath ) ? storage.Prefix : BackupStorage.KeyOf( settings.CustomPath ) + "/";
 				version.StorageKey = root + BackupStorage.KeyOf( GetPath() );
 				version.CompressedSize = source.Length;
-				storage.Storage.Write( version.StorageKey, source );
+				storage.Storage.Write( version.StorageKey, TorbeRo.Backup.Engine.EngineSettings.Instance.Bandwidth.Limit( source ) );
 				storage.History.AddFileVersion( storage.DestinationId, planId, version );
 				return version.CompressedSize;
 			}

@@ -177,7 +177,7 @@ public class BackupStorage
 				StoredVersion.Write( content, stored, header, encryption, password );
 				version.CompressedSize = stored.Length;
 				stored.Position = 0;
-				Storage.Write( version.StorageKey, stored );
+				Storage.Write( version.StorageKey, EngineSettings.Instance.Bandwidth.Limit( stored ) );
 			}
 		}
 		finally
@@ -186,6 +186,34 @@ public class BackupStorage
 		}
 		History.AddFileVersion( DestinationId, planId, version );
 		return version;
+	}
+
+	/// <summary>
+	/// Makes history hold what the storage holds: the versions it no longer stores are forgotten, and
+	/// the stored versions under the prefix that history lacks are recorded from their headers.
+	/// </summary>
+	public void SyncHistory()
+	{
+		var stored = new HashSet<string>( Storage.List( string.Empty ) );
+		List<FileVersion> known = History.f( DestinationId ).ToList();
+		foreach ( FileVersion version in known.Where( version => !stored.Contains( version.StorageKey ) ) )
+		{
+			History.DeleteFileVersion( DestinationId, version.StorageKey );
+		}
+		stored.ExceptWith( known.Select( version => version.StorageKey ) );
+		foreach ( string key in stored.Where( key => key.StartsWith( Prefix, StringComparison.Ordinal ) ) )
+		{
+			StoredVersionHeader header;
+			using ( Stream content = Storage.OpenRead( key ) )
+			{
+				header = StoredVersionHeader.Read( content );
+			}
+			if ( header != null )
+			{
+				History.AddFileVersion( DestinationId, Guid.Empty, new FileVersion { HistoryPath = header.SourcePath, StorageKey = key, ModifyDateUTC = header.ModifyDateUTC,
+					OriginalSize = header.OriginalSize, CompressedSize = Storage.GetSize( key ), IsCompressed = header.IsCompressed, IsEncrypted = header.IsEncrypted } );
+			}
+		}
 	}
 
 	/// <summary>

@@ -75,7 +75,7 @@ class  DiskImageBackupJob : BackupPlanHolder
           // exported once per backup path.
           foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
           {
-            List<BackupVersion> list = (from j in engine.GetFile(diskImageFile.HistoryPath).GetVersions()
+            List<BackupVersion> list = (from j in engine.FindFile(diskImageFile.HistoryPath).GetVersions()
                       where j.IsBlockLevel2 && !j.IsBroken
                       select j).ToList<BackupVersion>();
             // A file is exported only if at least one of its versions is not a full version; a

@@ -77,7 +77,7 @@ public class RestoreCommand2 : CommandBase2
         if (this.SelectionOption.IsSet())
             foreach (string path in this.SelectionOption.GetValues())
             {
-                FileItem file = session.GetFile(path); 
+                FileItem file = session.FindFile(path); 
                 if (file != null) { files.Add(file); this.RestoreOutput.RestoreList.Files.Add(path); 
                 base.WriteFormatted(StringTable.FileFoundFormat(), new object[1] { (object)path }); 
                 continue; } 

@@ -187,7 +187,7 @@ public class BackupRunTests : BackupTest
 	}
 
 	[Fact]
-	public void DeletingRemovesEveryVersionOfAPathAndWildcardMatches()
+	public void DeletingRemovesEveryVersionOfAPathAFolderAndWildcardMatches()
 	{
 		Plan plan = SavePlan( "enc", Local );
 		RunPlan( plan );
@@ -197,10 +197,10 @@ public class BackupRunTests : BackupTest
 
 		var command = new DeleteFilesCommand();
 		command.GetDefaultAccount();
-		command.Run( new[] { "-VerifyOptionName", "local", "-path", Path.Combine( Source, "a.txt" ), "-wildcard", "*.log", "-path", "/no/such/file" } );
+		command.Run( new[] { "-VerifyOptionName", "local", "-path", Path.Combine( Source, "a.txt" ), "-wildcard", "*.log", "-path", "/no/such/file", "-path", Path.Combine( Source, "sub" ) } );
 
-		Assert.Equal( new[] { "d.txt" }, StoredFiles( Store ).Select( key => key.Split( '/' ).Reverse().ElementAt( 1 ) ).ToArray() );
-		Assert.Equal( 3, Output.Split( '\n' ).Count( line => line.StartsWith( "File deleted: /TorbeRo_host1/" ) ) );
+		Assert.Empty( StoredFiles( Store ) );
+		Assert.Equal( 4, Output.Split( '\n' ).Count( line => line.StartsWith( "File deleted: /TorbeRo_host1/" ) ) );
 		Assert.Contains( "Unable get of this file or directory: /no/such/file", Output );
 	}
 

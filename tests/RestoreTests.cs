@@ -74,21 +74,27 @@ public class RestoreTests : BackupTest
 	}
 
 	[Fact]
-	public void ARestorePlanIsCreatedAndRunToTheOriginalPlace()
+	public void ARestorePlanIsCreatedAndRunToTheOriginalPlaceWithDeletedFilesOnlyWhenItSaysSo()
 	{
-		RunPlan( SavePlan( "enc", Local ) );
-		File.WriteAllText( Path.Combine( Source, "a.txt" ), "changed" );
+		Plan backup = SavePlan( "enc", Local );
+		RunPlan( backup );
 		File.Delete( Path.Combine( Source, "sub", "d.txt" ) );
+		RunPlan( backup );
+		File.WriteAllText( Path.Combine( Source, "a.txt" ), "changed" );
 
 		var command = new RestoreCommand();
 		command.CreateOptions();
 		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "back", "-CachedString397", Source, "-CachedString660", "secret" } );
 
-		var plan = (RestorePlan)PlanManager.FindPlan( "back" );
-		Assert.Equal( Source, plan.Items.Single().Path );
+		Assert.Equal( Source, ( (RestorePlan)PlanManager.FindPlan( "back" ) ).Items.Single().Path );
 		Assert.Equal( "alpha", File.ReadAllText( Path.Combine( Source, "a.txt" ) ) );
+		Assert.False( File.Exists( Path.Combine( Source, "sub", "d.txt" ) ) );
+
+		command = new RestoreCommand();
+		command.CreateOptions();
+		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "deleted", "-CachedString397", Source, "-CachedString660", "secret", "-CachedString585", "yes" } );
 		Assert.Equal( "delta", File.ReadAllText( Path.Combine( Source, "sub", "d.txt" ) ) );
-		Assert.Contains( "Restored " + Path.Combine( Source, "sub", "d.txt" ), File.ReadAllText( plan.GetLogFileName() ) );
+		Assert.Contains( "Restored " + Path.Combine( Source, "sub", "d.txt" ), File.ReadAllText( PlanManager.FindPlan( "deleted" ).GetLogFileName() ) );
 	}
 
 	[Fact]

@@ -1,3 +1,6 @@
+using System.IO;
+using TorbeRo.Base.StreamImpl;
+
 namespace TorbeRo.Backup.Engine
 {
 	/// <summary>
@@ -60,5 +63,14 @@ namespace TorbeRo.Backup.Engine
 		/// The limit in kilobytes per second.
 		/// </summary>
 		public int BandwidthLimit { get; set; }
+
+		/// <summary>
+		/// The stream, read no faster than the limit when it is on: what uploads send and limited
+		/// restores receive.
+		/// </summary>
+		public Stream Limit( Stream stream )
+		{
+			return BandwidthLimitEnabled && BandwidthLimit > 0 ? new ThrottledStream( stream, BandwidthLimit * 1024L ) : stream;
+		}
 	}
 }

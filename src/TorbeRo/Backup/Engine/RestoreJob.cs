@@ -24,6 +24,8 @@ namespace TorbeRo.Backup.Engine
 		private bool restoreToOriginalLocation;
 		private string destination;
 		private DateTime pointInTime;
+		private bool restoreDeletedFiles = true;
+		private bool limitRestore;
 
 		public void AddFolders( IEnumerable<FolderItem> items ) { folders.AddRange( items ); }
 
@@ -65,6 +67,17 @@ namespace TorbeRo.Backup.Engine
 		/// Restores the versions that were latest at this time; DateTime.MaxValue means the latest.
 		/// </summary>
 		public void SetPointInTime( DateTime value ) { pointInTime = value; }
+
+		/// <summary>
+		/// Whether files that a backup run found deleted from their source are restored; they are
+		/// unless told otherwise.
+		/// </summary>
+		public void SetRestoreDeletedFiles( bool value ) { restoreDeletedFiles = value; }
+
+		/// <summary>
+		/// Whether the stored data is read no faster than the engine's bandwidth limit.
+		/// </summary>
+		public void SetLimitRestore( bool value ) { limitRestore = value; }
 
 		/// <summary>
 		/// Polled before each file; when it tells to stop, the files left are not restored.
@@ -123,7 +136,8 @@ namespace TorbeRo.Backup.Engine
 				.OrderByDescending( candidate => candidate.ModifyDateUTC ?? DateTime.MinValue )
 				.ThenByDescending( candidate => candidate.StorageKey, StringComparer.Ordinal )
 				.FirstOrDefault();
-			if ( version == null )
+			BackupStorage storage = file.GetTarget().B();
+			if ( version == null || !restoreDeletedFiles && storage.History.IsDeletedLocally( storage.DestinationId, version.HistoryPath ?? file.GetPath() ) )
 			{
 				return;
 			}
@@ -138,7 +152,8 @@ namespace TorbeRo.Backup.Engine
 				}
 				Directory.CreateDirectory( Path.GetDirectoryName( Path.GetFullPath( target ) ) );
 				StoredVersionHeader header = null;
-				using ( Stream stored = file.GetTarget().B().Storage.OpenRead( version.StorageKey ) )
+				Stream opened = storage.Storage.OpenRead( version.StorageKey );
+				using ( Stream stored = limitRestore ? EngineSettings.Instance.Bandwidth.Limit( opened ) : opened )
 				{
 					// A simple backup's plain copy has no header: it is restored as it is.
 					bool plain = StoredVersionHeader.Read( stored ) == null;

@@ -223,7 +223,15 @@ namespace TorbeRo.Backup.Engine.Plan
 			var settings = new BackupSettings( plan );
 			account.SetBackupOptions( !settings.IsSimple, settings );
 			var target = new BackupSession( account, false, false );
-			var scanner = new BackupSession2( settings, target, plan.ID, run ) { ForceFull = forceFull };
+			if ( plan.SyncBeforeRun )
+			{
+				target.B().SyncHistory();
+			}
+			var scanner = new BackupSession2( settings, target, plan.ID, run ) { ForceFull = forceFull, Status = status };
+			if ( plan.ReBackupModifiedSinceUTC != DateTime.MinValue )
+			{
+				scanner.ReBackupModifiedSinceUTC = plan.ReBackupModifiedSinceUTC.ToUniversalTime();
+			}
 			BackupRunner runner = new ParallelBackupRunner( settings, target, scanner, plan.ID, false, run, null, null );
 			DatabaseUtil history = target.B().History;
 			var errors = new List<string>();
@@ -269,6 +277,16 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				ApplyRetention( plan, target.B() );
 			}
+			if ( plan.ReBackupModifiedSinceUTC != DateTime.MinValue && !run.IsCanceled )
+			{
+				// The files modified since then are stored again once.
+				plan.ReBackupModifiedSinceUTC = DateTime.MinValue;
+				PlanManager.SavePlan( plan, false );
+			}
+			if ( plan.SavePlanInCloud )
+			{
+				SavePlanInStorage( plan, target.B() );
+			}
 			status.FailedFileCount += scanFailures;
 			if ( errors.Count > 0 )
 			{
@@ -277,14 +295,35 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
+		/// Saves the plan's settings into its storage beside its backups: its XML as the file
+		/// $Plans/ID.xml, compressed and encrypted as they are, in place of the one saved before.
+		/// </summary>
+		private static void SavePlanInStorage( Plan plan, BackupStorage storage )
+		{
+			using ( var xml = new MemoryStream() )
+			{
+				PlanManager.Serializer.Serialize( xml, plan );
+				xml.Position = 0;
+				string path = "$Plans/" + plan.ID + ".xml";
+				storage.History.DeleteFileVersion( storage.DestinationId, storage.FileKey( path ) );
+				storage.Store( plan.ID, new FileVersion { HistoryPath = path, StorageKey = storage.FileKey( path ), ModifyDateUTC = DateTime.UtcNow, OriginalSize = xml.Length, IsCompressed = true },
+					xml, BackupStorage.EncryptionOf( plan.UseEncryption, plan.EncryptionAlgorithm, plan.EncryptionKeySize ), plan.EncryptionPassword );
+			}
+		}
+
+		/// <summary>
 		/// Deletes the stored versions of the plan's files that its retention (or the engine's
 		/// default retention) no longer keeps: beyond the number of versions, and older than the
-		/// retention time (the newest version of a file only when the plan says so).
+		/// retention time (the newest version of a file only when the plan says so), once they have
+		/// been so for the retention delay (TimeSpan.MaxValue: never); and, when the plan says so,
+		/// every version of a file deleted from its source that many days before (history keeps
+		/// since when each file is found deleted).
 		/// </summary>
 		private static void ApplyRetention( Plan plan, BackupStorage storage )
 		{
 			bool useDefault = plan.RetentionUseDefaultSettings;
 			TimeSpan age = useDefault ? EngineSettings.Instance.DefaultRetentionTime : plan.RetentionTime;
+			TimeSpan delay = useDefault ? EngineSettings.Instance.DefaultRetentionDelay : plan.RetentionDelay;
 			int count = useDefault ? EngineSettings.Instance.DefaultRetentionNumberOfVersions : plan.RetentionNumberOfVersions;
 			bool deleteLast = !useDefault && plan.RetentionDeleteLastVersion;
 			var items = plan.Items.Select( item => item.Path.TrimEnd( '/', '\\' ) ).ToList();
@@ -293,14 +332,23 @@ namespace TorbeRo.Backup.Engine.Plan
 			foreach ( var file in versions.GroupBy( v => v.HistoryPath ) )
 			{
 				int index = 0;
+				var newer = new List<DateTime>();
+				DateTime? deleted = storage.History.DeletedLocally( storage.DestinationId, file.Key, !File.Exists( file.Key ) );
+				bool deletedLocally = plan.DeleteCloudVersionIfDeletedLocally && deleted.HasValue && DateTime.UtcNow - deleted.Value >= TimeSpan.FromDays( plan.DeleteIfDeletedLocallyAfter );
 				foreach ( FileVersion version in file.OrderByDescending( v => v.DBId ) )
 				{
 					string name = version.StorageKey.Substring( version.StorageKey.LastIndexOf( '/' ) + 1 );
 					DateTime stored = DateTime.ParseExact( name.Substring( BackupStorage.VersionPrefix.Length ), "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal );
 					bool tooMany = count > 0 && index >= count;
 					bool tooOld = age > TimeSpan.Zero && age != TimeSpan.MaxValue && DateTime.UtcNow - stored > age && ( index > 0 || deleteLast );
+					// Since when the version is no longer kept: its age reached, or the newer version
+					// stored that made it one too many.
+					DateTime due = tooOld ? stored + age : DateTime.MaxValue;
+					if ( tooMany && newer[ index - count ] < due )
+						due = newer[ index - count ];
+					newer.Add( stored );
 					index++;
-					if ( !tooMany && !tooOld )
+					if ( DateTime.UtcNow - due < delay && !deletedLocally )
 						continue;
 					storage.Storage.Delete( version.StorageKey );
 					storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey );

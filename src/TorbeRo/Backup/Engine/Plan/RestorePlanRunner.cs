@@ -13,7 +13,9 @@ namespace TorbeRo.Backup.Engine.Plan
 	/// looked up in its account's storage (under RestoreSourcePrefix as the backup folder, when set)
 	/// and restored by a <see cref="RestoreJob"/>, each file recorded in history and the plan's log.
 	/// SkipExistingFiles keeps existing files; else OnlyNewFiles replaces only older ones; else they
-	/// are replaced. A plan to purge is deleted when its run ends.
+	/// are replaced. Files deleted from their source are restored only with RestoreDeletedFiles, and
+	/// LimitRestore holds the restore to the engine's bandwidth limit. A plan to purge is deleted when
+	/// its run ends.
 	/// </summary>
 	internal static class RestorePlanRunner
 	{
@@ -46,7 +48,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				foreach ( PlanItem item in plan.Items )
 				{
-					FileItem file = session.GetFile( item.Path );
+					FileItem file = session.FindFile( item.Path );
 					FolderItem folder = file == null ? session.GetFolder( item.Path ) : null;
 					if ( file != null )
 					{
@@ -69,6 +71,8 @@ namespace TorbeRo.Backup.Engine.Plan
 				job.SetRestoreToOriginalLocation( plan.RestoreToOriginalLocation );
 				job.SetDestination( plan.Destination );
 				job.SetPointInTime( plan.RestoreType == RestoreType.CustomPoint ? plan.PointInTime : DateTime.MaxValue );
+				job.SetRestoreDeletedFiles( plan.RestoreDeletedFiles );
+				job.SetLimitRestore( plan.LimitRestore );
 				job.FileRestored = ( file, target ) => record( target, null );
 				job.AddItemFailedHandler( ( sender, e ) => record( e.GetItem().GetPath(), e.GetError().Message ) );
 				job.Run();

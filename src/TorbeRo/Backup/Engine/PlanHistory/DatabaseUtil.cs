@@ -17,7 +17,8 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 			"CREATE TABLE IF NOT EXISTS destinations (id INTEGER PRIMARY KEY AUTOINCREMENT, account_id TEXT NOT NULL, bucket TEXT NOT NULL, prefix TEXT NOT NULL, UNIQUE (account_id, bucket, prefix));" +
 			"CREATE TABLE IF NOT EXISTS file_versions (id INTEGER PRIMARY KEY AUTOINCREMENT, destination_id INTEGER NOT NULL, plan_id TEXT NOT NULL, history_path TEXT NOT NULL, storage_key TEXT NOT NULL, modify_date_utc INTEGER NOT NULL, original_size INTEGER, compressed_size INTEGER NOT NULL, is_compressed INTEGER NOT NULL, is_encrypted INTEGER NOT NULL, is_broken INTEGER NOT NULL, backup_date_utc INTEGER NOT NULL);" +
 			"CREATE INDEX IF NOT EXISTS file_versions_path ON file_versions (destination_id, history_path);" +
-			"CREATE TABLE IF NOT EXISTS history (id INTEGER PRIMARY KEY AUTOINCREMENT, plan_id TEXT NOT NULL, operation INTEGER NOT NULL, date_utc INTEGER NOT NULL, path TEXT NOT NULL, error TEXT);";
+			"CREATE TABLE IF NOT EXISTS history (id INTEGER PRIMARY KEY AUTOINCREMENT, plan_id TEXT NOT NULL, operation INTEGER NOT NULL, date_utc INTEGER NOT NULL, path TEXT NOT NULL, error TEXT);" +
+			"CREATE TABLE IF NOT EXISTS deleted_files (destination_id INTEGER NOT NULL, history_path TEXT NOT NULL, deleted_utc INTEGER NOT NULL, PRIMARY KEY (destination_id, history_path));";
 
 		private const string VersionColumns = "id, history_path, storage_key, modify_date_utc, original_size, compressed_size, is_compressed, is_encrypted, is_broken";
 
@@ -173,6 +174,29 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		public void DeleteFileVersion( int destinationId, string storageKey )
 		{
 			Execute( "DELETE FROM file_versions WHERE destination_id = @p0 AND storage_key = @p1", destinationId, storageKey );
+		}
+
+		/// <summary>
+		/// Since when the file at the source path is deleted from its source: the time a run first
+		/// told so (now, when none did before); null, and the time forgotten, when it is not deleted.
+		/// </summary>
+		public DateTime? DeletedLocally( int destinationId, string historyPath, bool deleted )
+		{
+			if ( !deleted )
+			{
+				Execute( "DELETE FROM deleted_files WHERE destination_id = @p0 AND history_path = @p1", destinationId, historyPath );
+				return null;
+			}
+			Execute( "INSERT OR IGNORE INTO deleted_files (destination_id, history_path, deleted_utc) VALUES (@p0, @p1, @p2)", destinationId, historyPath, DateTime.UtcNow.Ticks );
+			return new DateTime( Convert.ToInt64( Scalar( "SELECT deleted_utc FROM deleted_files WHERE destination_id = @p0 AND history_path = @p1", destinationId, historyPath ) ), DateTimeKind.Utc );
+		}
+
+		/// <summary>
+		/// Whether a backup run found the file at the source path deleted from its source.
+		/// </summary>
+		public bool IsDeletedLocally( int destinationId, string historyPath )
+		{
+			return Scalar( "SELECT 1 FROM deleted_files WHERE destination_id = @p0 AND history_path = @p1", destinationId, historyPath ) != null;
 		}
 
 		/// <summary>
