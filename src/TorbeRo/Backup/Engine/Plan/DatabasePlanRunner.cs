@@ -114,7 +114,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			foreach ( string[] parts in versions )
 			{
 				DateTime stored = BackupStorage.VersionTime( parts[ 1 ] );
-				if ( !PlanRunner.IsDropped( plan, backups.IndexOf( parts[ 1 ] ), stored ) )
+				if ( PlanRunner.DroppedSince( plan, backups.Take( backups.IndexOf( parts[ 1 ] ) ).Select( BackupStorage.VersionTime ).ToList(), stored ) == DateTime.MaxValue )
 					continue;
 				storage.Delete( storage.Prefix + source + string.Join( "/", parts ) );
 				PlanRunner.WriteLog( plan, "Retention deleted " + source + parts[ 0 ] + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );

@@ -87,7 +87,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			for ( int index = 0; index < backups.Count; index++ )
 			{
 				DateTime stored = BackupStorage.VersionTime( backups[ index ].StorageKey );
-				bool keep = needed || !PlanRunner.IsDropped( plan, index, stored );
+				bool keep = needed || PlanRunner.DroppedSince( plan, backups.Take( index ).Select( backup => BackupStorage.VersionTime( backup.StorageKey ) ).ToList(), stored ) == DateTime.MaxValue;
 				needed = keep && !backups[ index ].IsFull;
 				if ( keep )
 					continue;
