@@ -181,7 +181,10 @@ public class CommandOption
 	}
 
 	public bool IsYes() { return GetBoolValue(); }
-	public bool IsEnabled() { return GetBoolValue(); }
+	/// <summary>
+	/// Given and not turned off: a switch, or a value that is no false word (a number of days, say).
+	/// </summary>
+	public bool IsEnabled() { return HasValue() ? !IsFalseValue() : IsSpecified(); }
 	public bool BoolValue() { return GetBoolValue(); }
 	public bool ToBool() { return GetBoolValue(); }
 	public bool IsTrue() { return GetBoolValue(); }

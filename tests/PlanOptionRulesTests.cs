@@ -137,9 +137,9 @@ public class PlanOptionRulesTests : PlanTest
 	public void DeletedFilesAreKeptOrDeletedAfterSomeDaysButNotBoth()
 	{
 		Refused( "CachedString433", "-CachedString427", "yes", "-CachedString408", "1" );
-		var plan = Saved( "-CachedString408", "1" );
+		var plan = Saved( "-CachedString408", "7" );
 		Assert.True( plan.DeleteCloudVersionIfDeletedLocally );
-		Assert.Equal( 1, plan.DeleteIfDeletedLocallyAfter );
+		Assert.Equal( 7, plan.DeleteIfDeletedLocallyAfter );
 
 		Edit( "-CachedString169", "Docs", "-CachedString427", "yes" );
 		Assert.Contains( "CachedString438", Output );
