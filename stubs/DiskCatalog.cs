@@ -1,6 +1,7 @@
 // Stand-in for the machine's physical disks opened as devices: the disk-image files (raw .img or
 // .vhd, as DiscUtils opens them) in the folder EngineSettings.DiskImageFolder names (default: the
-// data folder's Disks folder) are the machine's disks, numbered in the order of their file names.
+// data folder's Disks folder) are the machine's disks, numbered in the order of their file names;
+// writing a disk writes its file.
 // Like the operating system, it gives a disk whose MBR has no signature one (from its file name)
 // without writing it.
 using System;
@@ -67,6 +68,18 @@ namespace TorbeRo.Backup.DiskImage.data
 				disks.Add( disk );
 			}
 			return disks;
+		}
+
+		/// <summary>
+		/// Opens the disk with the id for writing; null when this machine has no such disk.
+		/// </summary>
+		public static VirtualDisk OpenForWriting( Guid diskId )
+		{
+			List<DiskImageInfo> disks = d();
+			DiskImageInfo disk = disks.FirstOrDefault( candidate => candidate.SZ() == diskId );
+			string file = disk == null ? null : ( (DiskSource)disk.Source ).a();
+			disks.ForEach( candidate => candidate.Source.Dispose() );
+			return file == null ? null : VirtualDisk.OpenDisk( file, FileAccess.ReadWrite );
 		}
 
 		/// <summary>

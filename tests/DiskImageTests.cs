@@ -498,3 +498,121 @@ public class EncryptedFileSplitTests : BackupTest
 		Assert.False( File.Exists( plain + ".data" ) );
 	}
 }
+
+/// <summary>
+/// Image restore plans, run through the remote restore or the engine, of the image plan's backups
+/// (a full one, then an incremental one after a change of the MBR disk's NTFS volume).
+/// </summary>
+public class DiskImageRestoreTests : DiskImageTest
+{
+	private readonly BackupDiskImagePlan backup;
+	private readonly byte[] first;
+	private readonly DateTime between;
+
+	public DiskImageRestoreTests()
+	{
+		backup = CreateAndRun( 1 );
+		first = Content( Path.Combine( Disks, "disk0.vhd" ) );
+		between = DateTime.UtcNow;
+		ChangeSystemVolume( "docs\\b.txt", 5000 );
+		PlanManager.RunJob( backup, true );
+	}
+
+	private static byte[] Content( string file )
+	{
+		using ( VirtualDisk disk = VirtualDisk.OpenDisk( file, FileAccess.Read ) )
+		{
+			var content = new MemoryStream();
+			disk.Content.Position = 0;
+			disk.Content.CopyTo( content );
+			return content.ToArray();
+		}
+	}
+
+	/// <summary>
+	/// The disk-image file as this machine's disk.
+	/// </summary>
+	private static DiskInfoCommunication MachineDisk( string file )
+	{
+		return new DiskInfoProvider().GetDisks( null ).Single( disk => disk.Model == file );
+	}
+
+	[Fact]
+	public void ARemoteRestoreWritesTheBackedUpDiskOntoADiskOfThisMachine()
+	{
+		string target = Path.Combine( Disks, "disk2.img" );
+		using ( var file = File.Create( target ) )
+		{
+			DiscUtils.Raw.Disk.Initialize( file, Ownership.None, 6 * 1024 * 1024 ).Dispose();
+		}
+		var plan = new RestoreDiskImagePlan { Name = "to disk", ConnectionID = Local.ID, RemoteRestorePrefix = "host1" };
+		plan.RestoreDiskConfiguration.Add( new RestoreDiskConfigurationItem { SourceDiskId = MbrDiskId, DestinationDiskId = MachineDisk( "disk2.img" ).DiskId } );
+		string folder = Folder( "rm" ), calls;
+		using ( var service = new TorbeRo.Backup.Engine.RemoteExecService.RemoteManagementService( folder ) )
+		{
+			RemoteRestoreTests.Managed();
+			RemoteRestoreTests.Serve( folder, plan );
+			calls = RemoteRestoreTests.RemoteRestore( folder, RemoteRestoreTests.Start( service ), plan.ID );
+		}
+
+		Assert.Contains( "SetStatus Idle", calls );
+		Assert.True( Content( Path.Combine( Disks, "disk0.vhd" ) ).SequenceEqual( Content( target ) ) );
+	}
+
+	[Fact]
+	public void WithSpecificPartitionsTheChosenVolumeGoesOntoTheTargetVolume()
+	{
+		string target = Path.Combine( Disks, "disk2.img" );
+		using ( var file = File.Create( target ) )
+		using ( var disk = DiscUtils.Raw.Disk.Initialize( file, Ownership.None, 8 * 1024 * 1024 ) )
+		{
+			BiosPartitionTable.Initialize( disk ).CreatePrimaryBySector( 2048, 10239, 0x07, false );
+		}
+		DiskInfoCommunication gpt = backup.DiskInfo[ 1 ], destination = MachineDisk( "disk2.img" );
+		var plan = new RestoreDiskImagePlan { Name = "to volume", ConnectionID = Local.ID, SpecificPartitions = true };
+		var item = new RestoreDiskConfigurationItem { SourceDiskId = gpt.DiskId, DestinationDiskId = destination.DiskId };
+		item.RestoreVolumes.Add( new RestoreVolumeItem { DiskId = gpt.DiskId, SourceVolumeIdentity = gpt.Volumes[ 1 ].Identity.ToString(), DestinationVolumeIdentity = destination.Volumes[ 0 ].Identity.ToString() } );
+		plan.RestoreDiskConfiguration.Add( item );
+		PlanManager.RunJob( plan, true );
+
+		Assert.Null( PlanStatus.Load( plan.ID ).Error );
+		byte[] source = File.ReadAllBytes( Path.Combine( Disks, "disk1.img" ) ), restored = File.ReadAllBytes( target );
+		Assert.True( source.Skip( 4096 * 512 ).Take( 3 * 1024 * 1024 ).SequenceEqual( restored.Skip( 2048 * 512 ).Take( 3 * 1024 * 1024 ) ) );
+	}
+
+	[Fact]
+	public void ToImageFilesTheBackupAtThePointInTimeBecomesAVhdPerDisk()
+	{
+		string folder = Path.Combine( DataFolder, "images" );
+		var plan = new RestoreDiskImagePlan
+		{
+			Name = "to file", ConnectionID = Local.ID, DiskImageRestoreType = DiskImageRestoreTypeEnum.TordaFenDiskImage, DiskImageFileFormat = "vhd",
+			Destination = folder, RestoreType = RestoreType.CustomPoint, PointInTime = between
+		};
+		PlanManager.RunJob( plan, true );
+
+		Assert.Null( PlanStatus.Load( plan.ID ).Error );
+		Assert.True( first.SequenceEqual( Content( Path.Combine( folder, MbrDiskId + ".vhd" ) ) ) );
+		Assert.True( Content( Path.Combine( Disks, "disk1.img" ) ).SequenceEqual( Content( Path.Combine( folder, backup.DiskInfo[ 1 ].DiskId + ".vhd" ) ) ) );
+	}
+
+	[Fact]
+	public void ToEc2TheDisksAndTheMachinesSettingsGoIntoTheAccountsBucket()
+	{
+		EngineSettings.Instance.CloudStorageRoot = Folder( "cloud" );
+		CloudStorage.CreateBucket( "vms" );
+		var aws = new S3Connection { DisplayName = "aws", Bucket = "vms" };
+		EngineSettings.Instance.Accounts.Add( aws );
+		var plan = new TorbeRo.Backup.Engine.Plan.VM.CloudVMRestoreEC2Plan
+		{
+			Name = "machine", ConnectionID = Local.ID, RestoreToEC2 = new RestoreToEC2Args { EC2ConnectionId = aws.ID, RegionName = "eu-west-1", InstanceType = "t2_micro" }
+		};
+		PlanManager.RunJob( plan, true );
+
+		string machine = Path.Combine( DataFolder, "cloud", "vms", "machine" );
+		Assert.Null( PlanStatus.Load( plan.ID ).Error );
+		Assert.Equal( 2, Directory.GetFiles( machine, "*.vhd" ).Length );
+		Assert.True( Content( Path.Combine( Disks, "disk0.vhd" ) ).SequenceEqual( Content( Path.Combine( machine, MbrDiskId + ".vhd" ) ) ) );
+		Assert.Contains( "<InstanceType>t2_micro</InstanceType>", File.ReadAllText( Path.Combine( machine, "machine.xml" ) ) );
+	}
+}

@@ -24,15 +24,28 @@ public class RemoteRestoreTests : BackupTest
 	{
 		serviceFolder = Folder( "rm" );
 		service = new RemoteManagementService( serviceFolder );
-		var free = new TcpListener( IPAddress.Loopback, 0 );
-		free.Start();
-		int port = ( (IPEndPoint)free.LocalEndpoint ).Port;
-		free.Stop();
-		address = service.Start( port );
+		address = Start( service );
 		RunPlan( SavePlan( "enc", Local ) );
 		target = Path.Combine( DataFolder, "restored" );
 		plan = new RestorePlan { Name = "remote", ConnectionID = Local.ID, RestoreToOriginalLocation = false, Destination = target, EncryptionPassword = "secret" };
 		plan.Items.Add( Source );
+		Serve( serviceFolder, plan );
+	}
+
+	/// <summary>
+	/// Starts the service on a free port; its address.
+	/// </summary>
+	internal static string Start( RemoteManagementService service )
+	{
+		var free = new TcpListener( IPAddress.Loopback, 0 );
+		free.Start();
+		int port = ( (IPEndPoint)free.LocalEndpoint ).Port;
+		free.Stop();
+		return service.Start( port );
+	}
+
+	internal static void Serve( string serviceFolder, BasePlan plan )
+	{
 		using ( var writer = new StringWriter() )
 		{
 			PlanManager.Serializer.Serialize( writer, plan );
@@ -48,14 +61,22 @@ public class RemoteRestoreTests : BackupTest
 
 	private string RemoteRestore()
 	{
+		return RemoteRestore( serviceFolder, address, plan.ID );
+	}
+
+	/// <summary>
+	/// Runs the remote restore of the plan that the service serves; the calls the service got.
+	/// </summary>
+	internal static string RemoteRestore( string serviceFolder, string address, Guid planId )
+	{
 		var command = new VersionCommand();
 		command.GetDefaultAccount();
-		command.ParseArguments( new[] { "-PlanIdOption", plan.ID.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address } );
-		string calls = Path.Combine( serviceFolder, plan.ID + ".calls" );
+		command.ParseArguments( new[] { "-PlanIdOption", planId.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address } );
+		string calls = Path.Combine( serviceFolder, planId + ".calls" );
 		return File.Exists( calls ) ? File.ReadAllText( calls ) : string.Empty;
 	}
 
-	private static void Managed()
+	internal static void Managed()
 	{
 		LicenseData.Instance.DefaultProductID = "MANAGED";
 		LicenseData.Instance.Save();

@@ -101,6 +101,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				if ( plan is RestorePlan ) RestorePlanRunner.Run( (RestorePlan)plan, status, run );
 				else if ( plan is BackupDatabasePlan || plan is RestoreDatabasePlan ) DatabasePlanRunner.Run( plan, status, run );
 				else if ( plan is BackupDiskImagePlan ) DiskImagePlanRun.Run( (BackupDiskImagePlan)plan, status, forceFull, run );
+				else if ( plan is RestoreDiskImagePlanBase ) DiskImageRestoreRun.Run( (RestoreDiskImagePlanBase)plan, status, run );
 				else if ( filePlan == null )
 				{
 					throw new NotSupportedException( "This program has no engine for a " + plan.GetType().Name + "." );

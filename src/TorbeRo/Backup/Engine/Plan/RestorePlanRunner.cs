@@ -19,16 +19,7 @@ namespace TorbeRo.Backup.Engine.Plan
 	{
 		public static void Run( RestorePlan plan, PlanStatus status, ICancelable run )
 		{
-			BaseConnection account = plan.GetActualConnection();
-			if ( account == null )
-			{
-				throw new InvalidOperationException( "The plan's account no longer exists." );
-			}
-			account = account.Clone();
-			if ( !string.IsNullOrEmpty( plan.RestoreSourcePrefix ) )
-			{
-				account.BackupPath = plan.RestoreSourcePrefix;
-			}
+			BaseConnection account = SourceAccount( plan );
 			var session = new BackupSession( account, true, false );
 			DatabaseUtil history = session.B().History;
 			var errors = new List<string>();
@@ -83,6 +74,24 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				status.Error = new BaseError( string.Join( Environment.NewLine, errors ) );
 			}
+		}
+
+		/// <summary>
+		/// A copy of the plan's account that reads the backup folder RestoreSourcePrefix, when set.
+		/// </summary>
+		internal static BaseConnection SourceAccount( BaseRestorePlan plan )
+		{
+			BaseConnection account = plan.GetActualConnection();
+			if ( account == null )
+			{
+				throw new InvalidOperationException( "The plan's account no longer exists." );
+			}
+			account = account.Clone();
+			if ( !string.IsNullOrEmpty( plan.RestoreSourcePrefix ) )
+			{
+				account.BackupPath = plan.RestoreSourcePrefix;
+			}
+			return account;
 		}
 	}
 }

@@ -115,14 +115,19 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 			return result;
 		}
 
+		/// <summary>
+		/// The check of an account that machines are restored to a cloud from: the cloud's compute
+		/// API must take the account, and its backups must be readable.
+		/// </summary>
 		public static JobRunner CreateVmRestoreJob( BaseConnection connection )
 		{
-			throw new NotSupportedException( "This program does not restore virtual machines to a cloud." );
+			CloudVmApi.Check( connection, null );
+			return new RestoreCheckJob( connection );
 		}
 
 		public static JobRunner CreateEc2RestoreJob( BaseConnection connection )
 		{
-			throw new NotSupportedException( "This program does not restore virtual machines to a cloud." );
+			return CreateVmRestoreJob( connection );
 		}
 
 		public static JobRunner CreateDefaultJob( BaseConnection connection )
