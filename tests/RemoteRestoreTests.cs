@@ -27,7 +27,7 @@ public class RemoteRestoreTests : BackupTest
 		address = Start( service );
 		RunPlan( SavePlan( "enc", Local ) );
 		target = Path.Combine( DataFolder, "restored" );
-		plan = new RestorePlan { Name = "remote", ConnectionID = Local.ID, RestoreToOriginalLocation = false, Destination = target, EncryptionPassword = "secret" };
+		plan = new RestorePlan { Name = "remote", ConnectionID = Local.ID, RestoreToOriginalLocation = false, Destination = target, EncryptionPassword = "secret", DeletePlan = DeletePlan.Purge };
 		plan.Items.Add( Source );
 		Serve( serviceFolder, plan );
 	}
@@ -96,6 +96,7 @@ public class RemoteRestoreTests : BackupTest
 		Assert.Matches( "SetStatus Idle [^\n]*\n[^\n]*SaveLog", calls );
 		Assert.Contains( "Restored " + Path.Combine( target, "source", "a.txt" ), File.ReadAllText( Path.Combine( serviceFolder, plan.ID + ".log" ) ) );
 		Assert.Empty( Directory.GetFiles( Folder( "Mail" ) ) );
+		Assert.Null( PlanManager.FindPlan( plan.ID ) );
 	}
 
 	[Fact]

@@ -85,11 +85,12 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
-		/// Reads the plan's status again from where its run saved it (see PlanStatus.SaveAlways).
+		/// Reads the plan's status again from where its run saved it (see PlanStatus.SaveAlways); a
+		/// purged plan's run leaves none behind, so it keeps the status its run ended with.
 		/// </summary>
 		public void RefreshStatus()
 		{
-			Status = PlanStatus.Load( ID );
+			Status = PlanStatus.Load( ID ) ?? Status;
 		}
 
 		/// <summary>
