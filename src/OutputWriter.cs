@@ -83,9 +83,6 @@ public class OutputWriter
 		var errors = new List<string>();
 		for ( int i = 0; i < args.Length; i++ )
 		{
-			// -silentmode is Main's word (it leaves out the banner); the command runs as without it.
-			if ( args[ i ] == "-silentmode" )
-				continue;
 			// Options of one name (a schedule's options for each schedule) take the word in turn.
 			var matches = IsOptionWord( args[ i ] ) ? Matches( args[ i ] ) : new List<CommandOption>();
 			var option = matches.FirstOrDefault( o => !o.IsSpecified() ) ?? matches.FirstOrDefault();

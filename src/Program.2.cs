@@ -129,6 +129,8 @@ internal class CommandLineRunner
             {
                 Console.WriteLine(Resources.strCommandLineStarted, EngineSettings.ProductName);
             }
+            // -silentmode is Main's word: once read, the command gets the arguments without it.
+            args = args.Where(arg => arg != "-silentmode").ToArray();
 
             if (!isSyncCommand && !isDecrypter && !isVersion)
             {

@@ -2,15 +2,18 @@
 // systems this program talks to. The service keeps its state (its users, the storage it gives each
 // of them, the notifications it got) in ManagedService.xml in the data folder; a user it does not
 // know yet is signed up with the password given, and a bucket of the cloud-storage stand-in is made
-// for them. The licence side always refuses.
+// for them. It exports the account list that a remote restore is given. The licence side always
+// refuses.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Web.Services.Protocols;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using TorbeRo.Backup.Engine.Cloud.Connection;
+using TorbeRo.Client.Options;
 using TorbeRo.Client.SG.MBS;
 
 namespace TorbeRo.Backup.Engine.WebService.MBS
@@ -60,6 +63,21 @@ namespace TorbeRo.Backup.Engine.WebService.MBS
 			foreach ( var connection in connections )
 				EngineSettings.Instance.UpdateAccounts( connection, false );
 			EngineSettings.Save( false );
+		}
+
+		private static readonly string[] SecretNames = { "SecretKey", "SharedKey", "ApplicationKey", "ApiKey", "SGPassword" };
+
+		/// <summary>
+		/// The account list that the service hands a remote restore: the accounts of the settings
+		/// file, each secret (key, password) encrypted and the list encrypted, under the key that the
+		/// service and the program share.
+		/// </summary>
+		public static string ExportAccounts( string settingsFile )
+		{
+			var accounts = new XElement( "ArrayOfBaseConnection", XDocument.Load( settingsFile ).Root.Element( "Accounts" ).Elements() );
+			foreach ( var secret in accounts.Descendants().Where( e => SecretNames.Contains( e.Name.LocalName ) && e.Value.Length > 0 ) )
+				secret.Value = Settings.Encrypt( secret.Value, Settings.ServiceKey );
+			return Settings.Encrypt( accounts.ToString(), Settings.ServiceKey );
 		}
 	}
 

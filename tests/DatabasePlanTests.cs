@@ -305,6 +305,34 @@ public class DatabasePlanTests : PlanTest
 	}
 
 	[Fact]
+	public void TheRetentionDelayKeepsABackupThatRetentionNoLongerKeeps()
+	{
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales", "-RetentionVersionsOptionName", "1", "-RetentionDelayOptionName", "1" ) );
+		Run<BackupDatabasePlan>( "Db" );
+		Thread.Sleep( 20 );
+		Run<BackupDatabasePlan>( "Db" );
+
+		Assert.Equal( 4, Versions().Length );
+	}
+
+	[Fact]
+	public void ARestoreOntoAFolderOrIntoAFolderThatIsAFileKeepsTheDatabaseItWouldReplace()
+	{
+		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales" ) );
+		Run<BackupDatabasePlan>( "Db" );
+		Folder( Path.Combine( "data", "hr.mdf" ) );
+		string file = Path.Combine( DataFolder, "log.txt" );
+		File.WriteAllText( file, "a file" );
+
+		CreateRestore( Restore( "Folder", "sales", "-Pc", "hr", "-oV", Path.Combine( DataFolder, "data" ), "-oy", "yes" ) );
+		Assert.Contains( "hr.mdf exists already", Run<RestoreDatabasePlan>( "Folder" ).Status.Error.Message );
+		Assert.Equal( "log of hr", File.ReadAllText( SqlFile( "SQL1", "hr", "hr_log.ldf" ) ) );
+		CreateRestore( Restore( "File", "sales", "-Pc", "hr", "-oW", file, "-oy", "yes" ) );
+		Assert.Contains( "its folder is a file", Run<RestoreDatabasePlan>( "File" ).Status.Error.Message );
+		Assert.Equal( "log of hr", File.ReadAllText( SqlFile( "SQL1", "hr", "hr_log.ldf" ) ) );
+	}
+
+	[Fact]
 	public void ARestoreOntoAFileThatIsThereAlreadyKeepsTheDatabaseItWouldReplace()
 	{
 		CreateDb( Db( "-DatabasesSelectionTypeOption", "UserSelected", "-DatabasesOption", "sales" ) );

@@ -245,6 +245,16 @@ public class DiskImageTests : DiskImageTest
 	}
 
 	[Fact]
+	public void TheRetentionDelayKeepsBackupsThatRetentionNoLongerKeeps()
+	{
+		BackupDiskImagePlan plan = CreateAndRun( 2, "-RetentionVersionsOptionName", "1", "-RetentionDelayOptionName", "1" );
+		plan.Start( true, false );
+		PlanRunner.Wait( plan.ID );
+
+		Assert.Equal( 3, Stored( plan, DiskImageStore.ManifestName ).Length );
+	}
+
+	[Fact]
 	public void ListingLocalDisksShowsTheirSupportedVolumes()
 	{
 		var command = new DiskListCommand();

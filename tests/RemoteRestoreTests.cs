@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Plan;
 using TorbeRo.Backup.Engine.RemoteExecService;
+using TorbeRo.Backup.Engine.WebService.MBS;
 using Xunit;
 
 /// <summary>
@@ -59,19 +61,19 @@ public class RemoteRestoreTests : BackupTest
 		base.Dispose();
 	}
 
-	private string RemoteRestore()
+	private string RemoteRestore( params string[] more )
 	{
-		return RemoteRestore( serviceFolder, address, plan.ID );
+		return RemoteRestore( serviceFolder, address, plan.ID, more );
 	}
 
 	/// <summary>
 	/// Runs the remote restore of the plan that the service serves; the calls the service got.
 	/// </summary>
-	internal static string RemoteRestore( string serviceFolder, string address, Guid planId )
+	internal static string RemoteRestore( string serviceFolder, string address, Guid planId, params string[] more )
 	{
 		var command = new VersionCommand();
 		command.GetDefaultAccount();
-		command.ParseArguments( new[] { "-PlanIdOption", planId.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address } );
+		command.ParseArguments( new[] { "-PlanIdOption", planId.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address }.Concat( more ).ToArray() );
 		string calls = Path.Combine( serviceFolder, planId + ".calls" );
 		return File.Exists( calls ) ? File.ReadAllText( calls ) : string.Empty;
 	}
@@ -87,7 +89,8 @@ public class RemoteRestoreTests : BackupTest
 	{
 		Managed();
 
-		string calls = RemoteRestore();
+		// A damaged account list is logged, and the restore goes on with the accounts there.
+		string calls = RemoteRestore( "-AccountListOption", "damaged" );
 
 		Assert.Equal( "alpha", File.ReadAllText( Path.Combine( target, "source", "a.txt" ) ) );
 		Assert.Equal( "delta", File.ReadAllText( Path.Combine( target, "source", "sub", "d.txt" ) ) );
@@ -97,6 +100,30 @@ public class RemoteRestoreTests : BackupTest
 		Assert.Contains( "Restored " + Path.Combine( target, "source", "a.txt" ), File.ReadAllText( Path.Combine( serviceFolder, plan.ID + ".log" ) ) );
 		Assert.Empty( Directory.GetFiles( Folder( "Mail" ) ) );
 		Assert.Null( PlanManager.FindPlan( plan.ID ) );
+	}
+
+	[Fact]
+	public void TheAccountListAddsItsNewAccountsWithTheirSecretsAndTheRestoreRunsOnThem()
+	{
+		Managed();
+		Cloud.SecretKey = "s3 secret";
+		EngineSettings.Save( false );
+		RunPlan( SavePlan( "cloud", Cloud ) );
+		string other = Path.Combine( Folder( "other" ), EngineSettings.SettingsFileName );
+		File.Copy( EngineSettings.FileName, other );
+		Local.DisplayName = "kept";
+		EngineSettings.Instance.Accounts.Remove( Cloud );
+		EngineSettings.Save( false );
+		plan.ConnectionID = Cloud.ID;
+		Serve( serviceFolder, plan );
+
+		RemoteRestore( "-AccountListOption", MBSWebHelper.ExportAccounts( other ) );
+
+		Assert.Equal( File.ReadAllBytes( Path.Combine( Source, "b.log" ) ), File.ReadAllBytes( Path.Combine( target, "source", "b.log" ) ) );
+		string settings = File.ReadAllText( EngineSettings.FileName );
+		Assert.Contains( "<SecretKey>s3 secret</SecretKey>", settings );
+		Assert.Contains( "<DisplayName>kept</DisplayName>", settings );
+		Assert.DoesNotContain( "<DisplayName>local</DisplayName>", settings );
 	}
 
 	[Fact]

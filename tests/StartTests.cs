@@ -67,4 +67,13 @@ public class StartTests : IDisposable
 		Start( out output, "LicenseCommandName", "-silentmode" );
 		Assert.Equal( "Not licensed", output.Trim( '\uFEFF', '\r', '\n' ) );
 	}
+
+	[Fact]
+	public void SilentModeAloneLeavesTheCommandNoArgument()
+	{
+		string output;
+		Start( out output, "Qk", "-silentmode" );
+		Assert.Contains( "Options:", output );
+		Assert.DoesNotContain( "TorbeRo Backup command line started", output );
+	}
 }

@@ -14,6 +14,12 @@ namespace TorbeRo.Client.Options
 		private const int Iterations = 10000;
 
 		/// <summary>
+		/// The key that the program and the managed backup service share for what the service
+		/// encrypts for the program (the account lists it exports, their accounts' secrets).
+		/// </summary>
+		internal const string ServiceKey = "TorbeRo.Backup managed service exchange";
+
+		/// <summary>
 		/// The text encrypted with AES under a key derived from the password, with a salt, an IV and
 		/// a MAC that <see cref="JsonReader.DecryptByPassword"/> checks, as Base64.
 		/// </summary>
@@ -50,12 +56,12 @@ namespace TorbeRo.Client.Options
 		}
 
 		/// <summary>
-		/// Decrypts an account list that the managed backup service exported. Its stand-in exports
-		/// none, so no such list can be read here.
+		/// Decrypts what the managed backup service encrypted under the key they share (an account
+		/// list, an account's secret); empty text stays as it is.
 		/// </summary>
 		public static string Decrypt( string text )
 		{
-			throw new NotSupportedException( "Account lists exported by the managed backup service cannot be read here." );
+			return string.IsNullOrEmpty( text ) ? text : JsonReader.DecryptByPassword( text, ServiceKey );
 		}
 
 		/// <summary>

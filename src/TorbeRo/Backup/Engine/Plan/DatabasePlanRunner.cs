@@ -105,7 +105,7 @@ namespace TorbeRo.Backup.Engine.Plan
 
 		/// <summary>
 		/// Deletes the backups of the database stored under the source path, each with all its files,
-		/// that the plan's retention no longer keeps.
+		/// that the plan's retention no longer keeps, once the retention delay has passed.
 		/// </summary>
 		private static void ApplyRetention( BackupDatabasePlan plan, BackupStorage storage, string source )
 		{
@@ -114,7 +114,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			foreach ( string[] parts in versions )
 			{
 				DateTime stored = BackupStorage.VersionTime( parts[ 1 ] );
-				if ( PlanRunner.DroppedSince( plan, backups.Take( backups.IndexOf( parts[ 1 ] ) ).Select( BackupStorage.VersionTime ).ToList(), stored ) == DateTime.MaxValue )
+				if ( PlanRunner.Kept( plan, backups.Take( backups.IndexOf( parts[ 1 ] ) ).Select( BackupStorage.VersionTime ).ToList(), stored ) )
 					continue;
 				storage.Delete( storage.Prefix + source + string.Join( "/", parts ) );
 				PlanRunner.WriteLog( plan, "Retention deleted " + source + parts[ 0 ] + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
@@ -237,9 +237,10 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				throw new InvalidOperationException( "No file of the backup of database " + restore.DatabaseName + " matches the file mask " + mask + "." );
 			}
-			// A target file that is there already, not one of the files of the database replaced,
-			// leaves the existing database as it is; so does a file of the backup that cannot be read
-			// (a wrong password, damaged data), as every file is read first.
+			// A target path that is taken (by a file other than one of the files of the database
+			// replaced, or by a folder) or whose folder is a file leaves the existing database as it
+			// is; so does a file of the backup that cannot be read (a wrong password, damaged data),
+			// as every file is read first.
 			var paths = new List<string>();
 			foreach ( string fileName in fileNames )
 			{
@@ -248,10 +249,10 @@ namespace TorbeRo.Backup.Engine.Plan
 				paths.Add( Path.GetFullPath( Path.Combine( string.IsNullOrEmpty( folder ) ? target.DatabaseFolder( name ) : folder, newFileName ) ) );
 			}
 			IEnumerable<string> replaced = target.Exists( name ) ? target.GetFiles( name ).Select( Path.GetFullPath ) : new string[ 0 ];
-			string taken = paths.FirstOrDefault( path => File.Exists( path ) && !replaced.Contains( path ) );
+			string taken = paths.FirstOrDefault( path => File.Exists( path ) && !replaced.Contains( path ) || Directory.Exists( path ) || File.Exists( Path.GetDirectoryName( path ) ) );
 			if ( taken != null )
 			{
-				throw new IOException( "The file " + taken + " exists already." );
+				throw new IOException( "The path " + taken + " exists already, or its folder is a file." );
 			}
 			var temps = new List<string>();
 			var headers = new List<StoredVersionHeader>();

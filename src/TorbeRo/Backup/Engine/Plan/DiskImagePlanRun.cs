@@ -77,8 +77,9 @@ namespace TorbeRo.Backup.Engine.Plan
 		}
 
 		/// <summary>
-		/// Deletes the plan's backups that its retention no longer keeps, manifest first, from storage
-		/// and history; a kept incremental backup keeps those it builds on, back to the full one.
+		/// Deletes the plan's backups that its retention no longer keeps once the retention delay has
+		/// passed, manifest first, from storage and history; a kept incremental backup keeps those it
+		/// builds on, back to the full one.
 		/// </summary>
 		private static void ApplyRetention( BackupDiskImagePlan plan, BackupStorage storage )
 		{
@@ -87,7 +88,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			for ( int index = 0; index < backups.Count; index++ )
 			{
 				DateTime stored = BackupStorage.VersionTime( backups[ index ].StorageKey );
-				bool keep = needed || PlanRunner.DroppedSince( plan, backups.Take( index ).Select( backup => BackupStorage.VersionTime( backup.StorageKey ) ).ToList(), stored ) == DateTime.MaxValue;
+				bool keep = needed || PlanRunner.Kept( plan, backups.Take( index ).Select( backup => BackupStorage.VersionTime( backup.StorageKey ) ).ToList(), stored );
 				needed = keep && !backups[ index ].IsFull;
 				if ( keep )
 					continue;

@@ -322,7 +322,6 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// </summary>
 		private static void ApplyRetention( Plan plan, BackupStorage storage )
 		{
-			TimeSpan delay = plan.RetentionUseDefaultSettings ? EngineSettings.Instance.DefaultRetentionDelay : plan.RetentionDelay;
 			var items = plan.Items.Select( item => item.Path.TrimEnd( '/', '\\' ) ).ToList();
 			var versions = storage.History.f( storage.DestinationId )
 				.Where( v => items.Any( item => v.HistoryPath == item || v.HistoryPath.StartsWith( item + "/", StringComparison.Ordinal ) || v.HistoryPath.StartsWith( item + "\\", StringComparison.Ordinal ) ) );
@@ -334,14 +333,24 @@ namespace TorbeRo.Backup.Engine.Plan
 				foreach ( FileVersion version in file.OrderByDescending( v => v.DBId ) )
 				{
 					DateTime stored = BackupStorage.VersionTime( version.StorageKey );
-					DateTime due = DroppedSince( plan, newer, stored );
+					bool kept = Kept( plan, newer, stored );
 					newer.Add( stored );
-					if ( DateTime.UtcNow - due < delay && !deletedLocally )
+					if ( kept && !deletedLocally )
 						continue;
 					storage.Delete( version.StorageKey );
 					WriteLog( plan, "Retention deleted " + version.HistoryPath + " stored " + stored.ToString( "u", CultureInfo.InvariantCulture ) );
 				}
 			}
+		}
+
+		/// <summary>
+		/// Whether the plan keeps a version stored at the time, given the times of the newer versions
+		/// of its file or backup (newest first): while its retention keeps it, and for the retention
+		/// delay (or the engine's default delay; TimeSpan.MaxValue: forever) after that.
+		/// </summary>
+		internal static bool Kept( BaseBackupPlan plan, List<DateTime> newer, DateTime stored )
+		{
+			return DateTime.UtcNow - DroppedSince( plan, newer, stored ) < ( plan.RetentionUseDefaultSettings ? EngineSettings.Instance.DefaultRetentionDelay : plan.RetentionDelay );
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
 {
@@ -12,6 +13,11 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public string SharedKey { get; set; }
 
 		public override CloudType Type { get { return CloudType.Azure; } }
+
+		public override void LoadEncryptedProperties()
+		{
+			SharedKey = Settings.Decrypt( SharedKey );
+		}
 
 		public override object CreateCloudInstance()
 		{

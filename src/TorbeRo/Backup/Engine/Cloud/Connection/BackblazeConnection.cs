@@ -1,4 +1,5 @@
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
 {
@@ -14,6 +15,11 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public string BucketID { get; set; }
 
 		public override CloudType Type { get { return CloudType.Backblaze; } }
+
+		public override void LoadEncryptedProperties()
+		{
+			ApplicationKey = Settings.Decrypt( ApplicationKey );
+		}
 
 		/// <summary>
 		/// Asks the service for the ID of the named bucket; fails when there is no such bucket.

@@ -6,6 +6,7 @@ using TorbeRo.Backup.Engine.Plan;
 using TorbeRo.Backup.Engine.PlanHistory;
 using TorbeRo.Backup.Engine.Status;
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
 {
@@ -139,11 +140,11 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		}
 
 		/// <summary>
-		/// Decrypts the account's secret properties, which an export keeps encrypted.
+		/// Decrypts the account's secret properties (its key, password or secret), which an export
+		/// keeps encrypted; an account type without a secret has nothing to do.
 		/// </summary>
 		public virtual void LoadEncryptedProperties()
 		{
-			throw new NotSupportedException( "Accounts exported by the managed backup service cannot be read here." );
 		}
 
 		public override string ToString()
@@ -272,5 +273,10 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public string SGPassword { get; set; }
 
 		public override CloudType Type { get { return CloudType.s3; } }
+
+		public override void LoadEncryptedProperties()
+		{
+			SGPassword = Settings.Decrypt( SGPassword );
+		}
 	}
 }

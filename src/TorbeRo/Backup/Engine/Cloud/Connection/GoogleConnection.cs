@@ -1,4 +1,5 @@
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 using TorbeRo.GoogleClient.Data;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
@@ -27,5 +28,10 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public byte[] Key { get; set; }
 
 		public override CloudType Type { get { return CloudType.Google; } }
+
+		public override void LoadEncryptedProperties()
+		{
+			SecretKey = Settings.Decrypt( SecretKey );
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
 {
@@ -32,6 +33,11 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		public string Tenant { get; set; }
 
 		public override CloudType Type { get { return CloudType.OpenStack; } }
+
+		public override void LoadEncryptedProperties()
+		{
+			ApiKey = Settings.Decrypt( ApiKey );
+		}
 	}
 
 	/// <summary>

@@ -1,4 +1,5 @@
 using TorbeRo.Base;
+using TorbeRo.Client.Options;
 
 namespace TorbeRo.Backup.Engine.Cloud.Connection
 {
@@ -16,6 +17,11 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// The service's endpoint (host name or URL).
 		/// </summary>
 		public string ServicePoint { get; set; }
+
+		public override void LoadEncryptedProperties()
+		{
+			SecretKey = Settings.Decrypt( SecretKey );
+		}
 	}
 
 	/// <summary>
