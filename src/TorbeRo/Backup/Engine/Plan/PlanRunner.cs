@@ -359,7 +359,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// first): since the newer version that made it one too many, or since it grew older than the
 		/// retention time (the newest only when the plan says so); DateTime.MaxValue while it is kept.
 		/// </summary>
-		internal static DateTime DroppedSince( BaseBackupPlan plan, List<DateTime> newer, DateTime stored )
+		private static DateTime DroppedSince( BaseBackupPlan plan, List<DateTime> newer, DateTime stored )
 		{
 			bool useDefault = plan.RetentionUseDefaultSettings;
 			TimeSpan age = useDefault ? EngineSettings.Instance.DefaultRetentionTime : plan.RetentionTime;
