@@ -65,7 +65,7 @@ public class AddNetworkCredentialsCommand : CommandBase
             int i = 0;
             foreach (var n in EngineSettings.Instance.NetworkShares)
             {
-                if (n.Share.Equals(item.Share))
+                if (n.Share.Equals(item.Share, StringComparison.OrdinalIgnoreCase))
                 {
                     isUnique = true;
                     break;

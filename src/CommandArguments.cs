@@ -292,7 +292,7 @@ public static class MbsAccountHelper
 		EngineSettings.Instance.MBSWindowsEndpoint = string.Empty;
 		EngineSettings.Instance.MBSUserDisplayName = System.Environment.UserName;
 
-		MBSWebHelper.SaveNewSGConnecetions( connections );
+		MBSWebHelper.SaveNewSGConnecetions( updateAccountResult.Connections );
 
 		return true;
 	}

@@ -84,19 +84,19 @@ public class ConnectionLookup : CommandBase
                 // Quota is shown only for valid accounts that are not restore-only. All other
                 // cases show the same fixed text.
                 var status =
-                    string.Format((account.NonStorageConnection
+                    (account.NonStorageConnection
                                       ? StringTable.aA()
                                       : !isValid
                                             ? StringTable.aA()
                                             : account.IsRestoreOnly
                                                   ? StringTable.aA()
-                                                  : quota));
+                                                  : quota);
                 var validity = isValid ? string.Format(StringTable.aa(), status) : StringTable.aA();
                 var line = string.Format(
-                                        StringTable.aB() + validity,
+                                        StringTable.aB(),
                                         index++,
                                         account.ID,
-                                        account.DisplayName);
+                                        account.DisplayName) + validity;
 
                 accountsList.AddAccountToList(account.ID, account.DisplayName, status, error);
                 WriteMessage(line);

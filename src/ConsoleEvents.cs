@@ -111,6 +111,7 @@ public class DeleteAccountCommand : CommandBase
         if (!PasswordOption.IsPresent)
         {
             MessageLog.WriteError(Localization.StringTable.AccountRequiredMessage(), new string[0]);
+            return false;
         }
         return base.CanExecute();
     }

@@ -193,9 +193,9 @@ public class ConsoleManagementCommand : CommandBase
                     }
                 }
 
-                // Only EngineSettings is cleared here, while setting a password also updates
-                // EngineState.
+                // Cleared in both the settings and the engine state, as setting a password does.
                 EngineSettings.Instance.MasterPassword = String.Empty;
+                EngineState.MasterPassword = String.Empty;
                 WriteMessage(Localization.StringTable.PasswordRemovedMessage());
                 ConsoleResult.Messages.Add(Localization.StringTable.PasswordRemovedMessage());
             }

@@ -186,8 +186,9 @@ public class DeleteNetworkCredentialsCommand : CommandBase
             if (deleteByNameAndLogin.IsSpecified())
             {
                 // Values are read in pairs: the first is the share name and the second the login,
-                // and the pair is deleted once the login arrives. A value equal to strAllAlias or
-                // strName resets the count, so the next value starts a new pair. For example,
+                // and the pair is deleted once the login arrives. The count resets after each pair,
+                // and on a value equal to strAllAlias or strName, so the next value starts a new
+                // pair. For example,
                 // "share1" then "user1" removes the entries with Share share1 and Login user1.
                 var paramCount = 0;
                 var name = string.Empty;
@@ -205,7 +206,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                                 // This continue applies to the foreach, so no deletion is
                                 // attempted until the login has been read.
                                 case 1: name = v; continue;
-                                case 2: login = v; break;
+                                case 2: login = v; paramCount = 0; break;
                             }
 
                             var found = false;

@@ -151,7 +151,7 @@ public class EditAccountCommand : CommandBase
                 {
                     // Unlike the access key branch, an unknown type only logs here and the
                     // remaining edits still proceed.
-                    Log.ErrorFormat("Unsupported connection type:", currentAccount.GetType());
+                    Log.ErrorFormat("Unsupported connection type: {0}", currentAccount.GetType());
                 }
             }
 

@@ -104,9 +104,7 @@ public class  MachineNameMigrationJob : CommandBase
         }
         else if (stringList.Count > 0)
         {
-          // In this branch no BackupPath was changed, yet the settings loaded from the file are
-          // still saved.
-          EngineSettings.Save(false);
+          // In this branch no BackupPath was changed, so the file is left as it was.
           this.WriteFormatted(StringTable.CachedString736(), new object[1]
                  {
                    (object) string.Join(StringTable.Bh(), (IEnumerable<string>) stringList)

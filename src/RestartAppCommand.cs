@@ -57,6 +57,7 @@ public class RestartAppCommand : CommandBase
             string execLocation = PathCombiner.QuotePath(Assembly.GetExecutingAssembly().Location);
             p.StartInfo.Arguments = string.Format(StringTable.RestartCommandLineFormat(), execLocation);
             p.Start();
+            p.Dispose();
         }
         catch (Exception e)
         {

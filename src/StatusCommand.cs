@@ -74,9 +74,9 @@ public class StatusCommand : CommandBase
                 }
 
                 // The parent folder is never created. A bare file name has an empty directory
-                // part, which fails this check.
+                // part and is written in the current folder.
                 string directory = Path.GetDirectoryName(path);
-                if (!Directory.Exists(directory))
+                if (directory.Length > 0 && !Directory.Exists(directory))
                 {
                     MessageLog.ShowError(StringTable.DirectoryNotFoundError(), new string[] { directory });
                     FlushOutput();

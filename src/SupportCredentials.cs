@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 /// Element names are single letters; renaming them changes the XML and breaks reading files already
 /// written.
 /// </summary>
-[XmlRoot("c", DataType = "string")]
+[XmlRoot("c")]
 public class SupportCredentials
 {
     private string _label;

@@ -43,6 +43,19 @@ public class DiagnosticsTests : CommandTest
 		Assert.Contains( "Logs/CommandLine.log", Zip( archive ) );
 		Status( "-OutputAlias", Path.Combine( DataFolder, "status.zip" ) );
 		Assert.Contains( "FileAlreadyExistsError", Output );
+
+		// A bare file name is written in the current folder.
+		var current = Directory.GetCurrentDirectory();
+		Directory.SetCurrentDirectory( Folder( "here" ) );
+		try
+		{
+			Status( "-OutputAlias", "bare.zip" );
+		}
+		finally
+		{
+			Directory.SetCurrentDirectory( current );
+		}
+		Assert.Contains( "enginesettings.xml", Zip( Path.Combine( DataFolder, "here", "bare.ArchiveExtension" ) ) );
 	}
 
 	[Fact]

@@ -47,15 +47,16 @@ public class NetworkCredentialsTests : CommandTest
 	[Fact]
 	public void DeleteRemovesByShareByLoginByPairOrAll()
 	{
-		EngineSettings.Instance.NetworkShares.AddRange( new[] { "a bob", "b bob", "c carol", "d dave" }.Select( t => new NetworkCredentialsSettings { Share = t.Split( ' ' )[ 0 ], Login = t.Split( ' ' )[ 1 ] } ) );
+		EngineSettings.Instance.NetworkShares.AddRange( new[] { "a bob", "b bob", "c carol", "d dave", "e erin" }.Select( t => new NetworkCredentialsSettings { Share = t.Split( ' ' )[ 0 ], Login = t.Split( ' ' )[ 1 ] } ) );
 		EngineSettings.Save( false );
 
 		Delete( "-name", "a" );
 		Delete( "-login", "carol" );
-		Delete( "-nameAndLogin", "b", "-nameAndLogin", "bob" );
+		Delete( "-nameAndLogin", "b", "-nameAndLogin", "bob", "-nameAndLogin", "e", "-nameAndLogin", "erin" );
 		Delete( "-login", "nobody" );
 		Assert.Equal( new[] { "d dave" }, Shares() );
 		Assert.Contains( "Credentials login not found: nobody", Output );
+		Assert.DoesNotContain( "Credentials pair path and login not found", Output );
 
 		Delete( "-all" );
 		Assert.Empty( Shares() );
@@ -98,7 +99,8 @@ public class NetworkCredentialsTests : CommandTest
 
 		run( new[] { "-CachedString397", file + ".missing" } );
 		Assert.Contains( "CachedString734", Output );
-		Assert.Contains( "OLDPC", run( new[] { "-CachedString397", file } ) );
+		var original = File.ReadAllText( file );
+		Assert.Equal( original, run( new[] { "-CachedString397", file } ) );
 		Assert.Contains( "CachedString736", Output );
 		Assert.Contains( "<BackupPath>" + Environment.MachineName + "</BackupPath>", run( new[] { "-CachedString397", file, "-CachedString729" } ) );
 		Assert.Contains( "CachedString735", Output );

@@ -12,7 +12,7 @@ namespace TorbeRo.Backup.CommandLine.Output
     {
         const string JsonContentTypeLine = "Content-Type: application/json; charset=UTF-8";
         const string XmlContentTypeLine = "Content-Type: application/xml; charset=UTF-8";
-        const string Return = "\n\r";
+        const string Return = "\r\n";
 
         /// <summary>
         /// StdOut and Pipe both write to the console; any other output type writes nothing.
