@@ -84,7 +84,8 @@ internal class AzureRestoreService
         // SingleOrDefault throws if two accounts share this ID.
         BaseConnection accountSettings = EngineSettings.Instance.Accounts.SingleOrDefault(c => c.ID == restoreArgs.AzureVMConnectionID);
 
-        bool isLoggedIn = VerifyAccount(accountSettings);
+        // An account that is no longer stored takes the offline path.
+        bool isLoggedIn = accountSettings != null && VerifyAccount(accountSettings);
 
         Console.WriteLine(Localization.StringTable.CachedString629(), restoreArgs.Location);
         Console.WriteLine(Localization.StringTable.CachedString630(), restoreArgs.ResourceGroupName);

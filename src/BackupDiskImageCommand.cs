@@ -47,9 +47,9 @@ public class BackupDiskImageCommand : CommandBase3
             {
                 if (ConnectionSetting.IsExists)
                 {
-                    // new Guid throws FormatException for a malformed ID. This happens outside the
-                    // try below, so it is not reported through MessageLog.
-                    if (t.ID.Equals(new Guid(ConnectionSetting.GetValue())))
+                    // A malformed ID matches no plan, so it is reported as not found below.
+                    Guid id;
+                    if (Guid.TryParse(ConnectionSetting.GetValue(), out id) && t.ID.Equals(id))
                     {
                         Plan = (BackupDiskImagePlan) t;
                         break;

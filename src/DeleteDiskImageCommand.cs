@@ -82,6 +82,7 @@ public class DeleteDiskImageCommand : CommandBase
                 {
                     MessageLog.Write(factory.GetException().Message);
                     FlushOutput();
+                    DisconnectSharedDrive(m_disconnectSharedDrive);
                     return;
                 }
             }

@@ -164,7 +164,7 @@ internal class DiskDumpCommand : CommandBase
 
     private void DumpImageFile(String filename)
     {
-        var vd = VirtualDisk.OpenDisk(filename, FileAccess.Read);
+        using (var vd = VirtualDisk.OpenDisk(filename, FileAccess.Read))
 
         // Ownership.None leaves vd.Content open when these wrappers are disposed.
         using (var snapshots = new SnapshotStream(vd.Content, Ownership.None))

@@ -110,11 +110,12 @@ class  DiskImageBackupJob : BackupPlanHolder
                         this.WriteMessage(StringTable.m());
                         this.WriteMessage(backup.HistoryPath);
                         this.WriteMessage(StringTable.CachedString683());
+                        string previousPwd = pwd;
                         pwd = this.ReadPasswordFromConsole();
                         AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
                         // An unchanged password would fail the same way again, so no retry is made
                         // for it.
-                        flag2 = pwd != StringTable.m();
+                        flag2 = pwd != previousPwd;
                         flag1 = string.IsNullOrEmpty(pwd);
                       }
                       else
@@ -204,6 +205,7 @@ class  DiskImageBackupJob : BackupPlanHolder
       string path2_2 = PathCombiner.a(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
       this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) path2_2 });
       // FileMode.Create overwrites an earlier export of the same version.
+      using (fileStream)
       using (FileHandle local = new FileHandle(path2_2, FileMode.Create))
         fileStream.CopyTo((Stream) local);
     }

@@ -54,7 +54,7 @@ public void ParseArguments( string[] args )
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
-       fileOption.Aliases.Add( StringTable.iF());
+       sizeOption.Aliases.Add( StringTable.iF());
        base.GetDefaultAccount().AddOption(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already
@@ -125,11 +125,9 @@ public void ParseArguments( string[] args )
                     // offset 0 because the position was set to 0 above.
                     stream.SetLength(diskSize);
                     stream.Write(buffer, 0, buffer.Length);
-                    // This fixed geometry drives every byte figure printed below. Its capacity is
-                    // 143596 × 255 × 32 × 512 = 599,932,600,320 bytes, whatever diskSize says,
-                    // while the tables themselves are parsed with a geometry derived from
-                    // diskSize.
-                    Geometry geometry = new Geometry(143596, 255, 32, 512);
+                    // This geometry drives every byte figure printed below. Like the one the
+                    // tables are parsed with, it is derived from diskSize.
+                    Geometry geometry = Geometry.FromCapacity(diskSize);
 
                     base.WriteFormatted(StringTable.iG(),
                     BiosPartitionTable.IsValid(stream) );
@@ -163,9 +161,9 @@ public void ParseArguments( string[] args )
 
                     base.WriteFormatted(StringTable.hy(), (object)geometry.Capacity);
 
-                    // The remaining-bytes value is measured against the fixed capacity. LastSector
-                    // is inclusive, so a partition ending at sector 1,171,743,359 leaves
-                    // 599,932,600,320 − 599,932,599,808 = 512 bytes, which is its own last sector.
+                    // The remaining-bytes value is measured against the geometry's capacity.
+                    // LastSector is inclusive, so a partition ending at the geometry's last sector
+                    // leaves 512 bytes, which is its own last sector.
                     base.WriteFormatted(StringTable.ik(), (object)i,
                         (object)(geometry.Capacity -
                         biosTable[i].LastSector * geometry.BytesPerSector));
@@ -254,8 +252,8 @@ public void ParseArguments( string[] args )
                         }
                         }
 
-                    // This geometry is separate from the one used to parse the tables above and
-                    // from the fixed one used for byte figures.
+                    // This geometry is separate from the ones used to parse the tables above and
+                    // for byte figures.
                     Geometry cleanGeometry = Geometry.FromCapacity(diskSize, 512);
 
                     // With Ownership.None the Disk leaves the stream open. The finally block below

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Resources;
 using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
 using TorbeRo.Backup.DiskImage;
 using TorbeRo.Backup.DiskImage.data;
 
@@ -67,9 +68,13 @@ public class DiskListCommand : CommandBase {
 
         bool everyOtherDisk = true;
 
-        // The filter value must parse as a Guid. Otherwise Guid.Parse throws FormatException.
+        // A filter value that is not a Guid is reported as invalid, and no disk is listed.
         if (DiskIdOption.IsDefined()) {
-            var guid = Guid.Parse(DiskIdOption.GetValue());
+            Guid guid;
+            if (!Guid.TryParse(DiskIdOption.GetValue(), out guid)) {
+                MessageLog.WriteError(Resources.strInvalidValueInParameter, DiskIdOption.GetName());
+                return;
+            }
             disks = disks.Where(d => d.DiskId == guid);
         }
 
@@ -85,7 +90,8 @@ public class DiskListCommand : CommandBase {
 
             // The filters combine. With both options set, a volume must be Supported and
             // RequiredBySystem to be listed.
-            if (m_fixedOnly.IsDefined())
+            // Without the all-volumes option, only Supported volumes are listed.
+            if (m_fixedOnly.IsDefined() || !m_allVolumes.IsDefined())
                 vols = vols.Where(v => v.Supported);
 
             if (SystemVolumesOnly.IsDefined()) {

@@ -78,47 +78,53 @@ public class ListBackupsCommand : CommandBase
             EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection()));
         }
 
-        // Without a restore type, all backups are listed. CanExecute lets through only the
-        // all-disks and to-disk values, so ImagesAsVhd is reached only for the all-disks value and
-        // yields just the last complete image.
-        var restoreType = RestoreType.ImagesByDiskId;
-        if (restoreTypeOption.IsDefined())
+        // The share is disconnected however the listing ends.
+        try
         {
-            if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
-                restoreType = RestoreType.ImagesToDisk;
-            else
-                restoreType = RestoreType.ImagesAsVhd;
-        }
-
-        var ibbBackups = GetIbbBackups(restoreType); 
-
-        // A null or empty result writes a notice instead, and no structured result object is
-        // produced on that path.
-        if (ibbBackups != null && ibbBackups.Count > 0)
-        {
-            foreach (var ibbBackup in ibbBackups)
+            // Without a restore type, all backups are listed. CanExecute lets through only the
+            // all-disks and to-disk values, so ImagesAsVhd is reached only for the all-disks value and
+            // yields just the last complete image.
+            var restoreType = RestoreType.ImagesByDiskId;
+            if (restoreTypeOption.IsDefined())
             {
-                // Used as a line break, as in WriteTable, so each backup's block starts on a fresh
-                // line.
-                WriteUsage();
-
-                // Disabled disks never reach output. The disk-id filter is applied later, inside
-                // DisplayBackupInfo.
-                var disksToRestore = ibbBackup.DiskInfo.Where(x => x.Enabled);
-                // The date goes in as local time; DisplayBackupInfo converts it back to UTC for
-                // structured output.
-                DisplayBackupInfo(disksToRestore, ibbBackup.IsFull, ibbBackup.ModifyDateUTC.ToLocalTime());
+                if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
+                    restoreType = RestoreType.ImagesToDisk;
+                else
+                    restoreType = RestoreType.ImagesAsVhd;
             }
-            // Called once after the loop so the structured result holds every backup; it also
-            // clears BackupOutput.
-            AddDefaultOptions();
-            DisconnectShare(_connected);
-            return;
-        }
 
-        MessageLog.WriteNotice(Localization.StringTable.CachedString569(), new string[0]);
-        FlushOutput();
-        DisconnectShare(_connected);
+            var ibbBackups = GetIbbBackups(restoreType); 
+
+            // A null or empty result writes a notice instead, and no structured result object is
+            // produced on that path.
+            if (ibbBackups != null && ibbBackups.Count > 0)
+            {
+                foreach (var ibbBackup in ibbBackups)
+                {
+                    // Used as a line break, as in WriteTable, so each backup's block starts on a fresh
+                    // line.
+                    WriteUsage();
+
+                    // Disabled disks never reach output. The disk-id filter is applied later, inside
+                    // DisplayBackupInfo.
+                    var disksToRestore = ibbBackup.DiskInfo.Where(x => x.Enabled);
+                    // The date goes in as local time; DisplayBackupInfo converts it back to UTC for
+                    // structured output.
+                    DisplayBackupInfo(disksToRestore, ibbBackup.IsFull, ibbBackup.ModifyDateUTC.ToLocalTime());
+                }
+                // Called once after the loop so the structured result holds every backup; it also
+                // clears BackupOutput.
+                AddDefaultOptions();
+                return;
+            }
+
+            MessageLog.WriteNotice(Localization.StringTable.CachedString569(), new string[0]);
+            FlushOutput();
+        }
+        finally
+        {
+            DisconnectShare(_connected);
+        }
     }
 
     private void DisconnectShare(bool connected)
@@ -151,8 +157,8 @@ public class ListBackupsCommand : CommandBase
 
         if (diskIdOption.IsDefined())
         {
-            // Guid.Parse throws FormatException for a value that is not a GUID. If no disk
-            // matches, the header and an ImageBackup with no disks are still produced.
+            // CanExecute has refused a value that is not a GUID. If no disk matches, the header
+            // and an ImageBackup with no disks are still produced.
             var backupSetId = Guid.Parse(diskIdOption.GetValue());
             disks = disks.Where(x => x.DiskId == backupSetId);
         }
@@ -306,6 +312,13 @@ public class ListBackupsCommand : CommandBase
                 MessageLog.WriteError(Localization.StringTable.RestoreToVhdNotSupportedMessage(), new string[0]);
                 return false;
             }
+        }
+
+        Guid diskId;
+        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        {
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            return false;
         }
 
         // m_source changes only when an account is found; with none, the command does not run.

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using App.Resources;
 using TorbeRo.Backup.CommandLine.Output;
+using TorbeRo.Backup.CommandLine.Properties;
 using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.BackupBrowser.DiskImage;
 using TorbeRo.Backup.Engine.Cloud.Connection;
@@ -72,40 +73,46 @@ public class ListDisksCommand : CommandBase
             EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection()));
         }
 
-        // Without a restore type, all backups are used. CanExecute lets through only the all-disks
-        // and to-disk values, so ImagesAsVhd is reached only for the all-disks value and yields
-        // the last complete image.
-        var restoreType = RestoreType.ImagesByDiskId;
-        if (restoreTypeOption.IsDefined())
+        // The share is disconnected however the listing ends.
+        try
         {
-            if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
-                restoreType = RestoreType.ImagesToDisk;
-            else
-                restoreType = RestoreType.ImagesAsVhd;
-        }
-
-        var ibbBackups = GetIbbBackups(restoreType); 
-
-        // A null or empty result writes a notice instead, and no structured result object is
-        // produced on that path.
-        if (ibbBackups != null && ibbBackups.Count > 0)
-        {
-            foreach (var ibbBackup in ibbBackups)
+            // Without a restore type, all backups are used. CanExecute lets through only the all-disks
+            // and to-disk values, so ImagesAsVhd is reached only for the all-disks value and yields
+            // the last complete image.
+            var restoreType = RestoreType.ImagesByDiskId;
+            if (restoreTypeOption.IsDefined())
             {
-                // Disabled disks never reach output; the disk-id filter is applied later.
-                var disksToRestore = ibbBackup.DiskInfo.Where(x => x.Enabled);
-                DisplayBackupInfo(disksToRestore, ibbBackup.IsFull,ibbBackup.ModifyDateUTC.ToLocalTime());
+                if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
+                    restoreType = RestoreType.ImagesToDisk;
+                else
+                    restoreType = RestoreType.ImagesAsVhd;
             }
-            // Called once after the loop so the result holds disks from every backup; it also
-            // clears DiskOutput.
-            AddDefaultOptions();
-            DisconnectShare(_connected);
-            return;
-        }
 
-        MessageLog.WriteNotice(Localization.StringTable.NoDisksFoundMessage(), new string[0]);
-        FlushOutput();
-        DisconnectShare(_connected);
+            var ibbBackups = GetIbbBackups(restoreType); 
+
+            // A null or empty result writes a notice instead, and no structured result object is
+            // produced on that path.
+            if (ibbBackups != null && ibbBackups.Count > 0)
+            {
+                foreach (var ibbBackup in ibbBackups)
+                {
+                    // Disabled disks never reach output; the disk-id filter is applied later.
+                    var disksToRestore = ibbBackup.DiskInfo.Where(x => x.Enabled);
+                    DisplayBackupInfo(disksToRestore, ibbBackup.IsFull,ibbBackup.ModifyDateUTC.ToLocalTime());
+                }
+                // Called once after the loop so the result holds disks from every backup; it also
+                // clears DiskOutput.
+                AddDefaultOptions();
+                return;
+            }
+
+            MessageLog.WriteNotice(Localization.StringTable.NoDisksFoundMessage(), new string[0]);
+            FlushOutput();
+        }
+        finally
+        {
+            DisconnectShare(_connected);
+        }
     }
 
     private void DisconnectShare(bool connected)
@@ -141,8 +148,8 @@ public class ListDisksCommand : CommandBase
 
         if (diskIdOption.IsDefined())
         {
-            // Guid.Parse throws FormatException for a value that is not a GUID. If no disk
-            // matches, only the header line is written.
+            // CanExecute has refused a value that is not a GUID. If no disk matches, only the
+            // header line is written.
             var backupSetId = Guid.Parse(diskIdOption.GetValue());
             disks = disks.Where(x => x.DiskId == backupSetId);
         }
@@ -292,6 +299,13 @@ public class ListDisksCommand : CommandBase
                 MessageLog.WriteError(Localization.StringTable.RestoreToVhdNotSupportedMessage(), new string[0]);
                 return false;
             }
+        }
+
+        Guid diskId;
+        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        {
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            return false;
         }
 
         // m_source changes only when an account is found; with none, the command does not run.

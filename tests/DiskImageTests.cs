@@ -265,6 +265,16 @@ public class DiskImageTests : DiskImageTest
 		Assert.Contains( "Disk 1 disk1.img", Output );
 		Assert.Equal( 4, Output.Split( '\n' ).Count( line => line.Contains( "GetVolumeSupportedLabel" ) ) );
 		Assert.DoesNotContain( "GetVolumeSupportedLabel        False", Output );
+
+		foreach ( var args in new[] { new[] { "-GetFilterArgKey", MbrDiskId.ToString() }, new[] { "-GetFilterArgKey", MbrDiskId.ToString(), "-GetAllArgKey" }, new[] { "-GetFilterArgKey", "disk0" } } )
+		{
+			Console_.GetStringBuilder().Clear();
+			command = new DiskListCommand();
+			command.GetDefaultAccount();
+			command.Run( args );
+			Assert.Equal( args.Length == 3, Output.Contains( "GetVolumeSupportedLabel        False" ) );
+		}
+		Assert.Contains( "Invalid value in parameter: GetFilterArgKey", Output );
 	}
 
 	[Fact]
@@ -292,6 +302,14 @@ public class DiskImageTests : DiskImageTest
 		Assert.Contains( "FullBackupType", Output );
 		Assert.Contains( "DiskIdLabel" + MbrDiskId, Output );
 		Assert.DoesNotContain( "disk1.img", Output );
+
+		command = new ListDisksCommand();
+		command.GetDefaultAccount();
+		command.Run( new[] { "-VerifyOptionName", "local", "-DiskIdOptionName", "disk0" } );
+		var backups = new ListBackupsCommand();
+		backups.GetDefaultAccount();
+		backups.Run( new[] { "-VerifyOptionName", "local", "-DiskIdOptionName", "disk0" } );
+		Assert.Equal( 2, Output.Split( '\n' ).Count( line => line.StartsWith( "Invalid value in parameter: DiskIdOptionName" ) ) );
 	}
 
 	[Fact]

@@ -330,6 +330,8 @@ public class PlanTests : PlanTest
 		Assert.Contains( "RestoreAsInstanceFormat", ec2 );
 		Assert.DoesNotContain( "RegionLookupErrorFormat", ec2 );
 		Assert.Contains( "CachedString628", Details( "-PlanNameOption", "k9" ) );
+		EngineSettings.Instance.Accounts.Remove( azure );
+		Assert.Contains( "CachedString631", Details( "-PlanNameOption", "k9" ) );
 		var gce = Details( "-PlanNameOption", "k10" );
 		Assert.Contains( "Restore GCE new disk new instance: al", gce );
 		Assert.Contains( "Gce zone: europe-west1-b", gce );
