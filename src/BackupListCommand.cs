@@ -258,7 +258,7 @@ public class BackupListCommand : CommandBase {
 						var remoteFile = folderFile.GetLatestVersion();
 
 						if (CommandContext.TordaFenMode) {
-							ListOutput.Directories[ListOutput.Directories.Count - 1].Files.Add(new FileInfo(remoteFile.ModifyDateUTC, remoteFile.CompressedSize, remoteFile.GetName(), remoteFile.IsCompressed, remoteFile.IsEncrypted));
+							ListOutput.Directories[ListOutput.Directories.Count - 1].Files.Add(remoteFile == null ? new FileInfo(folderFile.GetName()) : new FileInfo(remoteFile.ModifyDateUTC, remoteFile.CompressedSize, remoteFile.GetName(), remoteFile.IsCompressed, remoteFile.IsEncrypted));
 						}
 
 						DumpFileInfo(folderFile.GetName(), remoteFile);

@@ -204,11 +204,11 @@ public abstract class CommandBase2 : PlanCommandBase2 {
                 this.WriteFormatted(ad, p);
             }
         }
-        // The pattern matches the options above: first a fixed false, then, when the base check
+        // The pattern matches the options above: first a fixed true, then, when the base check
         // holds, the option's own state replaces it.
         if (((PlanSettingsBase)this).AddDefaultOptions()) {
             if (this.LimitRestoreOption.IsSpecified()) {
-                this.GetDefaultAccount().LimitRestore = false;
+                this.GetDefaultAccount().LimitRestore = true;
                 this.WriteMessage(StringTable.CachedString615());
             }
         }

@@ -42,7 +42,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		foreach (BasePlan plan in PlanManager.GetPlans()) {
 			if (plan is BackupDatabasePlan) {
 				if (ConnectionSetting.IsPresent) {
-					if (plan.ID.Equals(new Guid(ConnectionSetting.GetValue()))) {
+					if (Guid.TryParse(ConnectionSetting.GetValue(), out Guid id) && plan.ID.Equals(id)) {
 						Plan = (BackupDatabasePlan)plan;
 						break;
 					}
@@ -99,7 +99,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 	}
 
 	protected override bool CanExecute() {
-		if (!ActiveSetting.IsPresent && ConnectionSetting.IsPresent) {
+		if (!ActiveSetting.IsPresent && !ConnectionSetting.IsPresent) {
 			MessageLog.WriteError(StringTable.ErrInvalidPlanFilter(), new string[0]);
 			return false;
 		}

@@ -82,6 +82,7 @@ public class DeleteFilesCommand : CommandBase
         {
             MessageLog.AddError(Resources.strDeleteFilesAndFolders_Unable_to_connect_to, ex.Message);
             FlushOutput();
+            Disconnect(isNetwork);
             return;
         }
 

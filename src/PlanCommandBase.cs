@@ -78,6 +78,7 @@ public class PlanCommandBase : BackupPlanHolder {
       // From here on the item list is the copy's own Items, and ApplyToPlan assigns that same list
       // back.
       PlanItemList = ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).Items;
+      PlanItemList.AddRange(h.FindAll(item => !PlanItemList.Contains(item)));
     } else {
       SetPlan( new TorbeRo.Backup.Engine.Plan.Plan());
       // A new plan starts with encryption set to None.

@@ -69,13 +69,13 @@ public class PlanCopyCommand : CommandBase
     /// </summary>
     private void OnCopyError(object sender, ErrorEventArgs e)
     {
-        this.processedItems++;
+        Interlocked.Increment(ref this.processedItems);
         this.ReportProgress(string.Format(StringTable.DH(), e.A().Message));
     }
 
     private void OnItemCopied(object sender, ItemEventArgs e)
     {
-        this.processedItems++;
+        Interlocked.Increment(ref this.processedItems);
         this.ReportProgress(((BackupItem) e.A()).GetName());
     }
 
@@ -96,7 +96,7 @@ public class PlanCopyCommand : CommandBase
             base.SetProgress(this.cursorColumn, this.cursorRow);
             // Blanks the previous progress text from the saved cursor position before the new line
             // is written there.
-            base.WriteOutput(StringTable.Cy().PadRight(this.lastLineLength * 5, ' '));
+            base.WriteOutput(StringTable.Cy().PadRight(this.lastLineLength, ' '));
             base.SetProgress(this.cursorColumn, this.cursorRow);
             string line = string.Format(this.progressFormat, new object[]
             {

@@ -67,9 +67,8 @@ public class PlanDetailsWriter : CommandBase
         Guid? planId = null;
         if (planIdOption.IsSet())
         {
-            // The Guid constructor throws FormatException on a value that is not a valid GUID;
-            // nothing here catches it, so a malformed id ends the command before any lookup.
-            planId = new Guid(planIdOption.GetValue());
+            // A value that is not a valid GUID matches no plan, so it is reported as not found.
+            planId = Guid.TryParse(planIdOption.GetValue(), out Guid id) ? id : Guid.Empty;
         }
         BasePlan plan = null;
 
@@ -936,9 +935,7 @@ public class PlanDetailsWriter : CommandBase
             var hyConnection = plan.GetActualHybridConnection();
             if (hyConnection == null)
             {
-                // The fallback prints ConnectionID, not HybridID, when the hybrid connection
-                // cannot be resolved.
-                WriteFormatted(StringTable.HybridBackupStorageUnknown(), plan.ConnectionID);
+                WriteFormatted(StringTable.HybridBackupStorageUnknown(), plan.HybridID);
             }
             else
             {
@@ -1160,9 +1157,7 @@ public class PlanDetailsWriter : CommandBase
                 string.Format(StringTable.NextPlanNameAndUidCaption(), nextPlan.Name, uid);
 
             WriteFormatted(StringTable.NameCaption(), info);
-            // The value is negated before printing, so the line shows the opposite of
-            // ExecuteNextPlanOnlyIfSucces.
-            WriteFormatted(StringTable.ExecuteOnlyIfSuccessCaption(), !plan.ExecuteNextPlanOnlyIfSucces);
+            WriteFormatted(StringTable.ExecuteOnlyIfSuccessCaption(), plan.ExecuteNextPlanOnlyIfSucces);
         }
     }
 }

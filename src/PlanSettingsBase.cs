@@ -276,8 +276,8 @@ public abstract class PlanSettingsBase : CommandBase
         if (this.NotificationModeSetting.IsExists)
         {
             string notificationMode = this.NotificationModeSetting.Value;
-            // An unknown mode, or no mode option at all, turns email notification off, because
-            // both flags start false and are always written below.
+            // An unknown mode turns email notification off, because both flags start false and
+            // are written below; without a mode option the plan keeps its notification.
             if (notificationMode == Localization.StringTable.CachedString212())
             {
                 sendNotification = true;
@@ -313,8 +313,11 @@ public abstract class PlanSettingsBase : CommandBase
             this.Plan.Notification = new NotificationSettings();
         }
 
-        this.Plan.Notification.SendNotification = sendNotification;
-        this.Plan.Notification.OnlyOnFailure = onlyOnFailure;
+        if (this.NotificationModeSetting.IsExists)
+        {
+            this.Plan.Notification.SendNotification = sendNotification;
+            this.Plan.Notification.OnlyOnFailure = onlyOnFailure;
+        }
 
         // These options exist only when created by AddNotificationSettings under the matching
         // conditions, hence the null checks.
@@ -323,8 +326,8 @@ public abstract class PlanSettingsBase : CommandBase
             this.Plan.Notification.Subject = this.NotificationSubjectSetting.Value;
         }
 
-        // GenerateReport is written only when the option reads as true, so this path can turn
-        // reports on but never turns them off.
+        // GenerateReport is written only when the option's value reads as yes or no; any other
+        // value is reported and leaves it as it was.
         if (this.ReportSetting != null && this.ReportSetting.IsExists
             && this.ReportSetting.ToBool(true))
         {
@@ -336,8 +339,8 @@ public abstract class PlanSettingsBase : CommandBase
             this.Plan.WindowsEventLogNotification = new WindowsEventLogNotificationSettings();
         }
 
-        // Unlike email, an absent or unknown event log mode leaves the existing event log settings
-        // as they are. The "off" keyword changes only SendNotification and keeps OnlyOnFailure.
+        // Unlike email, an unknown event log mode leaves the existing event log settings as they
+        // are. The "off" keyword changes only SendNotification and keeps OnlyOnFailure.
         if (this.EventLogModeSetting.IsExists)
         {
             string eventLogMode = this.EventLogModeSetting.Value;
@@ -443,9 +446,6 @@ public abstract class PlanSettingsBase : CommandBase
                 if (everyHoursFromHour.IsExists)
                 {
                     from = TimeSpan.Parse(everyHoursFromHour.Value);
-                    // When only a start time is given, the window starts and ends at that time. A
-                    // value from eachHours can widen it again.
-                    till = from;
                 }
 
                 if (eachHours.IsExists)

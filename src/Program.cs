@@ -334,7 +334,7 @@ internal class VersionCommand : CommandBase
                 if (historyEntries.Any(t => !string.IsNullOrEmpty(t.GetError())))
                 {
                     plan.Status.Error = new BaseError(string.Join(StringTable.ErrorListSeparator(),
-                        historyEntries.Select(t => t.GetPath() + StringTable.PathErrorSeparator() + t.GetError()).ToArray()));
+                        historyEntries.Where(t => !string.IsNullOrEmpty(t.GetError())).Select(t => t.GetPath() + StringTable.PathErrorSeparator() + t.GetError()).ToArray()));
                 }
                 _UpdateStatus(planStatusClient, (PlanStatus)plan.Status, planIdOption.GetGuidValue());
             }

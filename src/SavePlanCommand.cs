@@ -296,9 +296,8 @@ public class SavePlanCommand : PlanCommandBase
             {
                 if (ConnectionSetting.IsSpecified())
                 {
-                    // new Guid throws FormatException on a malformed ID, which escapes from
-                    // CanExecute.
-                    if (!plan.ID.Equals(new Guid(ConnectionSetting.Value)))
+                    // A malformed ID matches no plan, so it is reported as not found.
+                    if (!Guid.TryParse(ConnectionSetting.Value, out Guid id) || !plan.ID.Equals(id))
                         continue;
 
                     Plan = (Plan)plan;

@@ -132,6 +132,10 @@ public class DatabasePlanTests : PlanTest
 		Assert.Equal( new[] { "hr" }, Stored<BackupDatabasePlan>( "Nightly" ).Databases );
 		Assert.Equal( new[] { "hr/hr.mdf", "hr/hr_log.ldf" }, Versions().Select( v => v.Split( '/' ) ).Select( p => p[ 3 ] + "/" + p[ 4 ] ) );
 		Assert.Equal( 2, Stored<BasePlan>( "Nightly" ).Status.UploadedFileCount );
+
+		Assert.Contains( "ErrPlanNotFound", EditDb( "-CachedString169", "Nightly", "-CachedString174", "no id" ) );
+		Assert.Contains( "PlanStarted", EditDb( "-CachedString174", Stored<BasePlan>( "Nightly" ).ID.ToString(), "-CachedString176", "Db" ) );
+		Assert.NotNull( Stored<BackupDatabasePlan>( "Db" ) );
 	}
 
 	[Fact]

@@ -56,6 +56,8 @@ public class PlanOptionRulesTests : PlanTest
 		Assert.Equal( new[] { 8, 0, 18, 30 }, new[] { schedule.DailyFromHour, schedule.DailyFromMinutes, schedule.DailyTillHour, schedule.DailyTillMinutes } );
 
 		Assert.Equal( 15, Saved( "-CachedString251", "CachedString224", "-CachedString271", "CachedString221", "-CachedString274", "15" ).Schedule.DailyRecurrencePeriod );
+		schedule = Saved( "-CachedString251", "CachedString224", "-CachedString271", "CachedString221", "-CachedString274", "15", "-CachedString266", "08:00" ).Schedule;
+		Assert.Equal( new[] { 8, 0, 23, 59 }, new[] { schedule.DailyFromHour, schedule.DailyFromMinutes, schedule.DailyTillHour, schedule.DailyTillMinutes } );
 		Assert.True( Saved( "-CachedString251", "CachedString217" ).Schedule.Enabled );
 		Assert.False( Saved().Schedule.Enabled );
 	}
@@ -168,6 +170,8 @@ public class PlanOptionRulesTests : PlanTest
 		EngineSettings.Instance.NotificationSettings.Email = "ops@example.com";
 		var plan = Saved( "-CachedString198", "CachedString213", "-CachedString205", "yes", "-CachedString207", "CachedString212" );
 		Assert.True( plan.Notification.SendNotification && plan.Notification.OnlyOnFailure && plan.Notification.GenerateReport );
+		Edit( "-CachedString169", "Docs", "-CachedString176", "Renamed" );
+		Assert.True( Stored<Plan>( "Renamed" ).Notification.SendNotification );
 		Assert.True( plan.WindowsEventLogNotification.SendNotification );
 		Assert.False( plan.WindowsEventLogNotification.OnlyOnFailure );
 	}

@@ -162,8 +162,9 @@ public class PlanTests : PlanTest
 	public void CopiesAPlanUnderANewName()
 	{
 		Create( Docs( "-CachedString423", "*.tmp", "-RetentionVersionsOptionName", "4" ) );
-		Create( "-CachedString169", "Copy", "-CachedString171", "docs", "-VerifyOptionName", "Local", "-CachedString397", Source );
+		Create( "-CachedString169", "Copy", "-CachedString171", "docs", "-VerifyOptionName", "Local", "-CachedString397", Source, "-CachedString397", Folder( "more" ) );
 		var copy = Stored<Plan>( "Copy" );
+		Assert.Equal( new[] { Source, Folder( "more" ) }, copy.Items.Select( i => i.Path ) );
 		Assert.NotEqual( Stored<Plan>( "Docs" ).ID, copy.ID );
 		Assert.Equal( new[] { "*.tmp" }, copy.BackupFilter.Filters );
 		Assert.Equal( 4, copy.RetentionNumberOfVersions );
@@ -192,6 +193,7 @@ public class PlanTests : PlanTest
 		Assert.True( Stored<Plan>( "Documents" ).UseCompression );
 
 		Assert.Contains( "Uplug plan is not found: Docs", Edit( "-CachedString169", "Docs", "-CachedString176", "Other" ) );
+		Assert.Contains( "Uplug plan is not found: no id", Edit( "-CachedString174", "no id", "-CachedString176", "Other" ) );
 		Assert.Equal( "Documents", Stored<Plan>( id.ToString() ).Name );
 	}
 
@@ -336,5 +338,6 @@ public class PlanTests : PlanTest
 		Assert.Contains( "Temporary instance os image family: debian-11", gce );
 
 		Assert.Contains( "PlanNotFound", Details( "-PlanNameOption", "Nope" ) );
+		Assert.Contains( "PlanNotFound", Details( "-PlanIdOption", "no id" ) );
 	}
 }

@@ -92,8 +92,9 @@ public class RestoreTests : BackupTest
 
 		command = new RestoreCommand();
 		command.CreateOptions();
-		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "deleted", "-CachedString397", Source, "-CachedString660", "secret", "-CachedString585", "yes" } );
+		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "deleted", "-CachedString397", Source, "-CachedString660", "secret", "-CachedString585", "yes", "-CachedString595" } );
 		Assert.Equal( "delta", File.ReadAllText( Path.Combine( Source, "sub", "d.txt" ) ) );
+		Assert.True( ( (RestorePlan)PlanManager.FindPlan( "deleted" ) ).LimitRestore );
 		Assert.Contains( "Restored " + Path.Combine( Source, "sub", "d.txt" ), File.ReadAllText( PlanManager.FindPlan( "deleted" ).GetLogFileName() ) );
 	}
 
