@@ -88,16 +88,16 @@ public class AccountUpdateCommand : CommandBase
 
 	public void GetCommandOption()
 	{
-		if (CommandContext.IsUseTableFormat)
+		if (CommandContext.IsStructuredOutput)
 		{
 			Output.Result = GetResultMessage();
 			Output.Errors = CommandContext.ErrorOutput.Errors;
 			Output.Warnings = CommandContext.ErrorOutput.Warnings;
-			CommandContext.ResultText = OutputFormatter<OutputObjectBase>.GetString(Output, CommandContext.OutputFormat);
-			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat,
+			CommandContext.OutputText = OutputFormatter<OutputObjectBase>.GetString(Output, CommandContext.IsJsonFormat);
+			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat,
 				TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ResultText,
-				CommandContext.OutputFormat,
+			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText,
+				CommandContext.IsJsonFormat,
 				TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
 			// Output is cleared after writing so a later call does not repeat this result.
 			Output.Clear();

@@ -115,11 +115,11 @@ public class AddAccountCommand : CommandBase
             outputObject.Result = GetResultMessage();
             // Errors and warnings come from the shared context output, so messages written through
             // MessageLog earlier in this run are included.
-            outputObject.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
-            outputObject.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
-            CommandContext.OutputText = OutputFormatter<OutputObjectBase>.GetString(outputObject, CommandContext.OutputFormat);
-            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+            outputObject.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            outputObject.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+            CommandContext.OutputText = OutputFormatter<OutputObjectBase>.GetString(outputObject, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             outputObject.Clear();
         }
     }

@@ -135,16 +135,16 @@ public class AddNetworkCredentialsCommand : CommandBase
     public void AddDefaultOptions()
     {
         // When output is disabled nothing is written and ShareEdit is not cleared.
-        if (CommandContext.IsOutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             ShareEdit.Result = GetResultMessage();
-            ShareEdit.Errors = CommandContext.OutputResult.Errors;
-            ShareEdit.Warnings = CommandContext.OutputResult.Warnings;
+            ShareEdit.Errors = CommandContext.ErrorOutput.Errors;
+            ShareEdit.Warnings = CommandContext.ErrorOutput.Warnings;
 
-            CommandContext.OutputText = OutputFormatter<NetWorkShareEdit>.GetString(ShareEdit, CommandContext.OutputFormat);
+            CommandContext.OutputText = OutputFormatter<NetWorkShareEdit>.GetString(ShareEdit, CommandContext.IsJsonFormat);
 
-            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             // Cleared after writing so a later result does not carry these values.
             ShareEdit.Clear();
         }

@@ -9,7 +9,7 @@ using TorbeRo.Client.Options;
 
 /// <summary>
 /// Lists files, folders, versions or public folders of the selected account's storage. In
-/// TordaFenMode it also fills ListOutput for structured output.
+/// structured output mode it also fills ListOutput.
 /// </summary>
 public class BackupListCommand : CommandBase {
 	private bool connected = false;
@@ -155,7 +155,7 @@ public class BackupListCommand : CommandBase {
 			}
 
 			WriteMessage(StringTable.GetPublicUrlHeader());
-			if (CommandContext.TordaFenMode) {
+			if (CommandContext.IsStructuredOutput) {
 				// A single DirectoryInfo collects all public folders; later writes address the
 				// last entry.
 				ListOutput.Directories.Add(new DirectoryInfo());
@@ -169,13 +169,13 @@ public class BackupListCommand : CommandBase {
 				}
 
 				count++;
-				if (CommandContext.TordaFenMode) {
+				if (CommandContext.IsStructuredOutput) {
 					ListOutput.Directories[ListOutput.Directories.Count - 1].Folders.Add(new FolderInfo(f.GetPath()));
 				}
 				WriteFormatted(StringTable.GetObjectPathFormat(), new object[] { StringTable.GetPublicUrlLabel(), f.GetPath() });
 			}
 
-			if (CommandContext.TordaFenMode) {
+			if (CommandContext.IsStructuredOutput) {
 				ListOutput.Directories[ListOutput.Directories.Count - 1].Info = StringTable.GetFoldersCountLabel() + count;
 			}
 
@@ -195,7 +195,7 @@ public class BackupListCommand : CommandBase {
 				if (remoteFile != null) {
 					commonPrefixes.Add(remoteFile);
 				} else {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(m, StringTable.GetNotFoundLabel()));
 					}
 					MessageLog.WriteWarning(StringTable.GetFileNotFoundMessage(), new[] { m });
@@ -211,7 +211,7 @@ public class BackupListCommand : CommandBase {
 				if (remoteFile != null) {
 					commonPrefixes.Add(remoteFile);
 				} else {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(m, StringTable.GetNotFoundLabel()));
 					}
 					MessageLog.WriteWarning(StringTable.GetFolderNotFoundMessage(), new[] { m });
@@ -226,13 +226,13 @@ public class BackupListCommand : CommandBase {
 			if (dir != null) {
 				var folder = dir;
 				if (folder.GetFiles().Length + folder.GetFolders().Length == 0) {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(folder.GetPath(), StringTable.GetEmptyLabel()));
 					}
 					WriteFormatted(StringTable.GetEmptyFolderMessage(), new object[] { folder.GetPath() });
 				} else {
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(folder.GetPath(), null));
 					}
 					WriteFormatted(StringTable.GetFolderContentMessage(), new object[] { folder.GetPath() });
@@ -243,12 +243,12 @@ public class BackupListCommand : CommandBase {
 					int count = 0;
 					foreach (var subFolder in dir.GetFolders()) {
 						count++;
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.Directories[ListOutput.Directories.Count - 1].Folders.Add(new FolderInfo(subFolder.GetName()));
 						}
 						WriteFormatted(StringTable.GetObjectPathFormat(), new object[] { StringTable.GetSubFolderLabel(), subFolder.GetName() });
 					}
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories[ListOutput.Directories.Count - 1].Info = StringTable.GetFoldersCountLabel() + count;
 					}
 
@@ -257,14 +257,14 @@ public class BackupListCommand : CommandBase {
 						countFiles++;
 						var remoteFile = folderFile.GetLatestVersion();
 
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.Directories[ListOutput.Directories.Count - 1].Files.Add(remoteFile == null ? new FileInfo(folderFile.GetName()) : new FileInfo(remoteFile.ModifyDateUTC, remoteFile.CompressedSize, remoteFile.GetName(), remoteFile.IsCompressed, remoteFile.IsEncrypted));
 						}
 
 						DumpFileInfo(folderFile.GetName(), remoteFile);
 					}
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories[ListOutput.Directories.Count - 1].Info += StringTable.GetFilesCountLabel() + countFiles;
 					}
 				}
@@ -276,24 +276,24 @@ public class BackupListCommand : CommandBase {
 
 				if (file.GetVersions().Count > 0) {
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(file.GetPath(), null));
 					}
 					int count = 0;
 					foreach (var version in file.GetVersions()) {
 						count++;
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.FileVersions[ListOutput.FileVersions.Count - 1].Versions.Add(new VersionInfo(version.ModifyDateUTC, version.CompressedSize, version.IsCompressed, version.IsEncrypted));
 						}
 						DumpFileInfo(version.GetName(), version);
 					}
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions[ListOutput.FileVersions.Count - 1].Info = StringTable.GetVersionsCountLabel() + count;
 					}
 				} else {
 
 					// A file with no versions is both printed and logged as an error.
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(file.GetPath(), StringTable.GetNoVersionsLabel()));
 					}
 					WriteFormatted(StringTable.GetNoVersionsMessage(), new object[] { file.GetPath() });
@@ -348,17 +348,17 @@ public class BackupListCommand : CommandBase {
 	}
 
 	/// <summary>
-	/// Only in TordaFenMode: serialises the result, errors and warnings to stdout. It then clears
+	/// Only with structured output: serialises the result, errors and warnings to stdout. It then clears
 	/// ListOutput so the next run starts empty.
 	/// </summary>
 	public void AddDefaultOptions() {
-		if (CommandContext.TordaFenMode) {
+		if (CommandContext.IsStructuredOutput) {
 			ListOutput.Result = GetResultMessage();
-			ListOutput.Errors = CommandContext.Feedback.Errors;
-			ListOutput.Warnings = CommandContext.Feedback.Warnings;
-			CommandContext.LastOutput = OutputFormatter<ListInfo>.GetString(ListOutput, CommandContext.OutType);
-			CommandOutput.ToOutputContentType(CommandContext.OutType, OutputType.StdOut);
-			CommandOutput.ToOutput(CommandContext.LastOutput, CommandContext.OutType, OutputType.StdOut);
+			ListOutput.Errors = CommandContext.ErrorOutput.Errors;
+			ListOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+			CommandContext.OutputText = OutputFormatter<ListInfo>.GetString(ListOutput, CommandContext.IsJsonFormat);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 			ListOutput.Clear();
 		}
 	}

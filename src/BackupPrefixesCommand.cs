@@ -90,7 +90,7 @@ public class BackupPrefixesCommand : CommandBase
 		{
 			enumerator++;
 
-			if(CommandContext.IsDevMode)
+			if(CommandContext.IsStructuredOutput)
 			{
 				PrefixesOutput.Prefixes.Add(new PrefixInfo(prefix,prefix == session.GetBucketList().BackupPath));
 			}
@@ -102,7 +102,7 @@ public class BackupPrefixesCommand : CommandBase
 		// bucket is restore-only.
 		if (enumerator == 0 && !session.GetBucketList().IsRestoreOnly)
 		{
-			if (CommandContext.IsDevMode)
+			if (CommandContext.IsStructuredOutput)
 			{
 				PrefixesOutput.Prefixes.Add(new PrefixInfo(session.GetBucketList().BackupPath, true));
 			}
@@ -117,17 +117,17 @@ public class BackupPrefixesCommand : CommandBase
 
 	public new void AddDefaultOptions()
 	{
-		if (CommandContext.IsDevMode)
+		if (CommandContext.IsStructuredOutput)
 		{
 			this.PrefixesOutput.Result = GetResultMessage();
-			this.PrefixesOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-			this.PrefixesOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+			this.PrefixesOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+			this.PrefixesOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
-			CommandContext.OutputText = OutputFormatter<PrefixesInfo>.GetString(this.PrefixesOutput, CommandContext.OutputFormat);
+			CommandContext.OutputText = OutputFormatter<PrefixesInfo>.GetString(this.PrefixesOutput, CommandContext.IsJsonFormat);
 
-			CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
 
-			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
 			// Clearing after writing stops a later call from sending the same entries twice.
 			this.PrefixesOutput.Clear();

@@ -239,15 +239,15 @@ public class ConsoleManagementCommand : CommandBase
     /// </summary>
     public void AddDefaultOptions()
     {
-        if (CommandContext.IsSilent)
+        if (CommandContext.IsStructuredOutput)
         {
             ConsoleResult.Result = GetResultMessage();
-            ConsoleResult.Errors = ((OutputObjectBase)CommandContext.ResultOutput).Errors;
-            ConsoleResult.Warnings = ((OutputObjectBase)CommandContext.ResultOutput).Warnings;
-            CommandContext.OutputMessage = OutputFormatter<ConsoleManagementOutputObject>.GetString(ConsoleResult, CommandContext.OutputType);
+            ConsoleResult.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            ConsoleResult.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+            CommandContext.OutputText = OutputFormatter<ConsoleManagementOutputObject>.GetString(ConsoleResult, CommandContext.IsJsonFormat);
 
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputMessage, CommandContext.OutputType, OutputType.StdOut);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
             ConsoleResult.Clear();
         }

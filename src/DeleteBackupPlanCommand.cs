@@ -131,14 +131,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     {
         // Structured output is written only in non-interactive mode. Interactive runs rely on the
         // text already written through WriteFormatted.
-        if (CommandContext.IsNonInteractiveMode)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.ConsoleOutput.Errors;
-            Output.Warnings = CommandContext.ConsoleOutput.Warnings;
-            CommandContext.ConsoleOutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteBackupPlanOutputObject>.GetString(Output, CommandContext.OutputType);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ConsoleOutputString, CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteBackupPlanOutputObject>.GetString(Output, CommandContext.IsJsonFormat);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
             // The output object is emptied once it is written, so a later write starts with no
             // leftover result, errors or warnings.
             Output.Clear();

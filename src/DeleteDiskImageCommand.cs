@@ -255,18 +255,18 @@ public class DeleteDiskImageCommand : CommandBase
     /// </summary>
     public new void AddDefaultOptions()
     {
-        if (CommandContext.outputTypeExist)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.commandOutput.Errors;
-            Output.Warnings = CommandContext.commandOutput.Warnings;
-            CommandContext.outputString = OutputFormatter<DeleteIbbInfo>.GetString(Output, CommandContext.outputContentType);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<DeleteIbbInfo>.GetString(Output, CommandContext.IsJsonFormat);
 
             TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType
-                (CommandContext.outputContentType, OutputType.StdOut);
+                (CommandContext.IsJsonFormat, OutputType.StdOut);
 
             TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput
-                (CommandContext.outputString, CommandContext.outputContentType, OutputType.StdOut);
+                (CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             Output.Clear();
         }
     }

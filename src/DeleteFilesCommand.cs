@@ -246,14 +246,14 @@ public class DeleteFilesCommand : CommandBase
     /// </summary>
     public new void AddDefaultOptions()
     {
-        if (CommandContext.IsNonInteractiveMode)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.ConsoleOutput.Errors;
-            Output.Warnings = CommandContext.ConsoleOutput.Warnings;
-            CommandContext.ConsoleOutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteFilesAndFoldersInfo>.GetString(Output, CommandContext.OutputType);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ConsoleOutputString, CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteFilesAndFoldersInfo>.GetString(Output, CommandContext.IsJsonFormat);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
             Output.Clear();
         }
     }

@@ -166,10 +166,10 @@ public class DiskListCommand : CommandBase {
     /// <summary>
     /// Labels and values pair up by index and must have the same count. Each label is padded to the
     /// longest label plus one space. With labels of length 10 and 6, that adds 1 and 5 spaces, so
-    /// values line up. Nothing is written in TordaFenMode.
+    /// values line up. Nothing is written with structured output.
     /// </summary>
     public void WriteTableRow(string lpszMask, char chSpace, string[] lpszParams, params string[] p_values) {
-        if (CommandContext.TordaFenMode) 
+        if (CommandContext.IsStructuredOutput) 
         {
             return;
         }
@@ -197,17 +197,17 @@ public class DiskListCommand : CommandBase {
     }
 
     /// <summary>
-    /// Only in TordaFenMode: serialises the collected result, errors and warnings to stdout. It
+    /// Only with structured output: serialises the collected result, errors and warnings to stdout. It
     /// then clears DiskListOutput so the next run starts empty.
     /// </summary>
     public void AddDefaultOptions() {
-        if (CommandContext.TordaFenMode) {
+        if (CommandContext.IsStructuredOutput) {
             DiskListOutput.Result = GetResultMessage();
-            DiskListOutput.Errors = CommandContext.Feedback.Errors;
-            DiskListOutput.Warnings = CommandContext.Feedback.Warnings;
-            CommandContext.LastOutput = OutputFormatter<ListDiskInfo>.GetString(DiskListOutput, CommandContext.OutType);
-            CommandOutput.ToOutputContentType(CommandContext.OutType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.LastOutput, CommandContext.OutType, OutputType.StdOut);
+            DiskListOutput.Errors = CommandContext.ErrorOutput.Errors;
+            DiskListOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskListOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             DiskListOutput.Clear();
         }
     }

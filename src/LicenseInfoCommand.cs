@@ -137,17 +137,17 @@ public class LicenseInfoCommand : CommandBase
     /// </summary>
     public new void GetCommandOption()
     {
-        if (CommandContext.IsOutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             LicenseInfo.Result = GetResultMessage();
-            LicenseInfo.Errors = ((OutputObjectBase)CommandContext.OutputState).Errors;
-            LicenseInfo.Warnings = ((OutputObjectBase)CommandContext.OutputState).Warnings;
+            LicenseInfo.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            LicenseInfo.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
             // The result, errors and warnings must be set first, since they are serialised here in
             // the requested format.
-            CommandContext.DataString = OutputFormatter<LicenseInfo>.GetString(LicenseInfo, CommandContext.OutputFormat);
-            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.DataString, CommandContext.OutputFormat, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<LicenseInfo>.GetString(LicenseInfo, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             // Cleared after writing so data from one run does not carry into the next.
             LicenseInfo.Clear();
         }

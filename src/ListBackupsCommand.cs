@@ -449,11 +449,11 @@ public class ListBackupsCommand : CommandBase
             return;
 
         BackupOutput.Result = GetResultMessage();
-        BackupOutput.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
-        BackupOutput.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
-        CommandContext.OutputText = OutputFormatter<BackupIbbInfo>.GetString(BackupOutput, CommandContext.OutputFormat);
-        CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+        BackupOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+        BackupOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+        CommandContext.OutputText = OutputFormatter<BackupIbbInfo>.GetString(BackupOutput, CommandContext.IsJsonFormat);
+        CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
         BackupOutput.Clear();
     }
 }

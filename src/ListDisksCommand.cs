@@ -432,11 +432,11 @@ public class ListDisksCommand : CommandBase
             return;
 
         DiskOutput.Result = GetResultMessage();
-        DiskOutput.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
-        DiskOutput.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
-        CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskOutput, CommandContext.OutputFormat);
-        CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+        DiskOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+        DiskOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+        CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskOutput, CommandContext.IsJsonFormat);
+        CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
         DiskOutput.Clear();
     }
 }

@@ -126,17 +126,17 @@ public class NetworkCredentialsListCommand : CommandBase
 
 	public new void AddDefaultOptions()
 	{
-		if (CommandContext.IsDevMode)
+		if (CommandContext.IsStructuredOutput)
 		{
 			this.SharesOutput.Result = GetResultMessage();
-			this.SharesOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-			this.SharesOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+			this.SharesOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+			this.SharesOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
-			CommandContext.OutputText = OutputFormatter<NetWorkShareList>.GetString(this.SharesOutput, CommandContext.OutputFormat);
+			CommandContext.OutputText = OutputFormatter<NetWorkShareList>.GetString(this.SharesOutput, CommandContext.IsJsonFormat);
 
-			CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
 
-			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
 			this.SharesOutput.Clear();
 		}

@@ -398,12 +398,12 @@ public class PlanCommandBase : BackupPlanHolder {
     // run.
     if(CommandContext.IsStructuredOutput) {
       PlanOutput.Result = GetResultMessage();
-      PlanOutput.Errors = CommandContext.Result.Errors;
-      PlanOutput.Warnings = CommandContext.Result.Warnings;
+      PlanOutput.Errors = CommandContext.ErrorOutput.Errors;
+      PlanOutput.Warnings = CommandContext.ErrorOutput.Warnings;
       PlanOutput.Id = h;
-      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.OutputFormat);
-      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.IsJsonFormat);
+      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
       // Cleared after writing so a reused instance does not carry the previous result, errors or
       // warnings.
       PlanOutput.Clear();

@@ -96,31 +96,31 @@ public class PlanDetailsWriter : CommandBase
         string output;
         if (plan == null)
         {
-            if (CommandContext.IsJsonOutput)
+            if (CommandContext.IsStructuredOutput)
             {
                 // The error text names whichever option the lookup used, the id taking precedence,
                 // so the message matches the search that failed.
                 string errorMessage = string.Format(StringTable.PlanNotFound(), planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue());
                 var errorOutput = new JsonOutputError(errorMessage);
-                output = OutputFormatter<JsonOutputError>.GetString(errorOutput, CommandContext.ContentType);
+                output = OutputFormatter<JsonOutputError>.GetString(errorOutput, CommandContext.IsJsonFormat);
                 // The content type is emitted before the body so JSON consumers receive the error
                 // as a normal JSON payload on stdout rather than as a log error.
-                CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-                CommandOutput.ToOutput(output, CommandContext.ContentType, OutputType.StdOut);
+                CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+                CommandOutput.ToOutput(output, CommandContext.IsJsonFormat, OutputType.StdOut);
                 return;
             }
             MessageLog.WriteError(StringTable.PlanNotFound(), new[] { planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue() });
             return;
         }
 
-        if (CommandContext.IsJsonOutput)
+        if (CommandContext.IsStructuredOutput)
         {
             // The runtime type name, not the declared BasePlan type, is passed so the formatter
             // can label the JSON with the concrete plan kind.
             var planType = plan.GetType().Name;
-            output = OutputFormatter<BasePlan>.Format(plan, planType, CommandContext.ContentType);
-            CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-            CommandOutput.ToOutput(output, CommandContext.ContentType, OutputType.StdOut);
+            output = OutputFormatter<BasePlan>.Format(plan, planType, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(output, CommandContext.IsJsonFormat, OutputType.StdOut);
             return;
         }
         // The order of these type checks matters when one plan type derives from another: a base

@@ -171,17 +171,17 @@ class RecoveryCommand : CommandBase
     /// </summary>
     public void GetCommandOption()
     {
-        // The structured result is written to stdout only in silent mode. It takes its errors and
-        // warnings from the shared ResultOutput, which must be an OutputObjectBase.
-        if (CommandContext.IsSilent)
+        // The structured result is written to stdout only with structured output. It takes its errors and
+        // warnings from the shared ErrorOutput, which must be an OutputObjectBase.
+        if (CommandContext.IsStructuredOutput)
         {
             RecoveryOutput.Result = GetResultMessage();
-            RecoveryOutput.Errors = ((OutputObjectBase)CommandContext.ResultOutput).Errors;
-            RecoveryOutput.Warnings = ((OutputObjectBase)CommandContext.ResultOutput).Warnings;
-            CommandContext.OutputMessage = OutputFormatter<RecoveryInfo>.GetString(RecoveryOutput, CommandContext.OutputType);
+            RecoveryOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            RecoveryOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+            CommandContext.OutputText = OutputFormatter<RecoveryInfo>.GetString(RecoveryOutput, CommandContext.IsJsonFormat);
 
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputMessage, CommandContext.OutputType, OutputType.StdOut);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
             // The result is cleared after writing, so its steps are not output a second time from
             // this instance.

@@ -29,17 +29,17 @@ public class RestoreCommand : CommandBase2
     /// </summary>
     public void WritePlanOutput(Guid planId)
     {
-        if (CommandContext.PlanObjectFlag)
+        if (CommandContext.IsStructuredOutput)
         {
             PlanOutput.Result = GetResultMessage();
-            PlanOutput.Errors = CommandContext.Parameters.Errors;
-            PlanOutput.Warnings = CommandContext.Parameters.Warnings;
+            PlanOutput.Errors = CommandContext.ErrorOutput.Errors;
+            PlanOutput.Warnings = CommandContext.ErrorOutput.Warnings;
 
             PlanOutput.Id = planId;
 
-            CommandContext.PlanAsCharArray = OutputFormatter<PlanOutputObject>.GetString(PlanOutput, CommandContext.ContentType);
-            CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.PlanAsCharArray, CommandContext.ContentType, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<PlanOutputObject>.GetString(PlanOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
             PlanOutput.Clear();
         }

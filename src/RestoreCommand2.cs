@@ -235,14 +235,14 @@ public class RestoreCommand2 : CommandBase2
     /// </summary>
     public void AddDefaultOptions()
     {
-        if (CommandContext.OutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             this.RestoreOutput.Result = GetResultMessage();
-            this.RestoreOutput.Errors = CommandContext.Output.Errors;
-            this.RestoreOutput.Warnings = CommandContext.Output.Warnings;
-            CommandContext.OutputText = OutputFormatter<RestoreInfo>.GetString(RestoreOutput, CommandContext.UseJson);
-            CommandOutput.ToOutputContentType(CommandContext.UseJson, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.UseJson, OutputType.StdOut);
+            this.RestoreOutput.Errors = CommandContext.ErrorOutput.Errors;
+            this.RestoreOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<RestoreInfo>.GetString(RestoreOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             this.RestoreOutput.Clear();
         }
     }

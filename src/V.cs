@@ -31,18 +31,18 @@ public abstract class BackupPlanHolder : BackupCommandBase
     /// </summary>
     public void WritePlanOutput(Guid id)
     {
-        if (CommandContext.OutputRequested)
+        if (CommandContext.IsStructuredOutput)
         {
             planOutput.Result = this.GetResultMessage();
-            planOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-            planOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+            planOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            planOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
             planOutput.Id = id;
 
             // The output type chooses both the formatter and the content-type header written to
             // standard output.
-            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputString, CommandContext.OutputType, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             planOutput.Clear();
         }
     }
