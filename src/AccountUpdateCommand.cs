@@ -15,14 +15,14 @@ public class AccountUpdateCommand : CommandBase
 	public CommandOption GetDefaultAccount()
 	{
 		AccountOption = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
-		AccountOption.Values().Add(StringTable.ConnectionValue1());
-		AccountOption.Values().Add(StringTable.ConnectionValue2());
+		AccountOption.GetAliases().Add(StringTable.ConnectionValue1());
+		AccountOption.GetAliases().Add(StringTable.ConnectionValue2());
 		return AccountOption;
 	}
 	public CommandOption AddDefaultOptions()
 	{
 		CommandOption account = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription(), true);
-		account.IsSecure = false;
+		account.SetVisible(false);
 		return account;
 	}
 	/// <summary>

@@ -181,11 +181,11 @@ public class AddAccountCommand : CommandBase
                 // Outside the managed-service edition, the allowed values are set on the option
                 // itself, and the option reports the bad value; the managed-service edition writes
                 // its own error listing the allowed types.
-                storageTypeParam.SetAllowedValues(cloudTypeNames);
+                storageTypeParam.IsOneOf(cloudTypeNames, true);
             }
             else
             {
-                MessageLog.WriteError(string.Format(StringTable.CachedString80(), storageTypeParam.GetName(), string.Join(StringTable.CachedString81(), cloudTypeNames)), new string[0]);
+                MessageLog.WriteError(string.Format(StringTable.CachedString80(), storageTypeParam.Name, string.Join(StringTable.CachedString81(), cloudTypeNames)), new string[0]);
             }
             FlushIfMbs();
             return;
@@ -377,7 +377,7 @@ public class AddAccountCommand : CommandBase
         bool isSSL = false;
         if (this.utilizeHttpsParam.IsSpecified())
         {
-            isSSL = this.utilizeHttpsParam.IsTrue();
+            isSSL = this.utilizeHttpsParam.GetBoolValue();
         }
 
         try
@@ -845,18 +845,18 @@ public class AddAccountCommand : CommandBase
             mbsAccountPasswordParam = new CommandOption(StringTable.CachedString123(), Resources.AddMBSAccount_Run_password_Specify_password_for_user);
             // The password is marked as encrypted, as are both keys below, so their values are
             // handled as secret option values.
-            mbsAccountPasswordParam.SetEncrypted(true);
+            mbsAccountPasswordParam.SetMasked(true);
 
             base.GetDefaultAccount().AddOption(mbsAccountPasswordParam);
         }
         else
         {
             amazonS3AccessKeyParam = new CommandOption(StringTable.CachedString124(), Resources.strAccessKeyParameterDescription);
-            amazonS3AccessKeyParam.SetEncrypted(true);
+            amazonS3AccessKeyParam.SetMasked(true);
             base.GetDefaultAccount().AddOption(amazonS3AccessKeyParam);
             
             amazonS3SecretKeyParam = new CommandOption(StringTable.CachedString125(), Resources.strSecretKeyParameterDescription);
-            amazonS3SecretKeyParam.SetEncrypted(true);
+            amazonS3SecretKeyParam.SetMasked(true);
             base.GetDefaultAccount().AddOption(amazonS3SecretKeyParam);
 
             servicePointParam = new CommandOption(StringTable.CachedString126(), Resources.strServicePointParameterDescription);

@@ -24,16 +24,16 @@ public class AddNetworkCredentialsCommand : CommandBase
     protected override void InitializeCommand()
     {
         sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
-        sharePathOption.Aliases.Add(StringTable.CachedString509());
+        sharePathOption.GetAliases().Add(StringTable.CachedString509());
         base.GetDefaultAccount().AddOption(sharePathOption);
 
         loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
-        loginOption.Aliases.Add(StringTable.CachedString510());
+        loginOption.GetAliases().Add(StringTable.CachedString510());
         base.GetDefaultAccount().AddOption(loginOption);
 
         passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
-        passwordOption.Aliases.Add(StringTable.PasswordAlias());
-        passwordOption.SetHidden(true);
+        passwordOption.GetAliases().Add(StringTable.PasswordAlias());
+        passwordOption.SetMasked(true);
         base.GetDefaultAccount().AddOption(passwordOption);
 
         base.AddDefaultOptions();
@@ -111,19 +111,19 @@ public class AddNetworkCredentialsCommand : CommandBase
     {
         // Checks run in order and stop at the first missing value; an empty value counts as
         // missing.
-        if (!sharePathOption.IsSet() || string.IsNullOrEmpty(sharePathOption.Value))
+        if (!sharePathOption.IsSpecified() || string.IsNullOrEmpty(sharePathOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_name);
             return false;
         }
 
-        if (!loginOption.IsSet() || string.IsNullOrEmpty(loginOption.Value))
+        if (!loginOption.IsSpecified() || string.IsNullOrEmpty(loginOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_login);
             return false;
         }
 
-        if (!passwordOption.IsSet() || string.IsNullOrEmpty(passwordOption.Value))
+        if (!passwordOption.IsSpecified() || string.IsNullOrEmpty(passwordOption.Value))
         {
             MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_password);
             return false;

@@ -44,7 +44,7 @@ public class BackupCommandBase : PlanSettingsBase
         ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
-        // All options are created whether or not they are added, so the IsSet checks later never
+        // All options are created whether or not they are added, so the IsSpecified checks later never
         // meet a null field. They are added only when the product allows them and the account mode
         // is Mbs.
         if (TorbeRo.Backup.Product.Resources.AllowSSE && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
@@ -117,35 +117,35 @@ public class BackupCommandBase : PlanSettingsBase
     public bool GetCommandOption()
     {
         // standard-IA
-        if (StandardIaToggle.IsSet() && !StandardIaToggle.IsValidToggle())
+        if (StandardIaToggle.IsSpecified() && !StandardIaToggle.IsBooleanValue())
         {
             MessageLog.Error(StringTable.InvalidStandardIaValue());
             return false;
         }
         // one zone-IA
-        if (OneZoneIaToggle.IsSet() && !OneZoneIaToggle.IsValidToggle())
+        if (OneZoneIaToggle.IsSpecified() && !OneZoneIaToggle.IsBooleanValue())
         {
             MessageLog.Error(StringTable.InvalidOneZoneIaValue());
             return false;
         }
         // This only fails when both toggles are yes. Any other pair is allowed and settled by the
         // order in IsCommandSelected.
-        if (StandardIaToggle.IsSet() && OneZoneIaToggle.IsSet() &&
-            StandardIaToggle.IsYes() == OneZoneIaToggle.IsYes() && StandardIaToggle.IsYes())
+        if (StandardIaToggle.IsSpecified() && OneZoneIaToggle.IsSpecified() &&
+            StandardIaToggle.GetBoolValue() == OneZoneIaToggle.GetBoolValue() && StandardIaToggle.GetBoolValue())
         {
             MessageLog.Error(StringTable.StorageClassConflict());
             return false;
         }
 
         // storage class
-        if (StorageClassChoice.IsSet())
+        if (StorageClassChoice.IsSpecified())
         {
             BaseConnection account = null;
-            if (PasswordOption.IsSet())
+            if (PasswordOption.IsSpecified())
                 account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.DisplayName.Equals(PasswordOption.GetValue()));
             // If both options are set, the lookup by account ID replaces the lookup by display
             // name. If neither is set, the account stays null and the method fails.
-            if (UserOption.IsSet())
+            if (UserOption.IsSpecified())
                 account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.AccountID.Equals(UserOption.GetValue()));
 
             if (account == null)
@@ -186,7 +186,7 @@ public class BackupCommandBase : PlanSettingsBase
         BaseBackupPlan plan = (BaseBackupPlan)Plan;
 
         // encryption algorithm
-        if (EncryptionToggle.IsSet())
+        if (EncryptionToggle.IsSpecified())
         {
             if (EncryptionToggle.IsOneOf(EncryptionNames, true))
             {
@@ -210,7 +210,7 @@ public class BackupCommandBase : PlanSettingsBase
                             WriteFormatted(StringTable.LogEncryptionAlgorithm(), plan.EncryptionAlgorithm, plan.EncryptionKeySize);
 
                             // password
-                            if (DisplayOption.IsSet())
+                            if (DisplayOption.IsSpecified())
                             {
                                 if (string.IsNullOrEmpty(DisplayOption.GetValue()))
                                 {
@@ -242,37 +242,37 @@ public class BackupCommandBase : PlanSettingsBase
         // This must stay after the encryption block so that, when both conditions hold, encryption
         // is switched off even if it was just enabled. If base.GetCommandOption() returns false,
         // DestinationSetting is not checked.
-        if (base.GetCommandOption() && DestinationSetting.IsSet())
+        if (base.GetCommandOption() && DestinationSetting.IsSpecified())
         {
             Plan.UseEncryption = false;
             WriteMessage(StringTable.LogEncryptionDisabled());
         }
 
         // use SSE
-        if (ServerSideEncryptionToggle.IsSet())
+        if (ServerSideEncryptionToggle.IsSpecified())
         {
-            plan.UseServerSideEncryption = ServerSideEncryptionToggle.IsYes();
+            plan.UseServerSideEncryption = ServerSideEncryptionToggle.GetBoolValue();
             WriteFormatted(StringTable.LogServerSideEncryption(), plan.UseServerSideEncryption.ToString());
         }
 
         // use Standard-Infrequent Access
-        if (StandardIaToggle.IsSet())
+        if (StandardIaToggle.IsSpecified())
         {
             // The storage class blocks run in order, and each one overwrites the class set by the
             // one before. The named storage class runs last, so it always wins.
-            plan.StorageClass = StandardIaToggle.IsYes() ? StorageClass.STANDARD_IA : StorageClass.STANDARD;
+            plan.StorageClass = StandardIaToggle.GetBoolValue() ? StorageClass.STANDARD_IA : StorageClass.STANDARD;
             WriteFormatted(StringTable.LogStorageClass(), plan.StorageClass == StorageClass.STANDARD_IA ? StringTable.StandardIaLabel() : StringTable.StandardName());
         }
 
         // use One Zone-Infrequent Access
-        if (OneZoneIaToggle.IsSet())
+        if (OneZoneIaToggle.IsSpecified())
         {
-            plan.StorageClass = OneZoneIaToggle.IsYes() ? StorageClass.ONEZONE_IA : StorageClass.STANDARD;
+            plan.StorageClass = OneZoneIaToggle.GetBoolValue() ? StorageClass.ONEZONE_IA : StorageClass.STANDARD;
             WriteFormatted(StringTable.LogStorageClass(), plan.StorageClass == StorageClass.ONEZONE_IA ? StringTable.OneZoneIaLabel() : StringTable.StandardName());
         }
 
         // storage class by name
-        if (StorageClassChoice.IsSet())
+        if (StorageClassChoice.IsSpecified())
         {
             // This relies on GetCommandOption having already accepted the name. An unmatched name
             // gives the enum's zero value, and the indexer below throws if that key is not in the
@@ -284,9 +284,9 @@ public class BackupCommandBase : PlanSettingsBase
         }
 
         // use compression
-        if (CompressionToggle.IsSet())
+        if (CompressionToggle.IsSpecified())
         {
-            plan.UseCompression = CompressionToggle.IsYes();
+            plan.UseCompression = CompressionToggle.GetBoolValue();
             WriteMessage(string.Format(StringTable.LogCompression(), plan.UseCompression));
         }
 
@@ -295,25 +295,25 @@ public class BackupCommandBase : PlanSettingsBase
 
     protected bool GetAccountMode()
     {
-        if (RetentionSetting.IsSet() && base.AddDefaultOptions())
+        if (RetentionSetting.IsSpecified() && base.AddDefaultOptions())
         {
             Plan.SyncBeforeRun = true;
         }
 
         // When both conditions hold, this second assignment replaces the unconditional true set
         // above.
-        if (RetentionSetting.IsSet() && base.GetCommandOption())
+        if (RetentionSetting.IsSpecified() && base.GetCommandOption())
         {
-            Plan.SyncBeforeRun = RetentionSetting.IsYes();
+            Plan.SyncBeforeRun = RetentionSetting.GetBoolValue();
         }
 
-        if (SavePlanInCloudToggle.IsSet())
+        if (SavePlanInCloudToggle.IsSpecified())
         {
-            Plan.SavePlanInCloud = SavePlanInCloudToggle.IsYes();
+            Plan.SavePlanInCloud = SavePlanInCloudToggle.GetBoolValue();
         }
 
         // PRE-COMMAND
-        if (SuccessLogSetting.IsSet())
+        if (SuccessLogSetting.IsSpecified())
         {
             // A new action replaces any existing one. When the option is absent, an existing
             // action is disabled rather than removed.
@@ -324,15 +324,15 @@ public class BackupCommandBase : PlanSettingsBase
             // The pre-command stops the backup on failure by default. A yes on
             // SuccessLogPathSetting turns this off.
             bool terminateValue = true;
-            if (SuccessLogPathSetting.IsSet())
-                terminateValue = !SuccessLogPathSetting.IsYes();
+            if (SuccessLogPathSetting.IsSpecified())
+                terminateValue = !SuccessLogPathSetting.GetBoolValue();
             Plan.Actions.Pre.TerminateOnFailure = terminateValue;
         }
         else if (Plan.Actions.Pre != null)
             Plan.Actions.Pre.Enabled = false;
 
         // POST-COMMAND
-        if (ErrorLogSetting.IsSet())
+        if (ErrorLogSetting.IsSpecified())
         {
             Plan.Actions.Post = new BackupActionPost();
             Plan.Actions.Post.Enabled = true;
@@ -341,8 +341,8 @@ public class BackupCommandBase : PlanSettingsBase
             // The post-command runs after a failed backup only when ErrorLogPathSetting is
             // explicitly yes.
             bool runOnFailValue = false;
-            if (ErrorLogPathSetting.IsSet())
-                runOnFailValue = ErrorLogPathSetting.IsYes();
+            if (ErrorLogPathSetting.IsSpecified())
+                runOnFailValue = ErrorLogPathSetting.GetBoolValue();
             Plan.Actions.Post.RunOnBackupFailure = runOnFailValue;
         }
         else if (Plan.Actions.Post != null)
@@ -365,7 +365,7 @@ public class BackupCommandBase : PlanSettingsBase
         if (plan == null)
             return false;
 
-        if (retentionByAgeOption.IsSet())
+        if (retentionByAgeOption.IsSpecified())
         {
             // A value that does not parse is skipped here without an error, and the plan keeps its
             // previous retention time.
@@ -374,23 +374,23 @@ public class BackupCommandBase : PlanSettingsBase
                 plan.RetentionTime = retentionByAgeOption.GetTimeSpan();
                 WriteFormatted(StringTable.LogRetentionByAge(), plan.RetentionTime == TimeSpan.MaxValue ? StringTable.RetentionForever() : plan.RetentionTime.ToString());
             }
-            if (deleteLastVersionToggle.IsSet())
+            if (deleteLastVersionToggle.IsSpecified())
             {
                 // The plan stores the opposite of the toggle. This is read only when the retention
                 // age is set.
-                plan.RetentionDeleteLastVersion = !deleteLastVersionToggle.IsYes();
+                plan.RetentionDeleteLastVersion = !deleteLastVersionToggle.GetBoolValue();
             }
         }
 
         // retention delay
-        if (retentionDelayOption.IsSet() && retentionDelayOption.TryParseTimeSpan(true))
+        if (retentionDelayOption.IsSpecified() && retentionDelayOption.TryParseTimeSpan(true))
         {
             plan.RetentionDelay = retentionDelayOption.GetTimeSpan();
             WriteFormatted(StringTable.LogRetentionDelay(), plan.RetentionDelay == TimeSpan.MaxValue ? StringTable.RetentionDelayForever() : plan.RetentionDelay.ToString());
         }
 
         // number of versions
-        if (retentionVersionsOption.IsSet())
+        if (retentionVersionsOption.IsSpecified())
         {
             if (string.Compare(retentionVersionsOption.GetValue(), StringTable.NoDeleteValue(), true) == 0)
             {
@@ -400,22 +400,22 @@ public class BackupCommandBase : PlanSettingsBase
             }
             else if (retentionVersionsOption.TryParseInt())
             {
-                plan.RetentionNumberOfVersions = retentionVersionsOption.GetInt();
+                plan.RetentionNumberOfVersions = retentionVersionsOption.GetIntValue();
                 WriteFormatted(StringTable.LogRetentionVersions(), plan.RetentionNumberOfVersions);
             }
             else
                 retentionVersionsOption.ReportInvalid();
         }
 
-        if (!useDefaultRetentionToggle.IsSet())
+        if (!useDefaultRetentionToggle.IsSpecified())
         {
             // Without the explicit toggle, the default retention is used only when neither age nor
             // version count was given. The retention delay does not affect this.
-            plan.RetentionUseDefaultSettings = !retentionByAgeOption.IsSet() && !retentionVersionsOption.IsSet();
+            plan.RetentionUseDefaultSettings = !retentionByAgeOption.IsSpecified() && !retentionVersionsOption.IsSpecified();
         }
         else
         {
-            plan.RetentionUseDefaultSettings = useDefaultRetentionToggle.IsYes();
+            plan.RetentionUseDefaultSettings = useDefaultRetentionToggle.GetBoolValue();
         }
 
         return true;
@@ -424,7 +424,7 @@ public class BackupCommandBase : PlanSettingsBase
     public void StartPlanIfEnabled(CommandOption option)
     {
         // Only whether the option is present matters; its value is never read.
-        if (option.IsSet())
+        if (option.IsSpecified())
         {
             Plan.Start(false, false);
             WriteMessage(StringTable.LogPlanSaved());

@@ -45,7 +45,7 @@ public class BackupDiskImageCommand : CommandBase3
         {
             if (t is BackupDiskImagePlan)
             {
-                if (ConnectionSetting.IsExists)
+                if (ConnectionSetting.IsSpecified())
                 {
                     // A malformed ID matches no plan, so it is reported as not found below.
                     Guid id;
@@ -66,7 +66,7 @@ public class BackupDiskImageCommand : CommandBase3
         if (Plan == null)
         {
             // The error names whichever value was used for the lookup, the ID or the name.
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             FlushOutput();
             return;
         }
@@ -105,14 +105,14 @@ public class BackupDiskImageCommand : CommandBase3
 
         var succeeded = true;
 
-        if (CredentialSetting.IsExists)
+        if (CredentialSetting.IsSpecified())
         {
             Plan.Name = CredentialSetting.GetValue();
 
             WriteMessage(string.Format(Resources.strSetPlanNameSatement, Plan.Name));
         }
 
-        if (NoCacheOption.IsExists)
+        if (NoCacheOption.IsSpecified())
         {
             Plan.Tag = NoCacheOption.GetValue();
 
@@ -132,14 +132,14 @@ public class BackupDiskImageCommand : CommandBase3
         // its own problems.
         succeeded &= ((BackupCommandBase)this).IsCommandSelected();
 
-        if (SourceSetting.IsExists)
+        if (SourceSetting.IsSpecified())
         {
             ((BasePlan)curPlan).Schedule.Enabled = false;
 
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
-        if (SourceFolderSetting.IsExists)
+        if (SourceFolderSetting.IsSpecified())
         {
             curPlan.ForceFullSchedule.Enabled = false;
 
@@ -183,13 +183,13 @@ public class BackupDiskImageCommand : CommandBase3
     /// </summary>
     protected override bool CanExecute()
     {
-        if (ActiveSetting.IsExists && ConnectionSetting.IsExists)
+        if (ActiveSetting.IsSpecified() && ConnectionSetting.IsSpecified())
         {
             MessageLog.WriteLine(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
             return false;
         }
 
-        if (!ActiveSetting.IsExists && !ConnectionSetting.IsExists)
+        if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
         {
             MessageLog.WriteLine(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
             return false;

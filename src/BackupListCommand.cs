@@ -33,31 +33,31 @@ public class BackupListCommand : CommandBase {
 		base.GetDefaultAccount().Add(PasswordOption);
 
 		m_objectsArg = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-		m_objectsArg.GetValueNames().Add(StringTable.CachedString580());
+		m_objectsArg.GetAliases().Add(StringTable.CachedString580());
 		base.GetDefaultAccount().Add(m_objectsArg);
 
 		m_foldersArg = new CommandOption(StringTable.GetFilterArgKey(), StringTable.CachedString399());
-		m_foldersArg.GetValueNames().Add(StringTable.CachedString581());
+		m_foldersArg.GetAliases().Add(StringTable.CachedString581());
 		base.GetDefaultAccount().Add(m_foldersArg);
 
 		m_accessKeyArg = new CommandOption(StringTable.CachedString410(), StringTable.GetPublicUrlDescription());
-		m_accessKeyArg.GetValueNames().Add(StringTable.GetPublicUrlValue());
+		m_accessKeyArg.GetAliases().Add(StringTable.GetPublicUrlValue());
 		base.GetDefaultAccount().Add(m_accessKeyArg);
 
 		m_remotePathArg = new CommandOption(StringTable.GetRemotePathArgKey(), StringTable.GetRemotePathDescription());
-		m_remotePathArg.GetValueNames().Add(StringTable.GetRemotePathValue());
+		m_remotePathArg.GetAliases().Add(StringTable.GetRemotePathValue());
 		base.GetDefaultAccount().Add(m_remotePathArg);
 
 		m_browseShare = new CommandOption(StringTable.GetShareLoginArgKey(), StringTable.GetShareLoginDescription());
-		m_browseShare.GetValueNames().Add(StringTable.CachedString510());
-		m_browseShare.SetShowingValuesNeeded(false);
+		m_browseShare.GetAliases().Add(StringTable.CachedString510());
+		m_browseShare.SetVisible(false);
 		base.GetDefaultAccount().Add(m_browseShare);
 
 		m_browseSharePassword = new CommandOption(StringTable.GetSharePasswordArgKey(), StringTable.GetSharePasswordDescription());
-		m_browseSharePassword.GetValueNames().Add(StringTable.GetSharePasswordValue());
-		m_browseSharePassword.SetShowingValuesNeeded(false);
+		m_browseSharePassword.GetAliases().Add(StringTable.GetSharePasswordValue());
+		m_browseSharePassword.SetVisible(false);
 		// The share password option requires a value when given.
-		m_browseSharePassword.SetValueNeeded(true);
+		m_browseSharePassword.SetMasked(true);
 		base.GetDefaultAccount().Add(m_browseSharePassword);
 
 		base.AddDefaultOptions();
@@ -88,7 +88,7 @@ public class BackupListCommand : CommandBase {
 		BaseConnection connection = TargetAccount.Clone();
 		bool isRestoreOnly = true;
 
-		if (m_remotePathArg.IsDefined() && m_remotePathArg.GetValue() != StringTable.GetDefaultText() && m_remotePathArg.GetValue() != connection.BackupPath) {
+		if (m_remotePathArg.IsSpecified() && m_remotePathArg.GetValue() != StringTable.GetDefaultText() && m_remotePathArg.GetValue() != connection.BackupPath) {
 			connection.BackupPath = m_remotePathArg.GetValue();
 			isRestoreOnly = false;
 		}
@@ -111,12 +111,12 @@ public class BackupListCommand : CommandBase {
 		// connected is set before connecting, so every later exit disconnects shares. Login
 		// credentials are registered before FindShareAndConnect so that call can find them.
 		// Without a password option the default text is used.
-		if (m_remotePathArg.IsDefined() || TargetAccount.IsRestoreOnly || fileManager.GetConnection().IsRestoreOnly)  {
+		if (m_remotePathArg.IsSpecified() || TargetAccount.IsRestoreOnly || fileManager.GetConnection().IsRestoreOnly)  {
 			var bucket = ShareResolver.GetNetworkShare(fileManager.GetConnection());
 			connected = true;
 
-			if (m_browseShare.IsDefined()) {
-				var password = m_browseSharePassword.IsDefined() ? m_browseSharePassword.GetValue() : StringTable.GetDefaultText();
+			if (m_browseShare.IsSpecified()) {
+				var password = m_browseSharePassword.IsSpecified() ? m_browseSharePassword.GetValue() : StringTable.GetDefaultText();
 
 				NetworkCredentialsSettings credSettings = new NetworkCredentialsSettings {
 					Share = bucket,
@@ -132,7 +132,7 @@ public class BackupListCommand : CommandBase {
 
 		// Public folder listing replaces the object and folder listing: it returns early in every
 		// case. Both a failure and a null result disconnect before returning.
-		if (m_accessKeyArg.IsDefined()) {
+		if (m_accessKeyArg.IsSpecified()) {
 			FolderItem[] files = null;
 
 			try {
@@ -188,7 +188,7 @@ public class BackupListCommand : CommandBase {
 		// add a warning and a not-found entry.
 		var commonPrefixes = new List<DeletableItem>();
 
-		if (m_objectsArg.IsDefined()) {
+		if (m_objectsArg.IsSpecified()) {
 			foreach (string m in m_objectsArg.GetValues()) {
 				var remoteFile = fileManager.GetFile(m);
 
@@ -204,7 +204,7 @@ public class BackupListCommand : CommandBase {
 		}
 
 
-		if (m_foldersArg.IsDefined()) {
+		if (m_foldersArg.IsSpecified()) {
 			foreach (string m in m_foldersArg.GetValues()) {
 				var remoteFile = fileManager.GetFolder(m);
 

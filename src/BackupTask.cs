@@ -26,8 +26,8 @@ public class BackupTask : BackupCommandBase
     public CommandOption CreateInfoItem()
     {
         AccountOption = new CommandOption(StringTable.bb(), StringTable.QD());
-        AccountOption.Aliases.Add(StringTable.nc());
-        AccountOption.Aliases.Add(StringTable.Qd());
+        AccountOption.GetAliases().Add(StringTable.nc());
+        AccountOption.GetAliases().Add(StringTable.Qd());
         return AccountOption;
     }
 

@@ -685,10 +685,10 @@ public abstract class CommandBase : ConnectionResolver
 	public static CommandOption CreateCommandOption( string description )
 	{
 		CommandOption option = new CommandOption( StringTable.P(), description );
-		option.Aliases.Add( StringTable.p() );
-		option.Aliases.Add( StringTable.Q() );
-		option.Aliases.Add( StringTable.q() );
-		option.Aliases.Add( StringTable.R() );
+		option.GetAliases().Add( StringTable.p() );
+		option.GetAliases().Add( StringTable.Q() );
+		option.GetAliases().Add( StringTable.q() );
+		option.GetAliases().Add( StringTable.R() );
 		return option;
 	}
 

@@ -32,24 +32,24 @@ public abstract class CommandBase2 : PlanCommandBase2 {
     /// </summary>
     public void AddDefaultOptions() {
         this.DestinationOption = new CommandOption(StringTable.CachedString575(), StringTable.CachedString576(), StringTable.CachedString577());
-        this.DestinationOption.Values().Add(StringTable.CachedString578());
+        this.DestinationOption.GetAliases().Add(StringTable.CachedString578());
         ((CommandBase)this).GetDefaultAccount().Add(this.DestinationOption);
         this.SelectionOption = new CommandOption(StringTable.CachedString397(), StringTable.CachedString579());
-        this.SelectionOption.Values().Add(StringTable.CachedString580());
-        this.SelectionOption.Values().Add(StringTable.Bg());
-        this.SelectionOption.Values().Add(StringTable.CachedString581());
+        this.SelectionOption.GetAliases().Add(StringTable.CachedString580());
+        this.SelectionOption.GetAliases().Add(StringTable.Bg());
+        this.SelectionOption.GetAliases().Add(StringTable.CachedString581());
         ((CommandBase)this).GetDefaultAccount().Add(this.SelectionOption);
         this.VersionOption = new CommandOption(StringTable.CachedString582(), StringTable.CachedString583());
-        this.VersionOption.Values().Add(StringTable.CachedString584());
+        this.VersionOption.GetAliases().Add(StringTable.CachedString584());
         ((CommandBase)this).GetDefaultAccount().Add(this.VersionOption);
         this.RestoreDeletedOption = new CommandOption(StringTable.CachedString585(), StringTable.CachedString586());
-        this.RestoreDeletedOption.Values().Add(StringTable.CachedString587());
+        this.RestoreDeletedOption.GetAliases().Add(StringTable.CachedString587());
         ((CommandBase)this).GetDefaultAccount().Add(this.RestoreDeletedOption);
         this.SkipExistingOption = new CommandOption(StringTable.CachedString588(), StringTable.CachedString589(), true);
-        this.SkipExistingOption.Values().Add(StringTable.CachedString590());
+        this.SkipExistingOption.GetAliases().Add(StringTable.CachedString590());
         ((CommandBase)this).GetDefaultAccount().Add(this.SkipExistingOption);
         this.OnlyNewFilesOption = new CommandOption(StringTable.CachedString591(), StringTable.CachedString592(), true);
-        this.OnlyNewFilesOption.Values().Add(StringTable.CachedString593());
+        this.OnlyNewFilesOption.GetAliases().Add(StringTable.CachedString593());
         ((CommandBase)this).GetDefaultAccount().Add(this.OnlyNewFilesOption);
         this.NtfsPermissionsOption = new CommandOption(StringTable.CachedString402(), StringTable.CachedString594());
         ((CommandBase)this).GetDefaultAccount().Add(this.NtfsPermissionsOption);
@@ -60,25 +60,25 @@ public abstract class CommandBase2 : PlanCommandBase2 {
         // Each option is checked only when the base check returns true. The first invalid option
         // shows its error and stops the check with false.
         if (((PlanSettingsBase)this).GetCommandOption()) {
-            if (this.SkipExistingOption.IsSpecified() && !this.SkipExistingOption.IsValid()) {
+            if (this.SkipExistingOption.IsSpecified() && !this.SkipExistingOption.IsBooleanValue()) {
                 MessageLog.ShowError(StringTable.CachedString597(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
-            if (this.RestoreDeletedOption.IsSpecified() && !this.RestoreDeletedOption.IsValid()) {
+            if (this.RestoreDeletedOption.IsSpecified() && !this.RestoreDeletedOption.IsBooleanValue()) {
                 MessageLog.ShowError(StringTable.CachedString598(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
-            if (this.OnlyNewFilesOption.IsSpecified() && !this.OnlyNewFilesOption.IsValid()) {
+            if (this.OnlyNewFilesOption.IsSpecified() && !this.OnlyNewFilesOption.IsBooleanValue()) {
                 MessageLog.ShowError(StringTable.CachedString599(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
-            if (this.LimitRestoreOption.IsSpecified() && !this.LimitRestoreOption.IsValid()) {
+            if (this.LimitRestoreOption.IsSpecified() && !this.LimitRestoreOption.IsBooleanValue()) {
                 MessageLog.ShowError(StringTable.CachedString600(), new string[0]);
                 return false;
             }
@@ -88,7 +88,7 @@ public abstract class CommandBase2 : PlanCommandBase2 {
         if (this.NtfsPermissionsOption.IsSpecified()) {
             if (EditionInfo.SupportsNtfsPermissions()) {
                 if (((PlanSettingsBase)this).GetCommandOption()) {
-                    if (!this.NtfsPermissionsOption.IsValid()) {
+                    if (!this.NtfsPermissionsOption.IsBooleanValue()) {
                         MessageLog.ShowError(StringTable.CachedString601(), new string[0]);
                         return false;
                     }

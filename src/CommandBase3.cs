@@ -79,7 +79,7 @@ public class CommandBase3 : BackupPlanHolder
             return;
         }
 
-        if (!PlanReference.IsExists)
+        if (!PlanReference.IsSpecified())
         {
             plan.EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.None;
             plan.DiskInfo.AddRange(new DiskInfoProvider().GetDisks(null));
@@ -118,12 +118,12 @@ public class CommandBase3 : BackupPlanHolder
     {
         plan.ConnectionID = TargetAccount.ID;
 
-        if (ActiveSetting.IsExists)
+        if (ActiveSetting.IsSpecified())
         {
             plan.Name = ActiveSetting.GetValue();
         }
 
-        if (NoCacheOption.IsExists)
+        if (NoCacheOption.IsSpecified())
         {
             plan.Tag = NoCacheOption.GetValue();
         }

@@ -83,19 +83,19 @@ public class CommandDispatcher : CommandBase
 		// The command name is dropped so each command sees only its own arguments.
 		parameters.RemoveAt(0);
 
-		if (settingsCommandArgument.Matches(args[0]))
+		if (settingsCommandArgument.IsCommand(args[0]))
 		{
 			settingsCommand.ApplyAdvancedMode(false, parameters.ToArray());
 		}
-		else if (EditionInfo.IsFullVersion() && listPathsArgument.Matches(args[0]))
+		else if (EditionInfo.IsFullVersion() && listPathsArgument.IsCommand(args[0]))
 		{
 			listPathsCommand.Run(parameters.ToArray());
 		}
-		else if (EditionInfo.IsFullVersion() && resetLicenseArgument.Matches(args[0]))
+		else if (EditionInfo.IsFullVersion() && resetLicenseArgument.IsCommand(args[0]))
 		{
 			resetLicenseCommand.Run(parameters.ToArray());
 		}
-		else if (EditionInfo.IsFullVersion() && licenseInfoArgument.Matches(args[0]))
+		else if (EditionInfo.IsFullVersion() && licenseInfoArgument.IsCommand(args[0]))
 		{
 			LicenseInfoCommand licenseInfo = licenseInfoCommand;
 
@@ -114,19 +114,19 @@ public class CommandDispatcher : CommandBase
 
 			licenseInfo.Run(ps);
 		}
-		else if (backupCommandArgument.Matches(args[0]))
+		else if (backupCommandArgument.IsCommand(args[0]))
 		{
 			backupCommand.ParseArguments(parameters.ToArray());
 		}
-		else if (statusCommandArgument.Matches(args[0]))
+		else if (statusCommandArgument.IsCommand(args[0]))
 		{
 			statusCommand.ParseArguments(parameters.ToArray());
 		}
-		else if (removeArgument.Matches(args[0]))
+		else if (removeArgument.IsCommand(args[0]))
 		{
 			removeCommand.Run(parameters.ToArray());
 		}
-		else if (versionCommandArgument.Matches(args[0]))
+		else if (versionCommandArgument.IsCommand(args[0]))
 		{
 			versionCommand.ParseArguments(parameters.ToArray());
 		}

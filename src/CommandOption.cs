@@ -41,8 +41,6 @@ public class CommandOption
 
 	public string Name { get { return name; } }
 
-	public string GetName() { return Name; }
-
 	public string Description { get { return description; } }
 
 	public string ValueHint { get { return valueHint; } }
@@ -51,35 +49,17 @@ public class CommandOption
 
 	public bool IsVisible { get { return visible; } }
 
-	public bool IsMasked { get { return masked; } set { masked = value; } }
-
 	/// <summary>
 	/// The other words that name this option or command.
 	/// </summary>
-	public List<string> Aliases { get { return aliases; } }
-
-	public List<string> GetValueNames() { return aliases; }
-	public List<string> Values() { return aliases; }
-	public List<string> GetArguments() { return aliases; }
-	public List<string> GetAllowedValues() { return aliases; }
 	public List<string> GetAliases() { return aliases; }
-	public List<string> GetParameters() { return aliases; }
-	public List<string> GetSynonyms() { return aliases; }
 
 	public void SetVisible( bool isVisible ) { visible = isVisible; }
-	public void SetShowingValuesNeeded( bool isVisible ) { SetVisible( isVisible ); }
-	public void SetListed( bool isVisible ) { SetVisible( isVisible ); }
-	public bool IsSecure { set { SetVisible( value ); } }
 
 	/// <summary>
 	/// A masked option's value is a secret: it is never written to the log.
 	/// </summary>
 	public void SetMasked( bool isMasked ) { masked = isMasked; }
-	public void SetEncrypted( bool isMasked ) { SetMasked( isMasked ); }
-	public void SetSecret( bool isMasked ) { SetMasked( isMasked ); }
-	public void SetHidden( bool isMasked ) { SetMasked( isMasked ); }
-	public void SetValueNeeded( bool isMasked ) { SetMasked( isMasked ); }
-	public void SetRequired( bool isMasked ) { SetMasked( isMasked ); }
 
 	/// <summary>
 	/// A disabled option is not taken from the command line and never reads as specified.
@@ -108,8 +88,6 @@ public class CommandOption
 			|| aliases.Any( a => string.Equals( Strip( a ), bare, StringComparison.OrdinalIgnoreCase ) );
 	}
 
-	public bool Matches( string word ) { return IsCommand( word ); }
-
 	internal static string Strip( string word )
 	{
 		return word.TrimStart( '-', '/' );
@@ -130,12 +108,6 @@ public class CommandOption
 	internal bool NeedsValue { get { return !isSwitch && valueHint != null; } }
 
 	public bool IsSpecified() { return enabled && specified; }
-	public bool IsSet() { return IsSpecified(); }
-	public bool IsDefined() { return IsSpecified(); }
-	public bool WasReceived() { return IsSpecified(); }
-	public bool IsExists { get { return IsSpecified(); } }
-	public bool IsPresent { get { return IsSpecified(); } }
-	public bool IsNotNull { get { return IsSpecified(); } }
 
 	public bool HasValue() { return IsSpecified() && values.Count > 0; }
 
@@ -144,8 +116,6 @@ public class CommandOption
 	/// </summary>
 	public string GetValue() { return values.Count > 0 ? values[ 0 ] : string.Empty; }
 	public string Value { get { return GetValue(); } }
-	public string Raw { get { return GetValue(); } }
-	public string RawValue() { return GetValue(); }
 
 	/// <summary>
 	/// Every value given, in order, when the option is repeated.
@@ -162,9 +132,6 @@ public class CommandOption
 		return ok;
 	}
 
-	public bool Matches( string[] allowed ) { return IsOneOf( allowed ); }
-	public bool SetAllowedValues( string[] allowed ) { return IsOneOf( allowed, true ); }
-
 	public void ReportInvalid()
 	{
 		MessageLog.WriteError( "Invalid value '{0}' for option {1}", GetValue(), name );
@@ -180,15 +147,10 @@ public class CommandOption
 		return TrueWords.Contains( GetValue().Trim().ToLowerInvariant() );
 	}
 
-	public bool IsYes() { return GetBoolValue(); }
 	/// <summary>
 	/// Given and not turned off: a switch, or a value that is no false word (a number of days, say).
 	/// </summary>
 	public bool IsEnabled() { return HasValue() ? !IsFalseValue() : IsSpecified(); }
-	public bool BoolValue() { return GetBoolValue(); }
-	public bool ToBool() { return GetBoolValue(); }
-	public bool IsTrue() { return GetBoolValue(); }
-	public bool GetBool() { return GetBoolValue(); }
 
 	/// <summary>
 	/// True for a word that reads as yes or no.
@@ -213,12 +175,6 @@ public class CommandOption
 		return false;
 	}
 
-	public bool IsValid( bool reportError = false ) { return IsBooleanValue( reportError ); }
-	public bool IsAvailable( bool reportError = false ) { return IsBooleanValue( reportError ); }
-	public bool IsValidToggle( bool reportError = false ) { return IsBooleanValue( reportError ); }
-	public bool Validate( bool reportError = false ) { return IsBooleanValue( reportError ); }
-	public bool ToBool( bool reportError ) { return IsBooleanValue( reportError ); }
-
 	public bool TryParseInt( bool reportError = false )
 	{
 		int result;
@@ -230,9 +186,6 @@ public class CommandOption
 	}
 
 	public int GetIntValue() { return int.Parse( GetValue(), NumberStyles.Integer, CultureInfo.InvariantCulture ); }
-	public int ToInt() { return GetIntValue(); }
-	public int IntValue { get { return GetIntValue(); } }
-	public int GetInt() { return GetIntValue(); }
 
 	/// <summary>
 	/// A period as TimeSpan writes it: a plain number is a number of days, d.hh:mm:ss is exact.

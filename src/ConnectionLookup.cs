@@ -21,8 +21,8 @@ public class ConnectionLookup : CommandBase
     public new CommandOption GetDefaultAccount()
     {
         AccountOption = new CommandOption(StringTable.v(), StringTable.W());
-        AccountOption.Aliases.Add(StringTable.w());
-        AccountOption.Aliases.Add(StringTable.X());
+        AccountOption.GetAliases().Add(StringTable.w());
+        AccountOption.GetAliases().Add(StringTable.X());
         return AccountOption;
     }
 
@@ -162,13 +162,13 @@ public class ConnectionLookup : CommandBase
     protected override void InitializeCommand()
     {
         listOption = new CommandOption(StringTable.ab(), StringTable.aC());
-        listOption.Aliases.Add(StringTable.ac());
+        listOption.GetAliases().Add(StringTable.ac());
         // Options are attached through the base GetDefaultAccount, not the hiding method above.
         // Base initialization runs only after all of them are registered.
         base.GetDefaultAccount().AddOption(listOption);
         AddDefaultOptions();
         detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
-        detailsOption.Aliases.Add(StringTable.aE());
+        detailsOption.GetAliases().Add(StringTable.aE());
         base.GetDefaultAccount().AddOption(detailsOption);
         seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
         seedOption.SetVisible(EditionInfo.aN());
@@ -176,11 +176,11 @@ public class ConnectionLookup : CommandBase
         renameOption = new CommandOption(StringTable.af(), StringTable.aG());
         base.GetDefaultAccount().AddOption(renameOption);
         consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
-        consoleOption.Aliases.Add(StringTable.ah());
+        consoleOption.GetAliases().Add(StringTable.ah());
         consoleOption.SetMasked(true);
         base.GetDefaultAccount().AddOption(consoleOption);
         filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
-        filterOption.Aliases.Add(StringTable.aJ());
+        filterOption.GetAliases().Add(StringTable.aJ());
         base.GetDefaultAccount().AddOption(filterOption);
         base.InitializeCommand();
     }

@@ -55,7 +55,7 @@ public class DatabaseCommand : CommandBase
     protected override void OnExecute()
     {
         // Without the shrink option the command does nothing.
-        if (shrinkValue.IsPresent)
+        if (shrinkValue.IsSpecified())
         {
             // Progress messages from the shrink are passed through HandleDatabaseMessage to the
             // console.
@@ -108,7 +108,7 @@ public class DeleteAccountCommand : CommandBase
     /// <returns></returns>
     protected override bool CanExecute()
     {
-        if (!PasswordOption.IsPresent)
+        if (!PasswordOption.IsSpecified())
         {
             MessageLog.WriteError(Localization.StringTable.AccountRequiredMessage(), new string[0]);
             return false;

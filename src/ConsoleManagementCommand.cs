@@ -25,7 +25,7 @@ public class ConsoleManagementCommand : CommandBase
     {
         AccountOption = new CommandOption(Localization.StringTable.CachedString739(), Localization.StringTable.CachedString740());
         // The command is hidden from the command listing.
-        AccountOption.SetListed(false);
+        AccountOption.SetVisible(false);
         return AccountOption;
     }
 
@@ -51,26 +51,26 @@ public class ConsoleManagementCommand : CommandBase
     protected override void InitializeCommand()
     {
         consoleOnArg = new CommandOption(Localization.StringTable.CachedString742(), Localization.StringTable.CachedString743(), Localization.StringTable.BooleanValueHint());
-        consoleOnArg.Aliases.Add(Localization.StringTable.AllowConsoleAlias());
+        consoleOnArg.GetAliases().Add(Localization.StringTable.AllowConsoleAlias());
         base.GetDefaultAccount().Add(consoleOnArg);
 
         passwordArg = new CommandOption(Localization.StringTable.CachedString744(), Localization.StringTable.CachedString745());
-        passwordArg.Aliases.Add(Localization.StringTable.CachedString588());
+        passwordArg.GetAliases().Add(Localization.StringTable.CachedString588());
         passwordArg.SetMasked(true);
         base.GetDefaultAccount().Add(passwordArg);
 
         newPasswordArg = new CommandOption(Localization.StringTable.PasswordOptionShortName(), Localization.StringTable.CachedString746());
-        newPasswordArg.Aliases.Add(Localization.StringTable.PasswordOptionLongName());
+        newPasswordArg.GetAliases().Add(Localization.StringTable.PasswordOptionLongName());
         newPasswordArg.SetMasked(true);
         base.GetDefaultAccount().Add(newPasswordArg);
 
         confirmPasswordArg = new CommandOption(Localization.StringTable.CachedString747(), Localization.StringTable.CachedString748());
-        confirmPasswordArg.Aliases.Add(Localization.StringTable.TargetOptionName());
+        confirmPasswordArg.GetAliases().Add(Localization.StringTable.TargetOptionName());
         confirmPasswordArg.SetMasked(true);
         base.GetDefaultAccount().Add(confirmPasswordArg);
 
         removePasswordArg = new CommandOption(Localization.StringTable.RemovePasswordOptionName(), Localization.StringTable.RemovePasswordOptionDescription());
-        removePasswordArg.Aliases.Add(Localization.StringTable.RemovePasswordOptionAlias());
+        removePasswordArg.GetAliases().Add(Localization.StringTable.RemovePasswordOptionAlias());
         base.GetDefaultAccount().Add(removePasswordArg);
 
         base.AddDefaultOptions();
@@ -103,9 +103,9 @@ public class ConsoleManagementCommand : CommandBase
         // The steps run in a fixed order: console toggle, then set password, then remove password.
         // Any Exit returns before the save and the silent output, so an earlier change made in
         // this run is not saved.
-        if (consoleOnArg.IsPresent)
+        if (consoleOnArg.IsSpecified())
         {
-            bool allowConsole = consoleOnArg.BoolValue();
+            bool allowConsole = consoleOnArg.GetBoolValue();
             try
             {
                 // When the state does not change, the message reports the current state. When it
@@ -127,7 +127,7 @@ public class ConsoleManagementCommand : CommandBase
         }
 
         // set new password
-        if (newPasswordArg.IsPresent && confirmPasswordArg.IsPresent)
+        if (newPasswordArg.IsSpecified() && confirmPasswordArg.IsSpecified())
         {
             if (newPasswordArg.Value == confirmPasswordArg.Value)
             {
@@ -138,7 +138,7 @@ public class ConsoleManagementCommand : CommandBase
                     // needed.
                     if (!String.IsNullOrEmpty(EngineSettings.Instance.MasterPassword))
                     {
-                        if (!passwordArg.IsPresent)
+                        if (!passwordArg.IsSpecified())
                         {
                             Exit(Localization.StringTable.PasswordRequiredForChange(), string.Empty);
                             return;
@@ -173,7 +173,7 @@ public class ConsoleManagementCommand : CommandBase
         }
 
         // remove encryption
-        if (removePasswordArg.IsPresent)
+        if (removePasswordArg.IsSpecified())
         {
             try
             {
@@ -181,7 +181,7 @@ public class ConsoleManagementCommand : CommandBase
                 // by the step above, not the earlier one.
                 if (!String.IsNullOrEmpty(EngineSettings.Instance.MasterPassword))
                 {
-                    if (!passwordArg.IsPresent)
+                    if (!passwordArg.IsSpecified())
                     {
                         Exit(Localization.StringTable.PasswordRequiredForRemove(), string.Empty);
                         return;

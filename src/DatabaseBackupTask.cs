@@ -41,7 +41,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		// database plan wins.
 		foreach (BasePlan plan in PlanManager.GetPlans()) {
 			if (plan is BackupDatabasePlan) {
-				if (ConnectionSetting.IsPresent) {
+				if (ConnectionSetting.IsSpecified()) {
 					if (Guid.TryParse(ConnectionSetting.GetValue(), out Guid id) && plan.ID.Equals(id)) {
 						Plan = (BackupDatabasePlan)plan;
 						break;
@@ -56,7 +56,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		}
 
 		if (Plan == null) {
-			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsPresent ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
 			FlushOutput();
 			return;
 		}
@@ -99,7 +99,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 	}
 
 	protected override bool CanExecute() {
-		if (!ActiveSetting.IsPresent && !ConnectionSetting.IsPresent) {
+		if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified()) {
 			MessageLog.WriteError(StringTable.ErrInvalidPlanFilter(), new string[0]);
 			return false;
 		}
@@ -111,7 +111,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		// The schedule switches only act when the plan's main schedule is enabled; otherwise the
 		// diff and log flags are ignored.
 		if (Plan.Schedule.Enabled) {
-			if (SourceSetting.IsPresent) {
+			if (SourceSetting.IsSpecified()) {
 				Plan.Schedule.Enabled = false;
 				Plan.ScheduleDiff.Enabled = false;
 				Plan.ScheduleTLog.Enabled = false;
@@ -119,12 +119,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 				WriteMessage(StringTable.DisableSchedularMessage());
 			}
 
-			if (DiffScheduleOption.IsPresent) {
+			if (DiffScheduleOption.IsSpecified()) {
 				Plan.ScheduleDiff.Enabled = false;
 				WriteMessage(StringTable.DBDiffScheduleDisabled());
 			}
 
-			if (LogScheduleOption.IsPresent) {
+			if (LogScheduleOption.IsSpecified()) {
 				Plan.ScheduleTLog.Enabled = false;
 				WriteMessage(StringTable.DBTLogScheduleDisabled());
 			}
@@ -136,12 +136,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			return false;
 		}
 
-		if (CredentialSetting.IsPresent) {
+		if (CredentialSetting.IsSpecified()) {
 			Plan.Name = CredentialSetting.GetValue();
 			WriteMessage(string.Format(StringTable.PlanNameSet(), Plan.Name));
 		}
 
-		if (NoCacheOption.IsPresent) {
+		if (NoCacheOption.IsSpecified()) {
 			Plan.Tag = NoCacheOption.GetValue();
 			WriteMessage(string.Format(StringTable.PlanTagSet(), Plan.Tag));
 		}

@@ -40,11 +40,11 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     protected override void InitializeCommand()
     {
         m_byName = new CommandOption(Resources.strDeleteBackupPlanBy, Resources.strDeleteBackupPlanBy_Help);
-        m_byName.GetArguments().Add(Resources.strName);
+        m_byName.GetAliases().Add(Resources.strName);
         ((CommandBase)this).GetDefaultAccount().Add(m_byName);
 
         m_byID = new CommandOption(Resources.strDeleteBackupPlanByID, Resources.strDeleteBackupPlanByID_Help);
-        m_byID.GetArguments().Add(Resources.strID);
+        m_byID.GetAliases().Add(Resources.strID);
         ((CommandBase)this).GetDefaultAccount().Add(m_byID);
 
         ((CommandBase)this).AddDefaultOptions();

@@ -36,7 +36,7 @@ public class DeleteDiskImageCommand : CommandBase
         // The share is connected when a path override is given or the account or connection is
         // restore-only, and m_disconnectSharedDrive records that so the share is dropped again at
         // the end.
-        if (PathOption.IsNotNull || TargetAccount.IsRestoreOnly || OutputSink.Connection.IsRestoreOnly)
+        if (PathOption.IsSpecified() || TargetAccount.IsRestoreOnly || OutputSink.Connection.IsRestoreOnly)
         {
             var shareName = ShareResolver.GetShareNameInUrl(OutputSink.Connection);
 
@@ -45,13 +45,13 @@ public class DeleteDiskImageCommand : CommandBase
             // The credentials are added to NetworkShares before FindShareAndConnect runs, so the
             // connect step can use them. Without a password option,
             // StringTable.DefaultSharePassword() is used.
-            if (SslOption.IsNotNull)
+            if (SslOption.IsSpecified())
             {
-                var password = ProxyOption.IsNotNull ? ProxyOption.Raw : StringTable.DefaultSharePassword();
+                var password = ProxyOption.IsSpecified() ? ProxyOption.GetValue() : StringTable.DefaultSharePassword();
                 var share = new TorbeRo.Client.Options.NetworkCredentialsSettings
                                 {
                                     Share = shareName,
-                                    Login = SslOption.Raw,
+                                    Login = SslOption.GetValue(),
                                     Password = password
                                 };
 
@@ -120,12 +120,12 @@ public class DeleteDiskImageCommand : CommandBase
         base.GetDefaultAccount().Add(PathOption);
 
         SslOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
-        SslOption.Aliases.Add(StringTable.CachedString510());
+        SslOption.GetAliases().Add(StringTable.CachedString510());
         base.GetDefaultAccount().Add(SslOption);
 
         ProxyOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
-        ProxyOption.Aliases.Add(StringTable.SharedDiskPasswordAlias());
-        ProxyOption.IsMasked = true;
+        ProxyOption.GetAliases().Add(StringTable.SharedDiskPasswordAlias());
+        ProxyOption.SetMasked(true);
         base.GetDefaultAccount().Add(ProxyOption);
 
         m_backupDate = new CommandOption(StringTable.IbbDateOption(), StringTable.IbbDateDescription());
@@ -142,7 +142,7 @@ public class DeleteDiskImageCommand : CommandBase
             return false;
 
         // At least one of the two account-selecting options is required.
-        if (!PasswordOption.IsNotNull && !UserOption.IsNotNull)
+        if (!PasswordOption.IsSpecified() && !UserOption.IsSpecified())
         {
             var taskInfo = new PlanFactory();
             MessageLog.Write(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
@@ -163,13 +163,13 @@ public class DeleteDiskImageCommand : CommandBase
         WriteMessage(string.Format(Resources.strAccountName, TargetAccount.DisplayName));
 
         var isWritable = true;
-        if (PathOption.IsNotNull)
+        if (PathOption.IsSpecified())
         {
             // BackupPath is set on the object returned by Clone(), which then replaces
             // TargetAccount. Output.Account above already holds the ID and name of the account as
             // it was looked up.
             var sharedBackup = TargetAccount.Clone();
-            sharedBackup.BackupPath = PathOption.Raw;
+            sharedBackup.BackupPath = PathOption.GetValue();
             TargetAccount = sharedBackup;
             EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(sharedBackup));
             // A session opened on a path override is not writable.
@@ -180,13 +180,13 @@ public class DeleteDiskImageCommand : CommandBase
 
         // The date is checked only after the session is built, so a missing date is reported after
         // the account lines.
-        if (!m_backupDate.IsNotNull)
+        if (!m_backupDate.IsSpecified())
         {
             MessageLog.Write(Resources.strBackupDateIsNotSpecified);
             return false;
         }
 
-        backupDate = m_backupDate.Raw;
+        backupDate = m_backupDate.GetValue();
         // Invariant culture reads numeric dates month first, and AssumeLocal treats a value with
         // no offset as local time. Any unparsable value stops the command here.
         if (!DateTime.TryParse(backupDate, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out m_backupDatePDT))

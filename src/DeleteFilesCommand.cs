@@ -27,12 +27,12 @@ public class DeleteFilesCommand : CommandBase
         base.GetDefaultAccount().Add(PasswordOption);
 
         m_paths = new CommandOption(Resources.strPath, Resources.strDeleteFilesAndFolders_Argument_Path);
-        m_paths.GetArguments().Add(Resources.strPath);
+        m_paths.GetAliases().Add(Resources.strPath);
         base.GetDefaultAccount().Add(m_paths);
 
         m_wildcards = new CommandOption(Resources.strWildCard, Resources.strFileNameWildCard);
         // "*.ext" is only the argument placeholder shown in help.
-        m_wildcards.GetArguments().Add("*.ext");
+        m_wildcards.GetAliases().Add("*.ext");
         base.GetDefaultAccount().Add(m_wildcards);
 
         base.AddDefaultOptions();

@@ -36,22 +36,22 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     protected override void InitializeCommand()
     {
         deleteAll = new CommandOption(Resources.strAll, Resources.strDeleteNetworkCredentials_Argument_Delete_all);
-        deleteAll.GetArguments().Add(Resources.strAllAlias);
+        deleteAll.GetAliases().Add(Resources.strAllAlias);
         base.GetDefaultAccount().Add(deleteAll);
 
         deleteByName = new CommandOption(Resources.strName,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_name);
-        deleteByName.GetArguments().Add(Resources.strPath);
+        deleteByName.GetAliases().Add(Resources.strPath);
         base.GetDefaultAccount().Add(deleteByName);
 
         deleteByLogin = new CommandOption(Resources.strLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_login);
-        deleteByLogin.GetArguments().Add(Resources.strLogin);
+        deleteByLogin.GetAliases().Add(Resources.strLogin);
         base.GetDefaultAccount().Add(deleteByLogin);
 
         deleteByNameAndLogin = new CommandOption(Resources.strNameAndLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_nameandlogin);
-        deleteByNameAndLogin.GetArguments().Add(Resources.strNameAndLoginAlias);
+        deleteByNameAndLogin.GetAliases().Add(Resources.strNameAndLoginAlias);
         base.GetDefaultAccount().Add(deleteByNameAndLogin);
 
         base.GetDefaultAccount().SetRequiredList(false);

@@ -35,7 +35,7 @@ public class DiagnosticEmailSender : CommandBase
             return;
         }
 
-        string replyTo = email.IsSet() ? email.GetValue() : EngineSettings.Instance.NotificationSettings.Email;
+        string replyTo = email.IsSpecified() ? email.GetValue() : EngineSettings.Instance.NotificationSettings.Email;
         if (!LicenseService<LicenseProduct>.A(replyTo))
         {
             MessageLog.WriteError("An e-mail address to answer to is needed (-email): '{0}' is none.", replyTo);

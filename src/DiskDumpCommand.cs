@@ -28,7 +28,7 @@ internal class DiskDumpCommand : CommandBase
     {
         base.GetDefaultAccount().SetDescription(Localization.StringTable.Jf());
         var optionSource = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.JG());
-        optionSource.Aliases.Add(Localization.StringTable.CachedString580());
+        optionSource.GetAliases().Add(Localization.StringTable.CachedString580());
         base.GetDefaultAccount().AddOption(optionSource);
 
         var optionTarget = new CommandOption(Localization.StringTable.Jg(), Localization.StringTable.JH());

@@ -140,7 +140,7 @@ class  DiskImageBackupJob : BackupPlanHolder
     protected override void InitializeCommand()
     {
       this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
-      this._input.Aliases.Add(StringTable.CachedString687());
+      this._input.GetAliases().Add(StringTable.CachedString687());
       ((CommandBase)this).GetDefaultAccount().AddOption(this._input);
       base.InitializeCommand();
     }

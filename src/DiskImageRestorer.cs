@@ -45,7 +45,7 @@ public void ParseArguments( string[] args )
         CommandOption fileOption = new CommandOption(StringTable.CachedString397()
       , StringTable.iD());
 
-       fileOption.Aliases.Add( StringTable.CachedString580());
+       fileOption.GetAliases().Add( StringTable.CachedString580());
        base.GetDefaultAccount().AddOption(fileOption);
 
         CommandOption dataOption = new CommandOption(StringTable.id()
@@ -54,7 +54,7 @@ public void ParseArguments( string[] args )
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
-       sizeOption.Aliases.Add( StringTable.iF());
+       sizeOption.GetAliases().Add( StringTable.iF());
        base.GetDefaultAccount().AddOption(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already

@@ -69,10 +69,10 @@ public class DiskListCommand : CommandBase {
         bool everyOtherDisk = true;
 
         // A filter value that is not a Guid is reported as invalid, and no disk is listed.
-        if (DiskIdOption.IsDefined()) {
+        if (DiskIdOption.IsSpecified()) {
             Guid guid;
             if (!Guid.TryParse(DiskIdOption.GetValue(), out guid)) {
-                MessageLog.WriteError(Resources.strInvalidValueInParameter, DiskIdOption.GetName());
+                MessageLog.WriteError(Resources.strInvalidValueInParameter, DiskIdOption.Name);
                 return;
             }
             disks = disks.Where(d => d.DiskId == guid);
@@ -91,10 +91,10 @@ public class DiskListCommand : CommandBase {
             // The filters combine. With both options set, a volume must be Supported and
             // RequiredBySystem to be listed.
             // Without the all-volumes option, only Supported volumes are listed.
-            if (m_fixedOnly.IsDefined() || !m_allVolumes.IsDefined())
+            if (m_fixedOnly.IsSpecified() || !m_allVolumes.IsSpecified())
                 vols = vols.Where(v => v.Supported);
 
-            if (SystemVolumesOnly.IsDefined()) {
+            if (SystemVolumesOnly.IsSpecified()) {
                 vols = vols.Where(v => v.RequiredBySystem);
             }
 
@@ -130,19 +130,19 @@ public class DiskListCommand : CommandBase {
 
     protected override void InitializeCommand() {
         m_allVolumes = new CommandOption(StringTable.GetAllArgKey(), StringTable.GetAllArgDescription(), true);
-        m_allVolumes.GetValueNames().Add(StringTable.CachedString467());
+        m_allVolumes.GetAliases().Add(StringTable.CachedString467());
         base.GetDefaultAccount().Add(m_allVolumes);
 
         m_fixedOnly = new CommandOption(StringTable.GetFixedArgKey(), StringTable.GetFixedArgDescription(), true);
-        m_fixedOnly.GetValueNames().Add(StringTable.GetFixedArgValue());
+        m_fixedOnly.GetAliases().Add(StringTable.GetFixedArgValue());
         base.GetDefaultAccount().Add(m_fixedOnly);
 
         DiskIdOption = new CommandOption(StringTable.GetFilterArgKey(), StringTable.GetDiskIdDescription());
-        DiskIdOption.GetValueNames().Add(StringTable.CachedString535());
+        DiskIdOption.GetAliases().Add(StringTable.CachedString535());
         base.GetDefaultAccount().Add(DiskIdOption);
 
         SystemVolumesOnly = new CommandOption(StringTable.CachedString410(), StringTable.GetSystemArgDescription(), true);
-        SystemVolumesOnly.GetValueNames().Add(StringTable.GetSystemArgValue());
+        SystemVolumesOnly.GetAliases().Add(StringTable.GetSystemArgValue());
         base.GetDefaultAccount().Add(SystemVolumesOnly);
 
         base.AddDefaultOptions();
@@ -153,8 +153,8 @@ public class DiskListCommand : CommandBase {
     /// The command is refused only when all three options are set together. Any two of them pass.
     /// </summary>
     protected override bool CanExecute() {
-        if (m_allVolumes.IsDefined() && m_fixedOnly.IsDefined() && SystemVolumesOnly.IsDefined()) {
-            MessageLog.WriteError(StringTable.GetOptionsConflictPrefix() + m_allVolumes.GetName() + string.Format(StringTable.GetOptionsConflictFormat(), m_fixedOnly.GetName(), SystemVolumesOnly.GetName()), new string[0]);
+        if (m_allVolumes.IsSpecified() && m_fixedOnly.IsSpecified() && SystemVolumesOnly.IsSpecified()) {
+            MessageLog.WriteError(StringTable.GetOptionsConflictPrefix() + m_allVolumes.Name + string.Format(StringTable.GetOptionsConflictFormat(), m_fixedOnly.Name, SystemVolumesOnly.Name), new string[0]);
             return false;
         }
 

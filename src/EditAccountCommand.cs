@@ -174,7 +174,7 @@ public class EditAccountCommand : CommandBase
 
             // /ssl is silently ignored for accounts that do not support SSL.
             if (arUseSsl.IsSpecified() && currentAccount.IsSupportSSL)
-                currentAccount.UseSSL = arUseSsl.BoolValue();
+                currentAccount.UseSSL = arUseSsl.GetBoolValue();
 
             // The in-memory list is updated before saving, so Save writes the edited account.
             EngineSettings.Instance.UpdateAccounts(currentAccount, false);

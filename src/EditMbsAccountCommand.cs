@@ -13,7 +13,7 @@ public class EditMbsAccountCommand : CommandBase
     {
         AccountOption = new CommandOption("-x",
             Resources.EditAccount_GetParameter_Edit_account_command);
-        AccountOption.GetParameters().Add(Resources.Name);
+        AccountOption.GetAliases().Add(Resources.Name);
 
         return AccountOption;
     }
@@ -62,7 +62,7 @@ public class EditMbsAccountCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (_prLtsDefaultAccount.IsExists)
+        if (_prLtsDefaultAccount.IsSpecified())
         {
             return true;
         }
@@ -79,7 +79,7 @@ public class EditMbsAccountCommand : CommandBase
     {
         // Each check throws, so a refused set-default request never reaches credential validation
         // or account modification.
-        if (_prLtsDefaultAccount.IsExists)
+        if (_prLtsDefaultAccount.IsSpecified())
         {
             if (WindowsIdentity.GetCurrent().IsSystem)
             {

@@ -15,8 +15,8 @@ public class EngineInfoCommand : CommandBase
     /// </summary>
     public new CommandOption GetDefaultAccount() {
         AccountOption = new CommandOption(Localization.StringTable.lz(), Localization.StringTable.MA());
-        AccountOption.Aliases.Add(Localization.StringTable.CachedString468());
-        AccountOption.Aliases.Add(Localization.StringTable.Ma());
+        AccountOption.GetAliases().Add(Localization.StringTable.CachedString468());
+        AccountOption.GetAliases().Add(Localization.StringTable.Ma());
         return AccountOption;
     }
 

@@ -57,14 +57,14 @@ public class ListBackupsCommand : CommandBase
     {
         // A share is connected when a path override is given or either connection is restore-only.
         // _connected makes both exit paths disconnect all shares afterwards.
-        if (PathOption.IsDefined() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
+        if (PathOption.IsSpecified() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
         {
             _connected = true;
-            if (loginOption.IsDefined())
+            if (loginOption.IsSpecified())
             {
                 var networkShare = ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection());
                 // Without the password option, a default string from the table is used.
-                var password = passwordOption.IsDefined() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
+                var password = passwordOption.IsSpecified() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
                 var settings = new TorbeRo.Client.Options.NetworkCredentialsSettings()
                                    {
                                        Share = networkShare,
@@ -85,7 +85,7 @@ public class ListBackupsCommand : CommandBase
             // all-disks and to-disk values, so ImagesAsVhd is reached only for the all-disks value and
             // yields just the last complete image.
             var restoreType = RestoreType.ImagesByDiskId;
-            if (restoreTypeOption.IsDefined())
+            if (restoreTypeOption.IsSpecified())
             {
                 if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
                     restoreType = RestoreType.ImagesToDisk;
@@ -155,7 +155,7 @@ public class ListBackupsCommand : CommandBase
 
         var strBackupType = isFull ? Localization.StringTable.FullBackupType() : Localization.StringTable.IncrementalBackupType();
 
-        if (diskIdOption.IsDefined())
+        if (diskIdOption.IsSpecified())
         {
             // CanExecute has refused a value that is not a GUID. If no disk matches, the header
             // and an ImageBackup with no disks are still produced.
@@ -182,7 +182,7 @@ public class ListBackupsCommand : CommandBase
             IEnumerable<VolumeInfoCommunication> volumes = disk.Volumes;
             // This filter combines with the Enabled check further down, so only volumes that are
             // both required by the system and enabled are shown.
-            if (requiredVolumesOnly.IsDefined())
+            if (requiredVolumesOnly.IsSpecified())
                 volumes = volumes.Where(x => x.RequiredBySystem);
 
             var volumesToDisplay = volumes.ToList();      
@@ -194,7 +194,7 @@ public class ListBackupsCommand : CommandBase
                                                             (disk.DiskNumber, disk.DriveType, disk.Capacity,
                                                              disk.Model, disk.DiskId));
 
-            if (arg_Folder.IsDefined())
+            if (arg_Folder.IsSpecified())
             {
                 foreach (var volumeInfoCommunication in volumesToDisplay)
                 {
@@ -251,24 +251,24 @@ public class ListBackupsCommand : CommandBase
         base.GetDefaultAccount().Add(arg_Folder);
 
         diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdOptionDescription());
-        diskIdOption.GetAllowedValues().Add(Localization.StringTable.CachedString535());
+        diskIdOption.GetAliases().Add(Localization.StringTable.CachedString535());
         base.GetDefaultAccount().Add(diskIdOption);
 
         requiredVolumesOnly =
             new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
-        requiredVolumesOnly.GetAllowedValues().Add(Localization.StringTable.RequiredVolumesValue());
+        requiredVolumesOnly.GetAliases().Add(Localization.StringTable.RequiredVolumesValue());
         base.GetDefaultAccount().Add(requiredVolumesOnly);
 
         loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
-        loginOption.GetAllowedValues().Add(Localization.StringTable.CachedString510());
+        loginOption.GetAliases().Add(Localization.StringTable.CachedString510());
         // Hidden from help; the password option is also marked secret.
         loginOption.SetVisible(false);
         base.GetDefaultAccount().Add(loginOption);
 
         passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
-        passwordOption.GetAllowedValues().Add(Localization.StringTable.PasswordValueTip());
+        passwordOption.GetAliases().Add(Localization.StringTable.PasswordValueTip());
         passwordOption.SetVisible(false);
-        passwordOption.SetSecret(true);
+        passwordOption.SetMasked(true);
         base.GetDefaultAccount().Add(passwordOption);
 
         base.AddDefaultOptions();
@@ -281,22 +281,22 @@ public class ListBackupsCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!sourceOption.IsDefined() && !targetOption.IsDefined())
+        if (!sourceOption.IsSpecified() && !targetOption.IsSpecified())
         {
             var factory = new PlanFactory();
             var message = Localization.StringTable.SourceRequiredMessage();
-            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).GetName(), factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).GetName() };
+            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name };
             MessageLog.WriteError(message, requiredArguments);
             return false;
         }
 
         // The all-disks value needs nothing more. To-disk needs a backup version that is both
         // given and non-empty. Any other value is rejected with the VHD message.
-        if (restoreTypeOption.IsDefined() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
+        if (restoreTypeOption.IsSpecified() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
         {
             if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
             {
-                if (!backupNameOption.IsDefined())
+                if (!backupNameOption.IsSpecified())
                 {
                     MessageLog.WriteError(Localization.StringTable.BackupVersionRequiredMessage(), new string[0]);
                     return false;
@@ -315,9 +315,9 @@ public class ListBackupsCommand : CommandBase
         }
 
         Guid diskId;
-        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        if (diskIdOption.IsSpecified() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
         {
-            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.Name);
             return false;
         }
 
@@ -334,7 +334,7 @@ public class ListBackupsCommand : CommandBase
             // With a path override, the share is connected here and the session skips its own
             // share check. OnExecute connects again because the path option is defined, and sets
             // _connected so the shares are disconnected at the end.
-            if (PathOption.IsDefined())
+            if (PathOption.IsSpecified())
             {
                 var fullPathConnection = m_source.Clone();
                 fullPathConnection.BackupPath = PathOption.GetValue();
@@ -383,7 +383,7 @@ public class ListBackupsCommand : CommandBase
             case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
             case  RestoreType.ImagesToDisk:
                 var backupsToRestore = new List<DiskImageBackup>();
-                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.RawValue());
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetValue());
                 if (ibbBackup != null)
                     backupsToRestore.Add(ibbBackup);
                 return backupsToRestore;

@@ -56,11 +56,11 @@ public class ListDisksCommand : CommandBase
         // Unlike the backups listing, credentials are registered whenever a share is connected,
         // using the login value even when the login option is not given. Without the password
         // option, a default string from the table is used.
-        if (PathOption.IsDefined() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
+        if (PathOption.IsSpecified() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
         {
             _connected = true;
             var networkShare = ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection());
-            var password = passwordOption.IsDefined() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
+            var password = passwordOption.IsSpecified() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
             var settings = new TorbeRo.Client.Options.NetworkCredentialsSettings()
                                {
                                    Share = networkShare,
@@ -80,7 +80,7 @@ public class ListDisksCommand : CommandBase
             // and to-disk values, so ImagesAsVhd is reached only for the all-disks value and yields
             // the last complete image.
             var restoreType = RestoreType.ImagesByDiskId;
-            if (restoreTypeOption.IsDefined())
+            if (restoreTypeOption.IsSpecified())
             {
                 if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
                     restoreType = RestoreType.ImagesToDisk;
@@ -146,7 +146,7 @@ public class ListDisksCommand : CommandBase
         var shortInfo = true;
         var strBackupType = isFull ? Localization.StringTable.FullBackupType() : Localization.StringTable.IncrementalBackupType();
 
-        if (diskIdOption.IsDefined())
+        if (diskIdOption.IsSpecified())
         {
             // CanExecute has refused a value that is not a GUID. If no disk matches, only the
             // header line is written.
@@ -170,7 +170,7 @@ public class ListDisksCommand : CommandBase
             IEnumerable<VolumeInfoCommunication> volumes = disk.Volumes;
             // This filter combines with the Enabled check further down, so only volumes that are
             // required and enabled are shown.
-            if (requiredVolumesOnly.IsDefined())
+            if (requiredVolumesOnly.IsSpecified())
                 volumes = volumes.Where(x => x.RequiredBySystem);
 
             var volumesToDisplay = volumes.ToList();            
@@ -182,7 +182,7 @@ public class ListDisksCommand : CommandBase
             DiskOutput.Disks.Add(new ListDiskInfo.Disk(disk.DiskNumber,disk.DriveType,disk.Capacity, disk.Model,disk.DiskId, strBackupType, backupDate.ToString()));
 
 
-            if (arg_Folder.IsDefined())
+            if (arg_Folder.IsSpecified())
             {
                 foreach (var volumeInfoCommunication in volumesToDisplay)
                 {
@@ -239,24 +239,24 @@ public class ListDisksCommand : CommandBase
         base.GetDefaultAccount().Add(arg_Folder);
 
         diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdListOptionDescription());
-        diskIdOption.GetAllowedValues().Add(Localization.StringTable.CachedString535());
+        diskIdOption.GetAliases().Add(Localization.StringTable.CachedString535());
         base.GetDefaultAccount().Add(diskIdOption);
 
         requiredVolumesOnly =
             new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
-        requiredVolumesOnly.GetAllowedValues().Add(Localization.StringTable.RequiredVolumesValue());
+        requiredVolumesOnly.GetAliases().Add(Localization.StringTable.RequiredVolumesValue());
         base.GetDefaultAccount().Add(requiredVolumesOnly);
 
         loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
-        loginOption.GetAllowedValues().Add(Localization.StringTable.CachedString510());
+        loginOption.GetAliases().Add(Localization.StringTable.CachedString510());
         // Hidden from help; the password option is also marked secret.
         loginOption.SetVisible(false);
         base.GetDefaultAccount().Add(loginOption);
 
         passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
-        passwordOption.GetAllowedValues().Add(Localization.StringTable.PasswordValueTip());
+        passwordOption.GetAliases().Add(Localization.StringTable.PasswordValueTip());
         passwordOption.SetVisible(false);
-        passwordOption.SetSecret(true);
+        passwordOption.SetMasked(true);
         base.GetDefaultAccount().Add(passwordOption);
 
         base.AddDefaultOptions();
@@ -268,22 +268,22 @@ public class ListDisksCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!sourceOption.IsDefined() && !targetOption.IsDefined())
+        if (!sourceOption.IsSpecified() && !targetOption.IsSpecified())
         {
             var factory = new PlanFactory();
             var message = Localization.StringTable.SourceRequiredMessage();
-            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).GetName(), factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).GetName() };
+            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name };
             MessageLog.WriteError(message, requiredArguments);
             return false;
         }
 
         // The all-disks value needs nothing more. To-disk needs a backup version that is both
         // given and non-empty. Any other value is rejected.
-        if (restoreTypeOption.IsDefined() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
+        if (restoreTypeOption.IsSpecified() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
         {
             if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
             {
-                if (!backupNameOption.IsDefined())
+                if (!backupNameOption.IsSpecified())
                 {
                     MessageLog.WriteError(Localization.StringTable.BackupVersionRequiredMessage(), new string[0]);
                     return false;
@@ -302,9 +302,9 @@ public class ListDisksCommand : CommandBase
         }
 
         Guid diskId;
-        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        if (diskIdOption.IsSpecified() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
         {
-            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.Name);
             return false;
         }
 
@@ -320,7 +320,7 @@ public class ListDisksCommand : CommandBase
             var checkNetworkShare = true;
             // With a path override, the share is connected here and the session skips its own
             // share check. OnExecute connects again and sets _connected for the final disconnect.
-            if (PathOption.IsDefined())
+            if (PathOption.IsSpecified())
             {
                 var fullPathConnection = m_source.Clone();
                 fullPathConnection.BackupPath = PathOption.GetValue();
@@ -368,7 +368,7 @@ public class ListDisksCommand : CommandBase
             case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
             case  RestoreType.ImagesToDisk:
                 var backupsToRestore = new List<DiskImageBackup>();
-                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.RawValue());
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetValue());
                 if (ibbBackup != null)
                     backupsToRestore.Add(ibbBackup);
                 return backupsToRestore;

@@ -45,22 +45,22 @@ public class ListPathsCommand : CommandBase
 
     protected override void InitializeCommand() {
         emailOption = new CommandOption(Localization.StringTable.BJ(), Localization.StringTable.Mk());
-        emailOption.Aliases.Add(Localization.StringTable.ML());
+        emailOption.GetAliases().Add(Localization.StringTable.ML());
         base.GetDefaultAccount().AddOption(emailOption);
 
         keyOption = new CommandOption(Localization.StringTable.Ml(), Localization.StringTable.MM());
-        keyOption.Aliases.Add(Localization.StringTable.Mm());
+        keyOption.GetAliases().Add(Localization.StringTable.Mm());
         base.GetDefaultAccount().AddOption(keyOption);
 
         trialOption = new CommandOption(Localization.StringTable.MN(), Localization.StringTable.Mn());
-        trialOption.Aliases.Add(Localization.StringTable.MO());
+        trialOption.GetAliases().Add(Localization.StringTable.MO());
         base.GetDefaultAccount().AddOption(trialOption);
         
         trialCodeOption = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.MP());
         base.GetDefaultAccount().AddOption(trialCodeOption);
 
         productTrialOption = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.Mp());
-        productTrialOption.Aliases.Add(Localization.StringTable.MQ());
+        productTrialOption.GetAliases().Add(Localization.StringTable.MQ());
         base.GetDefaultAccount().AddOption(productTrialOption);
 
         // The help text lists every entry of editionNames joined by one separator. An empty list
@@ -69,11 +69,11 @@ public class ListPathsCommand : CommandBase
         base.GetDefaultAccount().AddOption(editionOption);
 
         offlineRequestOption = new CommandOption(Localization.StringTable.Mr(), string.Format(Localization.StringTable.MS(), EngineSettings.SupportEmail), true);
-        offlineRequestOption.Aliases.Add(Localization.StringTable.Ms());
+        offlineRequestOption.GetAliases().Add(Localization.StringTable.Ms());
         base.GetDefaultAccount().AddOption(offlineRequestOption);
 
         offlineResponseOption = new CommandOption(Localization.StringTable.CachedString414(), Localization.StringTable.MT());
-        offlineResponseOption.Aliases.Add(Localization.StringTable.Mt());
+        offlineResponseOption.GetAliases().Add(Localization.StringTable.Mt());
         base.GetDefaultAccount().AddOption(offlineResponseOption);
 
         base.InitializeCommand();

@@ -26,11 +26,11 @@ public class NetworkCredentialsListCommand : CommandBase
 	protected override void InitializeCommand()
 	{
 		_simple = new CommandOption(StringTable.aD(), Resources.strListNetworkCredentials_Argument_Simple);
-		_simple.GetSynonyms().Add(StringTable.nI());
+		_simple.GetAliases().Add(StringTable.nI());
 		base.GetDefaultAccount().Add(_simple);
 
 		_compatibility = new CommandOption(StringTable.MN(), Resources.strListNetworkCredentials_Argument_Test);
-		_compatibility.GetSynonyms().Add(StringTable.ni());
+		_compatibility.GetAliases().Add(StringTable.ni());
 		base.GetDefaultAccount().Add(_compatibility);
 
 		base.AddDefaultOptions();
@@ -45,7 +45,7 @@ public class NetworkCredentialsListCommand : CommandBase
 	{
 		// With neither switch present, the error and the usage text are printed and the command
 		// does not run.
-		if (false == _simple.WasReceived() && false == _compatibility.WasReceived())
+		if (false == _simple.IsSpecified() && false == _compatibility.IsSpecified())
 		{
 			MessageLog.AddError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
 			WriteMessage(base.GetDefaultAccount().GetHelpText()); FlushOutput();
@@ -77,7 +77,7 @@ public class NetworkCredentialsListCommand : CommandBase
 
 			// The test switch adds a live connection attempt for each share, which can make
 			// listing slow.
-			if (_compatibility.WasReceived())
+			if (_compatibility.IsSpecified())
 			{
 				WriteOutput(Resources.strListNetworkCredentials_Credentials_test);
 

@@ -8,7 +8,7 @@ public class OptionCommand : SimpleCommandBase
     public CommandOption BuildOptions()
     {
         AccountOption = new CommandOption(StringTable.OptionCommandName(), StringTable.OptionCommandDescription());
-        AccountOption.GetParameters().Add(StringTable.OptionCommandParameter());
+        AccountOption.GetAliases().Add(StringTable.OptionCommandParameter());
 
         return AccountOption;
     }

@@ -51,16 +51,16 @@ public class OutputWriter
 
 	public CommandOption FindCommand( string word )
 	{
-		return Matches( word ).FirstOrDefault();
+		return MatchingOptions( word ).FirstOrDefault();
 	}
 
 	/// <summary>
 	/// The entries the word names: those whose name is typed in its exact case, or else those that
 	/// match it in another case.
 	/// </summary>
-	private List<CommandOption> Matches( string word )
+	private List<CommandOption> MatchingOptions( string word )
 	{
-		var exact = options.Where( o => new[] { o.Name }.Concat( o.Aliases ).Any( a => CommandOption.Strip( a ) == CommandOption.Strip( word ) ) ).ToList();
+		var exact = options.Where( o => new[] { o.Name }.Concat( o.GetAliases() ).Any( a => CommandOption.Strip( a ) == CommandOption.Strip( word ) ) ).ToList();
 		return exact.Count > 0 ? exact : options.Where( o => o.IsCommand( word ) ).ToList();
 	}
 
@@ -84,7 +84,7 @@ public class OutputWriter
 		for ( int i = 0; i < args.Length; i++ )
 		{
 			// Options of one name (a schedule's options for each schedule) take the word in turn.
-			var matches = IsOptionWord( args[ i ] ) ? Matches( args[ i ] ) : new List<CommandOption>();
+			var matches = IsOptionWord( args[ i ] ) ? MatchingOptions( args[ i ] ) : new List<CommandOption>();
 			var option = matches.FirstOrDefault( o => !o.IsSpecified() ) ?? matches.FirstOrDefault();
 			if ( option == null )
 			{
@@ -132,8 +132,8 @@ public class OutputWriter
 		foreach ( var option in shown )
 		{
 			var head = option.Name + ( option.ValueHint != null ? " <" + option.ValueHint + ">" : string.Empty );
-			if ( option.Aliases.Count > 0 )
-				head += " (" + string.Join( ", ", option.Aliases ) + ")";
+			if ( option.GetAliases().Count > 0 )
+				head += " (" + string.Join( ", ", option.GetAliases() ) + ")";
 			text.AppendLine( "  " + head.PadRight( 30 ) + " " + ( option.Description ?? string.Empty ).TrimEnd() );
 		}
 		foreach ( var note in notes )

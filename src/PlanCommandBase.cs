@@ -59,7 +59,7 @@ public class PlanCommandBase : BackupPlanHolder {
     } else {
       PlanItemList = h;
     }
-    if(PlanReference.IsSet()) {
+    if(PlanReference.IsSpecified()) {
       TorbeRo.Backup.Engine.Plan.BasePlan i = PlanManager.FindPlan(PlanReference.GetValue());
       if(i == null) {
         MessageLog.WriteError(StringTable.CachedString356(), new string[] {PlanReference.GetValue()});
@@ -104,7 +104,7 @@ public class PlanCommandBase : BackupPlanHolder {
     PlanManager.SavePlan((TorbeRo.Backup.Engine.Plan.Plan)(Plan), true);
     WriteMessage(StringTable.CachedString357());
     // The found plan is only checked for existence; the plan started is the one just saved.
-    if(PlanSource.IsSet()) {
+    if(PlanSource.IsSpecified()) {
       TorbeRo.Backup.Engine.Plan.BasePlan k = PlanManager.FindPlan(PlanSource.GetValue());
       if(k == null) {
         MessageLog.WriteError(StringTable.CachedString329(), new string[] {PlanSource.GetValue()});
@@ -184,16 +184,16 @@ public class PlanCommandBase : BackupPlanHolder {
       return false;
     }
     // Include and exclude filters cannot be combined in one plan.
-    if(IncludeFilters.IsSet() &&  ExcludeFilters.IsSet()) {
+    if(IncludeFilters.IsSpecified() &&  ExcludeFilters.IsSpecified()) {
       MessageLog.WriteError(StringTable.CachedString431());
       return false;
     }
     // Some source items are required unless a list is already present.
-    if(((PlanSettingsBase)this).AddDefaultOptions() && !ItemsSelector.IsSet() && !SourceItems.IsSet() && PlanItemList == null) {
+    if(((PlanSettingsBase)this).AddDefaultOptions() && !ItemsSelector.IsSpecified() && !SourceItems.IsSpecified() && PlanItemList == null) {
       MessageLog.WriteError(StringTable.CachedString432());
       return false;
     }
-    if(BackupNtfsPermissions.IsSet() && !BackupNtfsPermissions.Validate(true)) {
+    if(BackupNtfsPermissions.IsSpecified() && !BackupNtfsPermissions.IsBooleanValue(true)) {
       return false;
     }
     if(!base.GetCommandOption()) {
@@ -205,9 +205,9 @@ public class PlanCommandBase : BackupPlanHolder {
     GetAccountMode();
     // h means the option was given at all. i additionally needs it to be available and true, and j
     // needs the local-delete option to be given and enabled.
-    bool h = KeepDeletedData != null && KeepDeletedData.IsSet();
-    bool i = h && KeepDeletedData.IsAvailable() && KeepDeletedData.GetBoolValue();
-    bool j = DeleteCloudVersionOnLocalDelete.IsSet() && DeleteCloudVersionOnLocalDelete.IsEnabled();
+    bool h = KeepDeletedData != null && KeepDeletedData.IsSpecified();
+    bool i = h && KeepDeletedData.IsBooleanValue() && KeepDeletedData.GetBoolValue();
+    bool j = DeleteCloudVersionOnLocalDelete.IsSpecified() && DeleteCloudVersionOnLocalDelete.IsEnabled();
     // Keeping deleted data and deleting cloud versions of locally deleted files contradict each
     // other.
     if(i && j) {
@@ -223,7 +223,7 @@ public class PlanCommandBase : BackupPlanHolder {
       MessageLog.WriteError(StringTable.CachedString435());
       return false;
     }
-    if(DeleteCloudVersionOnLocalDelete.IsSet()) {
+    if(DeleteCloudVersionOnLocalDelete.IsSpecified()) {
       if(DeleteCloudVersionOnLocalDelete.IsEnabled()) {
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally = true;
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteIfDeletedLocallyAfter = DeleteCloudVersionOnLocalDelete.GetIntValue();
@@ -258,7 +258,7 @@ public class PlanCommandBase : BackupPlanHolder {
   }
   public bool ApplyToPlan() {
     TorbeRo.Backup.Engine.Plan.Plan h = (TorbeRo.Backup.Engine.Plan.Plan)(Plan);
-    if(ActiveSetting.IsSet()) {
+    if(ActiveSetting.IsSpecified()) {
       ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Name = ActiveSetting.GetValue();
     }
     ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).ConnectionID = TargetAccount.ID;
@@ -286,28 +286,28 @@ public class PlanCommandBase : BackupPlanHolder {
   }
   protected void ApplyPlanOptions() {
     TorbeRo.Backup.Engine.Plan.Plan h = (TorbeRo.Backup.Engine.Plan.Plan)(Plan);
-    if(IncludeFilters.IsSet()) {
+    if(IncludeFilters.IsSpecified()) {
       // Filters are appended to the plan's existing filter list. The excluded-folder list below is
       // cleared first instead.
       h.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Include;
       string[] i = IncludeFilters.GetValues();
       h.BackupFilter.Filters.AddRange((System.Collections.Generic.IEnumerable<string>)i);
       WriteFormatted(StringTable.CachedString441(), new string[] {string.Join(StringTable.CachedString81(), i)});
-    } else if(ExcludeFilters.IsSet()) {
+    } else if(ExcludeFilters.IsSpecified()) {
       h.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Exclude;
       string[] j = ExcludeFilters.GetValues();
       h.BackupFilter.Filters.AddRange((System.Collections.Generic.IEnumerable<string>)j);
       WriteFormatted(StringTable.CachedString442(), new string[] {string.Join(StringTable.CachedString81(), j)});
     }
-    if(ExcludeFolders.IsSet()) {
+    if(ExcludeFolders.IsSpecified()) {
       h.ExcludeFodlerList.Clear();
       h.ExcludeFodlerList.AddRange((System.Collections.Generic.IEnumerable<string>)ExcludeFolders.GetValues());
       WriteFormatted(StringTable.CachedString443(), new string[] {string.Join(StringTable.CachedString81(), ExcludeFolders.GetValues())});
     }
-    if(DifferentialUpload.IsSet()) {
+    if(DifferentialUpload.IsSpecified()) {
       // An unavailable option forces the setting off and logs an error. It does not stop the plan
       // from being saved.
-      if(!DifferentialUpload.IsAvailable()) {
+      if(!DifferentialUpload.IsBooleanValue()) {
         h.UseDifferentialUpload = false;
         MessageLog.WriteError(StringTable.CachedString444());
       } else {
@@ -315,47 +315,47 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteFormatted(StringTable.CachedString445(), new object[] {DifferentialUpload.GetBoolValue()} );
       }
     }
-    if(SaveDeletedData.IsSet() && SaveDeletedData.Validate(true)) {
+    if(SaveDeletedData.IsSpecified() && SaveDeletedData.IsBooleanValue(true)) {
       h.BackupFilter.IncludeSystemAndHidden = !SaveDeletedData.GetBoolValue();
       WriteFormatted(StringTable.CachedString446(), new object[] {!h.BackupFilter.IncludeSystemAndHidden} );
     }
-    if(CompressionToggle.IsSet()) {
+    if(CompressionToggle.IsSpecified()) {
       // Any compression option clears the compression filter type to None.
       h.CompressionFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.None;
     }
-    if(ShareReadWriteOnError.IsSet()) {
+    if(ShareReadWriteOnError.IsSpecified()) {
       h.UseShareReadWriteModeOnError = ShareReadWriteOnError.GetBoolValue();
       WriteFormatted(StringTable.CachedString447(), new string[] {h.UseShareReadWriteModeOnError.ToString()});
     }
-    if(BackupEmptyFolders.IsSet()) {
+    if(BackupEmptyFolders.IsSpecified()) {
       h.BackupEmptyFolders = BackupEmptyFolders.GetBoolValue();
       WriteFormatted(StringTable.CachedString448(), new string[] {h.BackupEmptyFolders.ToString()});
     }
     if(!EditionInfo.IsLimitedEdition()) {
-      if(SimpleMode.IsSet()) {
+      if(SimpleMode.IsSpecified()) {
         h.IsSimple = SimpleMode.GetBoolValue();
         WriteFormatted(StringTable.CachedString449(), new string[] {h.IsSimple.ToString()});
       }
-      if(CustomPath.IsSet()) {
+      if(CustomPath.IsSpecified()) {
         // A custom path always turns simple mode on. This overrides an explicit false given just
         // above, and that conflict is logged.
         h.IsSimple = true;
         h.CustomPath = CustomPath.GetValue();
         WriteFormatted(StringTable.CachedString450(), new string[] {h.CustomPath});
-        if(SimpleMode.IsSet() && !SimpleMode.GetBoolValue()) {
+        if(SimpleMode.IsSpecified() && !SimpleMode.GetBoolValue()) {
           MessageLog.WriteError(StringTable.CachedString451());
         }
       }
       // Encryption with simple mode is logged as an error but does not stop the save.
-      if(h.IsSimple && EncryptionToggle.IsSet()) {
+      if(h.IsSimple && EncryptionToggle.IsSpecified()) {
         MessageLog.WriteError(StringTable.CachedString452());
       }
     }
-    if(AlwaysUseVss.IsSet()) {
+    if(AlwaysUseVss.IsSpecified()) {
       h.AlwaysUseVSS = AlwaysUseVss.GetBoolValue();
       WriteFormatted(StringTable.CachedString453(), new string[] {h.AlwaysUseVSS.ToString()});
     }
-    if(BackupAfterDate.IsSet()) {
+    if(BackupAfterDate.IsSpecified()) {
       System.DateTime j;
       // The date is read in the current culture, and local time is assumed when no zone is given.
       // It is stored as UTC, so 10:00 entered at UTC+2 becomes 08:00 UTC.
@@ -369,21 +369,21 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteMessage(StringTable.CachedString403());
       }
     }
-    if(IgnoreErrorsOnPathNotFound.IsSet()) {
+    if(IgnoreErrorsOnPathNotFound.IsSpecified()) {
       h.UseIgnoreErrorsOnPathNotFound = IgnoreErrorsOnPathNotFound.GetBoolValue();
       WriteFormatted(StringTable.CachedString456(), new string[] {h.UseIgnoreErrorsOnPathNotFound.ToString()});
     }
     WriteMessage(StringTable.CachedString25());
-    if(BackupNtfsPermissions.IsSet()) {
+    if(BackupNtfsPermissions.IsSpecified()) {
       h.BackupNTFSPermissions = BackupNtfsPermissions.GetBoolValue();
     }
-    if(NoCacheOption.IsSet()) {
+    if(NoCacheOption.IsSpecified()) {
       ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Tag = NoCacheOption.GetValue();
     }
-    if(UseRansomwareDetection.IsSet()) {
+    if(UseRansomwareDetection.IsSpecified()) {
       // Like differential upload, an unavailable option is forced off and logged without stopping
       // the save.
-      if(!UseRansomwareDetection.IsAvailable()) {
+      if(!UseRansomwareDetection.IsBooleanValue()) {
         ((TorbeRo.Backup.Engine.Plan.BaseBackupPlan)(h)).UseRansomwareDetection = false;
         MessageLog.WriteError(StringTable.CachedString457());
       } else {

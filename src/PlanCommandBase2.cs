@@ -23,14 +23,14 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // The third argument is formatted with the local time at the moment options are built, not
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
-        pointInTime.Aliases.Add(StringTable.CachedString515());
+        pointInTime.GetAliases().Add(StringTable.CachedString515());
         ((CommandBase)this).GetDefaultAccount().AddOption(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
         ((CommandBase)this).GetDefaultAccount().AddOption(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
-        deletePlan.Aliases.Add(StringTable.CachedString519());
+        deletePlan.GetAliases().Add(StringTable.CachedString519());
         ((CommandBase)this).GetDefaultAccount().AddOption(deletePlan);
     }
 
@@ -38,7 +38,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     public bool GetCommandOption()
     {
         // The path prefix is applied whether or not either branch below runs.
-        if (PathOption.IsSet())
+        if (PathOption.IsSpecified())
         {
             GetDefaultAccount().RestoreSourcePrefix = PathOption.Value;
         }
@@ -47,27 +47,27 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // deletion.
         if (base.AddDefaultOptions())
         {
-            if (ActiveSetting.IsSet())
+            if (ActiveSetting.IsSpecified())
             {
                 GetDefaultAccount().Name = ActiveSetting.Value;
             }
 
-            if (!RetentionSetting.IsSet())
+            if (!RetentionSetting.IsSpecified())
             {
                 GetDefaultAccount().SyncBeforeRun = false;
             }
             else
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+                GetDefaultAccount().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
 
-            if (!deletePlan.IsSet())
+            if (!deletePlan.IsSpecified())
             {
                 GetDefaultAccount().DeletePlan = DeletePlan.None;
             }
             else
             {
-                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetDefaultAccount().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
         }
 
@@ -75,15 +75,15 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // values; both branches may run.
         if (base.GetCommandOption())
         {
-            if (RetentionSetting.IsSet())
+            if (RetentionSetting.IsSpecified())
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+                GetDefaultAccount().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
-            if (deletePlan.IsSet())
+            if (deletePlan.IsSpecified())
             {
-                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetDefaultAccount().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
-            if (DestinationSetting.IsSet())
+            if (DestinationSetting.IsSpecified())
             {
                 Plan.UseEncryption = false;
             }
@@ -99,7 +99,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     /// </summary>
     protected internal bool IsCommandSelected()
     {
-        if (pointInTime.IsSet())
+        if (pointInTime.IsSpecified())
         {
             if (pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522()))
             {
@@ -135,7 +135,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     {
         // DisplayOption may be null; when it is absent or unset, the existing encryption settings
         // are kept.
-        if (DisplayOption != null && DisplayOption.IsSet())
+        if (DisplayOption != null && DisplayOption.IsSpecified())
         {
             GetDefaultAccount().EncryptionPassword = DisplayOption.Value;
             GetDefaultAccount().UseEncryption = true;
@@ -147,7 +147,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
 
     protected bool WriteUsage()
     {
-        if (SuccessLogSetting.IsSet())
+        if (SuccessLogSetting.IsSpecified())
         {
             GetDefaultAccount().Actions.Pre = new BackupActionPre
                                       {
@@ -158,9 +158,9 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             // By default a failing pre action stops the run; passing true for
             // SuccessLogPathSetting lets the run continue.
             bool terminateOnFailuare = true;
-            if (SuccessLogPathSetting.IsSet())
+            if (SuccessLogPathSetting.IsSpecified())
             {
-                terminateOnFailuare = !SuccessLogPathSetting.BoolValue();
+                terminateOnFailuare = !SuccessLogPathSetting.GetBoolValue();
             }
             GetDefaultAccount().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
         }
@@ -171,7 +171,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             GetDefaultAccount().Actions.Pre.Enabled = false;
         }
 
-        if (ErrorLogSetting.IsSet())
+        if (ErrorLogSetting.IsSpecified())
         {
             GetDefaultAccount().Actions.Post = new BackupActionPost
                                         {
@@ -180,9 +180,9 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
                                         };
             // By default the post action does not run after a failed backup.
             bool runOnBackupFail = false;
-            if (ErrorLogPathSetting.IsSet())
+            if (ErrorLogPathSetting.IsSpecified())
             {
-                runOnBackupFail = ErrorLogPathSetting.BoolValue();
+                runOnBackupFail = ErrorLogPathSetting.GetBoolValue();
             }
             GetDefaultAccount().Actions.Post.RunOnBackupFailure = runOnBackupFail;
         }
@@ -196,13 +196,13 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
 
     protected bool ValidatePointInTime()
     {
-        if (pointInTime.IsSet())
+        if (pointInTime.IsSpecified())
         {
             // This uses the same acceptance rule as IsCommandSelected, so a value that passes here
             // also selects a restore type there.
             if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value, out _))
             {
-                MessageLog.Error(StringTable.CachedString526(), pointInTime.RawValue());
+                MessageLog.Error(StringTable.CachedString526(), pointInTime.GetValue());
                 return false;
             }
         }

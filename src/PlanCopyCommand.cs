@@ -391,7 +391,7 @@ public class PlanCopyCommand : CommandBase
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
         base.GetDefaultAccount().AddOption(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
-        this.bucketOption.Aliases.Add(StringTable.nd());
+        this.bucketOption.GetAliases().Add(StringTable.nd());
         base.GetDefaultAccount().AddOption(this.bucketOption);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         this.DisplayOption.SetMasked(true);

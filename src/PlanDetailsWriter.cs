@@ -45,7 +45,7 @@ public class PlanDetailsWriter : CommandBase
     {
         // At least one of name or id is required; OnExecute relies on this to know the name option
         // is set whenever no id is given.
-        if (!planNameOption.IsSet() && !planIdOption.IsSet())
+        if (!planNameOption.IsSpecified() && !planIdOption.IsSpecified())
         {
             MessageLog.WriteError(StringTable.PlanNameOrIdRequired(), new string[0]);
             // Output is flushed before returning false so the error is visible even though the
@@ -65,7 +65,7 @@ public class PlanDetailsWriter : CommandBase
     {
         EngineSettings.Instance.Proxer.ApplyProxy();
         Guid? planId = null;
-        if (planIdOption.IsSet())
+        if (planIdOption.IsSpecified())
         {
             // A value that is not a valid GUID matches no plan, so it is reported as not found.
             planId = Guid.TryParse(planIdOption.GetValue(), out Guid id) ? id : Guid.Empty;
@@ -100,7 +100,7 @@ public class PlanDetailsWriter : CommandBase
             {
                 // The error text names whichever option the lookup used, the id taking precedence,
                 // so the message matches the search that failed.
-                string errorMessage = string.Format(StringTable.PlanNotFound(), planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue());
+                string errorMessage = string.Format(StringTable.PlanNotFound(), planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue());
                 var errorOutput = new JsonOutputError(errorMessage);
                 output = OutputFormatter<JsonOutputError>.GetString(errorOutput, CommandContext.IsJsonFormat);
                 // The content type is emitted before the body so JSON consumers receive the error
@@ -109,7 +109,7 @@ public class PlanDetailsWriter : CommandBase
                 CommandOutput.ToOutput(output, CommandContext.IsJsonFormat, OutputType.StdOut);
                 return;
             }
-            MessageLog.WriteError(StringTable.PlanNotFound(), new[] { planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue() });
+            MessageLog.WriteError(StringTable.PlanNotFound(), new[] { planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue() });
             return;
         }
 
@@ -189,7 +189,7 @@ public class PlanDetailsWriter : CommandBase
         }
         else
         {
-            MessageLog.WriteError(StringTable.UnsupportedPlanKind(), new[] { planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue() });
+            MessageLog.WriteError(StringTable.UnsupportedPlanKind(), new[] { planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue() });
             return;
         }
 

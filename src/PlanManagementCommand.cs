@@ -23,18 +23,18 @@ public class PlanManagementCommand : CommandBase
     protected override void InitializeCommand()
     {
         this.startPlanOption = new CommandOption(StringTable.CachedString410(), StringTable.nL());
-        this.startPlanOption.Aliases.Add(StringTable.nl());
+        this.startPlanOption.GetAliases().Add(StringTable.nl());
         base.GetDefaultAccount().AddOption(this.startPlanOption);
         this.startModeOption = new CommandOption(StringTable.CachedString397(), StringTable.nM(), true);
-        this.startModeOption.Aliases.Add(StringTable.nm());
-        this.startModeOption.Aliases.Add(StringTable.nN());
+        this.startModeOption.GetAliases().Add(StringTable.nm());
+        this.startModeOption.GetAliases().Add(StringTable.nN());
         base.GetDefaultAccount().AddOption(this.startModeOption);
         this.listPlansOption = new CommandOption(StringTable.ab(), StringTable.nn());
-        this.listPlansOption.Aliases.Add(StringTable.ac());
+        this.listPlansOption.GetAliases().Add(StringTable.ac());
         base.GetDefaultAccount().AddOption(this.listPlansOption);
         this.AddDefaultOptions();
         this.stopPlanOption = new CommandOption(StringTable.aD(), StringTable.nO());
-        this.stopPlanOption.Aliases.Add(StringTable.no());
+        this.stopPlanOption.GetAliases().Add(StringTable.no());
         base.GetDefaultAccount().AddOption(this.stopPlanOption);
         base.InitializeCommand();
     }

@@ -109,7 +109,7 @@ public abstract class PlanSettingsBase : CommandBase
         if (this.AddDefaultOptions())
         {
             this.PlanReference = new CommandOption(Localization.StringTable.CachedString171(), Localization.StringTable.CachedString172());
-            this.PlanReference.Aliases.Add(Localization.StringTable.CachedString173());
+            this.PlanReference.GetAliases().Add(Localization.StringTable.CachedString173());
             base.GetDefaultAccount().AddItem(this.PlanReference);
         }
 
@@ -157,13 +157,13 @@ public abstract class PlanSettingsBase : CommandBase
     /// </summary>
     protected internal new bool IsCommandSelected()
     {
-        if (this.AddDefaultOptions() && !this.ActiveSetting.IsExists && !this.PlanReference.IsExists)
+        if (this.AddDefaultOptions() && !this.ActiveSetting.IsSpecified() && !this.PlanReference.IsSpecified())
         {
             MessageLog.ShowError(Localization.StringTable.CachedString182());
             return false;
         }
 
-        if (this.GetCommandOption() && !this.ActiveSetting.IsExists && !this.ConnectionSetting.IsExists)
+        if (this.GetCommandOption() && !this.ActiveSetting.IsSpecified() && !this.ConnectionSetting.IsSpecified())
         {
             MessageLog.ShowError(Localization.StringTable.CachedString183());
             return false;
@@ -207,7 +207,7 @@ public abstract class PlanSettingsBase : CommandBase
         if (!EditionInfo.IsOfflineMode())
         {
             this.NotificationSubjectSetting = new CommandOption(Localization.StringTable.CachedString202(), Localization.StringTable.CachedString203());
-            this.NotificationSubjectSetting.Aliases.Add(Localization.StringTable.CachedString204());
+            this.NotificationSubjectSetting.GetAliases().Add(Localization.StringTable.CachedString204());
             base.GetDefaultAccount().AddItem(this.NotificationSubjectSetting);
         }
 
@@ -235,7 +235,7 @@ public abstract class PlanSettingsBase : CommandBase
         T plan;
         // PlanReference is created only in Backup2 mode. In Restore mode this access needs the
         // field to have been set elsewhere.
-        if (this.PlanReference.IsExists)
+        if (this.PlanReference.IsSpecified())
         {
             BasePlan cloningPlan = PlanManager.FindPlan(this.PlanReference.Value);
             if (cloningPlan == null)
@@ -273,7 +273,7 @@ public abstract class PlanSettingsBase : CommandBase
         bool sendNotification = false;
         bool onlyOnFailure = false;
 
-        if (this.NotificationModeSetting.IsExists)
+        if (this.NotificationModeSetting.IsSpecified())
         {
             string notificationMode = this.NotificationModeSetting.Value;
             // An unknown mode turns email notification off, because both flags start false and
@@ -313,7 +313,7 @@ public abstract class PlanSettingsBase : CommandBase
             this.Plan.Notification = new NotificationSettings();
         }
 
-        if (this.NotificationModeSetting.IsExists)
+        if (this.NotificationModeSetting.IsSpecified())
         {
             this.Plan.Notification.SendNotification = sendNotification;
             this.Plan.Notification.OnlyOnFailure = onlyOnFailure;
@@ -321,17 +321,17 @@ public abstract class PlanSettingsBase : CommandBase
 
         // These options exist only when created by AddNotificationSettings under the matching
         // conditions, hence the null checks.
-        if (this.NotificationSubjectSetting != null && this.NotificationSubjectSetting.IsExists)
+        if (this.NotificationSubjectSetting != null && this.NotificationSubjectSetting.IsSpecified())
         {
             this.Plan.Notification.Subject = this.NotificationSubjectSetting.Value;
         }
 
         // GenerateReport is written only when the option's value reads as yes or no; any other
         // value is reported and leaves it as it was.
-        if (this.ReportSetting != null && this.ReportSetting.IsExists
-            && this.ReportSetting.ToBool(true))
+        if (this.ReportSetting != null && this.ReportSetting.IsSpecified()
+            && this.ReportSetting.IsBooleanValue(true))
         {
-            this.Plan.Notification.GenerateReport = this.ReportSetting.ToBool();
+            this.Plan.Notification.GenerateReport = this.ReportSetting.GetBoolValue();
         }
 
         if (this.Plan.WindowsEventLogNotification == null)
@@ -341,7 +341,7 @@ public abstract class PlanSettingsBase : CommandBase
 
         // Unlike email, an unknown event log mode leaves the existing event log settings as they
         // are. The "off" keyword changes only SendNotification and keeps OnlyOnFailure.
-        if (this.EventLogModeSetting.IsExists)
+        if (this.EventLogModeSetting.IsSpecified())
         {
             string eventLogMode = this.EventLogModeSetting.Value;
             if (eventLogMode == Localization.StringTable.CachedString212())
@@ -360,9 +360,9 @@ public abstract class PlanSettingsBase : CommandBase
             }
         }
 
-        if (this.ForceMissedScheduleSetting != null && this.ForceMissedScheduleSetting.IsExists)
+        if (this.ForceMissedScheduleSetting != null && this.ForceMissedScheduleSetting.IsSpecified())
         {
-            this.Plan.ForceMissedSchedule = this.ForceMissedScheduleSetting.ToBool();
+            this.Plan.ForceMissedSchedule = this.ForceMissedScheduleSetting.GetBoolValue();
         }
 
         return true;
@@ -379,9 +379,9 @@ public abstract class PlanSettingsBase : CommandBase
     {
         // The schedule is enabled when a type is given or when only a start date is given. If
         // neither is present, the schedule is left as it was, and only StopAfter may still change.
-        if (scheduleType.IsExists)
+        if (scheduleType.IsSpecified())
         {
-            if (onceScheduleStartDate.IsExists)
+            if (onceScheduleStartDate.IsSpecified())
             {
                 schedule.DailyRecurrence = false;
                 // Only hour and minute are taken from the start date. Seconds are reset to zero.
@@ -390,7 +390,7 @@ public abstract class PlanSettingsBase : CommandBase
                 schedule.Minutes = time.Minute;
                 schedule.Seconds = 0;
             }
-            else if (!everyHoursFromCmbItem.IsExists &&
+            else if (!everyHoursFromCmbItem.IsSpecified() &&
                 scheduleType.Value != Localization.StringTable.CachedString217() &&
                 scheduleType.Value != Localization.StringTable.CachedString218())
             {
@@ -400,22 +400,22 @@ public abstract class PlanSettingsBase : CommandBase
 
             // The intraday settings are read only when no one-time start is given. A start time
             // always wins, and it turns DailyRecurrence off.
-            if (!onceScheduleStartDate.IsExists && everyHoursFromCmbItem.IsExists)
+            if (!onceScheduleStartDate.IsSpecified() && everyHoursFromCmbItem.IsSpecified())
             {
-                if (everyMinutesFromHour.IsExists)
+                if (everyMinutesFromHour.IsSpecified())
                 {
                     string repeatUnit = everyHoursFromCmbItem.Value;
                     if (repeatUnit == Localization.StringTable.CachedString220())
                     {
                         int hour = 0;
-                        hour = everyMinutesFromHour.ToInt();
+                        hour = everyMinutesFromHour.GetIntValue();
                         // DailyRecurrencePeriod is kept in minutes, so an hour count is scaled by
                         // 60. For example, an input of 2 stores 120.
                         schedule.DailyRecurrencePeriod = 60 * hour;
                     }
                     else if (repeatUnit == Localization.StringTable.CachedString221())
                     {
-                        int minute = everyMinutesFromHour.ToInt();
+                        int minute = everyMinutesFromHour.GetIntValue();
                         schedule.DailyRecurrencePeriod = minute;
                     }
                     else
@@ -443,12 +443,12 @@ public abstract class PlanSettingsBase : CommandBase
                 TimeSpan from = new TimeSpan(0, 0, 0, 0);
                 TimeSpan till = new TimeSpan(0, 23, 59, 59);
 
-                if (everyHoursFromHour.IsExists)
+                if (everyHoursFromHour.IsSpecified())
                 {
                     from = TimeSpan.Parse(everyHoursFromHour.Value);
                 }
 
-                if (eachHours.IsExists)
+                if (eachHours.IsSpecified())
                 {
                     till = TimeSpan.Parse(eachHours.Value);
                 }
@@ -473,7 +473,7 @@ public abstract class PlanSettingsBase : CommandBase
 
                 // Several days can be given in one value, and each day is matched by substring.
                 // With no days given, the weekly schedule runs on all seven days.
-                if (scheduleWeeklyDay.IsExists)
+                if (scheduleWeeklyDay.IsSpecified())
                 {
                     if (scheduleWeeklyDay.Value.Contains(Localization.StringTable.CachedString229()))
                     {
@@ -529,7 +529,7 @@ public abstract class PlanSettingsBase : CommandBase
 
                 // A monthly schedule keeps a single weekday. The checks run from Sunday to
                 // Saturday, so the first match wins when the value names several days.
-                if (scheduleWeeklyDay.IsExists)
+                if (scheduleWeeklyDay.IsSpecified())
                 {
                     if (scheduleWeeklyDay.Value.Contains(Localization.StringTable.CachedString229()))
                     {
@@ -561,7 +561,7 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                 }
 
-                if (scheduleWeekNumberCmbItem.IsExists)
+                if (scheduleWeekNumberCmbItem.IsSpecified())
                 {
                     // Week ordinals are compared without regard to case. A value that matches none
                     // of them leaves WeekNumber unchanged.
@@ -591,9 +591,9 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                 }
 
-                if (scheduleDayOfMonthItem.IsExists)
+                if (scheduleDayOfMonthItem.IsSpecified())
                 {
-                    schedule.DayOfMonth = scheduleDayOfMonthItem.ToInt();
+                    schedule.DayOfMonth = scheduleDayOfMonthItem.GetIntValue();
                 }
             }
             else if (scheduleTypeValue == Localization.StringTable.CachedString227())
@@ -603,7 +603,7 @@ public abstract class PlanSettingsBase : CommandBase
             else if (scheduleTypeValue == Localization.StringTable.CachedString228())
             {
                 schedule.RecurType = RecurType.DayOfMonth;
-                if (!scheduleDayOfMonthItem.IsExists)
+                if (!scheduleDayOfMonthItem.IsSpecified())
                 {
                     MessageLog.ShowError(Localization.StringTable.CachedString242());
                     return false;
@@ -626,7 +626,7 @@ public abstract class PlanSettingsBase : CommandBase
                 {
                     try
                     {
-                        monthlyDayOfMonth = scheduleDayOfMonthItem.ToInt();
+                        monthlyDayOfMonth = scheduleDayOfMonthItem.GetIntValue();
                     }
                     catch (Exception)
                     {
@@ -663,13 +663,13 @@ public abstract class PlanSettingsBase : CommandBase
                 scheduleTypeValue == Localization.StringTable.CachedString227() ||
                 scheduleTypeValue == Localization.StringTable.CachedString228())
             {
-                if (repeatEveryItem.IsExists)
+                if (repeatEveryItem.IsSpecified())
                 {
                     int repeatInt;
 
                     try
                     {
-                        repeatInt = repeatEveryItem.ToInt();
+                        repeatInt = repeatEveryItem.GetIntValue();
                     }
                     catch (Exception)
                     {
@@ -688,7 +688,7 @@ public abstract class PlanSettingsBase : CommandBase
                     schedule.RepeatEvery = repeatInt;
                 }
 
-                if (onceDateOnlyItem.IsExists)
+                if (onceDateOnlyItem.IsSpecified())
                 {
                     schedule.OnceDate = onceDateOnlyItem.ToDate();
                 }
@@ -696,14 +696,14 @@ public abstract class PlanSettingsBase : CommandBase
 
             schedule.Enabled = true;
         }
-        else if (onceScheduleStartDate.IsExists)
+        else if (onceScheduleStartDate.IsSpecified())
         {
             schedule.RecurType = RecurType.Once;
             schedule.OnceDate = onceScheduleStartDate.ToDate();
             schedule.Enabled = true;
         }
 
-        if (this.StopAfterSetting != null && this.StopAfterSetting.IsExists)
+        if (this.StopAfterSetting != null && this.StopAfterSetting.IsSpecified())
         {
             // Input is expected as hours:minutes. For example, "2:30" becomes 2 hours 30 minutes.
             // Any tokens after the second are ignored. Fewer than two tokens, or a token that is

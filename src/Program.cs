@@ -36,13 +36,13 @@ internal class VersionCommand : CommandBase
         var planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionHelp());
         base.GetDefaultAccount().AddOption(planIdOption);
         var userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionHelp());
-        userOption.Aliases.Add(StringTable.UserOptionAlias());
+        userOption.GetAliases().Add(StringTable.UserOptionAlias());
         base.GetDefaultAccount().AddOption(userOption);
         var passwordOption = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionHelp());
-        passwordOption.Aliases.Add(StringTable.PasswordOptionAlias());
+        passwordOption.GetAliases().Add(StringTable.PasswordOptionAlias());
         base.GetDefaultAccount().AddOption(passwordOption);
         var serviceOption = new CommandOption(StringTable.ServiceOption(), StringTable.ServiceOptionHelp());
-        serviceOption.Aliases.Add(StringTable.ServiceOptionAlias());
+        serviceOption.GetAliases().Add(StringTable.ServiceOptionAlias());
         base.GetDefaultAccount().AddOption(serviceOption);
         var endpointOption = new CommandOption(StringTable.MbsEndpointOption(), StringTable.MbsEndpointOptionHelp());
         base.GetDefaultAccount().AddOption(endpointOption);

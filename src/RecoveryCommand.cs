@@ -59,27 +59,27 @@ class RecoveryCommand : CommandBase
     protected override void InitializeCommand()
     {
         destinationArg = new CommandOption(Localization.StringTable.DestinationOptionName(), Localization.StringTable.CachedString703());
-        destinationArg.Aliases.Add(Localization.StringTable.CachedString687());
+        destinationArg.GetAliases().Add(Localization.StringTable.CachedString687());
         base.GetDefaultAccount().Add(destinationArg);
 
         allowTestModeArg = new CommandOption(Localization.StringTable.CachedString704(), Localization.StringTable.CachedString705(), true);
         base.GetDefaultAccount().Add(allowTestModeArg);
 
         passwordArg = new CommandOption(Localization.StringTable.PasswordOptionLongName(), Localization.StringTable.CachedString706());
-        passwordArg.Aliases.Add(Localization.StringTable.PasswordOptionShortName());
+        passwordArg.GetAliases().Add(Localization.StringTable.PasswordOptionShortName());
         passwordArg.SetMasked(true);
         base.GetDefaultAccount().Add(passwordArg);
 
         reinstallArg = new CommandOption(Localization.StringTable.ReinstallOptionName(), Localization.StringTable.CachedString707(), true);
-        reinstallArg.Aliases.Add(Localization.StringTable.CachedString708());
+        reinstallArg.GetAliases().Add(Localization.StringTable.CachedString708());
         base.GetDefaultAccount().Add(reinstallArg);
 
         sizeArg = new CommandOption(Localization.StringTable.CachedString709(), Localization.StringTable.CachedString710(), Localization.StringTable.CachedString711());
-        sizeArg.Aliases.Add(Localization.StringTable.CachedString712());
+        sizeArg.GetAliases().Add(Localization.StringTable.CachedString712());
         base.GetDefaultAccount().Add(sizeArg);
 
         sysDriveSizeArg = new CommandOption(Localization.StringTable.CachedString713(), Localization.StringTable.CachedString714());
-        sysDriveSizeArg.Aliases.Add(Localization.StringTable.CachedString715());
+        sysDriveSizeArg.GetAliases().Add(Localization.StringTable.CachedString715());
         base.GetDefaultAccount().Add(sysDriveSizeArg);
 
         driverFolderArg = new CommandOption(Localization.StringTable.CachedString716(), Localization.StringTable.CachedString717());
@@ -105,22 +105,22 @@ class RecoveryCommand : CommandBase
             return false;
         }
 
-        if (sizeArg.IsPresent && sizeArg.TryParseInt(true))
+        if (sizeArg.IsSpecified() && sizeArg.TryParseInt(true))
         {
             // Only 0, 256 and 512 are accepted, so 128 or 1024 fail here. The check runs only when
             // the option is present and valid. When the option is absent, OnExecute passes 0.
             var validSize = new int[] { 0, 256, 512 };
-            if (!validSize.Contains(sizeArg.IntValue))
+            if (!validSize.Contains(sizeArg.GetIntValue()))
             {
                 string error = string.Format(Localization.StringTable.CachedString720(), sizeArg.Name,
-                    string.Join(Localization.StringTable.ListSeparator(), sizeArg.Aliases), sizeArg.Value, sizeArg.Description);
+                    string.Join(Localization.StringTable.ListSeparator(), sizeArg.GetAliases()), sizeArg.Value, sizeArg.Description);
                 MessageLog.WriteError(error, new string[0]);
                 return false;
             }
         }
 
         //validate driver folder
-        if (driverFolderArg.IsPresent && !FileHelper.Exists(driverFolderArg.Value))
+        if (driverFolderArg.IsSpecified() && !FileHelper.Exists(driverFolderArg.Value))
         {
             MessageLog.WriteError(Localization.StringTable.CachedString721(), new string[0]);
             return false;
@@ -144,7 +144,7 @@ class RecoveryCommand : CommandBase
         }
 
         string destination = destinationArg.Value;
-        string recoveryType = allowTestModeArg.IsPresent ? Localization.StringTable.CachedString701() : Localization.StringTable.CachedString700();
+        string recoveryType = allowTestModeArg.IsSpecified() ? Localization.StringTable.CachedString701() : Localization.StringTable.CachedString700();
         string format = Localization.StringTable.CachedString702();
         WriteFormatted(format, new object[] { recoveryType, destination });
 
@@ -158,9 +158,9 @@ class RecoveryCommand : CommandBase
 
         // An absent size becomes 0 and an absent system drive size becomes an empty string.
         // OnCreateStep is called back once for each step the engine reports.
-        new RecoveryEngine().Create(new RecoveryEngine.RecoveryRequest(allowTestModeArg.IsPresent, destination, settings, EditionInfo.GetName(), commonSettings,
-            passwordArg.Value, PathCombiner.GetDirectory(Assembly.GetEntryAssembly().Location), reinstallArg.IsPresent, sysDriveSizeArg.IsPresent ? sysDriveSizeArg.Value : string.Empty, new RecoveryEngine.RecoveryCallback(OnCreateStep),
-            driverFolderArg.Value, sizeArg.IsPresent ? sizeArg.IntValue : 0, forceArg.IsPresent));
+        new RecoveryEngine().Create(new RecoveryEngine.RecoveryRequest(allowTestModeArg.IsSpecified(), destination, settings, EditionInfo.GetName(), commonSettings,
+            passwordArg.Value, PathCombiner.GetDirectory(Assembly.GetEntryAssembly().Location), reinstallArg.IsSpecified(), sysDriveSizeArg.IsSpecified() ? sysDriveSizeArg.Value : string.Empty, new RecoveryEngine.RecoveryCallback(OnCreateStep),
+            driverFolderArg.Value, sizeArg.IsSpecified() ? sizeArg.GetIntValue() : 0, forceArg.IsSpecified()));
 
         // Done all work, Output RecoveryInfo object
         GetCommandOption();

@@ -38,7 +38,7 @@ public class RestartAppCommand : CommandBase
     protected override void OnExecute()
     {
         EngineSettings.Instance.Proxer.ApplyProxy();
-        string exeFile = FileDialogHelper.GetPath(!_backupStatusFile.IsSet());
+        string exeFile = FileDialogHelper.GetPath(!_backupStatusFile.IsSpecified());
 
         // No path means nothing to start; return without a message.
         if (string.IsNullOrEmpty(exeFile))

@@ -74,7 +74,7 @@ public class RestoreCommand : CommandBase2
         base.AddDefaultOptions();
         PlanFactory factory = new PlanFactory();
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        DisplayOption.SetRequired(true);
+        DisplayOption.SetMasked(true);
         ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
         AddReportLogSettings(ToggleState.Enabled);
         // Report settings are registered above, but the report itself starts disabled.
@@ -120,7 +120,7 @@ public class RestoreCommand : CommandBase2
         if (((PlanSettingsBase)this).AddDefaultOptions())
         {
             Plan = new RestorePlan();
-            if (PlanReference.IsSet())
+            if (PlanReference.IsSpecified())
             {
                 BasePlan plan = PlanManager.FindPlan(PlanReference.GetValue());
                 if (plan == null)
@@ -141,7 +141,7 @@ public class RestoreCommand : CommandBase2
             }
         }
         // The name is applied after any load, so a given name overrides the loaded plan's name.
-        if (((PlanSettingsBase)this).GetCommandOption() && CredentialSetting.IsSet())
+        if (((PlanSettingsBase)this).GetCommandOption() && CredentialSetting.IsSpecified())
         {
             GetPlan().Name = CredentialSetting.GetValue();
         }
@@ -179,7 +179,7 @@ public class RestoreCommand : CommandBase2
         {
             return;
         }
-        if (SelectionOption.IsSet())
+        if (SelectionOption.IsSpecified())
         {
             foreach (string item in SelectionOption.GetValues())
             {

@@ -54,7 +54,7 @@ public class RestoreCommand2 : CommandBase2
         this.RestoreOutput.Account.ID = this.TargetAccount.ID; 
         // The path override is set on a clone, not on the resolved account object, and the clone
         // replaces TargetAccount.
-        if (this.PathOption.IsSet()) { BaseConnection baseConnection = this.TargetAccount.Clone(); baseConnection.BackupPath = this.PathOption.GetValue(); 
+        if (this.PathOption.IsSpecified()) { BaseConnection baseConnection = this.TargetAccount.Clone(); baseConnection.BackupPath = this.PathOption.GetValue(); 
         this.TargetAccount = baseConnection; } 
         BackupSession session = new BackupSession(this.TargetAccount, true, false);
         try {
@@ -74,7 +74,7 @@ public class RestoreCommand2 : CommandBase2
         List<FileItem> files = new List<FileItem>(); List<FolderItem> folders = new List<FolderItem>(); 
         // When no selection is given, both lists stay empty and the command ends with the
         // nothing-to-restore error below.
-        if (this.SelectionOption.IsSet())
+        if (this.SelectionOption.IsSpecified())
             foreach (string path in this.SelectionOption.GetValues())
             {
                 FileItem file = session.FindFile(path); 
@@ -104,30 +104,30 @@ public class RestoreCommand2 : CommandBase2
             // Overwrite is on unless a skip option is given. OnlyNewFiles is handled second, so
             // with both options set the summary shows only RestoreOnlyNewFiles.
             job.SetOverwrite(true); 
-            if (this.SkipExistingOption.IsSet()) { job.SetOverwrite(false); 
+            if (this.SkipExistingOption.IsSpecified()) { job.SetOverwrite(false); 
             // Prints the negation of the overwrite flag, which is true at this point.
             base.WriteFormatted(StringTable.CachedString608(), new object[1] { 
             (object) !job.GetOverwrite() }); 
             this.RestoreOutput.Properties.SkipExistingFiles = true; } 
-            if (this.OnlyNewFilesOption.IsSet()) { job.SetOverwrite(false); 
+            if (this.OnlyNewFilesOption.IsSpecified()) { job.SetOverwrite(false); 
             job.SetOnlyNewFiles(true); 
             WriteMessage(StringTable.CachedString611()); 
             this.RestoreOutput.Properties.SkipExistingFiles = false; 
             this.RestoreOutput.Properties.RestoreOnlyNewFiles = true; 
             } 
-            if (this.DisplayOption.IsSet()) { 
+            if (this.DisplayOption.IsSpecified()) { 
                 job.SetDecryptionPassword(this.DisplayOption.GetValue()); WriteMessage(StringTable.CachedString525()); 
                 // The summary receives a mask, never the password itself.
                 this.RestoreOutput.Properties.DecryptionPassword = StringTable.DecryptionPasswordMask(); 
             } 
-            if (this.NtfsPermissionsOption.IsSet()) { job.SetRestoreNtfsPermissions(this.NtfsPermissionsOption.GetBool());
+            if (this.NtfsPermissionsOption.IsSpecified()) { job.SetRestoreNtfsPermissions(this.NtfsPermissionsOption.GetBoolValue());
              // Read back from the job, so the summary shows the value the job holds.
              this.RestoreOutput.Properties.RestoreNTFSPermission = job.GetRestoreNtfsPermissions(); } 
             // Original location is the default; a destination that is not one of the keywords
             // below overrides it.
             job.SetRestoreToOriginalLocation(true); this.RestoreOutput.Properties.RestoreToOriginalLocation = true; 
-            if (this.DestinationOption.IsSet())
-                if (this.DestinationOption.Matches(new string[] { StringTable.CachedString603(), StringTable.CachedString522() })) { 
+            if (this.DestinationOption.IsSpecified())
+                if (this.DestinationOption.IsOneOf(new string[] { StringTable.CachedString603(), StringTable.CachedString522() })) { 
                 WriteMessage(StringTable.CachedString604()); } 
                 else { 
                     // A missing destination folder is created; if that fails, the command ends
@@ -140,12 +140,12 @@ public class RestoreCommand2 : CommandBase2
             // DateTime.MaxValue is the default, and it is also the value the keyword options
             // select.
             job.SetPointInTime(DateTime.MaxValue); this.RestoreOutput.Properties.RestoreToPointInTime = DateTime.MaxValue;
-            if (this.pointInTime.IsSet())
-                if (this.pointInTime.Matches(new string[] { StringTable.CachedString520(), StringTable.CachedString522() })) { job.SetPointInTime(DateTime.MaxValue); 
+            if (this.pointInTime.IsSpecified())
+                if (this.pointInTime.IsOneOf(new string[] { StringTable.CachedString520(), StringTable.CachedString522() })) { job.SetPointInTime(DateTime.MaxValue); 
                 this.RestoreOutput.Properties.RestoreToPointInTime = DateTime.MaxValue; }
                 else if (DateTime.TryParse(this.pointInTime.GetValue(), out DateTime result)) { job.SetPointInTime(result); 
                 this.RestoreOutput.Properties.RestoreToPointInTime = result; }
-                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.RawValue(), new string[0]); 
+                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.GetValue(), new string[0]); 
                 CommandBase.FlushOutput(); 
                 return; }
             // All statistics below are read from the job status after Run returns.

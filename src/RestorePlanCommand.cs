@@ -55,7 +55,7 @@ public class RestorePlanCommand : RestoreCommand
     {
         // The schedule is disabled before validation. If validation fails, this change stays
         // unsaved.
-        if (SourceSetting.IsExists)
+        if (SourceSetting.IsSpecified())
         {
             ((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule.Enabled = false;
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
@@ -102,7 +102,7 @@ public class RestorePlanCommand : RestoreCommand
         {
             if (item is RestorePlan)
             {
-                if (ConnectionSetting.IsExists)
+                if (ConnectionSetting.IsSpecified())
                 {
                     if (item.ID.Equals(new Guid(ConnectionSetting.GetValue())))
                     {
@@ -120,7 +120,7 @@ public class RestorePlanCommand : RestoreCommand
 
         if (Plan == null)
         {
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             return false;
         }
 
@@ -131,7 +131,7 @@ public class RestorePlanCommand : RestoreCommand
     {
         // The selection replaces the whole item list. Values here skip the duplicate check that
         // AddPlanItems makes, so a repeated value is added twice.
-        if (SelectionOption.IsExists)
+        if (SelectionOption.IsSpecified())
         {
             WriteMessage(StringTable.PlanItemsReplacedMessage());
             ((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Clear();
@@ -151,7 +151,7 @@ public class RestorePlanCommand : RestoreCommand
 
     private void AddPlanItems(CommandOption option)
     {
-        if (option.IsExists)
+        if (option.IsSpecified())
         {
             PlanItem item;
             foreach (string value in option.GetValues())
@@ -178,7 +178,7 @@ public class RestorePlanCommand : RestoreCommand
     /// </summary>
     private void RemovePlanItems(CommandOption option)
     {
-        if (option.IsExists)
+        if (option.IsSpecified())
         {
             PlanItem item;
             foreach (string value in option.GetValues())

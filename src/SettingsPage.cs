@@ -51,8 +51,8 @@ public class SettingsPage : CommandBase
     public CommandOption GetDefaultAccount()
     {
         AccountOption = new CommandOption(StringTable.Qk(), StringTable.QL());
-        AccountOption.Aliases.Add(StringTable.CachedString588());
-        AccountOption.Aliases.Add(StringTable.Ql());
+        AccountOption.GetAliases().Add(StringTable.CachedString588());
+        AccountOption.GetAliases().Add(StringTable.Ql());
         return AccountOption;
     }
 
@@ -75,7 +75,7 @@ public class SettingsPage : CommandBase
         if (advancedMode)
         {
             bandwidthOption = new CommandOption(StringTable.Qm(), StringTable.QN(), StringTable.Qn());
-            bandwidthOption.Aliases.Add(StringTable.QO());
+            bandwidthOption.GetAliases().Add(StringTable.QO());
             base.GetDefaultAccount().AddOption(bandwidthOption);
         }
 
@@ -109,7 +109,7 @@ public class SettingsPage : CommandBase
             base.GetDefaultAccount().AddOption(chunkSizeOption);
 
             simultaneousTransfersOption = new CommandOption(StringTable.MN(), StringTable.QX(), StringTable.Qx());
-            simultaneousTransfersOption.Aliases.Add(StringTable.QY());
+            simultaneousTransfersOption.GetAliases().Add(StringTable.QY());
             base.GetDefaultAccount().AddOption(simultaneousTransfersOption);
 
             retentionTimeOption = new CommandOption(StringTable.cN(), StringTable.cn(), StringTable.cO());
@@ -129,7 +129,7 @@ public class SettingsPage : CommandBase
         }
 
         loggingOption = new CommandOption(StringTable.ab(), StringTable.qa(), StringTable.qB());
-        loggingOption.Aliases.Add(StringTable.qb());
+        loggingOption.GetAliases().Add(StringTable.qb());
         base.GetDefaultAccount().AddOption(loggingOption);
 
         userModeOption = new CommandOption(StringTable.qC(), StringTable.qc(), StringTable.qD());
@@ -137,7 +137,7 @@ public class SettingsPage : CommandBase
         base.GetDefaultAccount().AddOption(userModeOption);
 
         databaseFolderOption = new CommandOption(StringTable.qd(), StringTable.qE());
-        databaseFolderOption.Aliases.Add(StringTable.qe());
+        databaseFolderOption.GetAliases().Add(StringTable.qe());
         base.GetDefaultAccount().AddOption(databaseFolderOption);
 
         // The option is always constructed, even when it is not registered, so OnExecute can use
@@ -240,7 +240,7 @@ public class SettingsPage : CommandBase
                 }
                 else
                 {
-                    WriteFormatted(StringTable.qp(), userModeOption.RawValue());
+                    WriteFormatted(StringTable.qp(), userModeOption.GetValue());
                 }
 
             // isCommonUserMode stays null when the requested mode is already active or the value

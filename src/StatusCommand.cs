@@ -39,7 +39,7 @@ public class StatusCommand : CommandBase
         }
 
         string path;
-        if (_uploadPath.IsSet())
+        if (_uploadPath.IsSpecified())
         {
             path = _uploadPath.GetValue();
             // The clash check uses the name with the archive extension swapped in, since that is
@@ -100,7 +100,7 @@ public class StatusCommand : CommandBase
 
     public bool AddDefaultOptions()
     {
-        if (!_uploadPath.IsSet())
+        if (!_uploadPath.IsSpecified())
         {
             return true;
         }

@@ -382,7 +382,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         //password
         this.passwordOptions = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionDescription());
         // Marked secret so the password value is handled as sensitive by the option parser.
-        this.passwordOptions.SetSecret(true);
+        this.passwordOptions.SetMasked(true);
 		((CommandBase)this).GetDefaultAccount().AddSubOption(this.passwordOptions);
 
         //databases selection type

@@ -19,7 +19,7 @@ public class OptionRulesTests : IDisposable
 		Console.SetOut( console );
 		CommandContext.IsStructuredOutput = false;
 		CommandContext.ErrorOutput.Clear();
-		name.Aliases.Add( "n" );
+		name.GetAliases().Add( "n" );
 		writer.AddOption( name );
 		writer.AddOption( flag );
 		writer.AddOption( count );
