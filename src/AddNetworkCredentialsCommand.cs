@@ -102,7 +102,7 @@ public class AddNetworkCredentialsCommand : CommandBase
         {
             // Errors are logged and not rethrown, and no structured result is written on this
             // path.
-            MessageLog.Error(exception.Message);
+            MessageLog.WriteError(exception.Message);
             CommandBase.FlushOutput();
         }
     }
@@ -113,19 +113,19 @@ public class AddNetworkCredentialsCommand : CommandBase
         // missing.
         if (!sharePathOption.IsSpecified() || string.IsNullOrEmpty(sharePathOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_name);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_name);
             return false;
         }
 
         if (!loginOption.IsSpecified() || string.IsNullOrEmpty(loginOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_login);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_login);
             return false;
         }
 
         if (!passwordOption.IsSpecified() || string.IsNullOrEmpty(passwordOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_password);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_password);
             return false;
         }
 

@@ -119,13 +119,13 @@ public class BackupCommandBase : PlanSettingsBase
         // standard-IA
         if (StandardIaToggle.IsSpecified() && !StandardIaToggle.IsBooleanValue())
         {
-            MessageLog.Error(StringTable.InvalidStandardIaValue());
+            MessageLog.WriteError(StringTable.InvalidStandardIaValue());
             return false;
         }
         // one zone-IA
         if (OneZoneIaToggle.IsSpecified() && !OneZoneIaToggle.IsBooleanValue())
         {
-            MessageLog.Error(StringTable.InvalidOneZoneIaValue());
+            MessageLog.WriteError(StringTable.InvalidOneZoneIaValue());
             return false;
         }
         // This only fails when both toggles are yes. Any other pair is allowed and settled by the
@@ -133,7 +133,7 @@ public class BackupCommandBase : PlanSettingsBase
         if (StandardIaToggle.IsSpecified() && OneZoneIaToggle.IsSpecified() &&
             StandardIaToggle.GetBoolValue() == OneZoneIaToggle.GetBoolValue() && StandardIaToggle.GetBoolValue())
         {
-            MessageLog.Error(StringTable.StorageClassConflict());
+            MessageLog.WriteError(StringTable.StorageClassConflict());
             return false;
         }
 
@@ -150,7 +150,7 @@ public class BackupCommandBase : PlanSettingsBase
 
             if (account == null)
             {
-                MessageLog.Error(StringTable.AccountNotFound());
+                MessageLog.WriteError(StringTable.AccountNotFound());
                 return false;
             }
 
@@ -165,12 +165,12 @@ public class BackupCommandBase : PlanSettingsBase
                     // the enum's zero value. That key is treated as unrecognised.
                     if (storageClass.Key == default(StorageClass))
                     {
-                        MessageLog.Error(string.Format(StringTable.UnsupportedStorageClass(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value))));
+                        MessageLog.WriteError(string.Format(StringTable.UnsupportedStorageClass(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value))));
                         return false;
                     }
                     break;
                 default:
-                    MessageLog.Error(StringTable.StorageClassNotSupported());
+                    MessageLog.WriteError(StringTable.StorageClassNotSupported());
                     return false;
             }
         }
@@ -214,7 +214,7 @@ public class BackupCommandBase : PlanSettingsBase
                             {
                                 if (string.IsNullOrEmpty(DisplayOption.GetValue()))
                                 {
-                                    MessageLog.Error(StringTable.EmptyEncryptionPassword());
+                                    MessageLog.WriteError(StringTable.EmptyEncryptionPassword());
                                     return false;
                                 }
                                 Plan.EncryptionPassword = DisplayOption.GetValue();
@@ -224,17 +224,17 @@ public class BackupCommandBase : PlanSettingsBase
                                 // algorithm matches, nothing is set and the method carries on.
                                 break;
                             }
-                            MessageLog.Error(StringTable.EncryptionPasswordRequired());
+                            MessageLog.WriteError(StringTable.EncryptionPasswordRequired());
                             return false;
                         }
-                        MessageLog.Error(StringTable.InvalidEncryptionKeyLength(), EncryptionToggle.GetValue());
+                        MessageLog.WriteError(StringTable.InvalidEncryptionKeyLength(), EncryptionToggle.GetValue());
                         return false;
                     }
                 }
             }
             else
             {
-                MessageLog.Error(StringTable.InvalidEncryptionAlgorithm(), EncryptionToggle.GetValue());
+                MessageLog.WriteError(StringTable.InvalidEncryptionAlgorithm(), EncryptionToggle.GetValue());
                 return false;
             }
         }

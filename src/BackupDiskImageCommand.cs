@@ -66,7 +66,7 @@ public class BackupDiskImageCommand : CommandBase3
         if (Plan == null)
         {
             // The error names whichever value was used for the lookup, the ID or the name.
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteError(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             FlushOutput();
             return;
         }
@@ -83,7 +83,7 @@ public class BackupDiskImageCommand : CommandBase3
         }
         catch (Exception ex)
         {
-            MessageLog.WriteLine(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             FlushOutput();
             return;
         }
@@ -185,13 +185,13 @@ public class BackupDiskImageCommand : CommandBase3
     {
         if (ActiveSetting.IsSpecified() && ConnectionSetting.IsSpecified())
         {
-            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
+            MessageLog.WriteError(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
             return false;
         }
 
         if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
         {
-            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
+            MessageLog.WriteError(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
             return false;
         }
 

@@ -65,7 +65,7 @@ public class BackupPrefixesCommand : CommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.AddError(StringTable.Z(), ex.Message);
+			MessageLog.WriteError(StringTable.Z(), ex.Message);
 			FlushOutput(); return;
 		}
 
@@ -77,7 +77,7 @@ public class BackupPrefixesCommand : CommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.AddError(StringTable.NQ(), ex.Message);
+			MessageLog.WriteError(StringTable.NQ(), ex.Message);
 			FlushOutput(); return;
 		}
 

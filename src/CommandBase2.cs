@@ -61,25 +61,25 @@ public abstract class CommandBase2 : PlanCommandBase2 {
         // shows its error and stops the check with false.
         if (((PlanSettingsBase)this).GetCommandOption()) {
             if (this.SkipExistingOption.IsSpecified() && !this.SkipExistingOption.IsBooleanValue()) {
-                MessageLog.ShowError(StringTable.CachedString597(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString597(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
             if (this.RestoreDeletedOption.IsSpecified() && !this.RestoreDeletedOption.IsBooleanValue()) {
-                MessageLog.ShowError(StringTable.CachedString598(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString598(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
             if (this.OnlyNewFilesOption.IsSpecified() && !this.OnlyNewFilesOption.IsBooleanValue()) {
-                MessageLog.ShowError(StringTable.CachedString599(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString599(), new string[0]);
                 return false;
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
             if (this.LimitRestoreOption.IsSpecified() && !this.LimitRestoreOption.IsBooleanValue()) {
-                MessageLog.ShowError(StringTable.CachedString600(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString600(), new string[0]);
                 return false;
             }
         }
@@ -89,7 +89,7 @@ public abstract class CommandBase2 : PlanCommandBase2 {
             if (EditionInfo.SupportsNtfsPermissions()) {
                 if (((PlanSettingsBase)this).GetCommandOption()) {
                     if (!this.NtfsPermissionsOption.IsBooleanValue()) {
-                        MessageLog.ShowError(StringTable.CachedString601(), new string[0]);
+                        MessageLog.WriteError(StringTable.CachedString601(), new string[0]);
                         return false;
                     }
                 }
@@ -98,7 +98,7 @@ public abstract class CommandBase2 : PlanCommandBase2 {
                 // The specified flag is cleared so that NTFS permissions are not applied if
                 // IsCommandSelected runs despite the false result.
                 this.NtfsPermissionsOption.SetSpecified(false);
-                MessageLog.ShowError(StringTable.CachedString602(), new string[0]);
+                MessageLog.WriteError(StringTable.CachedString602(), new string[0]);
                 return false;
             }
         }
@@ -129,7 +129,7 @@ public abstract class CommandBase2 : PlanCommandBase2 {
                         k = new string[2];
                         k[0] = this.DestinationOption.Value;
                         k[1] = h.Message;
-                        MessageLog.ShowWarning(t, k);
+                        MessageLog.WriteWarning(t, k);
                         return false;
                     }
                 }

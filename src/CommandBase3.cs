@@ -104,7 +104,7 @@ public class CommandBase3 : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.ShowOutput(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             FlushOutput();
             return;
         }

@@ -62,7 +62,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         // base validation is not reached.
         if (!m_byName.IsSpecified() && !m_byID.IsSpecified())
         {
-            MessageLog.AddError(Resources.strDeleteBackupPlanCommand_No_arguments_specified);
+            MessageLog.WriteError(Resources.strDeleteBackupPlanCommand_No_arguments_specified);
             return false;   
         }
 
@@ -107,7 +107,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         {
             // The error reports the value that was actually searched: the name if given, otherwise
             // the ID.
-            MessageLog.AddError(Resources.strDeleteBackupPlanCommand_Plan_not_found, (m_byName.IsSpecified() ? m_byName.GetValue() : m_byID.GetValue()));
+            MessageLog.WriteError(Resources.strDeleteBackupPlanCommand_Plan_not_found, (m_byName.IsSpecified() ? m_byName.GetValue() : m_byID.GetValue()));
             FlushOutput();
             return;
         }
@@ -122,7 +122,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.AddError(ex.Message);
+            MessageLog.WriteError(ex.Message);
             FlushOutput();
         }
     }

@@ -80,7 +80,7 @@ public class DeleteDiskImageCommand : CommandBase
                 // before the formatted result is written.
                 if (factory.GetException() != null)
                 {
-                    MessageLog.Write(factory.GetException().Message);
+                    MessageLog.WriteError(factory.GetException().Message);
                     FlushOutput();
                     DisconnectSharedDrive(m_disconnectSharedDrive);
                     return;
@@ -92,7 +92,7 @@ public class DeleteDiskImageCommand : CommandBase
         }
         else
         {
-            MessageLog.Write(Resources.strSpecifiedImageBasedBackupIsNotFound);
+            MessageLog.WriteError(Resources.strSpecifiedImageBasedBackupIsNotFound);
             FlushOutput();
             DisconnectSharedDrive(m_disconnectSharedDrive);
         }
@@ -145,14 +145,14 @@ public class DeleteDiskImageCommand : CommandBase
         if (!PasswordOption.IsSpecified() && !UserOption.IsSpecified())
         {
             var taskInfo = new PlanFactory();
-            MessageLog.Write(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
+            MessageLog.WriteError(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
             return false;
         }
 
         var backupConnection = FindAccountByNameOrId(PasswordOption, UserOption, false);
         if (backupConnection == null)
         {
-            MessageLog.Write(Resources.strSelectedConnectionIsNotValid);
+            MessageLog.WriteError(Resources.strSelectedConnectionIsNotValid);
             return false;
         }
 
@@ -182,7 +182,7 @@ public class DeleteDiskImageCommand : CommandBase
         // the account lines.
         if (!m_backupDate.IsSpecified())
         {
-            MessageLog.Write(Resources.strBackupDateIsNotSpecified);
+            MessageLog.WriteError(Resources.strBackupDateIsNotSpecified);
             return false;
         }
 
@@ -191,7 +191,7 @@ public class DeleteDiskImageCommand : CommandBase
         // no offset as local time. Any unparsable value stops the command here.
         if (!DateTime.TryParse(backupDate, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out m_backupDatePDT))
         {
-            MessageLog.Write(Resources.strInvalidValueInParameter, m_backupDate.Name);
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, m_backupDate.Name);
             return false;
         }
 
@@ -238,7 +238,7 @@ public class DeleteDiskImageCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.Write(Resources.strInvalidOperationWith, log.Key);
+                    MessageLog.WriteError(Resources.strInvalidOperationWith, log.Key);
                 }
             }
         }

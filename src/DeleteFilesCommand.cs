@@ -80,7 +80,7 @@ public class DeleteFilesCommand : CommandBase
         }
         catch (Exception ex)
         {
-            MessageLog.AddError(Resources.strDeleteFilesAndFolders_Unable_to_connect_to, ex.Message);
+            MessageLog.WriteError(Resources.strDeleteFilesAndFolders_Unable_to_connect_to, ex.Message);
             FlushOutput();
             Disconnect(isNetwork);
             return;
@@ -103,7 +103,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_file_or_directory, path);
+                    MessageLog.WriteWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_file_or_directory, path);
                 }
             }
         }
@@ -121,7 +121,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_wilcard, wildcard);
+                    MessageLog.WriteWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_wilcard, wildcard);
                 }
             }
         }
@@ -155,7 +155,7 @@ public class DeleteFilesCommand : CommandBase
                 {
                     // A file with no versions is reported as an error and contributes nothing.
                     var error = string.Format(Resources.strDeleteFilesAndFolders_Empty_path, dequed.GetPath());
-                    MessageLog.AddError(error);
+                    MessageLog.WriteError(error);
                 }
             }
             else if (dequed is FolderItem)
@@ -229,7 +229,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddError(Resources.strDeleteFilesAndFolders_File_deleted_unableto, osr.GetPath());
+                    MessageLog.WriteError(Resources.strDeleteFilesAndFolders_File_deleted_unableto, osr.GetPath());
                 }
             }
         }

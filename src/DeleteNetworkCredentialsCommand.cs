@@ -72,7 +72,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
             !deleteByLogin.IsSpecified() &&
             !deleteByNameAndLogin.IsSpecified())
         {
-            MessageLog.AddError(
+            MessageLog.WriteError(
                 Resources.strDeleteNetworkCredentials_Arguments_are_not_specified);
             return false;
         }
@@ -142,7 +142,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                         }
                         else
                         {
-                            MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_path_not_found, v);
+                            MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_path_not_found, v);
                         }
                     }
                 }
@@ -176,7 +176,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                         }
                         else
                         {
-                            MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_login_not_found, v);
+                            MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_login_not_found, v);
                         }
                     }
                 }
@@ -230,7 +230,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                             }
                             else
                             {
-                                MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_pair_path_and_login_not_found, name, login);
+                                MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_pair_path_and_login_not_found, name, login);
                             }
                         }
                     }
@@ -241,7 +241,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
         {
             // Any exception ends the command with a logged error. Saves made for earlier values
             // remain in effect.
-            MessageLog.AddError(ex.Message);
+            MessageLog.WriteError(ex.Message);
         }
 
     }

@@ -69,7 +69,7 @@ public class EditAccountCommand : CommandBase
         // base checks run.
         if (!arAccountName.IsSpecified())
         {
-            MessageLog.Error(Resources.strAccountNameIsNotSpecifed);
+            MessageLog.WriteError(Resources.strAccountNameIsNotSpecifed);
             return false;
         }
 
@@ -97,7 +97,7 @@ public class EditAccountCommand : CommandBase
 
             if (currentAccount == null)
             {
-                MessageLog.Error(string.Format(Resources.EditAccount_Run_Account_not_found, arAccountName.Value));
+                MessageLog.WriteError(string.Format(Resources.EditAccount_Run_Account_not_found, arAccountName.Value));
                 FlushOutput();
                 return;
             }
@@ -185,7 +185,7 @@ public class EditAccountCommand : CommandBase
         }
         catch (Exception ex)
         {
-            MessageLog.Error(ex.Message);
+            MessageLog.WriteError(ex.Message);
         }
     }
 }

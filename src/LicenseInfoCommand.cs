@@ -85,7 +85,7 @@ public class LicenseInfoCommand : CommandBase
                 // Any failure of the check is logged and reported as an error rather than ending
                 // the command.
                 Log.ErrorFormat(StringTable.LicenseCheckError(), ex);
-                MessageLog.AddError(String.Format(StringTable.LicenseCheckError(), ex.Message), new string[0]);
+                MessageLog.WriteError(String.Format(StringTable.LicenseCheckError(), ex.Message), new string[0]);
                 FlushOutput();
             }
 

@@ -32,17 +32,6 @@ public static class MessageLog
 			ConsoleOutput.WriteLine( text );
 	}
 
-	public static void ShowError( string format, params object[] args ) { WriteError( format, args ); }
-	public static void Error( string format, params object[] args ) { WriteError( format, args ); }
-	public static void AddError( string format, params object[] args ) { WriteError( format, args ); }
-	public static void Write( string format, params object[] args ) { WriteError( format, args ); }
-	public static void WriteLine( string format, params object[] args ) { WriteError( format, args ); }
-	public static void ShowOutput( string format, params object[] args ) { WriteError( format, args ); }
-
-	public static void AddWarning( string format, params object[] args ) { WriteWarning( format, args ); }
-	public static void Warning( string format, params object[] args ) { WriteWarning( format, args ); }
-	public static void ShowWarning( string format, params object[] args ) { WriteWarning( format, args ); }
-
 	private static string Format( string format, object[] args )
 	{
 		return args == null || args.Length == 0 ? format : string.Format( format, args );

@@ -47,7 +47,7 @@ public class NetworkCredentialsListCommand : CommandBase
 		// does not run.
 		if (false == _simple.IsSpecified() && false == _compatibility.IsSpecified())
 		{
-			MessageLog.AddError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
+			MessageLog.WriteError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
 			WriteMessage(base.GetDefaultAccount().GetHelpText()); FlushOutput();
 			return false;
 		}
@@ -95,12 +95,12 @@ public class NetworkCredentialsListCommand : CommandBase
 
 					if (hasError)
 					{
-						MessageLog.AddWarning(networkErrror);
+						MessageLog.WriteWarning(networkErrror);
 					}
 				}
 				catch (Exception ex)
 				{
-					MessageLog.AddError(ex.Message);
+					MessageLog.WriteError(ex.Message);
 					FlushOutput();
 					return;
 				}

@@ -202,7 +202,7 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             // also selects a restore type there.
             if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value, out _))
             {
-                MessageLog.Error(StringTable.CachedString526(), pointInTime.GetValue());
+                MessageLog.WriteError(StringTable.CachedString526(), pointInTime.GetValue());
                 return false;
             }
         }

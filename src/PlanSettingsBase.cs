@@ -159,13 +159,13 @@ public abstract class PlanSettingsBase : CommandBase
     {
         if (this.AddDefaultOptions() && !this.ActiveSetting.IsSpecified() && !this.PlanReference.IsSpecified())
         {
-            MessageLog.ShowError(Localization.StringTable.CachedString182());
+            MessageLog.WriteError(Localization.StringTable.CachedString182());
             return false;
         }
 
         if (this.GetCommandOption() && !this.ActiveSetting.IsSpecified() && !this.ConnectionSetting.IsSpecified())
         {
-            MessageLog.ShowError(Localization.StringTable.CachedString183());
+            MessageLog.WriteError(Localization.StringTable.CachedString183());
             return false;
         }
 
@@ -240,13 +240,13 @@ public abstract class PlanSettingsBase : CommandBase
             BasePlan cloningPlan = PlanManager.FindPlan(this.PlanReference.Value);
             if (cloningPlan == null)
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString210(), this.PlanReference.Value);
+                MessageLog.WriteError(Localization.StringTable.CachedString210(), this.PlanReference.Value);
                 return null;
             }
 
             if (!(cloningPlan is T))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString211());
+                MessageLog.WriteError(Localization.StringTable.CachedString211());
                 return null;
             }
 
@@ -296,14 +296,14 @@ public abstract class PlanSettingsBase : CommandBase
             if (!EditionInfo.IsOfflineMode() &&
                 string.IsNullOrEmpty(TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Email))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString214());
+                MessageLog.WriteError(Localization.StringTable.CachedString214());
                 return false;
             }
 
             if (EditionInfo.UsesSmtpServer() &&
                 string.IsNullOrEmpty(TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Server))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString215());
+                MessageLog.WriteError(Localization.StringTable.CachedString215());
                 return false;
             }
         }
@@ -394,7 +394,7 @@ public abstract class PlanSettingsBase : CommandBase
                 scheduleType.Value != Localization.StringTable.CachedString217() &&
                 scheduleType.Value != Localization.StringTable.CachedString218())
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString219(), onceScheduleStartDate.Name);
+                MessageLog.WriteError(Localization.StringTable.CachedString219(), onceScheduleStartDate.Name);
                 return false;
             }
 
@@ -420,7 +420,7 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                     else
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString222());
+                        MessageLog.WriteError(Localization.StringTable.CachedString222());
                         return false;
                     }
                     schedule.DailyRecurrence = true;
@@ -434,7 +434,7 @@ public abstract class PlanSettingsBase : CommandBase
                 // schedule would be saved with a period of zero minutes.
                 if (schedule.DailyRecurrence == true && schedule.DailyRecurrencePeriod == 0)
                 {
-                    MessageLog.ShowError(Localization.StringTable.CachedString223());
+                    MessageLog.WriteError(Localization.StringTable.CachedString223());
                     return false;
                 }
 
@@ -605,7 +605,7 @@ public abstract class PlanSettingsBase : CommandBase
                 schedule.RecurType = RecurType.DayOfMonth;
                 if (!scheduleDayOfMonthItem.IsSpecified())
                 {
-                    MessageLog.ShowError(Localization.StringTable.CachedString242());
+                    MessageLog.WriteError(Localization.StringTable.CachedString242());
                     return false;
                 }
 
@@ -630,7 +630,7 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                     catch (Exception)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString245());
+                        MessageLog.WriteError(Localization.StringTable.CachedString245());
                         return false;
                     }
                 }
@@ -642,7 +642,7 @@ public abstract class PlanSettingsBase : CommandBase
                 {
                     if (monthlyDayOfMonth != int.MaxValue)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString245());
+                        MessageLog.WriteError(Localization.StringTable.CachedString245());
                         return false;
                     }
                 }
@@ -673,7 +673,7 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                     catch (Exception)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString246());
+                        MessageLog.WriteError(Localization.StringTable.CachedString246());
                         return false;
                     }
 
@@ -681,7 +681,7 @@ public abstract class PlanSettingsBase : CommandBase
                     // or a negative value is refused rather than stored.
                     if (repeatInt < 1 || repeatInt > 31)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString246());
+                        MessageLog.WriteError(Localization.StringTable.CachedString246());
                         return false;
                     }
 
@@ -711,21 +711,21 @@ public abstract class PlanSettingsBase : CommandBase
             string[] tokens = this.StopAfterSetting.Value.Split(':');
             if (tokens.Count() < 2)
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 
             int hours;
             if (!int.TryParse(tokens[0], out hours))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 
             int minutes;
             if (!int.TryParse(tokens[1], out minutes))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 

@@ -37,8 +37,8 @@ internal class CommandLineRunner
             }
             catch (Exception ex)
             {
-                MessageLog.Warning("CmdLine.Warning.ReadingProvided", new[] { ex.Message });
-                MessageLog.Warning("CmdLine.RawCommandLine", new[] { Environment.CommandLine });
+                MessageLog.WriteWarning("CmdLine.Warning.ReadingProvided", new[] { ex.Message });
+                MessageLog.WriteWarning("CmdLine.RawCommandLine", new[] { Environment.CommandLine });
             }
 
             // The -engineconfigfile pair is taken only when it is not the first argument and a
@@ -729,7 +729,7 @@ internal class CommandLineRunner
             // The error goes to both the log and the message log. Buffered command output is
             // flushed before exiting with 1, the same code used when no backup is present.
             Log.ErrorFormat(StringTable.UnhandledErrorMessage(), ex);
-            MessageLog.Error(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
+            MessageLog.WriteError(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
             CommandBase.FlushOutput();
             return 1;
         }

@@ -391,7 +391,7 @@ internal class VersionCommand : CommandBase
         }
         catch (Exception error)
         {
-            MessageLog.Write(error.Message, new string[0]);
+            MessageLog.WriteError(error.Message, new string[0]);
         }
     }
 

@@ -34,7 +34,7 @@ public class ResetLicenseCommand : LicenseInfoCommand
     {
         if (!LicenseService<LicenseProduct>.IsLicensed())
         {
-            MessageLog.AddError(StringTable.ResetRequiresLicense(), new string[0]);
+            MessageLog.WriteError(StringTable.ResetRequiresLicense(), new string[0]);
             FlushOutput();
             return;
         }
@@ -60,7 +60,7 @@ public class ResetLicenseCommand : LicenseInfoCommand
             default:
                 // Any other result shows the error with the support address and flushes it.
                 WriteFormatted(StringTable.LicenseResetError(), new object[] { EngineSettings.SupportEmail });
-                MessageLog.AddError(StringTable.LicenseResetError(), new string[] { EngineSettings.SupportEmail });
+                MessageLog.WriteError(StringTable.LicenseResetError(), new string[] { EngineSettings.SupportEmail });
                 FlushOutput();
                 break;
         }

@@ -69,7 +69,7 @@ public class SavePlanCommand : PlanCommandBase
 	{
 		if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
 		{
-			MessageLog.Error(Resources.strplanNameIsNotSpecifed);
+			MessageLog.WriteError(Resources.strplanNameIsNotSpecifed);
 			return false;
 		}
 
@@ -148,7 +148,7 @@ public class SavePlanCommand : PlanCommandBase
 			}
 			else
 			{
-				MessageLog.Error(Resources.strIncorrectDateTime, ReBackupModifiedSince.Value);
+				MessageLog.WriteError(Resources.strIncorrectDateTime, ReBackupModifiedSince.Value);
 			}
 		}
 
@@ -217,7 +217,7 @@ public class SavePlanCommand : PlanCommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.Error(ex.Message);
+			MessageLog.WriteError(ex.Message);
 			FlushOutput();
 			return;
 		}
@@ -316,7 +316,7 @@ public class SavePlanCommand : PlanCommandBase
 
         if (Plan == null)
         {
-            MessageLog.Error(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified() ? ConnectionSetting.Value : ActiveSetting.Value);
+            MessageLog.WriteError(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified() ? ConnectionSetting.Value : ActiveSetting.Value);
             return false;
         }
 

@@ -49,7 +49,7 @@ public class StatusCommand : CommandBase
 
             if (File.Exists(archivePath))
             {
-                MessageLog.ShowError(StringTable.FileAlreadyExistsError(), new string[] { path });
+                MessageLog.WriteError(StringTable.FileAlreadyExistsError(), new string[] { path });
                 FlushOutput();
                 return;
             }
@@ -68,7 +68,7 @@ public class StatusCommand : CommandBase
                 // file name.
                 if (path.EndsWith(StringTable.DirectorySeparator()))
                 {
-                    MessageLog.ShowError(StringTable.DirectoryNotFoundError(), new string[] { path });
+                    MessageLog.WriteError(StringTable.DirectoryNotFoundError(), new string[] { path });
                     FlushOutput();
                     return;
                 }
@@ -78,7 +78,7 @@ public class StatusCommand : CommandBase
                 string directory = Path.GetDirectoryName(path);
                 if (directory.Length > 0 && !Directory.Exists(directory))
                 {
-                    MessageLog.ShowError(StringTable.DirectoryNotFoundError(), new string[] { directory });
+                    MessageLog.WriteError(StringTable.DirectoryNotFoundError(), new string[] { directory });
                     FlushOutput();
                     return;
                 }
@@ -107,7 +107,7 @@ public class StatusCommand : CommandBase
 
         if (string.IsNullOrWhiteSpace(_uploadPath.GetValue()))
         {
-            MessageLog.ShowError(StringTable.OutputPathEmptyError(), new string[0]);
+            MessageLog.WriteError(StringTable.OutputPathEmptyError(), new string[0]);
             return false;
         }
 
@@ -118,7 +118,7 @@ public class StatusCommand : CommandBase
         }
         catch
         {
-            MessageLog.ShowError(StringTable.OutputPathInvalidError(), new string[0]);
+            MessageLog.WriteError(StringTable.OutputPathInvalidError(), new string[0]);
             return false;
         }
         return true;

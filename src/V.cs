@@ -125,7 +125,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 			// without creating anything.
 			if (copyPlan == null)
 			{
-				MessageLog.ShowOutput(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value });
+				MessageLog.WriteError(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value });
 				CommandBase.FlushOutput();
 
 				return;
@@ -135,7 +135,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 			// BackupDatabasePlan.
 			if (!(copyPlan is BackupDatabasePlan))
 			{
-				MessageLog.ShowOutput(StringTable.UnexpectedPlanType(), new string[0]);
+				MessageLog.WriteError(StringTable.UnexpectedPlanType(), new string[0]);
 				CommandBase.FlushOutput();
 
 				return;
@@ -177,7 +177,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.ShowOutput(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             CommandBase.FlushOutput();
             return;
         }
@@ -304,7 +304,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         if (!((BackupDatabasePlan)this.Plan).Schedule.Enabled && ((BackupDatabasePlan)this.Plan).ScheduleDiff.Enabled)
         {
             ((BackupDatabasePlan) this.Plan).ScheduleDiff.Enabled = false;
-			MessageLog.ShowOutput(StringTable.DifferentialScheduleDisabled(), new string[0]);
+			MessageLog.WriteError(StringTable.DifferentialScheduleDisabled(), new string[0]);
         }
 
         // The log schedule follows the same order as the differential one: apply the options
@@ -321,7 +321,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         if (!((BackupDatabasePlan)this.Plan).Schedule.Enabled && ((BackupDatabasePlan)this.Plan).ScheduleTLog.Enabled)
         {
             ((BackupDatabasePlan) this.Plan).ScheduleTLog.Enabled = false;
-			MessageLog.ShowOutput(StringTable.TLogScheduleDisabled(), new string[0]);
+			MessageLog.WriteError(StringTable.TLogScheduleDisabled(), new string[0]);
         }
 
 		this.WriteUsage();
