@@ -774,7 +774,7 @@ public class AddAccountCommand : CommandBase
         mbsStorageName = DefaultNames.GetMbsStorageType();
 
         accountNameParam = new CommandOption(StringTable.CachedString117(), Resources.strDisplayNameDescription);
-        base.GetDefaultAccount().AddOption(accountNameParam);
+        base.GetDefaultAccount().Add(accountNameParam);
 
         if (!EditionInfo.IsMbs())
         {
@@ -819,7 +819,7 @@ public class AddAccountCommand : CommandBase
         }
 
         storageTypeParam = new CommandOption(StringTable.CachedString121(), Resources.strStorageTypeParameterDescription, this.typesOfClouds);
-        base.GetDefaultAccount().AddOption(storageTypeParam);
+        base.GetDefaultAccount().Add(storageTypeParam);
 
         // These fields are reset to null so that options not created below for this edition read
         // as absent in OnExecute.
@@ -840,60 +840,60 @@ public class AddAccountCommand : CommandBase
         if (EditionInfo.IsMbs())
         {
             mbsAccountUserParam = new CommandOption(StringTable.CachedString122(), Resources.AddMBSAccount_Run_email_Specify_user_email);
-            base.GetDefaultAccount().AddOption(mbsAccountUserParam);
+            base.GetDefaultAccount().Add(mbsAccountUserParam);
 
             mbsAccountPasswordParam = new CommandOption(StringTable.CachedString123(), Resources.AddMBSAccount_Run_password_Specify_password_for_user);
             // The password is marked as encrypted, as are both keys below, so their values are
             // handled as secret option values.
             mbsAccountPasswordParam.SetMasked(true);
 
-            base.GetDefaultAccount().AddOption(mbsAccountPasswordParam);
+            base.GetDefaultAccount().Add(mbsAccountPasswordParam);
         }
         else
         {
             amazonS3AccessKeyParam = new CommandOption(StringTable.CachedString124(), Resources.strAccessKeyParameterDescription);
             amazonS3AccessKeyParam.SetMasked(true);
-            base.GetDefaultAccount().AddOption(amazonS3AccessKeyParam);
+            base.GetDefaultAccount().Add(amazonS3AccessKeyParam);
             
             amazonS3SecretKeyParam = new CommandOption(StringTable.CachedString125(), Resources.strSecretKeyParameterDescription);
             amazonS3SecretKeyParam.SetMasked(true);
-            base.GetDefaultAccount().AddOption(amazonS3SecretKeyParam);
+            base.GetDefaultAccount().Add(amazonS3SecretKeyParam);
 
             servicePointParam = new CommandOption(StringTable.CachedString126(), Resources.strServicePointParameterDescription);
-            base.GetDefaultAccount().AddOption(servicePointParam);
+            base.GetDefaultAccount().Add(servicePointParam);
 
             openStackAccessKeyParam = new CommandOption(StringTable.CachedString127(), StringTable.CachedString128());
             // The OpenStack and Google options are hidden from help but still accepted on the
             // command line.
             openStackAccessKeyParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(openStackAccessKeyParam);
+            base.GetDefaultAccount().Add(openStackAccessKeyParam);
 
             openStackAuthTypeParam = new CommandOption(StringTable.CachedString129(), StringTable.CachedString130(), StringTable.CachedString131());
             openStackAuthTypeParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(openStackAuthTypeParam);
+            base.GetDefaultAccount().Add(openStackAuthTypeParam);
 
             openStackDomainParam = new CommandOption(StringTable.CachedString132(), StringTable.CachedString133());
             openStackDomainParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(openStackDomainParam);
+            base.GetDefaultAccount().Add(openStackDomainParam);
 
             useServiceAccountParam = new CommandOption(StringTable.CachedString134(), StringTable.CachedString135(), StringTable.CachedString136());
             useServiceAccountParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(useServiceAccountParam);
+            base.GetDefaultAccount().Add(useServiceAccountParam);
 
             googleAccessKeyServiceAccountParam = new CommandOption(StringTable.CachedString137(), StringTable.CachedString138());
             googleAccessKeyServiceAccountParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(googleAccessKeyServiceAccountParam);
+            base.GetDefaultAccount().Add(googleAccessKeyServiceAccountParam);
 
             googleProjectIdParam = new CommandOption(StringTable.CachedString139(), StringTable.CachedString140());
             googleProjectIdParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(googleProjectIdParam);
+            base.GetDefaultAccount().Add(googleProjectIdParam);
 
             privateKeyFilePathParam = new CommandOption(StringTable.CachedString141(), StringTable.CachedString142());
             privateKeyFilePathParam.SetVisible(false);
-            base.GetDefaultAccount().AddOption(privateKeyFilePathParam);
+            base.GetDefaultAccount().Add(privateKeyFilePathParam);
 
             rackspaceAccountTypeParam = new CommandOption(StringTable.CachedString143(), StringTable.CachedString144(), string.Format(StringTable.CachedString145(), StringTable.CachedString116(), StringTable.CachedString146()));
-            base.GetDefaultAccount().AddOption(rackspaceAccountTypeParam);
+            base.GetDefaultAccount().Add(rackspaceAccountTypeParam);
         }
         
         if (EditionInfo.IsMbs())
@@ -905,14 +905,14 @@ public class AddAccountCommand : CommandBase
             backupNameParam = new CommandOption(StringTable.CachedString147(), Resources.strBackupNameParameterDescription);
         }
         
-        base.GetDefaultAccount().AddOption(backupNameParam);
+        base.GetDefaultAccount().Add(backupNameParam);
 
         backupPrefixParam = new CommandOption(StringTable.CachedString148(), Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().AddOption(backupPrefixParam);
+        base.GetDefaultAccount().Add(backupPrefixParam);
 
         utilizeHttpsParam = null;
         utilizeHttpsParam = new CommandOption(StringTable.CachedString149(), Resources.strSslParameterDescription, StringTable.CachedString150());
-        base.GetDefaultAccount().AddOption(utilizeHttpsParam);
+        base.GetDefaultAccount().Add(utilizeHttpsParam);
 
         base.AddDefaultOptions();
         // The managed-service options are built after the default options, and they are added on

@@ -25,16 +25,16 @@ public class AddNetworkCredentialsCommand : CommandBase
     {
         sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
         sharePathOption.GetAliases().Add(StringTable.CachedString509());
-        base.GetDefaultAccount().AddOption(sharePathOption);
+        base.GetDefaultAccount().Add(sharePathOption);
 
         loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
         loginOption.GetAliases().Add(StringTable.CachedString510());
-        base.GetDefaultAccount().AddOption(loginOption);
+        base.GetDefaultAccount().Add(loginOption);
 
         passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
         passwordOption.GetAliases().Add(StringTable.PasswordAlias());
         passwordOption.SetMasked(true);
-        base.GetDefaultAccount().AddOption(passwordOption);
+        base.GetDefaultAccount().Add(passwordOption);
 
         base.AddDefaultOptions();
 

@@ -23,7 +23,7 @@ public class AdminCommandRunner : CommandBase
     protected override void InitializeCommand()
     {
         commandOption = new CommandOption("command", "The command and its options, as one quoted text.", "text");
-        base.GetDefaultAccount().AddOption(commandOption);
+        base.GetDefaultAccount().Add(commandOption);
         base.InitializeCommand();
     }
 

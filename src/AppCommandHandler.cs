@@ -46,7 +46,7 @@ public class AppCommandHandler : CommandBase
 
     SetCommandOption(StringTable.ny());
     CommandOption edition = new CommandOption(StringTable.CachedString397(), StringTable.nZ());
-    base.GetDefaultAccount().AddOption(edition);
+    base.GetDefaultAccount().Add(edition);
     CommandOption productOption = null;
 
     List<string> available = null;
@@ -56,7 +56,7 @@ public class AppCommandHandler : CommandBase
       // throws.
       available = (from o in alist where o.B() select ((LicensedProduct)o).b()).ToList<string>();
       productOption = new CommandOption(StringTable.BJ(), string.Format(StringTable.nz(), String.Join(StringTable.Bh(), available)));
-      base.GetDefaultAccount().AddOption(productOption);
+      base.GetDefaultAccount().Add(productOption);
     }
 
     // A parse failure flushes pending output before returning, so its messages are shown.

@@ -33,37 +33,37 @@ public class BackupCommandBase : PlanSettingsBase
         PlanFactory factory = new PlanFactory();
 
         CompressionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Copy);
-        ((CommandBase)this).GetDefaultAccount().AddOption(CompressionToggle);
+        ((CommandBase)this).GetDefaultAccount().Add(CompressionToggle);
 
         EncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Default);
-        ((CommandBase)this).GetDefaultAccount().AddOption(EncryptionToggle);
+        ((CommandBase)this).GetDefaultAccount().Add(EncryptionToggle);
 
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         // The encryption password is masked when entered.
         DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
+        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
         // All options are created whether or not they are added, so the IsSpecified checks later never
         // meet a null field. They are added only when the product allows them and the account mode
         // is Mbs.
         if (TorbeRo.Backup.Product.Resources.AllowSSE && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(ServerSideEncryptionToggle);
+            ((CommandBase)this).GetDefaultAccount().Add(ServerSideEncryptionToggle);
 
         StandardIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Archive);
         // These toggles are hidden, while the storage class option remains listed.
         StandardIaToggle.SetVisible(false);
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(StandardIaToggle);
+            ((CommandBase)this).GetDefaultAccount().Add(StandardIaToggle);
 
         OneZoneIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Scheduled);
         OneZoneIaToggle.SetVisible(false);
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(OneZoneIaToggle);
+            ((CommandBase)this).GetDefaultAccount().Add(OneZoneIaToggle);
 
         StorageClassChoice = new CommandOption(StringTable.StorageClassOptionName(), StringTable.StorageClassOptionDescription(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value)));
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(StorageClassChoice);
+            ((CommandBase)this).GetDefaultAccount().Add(StorageClassChoice);
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public class BackupCommandBase : PlanSettingsBase
         GetDefaultAccount();
 
         SavePlanInCloudToggle = new CommandOption(StringTable.SavePlanInCloudOptionName(), StringTable.SavePlanInCloudDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(SavePlanInCloudToggle);
+        ((CommandBase)this).GetDefaultAccount().Add(SavePlanInCloudToggle);
 
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
                           out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
@@ -87,24 +87,24 @@ public class BackupCommandBase : PlanSettingsBase
 
         // retention policy
         useDefaultRetentionToggle = new CommandOption(StringTable.UseDefaultRetentionOptionName(), StringTable.UseDefaultRetentionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(useDefaultRetentionToggle);
+        ((CommandBase)this).GetDefaultAccount().Add(useDefaultRetentionToggle);
 
         retentionByAgeOption = new CommandOption(StringTable.RetentionByAgeOptionName(), StringTable.RetentionByAgeDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionByAgeOption);
+        ((CommandBase)this).GetDefaultAccount().Add(retentionByAgeOption);
 
         retentionVersionsOption = new CommandOption(StringTable.RetentionVersionsOptionName(), StringTable.RetentionVersionsDescription(), StringTable.RetentionVersionsValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionVersionsOption);
+        ((CommandBase)this).GetDefaultAccount().Add(retentionVersionsOption);
 
         deleteLastVersionToggle = new CommandOption(StringTable.DeleteLastVersionOptionName(), StringTable.DeleteLastVersionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(deleteLastVersionToggle);
+        ((CommandBase)this).GetDefaultAccount().Add(deleteLastVersionToggle);
 
         retentionDelayOption = new CommandOption(StringTable.RetentionDelayOptionName(), StringTable.RetentionDelayDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionDelayOption);
+        ((CommandBase)this).GetDefaultAccount().Add(retentionDelayOption);
 
         ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
 
         ForceMissedScheduleSetting = new CommandOption(StringTable.ForceMissedScheduleOptionName(), StringTable.ForceMissedScheduleDescription(), StringTable.ForceMissedScheduleValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ForceMissedScheduleSetting);
+        ((CommandBase)this).GetDefaultAccount().Add(ForceMissedScheduleSetting);
     }
     // ===============================================
     //  END CONTROLS CREATION

@@ -16,7 +16,7 @@ public class BackupPlanCommand : CommandBase
 	protected override void InitializeCommand()
 	{
 		planOption = new CommandOption( "plan", "The name or ID of the backup plan.", "name|id" );
-		base.GetDefaultAccount().AddOption( planOption );
+		base.GetDefaultAccount().Add( planOption );
 		AddDefaultOptions();
 		base.InitializeCommand();
 	}

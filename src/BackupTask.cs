@@ -143,43 +143,43 @@ public class BackupTask : BackupCommandBase
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        ((CommandBase)this).GetDefaultAccount().AddOption(SourcePathItem);
+        ((CommandBase)this).GetDefaultAccount().Add(SourcePathItem);
         DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DestinationPathItem);
+        ((CommandBase)this).GetDefaultAccount().Add(DestinationPathItem);
 
         // Simple mode and custom path exist only when this edition check is false; ApplySettings
         // guards their use with the same check.
         if (!EditionInfo.ad())
         {
             SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
-            ((CommandBase)this).GetDefaultAccount().AddOption(SimpleModeItem);
+            ((CommandBase)this).GetDefaultAccount().Add(SimpleModeItem);
             CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
-            ((CommandBase)this).GetDefaultAccount().AddOption(CustomPathItem);
+            ((CommandBase)this).GetDefaultAccount().Add(CustomPathItem);
         }
 
         IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFolderItem);
+        ((CommandBase)this).GetDefaultAccount().Add(IncludeFolderItem);
         IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
-        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFilterItem);
+        ((CommandBase)this).GetDefaultAccount().Add(IncludeFilterItem);
         FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-        ((CommandBase)this).GetDefaultAccount().AddOption(FilterTypeItem);
+        ((CommandBase)this).GetDefaultAccount().Add(FilterTypeItem);
         ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFilterItem);
+        ((CommandBase)this).GetDefaultAccount().Add(ExcludeFilterItem);
         SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-        ((CommandBase)this).GetDefaultAccount().AddOption(SystemAndHiddenItem);
+        ((CommandBase)this).GetDefaultAccount().Add(SystemAndHiddenItem);
         ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFoldersItem);
+        ((CommandBase)this).GetDefaultAccount().Add(ExcludeFoldersItem);
         EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(EmptyFoldersItem);
+        ((CommandBase)this).GetDefaultAccount().Add(EmptyFoldersItem);
         AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(AlwaysUseVssItem);
+        ((CommandBase)this).GetDefaultAccount().Add(AlwaysUseVssItem);
         FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
-        ((CommandBase)this).GetDefaultAccount().AddOption(FastNtfsScanItem);
+        ((CommandBase)this).GetDefaultAccount().Add(FastNtfsScanItem);
         ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ShareReadWriteItem);
+        ((CommandBase)this).GetDefaultAccount().Add(ShareReadWriteItem);
         // The help text shows the current date and time as an example of the expected format.
         BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
-        ((CommandBase)this).GetDefaultAccount().AddOption(BackupAfterDateItem);
+        ((CommandBase)this).GetDefaultAccount().Add(BackupAfterDateItem);
         ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
 
         // The base initialization runs last so that the options added here are registered first.

@@ -38,24 +38,24 @@ public static class MbsAccountHelper
 		if ( EditionInfo.c() )
 		{
 			adBridgeOption = new CommandOption( StringTable.A(), StringTable.a(), true );
-			writer.AddOption( adBridgeOption );
+			writer.Add( adBridgeOption );
 		}
 
 		if ( EditionInfo.D() )
 		{
 			adBridgeLessOption = new CommandOption( StringTable.B(), StringTable.b(), true );
-			writer.AddOption( adBridgeLessOption );
+			writer.Add( adBridgeLessOption );
 		}
 
 		if ( EditionInfo.c() )
 		{
 			endpointOption = new CommandOption( StringTable.C(), Resources.strAdBridgeEndpointParameterDescription );
-			writer.AddOption( endpointOption );
+			writer.Add( endpointOption );
 		}
 
 		forceOption = new CommandOption( StringTable.c(), StringTable.D(), true );
 		forceOption.SetVisible( false );
-		writer.AddOption( forceOption );
+		writer.Add( forceOption );
 	}
 
 	public static string ResolveEndpointAndToken( CommandOption endpointOption, out string login, out string password )
@@ -543,15 +543,15 @@ public abstract class CommandBase : ConnectionResolver
 		GetDefaultAccount().SetRequiredList( true );
 		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
 		SilentOption.SetVisible( false );
-		GetDefaultAccount().AddOption( SilentOption );
+		GetDefaultAccount().Add( SilentOption );
 
 		YesOption = new CommandOption( StringTable.j(), StringTable.K() );
 		YesOption.SetVisible( false );
-		GetDefaultAccount().AddOption( YesOption );
+		GetDefaultAccount().Add( YesOption );
 
 		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
 		NoCacheOption.SetVisible( false );
-		GetDefaultAccount().AddOption( NoCacheOption );
+		GetDefaultAccount().Add( NoCacheOption );
 	}
 
 	protected bool ParseArguments( string[] args )
@@ -675,7 +675,7 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected virtual void InitializeCommand()
 	{
-		GetDefaultAccount().AddOption( this.GetCommandOption() );
+		GetDefaultAccount().Add( this.GetCommandOption() );
 		if ( UsesHelpOption() == true )
 			AddHelpOption();
 
@@ -695,7 +695,7 @@ public abstract class CommandBase : ConnectionResolver
 	public void SetCommandOption( string description )
 	{
 		PrimaryOption = CreateCommandOption( description );
-		GetDefaultAccount().AddOption( PrimaryOption );
+		GetDefaultAccount().Add( PrimaryOption );
 	}
 
 	protected virtual bool CanExecute()
@@ -723,19 +723,19 @@ public abstract class CommandBase : ConnectionResolver
 	{
 		if ( GetDefaultAccount().Options.Contains( this.GetCommandOption() ) )
 		{
-			GetDefaultAccount().RemoveOption( this.GetCommandOption() );
-			GetDefaultAccount().AddOption( this.GetCommandOption() );
+			GetDefaultAccount().Remove( this.GetCommandOption() );
+			GetDefaultAccount().Add( this.GetCommandOption() );
 		}
 		if ( GetDefaultAccount().Options.Contains( MasterPasswordOption ) )
 		{
-			GetDefaultAccount().RemoveOption( MasterPasswordOption );
-			GetDefaultAccount().AddOption( MasterPasswordOption );
+			GetDefaultAccount().Remove( MasterPasswordOption );
+			GetDefaultAccount().Add( MasterPasswordOption );
 		}
 
 		if ( GetDefaultAccount().Options.Contains( PrimaryOption ) )
 		{
-			GetDefaultAccount().RemoveOption( PrimaryOption );
-			GetDefaultAccount().AddOption( PrimaryOption );
+			GetDefaultAccount().Remove( PrimaryOption );
+			GetDefaultAccount().Add( PrimaryOption );
 		}
 	}
 
@@ -779,7 +779,7 @@ public abstract class CommandBase : ConnectionResolver
 	public void AddHelpOption()
 	{
 		MasterPasswordOption = new CommandOption( StringTable.S(), StringTable.s() );
-		GetDefaultAccount().AddOption( MasterPasswordOption );
+		GetDefaultAccount().Add( MasterPasswordOption );
 	}
 
 	public bool VerifyMasterPassword()

@@ -165,23 +165,23 @@ public class ConnectionLookup : CommandBase
         listOption.GetAliases().Add(StringTable.ac());
         // Options are attached through the base GetDefaultAccount, not the hiding method above.
         // Base initialization runs only after all of them are registered.
-        base.GetDefaultAccount().AddOption(listOption);
+        base.GetDefaultAccount().Add(listOption);
         AddDefaultOptions();
         detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
         detailsOption.GetAliases().Add(StringTable.aE());
-        base.GetDefaultAccount().AddOption(detailsOption);
+        base.GetDefaultAccount().Add(detailsOption);
         seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
         seedOption.SetVisible(EditionInfo.aN());
-        base.GetDefaultAccount().AddOption(seedOption);
+        base.GetDefaultAccount().Add(seedOption);
         renameOption = new CommandOption(StringTable.af(), StringTable.aG());
-        base.GetDefaultAccount().AddOption(renameOption);
+        base.GetDefaultAccount().Add(renameOption);
         consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
         consoleOption.GetAliases().Add(StringTable.ah());
         consoleOption.SetMasked(true);
-        base.GetDefaultAccount().AddOption(consoleOption);
+        base.GetDefaultAccount().Add(consoleOption);
         filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
         filterOption.GetAliases().Add(StringTable.aJ());
-        base.GetDefaultAccount().AddOption(filterOption);
+        base.GetDefaultAccount().Add(filterOption);
         base.InitializeCommand();
     }
 

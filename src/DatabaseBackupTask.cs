@@ -82,7 +82,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 	protected override void InitializeCommand() {
 		base.InitializeCommand();
 
-		int idx = ((CommandBase)this).GetDefaultAccount().IndexOfOption(((CommandBase)this).GetCommandOption());
+		int idx = ((CommandBase)this).GetDefaultAccount().IndexOf(((CommandBase)this).GetCommandOption());
 
 		DiffScheduleOption = new CommandOption(StringTable.DBDiffSwitch(), StringTable.CachedString671(), true);
 		LogScheduleOption = new CommandOption(StringTable.DBTLogSwitch(), StringTable.CachedString671(), true);
@@ -94,8 +94,8 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 
 		// Both options go in at the same index, so LogScheduleOption ends up ahead of
 		// DiffScheduleOption.
-		((CommandBase)this).GetDefaultAccount().InsertOption(idx, DiffScheduleOption);
-		((CommandBase)this).GetDefaultAccount().InsertOption(idx, LogScheduleOption);
+		((CommandBase)this).GetDefaultAccount().Insert(idx, DiffScheduleOption);
+		((CommandBase)this).GetDefaultAccount().Insert(idx, LogScheduleOption);
 	}
 
 	protected override bool CanExecute() {

@@ -20,9 +20,9 @@ public class DiagnosticEmailSender : CommandBase
         GetOutputWriter().SetDescription("Sends the settings and logs to support by e-mail.");
         SetCommandOption("Prints this help.");
         var email = new CommandOption("email", "The address support answers to; default: the notification address.");
-        GetOutputWriter().AddOption(email);
+        GetOutputWriter().Add(email);
         var message = new CommandOption("message", "What the problem is.");
-        GetOutputWriter().AddOption(message);
+        GetOutputWriter().Add(message);
 
         if (!base.ParseArguments(args))
         {

@@ -29,19 +29,19 @@ internal class DiskDumpCommand : CommandBase
         base.GetDefaultAccount().SetDescription(Localization.StringTable.Jf());
         var optionSource = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.JG());
         optionSource.GetAliases().Add(Localization.StringTable.CachedString580());
-        base.GetDefaultAccount().AddOption(optionSource);
+        base.GetDefaultAccount().Add(optionSource);
 
         var optionTarget = new CommandOption(Localization.StringTable.Jg(), Localization.StringTable.JH());
-        base.GetDefaultAccount().AddOption(optionTarget);
+        base.GetDefaultAccount().Add(optionTarget);
 
         var osName = new CommandOption(Localization.StringTable.CachedString533(), Localization.StringTable.Jh());
-        base.GetDefaultAccount().AddOption(osName);
+        base.GetDefaultAccount().Add(osName);
 
         var diskVolume = new CommandOption(Localization.StringTable.JI(), Localization.StringTable.Ji());
-        base.GetDefaultAccount().AddOption(diskVolume);
+        base.GetDefaultAccount().Add(diskVolume);
 
         var noRemap = new CommandOption(Localization.StringTable.JJ(), Localization.StringTable.Jj());
-        base.GetDefaultAccount().AddOption(noRemap);
+        base.GetDefaultAccount().Add(noRemap);
 
         if (!base.ParseArguments(args))
         {

@@ -46,16 +46,16 @@ public void ParseArguments( string[] args )
       , StringTable.iD());
 
        fileOption.GetAliases().Add( StringTable.CachedString580());
-       base.GetDefaultAccount().AddOption(fileOption);
+       base.GetDefaultAccount().Add(fileOption);
 
         CommandOption dataOption = new CommandOption(StringTable.id()
      , StringTable.iE());
-       base.GetDefaultAccount().AddOption(dataOption);
+       base.GetDefaultAccount().Add(dataOption);
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
        sizeOption.GetAliases().Add( StringTable.iF());
-       base.GetDefaultAccount().AddOption(sizeOption);
+       base.GetDefaultAccount().Add(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already
         // written still appear.

@@ -33,28 +33,28 @@ public class EditAccountCommand : CommandBase
     protected override void InitializeCommand()
     {
         arAccountName = new CommandOption("/accountName", Resources.EditAccount_Run_accountName_Account_name_to_edit);
-        base.GetDefaultAccount().AddArgument(arAccountName);
+        base.GetDefaultAccount().Add(arAccountName);
 
         arNewAccountName = new CommandOption("/newAccountName", Resources.EditAccount_Run_newAccountName_Rename_account);
-        base.GetDefaultAccount().AddArgument(arNewAccountName);
+        base.GetDefaultAccount().Add(arNewAccountName);
 
         arAccessKey = new CommandOption("/key", Resources.strAccessKeyParameterDescription);
-        base.GetDefaultAccount().AddArgument(arAccessKey);
+        base.GetDefaultAccount().Add(arAccessKey);
 
         arSecretKey = new CommandOption("/secretKey", Resources.strSecretKeyParameterDescription);
-        base.GetDefaultAccount().AddArgument(arSecretKey);
+        base.GetDefaultAccount().Add(arSecretKey);
 
         arServicePoint = new CommandOption("/servicePoint", Resources.strServicePointParameterDescription);
-        base.GetDefaultAccount().AddArgument(arServicePoint);
+        base.GetDefaultAccount().Add(arServicePoint);
 
         arBackupName = new CommandOption("/bucket", Resources.strBackupNameParameterDescription);
-        base.GetDefaultAccount().AddArgument(arBackupName);
+        base.GetDefaultAccount().Add(arBackupName);
 
         arBackupPrefix = new CommandOption("/prefix", Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().AddArgument(arBackupPrefix);
+        base.GetDefaultAccount().Add(arBackupPrefix);
 
         arUseSsl = new CommandOption("/ssl", Resources.strSslParameterDescription);
-        base.GetDefaultAccount().AddArgument(arUseSsl);
+        base.GetDefaultAccount().Add(arUseSsl);
 
         // Turns off the option set's defaults, so an omitted option stays unspecified and is
         // skipped in OnExecute instead of overwriting a stored field.

@@ -61,7 +61,7 @@ public class EngineInfoCommand : CommandBase
         // The build option is registered before base.InitializeCommand runs.
         if (EditionInfo.ad()) {
             buildInfoOption = new CommandOption(Localization.StringTable.MC(), Localization.StringTable.Mc());
-            base.GetDefaultAccount().AddOption(buildInfoOption);
+            base.GetDefaultAccount().Add(buildInfoOption);
         }
         base.InitializeCommand();
     }

@@ -32,7 +32,7 @@ public class LicenseInfoCommand : CommandBase
         if (EditionInfo.IsMbsCloud())
         {
             CommandOption option = new CommandOption(StringTable.CloudOptionName(), StringTable.CloudOptionDescription());
-            base.GetDefaultAccount().AddOption(option);
+            base.GetDefaultAccount().Add(option);
             base.AddDefaultOptions();
             base.GetDefaultAccount().SetRequiredList(false);
         }

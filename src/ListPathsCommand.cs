@@ -46,35 +46,35 @@ public class ListPathsCommand : CommandBase
     protected override void InitializeCommand() {
         emailOption = new CommandOption(Localization.StringTable.BJ(), Localization.StringTable.Mk());
         emailOption.GetAliases().Add(Localization.StringTable.ML());
-        base.GetDefaultAccount().AddOption(emailOption);
+        base.GetDefaultAccount().Add(emailOption);
 
         keyOption = new CommandOption(Localization.StringTable.Ml(), Localization.StringTable.MM());
         keyOption.GetAliases().Add(Localization.StringTable.Mm());
-        base.GetDefaultAccount().AddOption(keyOption);
+        base.GetDefaultAccount().Add(keyOption);
 
         trialOption = new CommandOption(Localization.StringTable.MN(), Localization.StringTable.Mn());
         trialOption.GetAliases().Add(Localization.StringTable.MO());
-        base.GetDefaultAccount().AddOption(trialOption);
+        base.GetDefaultAccount().Add(trialOption);
         
         trialCodeOption = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.MP());
-        base.GetDefaultAccount().AddOption(trialCodeOption);
+        base.GetDefaultAccount().Add(trialCodeOption);
 
         productTrialOption = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.Mp());
         productTrialOption.GetAliases().Add(Localization.StringTable.MQ());
-        base.GetDefaultAccount().AddOption(productTrialOption);
+        base.GetDefaultAccount().Add(productTrialOption);
 
         // The help text lists every entry of editionNames joined by one separator. An empty list
         // gives an empty string.
         editionOption = new CommandOption(Localization.StringTable.Mq(), Localization.StringTable.MR(), string.Join(Localization.StringTable.Bh(), editionNames));
-        base.GetDefaultAccount().AddOption(editionOption);
+        base.GetDefaultAccount().Add(editionOption);
 
         offlineRequestOption = new CommandOption(Localization.StringTable.Mr(), string.Format(Localization.StringTable.MS(), EngineSettings.SupportEmail), true);
         offlineRequestOption.GetAliases().Add(Localization.StringTable.Ms());
-        base.GetDefaultAccount().AddOption(offlineRequestOption);
+        base.GetDefaultAccount().Add(offlineRequestOption);
 
         offlineResponseOption = new CommandOption(Localization.StringTable.CachedString414(), Localization.StringTable.MT());
         offlineResponseOption.GetAliases().Add(Localization.StringTable.Mt());
-        base.GetDefaultAccount().AddOption(offlineResponseOption);
+        base.GetDefaultAccount().Add(offlineResponseOption);
 
         base.InitializeCommand();
     }
@@ -349,7 +349,7 @@ public class ListPathsCommand : CommandBase
     public new void ParseArguments(string[] parameters) {
         base.GetDefaultAccount().SetDescription(Localization.StringTable.Mh() + Environment.NewLine);
 
-        base.GetDefaultAccount().AddOption(GetCommandOption());
+        base.GetDefaultAccount().Add(GetCommandOption());
 
         SetCommandOption(Localization.StringTable.mA());
         base.GetDefaultAccount().SetRequiredList(false);
@@ -403,13 +403,13 @@ public class ListPathsCommand : CommandBase
         if (EditionInfo.ad()) {
             base.GetDefaultAccount().SetDescription(Localization.StringTable.Me() + Environment.NewLine);
 
-            base.GetDefaultAccount().AddOption(GetCommandOption());
+            base.GetDefaultAccount().Add(GetCommandOption());
 
             SetCommandOption(Localization.StringTable.ma());
 
             var userOption = new CommandOption(Localization.StringTable.bJ(), Localization.StringTable.ME());
 
-            base.GetDefaultAccount().AddOption(userOption);
+            base.GetDefaultAccount().Add(userOption);
 
             base.AddDefaultOptions();
             base.GetDefaultAccount().SetRequiredList(false);
@@ -504,7 +504,7 @@ public class ListPathsCommand : CommandBase
         var addAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
         addAction.SetVisible(false);
-        base.GetDefaultAccount().AddOption(addAction);
+        base.GetDefaultAccount().Add(addAction);
 
         if (!base.ParseArguments(parameters)) {
             FlushOutput();

@@ -27,9 +27,9 @@ public class  MachineNameMigrationJob : CommandBase
     protected override void InitializeCommand()
     {
       this._confPathUi = new CommandOption(StringTable.CachedString397(), StringTable.CachedString728());
-      base.GetDefaultAccount().AddOption(this._confPathUi);
+      base.GetDefaultAccount().Add(this._confPathUi);
       this._renameMachineQuestion = new CommandOption(StringTable.CachedString729(), StringTable.CachedString730());
-      base.GetDefaultAccount().AddOption(this._renameMachineQuestion);
+      base.GetDefaultAccount().Add(this._renameMachineQuestion);
       base.InitializeCommand();
     }
 

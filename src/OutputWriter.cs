@@ -27,18 +27,13 @@ public class OutputWriter
 	/// </summary>
 	public bool RequiredList { get { return requiredList; } }
 
-	public void AddOption( CommandOption option ) { options.Add( option ); }
-	public void Add( CommandOption option ) { AddOption( option ); }
-	public void AddCommand( CommandOption option ) { AddOption( option ); }
-	public void AddItem( CommandOption option ) { AddOption( option ); }
-	public void AddArgument( CommandOption option ) { AddOption( option ); }
-	public void AddSubOption( CommandOption option ) { AddOption( option ); }
+	public void Add( CommandOption option ) { options.Add( option ); }
 
-	public void RemoveOption( CommandOption option ) { options.Remove( option ); }
+	public void Remove( CommandOption option ) { options.Remove( option ); }
 
-	public void InsertOption( int index, CommandOption option ) { options.Insert( index, option ); }
+	public void Insert( int index, CommandOption option ) { options.Insert( index, option ); }
 
-	public int IndexOfOption( CommandOption option ) { return options.IndexOf( option ); }
+	public int IndexOf( CommandOption option ) { return options.IndexOf( option ); }
 
 	public void SetDescription( string text ) { description = text ?? string.Empty; }
 

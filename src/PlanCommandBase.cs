@@ -124,51 +124,51 @@ public class PlanCommandBase : BackupPlanHolder {
     UseRansomwareDetection.GetAliases().Add(StringTable.CachedString394());
     // Hidden from help but still accepted, including under its alias.
     UseRansomwareDetection.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().AddOption(UseRansomwareDetection);
+    ((CommandBase)this).GetDefaultAccount().Add(UseRansomwareDetection);
     ((CommandBase)this).AddDefaultOptions();
     // SimpleMode and CustomPath exist only outside the limited edition. ApplyPlanOptions checks
     // the same condition before touching them, because they are null otherwise.
     if(!EditionInfo.IsLimitedEdition()) {
       SimpleMode = new CommandOption(StringTable.CachedString58(), StringTable.CachedString395(), StringTable.CachedString179());
-      ((CommandBase)this).GetDefaultAccount().AddOption(SimpleMode);
+      ((CommandBase)this).GetDefaultAccount().Add(SimpleMode);
       CustomPath = new CommandOption(StringTable.CachedString70(), StringTable.CachedString396());
-      ((CommandBase)this).GetDefaultAccount().AddOption(CustomPath);
+      ((CommandBase)this).GetDefaultAccount().Add(CustomPath);
     }
     SourceItems = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-    ((CommandBase)this).GetDefaultAccount().AddOption(SourceItems);
+    ((CommandBase)this).GetDefaultAccount().Add(SourceItems);
     ItemsSelector = new CommandOption(StringTable.CachedString117(), StringTable.CachedString399());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ItemsSelector);
+    ((CommandBase)this).GetDefaultAccount().Add(ItemsSelector);
     DifferentialUpload = new CommandOption(StringTable.CachedString400(), StringTable.CachedString401(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(DifferentialUpload);
+    ((CommandBase)this).GetDefaultAccount().Add(DifferentialUpload);
     BackupNtfsPermissions = new CommandOption(StringTable.CachedString402(), StringTable.CachedString403());
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupNtfsPermissions);
+    ((CommandBase)this).GetDefaultAccount().Add(BackupNtfsPermissions);
     AlwaysUseVss = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(AlwaysUseVss);
+    ((CommandBase)this).GetDefaultAccount().Add(AlwaysUseVss);
     ShareReadWriteOnError = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ShareReadWriteOnError);
+    ((CommandBase)this).GetDefaultAccount().Add(ShareReadWriteOnError);
     DeleteCloudVersionOnLocalDelete = new CommandOption(StringTable.CachedString408(), StringTable.CachedString409());
-    ((CommandBase)this).GetDefaultAccount().AddOption(DeleteCloudVersionOnLocalDelete);
+    ((CommandBase)this).GetDefaultAccount().Add(DeleteCloudVersionOnLocalDelete);
     PlanSource = new CommandOption(StringTable.CachedString410(), StringTable.CachedString411());
     // Hidden from help; only checked after saving, to decide whether to start the plan.
     PlanSource.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().AddOption(PlanSource);
+    ((CommandBase)this).GetDefaultAccount().Add(PlanSource);
     BackupEmptyFolders = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupEmptyFolders);
+    ((CommandBase)this).GetDefaultAccount().Add(BackupEmptyFolders);
     // The help text shows the current local date and time as an example of the expected format.
     BackupAfterDate = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.CachedString257() + System.DateTime.Now.ToShortTimeString()));
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupAfterDate);
+    ((CommandBase)this).GetDefaultAccount().Add(BackupAfterDate);
     SaveDeletedData = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-    ((CommandBase)this).GetDefaultAccount().AddOption(SaveDeletedData);
+    ((CommandBase)this).GetDefaultAccount().Add(SaveDeletedData);
     ExcludeFolders = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFolders);
+    ((CommandBase)this).GetDefaultAccount().Add(ExcludeFolders);
     IncludeFilters = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-    ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFilters);
+    ((CommandBase)this).GetDefaultAccount().Add(IncludeFilters);
     ExcludeFilters = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFilters);
+    ((CommandBase)this).GetDefaultAccount().Add(ExcludeFilters);
     IgnoreErrorsOnPathNotFound = new CommandOption(StringTable.CachedString425(), StringTable.CachedString426(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(IgnoreErrorsOnPathNotFound);
+    ((CommandBase)this).GetDefaultAccount().Add(IgnoreErrorsOnPathNotFound);
     KeepDeletedData = new CommandOption(StringTable.CachedString427(), StringTable.CachedString428(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(KeepDeletedData);
+    ((CommandBase)this).GetDefaultAccount().Add(KeepDeletedData);
     // The retention outputs are passed in a different order here than in ApplySchedule; each is
     // bound by parameter position.
     AddReportSettings(out DailySchedule, out WeeklySchedule, out MonthlySchedule, out YearlySchedule, out RetentionMonths, out RetentionPeriod, out RetentionWeeks, out RetentionDays, out RetentionCount, out RetentionYears, out RetentionMax, StringTable.CachedString248());

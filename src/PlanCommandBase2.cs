@@ -24,14 +24,14 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
         pointInTime.GetAliases().Add(StringTable.CachedString515());
-        ((CommandBase)this).GetDefaultAccount().AddOption(pointInTime);
+        ((CommandBase)this).GetDefaultAccount().Add(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
-        ((CommandBase)this).GetDefaultAccount().AddOption(PathOption);
+        ((CommandBase)this).GetDefaultAccount().Add(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
         deletePlan.GetAliases().Add(StringTable.CachedString519());
-        ((CommandBase)this).GetDefaultAccount().AddOption(deletePlan);
+        ((CommandBase)this).GetDefaultAccount().Add(deletePlan);
     }
 
 

@@ -384,21 +384,21 @@ public class PlanCopyCommand : CommandBase
     {
         PlanFactory factory = new PlanFactory();
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().AddOption(this.PasswordOption);
+        base.GetDefaultAccount().Add(this.PasswordOption);
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().AddOption(this.UserOption);
+        base.GetDefaultAccount().Add(this.UserOption);
 
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
-        base.GetDefaultAccount().AddOption(this.destinationOption);
+        base.GetDefaultAccount().Add(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
         this.bucketOption.GetAliases().Add(StringTable.nd());
-        base.GetDefaultAccount().AddOption(this.bucketOption);
+        base.GetDefaultAccount().Add(this.bucketOption);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         this.DisplayOption.SetMasked(true);
-        base.GetDefaultAccount().AddOption(this.DisplayOption);
+        base.GetDefaultAccount().Add(this.DisplayOption);
 
         this.skipEncryptedOption = new CommandOption(StringTable.nE(), StringTable.ne(), StringTable.bl());
-        base.GetDefaultAccount().AddOption(this.skipEncryptedOption);
+        base.GetDefaultAccount().Add(this.skipEncryptedOption);
         // Base initialization runs after all options are registered.
         base.InitializeCommand();
     }

@@ -31,9 +31,9 @@ public class PlanDetailsWriter : CommandBase
     protected override void InitializeCommand()
     {
         planNameOption = new CommandOption(StringTable.PlanNameOption(), StringTable.PlanNameOptionDescription());
-        base.GetDefaultAccount().AddOption(planNameOption);
+        base.GetDefaultAccount().Add(planNameOption);
         planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionDescription());
-        base.GetDefaultAccount().AddOption(planIdOption);
+        base.GetDefaultAccount().Add(planIdOption);
         AddDefaultOptions();
         // The account option is made optional here, after the default options are added;
         // AddDefaultOptions runs first so this setting is not undone by it.

@@ -24,18 +24,18 @@ public class PlanManagementCommand : CommandBase
     {
         this.startPlanOption = new CommandOption(StringTable.CachedString410(), StringTable.nL());
         this.startPlanOption.GetAliases().Add(StringTable.nl());
-        base.GetDefaultAccount().AddOption(this.startPlanOption);
+        base.GetDefaultAccount().Add(this.startPlanOption);
         this.startModeOption = new CommandOption(StringTable.CachedString397(), StringTable.nM(), true);
         this.startModeOption.GetAliases().Add(StringTable.nm());
         this.startModeOption.GetAliases().Add(StringTable.nN());
-        base.GetDefaultAccount().AddOption(this.startModeOption);
+        base.GetDefaultAccount().Add(this.startModeOption);
         this.listPlansOption = new CommandOption(StringTable.ab(), StringTable.nn());
         this.listPlansOption.GetAliases().Add(StringTable.ac());
-        base.GetDefaultAccount().AddOption(this.listPlansOption);
+        base.GetDefaultAccount().Add(this.listPlansOption);
         this.AddDefaultOptions();
         this.stopPlanOption = new CommandOption(StringTable.aD(), StringTable.nO());
         this.stopPlanOption.GetAliases().Add(StringTable.no());
-        base.GetDefaultAccount().AddOption(this.stopPlanOption);
+        base.GetDefaultAccount().Add(this.stopPlanOption);
         base.InitializeCommand();
     }
 

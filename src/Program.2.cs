@@ -158,35 +158,35 @@ internal class CommandLineRunner
 
             var backupTask = new BackupTask();
             var backupTaskItem = backupTask.CreateInfoItem();
-            commands.AddCommand(backupTaskItem);
+            commands.Add(backupTaskItem);
 
             var backupListCommand = new BackupListCommand();
             var backupList = backupListCommand.GetDefaultAccount();
-            commands.AddCommand(backupList);
+            commands.Add(backupList);
 
             var restoreCommand2 = new RestoreCommand2();
             var restore2 = restoreCommand2.GetDefaultAccount();
-            commands.AddCommand(restore2);
+            commands.Add(restore2);
 
             var deleteFilesCommand = new DeleteFilesCommand();
             var deleteFiles = deleteFilesCommand.GetDefaultAccount();
-            commands.AddCommand(deleteFiles);
+            commands.Add(deleteFiles);
 
             var planCommand = new PlanCommandBase();
             var plan = planCommand.GetPlan();
-            commands.AddCommand(plan);
+            commands.Add(plan);
 
             var savePlanCommand = new SavePlanCommand();
             var savePlan = savePlanCommand.CreateOptionSet();
-            commands.AddCommand(savePlan);
+            commands.Add(savePlan);
 
             var restoreCommand = new RestoreCommand();
             var restore = restoreCommand.CreateOptions();
-            commands.AddCommand(restore);
+            commands.Add(restore);
 
             var restorePlanCommand = new RestorePlanCommand();
             var restorePlan = restorePlanCommand.CreateOptions();
-            commands.AddCommand(restorePlan);
+            commands.Add(restorePlan);
 
             var commandBase3 = new CommandBase3();
             var command3 = commandBase3.GetDefaultAccount();
@@ -196,8 +196,8 @@ internal class CommandLineRunner
             // themselves are built either way.
             if (EditionInfo.SupportsImageBased())
             {
-                commands.AddCommand(command3);
-                commands.AddCommand(backupDiskImage);
+                commands.Add(command3);
+                commands.Add(backupDiskImage);
             }
 
             var simpleCommand = new SimpleCommandBase();
@@ -205,7 +205,7 @@ internal class CommandLineRunner
             if (EditionInfo.SupportsImageBased())
             {
                 simple = simpleCommand.GetDefaultAccount();
-                commands.AddCommand(simple);
+                commands.Add(simple);
             }
 
             var databaseBackupCommand = new DatabaseBackupCommand();
@@ -217,71 +217,71 @@ internal class CommandLineRunner
             if (EditionInfo.SupportsDatabase())
             {
                 databaseBackup = databaseBackupCommand.GetPlan();
-                commands.AddCommand(databaseBackup);
+                commands.Add(databaseBackup);
                 databaseTask = databaseBackupTask.GetPlan();
-                commands.AddCommand(databaseTask);
+                commands.Add(databaseTask);
                 restoreDatabase = restoreDatabaseTask.CreateConnectionOption();
-                commands.AddCommand(restoreDatabase);
+                commands.Add(restoreDatabase);
             }
 
             var deleteBackupPlanCommand = new DeleteBackupPlanCommand();
             var deleteBackupPlan = deleteBackupPlanCommand.GetPlan();
-            commands.AddCommand(deleteBackupPlan);
+            commands.Add(deleteBackupPlan);
 
             var planDetailsWriter = new PlanDetailsWriter();
             var planDetails = planDetailsWriter.GetDefaultAccount();
-            commands.AddCommand(planDetails);
+            commands.Add(planDetails);
 
             var planManagementCommand = new PlanManagementCommand();
             var planManagement = planManagementCommand.GetDefaultAccount();
-            commands.AddCommand(planManagement);
+            commands.Add(planManagement);
 
             var settingsPage = new SettingsPage();
             var settings = settingsPage.GetDefaultAccount();
-            commands.AddCommand(settings);
+            commands.Add(settings);
 
             var advancedSettingsPage = new SettingsPage();
             var advancedSettings = advancedSettingsPage.AddDefaultOptions();
             if (EditionInfo.SupportsSettings())
             {
-                commands.AddCommand(advancedSettings);
+                commands.Add(advancedSettings);
             }
 
             var adminCommandRunner = new AdminCommandRunner();
             var admin = adminCommandRunner.AddDefaultOptions();
-            commands.AddCommand(admin);
+            commands.Add(admin);
 
             var backupPlanCommand = new BackupPlanCommand();
             var backupPlan = backupPlanCommand.GetDefaultAccount();
-            commands.AddCommand(backupPlan);
+            commands.Add(backupPlan);
 
             var resetSettingsCommand = new ResetSettingsCommand();
             var resetSettings = resetSettingsCommand.GetDefaultAccount();
-            commands.AddCommand(resetSettings);
+            commands.Add(resetSettings);
 
             var backupPrefixesCommand = new BackupPrefixesCommand();
             var backupPrefixes = backupPrefixesCommand.GetDefaultAccount();
-            commands.AddCommand(backupPrefixes);
+            commands.Add(backupPrefixes);
 
             var consoleManagementCommand = new ConsoleManagementCommand();
             var consoleManagement = consoleManagementCommand.GetDefaultAccount();
-            commands.AddCommand(consoleManagement);
+            commands.Add(consoleManagement);
 
             var networkCredentialsListCommand = new NetworkCredentialsListCommand();
             var networkCredentialsList = networkCredentialsListCommand.GetDefaultAccount();
-            commands.AddCommand(networkCredentialsList);
+            commands.Add(networkCredentialsList);
 
             var addNetworkCredentialsCommand = new AddNetworkCredentialsCommand();
             var addNetworkCredentials = addNetworkCredentialsCommand.GetDefaultAccount();
-            commands.AddCommand(addNetworkCredentials);
+            commands.Add(addNetworkCredentials);
 
             var deleteNetworkCredentialsCommand = new DeleteNetworkCredentialsCommand();
             var deleteNetworkCredentials = deleteNetworkCredentialsCommand.GetDefaultAccount();
-            commands.AddCommand(deleteNetworkCredentials);
+            commands.Add(deleteNetworkCredentials);
 
             var connectionLookup = new ConnectionLookup();
             var connection = connectionLookup.GetDefaultAccount();
-            commands.AddCommand(connection);
+            commands.Add(connection);
 
             CommandOption addAccount = null;
             var addAccountCommand = new AddAccountCommand();
@@ -290,7 +290,7 @@ internal class CommandLineRunner
             if (!EditionInfo.IsManaged() || EditionInfo.AllowsAccountCreation())
             {
                 addAccount = addAccountCommand.GetDefaultAccount();
-                commands.AddCommand(addAccount);
+                commands.Add(addAccount);
             }
 
             var editMbsAccountCommand = new EditMbsAccountCommand();
@@ -300,13 +300,13 @@ internal class CommandLineRunner
             var editAccount = EditionInfo.IsManaged()
                 ? editMbsAccountCommand.GetDefaultAccount()
                 : editAccountCommand.GetDefaultAccount();
-            commands.AddCommand(editAccount);
+            commands.Add(editAccount);
 
             var deleteAccountCommand = new DeleteAccountCommand();
             var deleteAccount = deleteAccountCommand.GetDefaultAccount();
             if (!EditionInfo.IsManaged())
             {
-                commands.AddCommand(deleteAccount);
+                commands.Add(deleteAccount);
             }
 
             var listPathsCommand = new ListPathsCommand();
@@ -319,21 +319,21 @@ internal class CommandLineRunner
             // unmanaged edition, so a managed edition registers them but never runs them.
             if (EditionInfo.HasLicensing())
             {
-                commands.AddCommand(listPaths);
-                commands.AddCommand(resetLicense);
+                commands.Add(listPaths);
+                commands.Add(resetLicense);
             }
             // License info is registered in every edition.
-            commands.AddCommand(licenseInfo);
+            commands.Add(licenseInfo);
 
             var removeCommand = new RemoveCommand();
             var remove = removeCommand.GetDefaultAccount();
-            commands.AddCommand(remove);
+            commands.Add(remove);
 
             var restartAppCommand = new RestartAppCommand();
             var restartApp = restartAppCommand.GetDefaultAccount();
             if (!EditionInfo.IsManaged())
             {
-                commands.AddCommand(restartApp);
+                commands.Add(restartApp);
             }
 
             CommandOption recovery = null;
@@ -347,18 +347,18 @@ internal class CommandLineRunner
             if (EditionInfo.SupportsImageBased())
             {
                 recovery = recoveryCommand.GetDefaultAccount();
-                commands.AddCommand(recovery);
+                commands.Add(recovery);
                 backup = backupCommand.GetDefaultAccount();
-                commands.AddCommand(backup);
+                commands.Add(backup);
                 diskImageRestore = diskImageRestorer.GetDefaultAccount();
-                commands.AddCommand(diskImageRestore);
+                commands.Add(diskImageRestore);
                 diskDump = diskDumpCommand.GetDefaultAccount();
-                commands.AddCommand(diskDump);
+                commands.Add(diskDump);
             }
 
             var versionCommand = new VersionCommand();
             var version = versionCommand.GetDefaultAccount();
-            commands.AddCommand(version);
+            commands.Add(version);
 
             CommandOption diskList = null;
             var diskListCommand = new DiskListCommand();
@@ -373,68 +373,68 @@ internal class CommandLineRunner
             if (EditionInfo.SupportsImageBased())
             {
                 diskList = diskListCommand.GetDefaultAccount();
-                commands.AddCommand(diskList);
+                commands.Add(diskList);
                 listDisks = listDisksCommand.GetDefaultAccount();
-                commands.AddCommand(listDisks);
+                commands.Add(listDisks);
                 listBackups = listBackupsCommand.GetDefaultAccount();
-                commands.AddCommand(listBackups);
+                commands.Add(listBackups);
                 deleteDiskImage = deleteDiskImageCommand.GetDefaultAccount();
-                commands.AddCommand(deleteDiskImage);
+                commands.Add(deleteDiskImage);
                 diskImageBackup = diskImageBackupJob.GetPlan();
-                commands.AddCommand(diskImageBackup);
+                commands.Add(diskImageBackup);
             }
 
             var databaseCommand = new DatabaseCommand();
             var database = databaseCommand.GetDefaultAccount();
-            commands.AddCommand(database);
+            commands.Add(database);
 
             var planCopyCommand = new PlanCopyCommand();
             var planCopy = planCopyCommand.GetDefaultAccount();
-            commands.AddCommand(planCopy);
+            commands.Add(planCopy);
 
             var accountUpdateCommand = new AccountUpdateCommand();
             var accountUpdate = accountUpdateCommand.GetDefaultAccount();
-            commands.AddCommand(accountUpdate);
+            commands.Add(accountUpdate);
 
             var diagnosticEmailSender = new DiagnosticEmailSender();
             var diagnosticEmail = diagnosticEmailSender.GetDefaultAccount();
-            commands.AddCommand(diagnosticEmail);
+            commands.Add(diagnosticEmail);
 
             var supportLogUploader = new SupportLogUploader();
             var supportLog = supportLogUploader.GetDefaultAccount();
-            commands.AddCommand(supportLog);
+            commands.Add(supportLog);
 
             var statusCommand = new StatusCommand();
             var status = statusCommand.GetDefaultAccount();
-            commands.AddCommand(status);
+            commands.Add(status);
 
             var savePlansTask = new SavePlansTask();
             var savePlans = savePlansTask.GetDefaultAccount();
-            commands.AddCommand(savePlans);
+            commands.Add(savePlans);
 
             var machineNameMigrationJob = new MachineNameMigrationJob();
             var machineNameMigration = machineNameMigrationJob.GetDefaultAccount();
-            commands.AddCommand(machineNameMigration);
+            commands.Add(machineNameMigration);
 
             var appCommandHandler = new AppCommandHandler();
             var appCommand = appCommandHandler.GetDefaultAccount();
-            commands.AddCommand(appCommand);
+            commands.Add(appCommand);
             var appArguments = appCommandHandler.AddDefaultOptions();
-            commands.AddCommand(appArguments);
+            commands.Add(appArguments);
             var restartRm = appCommandHandler.GetCommandOption();
-            commands.AddCommand(restartRm);
+            commands.Add(restartRm);
 
             var accountUpdateHandler = accountUpdateCommand.AddDefaultOptions();
-            commands.AddCommand(accountUpdateHandler);
+            commands.Add(accountUpdateHandler);
 
             var engineInfoCommand = new EngineInfoCommand();
             var engineInfo = engineInfoCommand.GetDefaultAccount();
-            commands.AddCommand(engineInfo);
+            commands.Add(engineInfo);
 
             // Help is registered last. Its name comes from StringTable, so the check below matches
             // whatever that returns.
             var help = CommandBase.CreateCommandOption(StringTable.HelpCommandName());
-            commands.AddCommand(help);
+            commands.Add(help);
 
             commands.SetShowCommandWithoutHelp(false);
 

@@ -34,20 +34,20 @@ internal class VersionCommand : CommandBase
     {
         base.GetDefaultAccount().SetDescription(StringTable.RemoteRestoreUsage());
         var planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionHelp());
-        base.GetDefaultAccount().AddOption(planIdOption);
+        base.GetDefaultAccount().Add(planIdOption);
         var userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionHelp());
         userOption.GetAliases().Add(StringTable.UserOptionAlias());
-        base.GetDefaultAccount().AddOption(userOption);
+        base.GetDefaultAccount().Add(userOption);
         var passwordOption = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionHelp());
         passwordOption.GetAliases().Add(StringTable.PasswordOptionAlias());
-        base.GetDefaultAccount().AddOption(passwordOption);
+        base.GetDefaultAccount().Add(passwordOption);
         var serviceOption = new CommandOption(StringTable.ServiceOption(), StringTable.ServiceOptionHelp());
         serviceOption.GetAliases().Add(StringTable.ServiceOptionAlias());
-        base.GetDefaultAccount().AddOption(serviceOption);
+        base.GetDefaultAccount().Add(serviceOption);
         var endpointOption = new CommandOption(StringTable.MbsEndpointOption(), StringTable.MbsEndpointOptionHelp());
-        base.GetDefaultAccount().AddOption(endpointOption);
+        base.GetDefaultAccount().Add(endpointOption);
         var accountListOption = new CommandOption(StringTable.AccountListOption(), StringTable.AccountListOptionHelp());
-        base.GetDefaultAccount().AddOption(accountListOption);
+        base.GetDefaultAccount().Add(accountListOption);
 
         if (!base.ParseArguments(argvs))
         {

@@ -19,7 +19,7 @@ public class RemoveCommand : CommandBase
         AddAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
         AddAction.SetVisible(false);
-        base.GetDefaultAccount().AddOption(AddAction);
+        base.GetDefaultAccount().Add(AddAction);
         base.InitializeCommand();
     }
 

@@ -26,7 +26,7 @@ public class RestartAppCommand : CommandBase
     protected override void InitializeCommand()
     {
         _backupStatusFile = new CommandOption(StringTable.RestartServiceAlias(), StringTable.RestartServiceHelp());
-        GetOutputWriter().AddOption(_backupStatusFile);
+        GetOutputWriter().Add(_backupStatusFile);
         GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }

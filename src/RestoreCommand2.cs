@@ -177,9 +177,9 @@ public class RestoreCommand2 : CommandBase2
     {
         PlanFactory factory = new PlanFactory(); 
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.PasswordOption); 
+        ((CommandBase)this).GetDefaultAccount().Add(this.PasswordOption); 
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.UserOption); 
+        ((CommandBase)this).GetDefaultAccount().Add(this.UserOption); 
         ((PlanCommandBase2)this).AddDefaultOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
@@ -187,7 +187,7 @@ public class RestoreCommand2 : CommandBase2
         this.VersionOption.SetEnabled(false);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
         this.DisplayOption.SetMasked(true); 
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.DisplayOption); 
+        ((CommandBase)this).GetDefaultAccount().Add(this.DisplayOption); 
         ((CommandBase)this).AddDefaultOptions(); 
         base.InitializeCommand();
     }

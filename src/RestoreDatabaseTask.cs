@@ -138,41 +138,41 @@ public class RestoreDatabaseTask : PlanCommandBase2
         ((PlanSettingsBase)this).GetDefaultAccount();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
-        ((CommandBase)this).GetDefaultAccount().AddOption(destinationInstanceOption);
+        ((CommandBase)this).GetDefaultAccount().Add(destinationInstanceOption);
 
         secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(secureConnectionOption);
+        ((CommandBase)this).GetDefaultAccount().Add(secureConnectionOption);
         windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(windowsAuthenticationOption);
+        ((CommandBase)this).GetDefaultAccount().Add(windowsAuthenticationOption);
 
         userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
-        ((CommandBase)this).GetDefaultAccount().AddOption(userNameOption);
+        ((CommandBase)this).GetDefaultAccount().Add(userNameOption);
         passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
-        ((CommandBase)this).GetDefaultAccount().AddOption(passwordOption);
+        ((CommandBase)this).GetDefaultAccount().Add(passwordOption);
 
         dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
-        ((CommandBase)this).GetDefaultAccount().AddOption(dataPathOption);
+        ((CommandBase)this).GetDefaultAccount().Add(dataPathOption);
         logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
-        ((CommandBase)this).GetDefaultAccount().AddOption(logPathOption);
+        ((CommandBase)this).GetDefaultAccount().Add(logPathOption);
         fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
-        ((CommandBase)this).GetDefaultAccount().AddOption(fileMaskOption);
+        ((CommandBase)this).GetDefaultAccount().Add(fileMaskOption);
         overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(overwriteOption);
+        ((CommandBase)this).GetDefaultAccount().Add(overwriteOption);
         closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(closeConnectionOption);
+        ((CommandBase)this).GetDefaultAccount().Add(closeConnectionOption);
 
         instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
-        ((CommandBase)this).GetDefaultAccount().AddOption(instanceNameOption);
+        ((CommandBase)this).GetDefaultAccount().Add(instanceNameOption);
         databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
-        ((CommandBase)this).GetDefaultAccount().AddOption(databaseNameOption);
+        ((CommandBase)this).GetDefaultAccount().Add(databaseNameOption);
         newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
-        ((CommandBase)this).GetDefaultAccount().AddOption(newDatabaseNameOption);
+        ((CommandBase)this).GetDefaultAccount().Add(newDatabaseNameOption);
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
         DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         (DisplayOption).SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
+        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.

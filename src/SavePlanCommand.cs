@@ -45,13 +45,13 @@ public class SavePlanCommand : PlanCommandBase
 		base.InitializeCommand();
 
 		SourceFolderSetting = new CommandOption(@"/disableForceFullSchedule", Resources.strEditPlanDisablePeriodDesciption, true);
-		((CommandBase)this).GetDefaultAccount().AddArgument(SourceFolderSetting);
+		((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);
 
 		AddLogSettings(ToggleState.Disabled);
 
 		// The help text embeds the current local date and time as a sample value for the option.
 		ReBackupModifiedSince = new CommandOption(@"/ReBackupSinceDate", string.Format(Resources.strEditPlanSinceParameterDescription, DateTime.Now.ToShortDateString() + StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString()));
-		((CommandBase)this).GetDefaultAccount().InsertOption(((CommandBase)this).GetDefaultAccount().IndexOfOption(SourceFolderSetting), ReBackupModifiedSince);
+		((CommandBase)this).GetDefaultAccount().Insert(((CommandBase)this).GetDefaultAccount().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
 
 		RemoveUsedOptions();
 	}

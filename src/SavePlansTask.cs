@@ -37,9 +37,9 @@ public class SavePlansTask : CommandBase
     protected override void InitializeCommand()
     {
         scriptPathOption = new CommandOption(StringTable.CachedString397(), StringTable.Ph());
-        base.GetDefaultAccount().AddOption(scriptPathOption);
+        base.GetDefaultAccount().Add(scriptPathOption);
         closeConnectionOption = new CommandOption(StringTable.PI(), StringTable.Pi());
-        base.GetDefaultAccount().AddOption(closeConnectionOption);
+        base.GetDefaultAccount().Add(closeConnectionOption);
         base.InitializeCommand();  //common options
     }
     /// <summary>

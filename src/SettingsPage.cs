@@ -68,7 +68,7 @@ public class SettingsPage : CommandBase
                 var rtlistTrimmed = rtllist.Select((ProductItem p) => (p.b())).ToList();
 
                 editionOption = new CommandOption(StringTable.Mq(), StringTable.QM(), string.Join(StringTable.Bh(), rtlistTrimmed));
-                base.GetDefaultAccount().AddOption(editionOption);
+                base.GetDefaultAccount().Add(editionOption);
             }
         }
 
@@ -76,29 +76,29 @@ public class SettingsPage : CommandBase
         {
             bandwidthOption = new CommandOption(StringTable.Qm(), StringTable.QN(), StringTable.Qn());
             bandwidthOption.GetAliases().Add(StringTable.QO());
-            base.GetDefaultAccount().AddOption(bandwidthOption);
+            base.GetDefaultAccount().Add(bandwidthOption);
         }
 
         proxyTypeOption = new CommandOption(StringTable.Qo(), StringTable.QP(), StringTable.Qp());
-        base.GetDefaultAccount().AddOption(proxyTypeOption);
+        base.GetDefaultAccount().Add(proxyTypeOption);
 
         proxyAddressOption = new CommandOption(StringTable.QQ(), StringTable.Qq());
-        base.GetDefaultAccount().AddOption(proxyAddressOption);
+        base.GetDefaultAccount().Add(proxyAddressOption);
 
         proxyPortOption = new CommandOption(StringTable.QR(), StringTable.Qr());
-        base.GetDefaultAccount().AddOption(proxyPortOption);
+        base.GetDefaultAccount().Add(proxyPortOption);
 
         proxyAuthOption = new CommandOption(StringTable.QS(), StringTable.Qs(), StringTable.BX());
-        base.GetDefaultAccount().AddOption(proxyAuthOption);
+        base.GetDefaultAccount().Add(proxyAuthOption);
 
         proxyDomainOption = new CommandOption(StringTable.CachedString540(), StringTable.QT());
-        base.GetDefaultAccount().AddOption(proxyDomainOption);
+        base.GetDefaultAccount().Add(proxyDomainOption);
 
         proxyUserOption = new CommandOption(StringTable.Qt(), StringTable.QU());
-        base.GetDefaultAccount().AddOption(proxyUserOption);
+        base.GetDefaultAccount().Add(proxyUserOption);
 
         proxyPasswordOption = new CommandOption(StringTable.Qu(), StringTable.QV());
-        base.GetDefaultAccount().AddOption(proxyPasswordOption);
+        base.GetDefaultAccount().Add(proxyPasswordOption);
 
         // These options stay null when advancedMode is false. Every use in OnExecute is therefore
         // guarded by advancedMode, and that flag must not change between initialization and
@@ -106,39 +106,39 @@ public class SettingsPage : CommandBase
         if (advancedMode)
         {
             chunkSizeOption = new CommandOption(StringTable.Qv(), StringTable.QW(), StringTable.Qw());
-            base.GetDefaultAccount().AddOption(chunkSizeOption);
+            base.GetDefaultAccount().Add(chunkSizeOption);
 
             simultaneousTransfersOption = new CommandOption(StringTable.MN(), StringTable.QX(), StringTable.Qx());
             simultaneousTransfersOption.GetAliases().Add(StringTable.QY());
-            base.GetDefaultAccount().AddOption(simultaneousTransfersOption);
+            base.GetDefaultAccount().Add(simultaneousTransfersOption);
 
             retentionTimeOption = new CommandOption(StringTable.cN(), StringTable.cn(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(retentionTimeOption);
+            base.GetDefaultAccount().Add(retentionTimeOption);
 
             retentionDelayOption = new CommandOption(StringTable.cR(), StringTable.cr(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(retentionDelayOption);
+            base.GetDefaultAccount().Add(retentionDelayOption);
 
             retentionVersionsOption = new CommandOption(StringTable.co(), StringTable.cP(), StringTable.cp());
-            base.GetDefaultAccount().AddOption(retentionVersionsOption);
+            base.GetDefaultAccount().Add(retentionVersionsOption);
 
             historyRetentionTimeOption = new CommandOption(StringTable.Qy(), StringTable.QZ(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(historyRetentionTimeOption);
+            base.GetDefaultAccount().Add(historyRetentionTimeOption);
 
             historyRecordsOption = new CommandOption(StringTable.Qz(), StringTable.qA(), StringTable.cp());
-            base.GetDefaultAccount().AddOption(historyRecordsOption);
+            base.GetDefaultAccount().Add(historyRecordsOption);
         }
 
         loggingOption = new CommandOption(StringTable.ab(), StringTable.qa(), StringTable.qB());
         loggingOption.GetAliases().Add(StringTable.qb());
-        base.GetDefaultAccount().AddOption(loggingOption);
+        base.GetDefaultAccount().Add(loggingOption);
 
         userModeOption = new CommandOption(StringTable.qC(), StringTable.qc(), StringTable.qD());
         userModeOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(userModeOption);
+        base.GetDefaultAccount().Add(userModeOption);
 
         databaseFolderOption = new CommandOption(StringTable.qd(), StringTable.qE());
         databaseFolderOption.GetAliases().Add(StringTable.qe());
-        base.GetDefaultAccount().AddOption(databaseFolderOption);
+        base.GetDefaultAccount().Add(databaseFolderOption);
 
         // The option is always constructed, even when it is not registered, so OnExecute can use
         // it without a null check.
@@ -146,32 +146,32 @@ public class SettingsPage : CommandBase
 
         if (EditionInfo.aC())
         {
-            base.GetDefaultAccount().AddOption(mssqlFolderOption);
+            base.GetDefaultAccount().Add(mssqlFolderOption);
         }
 
         // Registered with c(false), like the other options that follow it.
         reservedOption = new CommandOption(StringTable.qG(), StringTable.qg(), true);
         reservedOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(reservedOption);
+        base.GetDefaultAccount().Add(reservedOption);
 
         settingsFolderOption = new CommandOption(StringTable.qH(), StringTable.qh());
         settingsFolderOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(settingsFolderOption);
+        base.GetDefaultAccount().Add(settingsFolderOption);
 
         loadEngineOption = new CommandOption(StringTable.qI(), StringTable.qi());
         loadEngineOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(loadEngineOption);
+        base.GetDefaultAccount().Add(loadEngineOption);
 
         defaultProductOption = new CommandOption(StringTable.qJ(), StringTable.qj());
         defaultProductOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(defaultProductOption);
+        base.GetDefaultAccount().Add(defaultProductOption);
 
         ignoreSslOption = new CommandOption(StringTable.qK(), StringTable.qk(), StringTable.bl());
-        base.GetDefaultAccount().AddOption(ignoreSslOption);
+        base.GetDefaultAccount().Add(ignoreSslOption);
 
         licenseInfoOption = new CommandOption(StringTable.qL(), StringTable.ql());
         licenseInfoOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(licenseInfoOption);
+        base.GetDefaultAccount().Add(licenseInfoOption);
 
         base.InitializeCommand();
     }
@@ -749,37 +749,37 @@ public class SettingsPage : CommandBase
 
         //Notification engine settings
         var email = new CommandOption(StringTable.ML(), StringTable.Ro());
-        writer.AddOption(email);
+        writer.Add(email);
 
         var notificationUser = new CommandOption(StringTable.dC(), StringTable.RP());
-        writer.AddOption(notificationUser);
+        writer.Add(notificationUser);
 
         var notificationUseSMTPServer = new CommandOption(StringTable.Rp(), StringTable.RQ(), StringTable.BX());
-        writer.AddOption(notificationUseSMTPServer);
+        writer.Add(notificationUseSMTPServer);
 
         var notificationServer = new CommandOption(StringTable.Rq(), StringTable.RR());
-        writer.AddOption(notificationServer);
+        writer.Add(notificationServer);
 
         var notificationServerPort = new CommandOption(StringTable.Rr(), StringTable.RS());
-        writer.AddOption(notificationServerPort);
+        writer.Add(notificationServerPort);
 
         var notificationServerSender = new CommandOption(StringTable.Rs(), StringTable.RT());
-        writer.AddOption(notificationServerSender);
+        writer.Add(notificationServerSender);
 
         var notificationServerUseSSL = new CommandOption(StringTable.Rt(), StringTable.RU(), StringTable.bl());
-        writer.AddOption(notificationServerUseSSL);
+        writer.Add(notificationServerUseSSL);
 
         var notificationServerRequiresAuthentication = new CommandOption(StringTable.Ru(), StringTable.RV(), StringTable.bl());
-        writer.AddOption(notificationServerRequiresAuthentication);
+        writer.Add(notificationServerRequiresAuthentication);
 
         var notificationServerUser = new CommandOption(StringTable.Rv(), StringTable.RW());
-        writer.AddOption(notificationServerUser);
+        writer.Add(notificationServerUser);
 
         var notificationServerPassword = new CommandOption(StringTable.Rw(), StringTable.RX());
-        writer.AddOption(notificationServerPassword);
+        writer.Add(notificationServerPassword);
 
         SetCommandOption(StringTable.Rx());
-        writer.AddOption(PrimaryOption);
+        writer.Add(PrimaryOption);
 
         writer.Parse(args);
 

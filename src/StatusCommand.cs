@@ -19,7 +19,7 @@ public class StatusCommand : CommandBase
         SetCommandOption(StringTable.StatusCommandName());
         _uploadPath = new CommandOption(StringTable.OutputAlias(), StringTable.StatusOutputHelp());
         _uploadPath.GetAliases().Add(StringTable.StatusOutputShortAlias());
-        GetOutputWriter().AddOption(_uploadPath);
+        GetOutputWriter().Add(_uploadPath);
 
         if (!base.ParseArguments(args))
         {

@@ -19,7 +19,7 @@ public class SupportLogUploader : CommandBase
         GetOutputWriter().SetDescription("Uploads the settings and logs to support.");
         SetCommandOption("Prints this help.");
         var ticket = new CommandOption("ticket", "The support case the logs belong to.", "number");
-        GetOutputWriter().AddOption(ticket);
+        GetOutputWriter().Add(ticket);
 
         if (!base.ParseArguments(args))
         {

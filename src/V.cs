@@ -364,41 +364,41 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
         //instance
         this.instanceOption = new CommandOption(StringTable.InstanceOption(), StringTable.InstanceOptionDescription());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.instanceOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.instanceOption);
 
         //use secured connection
         this.useSecuredConnectionOption = new CommandOption(StringTable.UseSecuredConnectionOption(), StringTable.UseSecuredConnectionOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.useSecuredConnectionOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.useSecuredConnectionOption);
 
 		//use windows authentication
 		this.useWindowsAuthenticationOption = new CommandOption(StringTable.UseWindowsAuthenticationOption(),
 		                                                        StringTable.UseWindowsAuthenticationOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.useWindowsAuthenticationOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.useWindowsAuthenticationOption);
 
         //user
         this.userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionDescription());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.userOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.userOption);
 
         //password
         this.passwordOptions = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionDescription());
         // Marked secret so the password value is handled as sensitive by the option parser.
         this.passwordOptions.SetMasked(true);
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.passwordOptions);
+		((CommandBase)this).GetDefaultAccount().Add(this.passwordOptions);
 
         //databases selection type
         this.databasesSelectionTypeOption = new CommandOption(StringTable.DatabasesSelectionTypeOption(), StringTable.DatabasesSelectionTypeOptionDescription(), StringTable.SelectionTypeArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.databasesSelectionTypeOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.databasesSelectionTypeOption);
 
         //databases
 		this.databasesOption = new CommandOption(StringTable.DatabasesOption(), StringTable.CachedString375());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.databasesOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.databasesOption);
 
 		// Copy-only and verify are switches, so only their presence or enabled state is read.
 		this.copyOnlyOption = new CommandOption(StringTable.CachedString376(), StringTable.CachedString377(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.copyOnlyOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.copyOnlyOption);
 
 		this.verifyOption = new CommandOption(StringTable.CachedString378(), StringTable.CachedString379(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.verifyOption);
+		((CommandBase)this).GetDefaultAccount().Add(this.verifyOption);
 
         ((CommandBase)this).AddDefaultOptions();
 

@@ -20,9 +20,9 @@ public class OptionRulesTests : IDisposable
 		CommandContext.IsStructuredOutput = false;
 		CommandContext.ErrorOutput.Clear();
 		name.GetAliases().Add( "n" );
-		writer.AddOption( name );
-		writer.AddOption( flag );
-		writer.AddOption( count );
+		writer.Add( name );
+		writer.Add( flag );
+		writer.Add( count );
 	}
 
 	public void Dispose()
