@@ -197,13 +197,13 @@ public class AppCommandHandler : CommandBase
       return;
     }
 
-    DefaultNames.A(EngineSettings.TordaFenFolder);
+    DefaultNames.ApplyInstallationDefaults(EngineSettings.TordaFenFolder);
   }
 
   public void RestartRmService(string[] args)
   {
-    DatabaseLock.b(false, null);
-    DatabaseLock.b(false, EngineSettings.RMServiceName);
-    DatabaseLock.A(new string[] { StringTable.Of() }, null);
+    DatabaseLock.StopServiceForRestart(false, null);
+    DatabaseLock.StopServiceForRestart(false, EngineSettings.RMServiceName);
+    DatabaseLock.StartServices(new string[] { StringTable.Of() }, null);
   }
 }

@@ -46,7 +46,7 @@ internal class BackupCommand : CommandBase {
             return;
         }
 
-        List<DiskInfoCommunication> all_disks = DiskInfoProvider2.a().A();
+        List<DiskInfoCommunication> all_disks = SharedDiskInfoProvider.GetInstance().GetAllDisks();
 
         foreach (DiskInfoCommunication memory in all_disks) {
             WriteMessage(StringTable.hx());
@@ -98,7 +98,7 @@ internal class BackupCommand : CommandBase {
         }
 
 
-        List<DiskSource> all_discs = DiskCatalog.E();
+        List<DiskSource> all_discs = DiskCatalog.OpenDisks();
 
         WriteMessage(StringTable.IK());
         WriteMessage(StringTable.IK());
@@ -106,7 +106,7 @@ internal class BackupCommand : CommandBase {
 
         foreach (DiskSource disk in all_discs) {
             WriteMessage(StringTable.hx());
-            WriteFormatted(StringTable.Ik(), disk.a());
+            WriteFormatted(StringTable.Ik(), disk.GetFilePath());
             WriteFormatted(StringTable.hy(), disk.Capacity);
             WriteFormatted(StringTable.IL(), disk.DiskClass);
             WriteFormatted(StringTable.Il(), disk.BiosGeometry.ToString ());
@@ -186,24 +186,24 @@ internal class BackupCommand : CommandBase {
 
         // This is a separate listing from ConfigCatalog, unrelated to the two disk enumerations
         // above.
-        List<ConfigCatalog.ConfigEntry> all_volumes = ConfigCatalog.A();
+        List<ConfigCatalog.ConfigEntry> all_volumes = ConfigCatalog.GetVolumes();
 
         foreach (ConfigCatalog.ConfigEntry volume in all_volumes) {
             WriteMessage(StringTable.hx());
-            WriteFormatted(StringTable.IW(), volume.D());
-            WriteFormatted(StringTable.Iw(), volume.a());
-            WriteFormatted(StringTable.IX(), volume.C());
-            WriteFormatted(StringTable.Ix(), volume.d());
-            WriteFormatted(StringTable.IY(), volume.E());
+            WriteFormatted(StringTable.IW(), volume.GetVolumeName());
+            WriteFormatted(StringTable.Iw(), volume.GetDeviceName());
+            WriteFormatted(StringTable.IX(), volume.GetDriveType());
+            WriteFormatted(StringTable.Ix(), volume.GetFileSystem());
+            WriteFormatted(StringTable.IY(), volume.GetLabel());
 
-            WriteFormatted(StringTable.Iy(), volume.b());
+            WriteFormatted(StringTable.Iy(), volume.GetCapacity());
 
-            foreach (ConfigModels.ConfigRange range in volume.B()) {
-                WriteFormatted(StringTable.IZ(), range.EMM, range.EMm, range.EMN);
+            foreach (ConfigModels.ConfigRange range in volume.GetExtents()) {
+                WriteFormatted(StringTable.IZ(), range.DiskNumber, range.StartOffset, range.Length);
             }
 
             WriteMessage(StringTable.m());
-            foreach(string extent in volume.c()) {
+            foreach(string extent in volume.GetMountPoints()) {
                 WriteFormatted(StringTable.Iz(), extent);
             }
 
@@ -216,7 +216,7 @@ internal class BackupCommand : CommandBase {
         WriteMessage(StringTable.IK());
         WriteMessage(StringTable.iA());
         WriteMessage(StringTable.m());
-        foreach (string type in DiskCatalog.a()) {
+        foreach (string type in DiskCatalog.GetSupportedDiskFormats()) {
             WriteFormatted(StringTable.hY(), type);
         }
 
@@ -231,7 +231,7 @@ internal class BackupCommand : CommandBase {
         WriteMessage(StringTable.IK());
         WriteMessage(StringTable.ia());
         WriteMessage(StringTable.m());
-        foreach (string type in DiskCatalog.A()) {
+        foreach (string type in DiskCatalog.GetSupportedDiskTypes()) {
             WriteFormatted(StringTable.hY(), type);
         }
 
@@ -247,7 +247,7 @@ internal class BackupCommand : CommandBase {
         WriteMessage(StringTable.iB());
         WriteMessage(StringTable.m());
         // These entries are uint values, not strings. The same hY format receives them boxed.
-        foreach (uint type in DiskCatalog.C()) {
+        foreach (uint type in DiskCatalog.GetSupportedBiosTypes()) {
             WriteFormatted(StringTable.hY(), type);
         }
 

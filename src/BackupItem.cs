@@ -34,5 +34,5 @@ public class BackupItem
 	/// <summary>
 	/// The item's size in bytes.
 	/// </summary>
-	public virtual long c() { return size; }
+	public virtual long GetSize() { return size; }
 }

@@ -28,7 +28,7 @@ public abstract class BackupRunner
 	/// <summary>
 	/// Adds a handler called for each item found to copy.
 	/// </summary>
-	public void A( EventHandler<EventArgs<BackupItem>> handler )
+	public void AddFileFoundHandler( EventHandler<EventArgs<BackupItem>> handler )
 	{
 		fileFound += handler;
 	}
@@ -37,7 +37,7 @@ public abstract class BackupRunner
 	/// Runs through the items one after another and reports every item to copy; returns when done
 	/// or canceled.
 	/// </summary>
-	public void A( PlanItems items )
+	public void RunItems( PlanItems items )
 	{
 		foreach ( PlanItem item in items )
 		{
@@ -97,7 +97,7 @@ public class PlanCopyTask : BackupRunner
 		IStatusSink sourceSink, IStatusSink destinationSink, Guid planId, ICancelable cancelable, CopyStatus status,
 		PlanItems items, bool sourceCompressed, bool sourceEncrypted ) : base( cancelable )
 	{
-		this.source = source.B();
+		this.source = source.GetStorage();
 		this.destination = new BackupStorage( destination );
 		this.status = status;
 	}
@@ -105,7 +105,7 @@ public class PlanCopyTask : BackupRunner
 	protected override void Run( PlanItem item )
 	{
 		var migration = (PlanItemMigration)item;
-		FileVersion version = source.History.g( migration.IdFileVersion );
+		FileVersion version = source.History.GetFileVersion( migration.IdFileVersion );
 		string sourceKey = version != null ? version.StorageKey : migration.File.Path.TrimStart( '/' );
 		string destinationKey = sourceKey.StartsWith( source.Prefix, StringComparison.Ordinal )
 			? destination.Prefix + sourceKey.Substring( source.Prefix.Length )
@@ -144,7 +144,7 @@ public class StoredObjectCopyItem : CopyItem
 		{
 			destination.Storage.Write( destinationKey, stored );
 		}
-		FileVersion version = storage.History.g( migration.IdFileVersion ) ?? new FileVersion
+		FileVersion version = storage.History.GetFileVersion( migration.IdFileVersion ) ?? new FileVersion
 		{
 			HistoryPath = migration.HistoryPath,
 			ModifyDateUTC = migration.ModifiedDateTimeUTC,

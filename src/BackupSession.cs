@@ -39,7 +39,7 @@ public class BackupSession : BackupTarget
 	/// </summary>
 	public FileItem FindFile( string path )
 	{
-		BackupStorage storage = B();
+		BackupStorage storage = GetStorage();
 		string fileKey = storage.FileKey( path ) + "/";
 		List<BackupVersion> versions = storage.ListParts( fileKey )
 			.Where( parts => parts.Length == 1 && BackupStorage.IsVersionName( parts[ 0 ] ) )
@@ -59,7 +59,7 @@ public class BackupSession : BackupTarget
 	/// </summary>
 	public FolderItem GetFolder( string path )
 	{
-		BackupStorage storage = B();
+		BackupStorage storage = GetStorage();
 		string keyPrefix = BackupStorage.KeyOf( path ).Length == 0 ? storage.Prefix : storage.FileKey( path ) + "/";
 		return storage.Storage.List( keyPrefix ).Count == 0 ? null : new FolderItem( this, path, keyPrefix );
 	}
@@ -70,7 +70,7 @@ public class BackupSession : BackupTarget
 	/// </summary>
 	public DeletableItem GetFileByMask( string mask )
 	{
-		BackupStorage storage = B();
+		BackupStorage storage = GetStorage();
 		bool byPath = mask.IndexOfAny( new[] { '/', '\\' } ) >= 0;
 		string pattern = byPath ? BackupStorage.KeyOf( mask ) : mask;
 		List<FileItem> files = storage.ListParts( storage.Prefix )
@@ -102,7 +102,7 @@ public class BackupSession : BackupTarget
 	/// The account's used space in bytes, as the account list shows it; cached gives the figure
 	/// this session read before, if any.
 	/// </summary>
-	public long H( bool cached )
+	public long GetUsedSpace( bool cached )
 	{
 		if ( !cached || usedSpace == null )
 			usedSpace = Connection.GetUsedSpace();

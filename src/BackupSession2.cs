@@ -154,7 +154,7 @@ public class BackupSession2 : IStatusSink
 			{
 				return;
 			}
-			BackupStorage storage = target.B();
+			BackupStorage storage = target.GetStorage();
 			FileVersion latest = ForceFull || modified >= ReBackupModifiedSinceUTC ? null : storage.History.GetLatestVersion( storage.DestinationId, file.FullName );
 			if ( latest != null && latest.ModifyDateUTC.Ticks == modified.Ticks && latest.OriginalSize == file.Length )
 			{
@@ -193,7 +193,7 @@ public class FileUploadItem : CopyItem
 		{
 			HistoryPath = GetPath(),
 			ModifyDateUTC = modifyDateUtc,
-			OriginalSize = c(),
+			OriginalSize = GetSize(),
 			IsCompressed = compress && !settings.IsSimple
 		};
 		using ( Stream source = OpenSource() )

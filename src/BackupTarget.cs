@@ -45,7 +45,7 @@ public abstract class BackupTarget
 	/// <summary>
 	/// The stored objects of the account: where copy jobs write, and where stored versions are read.
 	/// </summary>
-	public BackupStorage B()
+	public BackupStorage GetStorage()
 	{
 		return storage ?? ( storage = new BackupStorage( Connection ) );
 	}
@@ -53,9 +53,9 @@ public abstract class BackupTarget
 	/// <summary>
 	/// Opens the storage before a plan copy reads from it.
 	/// </summary>
-	public void en()
+	public void OpenStorage()
 	{
-		B().Storage.List( B().Prefix );
+		GetStorage().Storage.List( GetStorage().Prefix );
 	}
 }
 
@@ -93,7 +93,7 @@ public class BackupStorage
 	/// </summary>
 	public int DestinationId
 	{
-		get { return ( destinationId ?? ( destinationId = History.a( connection ) ) ).Value; }
+		get { return ( destinationId ?? ( destinationId = History.GetDestinationId( connection ) ) ).Value; }
 	}
 
 	/// <summary>
@@ -212,7 +212,7 @@ public class BackupStorage
 	public void SyncHistory()
 	{
 		var stored = new HashSet<string>( Storage.List( string.Empty ) );
-		List<FileVersion> known = History.f( DestinationId ).ToList();
+		List<FileVersion> known = History.GetFileVersions( DestinationId ).ToList();
 		foreach ( FileVersion version in known.Where( version => !stored.Contains( version.StorageKey ) ) )
 		{
 			History.DeleteFileVersion( DestinationId, version.StorageKey );
@@ -246,9 +246,9 @@ public class BackupStorage
 	/// <see cref="AdvancedOptions.DoNotDecompressDecrypt"/> asks for the object as stored; null when
 	/// history holds no such version.
 	/// </summary>
-	public Stream n( long versionId )
+	public Stream OpenVersion( long versionId )
 	{
-		FileVersion version = History.g( versionId );
+		FileVersion version = History.GetFileVersion( versionId );
 		if ( version == null )
 		{
 			return null;

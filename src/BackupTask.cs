@@ -76,8 +76,8 @@ public class BackupTask : BackupCommandBase
         BackupRunner runner = new ParallelBackupRunner(settings, profile, scaner, token, false, cancelable, null, null);
         // The handler must be attached before the runner starts, since every file the scan reports
         // is queued through it.
-        runner.A(new System.EventHandler<TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem>>(scaner_OnCustomFile));
-        runner.A(planItems);
+        runner.AddFileFoundHandler(new System.EventHandler<TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem>>(scaner_OnCustomFile));
+        runner.RunItems(planItems);
 
         // An empty queue after scanning means no file qualified, so no copy job is started and
         // only a notice is printed.
@@ -87,24 +87,24 @@ public class BackupTask : BackupCommandBase
             foreach (var item in pendingItems)
             {
                 // Sizes are summed as long so that large file sets do not overflow.
-                totalSize += item.c();
+                totalSize += item.GetSize();
             }
             WriteFormatted(StringTable.NZ(), pendingItems.Count, FilterFormatter.Format(totalSize));
             var status = new PlanStatus();
-            using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).B(), status, false))
+            using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).GetStorage(), status, false))
             {
-                ((ICopyJob)copyPath).A(new System.EventHandler<ItemEventArgs>(copyPath_OnCopyEvent));
-                ((ICopyJob)copyPath).A(new CopyEventHandler(copyPath_OnError));
+                ((ICopyJob)copyPath).AddItemCopiedHandler(new System.EventHandler<ItemEventArgs>(copyPath_OnCopyEvent));
+                ((ICopyJob)copyPath).AddItemFailedHandler(new CopyEventHandler(copyPath_OnError));
                 // The queue is drained fully before the job is finalized, so every pending item is
                 // submitted before the closing calls.
                 while (pendingItems.Count > 0)
                 {
                     var task = pendingItems.Dequeue();
-                    ((ICopyJob)copyPath).fG(task);
+                    ((ICopyJob)copyPath).Enqueue(task);
                 }
 
-                ((ICopyJob)copyPath).fg();
-                ((ICopyJob)copyPath).l();
+                ((ICopyJob)copyPath).CompleteAdding();
+                ((ICopyJob)copyPath).WaitForCompletion();
             }
             // The counts are read after the using block, when the job has finished and the status
             // is complete.
@@ -123,7 +123,7 @@ public class BackupTask : BackupCommandBase
 
     void copyPath_OnCopyEvent(object sender, ItemEventArgs e)
     {
-        WriteFormatted(StringTable.Dh(), ((BackupItem)e.A()).GetName());
+        WriteFormatted(StringTable.Dh(), ((BackupItem)e.GetItem()).GetName());
     }
 
     void scaner_OnCustomFile(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
@@ -480,8 +480,8 @@ public class BackupTask : BackupCommandBase
     private void copyPath_OnError(object sender, ErrorEventArgs e)
     {
         var errorMessage = StringTable.DH();
-        WriteFormatted(errorMessage, e.A().Message);
+        WriteFormatted(errorMessage, e.GetError().Message);
         var notCriticalMessage = StringTable.DH();
-        MessageLog.WriteError(notCriticalMessage, e.A().Message);
+        MessageLog.WriteError(notCriticalMessage, e.GetError().Message);
     }
 }

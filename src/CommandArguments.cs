@@ -69,7 +69,7 @@ public static class MbsAccountHelper
 				// Without an endpoint option, the endpoint is looked up from the owner ID in upper
 				// case. A lookup failure is logged and rethrown with its stack intact.
 				var remoteEndpoint = string.Format( StringTable.d(), EngineSettings.SGOwnerID.ToString().ToUpper() );
-				endPoint = yc.D( remoteEndpoint );
+				endPoint = ADBridgeEndpointLookup.GetEndpoint( remoteEndpoint );
 			}
 			catch
 			{
@@ -221,7 +221,7 @@ public static class MbsAccountHelper
 
 			if ( !isLocalDefined )
 			{
-				Vh.C();
+				FirstAccountNotifier.Notify();
 			}
 
 			OutputWriter2.WriteMessage( Resources.Account_is_successfully_modified );

@@ -75,7 +75,7 @@ public class ConnectionLookup : CommandBase
                 try
                 {
                     // A quota failure only replaces the quota text. It does not change validity.
-                    quota = session.H(false).ToString();
+                    quota = session.GetUsedSpace(false).ToString();
                 }
                 catch (Exception ex)
                 {
@@ -131,8 +131,8 @@ public class ConnectionLookup : CommandBase
                 JobRunner seedingJob = new SeedingJob(connection, filterOption.GetValues());
                 // Job progress is echoed to the console. Details are shown after the job call
                 // returns.
-                seedingJob.A((sender, args) => Console.WriteLine(args.Params));
-                seedingJob.a();
+                seedingJob.AddProgressHandler((sender, args) => Console.WriteLine(args.Params));
+                seedingJob.Run();
                 ShowAccountDetails(filterOption, connection);
                 return;
             }
@@ -152,8 +152,8 @@ public class ConnectionLookup : CommandBase
                 }
 
                 JobRunner renameJob = new CloudRenameJob(connection, filterOption.GetValues());
-                renameJob.A((sender, args) => Console.WriteLine(args.Params));
-                renameJob.a();
+                renameJob.AddProgressHandler((sender, args) => Console.WriteLine(args.Params));
+                renameJob.Run();
                 ShowAccountDetails(filterOption, connection);
             }
         }
@@ -192,7 +192,7 @@ public class ConnectionLookup : CommandBase
         EngineSettings.Instance.Proxer.ApplyProxy();
         // When ConnectionTester.a() is true, only a message is logged. Nothing is tested and no
         // quota is read.
-        if (ConnectionTester.a())
+        if (ConnectionTester.IsTestRunningElsewhere())
         {
             MessageLog.WriteNotice(StringTable.aK(), new string[0]);
             return;
@@ -200,7 +200,7 @@ public class ConnectionLookup : CommandBase
         var tester = new ConnectionTester(connection, null);
         tester.Run(null, option.GetValues(), true);
         var session = new BackupSession(connection, true, false);
-        WriteFormatted(StringTable.ak(), new object[] { tester.GetResult(), FilterFormatter.Format(session.H(false)) });
+        WriteFormatted(StringTable.ak(), new object[] { tester.GetResult(), FilterFormatter.Format(session.GetUsedSpace(false)) });
     }
 
     /// <summary>

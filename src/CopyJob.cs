@@ -24,7 +24,7 @@ public class ItemEventArgs : EventArgs
 	/// <summary>
 	/// The item copied.
 	/// </summary>
-	public object A() { return item; }
+	public object GetItem() { return item; }
 }
 
 /// <summary>
@@ -48,7 +48,7 @@ public class ErrorEventArgs : EventArgs
 	/// <summary>
 	/// The error.
 	/// </summary>
-	public Exception A() { return error; }
+	public Exception GetError() { return error; }
 
 	/// <summary>
 	/// The item that failed; null when not told.
@@ -80,27 +80,27 @@ public interface ICopyJob : IDisposable
 	/// <summary>
 	/// Adds a handler called for each item copied.
 	/// </summary>
-	void A( EventHandler<ItemEventArgs> handler );
+	void AddItemCopiedHandler( EventHandler<ItemEventArgs> handler );
 
 	/// <summary>
 	/// Adds a handler called for each item that fails to copy.
 	/// </summary>
-	void A( CopyEventHandler handler );
+	void AddItemFailedHandler( CopyEventHandler handler );
 
 	/// <summary>
 	/// Queues an item to copy.
 	/// </summary>
-	void fG( BackupItem item );
+	void Enqueue( BackupItem item );
 
 	/// <summary>
 	/// Tells the job that no more items follow.
 	/// </summary>
-	void fg();
+	void CompleteAdding();
 
 	/// <summary>
 	/// Waits until every queued item is copied or has failed.
 	/// </summary>
-	void l();
+	void WaitForCompletion();
 }
 
 /// <summary>
@@ -136,27 +136,27 @@ public class CopyJob : ICopyJob
 	/// </summary>
 	public ICancelable Cancelable { get; set; }
 
-	void ICopyJob.A( EventHandler<ItemEventArgs> handler )
+	void ICopyJob.AddItemCopiedHandler( EventHandler<ItemEventArgs> handler )
 	{
 		itemCopied += handler;
 	}
 
-	void ICopyJob.A( CopyEventHandler handler )
+	void ICopyJob.AddItemFailedHandler( CopyEventHandler handler )
 	{
 		itemFailed += handler;
 	}
 
-	void ICopyJob.fG( BackupItem item )
+	void ICopyJob.Enqueue( BackupItem item )
 	{
 		queue.Add( item );
 	}
 
-	void ICopyJob.fg()
+	void ICopyJob.CompleteAdding()
 	{
 		queue.CompleteAdding();
 	}
 
-	void ICopyJob.l()
+	void ICopyJob.WaitForCompletion()
 	{
 		worker.Join();
 	}

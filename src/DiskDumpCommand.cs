@@ -77,24 +77,24 @@ internal class DiskDumpCommand : CommandBase
             return;
         }
 
-        var disks = DiskCatalog.d();
-        var disk = disks.FirstOrDefault(h => h.SZ() == osName.GetGuidValue());
+        var disks = DiskCatalog.ReadDiskLayouts();
+        var disk = disks.FirstOrDefault(h => h.GetDiskId() == osName.GetGuidValue());
         if (disk == null)
         {
             WriteFormatted(Localization.StringTable.JK(), osName.GetGuidValue());
             return;
         }
 
-        var volume = disk.sB().FirstOrDefault(h => h.Identity == diskVolume.GetGuidValue());
+        var volume = disk.GetVolumes().FirstOrDefault(h => h.Identity == diskVolume.GetGuidValue());
         if (volume == null)
         {
             WriteFormatted(Localization.StringTable.Jk(), diskVolume.GetGuidValue());
             return;
         }
 
-        disk.Sy(true);
+        disk.SetEnabled(true);
         // All volumes are disabled first so only the chosen one stays enabled.
-        foreach (var v in disk.sB())
+        foreach (var v in disk.GetVolumes())
         {
             v.Enabled = false;
         }
@@ -110,13 +110,13 @@ internal class DiskDumpCommand : CommandBase
                 sw.WriteLine(Localization.StringTable.Jl());
 
                 var taskId = new Guid(Localization.StringTable.JM());
-                disk.sI(true, false, taskId, false);
+                disk.TakeSnapshot(true, false, taskId, false);
 
                 try
                 {
                     WriteMessage(Localization.StringTable.Jm());
                     sw.WriteLine(Localization.StringTable.Jm());
-                    var stream = disk.sj(volume);
+                    var stream = disk.OpenVolume(volume);
 
                     if (noRemap.IsSpecified())
                     {
@@ -133,7 +133,7 @@ internal class DiskDumpCommand : CommandBase
                 {
                     sw.WriteLine(Localization.StringTable.Jn());
                     WriteMessage(Localization.StringTable.Jn());
-                    disk.sN();
+                    disk.ReleaseSnapshot();
                 }
             }
             catch (Exception e)
@@ -180,7 +180,7 @@ internal class DiskDumpCommand : CommandBase
             WriteMessage(Localization.StringTable.Jo());
             var fs = new NtfsFileSystem(stream);
             WriteMessage(Localization.StringTable.JP());
-            var ntfsFileExtents = ExtentReader.A(fs);
+            var ntfsFileExtents = ExtentReader.GetFileExtents(fs);
             WriteFormatted(Localization.StringTable.hY(), ntfsFileExtents.Count);
 
             // Cleared after ExtentReader.A, so that count uses the default options.
@@ -239,7 +239,7 @@ internal class DiskDumpCommand : CommandBase
             WriteMessage(Localization.StringTable.JP());
 
             // This count is taken before the Hide* options below are cleared.
-            var ntfsFileExtents = ExtentReader.A(fs);
+            var ntfsFileExtents = ExtentReader.GetFileExtents(fs);
 
             WriteFormatted(Localization.StringTable.Jr(), ntfsFileExtents.Count);
             fs.NtfsOptions.HideHiddenFiles = false;

@@ -29,7 +29,7 @@ class  DiskImageBackupJob : BackupPlanHolder
 
     public string SanitizeFileName(string directoryName)
     {
-      foreach (char ch in PathCombiner.a())
+      foreach (char ch in PathCombiner.GetInvalidFileNameChars())
         directoryName = directoryName.Contains(ch.ToString()) ? directoryName.Replace(ch, '_') : directoryName;
       return directoryName;
     }
@@ -54,7 +54,7 @@ class  DiskImageBackupJob : BackupPlanHolder
       string pwd = StringTable.m();
       // The decryption password is set before the first export, so the first attempt at an
       // encrypted version always runs with this value.
-      AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+      AppSettingsProvider.GetInstance().GetSettings().AdvancedOptions.DecryptionPassword = pwd;
       int num = 0;
       foreach (BaseConnection account in EngineSettings.Instance.Accounts)
       {
@@ -73,10 +73,10 @@ class  DiskImageBackupJob : BackupPlanHolder
           BackupSession engine = new BackupSession(account, true, false);
           // The same file can appear in several backups; Distinct makes each history path get
           // exported once per backup path.
-          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
+          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.CreateForExport(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
           {
             List<BackupVersion> list = (from j in engine.FindFile(diskImageFile.HistoryPath).GetVersions()
-                      where j.IsBlockLevel2 && !j.IsBroken
+                      where j.IsBlockLevel && !j.IsBroken
                       select j).ToList<BackupVersion>();
             // A file is exported only if at least one of its versions is not a full version; a
             // file holding only full versions is skipped. A null full-version flag counts as not
@@ -86,8 +86,8 @@ class  DiskImageBackupJob : BackupPlanHolder
               this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
               // Account name and prefix go through SanitizeFileName so characters rejected in
               // paths become '_' before the folder is created.
-              string path2 = PathCombiner.A(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
-              DirectoryHelper.A(path2, false);
+              string path2 = PathCombiner.Combine(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
+              DirectoryHelper.Create(path2, false);
               foreach (BackupVersion backup in list)
               {
                 if (!flag1 || !backup.IsEncrypted.GetValueOrDefault())
@@ -112,7 +112,7 @@ class  DiskImageBackupJob : BackupPlanHolder
                         this.WriteMessage(StringTable.CachedString683());
                         string previousPwd = pwd;
                         pwd = this.ReadPasswordFromConsole();
-                        AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+                        AppSettingsProvider.GetInstance().GetSettings().AdvancedOptions.DecryptionPassword = pwd;
                         // An unchanged password would fail the same way again, so no retry is made
                         // for it.
                         flag2 = pwd != previousPwd;
@@ -190,19 +190,19 @@ class  DiskImageBackupJob : BackupPlanHolder
     {
       this.WriteFormatted(StringTable.CachedString690(), new object[1]{ (object) item.ModifyDateUTC });
       VersionWrapper backupInfo = (VersionWrapper) item;
-      Stream fileStream = ((BackupTarget) engine).B().n(backupInfo.A().DBId);
+      Stream fileStream = ((BackupTarget) engine).GetStorage().OpenVersion(backupInfo.GetHistoryRecord().DBId);
       // When the session returns no stream for the version's DBId, the data is fetched through the
       // fallback call with the account instead.
       if (fileStream == null)
       {
         this.WriteMessage(StringTable.CachedString691());
-        fileStream = PM.A((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (abD) null, true);
+        fileStream = VersionDownloader.OpenVersion((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (DownloadProgress) null, true);
       }
-      string path1 = PathCombiner.a(basePath, FilterFormatter.a(((BackupVersion) backupInfo).ModifyDateUTC));
-      DirectoryHelper.A(path1, false);
-      string path2_1 = PathCombiner.a(path1, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
+      string path1 = PathCombiner.Combine(basePath, FilterFormatter.FormatFolderDate(((BackupVersion) backupInfo).ModifyDateUTC));
+      DirectoryHelper.Create(path1, false);
+      string path2_1 = PathCombiner.Combine(path1, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
       File.WriteAllText(path2_1, StringTable.CachedString693());
-      string path2_2 = PathCombiner.a(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
+      string path2_2 = PathCombiner.Combine(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
       this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) path2_2 });
       // FileMode.Create overwrites an earlier export of the same version.
       using (fileStream)

@@ -31,7 +31,7 @@ public class DiskImageInfo
 	/// <summary>
 	/// The disk's id.
 	/// </summary>
-	public Guid SZ()
+	public Guid GetDiskId()
 	{
 		return diskId;
 	}
@@ -39,7 +39,7 @@ public class DiskImageInfo
 	/// <summary>
 	/// The disk's partitioning scheme.
 	/// </summary>
-	public PartitionTableType sE()
+	public PartitionTableType GetPartitionTableType()
 	{
 		return partitionTableType;
 	}
@@ -47,7 +47,7 @@ public class DiskImageInfo
 	/// <summary>
 	/// The disk's volumes.
 	/// </summary>
-	public List<VolumeInfo> sB()
+	public List<VolumeInfo> GetVolumes()
 	{
 		return volumes;
 	}
@@ -55,7 +55,7 @@ public class DiskImageInfo
 	/// <summary>
 	/// Includes the disk in, or leaves it out of, the next read.
 	/// </summary>
-	public void Sy(bool enable)
+	public void SetEnabled(bool enable)
 	{
 		enabled = enable;
 	}
@@ -65,7 +65,7 @@ public class DiskImageInfo
 	/// writable snapshot stays in it, never reaching the disk. The shadow copy, the task id and
 	/// direct access have no bearing on disk-image files.
 	/// </summary>
-	public void sI(bool useVss, bool writable, Guid taskId, bool directAccess)
+	public void TakeSnapshot(bool useVss, bool writable, Guid taskId, bool directAccess)
 	{
 		if (!enabled)
 		{
@@ -81,9 +81,9 @@ public class DiskImageInfo
 	}
 
 	/// <summary>
-	/// Opens one enabled volume of the snapshot taken by sI.
+	/// Opens one enabled volume of the snapshot taken by TakeSnapshot.
 	/// </summary>
-	public SparseStream sj(VolumeInfo volume)
+	public SparseStream OpenVolume(VolumeInfo volume)
 	{
 		if (snapshot == null)
 		{
@@ -102,7 +102,7 @@ public class DiskImageInfo
 	}
 
 	/// <summary>
-	/// Reads the disk's bytes at the offset from the snapshot taken by sI.
+	/// Reads the disk's bytes at the offset from the snapshot taken by TakeSnapshot.
 	/// </summary>
 	public int ReadSnapshot(long offset, byte[] buffer, int count)
 	{
@@ -111,9 +111,9 @@ public class DiskImageInfo
 	}
 
 	/// <summary>
-	/// Releases the snapshot taken by sI.
+	/// Releases the snapshot taken by TakeSnapshot.
 	/// </summary>
-	public void sN()
+	public void ReleaseSnapshot()
 	{
 		if (snapshot != null)
 		{

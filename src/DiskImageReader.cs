@@ -34,7 +34,7 @@ public static class DiskImageReader
 	/// The disk's id, partitioning scheme and volumes with their extents (on disk number 0; the caller
 	/// numbers the disks).
 	/// </summary>
-	public static DiskImageInfo A(VirtualDisk disk)
+	public static DiskImageInfo ReadDisk(VirtualDisk disk)
 	{
 		DiscUtilsSetup.Register();
 		PartitionTableType tableType = !disk.IsPartitioned ? PartitionTableType.None
@@ -42,7 +42,7 @@ public static class DiskImageReader
 		var info = new DiskImageInfo(DiskIdOf(disk, tableType), tableType) { Source = disk };
 		foreach (PhysicalVolumeInfo physical in new VolumeManager(disk).GetPhysicalVolumes())
 		{
-			info.sB().Add(ReadVolume(physical));
+			info.GetVolumes().Add(ReadVolume(physical));
 		}
 		return info;
 	}
@@ -62,7 +62,7 @@ public static class DiskImageReader
 		bool dynamic = physical.BiosType == DynamicBiosType || (guid != null && (guid.GuidType == GuidPartitionTypes.WindowsLdmData || guid.GuidType == GuidPartitionTypes.WindowsLdmMetadata));
 		var volume = new VolumeInfo
 		{
-			Identity = VolumeIdentityHelper.A(physical),
+			Identity = VolumeIdentityHelper.GetVolumeIdentity(physical),
 			TypeAsString = physical.Partition == null ? "Unpartitioned" : physical.Partition.TypeAsString,
 			BiosType = physical.BiosType,
 			BiosIsActive = bios != null && bios.IsActive,

@@ -221,8 +221,8 @@ public void ParseArguments( string[] args )
                         }
 
                     base.WriteFormatted(StringTable.iq(),
-                        (object)MbrPartitionTable.A(stream));
-                    if (MbrPartitionTable.A(stream))
+                        (object)MbrPartitionTable.HasBootSignature(stream));
+                    if (MbrPartitionTable.HasBootSignature(stream))
                         {
                         MbrPartitionTable mbrTable = new MbrPartitionTable(stream, Geometry.FromCapacity(diskSize));
 
@@ -366,23 +366,23 @@ public void ParseArguments( string[] args )
                             (object)volume.Partition?.TypeAsString);
 
                         base.WriteFormatted(StringTable.ix(), (object)index,
-                            (object)VolumeIdentityHelper.A(volume));
+                            (object)VolumeIdentityHelper.GetVolumeIdentity(volume));
                         base.WriteMessage( StringTable.m() );
                         index ++;
                     }
 
                     base.WriteMessage(StringTable.iV());
 
-                    DiskImageInfo imageInfo = DiskImageReader.A(disk);
+                    DiskImageInfo imageInfo = DiskImageReader.ReadDisk(disk);
                     base.WriteMessage( StringTable.m() );
 
                     base.WriteFormatted(StringTable.iY(),
-                        (object)imageInfo.sE());
+                        (object)imageInfo.GetPartitionTableType());
 
                     // The counter is reset so image volumes are numbered from 0, independent of
                     // the physical volume numbering.
                     index = 0;
-                    foreach (TorbeRo.Backup.DiskImage.data.VolumeInfo imageVolume in imageInfo.sB())
+                    foreach (TorbeRo.Backup.DiskImage.data.VolumeInfo imageVolume in imageInfo.GetVolumes())
                         {
                         base.WriteFormatted(StringTable.iy(),
                         (object)index, (object)imageVolume.BiosIsActive);

@@ -18,15 +18,15 @@ public static class FileHelper
 	/// <summary>
 	/// Opens the file.
 	/// </summary>
-	public static FileHandle A( string path, FileMode mode, FileAccess access ) { return new FileHandle( path, mode, access ); }
+	public static FileHandle Open( string path, FileMode mode, FileAccess access ) { return new FileHandle( path, mode, access ); }
 
 	/// <summary>
 	/// Copies the file; an existing target is replaced only when overwrite is set.
 	/// </summary>
-	public static void A( string source, string target, bool overwrite ) { File.Copy( source, target, overwrite ); }
+	public static void Copy( string source, string target, bool overwrite ) { File.Copy( source, target, overwrite ); }
 
 	/// <summary>
 	/// Deletes the file.
 	/// </summary>
-	public static void b( string path ) { File.Delete( path ); }
+	public static void Delete( string path ) { File.Delete( path ); }
 }

@@ -35,7 +35,7 @@ public static class FilterFormatter
 	/// <summary>
 	/// A date as a folder name, e.g. "2024-03-01_13-45-00"; empty when there is none.
 	/// </summary>
-	public static string a( DateTime? date )
+	public static string FormatFolderDate( DateTime? date )
 	{
 		return date.HasValue ? date.Value.ToString( "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture ) : string.Empty;
 	}

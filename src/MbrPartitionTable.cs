@@ -43,7 +43,7 @@ public class MbrPartitionTable
 	/// <summary>
 	/// Whether the first sector of the stream ends with the boot signature 0x55 0xAA.
 	/// </summary>
-	public static bool A(Stream disk)
+	public static bool HasBootSignature(Stream disk)
 	{
 		if (disk.Length < SectorSize)
 		{

@@ -10,17 +10,17 @@ public static class PathCombiner
 	/// <summary>
 	/// The characters a file name may not contain.
 	/// </summary>
-	public static char[] a() { return Path.GetInvalidFileNameChars(); }
+	public static char[] GetInvalidFileNameChars() { return Path.GetInvalidFileNameChars(); }
 
 	/// <summary>
 	/// The two paths joined.
 	/// </summary>
-	public static string a( string first, string second ) { return Path.Combine( first, second ); }
+	public static string Combine( string first, string second ) { return Path.Combine( first, second ); }
 
 	/// <summary>
 	/// The paths joined.
 	/// </summary>
-	public static string A( params string[] parts ) { return Path.Combine( parts ); }
+	public static string Combine( params string[] parts ) { return Path.Combine( parts ); }
 
 	public static string GetExtension( string path ) { return Path.GetExtension( path ); }
 

@@ -70,13 +70,13 @@ public class PlanCopyCommand : CommandBase
     private void OnCopyError(object sender, ErrorEventArgs e)
     {
         Interlocked.Increment(ref this.processedItems);
-        this.ReportProgress(string.Format(StringTable.DH(), e.A().Message));
+        this.ReportProgress(string.Format(StringTable.DH(), e.GetError().Message));
     }
 
     private void OnItemCopied(object sender, ItemEventArgs e)
     {
         Interlocked.Increment(ref this.processedItems);
-        this.ReportProgress(((BackupItem) e.A()).GetName());
+        this.ReportProgress(((BackupItem) e.GetItem()).GetName());
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public class PlanCopyCommand : CommandBase
         BackupSession2 p =
             new FolderBackupTask(
                 (IBackupFileSettings) planItemsFilter, (BackupTarget) n, Guid.Empty, (ICancelable) cancellation);
-        ((BackupTarget) o).en();
+        ((BackupTarget) o).OpenStorage();
         PlanStatus ps = new PlanStatus();
         BackupRunner fh =
             new PlanCopyTask(
@@ -160,7 +160,7 @@ public class PlanCopyCommand : CommandBase
     /// </summary>
     protected override void OnExecute()
     {
-        bool forceSharing = AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing;
+        bool forceSharing = AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing;
 
         try
         {
@@ -177,19 +177,19 @@ public class PlanCopyCommand : CommandBase
             bool skipEncrypted = this.skipEncryptedOption.HasValue() ? this.skipEncryptedOption.GetBoolValue() : false;
             var dictionary = new Dictionary<string, PlanItemMigration>();
             var d = SqliteDatabaseAccessor.GetDatabaseUtil(this.TargetAccount, false);
-            int planId = d.a(this.TargetAccount);
+            int planId = d.GetDestinationId(this.TargetAccount);
             BackupSession pp = new BackupSession(this.TargetAccount, true, false);
             // Cloud file containers and decompression/decryption are switched off before paths are
             // resolved, so items are read in their stored form.
-            this.TargetAccount.GetServer().A().SupportsCbFileContainers = false;
+            this.TargetAccount.GetServer().GetFeatures().SupportsCbFileContainers = false;
             AdvancedOptions.Instance.DoNotDecompressDecrypt = true;
-            long totalVersions = d.G(planId);
+            long totalVersions = d.GetFileVersionCount(planId);
             string format = StringTable.Nu();
             int row = this.GetExitCode();
             int column = this.GetStatusCode();
             long processed = 0L;
             long totalSize = 0L;
-            foreach (FileVersion version in d.f(planId))
+            foreach (FileVersion version in d.GetFileVersions(planId))
             {
                 processed += 1L;
                 // Versions whose history path starts with the NV string are skipped. They still
@@ -208,11 +208,11 @@ public class PlanCopyCommand : CommandBase
                     // A differential version needs its parent version to resolve its cloud path.
                     if (version.IsDifferential)
                     {
-                        diskImageForDiff = d.g(version.DBDifferentialParentID);
+                        diskImageForDiff = d.GetFileVersion(version.DBDifferentialParentID);
                     }
                     CloudFileContext context = new CloudFileContext(version, displayValue, diskImageForDiff);
-                    context.b(backupRoot);
-                    string path = this.TargetAccount.GetCloudPath(context).B();
+                    context.SetBackupRoot(backupRoot);
+                    string path = this.TargetAccount.GetCloudPath(context).GetPath();
                     // Dropping the differential data file name or the block-level revision suffix
                     // maps every version of one file to the same path. That path is the dedup key.
                     if (version.IsDifferential)
@@ -220,7 +220,7 @@ public class PlanCopyCommand : CommandBase
                         path = path.Substring(0,
                             path.LastIndexOf(BaseConnection.DifferentialDataFileName, StringComparison.OrdinalIgnoreCase));
                     }
-                    else if (version.IsBlockLevel2)
+                    else if (version.IsBlockLevel)
                     {
                         string revisionSuffix = string.Format(StringTable.CachedString692(), version.BlockLevelRevision);
                         path = path.Substring(0, path.LastIndexOf(revisionSuffix, StringComparison.OrdinalIgnoreCase));
@@ -241,7 +241,7 @@ public class PlanCopyCommand : CommandBase
                     }
                     // The size total includes versions that are later skipped as duplicates.
                     totalSize += version.CompressedSize;
-                    Log.InfoFormat(StringTable.NX(), new object[] { version.HistoryPath, path, context.a(), version.IsBroken });
+                    Log.InfoFormat(StringTable.NX(), new object[] { version.HistoryPath, path, context.GetStorageKey(), version.IsBroken });
                     // The first version seen for a path wins. Later ones with the same path are
                     // only logged.
                     if (dictionary.ContainsKey(path))
@@ -257,20 +257,20 @@ public class PlanCopyCommand : CommandBase
                         // Containers are stored under a longer name than their dedup key.
                         // Small-files containers add the data file name, and index containers add
                         // their revision suffix.
-                        if (context.D() == ItemType.SmallFilesContainer)
+                        if (context.GetItemType() == ItemType.SmallFilesContainer)
                         {
                             storagePath = path + BaseConnection.DifferentialDataFileName;
                         }
-                        else if (context.D() == ItemType.IndexFilesContainer)
+                        else if (context.GetItemType() == ItemType.IndexFilesContainer)
                         {
-                            string indexSuffix = string.Format(StringTable.CachedString692(), context.e());
+                            string indexSuffix = string.Format(StringTable.CachedString692(), context.GetContainerRevision());
                             storagePath = storagePath + indexSuffix;
                         }
-                        FileSource entry = this.TargetAccount.GetServer().a(storagePath, true);
+                        FileSource entry = this.TargetAccount.GetServer().GetFile(storagePath, true);
                         // The stored (compressed) size is used, not the original size.
-                        entry.A(version.CompressedSize);
-                        context.A(historyFullPath);
-                        context.C(true);
+                        entry.SetSize(version.CompressedSize);
+                        context.SetHistoryFullPath(historyFullPath);
+                        context.SetMarkedForCopy(true);
                         dictionary.Add(path,
                             new PlanItemMigration(path)
                             {
@@ -311,7 +311,7 @@ public class PlanCopyCommand : CommandBase
                 }
                 // Forced on only for the duration of the copy; the finally block puts back the
                 // saved value.
-                AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing = true;
+                AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing = true;
                 this.WriteUsage();
                 base.WriteFormatted(StringTable.NZ(), new object[] { items.Count, FilterFormatter.Format(totalSize) });
                 var statsDummy = new CancellationFlag();
@@ -334,19 +334,19 @@ public class PlanCopyCommand : CommandBase
                 var ps = new PlanStatus();
                 // Handlers are attached before the runner starts, so no copied item goes
                 // uncounted.
-                this.copyJob = new CopyJob(Guid.Empty, ((BackupTarget) pp).B(), ps, false);
-                ((ICopyJob) this.copyJob).A(new EventHandler<ItemEventArgs>(this.OnItemCopied));
-                ((ICopyJob) this.copyJob).A(new CopyEventHandler(this.OnCopyError));
+                this.copyJob = new CopyJob(Guid.Empty, ((BackupTarget) pp).GetStorage(), ps, false);
+                ((ICopyJob) this.copyJob).AddItemCopiedHandler(new EventHandler<ItemEventArgs>(this.OnItemCopied));
+                ((ICopyJob) this.copyJob).AddItemFailedHandler(new CopyEventHandler(this.OnCopyError));
                 this.itemCount = items.Count;
                 var engine = this.CreateCopyRunner(this.TargetAccount, connectionCopy, items, statsDummy);
                 // Each item the runner produces is handed to the copy job.
-                engine.A(delegate(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
+                engine.AddFileFoundHandler(delegate(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
                 {
-                    ((ICopyJob) this.copyJob).fG(e.Params);
+                    ((ICopyJob) this.copyJob).Enqueue(e.Params);
                 });
-                engine.A(items);
-                ((ICopyJob) this.copyJob).fg();
-                ((ICopyJob) this.copyJob).l();
+                engine.RunItems(items);
+                ((ICopyJob) this.copyJob).CompleteAdding();
+                ((ICopyJob) this.copyJob).WaitForCompletion();
 
                 this.WriteUsage();
                 base.WriteFormatted(StringTable.na(), new object[] { ps.UploadedFileCount });
@@ -366,7 +366,7 @@ public class PlanCopyCommand : CommandBase
             {
                 ((ICopyJob) this.copyJob).Dispose();
             }
-            AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing = forceSharing;
+            AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing = forceSharing;
         }
     }
 

@@ -105,20 +105,20 @@ public class SavePlansTask : CommandBase
         {
             // With no path given, the file name and folder come from the tail plan, and the
             // existence checks above are skipped.
-            scriptPath = PathCombiner.a(Sql2008RestoreDatabaseTailPlan.c(), Sql2008RestoreDatabaseTailPlan.C());
+            scriptPath = PathCombiner.Combine(Sql2008RestoreDatabaseTailPlan.GetDefaultFolder(), Sql2008RestoreDatabaseTailPlan.GetDefaultFileName());
         }
         try
         {
             tailPlan = new Sql2008RestoreDatabaseTailPlan();
             // The flag is true only when the option appears on the command line; its value is not
             // read.
-            tailPlan.A(closeConnectionOption.IsSpecified());
+            tailPlan.SetCloseConnections(closeConnectionOption.IsSpecified());
             // Every plan PlanManager returns is added, whatever its kind.
             foreach (BasePlan plan in PlanManager.GetAllPlans())
             {
-                tailPlan.A().Add(plan);
+                tailPlan.GetPlans().Add(plan);
             }
-            tailPlan.A(scriptPath);
+            tailPlan.Save(scriptPath);
             // Reports the absolute path, so a relative path argument is shown in resolved form.
             WriteFormatted(StringTable.PK(), new object[] { Path.GetFullPath(scriptPath) });
 

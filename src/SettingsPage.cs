@@ -588,7 +588,7 @@ public class SettingsPage : CommandBase
                 {
                     // Paired with the call in the finally block below, so that second call runs
                     // even when a copy step throws.
-                    DatabaseLock.B(false, null);
+                    DatabaseLock.StopService(false, null);
 
                     bool copiedSuccessfully = true;
 
@@ -600,7 +600,7 @@ public class SettingsPage : CommandBase
                             // call throws matters. A throw clears copiedSuccessfully, so the copy
                             // and the follow-up step below are skipped and the stored database
                             // path stays unchanged.
-                            using (FileHandle handle = FileHelper.A(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write))
+                            using (FileHandle handle = FileHelper.Open(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write))
                             {
                             }
                         }
@@ -615,9 +615,9 @@ public class SettingsPage : CommandBase
                         {
                             try
                             {
-                                DirectoryHelper.A(databaseFolderOption.GetValue(), true);
-                                FileHelper.A(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath,
-                                    PathCombiner.a(databaseFolderOption.GetValue(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
+                                DirectoryHelper.Create(databaseFolderOption.GetValue(), true);
+                                FileHelper.Copy(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath,
+                                    PathCombiner.Combine(databaseFolderOption.GetValue(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
                             }
                             catch (Exception ex)
                             {
@@ -634,7 +634,7 @@ public class SettingsPage : CommandBase
                         {
                             try
                             {
-                                FileHelper.b(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath);
+                                FileHelper.Delete(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath);
                             }
                             catch (Exception ex)
                             {
@@ -657,7 +657,7 @@ public class SettingsPage : CommandBase
                 }
                 finally
                 {
-                    DatabaseLock.a(false, null);
+                    DatabaseLock.StartService(false, null);
                 }
             }
         }

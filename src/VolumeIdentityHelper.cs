@@ -11,7 +11,7 @@ public static class VolumeIdentityHelper
 	/// unique GUID; otherwise the disk signature (bytes 0-3) and the volume's byte offset on the disk
 	/// (bytes 4-11).
 	/// </summary>
-	public static Guid A(PhysicalVolumeInfo volume)
+	public static Guid GetVolumeIdentity(PhysicalVolumeInfo volume)
 	{
 		if (volume.VolumeType == PhysicalVolumeType.GptPartition)
 		{

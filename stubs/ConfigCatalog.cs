@@ -14,7 +14,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// Every volume of this machine.
 		/// </summary>
-		public static List<ConfigEntry> A()
+		public static List<ConfigEntry> GetVolumes()
 		{
 			var entries = new List<ConfigEntry>();
 			foreach (VolumeInfoCommunication volume in new DiskInfoProvider().GetDisks(null).SelectMany(disk => disk.Volumes))
@@ -22,7 +22,7 @@ namespace TorbeRo.Backup.DiskImage.data
 				string fileSystem = volume.FileSystemType == FileSystemType.Unknown ? "RAW" : volume.FileSystemType.ToString().ToUpperInvariant();
 				entries.Add(new ConfigEntry("\\\\?\\Volume{" + volume.Identity + "}\\", "\\Device\\HarddiskVolume" + (entries.Count + 1), volume.DriveType, fileSystem,
 					volume.Label, volume.Length,
-					volume.Extent.Select(extent => new ConfigModels.ConfigRange { EMM = extent.DiskNumber, EMm = extent.StartOffset, EMN = extent.Length }).ToList(),
+					volume.Extent.Select(extent => new ConfigModels.ConfigRange { DiskNumber = extent.DiskNumber, StartOffset = extent.StartOffset, Length = extent.Length }).ToList(),
 					volume.MountPoints.ToList()));
 			}
 			return entries;
@@ -57,7 +57,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The volume's GUID path (\\?\Volume{...}\).
 			/// </summary>
-			public string D()
+			public string GetVolumeName()
 			{
 				return volumeName;
 			}
@@ -65,7 +65,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The volume's device name.
 			/// </summary>
-			public string a()
+			public string GetDeviceName()
 			{
 				return deviceName;
 			}
@@ -73,7 +73,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The drive type.
 			/// </summary>
-			public string C()
+			public string GetDriveType()
 			{
 				return driveType;
 			}
@@ -81,7 +81,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The file system's name.
 			/// </summary>
-			public string d()
+			public string GetFileSystem()
 			{
 				return fileSystem;
 			}
@@ -89,7 +89,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The volume label.
 			/// </summary>
-			public string E()
+			public string GetLabel()
 			{
 				return label;
 			}
@@ -97,7 +97,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The size in bytes.
 			/// </summary>
-			public long b()
+			public long GetCapacity()
 			{
 				return capacity;
 			}
@@ -105,7 +105,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// Where the volume lies on the disks.
 			/// </summary>
-			public List<ConfigModels.ConfigRange> B()
+			public List<ConfigModels.ConfigRange> GetExtents()
 			{
 				return extents;
 			}
@@ -113,7 +113,7 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The volume's mount points.
 			/// </summary>
-			public List<string> c()
+			public List<string> GetMountPoints()
 			{
 				return mountPoints;
 			}
@@ -133,17 +133,17 @@ namespace TorbeRo.Backup.DiskImage.data
 			/// <summary>
 			/// The disk number.
 			/// </summary>
-			public uint EMM { get; set; }
+			public uint DiskNumber { get; set; }
 
 			/// <summary>
 			/// The byte offset on the disk.
 			/// </summary>
-			public long EMm { get; set; }
+			public long StartOffset { get; set; }
 
 			/// <summary>
 			/// The length in bytes.
 			/// </summary>
-			public long EMN { get; set; }
+			public long Length { get; set; }
 		}
 	}
 }

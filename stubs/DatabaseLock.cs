@@ -15,17 +15,17 @@ public static class DatabaseLock
 
 	/// <summary>
 	/// Stops the service (the engine's own when serviceName is null) before its database is moved;
-	/// <see cref="a"/> starts it again.
+	/// <see cref="StartService"/> starts it again.
 	/// </summary>
-	public static void B( bool flag, string serviceName )
+	public static void StopService( bool flag, string serviceName )
 	{
 		SetRunning( serviceName ?? EngineSettings.ServiceName, false );
 	}
 
 	/// <summary>
-	/// Starts the service that <see cref="B"/> stopped.
+	/// Starts the service that <see cref="StopService"/> stopped.
 	/// </summary>
-	public static void a( bool flag, string serviceName )
+	public static void StartService( bool flag, string serviceName )
 	{
 		SetRunning( serviceName ?? EngineSettings.ServiceName, true );
 	}
@@ -33,7 +33,7 @@ public static class DatabaseLock
 	/// <summary>
 	/// Stops the service (the engine's own when serviceName is null) as the first step of a restart.
 	/// </summary>
-	public static void b( bool flag, string serviceName )
+	public static void StopServiceForRestart( bool flag, string serviceName )
 	{
 		SetRunning( serviceName ?? EngineSettings.ServiceName, false );
 	}
@@ -41,7 +41,7 @@ public static class DatabaseLock
 	/// <summary>
 	/// Starts the named services (on this machine whatever machineName says).
 	/// </summary>
-	public static void A( string[] serviceNames, string machineName )
+	public static void StartServices( string[] serviceNames, string machineName )
 	{
 		foreach ( var name in serviceNames )
 			SetRunning( name, true );

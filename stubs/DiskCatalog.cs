@@ -37,14 +37,14 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// Every disk of this machine, opened for reading.
 		/// </summary>
-		public static List<DiskSource> E()
+		public static List<DiskSource> OpenDisks()
 		{
 			DiscUtilsSetup.Register();
 			if ( !Directory.Exists( Folder ) )
 			{
 				return new List<DiskSource>();
 			}
-			var formats = new HashSet<string>( a(), StringComparer.OrdinalIgnoreCase );
+			var formats = new HashSet<string>( GetSupportedDiskFormats(), StringComparer.OrdinalIgnoreCase );
 			return Directory.GetFiles( Folder )
 				.Where( file => formats.Contains( Path.GetExtension( file ).TrimStart( '.' ) ) )
 				.OrderBy( file => file, StringComparer.Ordinal )
@@ -55,13 +55,13 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// Every disk of this machine with its volume layout; the extents carry the disk numbers.
 		/// </summary>
-		public static List<DiskImageInfo> d()
+		public static List<DiskImageInfo> ReadDiskLayouts()
 		{
 			var disks = new List<DiskImageInfo>();
-			foreach ( DiskSource source in E() )
+			foreach ( DiskSource source in OpenDisks() )
 			{
-				DiskImageInfo disk = DiskImageReader.A( source );
-				foreach ( Extent extent in disk.sB().SelectMany( volume => volume.Extent ) )
+				DiskImageInfo disk = DiskImageReader.ReadDisk( source );
+				foreach ( Extent extent in disk.GetVolumes().SelectMany( volume => volume.Extent ) )
 				{
 					extent.DiskNumber = (uint)disks.Count;
 				}
@@ -75,9 +75,9 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// </summary>
 		public static VirtualDisk OpenForWriting( Guid diskId )
 		{
-			List<DiskImageInfo> disks = d();
-			DiskImageInfo disk = disks.FirstOrDefault( candidate => candidate.SZ() == diskId );
-			string file = disk == null ? null : ( (DiskSource)disk.Source ).a();
+			List<DiskImageInfo> disks = ReadDiskLayouts();
+			DiskImageInfo disk = disks.FirstOrDefault( candidate => candidate.GetDiskId() == diskId );
+			string file = disk == null ? null : ( (DiskSource)disk.Source ).GetFilePath();
 			disks.ForEach( candidate => candidate.Source.Dispose() );
 			return file == null ? null : VirtualDisk.OpenDisk( file, FileAccess.ReadWrite );
 		}
@@ -85,7 +85,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// The virtual-disk file formats that can be opened.
 		/// </summary>
-		public static IEnumerable<string> a()
+		public static IEnumerable<string> GetSupportedDiskFormats()
 		{
 			DiscUtilsSetup.Register();
 			return VirtualDisk.SupportedDiskFormats;
@@ -94,7 +94,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// The virtual-disk types that can be opened.
 		/// </summary>
-		public static IEnumerable<string> A()
+		public static IEnumerable<string> GetSupportedDiskTypes()
 		{
 			DiscUtilsSetup.Register();
 			return VirtualDisk.SupportedDiskTypes;
@@ -103,7 +103,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// The MBR partition types whose volumes can be backed up.
 		/// </summary>
-		public static IEnumerable<uint> C()
+		public static IEnumerable<uint> GetSupportedBiosTypes()
 		{
 			return DiskImageReader.SupportedBiosTypes;
 		}
@@ -181,7 +181,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// The disk's device name: its image file.
 		/// </summary>
-		public string a()
+		public string GetFilePath()
 		{
 			return name;
 		}

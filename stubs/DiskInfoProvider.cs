@@ -23,23 +23,23 @@ namespace TorbeRo.Backup.DiskImage.data
 		{
 			var disks = new List<DiskInfoCommunication>();
 			char letter = 'C';
-			foreach (DiskImageInfo image in DiskCatalog.d())
+			foreach (DiskImageInfo image in DiskCatalog.ReadDiskLayouts())
 			{
 				var source = (DiskSource)image.Source;
 				var disk = new DiskInfoCommunication
 				{
-					DiskId = image.SZ(),
+					DiskId = image.GetDiskId(),
 					DiskNumber = (uint)disks.Count,
-					Model = Path.GetFileName(source.a()),
+					Model = Path.GetFileName(source.GetFilePath()),
 					DriveType = Fixed,
 					Capacity = source.Capacity,
 					Geometry = source.Geometry.ToString(),
-					PartitionTableType = image.sE()
+					PartitionTableType = image.GetPartitionTableType()
 				};
-				foreach (VolumeInfo volume in image.sB())
+				foreach (VolumeInfo volume in image.GetVolumes())
 				{
 					bool lettered = volume.Supported && volume.FileSystemType != FileSystemType.Unknown && letter <= 'Z'
-						&& volume.BiosType != 0x27 && !(image.sE() == PartitionTableType.Gpt && volume.IsBoot);
+						&& volume.BiosType != 0x27 && !(image.GetPartitionTableType() == PartitionTableType.Gpt && volume.IsBoot);
 					string[] mountPoints = lettered ? new[] { letter++ + ":\\" } : new string[0];
 					disk.Volumes.Add(new VolumeInfoCommunication
 					{
@@ -73,14 +73,14 @@ namespace TorbeRo.Backup.DiskImage.data
 	/// <summary>
 	/// Shared access to the machine's disk list.
 	/// </summary>
-	public class DiskInfoProvider2
+	public class SharedDiskInfoProvider
 	{
-		private static readonly DiskInfoProvider2 Instance = new DiskInfoProvider2();
+		private static readonly SharedDiskInfoProvider Instance = new SharedDiskInfoProvider();
 
 		/// <summary>
 		/// The shared instance.
 		/// </summary>
-		public static DiskInfoProvider2 a()
+		public static SharedDiskInfoProvider GetInstance()
 		{
 			return Instance;
 		}
@@ -88,7 +88,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// All disks of this machine.
 		/// </summary>
-		public List<DiskInfoCommunication> A()
+		public List<DiskInfoCommunication> GetAllDisks()
 		{
 			return new DiskInfoProvider().GetDisks(null).ToList();
 		}

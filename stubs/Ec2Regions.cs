@@ -34,14 +34,14 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 			return Enumerable.Range( 0, Regions.Length / 2 ).ToDictionary( i => new ServerKey( Regions[ 2 * i ] ), i => new ServerEntry( Regions[ 2 * i ], Regions[ 2 * i + 1 ] ) );
 		}
 
-		public StorageFeatures A()
+		public StorageFeatures GetFeatures()
 		{
-			return storage().A();
+			return storage().GetFeatures();
 		}
 
-		public FileSource a( string path, bool create )
+		public FileSource GetFile( string path, bool create )
 		{
-			return storage().a( path, create );
+			return storage().GetFile( path, create );
 		}
 	}
 

@@ -264,9 +264,9 @@ public static class LicenseApi
 /// Looks up the AD bridge's endpoint by the owner's name: the service knows the endpoint the last
 /// bridge sign-in used.
 /// </summary>
-public static class yc
+public static class ADBridgeEndpointLookup
 {
-	public static string D( string name )
+	public static string GetEndpoint( string name )
 	{
 		var endpoint = TorbeRo.Backup.Engine.EngineSettings.Instance.MBSWindowsEndpoint;
 		if ( string.IsNullOrEmpty( endpoint ) )
@@ -278,9 +278,9 @@ public static class yc
 /// <summary>
 /// Tells the managed service that this machine has its first account.
 /// </summary>
-public static class Vh
+public static class FirstAccountNotifier
 {
-	public static void C()
+	public static void Notify()
 	{
 		TorbeRo.Backup.Engine.WebService.MBS.ManagedServiceState.Notify( string.Format( "first account: {0} on {1}", TorbeRo.Backup.Engine.EngineSettings.Instance.MBSUser, Environment.MachineName ) );
 	}

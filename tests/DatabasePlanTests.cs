@@ -305,7 +305,7 @@ public class DatabasePlanTests : PlanTest
 		Assert.Equal( 2, Versions().Length );
 		Assert.Empty( Versions().Intersect( first ) );
 		var storage = Storage();
-		Assert.Equal( 2, storage.History.G( storage.DestinationId ) );
+		Assert.Equal( 2, storage.History.GetFileVersionCount( storage.DestinationId ) );
 	}
 
 	[Fact]

@@ -241,7 +241,7 @@ public class DiskImageTests : DiskImageTest
 		Assert.Single( Stored( plan, DiskImageStore.ManifestName ) );
 		Assert.Single( Stored( plan, MbrDiskId.ToString() ) );
 		var storage = new BackupStorage( Local );
-		Assert.Equal( 3, storage.History.G( storage.DestinationId ) );
+		Assert.Equal( 3, storage.History.GetFileVersionCount( storage.DestinationId ) );
 	}
 
 	[Fact]
@@ -363,7 +363,7 @@ public class DiskImageTests : DiskImageTest
 		ChangeSystemVolume( "docs\\b.txt", 5000 );
 		PlanManager.RunJob( plan, true );
 		var storage = new BackupStorage( Local );
-		storage.History.f( storage.DestinationId ).ToList().ForEach( version => storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey ) );
+		storage.History.GetFileVersions( storage.DestinationId ).ToList().ForEach( version => storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey ) );
 		string export = Folder( "export" );
 		var command = new DiskImageBackupJob();
 		command.GetPlan();
@@ -428,7 +428,7 @@ public class DiskImageTests : DiskImageTest
 		string[] lines = Output.Split( '\n' ).Select( line => line.Trim() ).ToArray();
 		Assert.Equal( 2, lines.Count( line => line == "Ik" ) );
 		Assert.Equal( 5, lines.Count( line => line == "IW" ) );
-		Assert.Equal( DiskCatalog.C().Count(), lines.SkipWhile( line => line != "iB" ).Count( line => line == "hY" ) );
+		Assert.Equal( DiskCatalog.GetSupportedBiosTypes().Count(), lines.SkipWhile( line => line != "iB" ).Count( line => line == "hY" ) );
 	}
 
 	[Fact]
@@ -464,21 +464,21 @@ public class DiskImageTests : DiskImageTest
 		using ( VirtualDisk mbr = VirtualDisk.OpenDisk( Path.Combine( Disks, "disk0.vhd" ), FileAccess.Read ) )
 		using ( VirtualDisk gpt = VirtualDisk.OpenDisk( Path.Combine( Disks, "disk1.img" ), FileAccess.Read ) )
 		{
-			DiskImageInfo mbrInfo = DiskImageReader.A( mbr ), gptInfo = DiskImageReader.A( gpt );
-			Assert.Equal( MbrDiskId, mbrInfo.SZ() );
-			VolumeInfo system = mbrInfo.sB()[ 0 ];
+			DiskImageInfo mbrInfo = DiskImageReader.ReadDisk( mbr ), gptInfo = DiskImageReader.ReadDisk( gpt );
+			Assert.Equal( MbrDiskId, mbrInfo.GetDiskId() );
+			VolumeInfo system = mbrInfo.GetVolumes()[ 0 ];
 			byte[] identity = system.Identity.ToByteArray();
 			Assert.Equal( Signature, BitConverter.ToInt32( identity, 0 ) );
 			Assert.Equal( system.Extent[ 0 ].StartOffset, BitConverter.ToInt64( identity, 4 ) );
 			Assert.Equal( new object[] { FileSystemType.Ntfs, "System", true, true, 0 }, new object[] { system.FileSystemType, system.Label, system.IsBoot, system.Supported, system.MBRPartitionIndex } );
-			Assert.False( mbrInfo.sB()[ 1 ].Supported );
+			Assert.False( mbrInfo.GetVolumes()[ 1 ].Supported );
 
-			Assert.Equal( PartitionTableType.Gpt, gptInfo.sE() );
-			Assert.Equal( gpt.Partitions.DiskGuid, gptInfo.SZ() );
-			Assert.Equal( ( (GuidPartitionInfo)gpt.Partitions[ 1 ] ).Identity, gptInfo.sB()[ 1 ].Identity );
-			Assert.Equal( new[] { true, false, false }, gptInfo.sB().Select( volume => volume.IsBoot ).ToArray() );
-			Assert.Equal( new[] { FileSystemType.Unknown, FileSystemType.Ntfs, FileSystemType.Unknown }, gptInfo.sB().Select( volume => volume.FileSystemType ).ToArray() );
-			Assert.Equal( -1, gptInfo.sB()[ 1 ].MBRPartitionIndex );
+			Assert.Equal( PartitionTableType.Gpt, gptInfo.GetPartitionTableType() );
+			Assert.Equal( gpt.Partitions.DiskGuid, gptInfo.GetDiskId() );
+			Assert.Equal( ( (GuidPartitionInfo)gpt.Partitions[ 1 ] ).Identity, gptInfo.GetVolumes()[ 1 ].Identity );
+			Assert.Equal( new[] { true, false, false }, gptInfo.GetVolumes().Select( volume => volume.IsBoot ).ToArray() );
+			Assert.Equal( new[] { FileSystemType.Unknown, FileSystemType.Ntfs, FileSystemType.Unknown }, gptInfo.GetVolumes().Select( volume => volume.FileSystemType ).ToArray() );
+			Assert.Equal( -1, gptInfo.GetVolumes()[ 1 ].MBRPartitionIndex );
 		}
 	}
 

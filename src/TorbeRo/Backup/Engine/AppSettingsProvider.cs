@@ -12,12 +12,12 @@ namespace TorbeRo.Backup.Engine
 		/// <summary>
 		/// The provider in use.
 		/// </summary>
-		public static AppSettingsProvider A() { return instance; }
+		public static AppSettingsProvider GetInstance() { return instance; }
 
 		/// <summary>
 		/// The settings it provides.
 		/// </summary>
-		public AppSettings a() { return settings; }
+		public AppSettings GetSettings() { return settings; }
 	}
 
 	/// <summary>

@@ -21,7 +21,7 @@ namespace TorbeRo.Backup.Engine
 		/// A browser for the export of block-level versions, with the decryption password of the
 		/// engine's advanced options; the session flags change nothing in what it finds.
 		/// </summary>
-		public static DiskImageBrowser A( BaseConnection connection, bool readOnly, bool useCache )
+		public static DiskImageBrowser CreateForExport( BaseConnection connection, bool readOnly, bool useCache )
 		{
 			return new DiskImageBrowser( connection, AdvancedOptions.Instance.DecryptionPassword );
 		}

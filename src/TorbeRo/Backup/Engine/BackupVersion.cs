@@ -43,7 +43,7 @@ namespace TorbeRo.Backup.Engine
 		/// <summary>
 		/// Whether the version was stored block by block (the block-level format).
 		/// </summary>
-		public bool IsBlockLevel2 { get; set; }
+		public bool IsBlockLevel { get; set; }
 
 		/// <summary>
 		/// Whether a block-level version holds the whole file rather than the blocks changed since
@@ -69,6 +69,6 @@ namespace TorbeRo.Backup.Engine
 		/// <summary>
 		/// The stored size.
 		/// </summary>
-		public override long c() { return CompressedSize; }
+		public override long GetSize() { return CompressedSize; }
 	}
 }

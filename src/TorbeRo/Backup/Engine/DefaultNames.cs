@@ -20,7 +20,7 @@ namespace TorbeRo.Backup.Engine
 		/// Applies the defaults kept in the given program folder: stores the edition its installation
 		/// configuration names. Nothing changes when the folder has none.
 		/// </summary>
-		public static void A( string folder )
+		public static void ApplyInstallationDefaults( string folder )
 		{
 			var file = Path.Combine( folder, TordaFenBackupConfig.ConfigFileName );
 			if ( !File.Exists( file ) )

@@ -42,7 +42,7 @@ namespace TorbeRo.Backup.Engine
 			{
 				try
 				{
-					BackupStorage storage = target.B();
+					BackupStorage storage = target.GetStorage();
 					var results = new List<BackupItem>();
 					foreach ( BackupVersion version in versions )
 					{

@@ -33,7 +33,7 @@ namespace TorbeRo.Backup.Engine
 		/// <summary>
 		/// The stored size of the latest version.
 		/// </summary>
-		public override long c()
+		public override long GetSize()
 		{
 			BackupVersion latest = GetLatestVersion();
 			return latest == null ? 0 : latest.CompressedSize;

@@ -36,7 +36,7 @@ namespace TorbeRo.Backup.Engine
 			{
 				return files;
 			}
-			BackupStorage storage = GetTarget().B();
+			BackupStorage storage = GetTarget().GetStorage();
 			// A simple backup's plain copy (an object right under the prefix) is a file with one version.
 			return storage.ListParts( keyPrefix )
 				.Where( parts => parts.Length == 1 || parts.Length == 2 && BackupStorage.IsVersionName( parts[ 1 ] ) )
@@ -56,7 +56,7 @@ namespace TorbeRo.Backup.Engine
 			{
 				return new FolderItem[ 0 ];
 			}
-			return GetTarget().B().ListParts( keyPrefix )
+			return GetTarget().GetStorage().ListParts( keyPrefix )
 				.Where( parts => parts.Length > 2 || parts.Length == 2 && !BackupStorage.IsVersionName( parts[ 1 ] ) )
 				.Select( parts => parts[ 0 ] )
 				.Distinct()

@@ -136,7 +136,7 @@ namespace TorbeRo.Backup.Engine
 				.OrderByDescending( candidate => candidate.ModifyDateUTC ?? DateTime.MinValue )
 				.ThenByDescending( candidate => candidate.StorageKey, StringComparer.Ordinal )
 				.FirstOrDefault();
-			BackupStorage storage = file.GetTarget().B();
+			BackupStorage storage = file.GetTarget().GetStorage();
 			if ( version == null || !restoreDeletedFiles && storage.History.IsDeletedLocally( storage.DestinationId, version.HistoryPath ?? file.GetPath() ) )
 			{
 				return;

@@ -17,7 +17,7 @@ namespace TorbeRo.Base.StreamImpl
 		/// <summary>
 		/// Sets the object's size in bytes.
 		/// </summary>
-		public void A( long size )
+		public void SetSize( long size )
 		{
 			Size = size;
 		}

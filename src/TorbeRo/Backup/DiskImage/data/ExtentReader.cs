@@ -13,7 +13,7 @@ namespace TorbeRo.Backup.DiskImage.data
 		/// <summary>
 		/// The extents of every file the file system lists under its current NtfsOptions.
 		/// </summary>
-		public static List<StreamExtent> A(NtfsFileSystem fileSystem)
+		public static List<StreamExtent> GetFileExtents(NtfsFileSystem fileSystem)
 		{
 			List<StreamExtent> extents = new List<StreamExtent>();
 			foreach (string path in fileSystem.GetFiles(string.Empty, "*.*", SearchOption.AllDirectories))

@@ -122,9 +122,9 @@ namespace TorbeRo.Backup.Engine.DiskImage
 			{
 				return version;
 			}
-			FileVersion record = storage.History.f( storage.DestinationId ).FirstOrDefault( entry => entry.StorageKey == version.StorageKey )
+			FileVersion record = storage.History.GetFileVersions( storage.DestinationId ).FirstOrDefault( entry => entry.StorageKey == version.StorageKey )
 				?? new FileVersion { HistoryPath = version.HistoryPath, StorageKey = version.StorageKey };
-			record.IsBlockLevel2 = true;
+			record.IsBlockLevel = true;
 			record.BlockLevelRevision = file.Revision;
 			return new VersionWrapper( target, version.HistoryPath, record )
 			{
@@ -135,7 +135,7 @@ namespace TorbeRo.Backup.Engine.DiskImage
 				IsEncrypted = version.IsEncrypted,
 				HistoryPath = version.HistoryPath,
 				IsBroken = version.IsBroken,
-				IsBlockLevel2 = true,
+				IsBlockLevel = true,
 				IsBlockLevelFullVersion = file.IsFull,
 				BlockLevelRevision = file.Revision
 			};

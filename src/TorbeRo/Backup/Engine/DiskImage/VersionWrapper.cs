@@ -17,7 +17,7 @@ namespace TorbeRo.Backup.Engine.DiskImage
 		/// <summary>
 		/// The history record of this version; its DBId keys the version's stored data.
 		/// </summary>
-		public FileVersion A()
+		public FileVersion GetHistoryRecord()
 		{
 			return record;
 		}

@@ -50,7 +50,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			var storage = new BackupStorage( account );
 			DiskImageManifest previous = DiskImageStore.ReadManifests( storage, null ).LastOrDefault( stored => stored.PlanId == plan.ID );
 			var manifest = new DiskImageManifest { PlanId = plan.ID, PlanName = plan.Name, BackupDateUTC = DateTime.UtcNow };
-			List<DiskImageInfo> machineDisks = DiskCatalog.d();
+			List<DiskImageInfo> machineDisks = DiskCatalog.ReadDiskLayouts();
 			var errors = new List<string>();
 			try
 			{
@@ -112,7 +112,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				{
 					break;
 				}
-				DiskImageInfo disk = machineDisks.FirstOrDefault( candidate => candidate.SZ() == planDisk.DiskId );
+				DiskImageInfo disk = machineDisks.FirstOrDefault( candidate => candidate.GetDiskId() == planDisk.DiskId );
 				if ( disk == null )
 				{
 					errors.Add( "Disk " + planDisk.DiskId + " is not on this machine." );
@@ -165,7 +165,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			var errors = new List<string>();
 			foreach ( VolumeInfoCommunication wanted in planDisk.Volumes.Where( volume => volume.Enabled ) )
 			{
-				VolumeInfo volume = disk.sB().FirstOrDefault( candidate => candidate.Identity == wanted.Identity );
+				VolumeInfo volume = disk.GetVolumes().FirstOrDefault( candidate => candidate.Identity == wanted.Identity );
 				if ( volume == null || !volume.Supported || volume.Extent.Count != 1 )
 				{
 					errors.Add( "Volume " + wanted.Identity + " of disk " + planDisk.DiskId + ( volume == null ? " is not on the disk." : " cannot be backed up." ) );
@@ -184,8 +184,8 @@ namespace TorbeRo.Backup.Engine.Plan
 		private static List<Tuple<long, long, VolumeInfo>> Ranges( DiskImageInfo disk )
 		{
 			var ranges = new List<Tuple<long, long, VolumeInfo>>();
-			long firstVolume = disk.sB().Count == 0 ? disk.Source.Capacity : disk.sB().Min( volume => volume.Extent[ 0 ].StartOffset );
-			if ( disk.sE() != PartitionTableType.None && firstVolume > 0 )
+			long firstVolume = disk.GetVolumes().Count == 0 ? disk.Source.Capacity : disk.GetVolumes().Min( volume => volume.Extent[ 0 ].StartOffset );
+			if ( disk.GetPartitionTableType() != PartitionTableType.None && firstVolume > 0 )
 			{
 				ranges.Add( Tuple.Create( 0L, firstVolume, (VolumeInfo)null ) );
 			}
@@ -201,7 +201,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				long tableEnd = ( gpt.LastUsableSector + 1 ) * DiskImageReader.SectorSize;
 				ranges.Add( Tuple.Create( tableEnd, disk.Source.Capacity - tableEnd, (VolumeInfo)null ) );
 			}
-			ranges.AddRange( disk.sB().Where( volume => volume.Enabled )
+			ranges.AddRange( disk.GetVolumes().Where( volume => volume.Enabled )
 				.Select( volume => Tuple.Create( volume.Extent[ 0 ].StartOffset, volume.Extent[ 0 ].Length, volume ) ) );
 			return ranges.OrderBy( range => range.Item1 ).ToList();
 		}
@@ -222,15 +222,15 @@ namespace TorbeRo.Backup.Engine.Plan
 			var hashes = new MemoryStream();
 			var hashWriter = new BinaryWriter( hashes );
 			byte[] buffer = new byte[ file.BlockSize ];
-			disk.Sy( true );
-			disk.sI( useVss, false, taskId, !useVss );
+			disk.SetEnabled( true );
+			disk.TakeSnapshot( useVss, false, taskId, !useVss );
 			try
 			{
 				using ( SHA1 sha = SHA1.Create() )
 				{
 					foreach ( Tuple<long, long, VolumeInfo> range in Ranges( disk ) )
 					{
-						using ( SparseStream volume = range.Item3 == null ? null : disk.sj( range.Item3 ) )
+						using ( SparseStream volume = range.Item3 == null ? null : disk.OpenVolume( range.Item3 ) )
 						{
 							for ( long done = 0; done < range.Item2; done += file.BlockSize )
 							{
@@ -267,7 +267,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			}
 			finally
 			{
-				disk.sN();
+				disk.ReleaseSnapshot();
 			}
 			writer.Write( -1L );
 			writer.Flush();
@@ -299,7 +299,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			now.Enabled = true;
 			foreach ( VolumeInfoCommunication volume in now.Volumes )
 			{
-				volume.Enabled = disk.sB().Any( read => read.Identity == volume.Identity && read.Enabled );
+				volume.Enabled = disk.GetVolumes().Any( read => read.Identity == volume.Identity && read.Enabled );
 			}
 			return now;
 		}

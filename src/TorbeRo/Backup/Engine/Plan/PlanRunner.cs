@@ -226,7 +226,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			var target = new BackupSession( account, false, false );
 			if ( plan.SyncBeforeRun )
 			{
-				target.B().SyncHistory();
+				target.GetStorage().SyncHistory();
 			}
 			var scanner = new BackupSession2( settings, target, plan.ID, run ) { ForceFull = forceFull, Status = status };
 			if ( plan.ReBackupModifiedSinceUTC != DateTime.MinValue )
@@ -234,7 +234,7 @@ namespace TorbeRo.Backup.Engine.Plan
 				scanner.ReBackupModifiedSinceUTC = plan.ReBackupModifiedSinceUTC.ToUniversalTime();
 			}
 			BackupRunner runner = new ParallelBackupRunner( settings, target, scanner, plan.ID, false, run, null, null );
-			DatabaseUtil history = target.B().History;
+			DatabaseUtil history = target.GetStorage().History;
 			var errors = new List<string>();
 			int scanFailures = 0;
 			DateTime lastSave = DateTime.UtcNow;
@@ -250,12 +250,12 @@ namespace TorbeRo.Backup.Engine.Plan
 					}
 				}
 			};
-			using ( var job = new CopyJob( plan.ID, target.B(), status, false ) { Cancelable = run } )
+			using ( var job = new CopyJob( plan.ID, target.GetStorage(), status, false ) { Cancelable = run } )
 			{
 				ICopyJob copy = job;
-				copy.A( new EventHandler<ItemEventArgs>( ( sender, e ) =>
+				copy.AddItemCopiedHandler( new EventHandler<ItemEventArgs>( ( sender, e ) =>
 				{
-					record( ( (BackupItem)e.A() ).GetPath(), null );
+					record( ( (BackupItem)e.GetItem() ).GetPath(), null );
 					if ( DateTime.UtcNow - lastSave > TimeSpan.FromSeconds( 1 ) )
 					{
 						lastSave = DateTime.UtcNow;
@@ -263,20 +263,20 @@ namespace TorbeRo.Backup.Engine.Plan
 						statusChanged( status );
 					}
 				} ) );
-				copy.A( new CopyEventHandler( ( sender, e ) => record( e.GetItem().GetPath(), e.A().Message ) ) );
+				copy.AddItemFailedHandler( new CopyEventHandler( ( sender, e ) => record( e.GetItem().GetPath(), e.GetError().Message ) ) );
 				runner.ItemFailed += ( sender, e ) =>
 				{
 					scanFailures++;
 					record( e.GetItem().GetPath(), e.GetError().Message );
 				};
-				runner.A( ( sender, e ) => copy.fG( e.Params ) );
-				runner.A( plan.Items );
-				copy.fg();
-				copy.l();
+				runner.AddFileFoundHandler( ( sender, e ) => copy.Enqueue( e.Params ) );
+				runner.RunItems( plan.Items );
+				copy.CompleteAdding();
+				copy.WaitForCompletion();
 			}
 			if ( !settings.IsSimple && !run.IsCanceled )
 			{
-				ApplyRetention( plan, target.B() );
+				ApplyRetention( plan, target.GetStorage() );
 			}
 			if ( plan.ReBackupModifiedSinceUTC != DateTime.MinValue && !run.IsCanceled )
 			{
@@ -286,7 +286,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			}
 			if ( plan.SavePlanInCloud )
 			{
-				SavePlanInStorage( plan, target.B() );
+				SavePlanInStorage( plan, target.GetStorage() );
 			}
 			status.FailedFileCount += scanFailures;
 			if ( errors.Count > 0 )
@@ -323,7 +323,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		private static void ApplyRetention( Plan plan, BackupStorage storage )
 		{
 			var items = plan.Items.Select( item => item.Path.TrimEnd( '/', '\\' ) ).ToList();
-			var versions = storage.History.f( storage.DestinationId )
+			var versions = storage.History.GetFileVersions( storage.DestinationId )
 				.Where( v => items.Any( item => v.HistoryPath == item || v.HistoryPath.StartsWith( item + "/", StringComparison.Ordinal ) || v.HistoryPath.StartsWith( item + "\\", StringComparison.Ordinal ) ) );
 			foreach ( var file in versions.GroupBy( v => v.HistoryPath ) )
 			{

@@ -23,7 +23,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		{
 			BaseConnection account = SourceAccount( plan );
 			var session = new BackupSession( account, true, false );
-			DatabaseUtil history = session.B().History;
+			DatabaseUtil history = session.GetStorage().History;
 			var errors = new List<string>();
 			Action<string, string> record = ( path, error ) =>
 			{

@@ -15,7 +15,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// <summary>
 		/// The folder the file goes to when no path is given.
 		/// </summary>
-		public static string c()
+		public static string GetDefaultFolder()
 		{
 			return EngineSettings.DefaultSettingsFolder;
 		}
@@ -23,7 +23,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// <summary>
 		/// The file's name when no path is given.
 		/// </summary>
-		public static string C()
+		public static string GetDefaultFileName()
 		{
 			return "Plans.xml";
 		}
@@ -32,7 +32,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// Sets the flag the file keeps as its closeConnections attribute: whether open database
 		/// connections are closed before the file's database plans restore.
 		/// </summary>
-		public void A( bool closeConnections )
+		public void SetCloseConnections( bool closeConnections )
 		{
 			this.closeConnections = closeConnections;
 		}
@@ -40,7 +40,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// <summary>
 		/// The plans the file is written for.
 		/// </summary>
-		public IList<BasePlan> A()
+		public IList<BasePlan> GetPlans()
 		{
 			return plans;
 		}
@@ -48,7 +48,7 @@ namespace TorbeRo.Backup.Engine.Plan
 		/// <summary>
 		/// Writes the file at path, replacing any file there.
 		/// </summary>
-		public void A( string path )
+		public void Save( string path )
 		{
 			using ( XmlWriter writer = XmlWriter.Create( path, new XmlWriterSettings { Indent = true } ) )
 			{

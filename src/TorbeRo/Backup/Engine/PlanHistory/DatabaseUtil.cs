@@ -103,7 +103,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// The history id of the account's destination (its ID, bucket and storage prefix), added
 		/// when history has none yet.
 		/// </summary>
-		public int a( BaseConnection connection )
+		public int GetDestinationId( BaseConnection connection )
 		{
 			object[] key = { connection.ID.ToString(), connection.Bucket ?? string.Empty, BackupStorage.PrefixOf( connection ) };
 			Execute( "INSERT OR IGNORE INTO destinations (account_id, bucket, prefix) VALUES (@p0, @p1, @p2)", key );
@@ -113,7 +113,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// <summary>
 		/// How many file versions history holds for the destination.
 		/// </summary>
-		public long G( int destinationId )
+		public long GetFileVersionCount( int destinationId )
 		{
 			return Convert.ToInt64( Scalar( "SELECT COUNT(*) FROM file_versions WHERE destination_id = @p0", destinationId ) );
 		}
@@ -121,7 +121,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// <summary>
 		/// Every file version history holds for the destination, oldest first.
 		/// </summary>
-		public IEnumerable<FileVersion> f( int destinationId )
+		public IEnumerable<FileVersion> GetFileVersions( int destinationId )
 		{
 			return Versions( "destination_id = @p0 ORDER BY id", destinationId );
 		}
@@ -129,7 +129,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// <summary>
 		/// The file version with the given <see cref="FileVersion.DBId"/>; null when there is none.
 		/// </summary>
-		public FileVersion g( long id )
+		public FileVersion GetFileVersion( long id )
 		{
 			List<FileVersion> found = Versions( "id = @p0", id );
 			return found.Count > 0 ? found[ 0 ] : null;

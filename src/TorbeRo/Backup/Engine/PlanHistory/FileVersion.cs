@@ -57,7 +57,7 @@ namespace TorbeRo.Backup.Engine.PlanHistory
 		/// <summary>
 		/// Whether the version was stored block by block (the block-level format).
 		/// </summary>
-		public bool IsBlockLevel2 { get; set; }
+		public bool IsBlockLevel { get; set; }
 
 		public int BlockLevelRevision { get; set; }
 	}

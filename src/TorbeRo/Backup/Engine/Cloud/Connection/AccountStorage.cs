@@ -92,7 +92,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 	{
 		private readonly StorageFeatures features = new StorageFeatures();
 
-		public StorageFeatures A()
+		public StorageFeatures GetFeatures()
 		{
 			return features;
 		}
@@ -100,7 +100,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The stored file at the storage path; its size is set by the caller.
 		/// </summary>
-		public TorbeRo.Base.StreamImpl.FileSource a( string path, bool create )
+		public TorbeRo.Base.StreamImpl.FileSource GetFile( string path, bool create )
 		{
 			return new TorbeRo.Base.StreamImpl.FileSource( path );
 		}

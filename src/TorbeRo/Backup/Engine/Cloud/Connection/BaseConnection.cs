@@ -242,7 +242,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// </summary>
 		public virtual CloudPath GetCloudPath( CloudFileContext context )
 		{
-			return new CloudPath( "/" + context.a() );
+			return new CloudPath( "/" + context.GetStorageKey() );
 		}
 
 		/// <summary>

@@ -47,7 +47,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// Sets <see cref="BackupRoot"/>.
 		/// </summary>
-		public void b( string backupRoot )
+		public void SetBackupRoot( string backupRoot )
 		{
 			BackupRoot = backupRoot;
 		}
@@ -55,7 +55,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The object name (key) of the version, as logged.
 		/// </summary>
-		public string a()
+		public string GetStorageKey()
 		{
 			return version.StorageKey;
 		}
@@ -63,7 +63,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The kind of object that holds the version: always a file of its own.
 		/// </summary>
-		public ItemType D()
+		public ItemType GetItemType()
 		{
 			return ItemType.File;
 		}
@@ -71,7 +71,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The revision of an index container; 0, as versions are never kept in containers.
 		/// </summary>
-		public int e()
+		public int GetContainerRevision()
 		{
 			return 0;
 		}
@@ -79,7 +79,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// Sets <see cref="HistoryFullPath"/>.
 		/// </summary>
-		public void A( string historyFullPath )
+		public void SetHistoryFullPath( string historyFullPath )
 		{
 			HistoryFullPath = historyFullPath;
 		}
@@ -87,7 +87,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// Sets <see cref="IsMarkedForCopy"/>.
 		/// </summary>
-		public void C( bool value )
+		public void SetMarkedForCopy( bool value )
 		{
 			IsMarkedForCopy = value;
 		}

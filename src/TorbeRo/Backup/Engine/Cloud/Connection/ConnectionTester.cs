@@ -33,7 +33,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// True when connection tests cannot run now, so none is started: another running process
 		/// holds the data folder's test lock.
 		/// </summary>
-		public static bool a()
+		public static bool IsTestRunningElsewhere()
 		{
 			int pid;
 			if ( !File.Exists( LockFile ) || !int.TryParse( File.ReadAllText( LockFile ), out pid ) )
@@ -87,8 +87,8 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 				{
 					var job = jobFactory( connection );
 					if ( progress != null )
-						job.A( progress );
-					job.a();
+						job.AddProgressHandler( progress );
+					job.Run();
 				}
 			}
 			catch ( Exception ex )

@@ -28,7 +28,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// Adds a handler of the job's progress messages.
 		/// </summary>
-		public void A( EventHandler<EventArgs<string>> handler )
+		public void AddProgressHandler( EventHandler<EventArgs<string>> handler )
 		{
 			Progress += handler;
 		}
@@ -36,7 +36,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// Runs the job to its end.
 		/// </summary>
-		public abstract void a();
+		public abstract void Run();
 
 		protected void Report( string format, params object[] args )
 		{
@@ -72,7 +72,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		{
 		}
 
-		public override void a()
+		public override void Run()
 		{
 			if ( Filters == null || Filters.Length == 0 )
 			{
@@ -113,7 +113,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		{
 		}
 
-		public override void a()
+		public override void Run()
 		{
 			var storage = Connection.OpenStorage();
 			int count = 0;

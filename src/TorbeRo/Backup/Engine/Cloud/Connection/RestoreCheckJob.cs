@@ -14,7 +14,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		{
 		}
 
-		public override void a()
+		public override void Run()
 		{
 			var storage = Connection.OpenStorage();
 			int readable = 0;

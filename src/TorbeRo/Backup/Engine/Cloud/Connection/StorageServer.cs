@@ -13,12 +13,12 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The server's switchable storage features.
 		/// </summary>
-		StorageFeatures A();
+		StorageFeatures GetFeatures();
 
 		/// <summary>
 		/// The stored file at the given storage path.
 		/// </summary>
-		FileSource a( string path, bool create );
+		FileSource GetFile( string path, bool create );
 	}
 
 	/// <summary>
@@ -47,7 +47,7 @@ namespace TorbeRo.Backup.Engine.Cloud.Connection
 		/// <summary>
 		/// The full storage path.
 		/// </summary>
-		public string B()
+		public string GetPath()
 		{
 			return path;
 		}

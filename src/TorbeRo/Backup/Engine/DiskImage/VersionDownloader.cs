@@ -7,14 +7,14 @@ namespace TorbeRo.Backup.Engine.DiskImage
 	/// <summary>
 	/// Reads the stored data of disk-image versions straight from an account.
 	/// </summary>
-	public static class PM
+	public static class VersionDownloader
 	{
 		/// <summary>
 		/// Opens the stored data of a version in the account, decoded (decompressed and decrypted with
 		/// the decryption password of the engine's advanced options) or as stored; this download
 		/// reports no progress.
 		/// </summary>
-		public static Stream A(IBackupVersion version, BaseConnection account, abD progress, bool decode)
+		public static Stream OpenVersion(IBackupVersion version, BaseConnection account, DownloadProgress progress, bool decode)
 		{
 			Stream stored = new BackupStorage(account).Storage.OpenRead(((BackupVersion)version).StorageKey);
 			if (!decode)
@@ -27,9 +27,9 @@ namespace TorbeRo.Backup.Engine.DiskImage
 	}
 
 	/// <summary>
-	/// Receives the progress of a PM.A download.
+	/// Receives the progress of a VersionDownloader.OpenVersion download.
 	/// </summary>
-	public abstract class abD
+	public abstract class DownloadProgress
 	{
 	}
 }
