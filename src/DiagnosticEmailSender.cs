@@ -47,7 +47,7 @@ public class DiagnosticEmailSender : CommandBase
         try
         {
             IEmailSender sender = new EmailSender();
-            TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+            TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
             sender.SaveToFile(archive, true);
             var mail = new IEmailSender.EmailMessage();
             mail.SetRecipient(EngineSettings.SupportEmail);

@@ -21,14 +21,12 @@ public static class DiskImageReader
 	/// <summary>
 	/// FAT12, FAT16 (small, large, LBA), NTFS/exFAT, FAT32 (CHS, LBA) and the Windows recovery type.
 	/// </summary>
-	public static readonly uint[] SupportedBiosTypes = { 0x01, 0x04, 0x06, 0x07, 0x0B, 0x0C, 0x0E, 0x27 };
+	public static readonly uint[] SupportedBiosTypes = { BiosPartitionTypes.Fat12, BiosPartitionTypes.Fat16Small, BiosPartitionTypes.Fat16, BiosPartitionTypes.Ntfs, BiosPartitionTypes.Fat32, BiosPartitionTypes.Fat32Lba, BiosPartitionTypes.Fat16Lba, 0x27 };
 
 	/// <summary>
 	/// Basic data, EFI system and Windows recovery partitions.
 	/// </summary>
 	public static readonly Guid[] SupportedGuidTypes = { GuidPartitionTypes.WindowsBasicData, GuidPartitionTypes.EfiSystem, GuidPartitionTypes.WindowsRecovery };
-
-	private const byte DynamicBiosType = 0x42;
 
 	/// <summary>
 	/// The disk's id, partitioning scheme and volumes with their extents (on disk number 0; the caller
@@ -59,7 +57,7 @@ public static class DiskImageReader
 	{
 		var bios = physical.Partition as BiosPartitionInfo;
 		var guid = physical.Partition as GuidPartitionInfo;
-		bool dynamic = physical.BiosType == DynamicBiosType || (guid != null && (guid.GuidType == GuidPartitionTypes.WindowsLdmData || guid.GuidType == GuidPartitionTypes.WindowsLdmMetadata));
+		bool dynamic = physical.BiosType == BiosPartitionTypes.WindowsDynamicVolume || (guid != null && (guid.GuidType == GuidPartitionTypes.WindowsLdmData || guid.GuidType == GuidPartitionTypes.WindowsLdmMetadata));
 		var volume = new VolumeInfo
 		{
 			Identity = VolumeIdentityHelper.GetVolumeIdentity(physical),

@@ -171,7 +171,7 @@ public void ParseArguments( string[] args )
                     }
                     // A single MBR entry of type 0xEE is the GPT protective entry. Only then is
                     // the same stream also read as a GPT.
-                    if (biosTable.Count == 1 && biosTable[0].BiosType == 0xEE)
+                    if (biosTable.Count == 1 && biosTable[0].BiosType == BiosPartitionTypes.GptProtective)
                         {
                         base.WriteMessage(StringTable.iL());
                         GuidPartitionTable guidTable = new GuidPartitionTable(stream, Geometry.FromCapacity(diskSize));
@@ -254,7 +254,7 @@ public void ParseArguments( string[] args )
 
                     // This geometry is separate from the ones used to parse the tables above and
                     // for byte figures.
-                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, 512);
+                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, DiskImageReader.SectorSize);
 
                     // With Ownership.None the Disk leaves the stream open. The finally block below
                     // is what disposes it.

@@ -136,7 +136,7 @@ public class PlanCopyCommand : CommandBase
         planItemsFilter.UseFastNtfsScan = default(bool);
         planItemsFilter.UseCompression = default(bool);
         planItemsFilter.UseEncryption = default(bool);
-        planItemsFilter.EncryptionAlgorithm = default(EncryptionAlgorithm);
+        planItemsFilter.EncryptionAlgorithm = EncryptionAlgorithm.None;
         // The source connection takes these neutral settings before any session is built on it.
         source.SetBackupOptions(true, (IBackupFileSettings) planItemsFilter);
         BackupSession2 g =

@@ -74,7 +74,7 @@ public abstract class PlanSettingsBase : CommandBase
     protected internal void AddLogSettings(ToggleState state)
     {
         // The choice between the two names depends only on whether state is its default value.
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.LogFileSetting = new CommandOption(Localization.StringTable.CachedString160(), Localization.StringTable.CachedString161() + planTypeName + Localization.StringTable.CachedString162());
         base.GetDefaultAccount().Add(this.LogFileSetting);
@@ -174,7 +174,7 @@ public abstract class PlanSettingsBase : CommandBase
 
     protected void AddReportLogSettings(ToggleState state)
     {
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.SuccessLogSetting = new CommandOption(Localization.StringTable.CachedString184(), Localization.StringTable.CachedString185() + planTypeName + Localization.StringTable.CachedString186());
         base.GetDefaultAccount().Add(this.SuccessLogSetting);
@@ -195,7 +195,7 @@ public abstract class PlanSettingsBase : CommandBase
 
     public void AddNotificationSettings(ToggleState state)
     {
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.NotificationModeSetting = new CommandOption(Localization.StringTable.CachedString198(),
             Localization.StringTable.CachedString199() + planTypeName + Localization.StringTable.CachedString200(),

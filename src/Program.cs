@@ -117,7 +117,7 @@ internal class VersionCommand : CommandBase
         // int.MaxValue so that large plan text can be received.
         var wcfBinding = new System.ServiceModel.BasicHttpBinding(isSecure ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None)
         {
-            MaxReceivedMessageSize = 2147483647
+            MaxReceivedMessageSize = int.MaxValue
         };
         RMPlanStatusClient planStatusClient = new RMPlanStatusClient(wcfBinding, new System.ServiceModel.EndpointAddress(service.GetValue()));
         try

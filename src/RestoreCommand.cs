@@ -192,7 +192,7 @@ public class RestoreCommand : CommandBase2
             WriteMessage(Localization.StringTable.CachedString623());
         }
         GetPlan().ConnectionID = TargetAccount.ID;
-        // The restore type is always reset to the enum's default value.
-        GetPlan().RestorePlanType = default(RestorePlanType);
+        // The restore type is always reset to Files.
+        GetPlan().RestorePlanType = RestorePlanType.Files;
     }
 }

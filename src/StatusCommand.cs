@@ -93,7 +93,7 @@ public class StatusCommand : CommandBase
 
         EmailSender sender = new EmailSender();
         // In-memory events are written out first so the archive contains them.
-        TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+        TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
         ((IEmailSender)sender).SaveToFile(path, true);
         WriteFormatted(StringTable.StatusSavedMessage(), new object[] { Path.GetFullPath(path) });
     }

@@ -35,7 +35,7 @@ public class SupportLogUploader : CommandBase
         string archive = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-            TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+            TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
             ((IEmailSender)new EmailSender()).SaveToFile(archive, true);
             WriteFormatted("The settings and logs are uploaded as {0}.", SupportUpload.Upload(archive, ticket.GetValue()));
         }

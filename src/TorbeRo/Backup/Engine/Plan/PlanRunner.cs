@@ -168,7 +168,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				using ( Process process = Process.Start( info ) )
 				{
-					if ( !process.WaitForExit( timeout > 0 ? timeout * 1000 : -1 ) )
+					if ( !process.WaitForExit( timeout > 0 ? timeout * 1000 : Timeout.Infinite ) )
 					{
 						process.Kill();
 						return "it did not end within " + timeout + " seconds";
