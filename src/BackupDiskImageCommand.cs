@@ -8,7 +8,7 @@ using TorbeRo.Backup.Engine.Plan;
 /// Finds one disk image backup plan by ID or by name, applies the edits given on the command line,
 /// then saves and starts it.
 /// </summary>
-public class BackupDiskImageCommand : CommandBase3
+public class BackupDiskImageCommand : CreateImagePlanCommand
 {
     public BackupDiskImageCommand()
     {

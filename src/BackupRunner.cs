@@ -68,9 +68,9 @@ public abstract class BackupRunner
 /// </summary>
 public class ParallelBackupRunner : BackupRunner
 {
-	private readonly BackupSession2 scanner;
+	private readonly BackupScanner scanner;
 
-	public ParallelBackupRunner( IBackupFileSettings settings, BackupTarget target, BackupSession2 scanner, Guid planId,
+	public ParallelBackupRunner( IBackupFileSettings settings, BackupTarget target, BackupScanner scanner, Guid planId,
 		bool flag, ICancelable cancelable, IStatusSink sourceSink, IStatusSink destinationSink ) : base( cancelable )
 	{
 		this.scanner = scanner;

@@ -72,7 +72,7 @@ public class BackupTask : BackupCommandBase
         var profile = new BackupSession(TargetAccount, true, false);
         System.Guid token = System.Guid.Empty;
         var cancelable = new CancellationFlag();
-        var scaner = new BackupSession2(settings, profile, token, cancelable);
+        var scaner = new BackupScanner(settings, profile, token, cancelable);
         BackupRunner runner = new ParallelBackupRunner(settings, profile, scaner, token, false, cancelable, null, null);
         // The handler must be attached before the runner starts, since every file the scan reports
         // is queued through it.

@@ -139,9 +139,9 @@ public class PlanCopyCommand : CommandBase
         planItemsFilter.EncryptionAlgorithm = EncryptionAlgorithm.None;
         // The source connection takes these neutral settings before any session is built on it.
         source.SetBackupOptions(true, (IBackupFileSettings) planItemsFilter);
-        BackupSession2 g =
-            new BackupSession2((IBackupFileSettings) planItemsFilter, (BackupTarget) o, Guid.Empty, (ICancelable) cancellation);
-        BackupSession2 p =
+        BackupScanner g =
+            new BackupScanner((IBackupFileSettings) planItemsFilter, (BackupTarget) o, Guid.Empty, (ICancelable) cancellation);
+        BackupScanner p =
             new FolderBackupTask(
                 (IBackupFileSettings) planItemsFilter, (BackupTarget) n, Guid.Empty, (ICancelable) cancellation);
         ((BackupTarget) o).OpenStorage();

@@ -5,7 +5,7 @@ using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Plan;
 using PlanOutputObject = TorbeRo.Backup.CommandLine.Output.PlanOutputObject;
 
-public class RestoreCommand : CommandBase2
+public class RestoreCommand : FileRestoreCommandBase
 {
     public PlanOutputObject PlanOutput = new PlanOutputObject();
 
@@ -70,7 +70,7 @@ public class RestoreCommand : CommandBase2
     protected override void InitializeCommand()
     {
         ((PlanSettingsBase)this).GetDefaultAccount();
-        ((PlanCommandBase2)this).AddDefaultOptions();
+        ((RestoreCommandBase)this).AddDefaultOptions();
         base.AddDefaultOptions();
         PlanFactory factory = new PlanFactory();
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
@@ -97,7 +97,7 @@ public class RestoreCommand : CommandBase2
         // &= runs every check even after one fails, so all problems are reported in a single pass.
         bool isValid = true;
         isValid &= LoadRestorePlan();
-        isValid &= ((PlanCommandBase2)this).GetCommandOption();
+        isValid &= ((RestoreCommandBase)this).GetCommandOption();
         isValid &= base.IsCommandSelected();
         isValid &= GetAccountMode();
         isValid &= WriteUsage();

@@ -7,7 +7,7 @@ using TorbeRo.Backup.Engine.Plan;
 /// Command that builds a restore-database plan from command-line options and saves it through
 /// PlanManager.
 /// </summary>
-public class RestoreDatabaseTask : PlanCommandBase2
+public class RestoreDatabaseTask : RestoreCommandBase
 {
 
     private CommandOption destinationInstanceOption;

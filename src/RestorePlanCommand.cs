@@ -41,7 +41,7 @@ public class RestorePlanCommand : RestoreCommand
         }
 
         // Saved only when EditPlan succeeds. A failed validation leaves the plan unsaved.
-        PlanManager.SetPlan((BasePlan)((CommandBase2)this).GetDefaultAccount(), true);
+        PlanManager.SetPlan((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount(), true);
     }
 
     protected override void InitializeCommand()
@@ -57,7 +57,7 @@ public class RestorePlanCommand : RestoreCommand
         // unsaved.
         if (SourceSetting.IsSpecified())
         {
-            ((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule.Enabled = false;
+            ((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule.Enabled = false;
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
@@ -70,9 +70,9 @@ public class RestorePlanCommand : RestoreCommand
         // remove ends up removed.
         UpdatePlanItems();
 
-        if (((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule.Enabled)
+        if (((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule.Enabled)
         {
-            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule });
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule });
         }
 
         return true;
@@ -134,11 +134,11 @@ public class RestorePlanCommand : RestoreCommand
         if (SelectionOption.IsSpecified())
         {
             WriteMessage(StringTable.PlanItemsReplacedMessage());
-            ((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Clear();
+            ((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Clear();
 
             foreach (string value in SelectionOption.GetValues())
             {
-                ((CommandBase2)this).GetDefaultAccount().Items.Add(value);
+                ((FileRestoreCommandBase)this).GetDefaultAccount().Items.Add(value);
                 WriteFormatted(StringTable.CachedString622(), new object[] { value });
             }
         }
@@ -159,13 +159,13 @@ public class RestorePlanCommand : RestoreCommand
                 item = new PlanItem(value);
                 // Contains is called on a new PlanItem, so duplicates are found only if PlanItem
                 // equality compares values rather than references.
-                if (((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Contains(item))
                 {
                     WriteFormatted(StringTable.PlanItemAlreadyAddedMessage(), new object[] { value });
                 }
                 else
                 {
-                    ((CommandBase2)this).GetDefaultAccount().Items.Add(value);
+                    ((FileRestoreCommandBase)this).GetDefaultAccount().Items.Add(value);
                     WriteFormatted(StringTable.CachedString622(), new object[] { value });
                 }
             }
@@ -184,9 +184,9 @@ public class RestorePlanCommand : RestoreCommand
             foreach (string value in option.GetValues())
             {
                 item = new PlanItem(value);
-                if (((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Contains(item))
                 {
-                    ((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Remove(item);
+                    ((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Remove(item);
                     WriteFormatted(StringTable.PlanItemRemovedMessage(), new object[] { value });
                 }
                 else

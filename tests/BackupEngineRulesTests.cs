@@ -21,7 +21,7 @@ public class BackupEngineRulesTests : BackupTest
 	private string[] Scan( BackupSettings settings, string item )
 	{
 		var found = new System.Collections.Generic.List<string>();
-		var scanner = new BackupSession2( settings, new BackupSession( Local, true, false ), Guid.Empty, new CancellationFlag() );
+		var scanner = new BackupScanner( settings, new BackupSession( Local, true, false ), Guid.Empty, new CancellationFlag() );
 		scanner.Scan( new PlanItem( item ), file => found.Add( file.GetPath().Substring( Source.Length + 1 ).Replace( '\\', '/' ) ), ( path, error ) => found.Add( "failed " + path ) );
 		return found.ToArray();
 	}

@@ -87,7 +87,7 @@ public abstract class DiskImageTest : CommandTest
 
 	protected void Create( params string[] args )
 	{
-		var command = new CommandBase3();
+		var command = new CreateImagePlanCommand();
 		command.GetDefaultAccount();
 		command.Run( args );
 	}

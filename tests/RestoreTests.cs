@@ -13,7 +13,7 @@ public class RestoreTests : BackupTest
 	private string RestoreNow( params string[] args )
 	{
 		Console_.GetStringBuilder().Clear();
-		var command = new RestoreCommand2();
+		var command = new RestoreFilesCommand();
 		command.GetDefaultAccount();
 		command.Run( args );
 		return Output;

@@ -228,7 +228,7 @@ namespace TorbeRo.Backup.Engine.Plan
 			{
 				target.GetStorage().SyncHistory();
 			}
-			var scanner = new BackupSession2( settings, target, plan.ID, run ) { ForceFull = forceFull, Status = status };
+			var scanner = new BackupScanner( settings, target, plan.ID, run ) { ForceFull = forceFull, Status = status };
 			if ( plan.ReBackupModifiedSinceUTC != DateTime.MinValue )
 			{
 				scanner.ReBackupModifiedSinceUTC = plan.ReBackupModifiedSinceUTC.ToUniversalTime();

@@ -164,9 +164,9 @@ internal class CommandLineRunner
             var backupList = backupListCommand.GetDefaultAccount();
             commands.Add(backupList);
 
-            var restoreCommand2 = new RestoreCommand2();
-            var restore2 = restoreCommand2.GetDefaultAccount();
-            commands.Add(restore2);
+            var restoreFilesCommand = new RestoreFilesCommand();
+            var restoreFiles = restoreFilesCommand.GetDefaultAccount();
+            commands.Add(restoreFiles);
 
             var deleteFilesCommand = new DeleteFilesCommand();
             var deleteFiles = deleteFilesCommand.GetDefaultAccount();
@@ -188,15 +188,15 @@ internal class CommandLineRunner
             var restorePlan = restorePlanCommand.CreateOptions();
             commands.Add(restorePlan);
 
-            var commandBase3 = new CommandBase3();
-            var command3 = commandBase3.GetDefaultAccount();
+            var createImagePlanCommand = new CreateImagePlanCommand();
+            var createImagePlan = createImagePlanCommand.GetDefaultAccount();
             var backupDiskImageCommand = new BackupDiskImageCommand();
             var backupDiskImage = backupDiskImageCommand.BuildOptions();
             // Image-based commands are registered only in editions that support them. The options
             // themselves are built either way.
             if (EditionInfo.SupportsImageBased())
             {
-                commands.Add(command3);
+                commands.Add(createImagePlan);
                 commands.Add(backupDiskImage);
             }
 
@@ -500,9 +500,9 @@ internal class CommandLineRunner
             {
                 savePlanCommand.Run(arguments.ToArray());
             }
-            else if (command3 != null && command3.IsCommand(args[0]))
+            else if (createImagePlan != null && createImagePlan.IsCommand(args[0]))
             {
-                commandBase3.Run(arguments.ToArray());
+                createImagePlanCommand.Run(arguments.ToArray());
             }
             else if (backupDiskImage != null && backupDiskImage.IsCommand(args[0]))
             {
@@ -566,9 +566,9 @@ internal class CommandLineRunner
             {
                 backupTask.Run(arguments.ToArray());
             }
-            else if (restore2.IsCommand(args[0]))
+            else if (restoreFiles.IsCommand(args[0]))
             {
-                restoreCommand2.Run(arguments.ToArray());
+                restoreFilesCommand.Run(arguments.ToArray());
             }
             else if (resetSettings != null && resetSettings.IsCommand(args[0]))
             {

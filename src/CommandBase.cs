@@ -224,7 +224,7 @@ public static class MbsAccountHelper
 				FirstAccountNotifier.Notify();
 			}
 
-			OutputWriter2.WriteMessage( Resources.Account_is_successfully_modified );
+			CommandConsole.WriteMessage( Resources.Account_is_successfully_modified );
 		}
 		catch ( SoapException ex )
 		{
@@ -279,7 +279,7 @@ public static class MbsAccountHelper
 			// Only the bridge-less helper's own exception becomes a message and a false result.
 			// License and web-service failures still propagate. On every failure path no setting
 			// has been written yet.
-			OutputWriter2.WriteMessage( e.Message );
+			CommandConsole.WriteMessage( e.Message );
 
 			return false;
 		}
@@ -613,12 +613,12 @@ public abstract class CommandBase : ConnectionResolver
 	}
 	public void WriteMessage( string message )
 	{
-		OutputWriter2.WriteMessage( IsCommandSelected(), message );
+		CommandConsole.WriteMessage( IsCommandSelected(), message );
 	}
 
 	public void WriteUsage()
 	{
-		OutputWriter2.WriteMessage( StringTable.m() );
+		CommandConsole.WriteMessage( StringTable.m() );
 	}
 
 	public void WriteOutput( string text )
@@ -626,27 +626,27 @@ public abstract class CommandBase : ConnectionResolver
 		if ( CommandContext.IsStructuredOutput )
 			return;
 
-		OutputWriter2.WriteText( text );
+		CommandConsole.WriteText( text );
 	}
 
 	public int GetExitCode()
 	{
-		return OutputWriter2.CursorTop();
+		return CommandConsole.CursorTop();
 	}
 
 	public int GetStatusCode()
 	{
-		return OutputWriter2.CursorLeft();
+		return CommandConsole.CursorLeft();
 	}
 
 	public void SetProgress( int current, int total )
 	{
-		OutputWriter2.SetCursorPosition( current, total );
+		CommandConsole.SetCursorPosition( current, total );
 	}
 
 	public void ResetOutput()
 	{
-		OutputWriter2.ResetColor();
+		CommandConsole.ResetColor();
 	}
 
 	public string GetResultMessage()

@@ -3,7 +3,7 @@ using App.Resources;
 using TorbeRo.Backup.CommandLine.Properties;
 using TorbeRo.Backup.Engine.Plan;
 
-public abstract class PlanCommandBase2 : PlanSettingsBase
+public abstract class RestoreCommandBase : PlanSettingsBase
 {
     #region methods
 

@@ -5,7 +5,7 @@ using App.Resources;
 /// Base for restore commands. AddDefaultOptions registers the restore options, GetCommandOption
 /// validates them, and IsCommandSelected writes them into the restore plan and logs each one.
 /// </summary>
-public abstract class CommandBase2 : PlanCommandBase2 {
+public abstract class FileRestoreCommandBase : RestoreCommandBase {
     protected CommandOption DestinationOption;
     protected CommandOption SelectionOption;
     protected CommandOption ReservedOption;

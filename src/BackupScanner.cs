@@ -20,13 +20,13 @@ public interface IStatusSink
 /// one the filters and exclusions let through, modified after the settings' date, and changed
 /// (modify time or size) since the version history records last for the target.
 /// </summary>
-public class BackupSession2 : IStatusSink
+public class BackupScanner : IStatusSink
 {
 	private readonly IBackupFileSettings settings;
 	private readonly BackupTarget target;
 	private readonly ICancelable cancelable;
 
-	public BackupSession2( IBackupFileSettings settings, BackupTarget target, Guid planId, ICancelable cancelable )
+	public BackupScanner( IBackupFileSettings settings, BackupTarget target, Guid planId, ICancelable cancelable )
 	{
 		this.settings = settings;
 		this.target = target;
@@ -261,7 +261,7 @@ public static class Wildcard
 /// <summary>
 /// The scan of a plan copy's destination.
 /// </summary>
-public class FolderBackupTask : BackupSession2
+public class FolderBackupTask : BackupScanner
 {
 	public FolderBackupTask( IBackupFileSettings settings, BackupTarget target, Guid planId, ICancelable cancelable )
 		: base( settings, target, planId, cancelable )

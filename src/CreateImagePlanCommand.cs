@@ -8,7 +8,7 @@ using TorbeRo.Backup.Engine.Plan;
 /// <summary>
 /// Creates an image-based backup plan; BackupDiskImageCommand edits one with the same options.
 /// </summary>
-public class CommandBase3 : BackupPlanHolder
+public class CreateImagePlanCommand : BackupPlanHolder
 {
     protected CommandOption _cbPeriodFullTypes;
     protected CommandOption _cbSubPeriodPartFullTypes;
@@ -22,7 +22,7 @@ public class CommandBase3 : BackupPlanHolder
     protected CommandOption _tbStartTimeFull;
     protected CommandOption _cbCancelScheduledBackupFullTypes;
 
-    public CommandBase3()
+    public CreateImagePlanCommand()
     {
         Mode = PlanMode.Create;
     }

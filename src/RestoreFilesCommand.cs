@@ -10,7 +10,7 @@ using TorbeRo.Backup.Engine.Cloud.Connection;
 /// Restore command: connects to the account, resolves the selected paths, configures a RestoreJob
 /// from the options, runs it and reports the result as text and as a JSON or XML summary.
 /// </summary>
-public class RestoreCommand2 : CommandBase2
+public class RestoreFilesCommand : FileRestoreCommandBase
 {
     /// <summary>
     /// Each call builds a new option, with two extra aliases, and replaces the one stored in
@@ -180,7 +180,7 @@ public class RestoreCommand2 : CommandBase2
         ((CommandBase)this).GetDefaultAccount().Add(this.PasswordOption); 
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
         ((CommandBase)this).GetDefaultAccount().Add(this.UserOption); 
-        ((PlanCommandBase2)this).AddDefaultOptions(); 
+        ((RestoreCommandBase)this).AddDefaultOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
         base.AddDefaultOptions(); 

@@ -37,7 +37,7 @@ public static class ConsoleOutput
 /// <summary>
 /// A command's plain messages and the console cursor.
 /// </summary>
-public static class OutputWriter2
+public static class CommandConsole
 {
 	public static void WriteMessage( string message )
 	{
