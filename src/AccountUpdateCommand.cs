@@ -12,14 +12,14 @@ using TorbeRo.Base.IO;
 
 public class AccountUpdateCommand : CommandBase
 {
-	public CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
-		AccountOption.GetAliases().Add(StringTable.ConnectionValue1());
-		AccountOption.GetAliases().Add(StringTable.ConnectionValue2());
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
+		CommandWord.GetAliases().Add(StringTable.ConnectionValue1());
+		CommandWord.GetAliases().Add(StringTable.ConnectionValue2());
+		return CommandWord;
 	}
-	public CommandOption AddDefaultOptions()
+	public CommandOption CreateArgumentsCommandWord()
 	{
 		CommandOption account = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription(), true);
 		account.SetVisible(false);
@@ -31,8 +31,8 @@ public class AccountUpdateCommand : CommandBase
 	/// <param name="_args"></param>
 	public void ParseArguments(string[] _args)
 	{
-		base.GetDefaultAccount().SetDescription(StringTable.MbsCommandName());
-		SetCommandOption(StringTable.MbsOptionNames());
+		base.GetOutputWriter().SetDescription(StringTable.MbsCommandName());
+		AddHelpOption(StringTable.MbsOptionNames());
 		base.AddDefaultOptions();
 		// When argument parsing fails, buffered output is flushed and nothing else runs, so no
 		// account update is attempted.

@@ -86,10 +86,10 @@ public class AddAccountCommand : CommandBase
     private List<string> reducedDrList;
 
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.CachedString77(), Resources.strAddAcountHelp);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.CachedString77(), Resources.strAddAcountHelp);
+        return CommandWord;
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public class AddAccountCommand : CommandBase
         // on the other edition.
         if (!EditionInfo.IsMbs())
         {
-            SilentOption.SetEnabled(false);
+            OutputFormatOption.SetEnabled(false);
             YesOption.SetEnabled(false);
         }
 
@@ -774,7 +774,7 @@ public class AddAccountCommand : CommandBase
         mbsStorageName = DefaultNames.GetMbsStorageType();
 
         accountNameParam = new CommandOption(StringTable.CachedString117(), Resources.strDisplayNameDescription);
-        base.GetDefaultAccount().Add(accountNameParam);
+        base.GetOutputWriter().Add(accountNameParam);
 
         if (!EditionInfo.IsMbs())
         {
@@ -819,7 +819,7 @@ public class AddAccountCommand : CommandBase
         }
 
         storageTypeParam = new CommandOption(StringTable.CachedString121(), Resources.strStorageTypeParameterDescription, this.typesOfClouds);
-        base.GetDefaultAccount().Add(storageTypeParam);
+        base.GetOutputWriter().Add(storageTypeParam);
 
         // These fields are reset to null so that options not created below for this edition read
         // as absent in OnExecute.
@@ -840,60 +840,60 @@ public class AddAccountCommand : CommandBase
         if (EditionInfo.IsMbs())
         {
             mbsAccountUserParam = new CommandOption(StringTable.CachedString122(), Resources.AddMBSAccount_Run_email_Specify_user_email);
-            base.GetDefaultAccount().Add(mbsAccountUserParam);
+            base.GetOutputWriter().Add(mbsAccountUserParam);
 
             mbsAccountPasswordParam = new CommandOption(StringTable.CachedString123(), Resources.AddMBSAccount_Run_password_Specify_password_for_user);
             // The password is marked as encrypted, as are both keys below, so their values are
             // handled as secret option values.
             mbsAccountPasswordParam.SetMasked(true);
 
-            base.GetDefaultAccount().Add(mbsAccountPasswordParam);
+            base.GetOutputWriter().Add(mbsAccountPasswordParam);
         }
         else
         {
             amazonS3AccessKeyParam = new CommandOption(StringTable.CachedString124(), Resources.strAccessKeyParameterDescription);
             amazonS3AccessKeyParam.SetMasked(true);
-            base.GetDefaultAccount().Add(amazonS3AccessKeyParam);
+            base.GetOutputWriter().Add(amazonS3AccessKeyParam);
             
             amazonS3SecretKeyParam = new CommandOption(StringTable.CachedString125(), Resources.strSecretKeyParameterDescription);
             amazonS3SecretKeyParam.SetMasked(true);
-            base.GetDefaultAccount().Add(amazonS3SecretKeyParam);
+            base.GetOutputWriter().Add(amazonS3SecretKeyParam);
 
             servicePointParam = new CommandOption(StringTable.CachedString126(), Resources.strServicePointParameterDescription);
-            base.GetDefaultAccount().Add(servicePointParam);
+            base.GetOutputWriter().Add(servicePointParam);
 
             openStackAccessKeyParam = new CommandOption(StringTable.CachedString127(), StringTable.CachedString128());
             // The OpenStack and Google options are hidden from help but still accepted on the
             // command line.
             openStackAccessKeyParam.SetVisible(false);
-            base.GetDefaultAccount().Add(openStackAccessKeyParam);
+            base.GetOutputWriter().Add(openStackAccessKeyParam);
 
             openStackAuthTypeParam = new CommandOption(StringTable.CachedString129(), StringTable.CachedString130(), StringTable.CachedString131());
             openStackAuthTypeParam.SetVisible(false);
-            base.GetDefaultAccount().Add(openStackAuthTypeParam);
+            base.GetOutputWriter().Add(openStackAuthTypeParam);
 
             openStackDomainParam = new CommandOption(StringTable.CachedString132(), StringTable.CachedString133());
             openStackDomainParam.SetVisible(false);
-            base.GetDefaultAccount().Add(openStackDomainParam);
+            base.GetOutputWriter().Add(openStackDomainParam);
 
             useServiceAccountParam = new CommandOption(StringTable.CachedString134(), StringTable.CachedString135(), StringTable.CachedString136());
             useServiceAccountParam.SetVisible(false);
-            base.GetDefaultAccount().Add(useServiceAccountParam);
+            base.GetOutputWriter().Add(useServiceAccountParam);
 
             googleAccessKeyServiceAccountParam = new CommandOption(StringTable.CachedString137(), StringTable.CachedString138());
             googleAccessKeyServiceAccountParam.SetVisible(false);
-            base.GetDefaultAccount().Add(googleAccessKeyServiceAccountParam);
+            base.GetOutputWriter().Add(googleAccessKeyServiceAccountParam);
 
             googleProjectIdParam = new CommandOption(StringTable.CachedString139(), StringTable.CachedString140());
             googleProjectIdParam.SetVisible(false);
-            base.GetDefaultAccount().Add(googleProjectIdParam);
+            base.GetOutputWriter().Add(googleProjectIdParam);
 
             privateKeyFilePathParam = new CommandOption(StringTable.CachedString141(), StringTable.CachedString142());
             privateKeyFilePathParam.SetVisible(false);
-            base.GetDefaultAccount().Add(privateKeyFilePathParam);
+            base.GetOutputWriter().Add(privateKeyFilePathParam);
 
             rackspaceAccountTypeParam = new CommandOption(StringTable.CachedString143(), StringTable.CachedString144(), string.Format(StringTable.CachedString145(), StringTable.CachedString116(), StringTable.CachedString146()));
-            base.GetDefaultAccount().Add(rackspaceAccountTypeParam);
+            base.GetOutputWriter().Add(rackspaceAccountTypeParam);
         }
         
         if (EditionInfo.IsMbs())
@@ -905,22 +905,22 @@ public class AddAccountCommand : CommandBase
             backupNameParam = new CommandOption(StringTable.CachedString147(), Resources.strBackupNameParameterDescription);
         }
         
-        base.GetDefaultAccount().Add(backupNameParam);
+        base.GetOutputWriter().Add(backupNameParam);
 
         backupPrefixParam = new CommandOption(StringTable.CachedString148(), Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().Add(backupPrefixParam);
+        base.GetOutputWriter().Add(backupPrefixParam);
 
         utilizeHttpsParam = null;
         utilizeHttpsParam = new CommandOption(StringTable.CachedString149(), Resources.strSslParameterDescription, StringTable.CachedString150());
-        base.GetDefaultAccount().Add(utilizeHttpsParam);
+        base.GetOutputWriter().Add(utilizeHttpsParam);
 
         base.AddDefaultOptions();
         // The managed-service options are built after the default options, and they are added on
         // both editions.
-        MbsAccountHelper.BuildMbsOptions(base.GetDefaultAccount(), out mbsServerParam, out mbsAuthParam, out mbsOptionsParam, out mbsTokenParam);
+        MbsAccountHelper.BuildMbsOptions(base.GetOutputWriter(), out mbsServerParam, out mbsAuthParam, out mbsOptionsParam, out mbsTokenParam);
         // Option checking is turned off, so options that do not apply to the chosen storage type
         // are accepted and ignored.
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -935,25 +935,25 @@ public class AddAccountCommand : CommandBase
         if (EditionInfo.HasAccountNote())
         {
             noteName = StringTable.CachedString151();
-            base.GetDefaultAccount().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString152()));
+            base.GetOutputWriter().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString152()));
         }
 
         if (EditionInfo.IsMbs() && EditionInfo.SupportsStorageLimits())
         {
             noteName = StringTable.CachedString153();
-            base.GetDefaultAccount().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString154()));
+            base.GetOutputWriter().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString154()));
         }
 
         if (EditionInfo.IsMbs() && EditionInfo.SupportsDeduplication())
         {
             noteName = StringTable.CachedString155();
-            base.GetDefaultAccount().GetNotes().Add(new CommandNote(noteName, StringTable.AccountNoteText()));
+            base.GetOutputWriter().GetNotes().Add(new CommandNote(noteName, StringTable.AccountNoteText()));
         }
 
         if (EditionInfo.IsMbs() && EditionInfo.SupportsComments())
         {
             noteName = StringTable.CachedString156();
-            base.GetDefaultAccount().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString157()));
+            base.GetOutputWriter().GetNotes().Add(new CommandNote(noteName, StringTable.CachedString157()));
         }
     }
 

@@ -16,29 +16,29 @@ public class AddNetworkCredentialsCommand : CommandBase
     #endregion
 
     #region methods
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        return AccountOption = new CommandOption(StringTable.CachedString508(), Resources.strAddNetworkCredentials_GetParameter_Add_network_credentials);
+        return CommandWord = new CommandOption(StringTable.CachedString508(), Resources.strAddNetworkCredentials_GetParameter_Add_network_credentials);
     }
 
     protected override void InitializeCommand()
     {
         sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
         sharePathOption.GetAliases().Add(StringTable.CachedString509());
-        base.GetDefaultAccount().Add(sharePathOption);
+        base.GetOutputWriter().Add(sharePathOption);
 
         loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
         loginOption.GetAliases().Add(StringTable.CachedString510());
-        base.GetDefaultAccount().Add(loginOption);
+        base.GetOutputWriter().Add(loginOption);
 
         passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
         passwordOption.GetAliases().Add(StringTable.PasswordAlias());
         passwordOption.SetMasked(true);
-        base.GetDefaultAccount().Add(passwordOption);
+        base.GetOutputWriter().Add(passwordOption);
 
         base.AddDefaultOptions();
 
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

@@ -9,10 +9,10 @@ public class AdminCommandRunner : CommandBase
 {
     private CommandOption commandOption;
 
-    public CommandOption AddDefaultOptions()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("admin", "Run a command of this program on the same settings, as the administrator.");
-        return AccountOption;
+        CommandWord = new CommandOption("admin", "Run a command of this program on the same settings, as the administrator.");
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -23,7 +23,7 @@ public class AdminCommandRunner : CommandBase
     protected override void InitializeCommand()
     {
         commandOption = new CommandOption("command", "The command and its options, as one quoted text.", "text");
-        base.GetDefaultAccount().Add(commandOption);
+        base.GetOutputWriter().Add(commandOption);
         base.InitializeCommand();
     }
 

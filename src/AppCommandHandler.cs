@@ -11,22 +11,22 @@ using App.Resources;
 
 public class AppCommandHandler : CommandBase
 {
-  public CommandOption GetDefaultAccount()
+  public CommandOption CreateCommandWord()
   {
-    this.AccountOption = new CommandOption(StringTable.nU(), StringTable.nu());
-    this.AccountOption.SetVisible(false);
+    this.CommandWord = new CommandOption(StringTable.nU(), StringTable.nu());
+    this.CommandWord.SetVisible(false);
     
-    return this.AccountOption;
+    return this.CommandWord;
   }
 
-  public CommandOption AddDefaultOptions()
+  public CommandOption CreateArgumentsCommandWord()
   {
     CommandOption command = new CommandOption(StringTable.nV(), StringTable.nv(), true);
     command.SetVisible(false);
     return command;
   }
 
-  public CommandOption GetCommandOption()
+  public CommandOption CreateRestartRmCommandWord()
   {
     CommandOption command = new CommandOption(StringTable.nW(), StringTable.nw(), true);
     command.SetVisible(false);
@@ -40,13 +40,13 @@ public class AppCommandHandler : CommandBase
   {
     bool isServerOS = LicenseService<LicenseProduct>.C() || EditionInfo.ad();
 
-    base.GetDefaultAccount().SetDescription((isServerOS ? 
+    base.GetOutputWriter().SetDescription((isServerOS ? 
       StringTable.nX() + Environment.NewLine + Environment.NewLine + StringTable.nx() + Environment.NewLine : 
       StringTable.nX() + Environment.NewLine + Environment.NewLine + StringTable.nY() + Environment.NewLine));
 
-    SetCommandOption(StringTable.ny());
+    AddHelpOption(StringTable.ny());
     CommandOption edition = new CommandOption(StringTable.CachedString397(), StringTable.nZ());
-    base.GetDefaultAccount().Add(edition);
+    base.GetOutputWriter().Add(edition);
     CommandOption productOption = null;
 
     List<string> available = null;
@@ -56,7 +56,7 @@ public class AppCommandHandler : CommandBase
       // throws.
       available = (from o in alist where o.B() select ((LicensedProduct)o).b()).ToList<string>();
       productOption = new CommandOption(StringTable.BJ(), string.Format(StringTable.nz(), String.Join(StringTable.Bh(), available)));
-      base.GetDefaultAccount().Add(productOption);
+      base.GetOutputWriter().Add(productOption);
     }
 
     // A parse failure flushes pending output before returning, so its messages are shown.

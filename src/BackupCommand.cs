@@ -16,16 +16,16 @@ using App.Resources;
 /// </summary>
 internal class BackupCommand : CommandBase {
     /// <summary>
-    /// Each call builds a new option and overwrites AccountOption, so the last call's option is the
+    /// Each call builds a new option and overwrites CommandWord, so the last call's option is the
     /// one kept.
     /// </summary>
-    public CommandOption GetDefaultAccount() {
+    public CommandOption CreateCommandWord() {
         var option = new CommandOption(StringTable.hW(), StringTable.hw());
         option.SetVisible(false);
-        AccountOption = option;
-        return AccountOption;
+        CommandWord = option;
+        return CommandWord;
     }
-    protected override bool UsesHelpOption() {
+    protected override bool UsesMasterPasswordOption() {
         return false;
     }
     /// <summary>

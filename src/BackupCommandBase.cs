@@ -28,54 +28,54 @@ public class BackupCommandBase : PlanSettingsBase
     // ===============================================
     //  CONTROLS CREATION
     // ===============================================
-    public void GetDefaultAccount()
+    public void AddEncryptionAndStorageOptions()
     {
         PlanFactory factory = new PlanFactory();
 
         CompressionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Copy);
-        ((CommandBase)this).GetDefaultAccount().Add(CompressionToggle);
+        ((CommandBase)this).GetOutputWriter().Add(CompressionToggle);
 
         EncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Default);
-        ((CommandBase)this).GetDefaultAccount().Add(EncryptionToggle);
+        ((CommandBase)this).GetOutputWriter().Add(EncryptionToggle);
 
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         // The encryption password is masked when entered.
         DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
+        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
         // All options are created whether or not they are added, so the IsSpecified checks later never
         // meet a null field. They are added only when the product allows them and the account mode
         // is Mbs.
         if (TorbeRo.Backup.Product.Resources.AllowSSE && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().Add(ServerSideEncryptionToggle);
+            ((CommandBase)this).GetOutputWriter().Add(ServerSideEncryptionToggle);
 
         StandardIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Archive);
         // These toggles are hidden, while the storage class option remains listed.
         StandardIaToggle.SetVisible(false);
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().Add(StandardIaToggle);
+            ((CommandBase)this).GetOutputWriter().Add(StandardIaToggle);
 
         OneZoneIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Scheduled);
         OneZoneIaToggle.SetVisible(false);
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().Add(OneZoneIaToggle);
+            ((CommandBase)this).GetOutputWriter().Add(OneZoneIaToggle);
 
         StorageClassChoice = new CommandOption(StringTable.StorageClassOptionName(), StringTable.StorageClassOptionDescription(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value)));
         if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().Add(StorageClassChoice);
+            ((CommandBase)this).GetOutputWriter().Add(StorageClassChoice);
     }
 
     /// <summary>
-    /// GetDefaultAccount must run first so the shared option fields exist before the rest are
+    /// AddEncryptionAndStorageOptions must run first so the shared option fields exist before the rest are
     /// added.
     /// </summary>
     public void AddDefaultOptions()
     {
-        GetDefaultAccount();
+        AddEncryptionAndStorageOptions();
 
         SavePlanInCloudToggle = new CommandOption(StringTable.SavePlanInCloudOptionName(), StringTable.SavePlanInCloudDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().Add(SavePlanInCloudToggle);
+        ((CommandBase)this).GetOutputWriter().Add(SavePlanInCloudToggle);
 
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
                           out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
@@ -87,24 +87,24 @@ public class BackupCommandBase : PlanSettingsBase
 
         // retention policy
         useDefaultRetentionToggle = new CommandOption(StringTable.UseDefaultRetentionOptionName(), StringTable.UseDefaultRetentionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().Add(useDefaultRetentionToggle);
+        ((CommandBase)this).GetOutputWriter().Add(useDefaultRetentionToggle);
 
         retentionByAgeOption = new CommandOption(StringTable.RetentionByAgeOptionName(), StringTable.RetentionByAgeDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().Add(retentionByAgeOption);
+        ((CommandBase)this).GetOutputWriter().Add(retentionByAgeOption);
 
         retentionVersionsOption = new CommandOption(StringTable.RetentionVersionsOptionName(), StringTable.RetentionVersionsDescription(), StringTable.RetentionVersionsValues());
-        ((CommandBase)this).GetDefaultAccount().Add(retentionVersionsOption);
+        ((CommandBase)this).GetOutputWriter().Add(retentionVersionsOption);
 
         deleteLastVersionToggle = new CommandOption(StringTable.DeleteLastVersionOptionName(), StringTable.DeleteLastVersionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().Add(deleteLastVersionToggle);
+        ((CommandBase)this).GetOutputWriter().Add(deleteLastVersionToggle);
 
         retentionDelayOption = new CommandOption(StringTable.RetentionDelayOptionName(), StringTable.RetentionDelayDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().Add(retentionDelayOption);
+        ((CommandBase)this).GetOutputWriter().Add(retentionDelayOption);
 
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
 
         ForceMissedScheduleSetting = new CommandOption(StringTable.ForceMissedScheduleOptionName(), StringTable.ForceMissedScheduleDescription(), StringTable.ForceMissedScheduleValues());
-        ((CommandBase)this).GetDefaultAccount().Add(ForceMissedScheduleSetting);
+        ((CommandBase)this).GetOutputWriter().Add(ForceMissedScheduleSetting);
     }
     // ===============================================
     //  END CONTROLS CREATION

@@ -15,20 +15,20 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
         Mode = PlanSettingsBase.PlanMode.Windows;
     }
 
-    public CommandOption BuildOptions()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(
+        CommandWord = new CommandOption(
             ConstParameter_Strings.strEncryptionFileparameterName,
             Resources.BackupEncryptionParameterDescription);
 
-        return AccountOption;
+        return CommandWord;
     }
 
     protected override void OnBeforeExecute()
     {
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
             "Use Windows Volume Shadow Copy service while doing backup ('true' by default)"));
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
             "Exclude detached volumes ('true' by default)"));
     }
 
@@ -203,6 +203,6 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
         base.InitializeCommand();
 
         SourceFolderSetting = new CommandOption(ConstParameter_Strings.strDisableFullScheduleParameterName, Resources.BackupPlanBaseDisableFullScheduleParameterDescription, true);
-        ((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);
+        ((CommandBase)this).GetOutputWriter().Add(SourceFolderSetting);
     }
 }

@@ -22,43 +22,43 @@ public class BackupListCommand : CommandBase {
 
 	#region CommandBase abstract overridings
 
-	public CommandOption GetDefaultAccount() {
-		AccountOption = new CommandOption(StringTable.GetListArgKey(), StringTable.GetListDescription());
-		return AccountOption;
+	public CommandOption CreateCommandWord() {
+		CommandWord = new CommandOption(StringTable.GetListArgKey(), StringTable.GetListDescription());
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand() {
 		PlanFactory factory = new PlanFactory();
 		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetDefaultAccount().Add(PasswordOption);
+		base.GetOutputWriter().Add(PasswordOption);
 
 		m_objectsArg = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
 		m_objectsArg.GetAliases().Add(StringTable.CachedString580());
-		base.GetDefaultAccount().Add(m_objectsArg);
+		base.GetOutputWriter().Add(m_objectsArg);
 
 		m_foldersArg = new CommandOption(StringTable.GetFilterArgKey(), StringTable.CachedString399());
 		m_foldersArg.GetAliases().Add(StringTable.CachedString581());
-		base.GetDefaultAccount().Add(m_foldersArg);
+		base.GetOutputWriter().Add(m_foldersArg);
 
 		m_accessKeyArg = new CommandOption(StringTable.CachedString410(), StringTable.GetPublicUrlDescription());
 		m_accessKeyArg.GetAliases().Add(StringTable.GetPublicUrlValue());
-		base.GetDefaultAccount().Add(m_accessKeyArg);
+		base.GetOutputWriter().Add(m_accessKeyArg);
 
 		m_remotePathArg = new CommandOption(StringTable.GetRemotePathArgKey(), StringTable.GetRemotePathDescription());
 		m_remotePathArg.GetAliases().Add(StringTable.GetRemotePathValue());
-		base.GetDefaultAccount().Add(m_remotePathArg);
+		base.GetOutputWriter().Add(m_remotePathArg);
 
 		m_browseShare = new CommandOption(StringTable.GetShareLoginArgKey(), StringTable.GetShareLoginDescription());
 		m_browseShare.GetAliases().Add(StringTable.CachedString510());
 		m_browseShare.SetVisible(false);
-		base.GetDefaultAccount().Add(m_browseShare);
+		base.GetOutputWriter().Add(m_browseShare);
 
 		m_browseSharePassword = new CommandOption(StringTable.GetSharePasswordArgKey(), StringTable.GetSharePasswordDescription());
 		m_browseSharePassword.GetAliases().Add(StringTable.GetSharePasswordValue());
 		m_browseSharePassword.SetVisible(false);
 		// The share password option requires a value when given.
 		m_browseSharePassword.SetMasked(true);
-		base.GetDefaultAccount().Add(m_browseSharePassword);
+		base.GetOutputWriter().Add(m_browseSharePassword);
 
 		base.AddDefaultOptions();
 		base.InitializeCommand();

@@ -7,16 +7,16 @@ public class BackupPlanCommand : CommandBase
 {
 	private CommandOption planOption;
 
-	public CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption( "backupPlan", "Runs a backup plan now and waits until it ends." );
-		return AccountOption;
+		CommandWord = new CommandOption( "backupPlan", "Runs a backup plan now and waits until it ends." );
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand()
 	{
 		planOption = new CommandOption( "plan", "The name or ID of the backup plan.", "name|id" );
-		base.GetDefaultAccount().Add( planOption );
+		base.GetOutputWriter().Add( planOption );
 		AddDefaultOptions();
 		base.InitializeCommand();
 	}

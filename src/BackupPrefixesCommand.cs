@@ -12,19 +12,19 @@ public class BackupPrefixesCommand : CommandBase
 {
 	public PrefixesInfo PrefixesOutput = new PrefixesInfo();
 
-	public new CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.No(), StringTable.NP());
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.No(), StringTable.NP());
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand()
 	{
 		PlanFactory factory = new PlanFactory();
 		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetDefaultAccount().Add(PasswordOption);
+		base.GetOutputWriter().Add(PasswordOption);
 		UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-		base.GetDefaultAccount().Add(UserOption);
+		base.GetOutputWriter().Add(UserOption);
 		base.AddDefaultOptions();
 		base.InitializeCommand();
 	}

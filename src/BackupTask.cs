@@ -23,12 +23,12 @@ public class BackupTask : BackupCommandBase
     protected IBackupFileSettings settings;
     protected PlanItems planItems;
 
-    public CommandOption CreateInfoItem()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.bb(), StringTable.QD());
-        AccountOption.GetAliases().Add(StringTable.nc());
-        AccountOption.GetAliases().Add(StringTable.Qd());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.bb(), StringTable.QD());
+        CommandWord.GetAliases().Add(StringTable.nc());
+        CommandWord.GetAliases().Add(StringTable.Qd());
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -139,48 +139,48 @@ public class BackupTask : BackupCommandBase
 
     protected override void InitializeCommand()
     {
-        base.GetDefaultAccount();
+        base.AddEncryptionAndStorageOptions();
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        ((CommandBase)this).GetDefaultAccount().Add(SourcePathItem);
+        ((CommandBase)this).GetOutputWriter().Add(SourcePathItem);
         DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().Add(DestinationPathItem);
+        ((CommandBase)this).GetOutputWriter().Add(DestinationPathItem);
 
         // Simple mode and custom path exist only when this edition check is false; ApplySettings
         // guards their use with the same check.
         if (!EditionInfo.ad())
         {
             SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
-            ((CommandBase)this).GetDefaultAccount().Add(SimpleModeItem);
+            ((CommandBase)this).GetOutputWriter().Add(SimpleModeItem);
             CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
-            ((CommandBase)this).GetDefaultAccount().Add(CustomPathItem);
+            ((CommandBase)this).GetOutputWriter().Add(CustomPathItem);
         }
 
         IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-        ((CommandBase)this).GetDefaultAccount().Add(IncludeFolderItem);
+        ((CommandBase)this).GetOutputWriter().Add(IncludeFolderItem);
         IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
-        ((CommandBase)this).GetDefaultAccount().Add(IncludeFilterItem);
+        ((CommandBase)this).GetOutputWriter().Add(IncludeFilterItem);
         FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-        ((CommandBase)this).GetDefaultAccount().Add(FilterTypeItem);
+        ((CommandBase)this).GetOutputWriter().Add(FilterTypeItem);
         ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-        ((CommandBase)this).GetDefaultAccount().Add(ExcludeFilterItem);
+        ((CommandBase)this).GetOutputWriter().Add(ExcludeFilterItem);
         SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-        ((CommandBase)this).GetDefaultAccount().Add(SystemAndHiddenItem);
+        ((CommandBase)this).GetOutputWriter().Add(SystemAndHiddenItem);
         ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-        ((CommandBase)this).GetDefaultAccount().Add(ExcludeFoldersItem);
+        ((CommandBase)this).GetOutputWriter().Add(ExcludeFoldersItem);
         EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().Add(EmptyFoldersItem);
+        ((CommandBase)this).GetOutputWriter().Add(EmptyFoldersItem);
         AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().Add(AlwaysUseVssItem);
+        ((CommandBase)this).GetOutputWriter().Add(AlwaysUseVssItem);
         FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
-        ((CommandBase)this).GetDefaultAccount().Add(FastNtfsScanItem);
+        ((CommandBase)this).GetOutputWriter().Add(FastNtfsScanItem);
         ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().Add(ShareReadWriteItem);
+        ((CommandBase)this).GetOutputWriter().Add(ShareReadWriteItem);
         // The help text shows the current date and time as an example of the expected format.
         BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
-        ((CommandBase)this).GetDefaultAccount().Add(BackupAfterDateItem);
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        ((CommandBase)this).GetOutputWriter().Add(BackupAfterDateItem);
+        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
 
         // The base initialization runs last so that the options added here are registered first.
         base.InitializeCommand();
@@ -194,7 +194,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QI()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QI()));
 
         text = StringTable.Qi();
         if (EditionInfo.ad())
@@ -202,7 +202,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
     }
 
     protected override bool CanExecute()

@@ -392,7 +392,7 @@ public class ConnectionResolver
 		return account;
 	}
 
-	public BaseConnection GetDefaultAccount()
+	public BaseConnection GetFirstAccount()
 	{
 		if ( !EditionInfo.ad() )
 			throw new NotSupportedException();
@@ -486,10 +486,10 @@ public abstract class CommandBase : ConnectionResolver
 		Standard
 	}
 
-	protected CommandOption AccountOption;
-	protected CommandOption PrimaryOption;
+	protected CommandOption CommandWord;
+	protected CommandOption HelpOption;
 
-	protected CommandOption SilentOption;
+	protected CommandOption OutputFormatOption;
 
 	protected CommandOption YesOption;
 
@@ -524,41 +524,35 @@ public abstract class CommandBase : ConnectionResolver
 
 
 	/// <summary>
-	/// Hides the base GetDefaultAccount and returns the option writer instead, created on first
-	/// use.
+	/// The command's option writer (its options, parser and help), created on first use.
 	/// </summary>
 	[System.Runtime.CompilerServices.SpecialName]
-	protected internal new OutputWriter GetDefaultAccount()
+	protected internal OutputWriter GetOutputWriter()
 	{
 		return outputWriter ?? ( outputWriter = new OutputWriter() );
 	}
 
-	protected OutputWriter GetOutputWriter()
-	{
-		return GetDefaultAccount();
-	}
-
 	protected internal void AddDefaultOptions()
 	{
-		GetDefaultAccount().SetRequiredList( true );
-		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
-		SilentOption.SetVisible( false );
-		GetDefaultAccount().Add( SilentOption );
+		GetOutputWriter().SetRequiredList( true );
+		OutputFormatOption = new CommandOption( StringTable.i(), StringTable.J() );
+		OutputFormatOption.SetVisible( false );
+		GetOutputWriter().Add( OutputFormatOption );
 
 		YesOption = new CommandOption( StringTable.j(), StringTable.K() );
 		YesOption.SetVisible( false );
-		GetDefaultAccount().Add( YesOption );
+		GetOutputWriter().Add( YesOption );
 
 		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
 		NoCacheOption.SetVisible( false );
-		GetDefaultAccount().Add( NoCacheOption );
+		GetOutputWriter().Add( NoCacheOption );
 	}
 
 	protected bool ParseArguments( string[] args )
 	{
-		GetDefaultAccount().FormatOption = SilentOption;
-		GetDefaultAccount().Parse( args );
-		if ( GetDefaultAccount().ErrorCount > 0 )
+		GetOutputWriter().FormatOption = OutputFormatOption;
+		GetOutputWriter().Parse( args );
+		if ( GetOutputWriter().ErrorCount > 0 )
 		{
 			// The field is read directly; the call above has already created the writer.
 			string sHelpText = string.Format( StringTable.l(), outputWriter.ErrorCount );
@@ -629,22 +623,22 @@ public abstract class CommandBase : ConnectionResolver
 		CommandConsole.WriteText( text );
 	}
 
-	public int GetExitCode()
+	public int GetCursorTop()
 	{
 		return CommandConsole.CursorTop();
 	}
 
-	public int GetStatusCode()
+	public int GetCursorLeft()
 	{
 		return CommandConsole.CursorLeft();
 	}
 
-	public void SetProgress( int current, int total )
+	public void SetCursorPosition( int left, int top )
 	{
-		CommandConsole.SetCursorPosition( current, total );
+		CommandConsole.SetCursorPosition( left, top );
 	}
 
-	public void ResetOutput()
+	public void ResetColor()
 	{
 		CommandConsole.ResetColor();
 	}
@@ -675,14 +669,14 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected virtual void InitializeCommand()
 	{
-		GetDefaultAccount().Add( this.GetCommandOption() );
-		if ( UsesHelpOption() == true )
-			AddHelpOption();
+		GetOutputWriter().Add( this.GetCommandOption() );
+		if ( UsesMasterPasswordOption() == true )
+			AddMasterPasswordOption();
 
-		SetCommandOption( StringTable.o() );
+		AddHelpOption( StringTable.o() );
 	}
 
-	public static CommandOption CreateCommandOption( string description )
+	public static CommandOption CreateHelpOption( string description )
 	{
 		CommandOption option = new CommandOption( StringTable.P(), description );
 		option.GetAliases().Add( StringTable.p() );
@@ -692,10 +686,10 @@ public abstract class CommandBase : ConnectionResolver
 		return option;
 	}
 
-	public void SetCommandOption( string description )
+	public void AddHelpOption( string description )
 	{
-		PrimaryOption = CreateCommandOption( description );
-		GetDefaultAccount().Add( PrimaryOption );
+		HelpOption = CreateHelpOption( description );
+		GetOutputWriter().Add( HelpOption );
 	}
 
 	protected virtual bool CanExecute()
@@ -709,7 +703,7 @@ public abstract class CommandBase : ConnectionResolver
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	protected virtual bool UsesHelpOption()
+	protected virtual bool UsesMasterPasswordOption()
 	{
 		return true;
 	}
@@ -721,21 +715,21 @@ public abstract class CommandBase : ConnectionResolver
 	}
 	protected void RemoveUsedOptions()
 	{
-		if ( GetDefaultAccount().Options.Contains( this.GetCommandOption() ) )
+		if ( GetOutputWriter().Options.Contains( this.GetCommandOption() ) )
 		{
-			GetDefaultAccount().Remove( this.GetCommandOption() );
-			GetDefaultAccount().Add( this.GetCommandOption() );
+			GetOutputWriter().Remove( this.GetCommandOption() );
+			GetOutputWriter().Add( this.GetCommandOption() );
 		}
-		if ( GetDefaultAccount().Options.Contains( MasterPasswordOption ) )
+		if ( GetOutputWriter().Options.Contains( MasterPasswordOption ) )
 		{
-			GetDefaultAccount().Remove( MasterPasswordOption );
-			GetDefaultAccount().Add( MasterPasswordOption );
+			GetOutputWriter().Remove( MasterPasswordOption );
+			GetOutputWriter().Add( MasterPasswordOption );
 		}
 
-		if ( GetDefaultAccount().Options.Contains( PrimaryOption ) )
+		if ( GetOutputWriter().Options.Contains( HelpOption ) )
 		{
-			GetDefaultAccount().Remove( PrimaryOption );
-			GetDefaultAccount().Add( PrimaryOption );
+			GetOutputWriter().Remove( HelpOption );
+			GetOutputWriter().Add( HelpOption );
 		}
 	}
 
@@ -744,7 +738,7 @@ public abstract class CommandBase : ConnectionResolver
 		// Options are registered and the pre-execute hook runs before parsing, so both take part
 		// in it. Usage output ends the run before the master password check. A failed parse or
 		// check flushes pending output.
-		GetDefaultAccount().SetDescription( GetCommandName() );
+		GetOutputWriter().SetDescription( GetCommandName() );
 		InitializeCommand();
 		OnBeforeExecute();
 		if ( !ParseArguments( args ) )
@@ -776,10 +770,10 @@ public abstract class CommandBase : ConnectionResolver
 
 	}
 
-	public void AddHelpOption()
+	public void AddMasterPasswordOption()
 	{
 		MasterPasswordOption = new CommandOption( StringTable.S(), StringTable.s() );
-		GetDefaultAccount().Add( MasterPasswordOption );
+		GetOutputWriter().Add( MasterPasswordOption );
 	}
 
 	public bool VerifyMasterPassword()
@@ -814,7 +808,7 @@ public abstract class CommandBase : ConnectionResolver
 	{
 		// Returning true means the run is handled. Usage is printed for empty arguments unless the
 		// command allows them, or whenever the primary option is given.
-		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( PrimaryOption != null && PrimaryOption.IsSpecified() ) )
+		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( HelpOption != null && HelpOption.IsSpecified() ) )
 		{
 			WriteOutput( outputWriter.GetHelpText() );
 			return true;

@@ -8,55 +8,55 @@ using TorbeRo.Backup.Engine;
 /// </summary>
 public class CommandDispatcher : CommandBase
 {
-	public new CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.nJ(), StringTable.m());
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.nJ(), StringTable.m());
+		return CommandWord;
 	}
 
 	public void Dispatch(string help, string[] args)
 	{
-		base.GetDefaultAccount().SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
+		base.GetOutputWriter().SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
 
 		BackupCommand backupCommand = new BackupCommand();
 		ListPathsCommand listPathsCommand = new ListPathsCommand();
-		CommandOption listPathsArgument = listPathsCommand.GetDefaultAccount();
+		CommandOption listPathsArgument = listPathsCommand.CreateCommandWord();
 		ResetLicenseCommand resetLicenseCommand = new ResetLicenseCommand();
-		CommandOption resetLicenseArgument = resetLicenseCommand.GetDefaultAccount();
+		CommandOption resetLicenseArgument = resetLicenseCommand.CreateCommandWord();
 		LicenseInfoCommand licenseInfoCommand = new LicenseInfoCommand();
-		CommandOption licenseInfoArgument = licenseInfoCommand.GetDefaultAccount();
-		CommandOption backupCommandArgument = backupCommand.GetDefaultAccount();
+		CommandOption licenseInfoArgument = licenseInfoCommand.CreateCommandWord();
+		CommandOption backupCommandArgument = backupCommand.CreateCommandWord();
 		RemoveCommand removeCommand = new RemoveCommand();
-		CommandOption removeArgument = removeCommand.GetDefaultAccount();
+		CommandOption removeArgument = removeCommand.CreateCommandWord();
 
 		// Remove, list-paths, license and backup commands are registered only in the full version;
 		// the routing below checks the edition again for some of them.
 		if (EditionInfo.IsFullVersion())
 		{
-			base.GetDefaultAccount().Add(removeArgument);
-			base.GetDefaultAccount().Add(listPathsArgument);
-			base.GetDefaultAccount().Add(resetLicenseArgument);
-			base.GetDefaultAccount().Add(licenseInfoArgument);
-			base.GetDefaultAccount().Add(backupCommandArgument);
+			base.GetOutputWriter().Add(removeArgument);
+			base.GetOutputWriter().Add(listPathsArgument);
+			base.GetOutputWriter().Add(resetLicenseArgument);
+			base.GetOutputWriter().Add(licenseInfoArgument);
+			base.GetOutputWriter().Add(backupCommandArgument);
 		}
 
 		StatusCommand statusCommand = new StatusCommand();
-		CommandOption statusCommandArgument = statusCommand.GetDefaultAccount();
-		base.GetDefaultAccount().Add(statusCommandArgument);
+		CommandOption statusCommandArgument = statusCommand.CreateCommandWord();
+		base.GetOutputWriter().Add(statusCommandArgument);
 
 		VersionCommand versionCommand = new VersionCommand();
-		CommandOption versionCommandArgument = versionCommand.GetDefaultAccount();
-		base.GetDefaultAccount().Add(versionCommandArgument);
+		CommandOption versionCommandArgument = versionCommand.CreateCommandWord();
+		base.GetOutputWriter().Add(versionCommandArgument);
 
 		SettingsPage settingsCommand = new SettingsPage();
-		CommandOption settingsCommandArgument = settingsCommand.GetDefaultAccount();
-		base.GetDefaultAccount().Add(settingsCommandArgument);
+		CommandOption settingsCommandArgument = settingsCommand.CreateCommandWord();
+		base.GetOutputWriter().Add(settingsCommandArgument);
 
-		SetCommandOption(StringTable.nj());
+		AddHelpOption(StringTable.nj());
 
 		// With no arguments, or when the first argument is the help option, any given error text
 		// is logged and printed, followed by the command list.
-		if (args.Length == 0 || base.GetDefaultAccount().IsValidArgument(args[0]) && base.GetDefaultAccount().FindCommand(args[0]) == PrimaryOption)
+		if (args.Length == 0 || base.GetOutputWriter().IsValidArgument(args[0]) && base.GetOutputWriter().FindCommand(args[0]) == HelpOption)
 		{
 			if (false == string.IsNullOrEmpty(help))
 			{
@@ -65,13 +65,13 @@ public class CommandDispatcher : CommandBase
 				WriteFormatted(Resources.strError, help);
 			}
 
-			WriteMessage(base.GetDefaultAccount().GetHelpText());
+			WriteMessage(base.GetOutputWriter().GetHelpText());
 
 			return;
 		}
 
 		// Anything that is neither help nor a registered command is reported as unexpected.
-		if (false == base.GetDefaultAccount().IsValidArgument(args[0]))
+		if (false == base.GetOutputWriter().IsValidArgument(args[0]))
 		{
 			WriteFormatted(Resources.strUnexpectedArgument, args[0]);
 

@@ -143,7 +143,7 @@ internal class CommandLineRunner
                 {
                     var dispatcher = new CommandDispatcher();
 
-                    dispatcher.GetDefaultAccount();
+                    dispatcher.CreateCommandWord();
 
                     dispatcher.Dispatch(serviceName, args);
                     return 1;
@@ -157,41 +157,41 @@ internal class CommandLineRunner
             commands.SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
 
             var backupTask = new BackupTask();
-            var backupTaskItem = backupTask.CreateInfoItem();
+            var backupTaskItem = backupTask.CreateCommandWord();
             commands.Add(backupTaskItem);
 
             var backupListCommand = new BackupListCommand();
-            var backupList = backupListCommand.GetDefaultAccount();
+            var backupList = backupListCommand.CreateCommandWord();
             commands.Add(backupList);
 
             var restoreFilesCommand = new RestoreFilesCommand();
-            var restoreFiles = restoreFilesCommand.GetDefaultAccount();
+            var restoreFiles = restoreFilesCommand.CreateCommandWord();
             commands.Add(restoreFiles);
 
             var deleteFilesCommand = new DeleteFilesCommand();
-            var deleteFiles = deleteFilesCommand.GetDefaultAccount();
+            var deleteFiles = deleteFilesCommand.CreateCommandWord();
             commands.Add(deleteFiles);
 
             var planCommand = new PlanCommandBase();
-            var plan = planCommand.GetPlan();
+            var plan = planCommand.CreateCommandWord();
             commands.Add(plan);
 
             var savePlanCommand = new SavePlanCommand();
-            var savePlan = savePlanCommand.CreateOptionSet();
+            var savePlan = savePlanCommand.CreateCommandWord();
             commands.Add(savePlan);
 
             var restoreCommand = new RestoreCommand();
-            var restore = restoreCommand.CreateOptions();
+            var restore = restoreCommand.CreateCommandWord();
             commands.Add(restore);
 
             var restorePlanCommand = new RestorePlanCommand();
-            var restorePlan = restorePlanCommand.CreateOptions();
+            var restorePlan = restorePlanCommand.CreateCommandWord();
             commands.Add(restorePlan);
 
             var createImagePlanCommand = new CreateImagePlanCommand();
-            var createImagePlan = createImagePlanCommand.GetDefaultAccount();
+            var createImagePlan = createImagePlanCommand.CreateCommandWord();
             var backupDiskImageCommand = new BackupDiskImageCommand();
-            var backupDiskImage = backupDiskImageCommand.BuildOptions();
+            var backupDiskImage = backupDiskImageCommand.CreateCommandWord();
             // Image-based commands are registered only in editions that support them. The options
             // themselves are built either way.
             if (EditionInfo.SupportsImageBased())
@@ -204,7 +204,7 @@ internal class CommandLineRunner
             CommandOption simple = null;
             if (EditionInfo.SupportsImageBased())
             {
-                simple = simpleCommand.GetDefaultAccount();
+                simple = simpleCommand.CreateCommandWord();
                 commands.Add(simple);
             }
 
@@ -216,71 +216,71 @@ internal class CommandLineRunner
             CommandOption restoreDatabase = null;
             if (EditionInfo.SupportsDatabase())
             {
-                databaseBackup = databaseBackupCommand.GetPlan();
+                databaseBackup = databaseBackupCommand.CreateCommandWord();
                 commands.Add(databaseBackup);
-                databaseTask = databaseBackupTask.GetPlan();
+                databaseTask = databaseBackupTask.CreateCommandWord();
                 commands.Add(databaseTask);
-                restoreDatabase = restoreDatabaseTask.CreateConnectionOption();
+                restoreDatabase = restoreDatabaseTask.CreateCommandWord();
                 commands.Add(restoreDatabase);
             }
 
             var deleteBackupPlanCommand = new DeleteBackupPlanCommand();
-            var deleteBackupPlan = deleteBackupPlanCommand.GetPlan();
+            var deleteBackupPlan = deleteBackupPlanCommand.CreateCommandWord();
             commands.Add(deleteBackupPlan);
 
             var planDetailsWriter = new PlanDetailsWriter();
-            var planDetails = planDetailsWriter.GetDefaultAccount();
+            var planDetails = planDetailsWriter.CreateCommandWord();
             commands.Add(planDetails);
 
             var planManagementCommand = new PlanManagementCommand();
-            var planManagement = planManagementCommand.GetDefaultAccount();
+            var planManagement = planManagementCommand.CreateCommandWord();
             commands.Add(planManagement);
 
             var settingsPage = new SettingsPage();
-            var settings = settingsPage.GetDefaultAccount();
+            var settings = settingsPage.CreateCommandWord();
             commands.Add(settings);
 
             var advancedSettingsPage = new SettingsPage();
-            var advancedSettings = advancedSettingsPage.AddDefaultOptions();
+            var advancedSettings = advancedSettingsPage.CreateAdvancedCommandWord();
             if (EditionInfo.SupportsSettings())
             {
                 commands.Add(advancedSettings);
             }
 
             var adminCommandRunner = new AdminCommandRunner();
-            var admin = adminCommandRunner.AddDefaultOptions();
+            var admin = adminCommandRunner.CreateCommandWord();
             commands.Add(admin);
 
             var backupPlanCommand = new BackupPlanCommand();
-            var backupPlan = backupPlanCommand.GetDefaultAccount();
+            var backupPlan = backupPlanCommand.CreateCommandWord();
             commands.Add(backupPlan);
 
             var resetSettingsCommand = new ResetSettingsCommand();
-            var resetSettings = resetSettingsCommand.GetDefaultAccount();
+            var resetSettings = resetSettingsCommand.CreateCommandWord();
             commands.Add(resetSettings);
 
             var backupPrefixesCommand = new BackupPrefixesCommand();
-            var backupPrefixes = backupPrefixesCommand.GetDefaultAccount();
+            var backupPrefixes = backupPrefixesCommand.CreateCommandWord();
             commands.Add(backupPrefixes);
 
             var consoleManagementCommand = new ConsoleManagementCommand();
-            var consoleManagement = consoleManagementCommand.GetDefaultAccount();
+            var consoleManagement = consoleManagementCommand.CreateCommandWord();
             commands.Add(consoleManagement);
 
             var networkCredentialsListCommand = new NetworkCredentialsListCommand();
-            var networkCredentialsList = networkCredentialsListCommand.GetDefaultAccount();
+            var networkCredentialsList = networkCredentialsListCommand.CreateCommandWord();
             commands.Add(networkCredentialsList);
 
             var addNetworkCredentialsCommand = new AddNetworkCredentialsCommand();
-            var addNetworkCredentials = addNetworkCredentialsCommand.GetDefaultAccount();
+            var addNetworkCredentials = addNetworkCredentialsCommand.CreateCommandWord();
             commands.Add(addNetworkCredentials);
 
             var deleteNetworkCredentialsCommand = new DeleteNetworkCredentialsCommand();
-            var deleteNetworkCredentials = deleteNetworkCredentialsCommand.GetDefaultAccount();
+            var deleteNetworkCredentials = deleteNetworkCredentialsCommand.CreateCommandWord();
             commands.Add(deleteNetworkCredentials);
 
             var connectionLookup = new ConnectionLookup();
-            var connection = connectionLookup.GetDefaultAccount();
+            var connection = connectionLookup.CreateCommandWord();
             commands.Add(connection);
 
             CommandOption addAccount = null;
@@ -289,7 +289,7 @@ internal class CommandLineRunner
             // it.
             if (!EditionInfo.IsManaged() || EditionInfo.AllowsAccountCreation())
             {
-                addAccount = addAccountCommand.GetDefaultAccount();
+                addAccount = addAccountCommand.CreateCommandWord();
                 commands.Add(addAccount);
             }
 
@@ -298,23 +298,23 @@ internal class CommandLineRunner
             // Managed editions use the Mbs editor. Dispatch repeats the same IsManaged test, so
             // the registered option and the runner always agree.
             var editAccount = EditionInfo.IsManaged()
-                ? editMbsAccountCommand.GetDefaultAccount()
-                : editAccountCommand.GetDefaultAccount();
+                ? editMbsAccountCommand.CreateCommandWord()
+                : editAccountCommand.CreateCommandWord();
             commands.Add(editAccount);
 
             var deleteAccountCommand = new DeleteAccountCommand();
-            var deleteAccount = deleteAccountCommand.GetDefaultAccount();
+            var deleteAccount = deleteAccountCommand.CreateCommandWord();
             if (!EditionInfo.IsManaged())
             {
                 commands.Add(deleteAccount);
             }
 
             var listPathsCommand = new ListPathsCommand();
-            var listPaths = listPathsCommand.GetDefaultAccount();
+            var listPaths = listPathsCommand.CreateCommandWord();
             var resetLicenseCommand = new ResetLicenseCommand();
-            var resetLicense = resetLicenseCommand.GetDefaultAccount();
+            var resetLicense = resetLicenseCommand.CreateCommandWord();
             var licenseInfoCommand = new LicenseInfoCommand();
-            var licenseInfo = licenseInfoCommand.GetDefaultAccount();
+            var licenseInfo = licenseInfoCommand.CreateCommandWord();
             // The paths and license-reset commands need licensing. Dispatch also requires an
             // unmanaged edition, so a managed edition registers them but never runs them.
             if (EditionInfo.HasLicensing())
@@ -326,11 +326,11 @@ internal class CommandLineRunner
             commands.Add(licenseInfo);
 
             var removeCommand = new RemoveCommand();
-            var remove = removeCommand.GetDefaultAccount();
+            var remove = removeCommand.CreateCommandWord();
             commands.Add(remove);
 
             var restartAppCommand = new RestartAppCommand();
-            var restartApp = restartAppCommand.GetDefaultAccount();
+            var restartApp = restartAppCommand.CreateCommandWord();
             if (!EditionInfo.IsManaged())
             {
                 commands.Add(restartApp);
@@ -346,18 +346,18 @@ internal class CommandLineRunner
             var diskDumpCommand = new DiskDumpCommand();
             if (EditionInfo.SupportsImageBased())
             {
-                recovery = recoveryCommand.GetDefaultAccount();
+                recovery = recoveryCommand.CreateCommandWord();
                 commands.Add(recovery);
-                backup = backupCommand.GetDefaultAccount();
+                backup = backupCommand.CreateCommandWord();
                 commands.Add(backup);
-                diskImageRestore = diskImageRestorer.GetDefaultAccount();
+                diskImageRestore = diskImageRestorer.CreateCommandWord();
                 commands.Add(diskImageRestore);
-                diskDump = diskDumpCommand.GetDefaultAccount();
+                diskDump = diskDumpCommand.CreateCommandWord();
                 commands.Add(diskDump);
             }
 
             var versionCommand = new VersionCommand();
-            var version = versionCommand.GetDefaultAccount();
+            var version = versionCommand.CreateCommandWord();
             commands.Add(version);
 
             CommandOption diskList = null;
@@ -372,68 +372,68 @@ internal class CommandLineRunner
             var diskImageBackupJob = new DiskImageBackupJob();
             if (EditionInfo.SupportsImageBased())
             {
-                diskList = diskListCommand.GetDefaultAccount();
+                diskList = diskListCommand.CreateCommandWord();
                 commands.Add(diskList);
-                listDisks = listDisksCommand.GetDefaultAccount();
+                listDisks = listDisksCommand.CreateCommandWord();
                 commands.Add(listDisks);
-                listBackups = listBackupsCommand.GetDefaultAccount();
+                listBackups = listBackupsCommand.CreateCommandWord();
                 commands.Add(listBackups);
-                deleteDiskImage = deleteDiskImageCommand.GetDefaultAccount();
+                deleteDiskImage = deleteDiskImageCommand.CreateCommandWord();
                 commands.Add(deleteDiskImage);
-                diskImageBackup = diskImageBackupJob.GetPlan();
+                diskImageBackup = diskImageBackupJob.CreateCommandWord();
                 commands.Add(diskImageBackup);
             }
 
             var databaseCommand = new DatabaseCommand();
-            var database = databaseCommand.GetDefaultAccount();
+            var database = databaseCommand.CreateCommandWord();
             commands.Add(database);
 
             var planCopyCommand = new PlanCopyCommand();
-            var planCopy = planCopyCommand.GetDefaultAccount();
+            var planCopy = planCopyCommand.CreateCommandWord();
             commands.Add(planCopy);
 
             var accountUpdateCommand = new AccountUpdateCommand();
-            var accountUpdate = accountUpdateCommand.GetDefaultAccount();
+            var accountUpdate = accountUpdateCommand.CreateCommandWord();
             commands.Add(accountUpdate);
 
             var diagnosticEmailSender = new DiagnosticEmailSender();
-            var diagnosticEmail = diagnosticEmailSender.GetDefaultAccount();
+            var diagnosticEmail = diagnosticEmailSender.CreateCommandWord();
             commands.Add(diagnosticEmail);
 
             var supportLogUploader = new SupportLogUploader();
-            var supportLog = supportLogUploader.GetDefaultAccount();
+            var supportLog = supportLogUploader.CreateCommandWord();
             commands.Add(supportLog);
 
             var statusCommand = new StatusCommand();
-            var status = statusCommand.GetDefaultAccount();
+            var status = statusCommand.CreateCommandWord();
             commands.Add(status);
 
             var savePlansTask = new SavePlansTask();
-            var savePlans = savePlansTask.GetDefaultAccount();
+            var savePlans = savePlansTask.CreateCommandWord();
             commands.Add(savePlans);
 
             var machineNameMigrationJob = new MachineNameMigrationJob();
-            var machineNameMigration = machineNameMigrationJob.GetDefaultAccount();
+            var machineNameMigration = machineNameMigrationJob.CreateCommandWord();
             commands.Add(machineNameMigration);
 
             var appCommandHandler = new AppCommandHandler();
-            var appCommand = appCommandHandler.GetDefaultAccount();
+            var appCommand = appCommandHandler.CreateCommandWord();
             commands.Add(appCommand);
-            var appArguments = appCommandHandler.AddDefaultOptions();
+            var appArguments = appCommandHandler.CreateArgumentsCommandWord();
             commands.Add(appArguments);
-            var restartRm = appCommandHandler.GetCommandOption();
+            var restartRm = appCommandHandler.CreateRestartRmCommandWord();
             commands.Add(restartRm);
 
-            var accountUpdateHandler = accountUpdateCommand.AddDefaultOptions();
+            var accountUpdateHandler = accountUpdateCommand.CreateArgumentsCommandWord();
             commands.Add(accountUpdateHandler);
 
             var engineInfoCommand = new EngineInfoCommand();
-            var engineInfo = engineInfoCommand.GetDefaultAccount();
+            var engineInfo = engineInfoCommand.CreateCommandWord();
             commands.Add(engineInfo);
 
             // Help is registered last. Its name comes from StringTable, so the check below matches
             // whatever that returns.
-            var help = CommandBase.CreateCommandOption(StringTable.HelpCommandName());
+            var help = CommandBase.CreateHelpOption(StringTable.HelpCommandName());
             commands.Add(help);
 
             commands.SetShowCommandWithoutHelp(false);

@@ -16,14 +16,14 @@ public class ConnectionLookup : CommandBase
     private CommandOption filterOption;
 
     /// <summary>
-    /// Hides the base member and replaces AccountOption on every call.
+    /// Hides the base member and replaces CommandWord on every call.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.v(), StringTable.W());
-        AccountOption.GetAliases().Add(StringTable.w());
-        AccountOption.GetAliases().Add(StringTable.X());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.v(), StringTable.W());
+        CommandWord.GetAliases().Add(StringTable.w());
+        CommandWord.GetAliases().Add(StringTable.X());
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -163,25 +163,24 @@ public class ConnectionLookup : CommandBase
     {
         listOption = new CommandOption(StringTable.ab(), StringTable.aC());
         listOption.GetAliases().Add(StringTable.ac());
-        // Options are attached through the base GetDefaultAccount, not the hiding method above.
         // Base initialization runs only after all of them are registered.
-        base.GetDefaultAccount().Add(listOption);
+        base.GetOutputWriter().Add(listOption);
         AddDefaultOptions();
         detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
         detailsOption.GetAliases().Add(StringTable.aE());
-        base.GetDefaultAccount().Add(detailsOption);
+        base.GetOutputWriter().Add(detailsOption);
         seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
         seedOption.SetVisible(EditionInfo.aN());
-        base.GetDefaultAccount().Add(seedOption);
+        base.GetOutputWriter().Add(seedOption);
         renameOption = new CommandOption(StringTable.af(), StringTable.aG());
-        base.GetDefaultAccount().Add(renameOption);
+        base.GetOutputWriter().Add(renameOption);
         consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
         consoleOption.GetAliases().Add(StringTable.ah());
         consoleOption.SetMasked(true);
-        base.GetDefaultAccount().Add(consoleOption);
+        base.GetOutputWriter().Add(consoleOption);
         filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
         filterOption.GetAliases().Add(StringTable.aJ());
-        base.GetDefaultAccount().Add(filterOption);
+        base.GetOutputWriter().Add(filterOption);
         base.InitializeCommand();
     }
 

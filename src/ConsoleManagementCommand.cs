@@ -21,18 +21,18 @@ public class ConsoleManagementCommand : CommandBase
     /// Command parameter
     /// </summary>
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.CachedString739(), Localization.StringTable.CachedString740());
+        CommandWord = new CommandOption(Localization.StringTable.CachedString739(), Localization.StringTable.CachedString740());
         // The command is hidden from the command listing.
-        AccountOption.SetVisible(false);
-        return AccountOption;
+        CommandWord.SetVisible(false);
+        return CommandWord;
     }
 
     /// <summary>
     /// The command has no help option
     /// </summary>
-    protected override bool UsesHelpOption()
+    protected override bool UsesMasterPasswordOption()
     {
         return false;
     }
@@ -52,26 +52,26 @@ public class ConsoleManagementCommand : CommandBase
     {
         consoleOnArg = new CommandOption(Localization.StringTable.CachedString742(), Localization.StringTable.CachedString743(), Localization.StringTable.BooleanValueHint());
         consoleOnArg.GetAliases().Add(Localization.StringTable.AllowConsoleAlias());
-        base.GetDefaultAccount().Add(consoleOnArg);
+        base.GetOutputWriter().Add(consoleOnArg);
 
         passwordArg = new CommandOption(Localization.StringTable.CachedString744(), Localization.StringTable.CachedString745());
         passwordArg.GetAliases().Add(Localization.StringTable.CachedString588());
         passwordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(passwordArg);
+        base.GetOutputWriter().Add(passwordArg);
 
         newPasswordArg = new CommandOption(Localization.StringTable.PasswordOptionShortName(), Localization.StringTable.CachedString746());
         newPasswordArg.GetAliases().Add(Localization.StringTable.PasswordOptionLongName());
         newPasswordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(newPasswordArg);
+        base.GetOutputWriter().Add(newPasswordArg);
 
         confirmPasswordArg = new CommandOption(Localization.StringTable.CachedString747(), Localization.StringTable.CachedString748());
         confirmPasswordArg.GetAliases().Add(Localization.StringTable.TargetOptionName());
         confirmPasswordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(confirmPasswordArg);
+        base.GetOutputWriter().Add(confirmPasswordArg);
 
         removePasswordArg = new CommandOption(Localization.StringTable.RemovePasswordOptionName(), Localization.StringTable.RemovePasswordOptionDescription());
         removePasswordArg.GetAliases().Add(Localization.StringTable.RemovePasswordOptionAlias());
-        base.GetDefaultAccount().Add(removePasswordArg);
+        base.GetOutputWriter().Add(removePasswordArg);
 
         base.AddDefaultOptions();
         base.InitializeCommand();

@@ -27,15 +27,15 @@ public class CreateImagePlanCommand : BackupPlanHolder
         Mode = PlanMode.Create;
     }
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("createImagePlan", "Create an image-based backup plan");
-        return AccountOption;
+        CommandWord = new CommandOption("createImagePlan", "Create an image-based backup plan");
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        ((PlanSettingsBase)this).AddPlanOptions();
         base.AddDefaultOptions();
         ((CommandBase)this).AddDefaultOptions();
         // The force-full schedule, as the file plans have it.

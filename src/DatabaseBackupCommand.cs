@@ -99,10 +99,10 @@ public class DatabaseBackupCommand : BackupPlanHolder
         this.Mode = PlanSettingsBase.PlanMode.Create;
     }
 
-    public new CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.CreateOptions(), StringTable.CreateOptionsDescription());
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.CreateOptions(), StringTable.CreateOptionsDescription());
+        return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -358,47 +358,47 @@ public class DatabaseBackupCommand : BackupPlanHolder
     
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        ((PlanSettingsBase)this).AddPlanOptions();
 
         this.AddDefaultOptions();
 
         //instance
         this.instanceOption = new CommandOption(StringTable.InstanceOption(), StringTable.InstanceOptionDescription());
-		((CommandBase)this).GetDefaultAccount().Add(this.instanceOption);
+		((CommandBase)this).GetOutputWriter().Add(this.instanceOption);
 
         //use secured connection
         this.useSecuredConnectionOption = new CommandOption(StringTable.UseSecuredConnectionOption(), StringTable.UseSecuredConnectionOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().Add(this.useSecuredConnectionOption);
+		((CommandBase)this).GetOutputWriter().Add(this.useSecuredConnectionOption);
 
 		//use windows authentication
 		this.useWindowsAuthenticationOption = new CommandOption(StringTable.UseWindowsAuthenticationOption(),
 		                                                        StringTable.UseWindowsAuthenticationOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().Add(this.useWindowsAuthenticationOption);
+		((CommandBase)this).GetOutputWriter().Add(this.useWindowsAuthenticationOption);
 
         //user
         this.userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionDescription());
-		((CommandBase)this).GetDefaultAccount().Add(this.userOption);
+		((CommandBase)this).GetOutputWriter().Add(this.userOption);
 
         //password
         this.passwordOptions = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionDescription());
         // Marked secret so the password value is handled as sensitive by the option parser.
         this.passwordOptions.SetMasked(true);
-		((CommandBase)this).GetDefaultAccount().Add(this.passwordOptions);
+		((CommandBase)this).GetOutputWriter().Add(this.passwordOptions);
 
         //databases selection type
         this.databasesSelectionTypeOption = new CommandOption(StringTable.DatabasesSelectionTypeOption(), StringTable.DatabasesSelectionTypeOptionDescription(), StringTable.SelectionTypeArgument());
-		((CommandBase)this).GetDefaultAccount().Add(this.databasesSelectionTypeOption);
+		((CommandBase)this).GetOutputWriter().Add(this.databasesSelectionTypeOption);
 
         //databases
 		this.databasesOption = new CommandOption(StringTable.DatabasesOption(), StringTable.CachedString375());
-		((CommandBase)this).GetDefaultAccount().Add(this.databasesOption);
+		((CommandBase)this).GetOutputWriter().Add(this.databasesOption);
 
 		// Copy-only and verify are switches, so only their presence or enabled state is read.
 		this.copyOnlyOption = new CommandOption(StringTable.CachedString376(), StringTable.CachedString377(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().Add(this.copyOnlyOption);
+		((CommandBase)this).GetOutputWriter().Add(this.copyOnlyOption);
 
 		this.verifyOption = new CommandOption(StringTable.CachedString378(), StringTable.CachedString379(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().Add(this.verifyOption);
+		((CommandBase)this).GetOutputWriter().Add(this.verifyOption);
 
         ((CommandBase)this).AddDefaultOptions();
 
@@ -423,6 +423,6 @@ public class DatabaseBackupCommand : BackupPlanHolder
     protected override void OnBeforeExecute()
     {
         string noteTitle = StringTable.CachedString382();
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
     }
 }

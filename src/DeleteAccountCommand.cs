@@ -15,10 +15,10 @@ public class DatabaseCommand : CommandBase
     CommandOption shrinkValue;
 
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.DatabaseCommandName(), Resources.DatabaseSectionDescription + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.DatabaseCommandName(), Resources.DatabaseSectionDescription + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ public class DatabaseCommand : CommandBase
         // The shrink option is registered here, before base.OnBeforeExecute, and not in
         // InitializeCommand.
         shrinkValue = new CommandOption(Localization.StringTable.ShrinkOptionName(), Resources.ShrinkParameterDescription);
-        base.GetDefaultAccount().Add(shrinkValue);
+        base.GetOutputWriter().Add(shrinkValue);
         base.OnBeforeExecute();
     }
 
@@ -74,10 +74,10 @@ public class DeleteAccountCommand : CommandBase
     /// Get usage string of the parameter
     /// Parameter = Delete account
     /// </summary>        
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.DeleteAccountCommandName(), Resources.DeleteAccount_GetParameter_Delete_account_command + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.DeleteAccountCommandName(), Resources.DeleteAccount_GetParameter_Delete_account_command + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -89,8 +89,8 @@ public class DeleteAccountCommand : CommandBase
         // The account option comes from the Verify plan template, and its value is matched against
         // account display names.
         PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().Add(PasswordOption);
+        base.GetOutputWriter().SetRequiredList(false);
         base.OnBeforeExecute();
     }
 

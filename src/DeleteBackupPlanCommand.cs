@@ -21,7 +21,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     /// Returns the command option.
     /// </summary>
     /// <returns>Command option with its help text.</returns>
-    public new CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
         var basicHelp = string.Concat(
             Resources.strDeleteBackupPlanCommandHelp,
@@ -30,8 +30,8 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
             Resources.strDeleteBackupPlanCommandHelp2,
             Environment.NewLine);
 
-        AccountOption = new CommandOption(Resources.strDeleteBackupPlanCommand, basicHelp + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteBackupPlanCommand, basicHelp + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -41,14 +41,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     {
         m_byName = new CommandOption(Resources.strDeleteBackupPlanBy, Resources.strDeleteBackupPlanBy_Help);
         m_byName.GetAliases().Add(Resources.strName);
-        ((CommandBase)this).GetDefaultAccount().Add(m_byName);
+        ((CommandBase)this).GetOutputWriter().Add(m_byName);
 
         m_byID = new CommandOption(Resources.strDeleteBackupPlanByID, Resources.strDeleteBackupPlanByID_Help);
         m_byID.GetAliases().Add(Resources.strID);
-        ((CommandBase)this).GetDefaultAccount().Add(m_byID);
+        ((CommandBase)this).GetOutputWriter().Add(m_byID);
 
         ((CommandBase)this).AddDefaultOptions();
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

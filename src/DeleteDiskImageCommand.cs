@@ -17,13 +17,12 @@ public class DeleteDiskImageCommand : CommandBase
     private DateTime m_backupDatePDT;
 
     /// <summary>
-    /// This hides the base method and creates a new AccountOption on each call. InitializeCommand
-    /// adds its options through base.GetDefaultAccount(), not through this.
+    /// Creates a new CommandWord on each call.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription() + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -111,25 +110,25 @@ public class DeleteDiskImageCommand : CommandBase
         var planFactory = new PlanFactory();
 
         PasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
+        base.GetOutputWriter().Add(PasswordOption);
 
         UserOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(UserOption);
+        base.GetOutputWriter().Add(UserOption);
 
         PathOption = new CommandOption(StringTable.SharedDiskPathOption(), StringTable.CachedString516());
-        base.GetDefaultAccount().Add(PathOption);
+        base.GetOutputWriter().Add(PathOption);
 
         SslOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
         SslOption.GetAliases().Add(StringTable.CachedString510());
-        base.GetDefaultAccount().Add(SslOption);
+        base.GetOutputWriter().Add(SslOption);
 
         ProxyOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
         ProxyOption.GetAliases().Add(StringTable.SharedDiskPasswordAlias());
         ProxyOption.SetMasked(true);
-        base.GetDefaultAccount().Add(ProxyOption);
+        base.GetOutputWriter().Add(ProxyOption);
 
         m_backupDate = new CommandOption(StringTable.IbbDateOption(), StringTable.IbbDateDescription());
-        base.GetDefaultAccount().Add(m_backupDate);
+        base.GetOutputWriter().Add(m_backupDate);
 
         base.AddDefaultOptions();
 

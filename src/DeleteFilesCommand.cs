@@ -11,11 +11,11 @@ public class DeleteFilesCommand : CommandBase
 
     private CommandOption m_wildcards;
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var greetings = Resources.strDeleteFilesAndFolders_GetParameter_Delete_files_and_folders_from_storage;
-        AccountOption = new CommandOption(Resources.strDeleteFilesAndFolders, greetings + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteFilesAndFolders, greetings + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
@@ -24,16 +24,16 @@ public class DeleteFilesCommand : CommandBase
         // The account option comes from the Verify plan template. Its value selects the account
         // looked up at the start of OnExecute.
         PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
+        base.GetOutputWriter().Add(PasswordOption);
 
         m_paths = new CommandOption(Resources.strPath, Resources.strDeleteFilesAndFolders_Argument_Path);
         m_paths.GetAliases().Add(Resources.strPath);
-        base.GetDefaultAccount().Add(m_paths);
+        base.GetOutputWriter().Add(m_paths);
 
         m_wildcards = new CommandOption(Resources.strWildCard, Resources.strFileNameWildCard);
         // "*.ext" is only the argument placeholder shown in help.
         m_wildcards.GetAliases().Add("*.ext");
-        base.GetDefaultAccount().Add(m_wildcards);
+        base.GetOutputWriter().Add(m_wildcards);
 
         base.AddDefaultOptions();
         base.InitializeCommand();

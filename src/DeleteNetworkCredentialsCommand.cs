@@ -21,13 +21,13 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     /// Returns the command option.
     /// </summary>
     /// <returns>Command option.</returns>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var greetings = Resources.strDeleteNetworkCredentials_GetParameter_Delete_network_credentials
                         + Environment.NewLine;
 
-        AccountOption = new CommandOption(Resources.strDeleteNetworkCredentials, greetings);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteNetworkCredentials, greetings);
+        return CommandWord;
     }
 
     /// <summary>
@@ -37,24 +37,24 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     {
         deleteAll = new CommandOption(Resources.strAll, Resources.strDeleteNetworkCredentials_Argument_Delete_all);
         deleteAll.GetAliases().Add(Resources.strAllAlias);
-        base.GetDefaultAccount().Add(deleteAll);
+        base.GetOutputWriter().Add(deleteAll);
 
         deleteByName = new CommandOption(Resources.strName,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_name);
         deleteByName.GetAliases().Add(Resources.strPath);
-        base.GetDefaultAccount().Add(deleteByName);
+        base.GetOutputWriter().Add(deleteByName);
 
         deleteByLogin = new CommandOption(Resources.strLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_login);
         deleteByLogin.GetAliases().Add(Resources.strLogin);
-        base.GetDefaultAccount().Add(deleteByLogin);
+        base.GetOutputWriter().Add(deleteByLogin);
 
         deleteByNameAndLogin = new CommandOption(Resources.strNameAndLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_nameandlogin);
         deleteByNameAndLogin.GetAliases().Add(Resources.strNameAndLoginAlias);
-        base.GetDefaultAccount().Add(deleteByNameAndLogin);
+        base.GetOutputWriter().Add(deleteByNameAndLogin);
 
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

@@ -9,16 +9,16 @@ using TorbeRo.Base;
 /// </summary>
 public class DiagnosticEmailSender : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("sendDiagnostic", "Mail the settings and logs to support.");
-        return AccountOption;
+        CommandWord = new CommandOption("sendDiagnostic", "Mail the settings and logs to support.");
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] args)
     {
         GetOutputWriter().SetDescription("Sends the settings and logs to support by e-mail.");
-        SetCommandOption("Prints this help.");
+        AddHelpOption("Prints this help.");
         var email = new CommandOption("email", "The address support answers to; default: the notification address.");
         GetOutputWriter().Add(email);
         var message = new CommandOption("message", "What the problem is.");

@@ -10,15 +10,15 @@ using DiscUtils.Streams;
 
 internal class DiskDumpCommand : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var option = new CommandOption(Localization.StringTable.Jc(), Localization.StringTable.JD());
         option.SetVisible(false);
-        AccountOption = option;
-        return AccountOption;
+        CommandWord = option;
+        return CommandWord;
     }
 
-    protected override bool UsesHelpOption()
+    protected override bool UsesMasterPasswordOption()
     {
         return false;
     }
@@ -26,22 +26,22 @@ internal class DiskDumpCommand : CommandBase
 
     public void ParseArguments(string[] args)
     {
-        base.GetDefaultAccount().SetDescription(Localization.StringTable.Jf());
+        base.GetOutputWriter().SetDescription(Localization.StringTable.Jf());
         var optionSource = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.JG());
         optionSource.GetAliases().Add(Localization.StringTable.CachedString580());
-        base.GetDefaultAccount().Add(optionSource);
+        base.GetOutputWriter().Add(optionSource);
 
         var optionTarget = new CommandOption(Localization.StringTable.Jg(), Localization.StringTable.JH());
-        base.GetDefaultAccount().Add(optionTarget);
+        base.GetOutputWriter().Add(optionTarget);
 
         var osName = new CommandOption(Localization.StringTable.CachedString533(), Localization.StringTable.Jh());
-        base.GetDefaultAccount().Add(osName);
+        base.GetOutputWriter().Add(osName);
 
         var diskVolume = new CommandOption(Localization.StringTable.JI(), Localization.StringTable.Ji());
-        base.GetDefaultAccount().Add(diskVolume);
+        base.GetOutputWriter().Add(diskVolume);
 
         var noRemap = new CommandOption(Localization.StringTable.JJ(), Localization.StringTable.Jj());
-        base.GetDefaultAccount().Add(noRemap);
+        base.GetOutputWriter().Add(noRemap);
 
         if (!base.ParseArguments(args))
         {
@@ -67,7 +67,7 @@ internal class DiskDumpCommand : CommandBase
             || !diskVolume.IsSpecified()
             || (!optionSource.IsSpecified() && !noRemap.IsSpecified()))
         {
-            Console.Write(base.GetDefaultAccount().GetHelpText());
+            Console.Write(base.GetOutputWriter().GetHelpText());
             return;
         }
         var recovery = new RecoveryCommand();

@@ -20,11 +20,11 @@ class  DiskImageBackupJob : BackupPlanHolder
 
 	private CommandOption _input;
 
-    public CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
-      this.AccountOption = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
-      this.AccountOption.SetVisible(false);
-      return this.AccountOption;
+      this.CommandWord = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
+      this.CommandWord.SetVisible(false);
+      return this.CommandWord;
     }
 
     public string SanitizeFileName(string directoryName)
@@ -141,7 +141,7 @@ class  DiskImageBackupJob : BackupPlanHolder
     {
       this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
       this._input.GetAliases().Add(StringTable.CachedString687());
-      ((CommandBase)this).GetDefaultAccount().Add(this._input);
+      ((CommandBase)this).GetOutputWriter().Add(this._input);
       base.InitializeCommand();
     }
 

@@ -17,19 +17,19 @@ using App.Resources;
 /// </summary>
 internal class DiskImageRestorer : CommandBase
 {
-public new CommandOption GetDefaultAccount()
+public CommandOption CreateCommandWord()
 {
            DiskImageRestorer restorer = this;
 
            CommandOption option    = new CommandOption( StringTable.ib() 
        , StringTable.iC());
         option.SetVisible(false);
-        restorer.AccountOption   = option;
+        restorer.CommandWord   = option;
 
-        return AccountOption;
+        return CommandWord;
 }
 
-protected override bool UsesHelpOption()
+protected override bool UsesMasterPasswordOption()
 {
       return false;
 }
@@ -40,22 +40,22 @@ protected override bool UsesHelpOption()
 /// </summary>
 public void ParseArguments( string[] args )
 {
-       base.GetDefaultAccount().SetDescription( StringTable.ic() );
+       base.GetOutputWriter().SetDescription( StringTable.ic() );
 
         CommandOption fileOption = new CommandOption(StringTable.CachedString397()
       , StringTable.iD());
 
        fileOption.GetAliases().Add( StringTable.CachedString580());
-       base.GetDefaultAccount().Add(fileOption);
+       base.GetOutputWriter().Add(fileOption);
 
         CommandOption dataOption = new CommandOption(StringTable.id()
      , StringTable.iE());
-       base.GetDefaultAccount().Add(dataOption);
+       base.GetOutputWriter().Add(dataOption);
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
        sizeOption.GetAliases().Add( StringTable.iF());
-       base.GetDefaultAccount().Add(sizeOption);
+       base.GetOutputWriter().Add(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already
         // written still appear.
@@ -78,7 +78,7 @@ public void ParseArguments( string[] args )
             if (!fileOption.IsSpecified() && !dataOption.IsSpecified()
             || !sizeOption.IsSpecified()) 
             {
-                    WriteOutput(base.GetDefaultAccount().GetHelpText());
+                    WriteOutput(base.GetOutputWriter().GetHelpText());
                     return;
             }
 

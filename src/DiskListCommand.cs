@@ -18,9 +18,9 @@ public class DiskListCommand : CommandBase {
     private CommandOption m_fixedOnly;
     #region CommandBase overrides
 
-    public CommandOption GetDefaultAccount() {
-        AccountOption = new CommandOption(StringTable.GetDiskListArgKey(), StringTable.GetDiskListDescription());
-        return AccountOption;
+    public CommandOption CreateCommandWord() {
+        CommandWord = new CommandOption(StringTable.GetDiskListArgKey(), StringTable.GetDiskListDescription());
+        return CommandWord;
     }
 
     protected override string GetCommandName() {
@@ -131,19 +131,19 @@ public class DiskListCommand : CommandBase {
     protected override void InitializeCommand() {
         m_allVolumes = new CommandOption(StringTable.GetAllArgKey(), StringTable.GetAllArgDescription(), true);
         m_allVolumes.GetAliases().Add(StringTable.CachedString467());
-        base.GetDefaultAccount().Add(m_allVolumes);
+        base.GetOutputWriter().Add(m_allVolumes);
 
         m_fixedOnly = new CommandOption(StringTable.GetFixedArgKey(), StringTable.GetFixedArgDescription(), true);
         m_fixedOnly.GetAliases().Add(StringTable.GetFixedArgValue());
-        base.GetDefaultAccount().Add(m_fixedOnly);
+        base.GetOutputWriter().Add(m_fixedOnly);
 
         DiskIdOption = new CommandOption(StringTable.GetFilterArgKey(), StringTable.GetDiskIdDescription());
         DiskIdOption.GetAliases().Add(StringTable.CachedString535());
-        base.GetDefaultAccount().Add(DiskIdOption);
+        base.GetOutputWriter().Add(DiskIdOption);
 
         SystemVolumesOnly = new CommandOption(StringTable.CachedString410(), StringTable.GetSystemArgDescription(), true);
         SystemVolumesOnly.GetAliases().Add(StringTable.GetSystemArgValue());
-        base.GetDefaultAccount().Add(SystemVolumesOnly);
+        base.GetOutputWriter().Add(SystemVolumesOnly);
 
         base.AddDefaultOptions();
         base.InitializeCommand();

@@ -24,41 +24,41 @@ public class EditAccountCommand : CommandBase
     /// Hides the base method with "new", so calls through a CommandBase reference still reach the
     /// base version, which is what InitializeCommand uses below.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("-x", Resources.EditAccount_GetParameter_Edit_account_command);
-        return AccountOption;
+        CommandWord = new CommandOption("-x", Resources.EditAccount_GetParameter_Edit_account_command);
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         arAccountName = new CommandOption("/accountName", Resources.EditAccount_Run_accountName_Account_name_to_edit);
-        base.GetDefaultAccount().Add(arAccountName);
+        base.GetOutputWriter().Add(arAccountName);
 
         arNewAccountName = new CommandOption("/newAccountName", Resources.EditAccount_Run_newAccountName_Rename_account);
-        base.GetDefaultAccount().Add(arNewAccountName);
+        base.GetOutputWriter().Add(arNewAccountName);
 
         arAccessKey = new CommandOption("/key", Resources.strAccessKeyParameterDescription);
-        base.GetDefaultAccount().Add(arAccessKey);
+        base.GetOutputWriter().Add(arAccessKey);
 
         arSecretKey = new CommandOption("/secretKey", Resources.strSecretKeyParameterDescription);
-        base.GetDefaultAccount().Add(arSecretKey);
+        base.GetOutputWriter().Add(arSecretKey);
 
         arServicePoint = new CommandOption("/servicePoint", Resources.strServicePointParameterDescription);
-        base.GetDefaultAccount().Add(arServicePoint);
+        base.GetOutputWriter().Add(arServicePoint);
 
         arBackupName = new CommandOption("/bucket", Resources.strBackupNameParameterDescription);
-        base.GetDefaultAccount().Add(arBackupName);
+        base.GetOutputWriter().Add(arBackupName);
 
         arBackupPrefix = new CommandOption("/prefix", Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().Add(arBackupPrefix);
+        base.GetOutputWriter().Add(arBackupPrefix);
 
         arUseSsl = new CommandOption("/ssl", Resources.strSslParameterDescription);
-        base.GetDefaultAccount().Add(arUseSsl);
+        base.GetOutputWriter().Add(arUseSsl);
 
         // Turns off the option set's defaults, so an omitted option stays unspecified and is
         // skipped in OnExecute instead of overwriting a stored field.
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
 
         base.InitializeCommand();
     }

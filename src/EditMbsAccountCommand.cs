@@ -9,13 +9,13 @@ using TorbeRo.Backup.CommandLine.Properties;
 /// </summary>
 public class EditMbsAccountCommand : CommandBase
 {
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("-x",
+        CommandWord = new CommandOption("-x",
             Resources.EditAccount_GetParameter_Edit_account_command);
-        AccountOption.GetAliases().Add(Resources.Name);
+        CommandWord.GetAliases().Add(Resources.Name);
 
-        return AccountOption;
+        return CommandWord;
     }
 
     private CommandOption _prMBSEmail;
@@ -32,27 +32,27 @@ public class EditMbsAccountCommand : CommandBase
     {
         _prMBSEmail = new CommandOption(ConstParameter_Strings.strMBSEmailParameterName,
             Resources.AddMBSAccount_Run_email_Specify_user_email);
-        base.GetDefaultAccount().Add(_prMBSEmail);
+        base.GetOutputWriter().Add(_prMBSEmail);
 
         _prMBSPassword = new CommandOption(ConstParameter_Strings.strMBSPasswordParameterName,
             Resources.AddMBSAccount_Run_password_Specify_password_for_user);
-        base.GetDefaultAccount().Add(_prMBSPassword);
+        base.GetOutputWriter().Add(_prMBSPassword);
 
         _prMBSBackupPrefix =
             new CommandOption(ConstParameter_Strings.strBackupPrefixParameterName, Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().Add(_prMBSBackupPrefix);
+        base.GetOutputWriter().Add(_prMBSBackupPrefix);
 
         _prMBSSsl = new CommandOption(ConstParameter_Strings.strSslParameterName, Resources.strSslParameterDescription);
-        base.GetDefaultAccount().Add(_prMBSSsl);
+        base.GetOutputWriter().Add(_prMBSSsl);
 
 
         _prLtsDefaultAccount = new CommandOption(ConstParameter_Strings.strSetDefaultParameter, ConstParameter_Strings.strSetDefaultParameterDescription, true);
-        base.GetDefaultAccount().Add(_prLtsDefaultAccount);
+        base.GetOutputWriter().Add(_prLtsDefaultAccount);
 
         // The server, port, account type and validation options come back through out parameters.
         // SetRequired(false) runs after every option has been added.
-        MbsAccountHelper.BuildMbsOptions(base.GetDefaultAccount(), out _prMBSServer, out _prMBSPort, out _prMBSAccountType, out _prMBSValidation);
-        base.GetDefaultAccount().SetRequiredList(false);
+        MbsAccountHelper.BuildMbsOptions(base.GetOutputWriter(), out _prMBSServer, out _prMBSPort, out _prMBSAccountType, out _prMBSValidation);
+        base.GetOutputWriter().SetRequiredList(false);
 
         base.InitializeCommand();
     }

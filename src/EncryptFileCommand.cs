@@ -16,10 +16,10 @@ public class EncryptFileCommand : CommandBase
     CommandOption outputFileArg;
 
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.EncryptFileCommandName(), Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.EncryptFileCommandName(), Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -28,10 +28,10 @@ public class EncryptFileCommand : CommandBase
     protected override void InitializeCommand()
     {
         inputFileArg = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.InputFileDescription());
-        base.GetDefaultAccount().Add(inputFileArg);
+        base.GetOutputWriter().Add(inputFileArg);
 
         outputFileArg = new CommandOption(Localization.StringTable.TargetOptionName(), Localization.StringTable.OutputFileDescription());
-        base.GetDefaultAccount().Add(outputFileArg);
+        base.GetOutputWriter().Add(outputFileArg);
 
         base.InitializeCommand();
     }

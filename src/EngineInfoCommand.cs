@@ -10,14 +10,13 @@ public class EngineInfoCommand : CommandBase
     private CommandOption buildInfoOption;
 
     /// <summary>
-    /// This hides the base GetDefaultAccount rather than overriding it. Calls made through a
-    /// CommandBase reference still reach the base version.
+    /// The command's word as Main registers it.
     /// </summary>
-    public new CommandOption GetDefaultAccount() {
-        AccountOption = new CommandOption(Localization.StringTable.lz(), Localization.StringTable.MA());
-        AccountOption.GetAliases().Add(Localization.StringTable.CachedString468());
-        AccountOption.GetAliases().Add(Localization.StringTable.Ma());
-        return AccountOption;
+    public CommandOption CreateCommandWord() {
+        CommandWord = new CommandOption(Localization.StringTable.lz(), Localization.StringTable.MA());
+        CommandWord.GetAliases().Add(Localization.StringTable.CachedString468());
+        CommandWord.GetAliases().Add(Localization.StringTable.Ma());
+        return CommandWord;
     }
 
     protected override string GetCommandName() {
@@ -27,7 +26,7 @@ public class EngineInfoCommand : CommandBase
     public override void Run(string[] parameters) {
         // Calls the base accessor explicitly, so the command name goes to the base object and not
         // to a new option from the hiding method above.
-        base.GetDefaultAccount().SetDescription(GetCommandName());
+        base.GetOutputWriter().SetDescription(GetCommandName());
 
         InitializeCommand();
 
@@ -53,7 +52,7 @@ public class EngineInfoCommand : CommandBase
         }
     }
 
-    protected override bool UsesHelpOption() {
+    protected override bool UsesMasterPasswordOption() {
         return false;
     }
 
@@ -61,7 +60,7 @@ public class EngineInfoCommand : CommandBase
         // The build option is registered before base.InitializeCommand runs.
         if (EditionInfo.ad()) {
             buildInfoOption = new CommandOption(Localization.StringTable.MC(), Localization.StringTable.Mc());
-            base.GetDefaultAccount().Add(buildInfoOption);
+            base.GetOutputWriter().Add(buildInfoOption);
         }
         base.InitializeCommand();
     }

@@ -20,11 +20,8 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
     /// Plan must be a RestorePlan, otherwise the cast throws InvalidCastException. Each call casts
     /// again.
     /// </summary>
-    protected internal TorbeRo.Backup.Engine.Plan.RestorePlan GetDefaultAccount() {
+    protected internal TorbeRo.Backup.Engine.Plan.RestorePlan GetPlan() {
         return (TorbeRo.Backup.Engine.Plan.RestorePlan)this.Plan;
-    }
-    protected TorbeRo.Backup.Engine.Plan.RestorePlan GetPlan() {
-        return GetDefaultAccount();
     }
     /// <summary>
     /// This must run before the other methods, which dereference these fields and would throw
@@ -33,28 +30,28 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
     public void AddDefaultOptions() {
         this.DestinationOption = new CommandOption(StringTable.CachedString575(), StringTable.CachedString576(), StringTable.CachedString577());
         this.DestinationOption.GetAliases().Add(StringTable.CachedString578());
-        ((CommandBase)this).GetDefaultAccount().Add(this.DestinationOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.DestinationOption);
         this.SelectionOption = new CommandOption(StringTable.CachedString397(), StringTable.CachedString579());
         this.SelectionOption.GetAliases().Add(StringTable.CachedString580());
         this.SelectionOption.GetAliases().Add(StringTable.Bg());
         this.SelectionOption.GetAliases().Add(StringTable.CachedString581());
-        ((CommandBase)this).GetDefaultAccount().Add(this.SelectionOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.SelectionOption);
         this.VersionOption = new CommandOption(StringTable.CachedString582(), StringTable.CachedString583());
         this.VersionOption.GetAliases().Add(StringTable.CachedString584());
-        ((CommandBase)this).GetDefaultAccount().Add(this.VersionOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.VersionOption);
         this.RestoreDeletedOption = new CommandOption(StringTable.CachedString585(), StringTable.CachedString586());
         this.RestoreDeletedOption.GetAliases().Add(StringTable.CachedString587());
-        ((CommandBase)this).GetDefaultAccount().Add(this.RestoreDeletedOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.RestoreDeletedOption);
         this.SkipExistingOption = new CommandOption(StringTable.CachedString588(), StringTable.CachedString589(), true);
         this.SkipExistingOption.GetAliases().Add(StringTable.CachedString590());
-        ((CommandBase)this).GetDefaultAccount().Add(this.SkipExistingOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.SkipExistingOption);
         this.OnlyNewFilesOption = new CommandOption(StringTable.CachedString591(), StringTable.CachedString592(), true);
         this.OnlyNewFilesOption.GetAliases().Add(StringTable.CachedString593());
-        ((CommandBase)this).GetDefaultAccount().Add(this.OnlyNewFilesOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.OnlyNewFilesOption);
         this.NtfsPermissionsOption = new CommandOption(StringTable.CachedString402(), StringTable.CachedString594());
-        ((CommandBase)this).GetDefaultAccount().Add(this.NtfsPermissionsOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.NtfsPermissionsOption);
         this.LimitRestoreOption = new CommandOption(StringTable.CachedString595(), StringTable.CachedString596());
-        ((CommandBase)this).GetDefaultAccount().Add(this.LimitRestoreOption);
+        ((CommandBase)this).GetOutputWriter().Add(this.LimitRestoreOption);
     }
     protected internal bool GetCommandOption() {
         // Each option is checked only when the base check returns true. The first invalid option
@@ -133,8 +130,8 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
                         return false;
                     }
                 }
-                this.GetDefaultAccount().RestoreToOriginalLocation = false;
-                this.GetDefaultAccount().Destination = this.DestinationOption.Value;
+                this.GetPlan().RestoreToOriginalLocation = false;
+                this.GetPlan().Destination = this.DestinationOption.Value;
                 string v = StringTable.CachedString606();
                 object[] l = new object[1];
                 l[0] = this.DestinationOption.Value;
@@ -145,62 +142,62 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
             // When both base checks hold, the block below overwrites this fixed true, so it must
             // stay after this one. The fixed value remains only when just this check holds.
             if (((PlanSettingsBase)this).AddDefaultOptions()) {
-                this.GetDefaultAccount().SkipExistingFiles = true;
+                this.GetPlan().SkipExistingFiles = true;
                 this.WriteMessage(StringTable.CachedString607());
             }
         }
         if (this.SkipExistingOption.IsSpecified()) {
             if (((PlanSettingsBase)this).GetCommandOption()) {
                 // The plan value is the option's state, and the log prints it.
-                this.GetDefaultAccount().SkipExistingFiles = this.SkipExistingOption.IsEnabled();
+                this.GetPlan().SkipExistingFiles = this.SkipExistingOption.IsEnabled();
                 string x = StringTable.CachedString608();
                 object[] m = new object[1];
-                m[0] = this.GetDefaultAccount().SkipExistingFiles;
+                m[0] = this.GetPlan().SkipExistingFiles;
                 this.WriteFormatted(x, m);
             }
         }
         if (this.RestoreDeletedOption.IsSpecified()) {
             if (((PlanSettingsBase)this).AddDefaultOptions()) {
-                this.GetDefaultAccount().RestoreDeletedFiles = true;
+                this.GetPlan().RestoreDeletedFiles = true;
                 this.WriteMessage(StringTable.CachedString609());
             }
         }
         if (this.RestoreDeletedOption.IsSpecified()) {
             if (((PlanSettingsBase)this).GetCommandOption()) {
-                this.GetDefaultAccount().RestoreDeletedFiles = this.RestoreDeletedOption.IsEnabled();
+                this.GetPlan().RestoreDeletedFiles = this.RestoreDeletedOption.IsEnabled();
                 string z = StringTable.CachedString610();
                 object[] n = new object[1];
-                n[0] = this.GetDefaultAccount().RestoreDeletedFiles;
+                n[0] = this.GetPlan().RestoreDeletedFiles;
                 this.WriteFormatted(z, n);
             }
         }
         if (this.OnlyNewFilesOption.IsSpecified()) {
             if (((PlanSettingsBase)this).AddDefaultOptions()) {
-                this.GetDefaultAccount().OnlyNewFiles = true;
+                this.GetPlan().OnlyNewFiles = true;
                 this.WriteMessage(StringTable.CachedString611());
             }
         }
         if (this.OnlyNewFilesOption.IsSpecified()) {
             if (((PlanSettingsBase)this).GetCommandOption()) {
-                this.GetDefaultAccount().OnlyNewFiles = this.OnlyNewFilesOption.IsEnabled();
+                this.GetPlan().OnlyNewFiles = this.OnlyNewFilesOption.IsEnabled();
                 string ab = StringTable.CachedString612();
                 object[] o = new object[1];
-                o[0] = this.GetDefaultAccount().OnlyNewFiles;
+                o[0] = this.GetPlan().OnlyNewFiles;
                 this.WriteFormatted(ab, o);
             }
         }
         if (this.NtfsPermissionsOption.IsSpecified()) {
             if (((PlanSettingsBase)this).AddDefaultOptions()) {
-                this.GetDefaultAccount().RestoreNTFSPermissions = true;
+                this.GetPlan().RestoreNTFSPermissions = true;
                 this.WriteMessage(StringTable.CachedString613());
             }
         }
         if (this.NtfsPermissionsOption.IsSpecified()) {
             if (((PlanSettingsBase)this).GetCommandOption()) {
-                this.GetDefaultAccount().RestoreNTFSPermissions = this.NtfsPermissionsOption.IsEnabled();
+                this.GetPlan().RestoreNTFSPermissions = this.NtfsPermissionsOption.IsEnabled();
                 string ad = StringTable.CachedString614();
                 object[] p = new object[1];
-                p[0] = this.GetDefaultAccount().RestoreNTFSPermissions;
+                p[0] = this.GetPlan().RestoreNTFSPermissions;
                 this.WriteFormatted(ad, p);
             }
         }
@@ -208,16 +205,16 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         // holds, the option's own state replaces it.
         if (((PlanSettingsBase)this).AddDefaultOptions()) {
             if (this.LimitRestoreOption.IsSpecified()) {
-                this.GetDefaultAccount().LimitRestore = true;
+                this.GetPlan().LimitRestore = true;
                 this.WriteMessage(StringTable.CachedString615());
             }
         }
         if (((PlanSettingsBase)this).GetCommandOption()) {
             if (this.LimitRestoreOption.IsSpecified()) {
-                this.GetDefaultAccount().LimitRestore = this.LimitRestoreOption.IsEnabled();
+                this.GetPlan().LimitRestore = this.LimitRestoreOption.IsEnabled();
                 string af = StringTable.CachedString616();
                 object[] q = new object[1];
-                q[0] = this.GetDefaultAccount().LimitRestore;
+                q[0] = this.GetPlan().LimitRestore;
                 this.WriteFormatted(af, q);
             }
         }

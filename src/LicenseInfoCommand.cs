@@ -12,7 +12,7 @@ using App.Resources;
 /// </summary>
 public class LicenseInfoCommand : CommandBase
 {
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         CommandOption option = new CommandOption(StringTable.LicenseCommandName(), StringTable.LicenseCommandDescription() + Environment.NewLine);
         return option;
@@ -32,9 +32,9 @@ public class LicenseInfoCommand : CommandBase
         if (EditionInfo.IsMbsCloud())
         {
             CommandOption option = new CommandOption(StringTable.CloudOptionName(), StringTable.CloudOptionDescription());
-            base.GetDefaultAccount().Add(option);
+            base.GetOutputWriter().Add(option);
             base.AddDefaultOptions();
-            base.GetDefaultAccount().SetRequiredList(false);
+            base.GetOutputWriter().SetRequiredList(false);
         }
         base.InitializeCommand();
     }

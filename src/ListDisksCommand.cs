@@ -32,13 +32,12 @@ public class ListDisksCommand : CommandBase
     private bool _connected;
 
     /// <summary>
-    /// Each call replaces AccountOption with a new option. InitializeCommand uses
-    /// base.GetDefaultAccount instead.
+    /// Each call replaces CommandWord with a new option.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.ListDisksAccountName(), Localization.StringTable.ListDisksAccountDescription() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.ListDisksAccountName(), Localization.StringTable.ListDisksAccountDescription() + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -218,46 +217,46 @@ public class ListDisksCommand : CommandBase
     }
 
     /// <summary>
-    /// base. is needed here: this class's own GetDefaultAccount and AddDefaultOptions build a new
-    /// account option and write the structured result instead.
+    /// base. is needed here: this class's own AddDefaultOptions writes the structured result
+    /// instead.
     /// </summary>
     protected override void InitializeCommand()
     {
         var factory = new PlanFactory();
 
         sourceOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(sourceOption);
+        base.GetOutputWriter().Add(sourceOption);
         targetOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(targetOption);
+        base.GetOutputWriter().Add(targetOption);
 
-        AddOptions(base.GetDefaultAccount());
+        AddOptions(base.GetOutputWriter());
 
         PathOption = new CommandOption(Localization.StringTable.FullPathOptionName(), Localization.StringTable.CachedString516());
-        base.GetDefaultAccount().Add(PathOption);
+        base.GetOutputWriter().Add(PathOption);
 
         arg_Folder = new CommandOption(Localization.StringTable.VolumesOptionName(), Localization.StringTable.VolumesOptionDescription());
-        base.GetDefaultAccount().Add(arg_Folder);
+        base.GetOutputWriter().Add(arg_Folder);
 
         diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdListOptionDescription());
         diskIdOption.GetAliases().Add(Localization.StringTable.CachedString535());
-        base.GetDefaultAccount().Add(diskIdOption);
+        base.GetOutputWriter().Add(diskIdOption);
 
         requiredVolumesOnly =
             new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
         requiredVolumesOnly.GetAliases().Add(Localization.StringTable.RequiredVolumesValue());
-        base.GetDefaultAccount().Add(requiredVolumesOnly);
+        base.GetOutputWriter().Add(requiredVolumesOnly);
 
         loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
         loginOption.GetAliases().Add(Localization.StringTable.CachedString510());
         // Hidden from help; the password option is also marked secret.
         loginOption.SetVisible(false);
-        base.GetDefaultAccount().Add(loginOption);
+        base.GetOutputWriter().Add(loginOption);
 
         passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
         passwordOption.GetAliases().Add(Localization.StringTable.PasswordValueTip());
         passwordOption.SetVisible(false);
         passwordOption.SetMasked(true);
-        base.GetDefaultAccount().Add(passwordOption);
+        base.GetOutputWriter().Add(passwordOption);
 
         base.AddDefaultOptions();
     }

@@ -34,7 +34,7 @@ public class ListPathsCommand : CommandBase
         editionNames = availableEditions.Select(edition => GetProductName(edition)).ToList();
     }
 
-    public new CommandOption GetDefaultAccount() {
+    public CommandOption CreateCommandWord() {
         var licenseOption = new CommandOption(Localization.StringTable.MJ(), Localization.StringTable.Mj());
         return licenseOption;
     }
@@ -46,35 +46,35 @@ public class ListPathsCommand : CommandBase
     protected override void InitializeCommand() {
         emailOption = new CommandOption(Localization.StringTable.BJ(), Localization.StringTable.Mk());
         emailOption.GetAliases().Add(Localization.StringTable.ML());
-        base.GetDefaultAccount().Add(emailOption);
+        base.GetOutputWriter().Add(emailOption);
 
         keyOption = new CommandOption(Localization.StringTable.Ml(), Localization.StringTable.MM());
         keyOption.GetAliases().Add(Localization.StringTable.Mm());
-        base.GetDefaultAccount().Add(keyOption);
+        base.GetOutputWriter().Add(keyOption);
 
         trialOption = new CommandOption(Localization.StringTable.MN(), Localization.StringTable.Mn());
         trialOption.GetAliases().Add(Localization.StringTable.MO());
-        base.GetDefaultAccount().Add(trialOption);
+        base.GetOutputWriter().Add(trialOption);
         
         trialCodeOption = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.MP());
-        base.GetDefaultAccount().Add(trialCodeOption);
+        base.GetOutputWriter().Add(trialCodeOption);
 
         productTrialOption = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.Mp());
         productTrialOption.GetAliases().Add(Localization.StringTable.MQ());
-        base.GetDefaultAccount().Add(productTrialOption);
+        base.GetOutputWriter().Add(productTrialOption);
 
         // The help text lists every entry of editionNames joined by one separator. An empty list
         // gives an empty string.
         editionOption = new CommandOption(Localization.StringTable.Mq(), Localization.StringTable.MR(), string.Join(Localization.StringTable.Bh(), editionNames));
-        base.GetDefaultAccount().Add(editionOption);
+        base.GetOutputWriter().Add(editionOption);
 
         offlineRequestOption = new CommandOption(Localization.StringTable.Mr(), string.Format(Localization.StringTable.MS(), EngineSettings.SupportEmail), true);
         offlineRequestOption.GetAliases().Add(Localization.StringTable.Ms());
-        base.GetDefaultAccount().Add(offlineRequestOption);
+        base.GetOutputWriter().Add(offlineRequestOption);
 
         offlineResponseOption = new CommandOption(Localization.StringTable.CachedString414(), Localization.StringTable.MT());
         offlineResponseOption.GetAliases().Add(Localization.StringTable.Mt());
-        base.GetDefaultAccount().Add(offlineResponseOption);
+        base.GetOutputWriter().Add(offlineResponseOption);
 
         base.InitializeCommand();
     }
@@ -347,20 +347,20 @@ public class ListPathsCommand : CommandBase
     /// output or MessageLog.
     /// </summary>
     public new void ParseArguments(string[] parameters) {
-        base.GetDefaultAccount().SetDescription(Localization.StringTable.Mh() + Environment.NewLine);
+        base.GetOutputWriter().SetDescription(Localization.StringTable.Mh() + Environment.NewLine);
 
-        base.GetDefaultAccount().Add(GetCommandOption());
+        base.GetOutputWriter().Add(GetCommandOption());
 
-        SetCommandOption(Localization.StringTable.mA());
-        base.GetDefaultAccount().SetRequiredList(false);
+        AddHelpOption(Localization.StringTable.mA());
+        base.GetOutputWriter().SetRequiredList(false);
 
         if (!base.ParseArguments(parameters)) {
             FlushOutput();
             return;
         }
 
-        if (PrimaryOption.IsSpecified()) {
-            WriteOutput(base.GetDefaultAccount().GetHelpText());
+        if (HelpOption.IsSpecified()) {
+            WriteOutput(base.GetOutputWriter().GetHelpText());
             return;
         }
 
@@ -401,18 +401,18 @@ public class ListPathsCommand : CommandBase
     /// </summary>
     public new void HandleArguments(string[] parameters) {
         if (EditionInfo.ad()) {
-            base.GetDefaultAccount().SetDescription(Localization.StringTable.Me() + Environment.NewLine);
+            base.GetOutputWriter().SetDescription(Localization.StringTable.Me() + Environment.NewLine);
 
-            base.GetDefaultAccount().Add(GetCommandOption());
+            base.GetOutputWriter().Add(GetCommandOption());
 
-            SetCommandOption(Localization.StringTable.ma());
+            AddHelpOption(Localization.StringTable.ma());
 
             var userOption = new CommandOption(Localization.StringTable.bJ(), Localization.StringTable.ME());
 
-            base.GetDefaultAccount().Add(userOption);
+            base.GetOutputWriter().Add(userOption);
 
             base.AddDefaultOptions();
-            base.GetDefaultAccount().SetRequiredList(false);
+            base.GetOutputWriter().SetRequiredList(false);
 
             if (!base.ParseArguments(parameters)) {
                 FlushOutput();
@@ -420,7 +420,7 @@ public class ListPathsCommand : CommandBase
             }
 
             if (base.HandleArguments(parameters)) {
-                WriteOutput(base.GetDefaultAccount().GetHelpText());
+                WriteOutput(base.GetOutputWriter().GetHelpText());
                 return;
             }
 
@@ -504,7 +504,7 @@ public class ListPathsCommand : CommandBase
         var addAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
         addAction.SetVisible(false);
-        base.GetDefaultAccount().Add(addAction);
+        base.GetOutputWriter().Add(addAction);
 
         if (!base.ParseArguments(parameters)) {
             FlushOutput();

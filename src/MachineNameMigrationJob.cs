@@ -13,10 +13,10 @@ public class  MachineNameMigrationJob : CommandBase
 	private CommandOption _confPathUi;
 	private CommandOption _renameMachineQuestion;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-      this.AccountOption = new CommandOption(StringTable.CachedString723(), StringTable.CachedString724() + Environment.NewLine);
-      return this.AccountOption;
+      this.CommandWord = new CommandOption(StringTable.CachedString723(), StringTable.CachedString724() + Environment.NewLine);
+      return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -27,9 +27,9 @@ public class  MachineNameMigrationJob : CommandBase
     protected override void InitializeCommand()
     {
       this._confPathUi = new CommandOption(StringTable.CachedString397(), StringTable.CachedString728());
-      base.GetDefaultAccount().Add(this._confPathUi);
+      base.GetOutputWriter().Add(this._confPathUi);
       this._renameMachineQuestion = new CommandOption(StringTable.CachedString729(), StringTable.CachedString730());
-      base.GetDefaultAccount().Add(this._renameMachineQuestion);
+      base.GetOutputWriter().Add(this._renameMachineQuestion);
       base.InitializeCommand();
     }
 

@@ -17,26 +17,26 @@ public class NetworkCredentialsListCommand : CommandBase
 
 	public NetWorkShareList SharesOutput = new NetWorkShareList();
 
-	public new CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.nh(), Resources.strListNetworkCredentials_GetParameter_List_network_credentials);
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.nh(), Resources.strListNetworkCredentials_GetParameter_List_network_credentials);
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand()
 	{
 		_simple = new CommandOption(StringTable.aD(), Resources.strListNetworkCredentials_Argument_Simple);
 		_simple.GetAliases().Add(StringTable.nI());
-		base.GetDefaultAccount().Add(_simple);
+		base.GetOutputWriter().Add(_simple);
 
 		_compatibility = new CommandOption(StringTable.MN(), Resources.strListNetworkCredentials_Argument_Test);
 		_compatibility.GetAliases().Add(StringTable.ni());
-		base.GetDefaultAccount().Add(_compatibility);
+		base.GetOutputWriter().Add(_compatibility);
 
 		base.AddDefaultOptions();
 
 		//	No Required arguments list
-		base.GetDefaultAccount().SetRequiredList(false);
+		base.GetOutputWriter().SetRequiredList(false);
 
 		base.InitializeCommand();
 	}
@@ -48,7 +48,7 @@ public class NetworkCredentialsListCommand : CommandBase
 		if (false == _simple.IsSpecified() && false == _compatibility.IsSpecified())
 		{
 			MessageLog.WriteError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
-			WriteMessage(base.GetDefaultAccount().GetHelpText()); FlushOutput();
+			WriteMessage(base.GetOutputWriter().GetHelpText()); FlushOutput();
 			return false;
 		}
 

@@ -1,15 +1,15 @@
 using App.Resources;
 
 /// <summary>
-/// Builds its single option with one parameter and keeps it in AccountOption.
+/// Builds its single option with one parameter and keeps it in CommandWord.
 /// </summary>
 public class OptionCommand : SimpleCommandBase
 {
-    public CommandOption BuildOptions()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.OptionCommandName(), StringTable.OptionCommandDescription());
-        AccountOption.GetAliases().Add(StringTable.OptionCommandParameter());
+        CommandWord = new CommandOption(StringTable.OptionCommandName(), StringTable.OptionCommandDescription());
+        CommandWord.GetAliases().Add(StringTable.OptionCommandParameter());
 
-        return AccountOption;
+        return CommandWord;
     }
 }

@@ -36,9 +36,9 @@ public class PlanCommandBase : BackupPlanHolder {
   public PlanCommandBase() {
     Mode = PlanSettingsBase.PlanMode.FileBackup;
   }
-  public CommandOption GetPlan() {
-    AccountOption = new CommandOption(StringTable.CachedString384(), StringTable.CachedString385());
-    return AccountOption;
+  public CommandOption CreateCommandWord() {
+    CommandWord = new CommandOption(StringTable.CachedString384(), StringTable.CachedString385());
+    return CommandWord;
   }
 
   protected override string GetCommandName() {
@@ -118,57 +118,57 @@ public class PlanCommandBase : BackupPlanHolder {
     OutputPlanResult(Plan.ID);
   }
   protected override void InitializeCommand() {
-    ((PlanSettingsBase)this).GetDefaultAccount();
+    ((PlanSettingsBase)this).AddPlanOptions();
     base.AddDefaultOptions();
     UseRansomwareDetection = new CommandOption(StringTable.CachedString392(), StringTable.CachedString393(), StringTable.CachedString179());
     UseRansomwareDetection.GetAliases().Add(StringTable.CachedString394());
     // Hidden from help but still accepted, including under its alias.
     UseRansomwareDetection.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().Add(UseRansomwareDetection);
+    ((CommandBase)this).GetOutputWriter().Add(UseRansomwareDetection);
     ((CommandBase)this).AddDefaultOptions();
     // SimpleMode and CustomPath exist only outside the limited edition. ApplyPlanOptions checks
     // the same condition before touching them, because they are null otherwise.
     if(!EditionInfo.IsLimitedEdition()) {
       SimpleMode = new CommandOption(StringTable.CachedString58(), StringTable.CachedString395(), StringTable.CachedString179());
-      ((CommandBase)this).GetDefaultAccount().Add(SimpleMode);
+      ((CommandBase)this).GetOutputWriter().Add(SimpleMode);
       CustomPath = new CommandOption(StringTable.CachedString70(), StringTable.CachedString396());
-      ((CommandBase)this).GetDefaultAccount().Add(CustomPath);
+      ((CommandBase)this).GetOutputWriter().Add(CustomPath);
     }
     SourceItems = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-    ((CommandBase)this).GetDefaultAccount().Add(SourceItems);
+    ((CommandBase)this).GetOutputWriter().Add(SourceItems);
     ItemsSelector = new CommandOption(StringTable.CachedString117(), StringTable.CachedString399());
-    ((CommandBase)this).GetDefaultAccount().Add(ItemsSelector);
+    ((CommandBase)this).GetOutputWriter().Add(ItemsSelector);
     DifferentialUpload = new CommandOption(StringTable.CachedString400(), StringTable.CachedString401(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(DifferentialUpload);
+    ((CommandBase)this).GetOutputWriter().Add(DifferentialUpload);
     BackupNtfsPermissions = new CommandOption(StringTable.CachedString402(), StringTable.CachedString403());
-    ((CommandBase)this).GetDefaultAccount().Add(BackupNtfsPermissions);
+    ((CommandBase)this).GetOutputWriter().Add(BackupNtfsPermissions);
     AlwaysUseVss = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(AlwaysUseVss);
+    ((CommandBase)this).GetOutputWriter().Add(AlwaysUseVss);
     ShareReadWriteOnError = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(ShareReadWriteOnError);
+    ((CommandBase)this).GetOutputWriter().Add(ShareReadWriteOnError);
     DeleteCloudVersionOnLocalDelete = new CommandOption(StringTable.CachedString408(), StringTable.CachedString409());
-    ((CommandBase)this).GetDefaultAccount().Add(DeleteCloudVersionOnLocalDelete);
+    ((CommandBase)this).GetOutputWriter().Add(DeleteCloudVersionOnLocalDelete);
     PlanSource = new CommandOption(StringTable.CachedString410(), StringTable.CachedString411());
     // Hidden from help; only checked after saving, to decide whether to start the plan.
     PlanSource.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().Add(PlanSource);
+    ((CommandBase)this).GetOutputWriter().Add(PlanSource);
     BackupEmptyFolders = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(BackupEmptyFolders);
+    ((CommandBase)this).GetOutputWriter().Add(BackupEmptyFolders);
     // The help text shows the current local date and time as an example of the expected format.
     BackupAfterDate = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.CachedString257() + System.DateTime.Now.ToShortTimeString()));
-    ((CommandBase)this).GetDefaultAccount().Add(BackupAfterDate);
+    ((CommandBase)this).GetOutputWriter().Add(BackupAfterDate);
     SaveDeletedData = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-    ((CommandBase)this).GetDefaultAccount().Add(SaveDeletedData);
+    ((CommandBase)this).GetOutputWriter().Add(SaveDeletedData);
     ExcludeFolders = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-    ((CommandBase)this).GetDefaultAccount().Add(ExcludeFolders);
+    ((CommandBase)this).GetOutputWriter().Add(ExcludeFolders);
     IncludeFilters = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-    ((CommandBase)this).GetDefaultAccount().Add(IncludeFilters);
+    ((CommandBase)this).GetOutputWriter().Add(IncludeFilters);
     ExcludeFilters = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-    ((CommandBase)this).GetDefaultAccount().Add(ExcludeFilters);
+    ((CommandBase)this).GetOutputWriter().Add(ExcludeFilters);
     IgnoreErrorsOnPathNotFound = new CommandOption(StringTable.CachedString425(), StringTable.CachedString426(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(IgnoreErrorsOnPathNotFound);
+    ((CommandBase)this).GetOutputWriter().Add(IgnoreErrorsOnPathNotFound);
     KeepDeletedData = new CommandOption(StringTable.CachedString427(), StringTable.CachedString428(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().Add(KeepDeletedData);
+    ((CommandBase)this).GetOutputWriter().Add(KeepDeletedData);
     // The retention outputs are passed in a different order here than in ApplySchedule; each is
     // bound by parameter position.
     AddReportSettings(out DailySchedule, out WeeklySchedule, out MonthlySchedule, out YearlySchedule, out RetentionMonths, out RetentionPeriod, out RetentionWeeks, out RetentionDays, out RetentionCount, out RetentionYears, out RetentionMax, StringTable.CachedString248());
@@ -177,7 +177,7 @@ public class PlanCommandBase : BackupPlanHolder {
   
   protected override void OnBeforeExecute() {
     string h = StringTable.CachedString429();
-    ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
+    ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
   }
   protected override bool CanExecute() {
     if(!((PlanSettingsBase)this).IsCommandSelected()) {

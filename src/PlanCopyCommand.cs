@@ -31,10 +31,10 @@ public class PlanCopyCommand : CommandBase
     private CommandOption bucketOption;
     private CommandOption skipEncryptedOption;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.NS(), StringTable.Ns());
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.NS(), StringTable.Ns());
+        return this.CommandWord;
     }
 
     /// <summary>
@@ -93,11 +93,11 @@ public class PlanCopyCommand : CommandBase
             // totalItems is set from a non-empty item list before the first call, so the
             // percentage never divides by zero.
             Monitor.Enter(syncObject = this.syncRoot, ref lockTaken);
-            base.SetProgress(this.cursorColumn, this.cursorRow);
+            base.SetCursorPosition(this.cursorColumn, this.cursorRow);
             // Blanks the previous progress text from the saved cursor position before the new line
             // is written there.
             base.WriteOutput(StringTable.Cy().PadRight(this.lastLineLength, ' '));
-            base.SetProgress(this.cursorColumn, this.cursorRow);
+            base.SetCursorPosition(this.cursorColumn, this.cursorRow);
             string line = string.Format(this.progressFormat, new object[]
             {
                 this.processedItems * 100L / this.totalItems,
@@ -185,8 +185,8 @@ public class PlanCopyCommand : CommandBase
             AdvancedOptions.Instance.DoNotDecompressDecrypt = true;
             long totalVersions = d.GetFileVersionCount(planId);
             string format = StringTable.Nu();
-            int row = this.GetExitCode();
-            int column = this.GetStatusCode();
+            int row = this.GetCursorTop();
+            int column = this.GetCursorLeft();
             long processed = 0L;
             long totalSize = 0L;
             foreach (FileVersion version in d.GetFileVersions(planId))
@@ -285,12 +285,12 @@ public class PlanCopyCommand : CommandBase
                                 File = entry
                             });
                     }
-                    base.SetProgress(column, row);
+                    base.SetCursorPosition(column, row);
                     // Example: 150 of 600 versions prints 25; integer division truncates.
                     base.WriteOutput(string.Format(format, processed * 100L / totalVersions));
                 }
             }
-            base.SetProgress(column, row);
+            base.SetCursorPosition(column, row);
             // Zero versions reports 100 instead of dividing by zero.
             base.WriteOutput(string.Format(format, totalVersions > 0 ? processed * 100L / totalVersions : 100L));
             if (dictionary.Count == 0)
@@ -327,8 +327,8 @@ public class PlanCopyCommand : CommandBase
                     connectionCopy.Bucket = bucket;
                 }
                 // The cursor is captured once so every progress report overwrites the same line.
-                this.cursorRow = this.GetExitCode();
-                this.cursorColumn = this.GetStatusCode();
+                this.cursorRow = this.GetCursorTop();
+                this.cursorColumn = this.GetCursorLeft();
                 this.totalItems = items.Count;
                 this.ReportProgress(StringTable.m());
                 var ps = new PlanStatus();
@@ -384,21 +384,21 @@ public class PlanCopyCommand : CommandBase
     {
         PlanFactory factory = new PlanFactory();
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(this.PasswordOption);
+        base.GetOutputWriter().Add(this.PasswordOption);
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(this.UserOption);
+        base.GetOutputWriter().Add(this.UserOption);
 
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
-        base.GetDefaultAccount().Add(this.destinationOption);
+        base.GetOutputWriter().Add(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
         this.bucketOption.GetAliases().Add(StringTable.nd());
-        base.GetDefaultAccount().Add(this.bucketOption);
+        base.GetOutputWriter().Add(this.bucketOption);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         this.DisplayOption.SetMasked(true);
-        base.GetDefaultAccount().Add(this.DisplayOption);
+        base.GetOutputWriter().Add(this.DisplayOption);
 
         this.skipEncryptedOption = new CommandOption(StringTable.nE(), StringTable.ne(), StringTable.bl());
-        base.GetDefaultAccount().Add(this.skipEncryptedOption);
+        base.GetOutputWriter().Add(this.skipEncryptedOption);
         // Base initialization runs after all options are registered.
         base.InitializeCommand();
     }
@@ -407,9 +407,9 @@ public class PlanCopyCommand : CommandBase
     {
         string input = StringTable.nF();
         string s = StringTable.Ns();
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(input, s));
         input = StringTable.nf();
         s = StringTable.nG();
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(input, s));
     }
 }

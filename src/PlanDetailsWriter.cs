@@ -21,23 +21,23 @@ public class PlanDetailsWriter : CommandBase
     /// This hides the base member with new rather than overriding it; a call through a CommandBase
     /// reference still reaches the base version.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.InfoCommandName(), StringTable.InfoCommandDescription());
-        AccountOption.GetAliases().Add(StringTable.InfoCommandAlias());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.InfoCommandName(), StringTable.InfoCommandDescription());
+        CommandWord.GetAliases().Add(StringTable.InfoCommandAlias());
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         planNameOption = new CommandOption(StringTable.PlanNameOption(), StringTable.PlanNameOptionDescription());
-        base.GetDefaultAccount().Add(planNameOption);
+        base.GetOutputWriter().Add(planNameOption);
         planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionDescription());
-        base.GetDefaultAccount().Add(planIdOption);
+        base.GetOutputWriter().Add(planIdOption);
         AddDefaultOptions();
         // The account option is made optional here, after the default options are added;
         // AddDefaultOptions runs first so this setting is not undone by it.
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

@@ -14,28 +14,28 @@ public class PlanManagementCommand : CommandBase
     private CommandOption listPlansOption;
     private CommandOption stopPlanOption;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.nK(), StringTable.nk() + Environment.NewLine);
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.nK(), StringTable.nk() + Environment.NewLine);
+        return this.CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         this.startPlanOption = new CommandOption(StringTable.CachedString410(), StringTable.nL());
         this.startPlanOption.GetAliases().Add(StringTable.nl());
-        base.GetDefaultAccount().Add(this.startPlanOption);
+        base.GetOutputWriter().Add(this.startPlanOption);
         this.startModeOption = new CommandOption(StringTable.CachedString397(), StringTable.nM(), true);
         this.startModeOption.GetAliases().Add(StringTable.nm());
         this.startModeOption.GetAliases().Add(StringTable.nN());
-        base.GetDefaultAccount().Add(this.startModeOption);
+        base.GetOutputWriter().Add(this.startModeOption);
         this.listPlansOption = new CommandOption(StringTable.ab(), StringTable.nn());
         this.listPlansOption.GetAliases().Add(StringTable.ac());
-        base.GetDefaultAccount().Add(this.listPlansOption);
+        base.GetOutputWriter().Add(this.listPlansOption);
         this.AddDefaultOptions();
         this.stopPlanOption = new CommandOption(StringTable.aD(), StringTable.nO());
         this.stopPlanOption.GetAliases().Add(StringTable.no());
-        base.GetDefaultAccount().Add(this.stopPlanOption);
+        base.GetOutputWriter().Add(this.stopPlanOption);
         base.InitializeCommand();
     }
 
@@ -46,7 +46,7 @@ public class PlanManagementCommand : CommandBase
 
     protected override void OnBeforeExecute()
     {
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
         base.OnBeforeExecute();
     }
 

@@ -77,40 +77,40 @@ public abstract class PlanSettingsBase : CommandBase
         string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.LogFileSetting = new CommandOption(Localization.StringTable.CachedString160(), Localization.StringTable.CachedString161() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().Add(this.LogFileSetting);
+        base.GetOutputWriter().Add(this.LogFileSetting);
 
         this.LogFolderSetting = new CommandOption(Localization.StringTable.CachedString163(), Localization.StringTable.CachedString164() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().Add(this.LogFolderSetting);
+        base.GetOutputWriter().Add(this.LogFolderSetting);
 
         this.StatusSetting = new CommandOption(Localization.StringTable.CachedString165(), Localization.StringTable.CachedString166() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().Add(this.StatusSetting);
+        base.GetOutputWriter().Add(this.StatusSetting);
 
         this.HistorySetting = new CommandOption(Localization.StringTable.CachedString167(), Localization.StringTable.CachedString168() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().Add(this.HistorySetting);
+        base.GetOutputWriter().Add(this.HistorySetting);
     }
 
     /// <summary>
     /// Registers the common options. Which extra options exist depends on Mode, so Mode must be set
     /// before this runs. Fields for the other mode stay null.
     /// </summary>
-    protected internal new void GetDefaultAccount()
+    protected internal void AddPlanOptions()
     {
         PlanFactory factory = new PlanFactory();
 
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(this.PasswordOption);
+        base.GetOutputWriter().Add(this.PasswordOption);
 
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(this.UserOption);
+        base.GetOutputWriter().Add(this.UserOption);
 
         this.ActiveSetting = new CommandOption(Localization.StringTable.CachedString169(), Localization.StringTable.CachedString170());
-        base.GetDefaultAccount().Add(this.ActiveSetting);
+        base.GetOutputWriter().Add(this.ActiveSetting);
 
         if (this.AddDefaultOptions())
         {
             this.PlanReference = new CommandOption(Localization.StringTable.CachedString171(), Localization.StringTable.CachedString172());
             this.PlanReference.GetAliases().Add(Localization.StringTable.CachedString173());
-            base.GetDefaultAccount().Add(this.PlanReference);
+            base.GetOutputWriter().Add(this.PlanReference);
         }
 
         if (this.GetCommandOption())
@@ -118,23 +118,23 @@ public abstract class PlanSettingsBase : CommandBase
             this.ConnectionSetting = new CommandOption(Localization.StringTable.CachedString174(), Localization.StringTable.CachedString175());
             // The connection option is inserted at position 1 rather than appended, so it is
             // listed near the top.
-            base.GetDefaultAccount().Insert(1, this.ConnectionSetting);
+            base.GetOutputWriter().Insert(1, this.ConnectionSetting);
 
             this.CredentialSetting = new CommandOption(Localization.StringTable.CachedString176(), Localization.StringTable.CachedString177());
-            base.GetDefaultAccount().Add(this.CredentialSetting);
+            base.GetOutputWriter().Add(this.CredentialSetting);
 
             this.DestinationSetting = factory.GetPlanTemplate(PlanFactory.PlanKind.Compressed);
-            base.GetDefaultAccount().Add(this.DestinationSetting);
+            base.GetOutputWriter().Add(this.DestinationSetting);
 
             this.SourceSetting = factory.GetPlanTemplate(PlanFactory.PlanKind.Encrypted);
-            base.GetDefaultAccount().Add(this.SourceSetting);
+            base.GetOutputWriter().Add(this.SourceSetting);
         }
 
         this.RetentionSetting = new CommandOption(Localization.StringTable.CachedString60(), Localization.StringTable.CachedString178(), Localization.StringTable.CachedString179());
-        base.GetDefaultAccount().Add(this.RetentionSetting);
+        base.GetOutputWriter().Add(this.RetentionSetting);
 
         this.StopAfterSetting = new CommandOption(Localization.StringTable.CachedString180(), Localization.StringTable.CachedString181());
-        base.GetDefaultAccount().Add(this.StopAfterSetting);
+        base.GetOutputWriter().Add(this.StopAfterSetting);
     }
 
     /// <summary>
@@ -177,20 +177,20 @@ public abstract class PlanSettingsBase : CommandBase
         string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.SuccessLogSetting = new CommandOption(Localization.StringTable.CachedString184(), Localization.StringTable.CachedString185() + planTypeName + Localization.StringTable.CachedString186());
-        base.GetDefaultAccount().Add(this.SuccessLogSetting);
+        base.GetOutputWriter().Add(this.SuccessLogSetting);
 
         this.SuccessLogPathSetting = new CommandOption(Localization.StringTable.CachedString187(),
             Localization.StringTable.CachedString188() + planTypeName + Localization.StringTable.CachedString189() + planTypeName + Localization.StringTable.CachedString190(),
             Localization.StringTable.CachedString150());
-        base.GetDefaultAccount().Add(this.SuccessLogPathSetting);
+        base.GetOutputWriter().Add(this.SuccessLogPathSetting);
 
         this.ErrorLogSetting = new CommandOption(Localization.StringTable.CachedString191(), Localization.StringTable.CachedString192() + planTypeName + Localization.StringTable.CachedString193());
-        base.GetDefaultAccount().Add(this.ErrorLogSetting);
+        base.GetOutputWriter().Add(this.ErrorLogSetting);
 
         this.ErrorLogPathSetting = new CommandOption(Localization.StringTable.CachedString194(),
             Localization.StringTable.CachedString195() + planTypeName + Localization.StringTable.CachedString196() + planTypeName + Localization.StringTable.CachedString197(),
             Localization.StringTable.CachedString150());
-        base.GetDefaultAccount().Add(this.ErrorLogPathSetting);
+        base.GetOutputWriter().Add(this.ErrorLogPathSetting);
     }
 
     public void AddNotificationSettings(ToggleState state)
@@ -200,7 +200,7 @@ public abstract class PlanSettingsBase : CommandBase
         this.NotificationModeSetting = new CommandOption(Localization.StringTable.CachedString198(),
             Localization.StringTable.CachedString199() + planTypeName + Localization.StringTable.CachedString200(),
             Localization.StringTable.CachedString201());
-        base.GetDefaultAccount().Add(this.NotificationModeSetting);
+        base.GetOutputWriter().Add(this.NotificationModeSetting);
 
         // The subject option is registered only when the edition is not in offline mode. It stays
         // null otherwise, and later code checks for null.
@@ -208,20 +208,20 @@ public abstract class PlanSettingsBase : CommandBase
         {
             this.NotificationSubjectSetting = new CommandOption(Localization.StringTable.CachedString202(), Localization.StringTable.CachedString203());
             this.NotificationSubjectSetting.GetAliases().Add(Localization.StringTable.CachedString204());
-            base.GetDefaultAccount().Add(this.NotificationSubjectSetting);
+            base.GetOutputWriter().Add(this.NotificationSubjectSetting);
         }
 
         // ReportEnabled must be set before this call. When false, ReportSetting stays null.
         if (this.ReportEnabled)
         {
             this.ReportSetting = new CommandOption(Localization.StringTable.CachedString205(), Localization.StringTable.CachedString206(), Localization.StringTable.CachedString150());
-            base.GetDefaultAccount().Add(this.ReportSetting);
+            base.GetOutputWriter().Add(this.ReportSetting);
         }
 
         this.EventLogModeSetting = new CommandOption(Localization.StringTable.CachedString207(),
             Localization.StringTable.CachedString208() + planTypeName + Localization.StringTable.CachedString209(),
             Localization.StringTable.CachedString201());
-        base.GetDefaultAccount().Add(this.EventLogModeSetting);
+        base.GetOutputWriter().Add(this.EventLogModeSetting);
     }
 
     /// <summary>
@@ -762,7 +762,7 @@ public abstract class PlanSettingsBase : CommandBase
         scheduleType = new CommandOption(String.Format(Localization.StringTable.CachedString251(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString253(),
             Localization.StringTable.CachedString254());
-        base.GetDefaultAccount().Add(scheduleType);
+        base.GetOutputWriter().Add(scheduleType);
 
         // The help text shows the current date and time as an example of the expected format. It
         // is taken when the option is built.
@@ -770,45 +770,45 @@ public abstract class PlanSettingsBase : CommandBase
             String.Format(Localization.StringTable.CachedString256(), fileTimeDescription, actionName,
                 DateTime.Now.ToShortDateString() + Localization.StringTable.CachedString257() + DateTime.Now.ToShortTimeString(),
                 DateTime.Now.ToShortTimeString()));
-        base.GetDefaultAccount().Add(onceScheduleStartDate);
+        base.GetOutputWriter().Add(onceScheduleStartDate);
 
         everyMinutesFromHour = new CommandOption(String.Format(Localization.StringTable.CachedString258(), actionName),
             Localization.StringTable.CachedString259() + fileTimeDescription + Localization.StringTable.CachedString260());
-        base.GetDefaultAccount().Add(everyMinutesFromHour);
+        base.GetOutputWriter().Add(everyMinutesFromHour);
 
         everyHoursFromCmbItem = new CommandOption(String.Format(Localization.StringTable.CachedString261(), actionName),
             String.Format(Localization.StringTable.CachedString262(), fileTimeDescription));
-        base.GetDefaultAccount().Add(everyHoursFromCmbItem);
+        base.GetOutputWriter().Add(everyHoursFromCmbItem);
 
         everyHoursFromHour = new CommandOption(String.Format(Localization.StringTable.CachedString263(), actionName),
             Localization.StringTable.CachedString264(), Localization.StringTable.CachedString265());
-        base.GetDefaultAccount().Add(everyHoursFromHour);
+        base.GetOutputWriter().Add(everyHoursFromHour);
 
         eachHours = new CommandOption(String.Format(Localization.StringTable.CachedString266(), actionName),
             Localization.StringTable.CachedString267() + fileTimeDescription + Localization.StringTable.CachedString268());
-        base.GetDefaultAccount().Add(eachHours);
+        base.GetOutputWriter().Add(eachHours);
 
         everyDayOfWeek = new CommandOption(String.Format(Localization.StringTable.CachedString269(), actionName),
             Localization.StringTable.CachedString267() + fileTimeDescription + Localization.StringTable.CachedString270());
-        base.GetDefaultAccount().Add(everyDayOfWeek);
+        base.GetOutputWriter().Add(everyDayOfWeek);
 
         scheduleWeeklyDay = new CommandOption(String.Format(Localization.StringTable.CachedString271(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString272(),
             Localization.StringTable.CachedString273());
-        base.GetDefaultAccount().Add(scheduleWeeklyDay);
+        base.GetOutputWriter().Add(scheduleWeeklyDay);
 
         scheduleWeekNumberCmbItem = new CommandOption(String.Format(Localization.StringTable.CachedString274(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString275());
-        base.GetDefaultAccount().Add(scheduleWeekNumberCmbItem);
+        base.GetOutputWriter().Add(scheduleWeekNumberCmbItem);
 
         scheduleDayOfMonthItem = new CommandOption(String.Format(Localization.StringTable.CachedString276(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString277(),
             Localization.StringTable.CachedString278());
-        base.GetDefaultAccount().Add(scheduleDayOfMonthItem);
+        base.GetOutputWriter().Add(scheduleDayOfMonthItem);
 
         repeatEveryItem = new CommandOption(String.Format(Localization.StringTable.CachedString279(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString280());
-        base.GetDefaultAccount().Add(repeatEveryItem);
+        base.GetOutputWriter().Add(repeatEveryItem);
     }
 
     /// <summary>

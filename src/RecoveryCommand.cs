@@ -27,10 +27,10 @@ class RecoveryCommand : CommandBase
     CommandOption forceArg;
 
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.CachedString697(), Localization.StringTable.CachedString698() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.CachedString697(), Localization.StringTable.CachedString698() + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -60,33 +60,33 @@ class RecoveryCommand : CommandBase
     {
         destinationArg = new CommandOption(Localization.StringTable.DestinationOptionName(), Localization.StringTable.CachedString703());
         destinationArg.GetAliases().Add(Localization.StringTable.CachedString687());
-        base.GetDefaultAccount().Add(destinationArg);
+        base.GetOutputWriter().Add(destinationArg);
 
         allowTestModeArg = new CommandOption(Localization.StringTable.CachedString704(), Localization.StringTable.CachedString705(), true);
-        base.GetDefaultAccount().Add(allowTestModeArg);
+        base.GetOutputWriter().Add(allowTestModeArg);
 
         passwordArg = new CommandOption(Localization.StringTable.PasswordOptionLongName(), Localization.StringTable.CachedString706());
         passwordArg.GetAliases().Add(Localization.StringTable.PasswordOptionShortName());
         passwordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(passwordArg);
+        base.GetOutputWriter().Add(passwordArg);
 
         reinstallArg = new CommandOption(Localization.StringTable.ReinstallOptionName(), Localization.StringTable.CachedString707(), true);
         reinstallArg.GetAliases().Add(Localization.StringTable.CachedString708());
-        base.GetDefaultAccount().Add(reinstallArg);
+        base.GetOutputWriter().Add(reinstallArg);
 
         sizeArg = new CommandOption(Localization.StringTable.CachedString709(), Localization.StringTable.CachedString710(), Localization.StringTable.CachedString711());
         sizeArg.GetAliases().Add(Localization.StringTable.CachedString712());
-        base.GetDefaultAccount().Add(sizeArg);
+        base.GetOutputWriter().Add(sizeArg);
 
         sysDriveSizeArg = new CommandOption(Localization.StringTable.CachedString713(), Localization.StringTable.CachedString714());
         sysDriveSizeArg.GetAliases().Add(Localization.StringTable.CachedString715());
-        base.GetDefaultAccount().Add(sysDriveSizeArg);
+        base.GetOutputWriter().Add(sysDriveSizeArg);
 
         driverFolderArg = new CommandOption(Localization.StringTable.CachedString716(), Localization.StringTable.CachedString717());
-        base.GetDefaultAccount().Add(driverFolderArg);
+        base.GetOutputWriter().Add(driverFolderArg);
 
         forceArg = new CommandOption(Localization.StringTable.CachedString718(), Localization.StringTable.CachedString719());
-        base.GetDefaultAccount().Add(forceArg);
+        base.GetOutputWriter().Add(forceArg);
 
         // The default options are registered after this command's own options and before the base
         // initialization runs.

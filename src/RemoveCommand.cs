@@ -9,7 +9,7 @@ public class RemoveCommand : CommandBase
     /// The local AddAction shadows the field. This method returns a fresh option and leaves the
     /// field untouched.
     /// </summary>
-    public new CommandOption GetDefaultAccount() {
+    public CommandOption CreateCommandWord() {
         var AddAction = new CommandOption(Localization.StringTable.mb(), Localization.StringTable.mC());
         AddAction.SetVisible(false);
         return AddAction;
@@ -19,7 +19,7 @@ public class RemoveCommand : CommandBase
         AddAction = new CommandOption(Localization.StringTable.Mo(), Localization.StringTable.mB());
 
         AddAction.SetVisible(false);
-        base.GetDefaultAccount().Add(AddAction);
+        base.GetOutputWriter().Add(AddAction);
         base.InitializeCommand();
     }
 
@@ -33,7 +33,7 @@ public class RemoveCommand : CommandBase
         LicenseData.Instance.Save();
     }
 
-    protected override bool UsesHelpOption() {
+    protected override bool UsesMasterPasswordOption() {
         return false;
     }
 }

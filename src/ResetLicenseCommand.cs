@@ -5,7 +5,7 @@ using App.Resources;
 
 public class ResetLicenseCommand : LicenseInfoCommand
 {
-    public new CommandOption GetDefaultAccount()
+    public new CommandOption CreateCommandWord()
     {
         CommandOption option = new CommandOption(StringTable.ResetCommandName(), StringTable.ResetCommandDescription());
         return option;
@@ -18,7 +18,7 @@ public class ResetLicenseCommand : LicenseInfoCommand
 
     protected override void InitializeCommand()
     {
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

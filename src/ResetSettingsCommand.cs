@@ -15,15 +15,15 @@ public class ResetSettingsCommand : CommandBase
     /// Returns the command option.
     /// </summary>
     /// <returns>Command option.</returns>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Resources.strDeleteSettingsCommand, Resources.strDeleteSettingsCommandHelp);
+        CommandWord = new CommandOption(Resources.strDeleteSettingsCommand, Resources.strDeleteSettingsCommandHelp);
         // The command is hidden from the command list.
-        AccountOption.SetVisible(false);
-        return AccountOption;
+        CommandWord.SetVisible(false);
+        return CommandWord;
     }
 
-    protected override bool UsesHelpOption()
+    protected override bool UsesMasterPasswordOption()
     {
             return false;
     }
@@ -35,9 +35,9 @@ public class ResetSettingsCommand : CommandBase
     public new void ParseArguments(string[] args)
     {
         // Options are registered here at parse time, not in InitializeCommand.
-        base.GetDefaultAccount().SetDescription(Resources.strDeleteSettingsCommandUsage);
+        base.GetOutputWriter().SetDescription(Resources.strDeleteSettingsCommandUsage);
         var resetOption = new CommandOption(Resources.strDeleteSettingsOption, Resources.strDeleteSettingsOption_Help);
-        base.GetDefaultAccount().Add(resetOption);
+        base.GetOutputWriter().Add(resetOption);
 
         if (!base.ParseArguments(args))
         {

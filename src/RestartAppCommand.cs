@@ -8,10 +8,10 @@ using System.Reflection;
 public class RestartAppCommand : CommandBase
 {
     private CommandOption _backupStatusFile;
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.RestartAccountAlias(), StringTable.RestartAccountHelp() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.RestartAccountAlias(), StringTable.RestartAccountHelp() + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override string GetCommandName()

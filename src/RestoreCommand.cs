@@ -17,10 +17,10 @@ public class RestoreCommand : FileRestoreCommandBase
         Mode = PlanMode.Create;
     }
 
-    public CommandOption CreateOptions()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.CachedString617(), Localization.StringTable.CachedString618());
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.CachedString617(), Localization.StringTable.CachedString618());
+        return CommandWord;
     }
 
     /// <summary>
@@ -69,13 +69,13 @@ public class RestoreCommand : FileRestoreCommandBase
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        ((PlanSettingsBase)this).AddPlanOptions();
         ((RestoreCommandBase)this).AddDefaultOptions();
         base.AddDefaultOptions();
         PlanFactory factory = new PlanFactory();
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
+        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
         AddReportLogSettings(ToggleState.Enabled);
         // Report settings are registered above, but the report itself starts disabled.
         ReportEnabled = false;

@@ -13,7 +13,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
     /// <summary>
     /// Plan must be a BaseRestorePlan; any other type makes this cast throw InvalidCastException.
     /// </summary>
-    protected internal BaseRestorePlan GetDefaultAccount()
+    protected internal BaseRestorePlan GetRestorePlan()
     {
         return (BaseRestorePlan) Plan;
     }
@@ -24,14 +24,14 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
         pointInTime.GetAliases().Add(StringTable.CachedString515());
-        ((CommandBase)this).GetDefaultAccount().Add(pointInTime);
+        ((CommandBase)this).GetOutputWriter().Add(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
-        ((CommandBase)this).GetDefaultAccount().Add(PathOption);
+        ((CommandBase)this).GetOutputWriter().Add(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
         deletePlan.GetAliases().Add(StringTable.CachedString519());
-        ((CommandBase)this).GetDefaultAccount().Add(deletePlan);
+        ((CommandBase)this).GetOutputWriter().Add(deletePlan);
     }
 
 
@@ -40,7 +40,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         // The path prefix is applied whether or not either branch below runs.
         if (PathOption.IsSpecified())
         {
-            GetDefaultAccount().RestoreSourcePrefix = PathOption.Value;
+            GetRestorePlan().RestoreSourcePrefix = PathOption.Value;
         }
 
         // Options that are not set get fixed defaults here: no sync before run and no plan
@@ -49,25 +49,25 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         {
             if (ActiveSetting.IsSpecified())
             {
-                GetDefaultAccount().Name = ActiveSetting.Value;
+                GetRestorePlan().Name = ActiveSetting.Value;
             }
 
             if (!RetentionSetting.IsSpecified())
             {
-                GetDefaultAccount().SyncBeforeRun = false;
+                GetRestorePlan().SyncBeforeRun = false;
             }
             else
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.GetBoolValue();
+                GetRestorePlan().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
 
             if (!deletePlan.IsSpecified())
             {
-                GetDefaultAccount().DeletePlan = DeletePlan.None;
+                GetRestorePlan().DeletePlan = DeletePlan.None;
             }
             else
             {
-                GetDefaultAccount().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetRestorePlan().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
         }
 
@@ -77,11 +77,11 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         {
             if (RetentionSetting.IsSpecified())
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.GetBoolValue();
+                GetRestorePlan().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
             if (deletePlan.IsSpecified())
             {
-                GetDefaultAccount().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetRestorePlan().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
             if (DestinationSetting.IsSpecified())
             {
@@ -103,7 +103,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         {
             if (pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522()))
             {
-                GetDefaultAccount().RestoreType = RestoreType.Latest;
+                GetRestorePlan().RestoreType = RestoreType.Latest;
                 WriteMessage(StringTable.CachedString523());
                 return true;
             }
@@ -113,9 +113,9 @@ public abstract class RestoreCommandBase : PlanSettingsBase
             // printed.
             if (DateTime.TryParse(pointInTime.Value, out dt))
             {
-                GetDefaultAccount().RestoreType = RestoreType.CustomPoint;
-                GetDefaultAccount().PointInTime = dt;
-                WriteFormatted(StringTable.CachedString524(), GetDefaultAccount().PointInTime.ToShortDateString());
+                GetRestorePlan().RestoreType = RestoreType.CustomPoint;
+                GetRestorePlan().PointInTime = dt;
+                WriteFormatted(StringTable.CachedString524(), GetRestorePlan().PointInTime.ToShortDateString());
                 return true;
             }
 
@@ -123,7 +123,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         }
         else if (base.AddDefaultOptions())
         {
-            GetDefaultAccount().RestoreType = RestoreType.Latest;
+            GetRestorePlan().RestoreType = RestoreType.Latest;
             WriteMessage(StringTable.CachedString523());
             return true;
         }
@@ -137,8 +137,8 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         // are kept.
         if (DisplayOption != null && DisplayOption.IsSpecified())
         {
-            GetDefaultAccount().EncryptionPassword = DisplayOption.Value;
-            GetDefaultAccount().UseEncryption = true;
+            GetRestorePlan().EncryptionPassword = DisplayOption.Value;
+            GetRestorePlan().UseEncryption = true;
 
             WriteMessage(StringTable.CachedString525());
         }
@@ -149,7 +149,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
     {
         if (SuccessLogSetting.IsSpecified())
         {
-            GetDefaultAccount().Actions.Pre = new BackupActionPre
+            GetRestorePlan().Actions.Pre = new BackupActionPre
                                       {
                                           Enabled = true,
                                           FullCommandLine = SuccessLogSetting.Value
@@ -162,18 +162,18 @@ public abstract class RestoreCommandBase : PlanSettingsBase
             {
                 terminateOnFailuare = !SuccessLogPathSetting.GetBoolValue();
             }
-            GetDefaultAccount().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
+            GetRestorePlan().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
         }
-        else if (GetDefaultAccount().Actions.Pre != null)
+        else if (GetRestorePlan().Actions.Pre != null)
         {
             // Without the option an existing pre action is disabled but not removed, so its
             // command line is kept.
-            GetDefaultAccount().Actions.Pre.Enabled = false;
+            GetRestorePlan().Actions.Pre.Enabled = false;
         }
 
         if (ErrorLogSetting.IsSpecified())
         {
-            GetDefaultAccount().Actions.Post = new BackupActionPost
+            GetRestorePlan().Actions.Post = new BackupActionPost
                                         {
                                             Enabled = true,
                                             FullCommandLine = ErrorLogSetting.Value
@@ -184,11 +184,11 @@ public abstract class RestoreCommandBase : PlanSettingsBase
             {
                 runOnBackupFail = ErrorLogPathSetting.GetBoolValue();
             }
-            GetDefaultAccount().Actions.Post.RunOnBackupFailure = runOnBackupFail;
+            GetRestorePlan().Actions.Post.RunOnBackupFailure = runOnBackupFail;
         }
-        else if (GetDefaultAccount().Actions.Post != null)
+        else if (GetRestorePlan().Actions.Post != null)
         {
-            GetDefaultAccount().Actions.Post.Enabled = false;
+            GetRestorePlan().Actions.Post.Enabled = false;
         }
 
         return true;

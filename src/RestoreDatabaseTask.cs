@@ -30,10 +30,10 @@ public class RestoreDatabaseTask : RestoreCommandBase
     /// Creates the account option.
     /// </summary>
     /// <returns></returns>
-    public CommandOption CreateConnectionOption()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.oQ(), StringTable.oq() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.oQ(), StringTable.oq() + Environment.NewLine);
+        return CommandWord;
     }
     /// <summary>
     /// Gets the description of the plan.
@@ -135,44 +135,44 @@ public class RestoreDatabaseTask : RestoreCommandBase
     /// </summary>
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        ((PlanSettingsBase)this).AddPlanOptions();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
-        ((CommandBase)this).GetDefaultAccount().Add(destinationInstanceOption);
+        ((CommandBase)this).GetOutputWriter().Add(destinationInstanceOption);
 
         secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().Add(secureConnectionOption);
+        ((CommandBase)this).GetOutputWriter().Add(secureConnectionOption);
         windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().Add(windowsAuthenticationOption);
+        ((CommandBase)this).GetOutputWriter().Add(windowsAuthenticationOption);
 
         userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
-        ((CommandBase)this).GetDefaultAccount().Add(userNameOption);
+        ((CommandBase)this).GetOutputWriter().Add(userNameOption);
         passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
-        ((CommandBase)this).GetDefaultAccount().Add(passwordOption);
+        ((CommandBase)this).GetOutputWriter().Add(passwordOption);
 
         dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
-        ((CommandBase)this).GetDefaultAccount().Add(dataPathOption);
+        ((CommandBase)this).GetOutputWriter().Add(dataPathOption);
         logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
-        ((CommandBase)this).GetDefaultAccount().Add(logPathOption);
+        ((CommandBase)this).GetOutputWriter().Add(logPathOption);
         fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
-        ((CommandBase)this).GetDefaultAccount().Add(fileMaskOption);
+        ((CommandBase)this).GetOutputWriter().Add(fileMaskOption);
         overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().Add(overwriteOption);
+        ((CommandBase)this).GetOutputWriter().Add(overwriteOption);
         closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().Add(closeConnectionOption);
+        ((CommandBase)this).GetOutputWriter().Add(closeConnectionOption);
 
         instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
-        ((CommandBase)this).GetDefaultAccount().Add(instanceNameOption);
+        ((CommandBase)this).GetOutputWriter().Add(instanceNameOption);
         databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
-        ((CommandBase)this).GetDefaultAccount().Add(databaseNameOption);
+        ((CommandBase)this).GetOutputWriter().Add(databaseNameOption);
         newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
-        ((CommandBase)this).GetDefaultAccount().Add(newDatabaseNameOption);
+        ((CommandBase)this).GetOutputWriter().Add(newDatabaseNameOption);
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
         DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         (DisplayOption).SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
+        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.
@@ -196,7 +196,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
     protected override void OnBeforeExecute()
     {
         string setting = StringTable.Pd();
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
     }
     /// <summary>
     /// Checks arguments

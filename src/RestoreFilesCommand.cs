@@ -14,14 +14,14 @@ public class RestoreFilesCommand : FileRestoreCommandBase
 {
     /// <summary>
     /// Each call builds a new option, with two extra aliases, and replaces the one stored in
-    /// AccountOption.
+    /// CommandWord.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.AccountSwitch(), StringTable.RestoreAccountDescription()); 
-        this.AccountOption.GetAliases().Add(StringTable.CachedString410()); 
-        this.AccountOption.GetAliases().Add(StringTable.AccountSwitchLongForm()); 
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.AccountSwitch(), StringTable.RestoreAccountDescription()); 
+        this.CommandWord.GetAliases().Add(StringTable.CachedString410()); 
+        this.CommandWord.GetAliases().Add(StringTable.AccountSwitchLongForm()); 
+        return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -177,9 +177,9 @@ public class RestoreFilesCommand : FileRestoreCommandBase
     {
         PlanFactory factory = new PlanFactory(); 
         this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
-        ((CommandBase)this).GetDefaultAccount().Add(this.PasswordOption); 
+        ((CommandBase)this).GetOutputWriter().Add(this.PasswordOption); 
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().Add(this.UserOption); 
+        ((CommandBase)this).GetOutputWriter().Add(this.UserOption); 
         ((RestoreCommandBase)this).AddDefaultOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
@@ -187,7 +187,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         this.VersionOption.SetEnabled(false);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
         this.DisplayOption.SetMasked(true); 
-        ((CommandBase)this).GetDefaultAccount().Add(this.DisplayOption); 
+        ((CommandBase)this).GetOutputWriter().Add(this.DisplayOption); 
         ((CommandBase)this).AddDefaultOptions(); 
         base.InitializeCommand();
     }
@@ -203,13 +203,13 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
         usage = StringTable.UsageExample2();
         if (EditionInfo.IsCustomBranded())
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
+        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
     }
 
     /// <summary>

@@ -17,12 +17,12 @@ public class RestorePlanCommand : RestoreCommand
         Mode = PlanSettingsBase.PlanMode.Windows;
     }
 
-    public new CommandOption CreateOptions()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(ConstParameter_Strings.strNameParameterName,
+        CommandWord = new CommandOption(ConstParameter_Strings.strNameParameterName,
             Resources.EditRestoreFilesPlan_Run_Plan_name_is_not_specified + Environment.NewLine);
 
-        return AccountOption;
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -41,7 +41,7 @@ public class RestorePlanCommand : RestoreCommand
         }
 
         // Saved only when EditPlan succeeds. A failed validation leaves the plan unsaved.
-        PlanManager.SetPlan((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount(), true);
+        PlanManager.SetPlan((BasePlan)((FileRestoreCommandBase)this).GetPlan(), true);
     }
 
     protected override void InitializeCommand()
@@ -57,7 +57,7 @@ public class RestorePlanCommand : RestoreCommand
         // unsaved.
         if (SourceSetting.IsSpecified())
         {
-            ((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule.Enabled = false;
+            ((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule.Enabled = false;
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
@@ -70,9 +70,9 @@ public class RestorePlanCommand : RestoreCommand
         // remove ends up removed.
         UpdatePlanItems();
 
-        if (((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule.Enabled)
+        if (((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule.Enabled)
         {
-            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((FileRestoreCommandBase)this).GetDefaultAccount()).Schedule });
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule });
         }
 
         return true;
@@ -134,11 +134,11 @@ public class RestorePlanCommand : RestoreCommand
         if (SelectionOption.IsSpecified())
         {
             WriteMessage(StringTable.PlanItemsReplacedMessage());
-            ((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Clear();
+            ((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Clear();
 
             foreach (string value in SelectionOption.GetValues())
             {
-                ((FileRestoreCommandBase)this).GetDefaultAccount().Items.Add(value);
+                ((FileRestoreCommandBase)this).GetPlan().Items.Add(value);
                 WriteFormatted(StringTable.CachedString622(), new object[] { value });
             }
         }
@@ -159,13 +159,13 @@ public class RestorePlanCommand : RestoreCommand
                 item = new PlanItem(value);
                 // Contains is called on a new PlanItem, so duplicates are found only if PlanItem
                 // equality compares values rather than references.
-                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Contains(item))
                 {
                     WriteFormatted(StringTable.PlanItemAlreadyAddedMessage(), new object[] { value });
                 }
                 else
                 {
-                    ((FileRestoreCommandBase)this).GetDefaultAccount().Items.Add(value);
+                    ((FileRestoreCommandBase)this).GetPlan().Items.Add(value);
                     WriteFormatted(StringTable.CachedString622(), new object[] { value });
                 }
             }
@@ -184,9 +184,9 @@ public class RestorePlanCommand : RestoreCommand
             foreach (string value in option.GetValues())
             {
                 item = new PlanItem(value);
-                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Contains(item))
                 {
-                    ((List<PlanItem>)((FileRestoreCommandBase)this).GetDefaultAccount().Items).Remove(item);
+                    ((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Remove(item);
                     WriteFormatted(StringTable.PlanItemRemovedMessage(), new object[] { value });
                 }
                 else

@@ -34,10 +34,10 @@ public class SavePlanCommand : PlanCommandBase
         Mode = PlanMode.Edit;
     }
 
-    public CommandOption CreateOptionSet()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(CommandLiteral, Resources.EditPlanParameter);
-        return AccountOption;
+        CommandWord = new CommandOption(CommandLiteral, Resources.EditPlanParameter);
+        return CommandWord;
     }
 
 	protected override void InitializeCommand()
@@ -45,13 +45,13 @@ public class SavePlanCommand : PlanCommandBase
 		base.InitializeCommand();
 
 		SourceFolderSetting = new CommandOption(@"/disableForceFullSchedule", Resources.strEditPlanDisablePeriodDesciption, true);
-		((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);
+		((CommandBase)this).GetOutputWriter().Add(SourceFolderSetting);
 
 		AddLogSettings(ToggleState.Disabled);
 
 		// The help text embeds the current local date and time as a sample value for the option.
 		ReBackupModifiedSince = new CommandOption(@"/ReBackupSinceDate", string.Format(Resources.strEditPlanSinceParameterDescription, DateTime.Now.ToShortDateString() + StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString()));
-		((CommandBase)this).GetDefaultAccount().Insert(((CommandBase)this).GetDefaultAccount().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
+		((CommandBase)this).GetOutputWriter().Insert(((CommandBase)this).GetOutputWriter().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
 
 		RemoveUsedOptions();
 	}
@@ -59,10 +59,10 @@ public class SavePlanCommand : PlanCommandBase
 	protected override void OnBeforeExecute()
 	{
 		string example = StringTable.EditPlanExample();
-		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
+		((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
 
 		example = StringTable.EditPlanSecondExample();
-		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
+		((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
 	}
 
 	protected override bool CanExecute()

@@ -16,10 +16,10 @@ public class SavePlansTask : CommandBase
     /// Creates the account option.
     /// </summary>
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.Pf(), StringTable.PG());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.Pf(), StringTable.PG());
+        return CommandWord;
     }
     /// <summary>
     /// Gets the description of the plan.
@@ -37,9 +37,9 @@ public class SavePlansTask : CommandBase
     protected override void InitializeCommand()
     {
         scriptPathOption = new CommandOption(StringTable.CachedString397(), StringTable.Ph());
-        base.GetDefaultAccount().Add(scriptPathOption);
+        base.GetOutputWriter().Add(scriptPathOption);
         closeConnectionOption = new CommandOption(StringTable.PI(), StringTable.Pi());
-        base.GetDefaultAccount().Add(closeConnectionOption);
+        base.GetOutputWriter().Add(closeConnectionOption);
         base.InitializeCommand();  //common options
     }
     /// <summary>

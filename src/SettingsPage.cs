@@ -46,14 +46,14 @@ public class SettingsPage : CommandBase
     private bool advancedMode;
 
     /// <summary>
-    /// Builds a new option on every call and replaces AccountOption with it.
+    /// Builds a new option on every call and replaces CommandWord with it.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.Qk(), StringTable.QL());
-        AccountOption.GetAliases().Add(StringTable.CachedString588());
-        AccountOption.GetAliases().Add(StringTable.Ql());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.Qk(), StringTable.QL());
+        CommandWord.GetAliases().Add(StringTable.CachedString588());
+        CommandWord.GetAliases().Add(StringTable.Ql());
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
@@ -68,7 +68,7 @@ public class SettingsPage : CommandBase
                 var rtlistTrimmed = rtllist.Select((ProductItem p) => (p.b())).ToList();
 
                 editionOption = new CommandOption(StringTable.Mq(), StringTable.QM(), string.Join(StringTable.Bh(), rtlistTrimmed));
-                base.GetDefaultAccount().Add(editionOption);
+                base.GetOutputWriter().Add(editionOption);
             }
         }
 
@@ -76,29 +76,29 @@ public class SettingsPage : CommandBase
         {
             bandwidthOption = new CommandOption(StringTable.Qm(), StringTable.QN(), StringTable.Qn());
             bandwidthOption.GetAliases().Add(StringTable.QO());
-            base.GetDefaultAccount().Add(bandwidthOption);
+            base.GetOutputWriter().Add(bandwidthOption);
         }
 
         proxyTypeOption = new CommandOption(StringTable.Qo(), StringTable.QP(), StringTable.Qp());
-        base.GetDefaultAccount().Add(proxyTypeOption);
+        base.GetOutputWriter().Add(proxyTypeOption);
 
         proxyAddressOption = new CommandOption(StringTable.QQ(), StringTable.Qq());
-        base.GetDefaultAccount().Add(proxyAddressOption);
+        base.GetOutputWriter().Add(proxyAddressOption);
 
         proxyPortOption = new CommandOption(StringTable.QR(), StringTable.Qr());
-        base.GetDefaultAccount().Add(proxyPortOption);
+        base.GetOutputWriter().Add(proxyPortOption);
 
         proxyAuthOption = new CommandOption(StringTable.QS(), StringTable.Qs(), StringTable.BX());
-        base.GetDefaultAccount().Add(proxyAuthOption);
+        base.GetOutputWriter().Add(proxyAuthOption);
 
         proxyDomainOption = new CommandOption(StringTable.CachedString540(), StringTable.QT());
-        base.GetDefaultAccount().Add(proxyDomainOption);
+        base.GetOutputWriter().Add(proxyDomainOption);
 
         proxyUserOption = new CommandOption(StringTable.Qt(), StringTable.QU());
-        base.GetDefaultAccount().Add(proxyUserOption);
+        base.GetOutputWriter().Add(proxyUserOption);
 
         proxyPasswordOption = new CommandOption(StringTable.Qu(), StringTable.QV());
-        base.GetDefaultAccount().Add(proxyPasswordOption);
+        base.GetOutputWriter().Add(proxyPasswordOption);
 
         // These options stay null when advancedMode is false. Every use in OnExecute is therefore
         // guarded by advancedMode, and that flag must not change between initialization and
@@ -106,39 +106,39 @@ public class SettingsPage : CommandBase
         if (advancedMode)
         {
             chunkSizeOption = new CommandOption(StringTable.Qv(), StringTable.QW(), StringTable.Qw());
-            base.GetDefaultAccount().Add(chunkSizeOption);
+            base.GetOutputWriter().Add(chunkSizeOption);
 
             simultaneousTransfersOption = new CommandOption(StringTable.MN(), StringTable.QX(), StringTable.Qx());
             simultaneousTransfersOption.GetAliases().Add(StringTable.QY());
-            base.GetDefaultAccount().Add(simultaneousTransfersOption);
+            base.GetOutputWriter().Add(simultaneousTransfersOption);
 
             retentionTimeOption = new CommandOption(StringTable.cN(), StringTable.cn(), StringTable.cO());
-            base.GetDefaultAccount().Add(retentionTimeOption);
+            base.GetOutputWriter().Add(retentionTimeOption);
 
             retentionDelayOption = new CommandOption(StringTable.cR(), StringTable.cr(), StringTable.cO());
-            base.GetDefaultAccount().Add(retentionDelayOption);
+            base.GetOutputWriter().Add(retentionDelayOption);
 
             retentionVersionsOption = new CommandOption(StringTable.co(), StringTable.cP(), StringTable.cp());
-            base.GetDefaultAccount().Add(retentionVersionsOption);
+            base.GetOutputWriter().Add(retentionVersionsOption);
 
             historyRetentionTimeOption = new CommandOption(StringTable.Qy(), StringTable.QZ(), StringTable.cO());
-            base.GetDefaultAccount().Add(historyRetentionTimeOption);
+            base.GetOutputWriter().Add(historyRetentionTimeOption);
 
             historyRecordsOption = new CommandOption(StringTable.Qz(), StringTable.qA(), StringTable.cp());
-            base.GetDefaultAccount().Add(historyRecordsOption);
+            base.GetOutputWriter().Add(historyRecordsOption);
         }
 
         loggingOption = new CommandOption(StringTable.ab(), StringTable.qa(), StringTable.qB());
         loggingOption.GetAliases().Add(StringTable.qb());
-        base.GetDefaultAccount().Add(loggingOption);
+        base.GetOutputWriter().Add(loggingOption);
 
         userModeOption = new CommandOption(StringTable.qC(), StringTable.qc(), StringTable.qD());
         userModeOption.SetVisible(false);
-        base.GetDefaultAccount().Add(userModeOption);
+        base.GetOutputWriter().Add(userModeOption);
 
         databaseFolderOption = new CommandOption(StringTable.qd(), StringTable.qE());
         databaseFolderOption.GetAliases().Add(StringTable.qe());
-        base.GetDefaultAccount().Add(databaseFolderOption);
+        base.GetOutputWriter().Add(databaseFolderOption);
 
         // The option is always constructed, even when it is not registered, so OnExecute can use
         // it without a null check.
@@ -146,32 +146,32 @@ public class SettingsPage : CommandBase
 
         if (EditionInfo.aC())
         {
-            base.GetDefaultAccount().Add(mssqlFolderOption);
+            base.GetOutputWriter().Add(mssqlFolderOption);
         }
 
         // Registered with c(false), like the other options that follow it.
         reservedOption = new CommandOption(StringTable.qG(), StringTable.qg(), true);
         reservedOption.SetVisible(false);
-        base.GetDefaultAccount().Add(reservedOption);
+        base.GetOutputWriter().Add(reservedOption);
 
         settingsFolderOption = new CommandOption(StringTable.qH(), StringTable.qh());
         settingsFolderOption.SetVisible(false);
-        base.GetDefaultAccount().Add(settingsFolderOption);
+        base.GetOutputWriter().Add(settingsFolderOption);
 
         loadEngineOption = new CommandOption(StringTable.qI(), StringTable.qi());
         loadEngineOption.SetVisible(false);
-        base.GetDefaultAccount().Add(loadEngineOption);
+        base.GetOutputWriter().Add(loadEngineOption);
 
         defaultProductOption = new CommandOption(StringTable.qJ(), StringTable.qj());
         defaultProductOption.SetVisible(false);
-        base.GetDefaultAccount().Add(defaultProductOption);
+        base.GetOutputWriter().Add(defaultProductOption);
 
         ignoreSslOption = new CommandOption(StringTable.qK(), StringTable.qk(), StringTable.bl());
-        base.GetDefaultAccount().Add(ignoreSslOption);
+        base.GetOutputWriter().Add(ignoreSslOption);
 
         licenseInfoOption = new CommandOption(StringTable.qL(), StringTable.ql());
         licenseInfoOption.SetVisible(false);
-        base.GetDefaultAccount().Add(licenseInfoOption);
+        base.GetOutputWriter().Add(licenseInfoOption);
 
         base.InitializeCommand();
     }
@@ -196,7 +196,7 @@ public class SettingsPage : CommandBase
     {
         if (advancedMode)
         {
-            base.GetDefaultAccount().GetNotes().Add(
+            base.GetOutputWriter().GetNotes().Add(
                 new CommandNote(StringTable.qm(), StringTable.qN()));
         }
     }
@@ -702,7 +702,7 @@ public class SettingsPage : CommandBase
 
         // Warnings are counted after every option has been processed. They are reported, but the
         // save below still runs.
-        int warnings = base.GetDefaultAccount().ErrorCount;
+        int warnings = base.GetOutputWriter().ErrorCount;
         if (warnings > 0)
         {
             WriteFormatted(StringTable.l(), warnings);
@@ -734,7 +734,7 @@ public class SettingsPage : CommandBase
         Run(args);
     }
 
-    public CommandOption AddDefaultOptions()
+    public CommandOption CreateAdvancedCommandWord()
     {
         // Returns a new option on every call. Its second argument ends with a line break.
         return new CommandOption(StringTable.RN(), StringTable.Rn() + Environment.NewLine);
@@ -778,8 +778,8 @@ public class SettingsPage : CommandBase
         var notificationServerPassword = new CommandOption(StringTable.Rw(), StringTable.RX());
         writer.Add(notificationServerPassword);
 
-        SetCommandOption(StringTable.Rx());
-        writer.Add(PrimaryOption);
+        AddHelpOption(StringTable.Rx());
+        writer.Add(HelpOption);
 
         writer.Parse(args);
 

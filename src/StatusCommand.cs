@@ -6,17 +6,17 @@ using System.IO;
 public class StatusCommand : CommandBase
 {
     private CommandOption _uploadPath;
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.StatusAccountAlias(), StringTable.StatusAccountHelp() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.StatusAccountAlias(), StringTable.StatusAccountHelp() + Environment.NewLine);
+        return CommandWord;
     }
 
     public void ParseArguments(string[] args)
     {
         OutputWriter help = GetOutputWriter();
         help.SetDescription((StringTable.StatusUsage() + Environment.NewLine + Environment.NewLine + StringTable.StatusUsageDetails() + Environment.NewLine));
-        SetCommandOption(StringTable.StatusCommandName());
+        AddHelpOption(StringTable.StatusCommandName());
         _uploadPath = new CommandOption(StringTable.OutputAlias(), StringTable.StatusOutputHelp());
         _uploadPath.GetAliases().Add(StringTable.StatusOutputShortAlias());
         GetOutputWriter().Add(_uploadPath);

@@ -8,16 +8,16 @@ using TorbeRo.Base;
 /// </summary>
 public class SupportLogUploader : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("uploadLogs", "Upload the settings and logs to support.");
-        return AccountOption;
+        CommandWord = new CommandOption("uploadLogs", "Upload the settings and logs to support.");
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] args)
     {
         GetOutputWriter().SetDescription("Uploads the settings and logs to support.");
-        SetCommandOption("Prints this help.");
+        AddHelpOption("Prints this help.");
         var ticket = new CommandOption("ticket", "The support case the logs belong to.", "number");
         GetOutputWriter().Add(ticket);
 

@@ -23,31 +23,31 @@ internal class VersionCommand : CommandBase
 {
     private BasePlan _plan;
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.RemoteRestoreCommand(), StringTable.RemoteRestoreCommandHelp());
-        AccountOption.SetVisible(false);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.RemoteRestoreCommand(), StringTable.RemoteRestoreCommandHelp());
+        CommandWord.SetVisible(false);
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] argvs)
     {
-        base.GetDefaultAccount().SetDescription(StringTable.RemoteRestoreUsage());
+        base.GetOutputWriter().SetDescription(StringTable.RemoteRestoreUsage());
         var planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionHelp());
-        base.GetDefaultAccount().Add(planIdOption);
+        base.GetOutputWriter().Add(planIdOption);
         var userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionHelp());
         userOption.GetAliases().Add(StringTable.UserOptionAlias());
-        base.GetDefaultAccount().Add(userOption);
+        base.GetOutputWriter().Add(userOption);
         var passwordOption = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionHelp());
         passwordOption.GetAliases().Add(StringTable.PasswordOptionAlias());
-        base.GetDefaultAccount().Add(passwordOption);
+        base.GetOutputWriter().Add(passwordOption);
         var serviceOption = new CommandOption(StringTable.ServiceOption(), StringTable.ServiceOptionHelp());
         serviceOption.GetAliases().Add(StringTable.ServiceOptionAlias());
-        base.GetDefaultAccount().Add(serviceOption);
+        base.GetOutputWriter().Add(serviceOption);
         var endpointOption = new CommandOption(StringTable.MbsEndpointOption(), StringTable.MbsEndpointOptionHelp());
-        base.GetDefaultAccount().Add(endpointOption);
+        base.GetOutputWriter().Add(endpointOption);
         var accountListOption = new CommandOption(StringTable.AccountListOption(), StringTable.AccountListOptionHelp());
-        base.GetDefaultAccount().Add(accountListOption);
+        base.GetOutputWriter().Add(accountListOption);
 
         if (!base.ParseArguments(argvs))
         {
@@ -59,7 +59,7 @@ internal class VersionCommand : CommandBase
         // edition. A missing option writes the option value and exits without running.
         if (!planIdOption.IsSpecified() || (EditionInfo.IsMbs() && (!userOption.IsSpecified() || !passwordOption.IsSpecified())) || !serviceOption.IsSpecified())
         {
-            WriteOutput(base.GetDefaultAccount().GetHelpText());
+            WriteOutput(base.GetOutputWriter().GetHelpText());
             return;
         }
 

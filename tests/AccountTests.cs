@@ -15,14 +15,14 @@ public class AccountTests : CommandTest
 	private void Add( params string[] args )
 	{
 		var command = new AddAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
 	private void Lookup( params string[] args )
 	{
 		var command = new ConnectionLookup();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
@@ -94,7 +94,7 @@ public class AccountTests : CommandTest
 	{
 		AddFolderAndS3( "/tmp/backups" );
 		var command = new EditAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "/accountName", "Cloud", "/newAccountName", "Renamed", "/key", "K2", "/bucket", "bucket2", "/prefix", "pc2" } );
 		Assert.Contains( Resources.Account_is_successfully_modified, Output );
 
@@ -103,7 +103,7 @@ public class AccountTests : CommandTest
 		Assert.Equal( new[] { "K2", "SK", "bucket2", "pc2" }, new[] { cloud.Key, cloud.SecretKey, cloud.Bucket, cloud.BackupPath } );
 
 		command = new EditAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "/accountName", "Cloud", "/key", "K3" } );
 		Assert.Contains( "Account not found: Cloud", Output );
 	}
@@ -113,10 +113,10 @@ public class AccountTests : CommandTest
 	{
 		AddFolderAndS3( "/tmp/backups" );
 		var command = new DeleteAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "Cloud" } );
 		command = new DeleteAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "Cloud" } );
 
 		Assert.Contains( "Account is deleted: Cloud", Output );

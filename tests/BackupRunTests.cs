@@ -103,7 +103,7 @@ public class BackupRunTests : BackupTest
 	{
 		Plan plan = SavePlan( "enc", Local );
 		var command = new PlanManagementCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString410", "enc" } );
 		PlanRunner.Wait( plan.ID );
 
@@ -139,7 +139,7 @@ public class BackupRunTests : BackupTest
 	public void AOneOffBackupAppliesItsFiltersAndFolderExclusions()
 	{
 		var command = new BackupTask();
-		command.CreateInfoItem();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString397", Source, "-CachedString423", "*.log",
 			"-CachedString419", "sub", "-CopyOptionName", "yes" } );
 
@@ -159,7 +159,7 @@ public class BackupRunTests : BackupTest
 
 		CommandContext.IsStructuredOutput = true;
 		var command = new BackupListCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString397", Path.Combine( Source, "a.txt" ), "-GetFilterArgKey", Source } );
 
 		string xml = Output;
@@ -179,7 +179,7 @@ public class BackupRunTests : BackupTest
 
 		CommandContext.IsStructuredOutput = true;
 		var command = new BackupPrefixesCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local" } );
 
 		Assert.Contains( "<Default>false</Default><Name>host1</Name>", Output.Replace( "\n", "" ).Replace( " ", "" ) );
@@ -196,7 +196,7 @@ public class BackupRunTests : BackupTest
 		Assert.Equal( 2, Versions( Store, "TorbeRo_host1", "a.txt" ).Length );
 
 		var command = new DeleteFilesCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-path", Path.Combine( Source, "a.txt" ), "-wildcard", "*.log", "-path", "/no/such/file", "-path", Path.Combine( Source, "sub" ) } );
 
 		Assert.Empty( StoredFiles( Store ) );
@@ -213,7 +213,7 @@ public class BackupRunTests : BackupTest
 		RunPlan( plan );
 
 		var command = new PlanCopyCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "cloud", "-nb", "migrating", "-nc", "bucket2" } );
 
 		string[] source = StoredFiles( Path.Combine( CloudRoot, "bucket1" ) );
@@ -223,7 +223,7 @@ public class BackupRunTests : BackupTest
 		Assert.Equal( File.ReadAllBytes( Path.Combine( CloudRoot, "bucket1", source[ 0 ] ) ), File.ReadAllBytes( Path.Combine( CloudRoot, "bucket2", copied[ 0 ] ) ) );
 
 		var again = new PlanCopyCommand();
-		again.GetDefaultAccount();
+		again.CreateCommandWord();
 		again.Run( new[] { "-VerifyOptionName", "cloud", "-nb", "elsewhere" } );
 		Assert.Contains( "Nt", Output );
 		Assert.Equal( 4, StoredFiles( Path.Combine( CloudRoot, "bucket2" ) ).Length );

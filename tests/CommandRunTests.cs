@@ -13,7 +13,7 @@ public class CommandRunTests : CommandTest
 	private string Run( params string[] args )
 	{
 		var command = new EngineInfoCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}

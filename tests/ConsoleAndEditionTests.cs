@@ -14,14 +14,14 @@ public class ConsoleAndEditionTests : CommandTest
 	private void Console( params string[] args )
 	{
 		var command = new ConsoleManagementCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
 	private void Edition( params string[] args )
 	{
 		var handler = new AppCommandHandler();
-		handler.GetDefaultAccount();
+		handler.CreateCommandWord();
 		handler.ParseArguments( args );
 	}
 
@@ -84,7 +84,7 @@ public class ConsoleAndEditionTests : CommandTest
 	{
 		LicenseData.Instance.DefaultProductID = "MANAGED";
 		var info = new EngineInfoCommand();
-		info.GetDefaultAccount();
+		info.CreateCommandWord();
 		info.Run( new[] { "-MC" } );
 		Assert.Contains( "MANAGED", Output );
 		Assert.Contains( "Mb" + Guid.Empty, Output );
@@ -145,7 +145,7 @@ public class ConsoleAndEditionTests : CommandTest
 	public void RestartStartsTheInstalledServiceOrNothing()
 	{
 		var restart = new RestartAppCommand();
-		restart.GetDefaultAccount();
+		restart.CreateCommandWord();
 		restart.Run( new[] { "-RestartServiceAlias" } );
 		Assert.DoesNotContain( "RestartingMessage", Output );
 		var service = Path.Combine( ProgramFolder, EngineSettings.ServiceName + ".exe" );

@@ -43,7 +43,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new DatabaseBackupCommand();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -52,7 +52,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new DatabaseBackupTask();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -61,7 +61,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new RestoreDatabaseTask();
-		command.CreateConnectionOption();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}

@@ -19,7 +19,7 @@ public class DiagnosticsTests : CommandTest
 	private void Status( params string[] args )
 	{
 		var status = new StatusCommand();
-		status.GetDefaultAccount();
+		status.CreateCommandWord();
 		status.ParseArguments( args );
 	}
 
@@ -75,7 +75,7 @@ public class DiagnosticsTests : CommandTest
 	public void DiagnosticMailGoesToThePickupFolderWithTheArchive()
 	{
 		var sender = new DiagnosticEmailSender();
-		sender.GetDefaultAccount();
+		sender.CreateCommandWord();
 		sender.ParseArguments( new[] { "-email", "nobody" } );
 		Assert.Contains( "'nobody' is none", Output );
 		sender = new DiagnosticEmailSender();
@@ -91,7 +91,7 @@ public class DiagnosticsTests : CommandTest
 	public void LogsAreUploadedNamedForTheCase()
 	{
 		var uploader = new SupportLogUploader();
-		uploader.GetDefaultAccount();
+		uploader.CreateCommandWord();
 		uploader.ParseArguments( new[] { "-ticket" } );
 		Assert.Contains( "Option -ticket needs a value", Output );
 		uploader = new SupportLogUploader();
@@ -105,7 +105,7 @@ public class DiagnosticsTests : CommandTest
 	public void AdminRunsTheCommandInANewProcessOnTheSameSettings()
 	{
 		var admin = new AdminCommandRunner();
-		admin.AddDefaultOptions();
+		admin.CreateCommandWord();
 		admin.Run( new[] { "-S", "x" } );
 		Assert.Contains( "Give the command to run with -command.", Output );
 		admin = new AdminCommandRunner();

@@ -88,7 +88,7 @@ public abstract class DiskImageTest : CommandTest
 	protected void Create( params string[] args )
 	{
 		var command = new CreateImagePlanCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
@@ -183,7 +183,7 @@ public class DiskImageTests : DiskImageTest
 	{
 		Create( "-VerifyOptionName", "local", "-CachedString169", "img", "-CopyOptionName", "yes" );
 		var command = new BackupDiskImageCommand();
-		command.BuildOptions();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString169", "img", "-CachedString176", "img2", "-CopyOptionName", "no" } );
 
 		var plan = (BackupDiskImagePlan)PlanManager.FindPlan( "img2" );
@@ -258,7 +258,7 @@ public class DiskImageTests : DiskImageTest
 	public void ListingLocalDisksShowsTheirSupportedVolumes()
 	{
 		var command = new DiskListCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-GetFixedArgKey" } );
 
 		Assert.Contains( "Disk 0 disk0.vhdGetDiskIdSeparator" + MbrDiskId, Output );
@@ -270,7 +270,7 @@ public class DiskImageTests : DiskImageTest
 		{
 			Console_.GetStringBuilder().Clear();
 			command = new DiskListCommand();
-			command.GetDefaultAccount();
+			command.CreateCommandWord();
 			command.Run( args );
 			Assert.Equal( args.Length == 3, Output.Contains( "GetVolumeSupportedLabel        False" ) );
 		}
@@ -282,7 +282,7 @@ public class DiskImageTests : DiskImageTest
 	{
 		CreateAndRun( 2 );
 		var command = new ListBackupsCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-VolumesOptionName" } );
 
 		Assert.Contains( "Backup type: FullBackupType", Output );
@@ -296,7 +296,7 @@ public class DiskImageTests : DiskImageTest
 	{
 		CreateAndRun( 1 );
 		var command = new ListDisksCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-DiskIdOptionName", MbrDiskId.ToString() } );
 
 		Assert.Contains( "FullBackupType", Output );
@@ -304,10 +304,10 @@ public class DiskImageTests : DiskImageTest
 		Assert.DoesNotContain( "disk1.img", Output );
 
 		command = new ListDisksCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-DiskIdOptionName", "disk0" } );
 		var backups = new ListBackupsCommand();
-		backups.GetDefaultAccount();
+		backups.CreateCommandWord();
 		backups.Run( new[] { "-VerifyOptionName", "local", "-DiskIdOptionName", "disk0" } );
 		Assert.Equal( 2, Output.Split( '\n' ).Count( line => line.StartsWith( "Invalid value in parameter: DiskIdOptionName" ) ) );
 	}
@@ -318,7 +318,7 @@ public class DiskImageTests : DiskImageTest
 		BackupDiskImagePlan plan = CreateAndRun( 2 );
 		DateTime first = new DiskImageBrowserProbe( Local ).Dates()[ 0 ];
 		var command = new DeleteDiskImageCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-IbbDateOption", first.ToString( System.Globalization.CultureInfo.InvariantCulture ) } );
 
 		Assert.Equal( 6, Output.Split( '\n' ).Count( line => line.StartsWith( "File successfully deleted" ) ) );
@@ -326,7 +326,7 @@ public class DiskImageTests : DiskImageTest
 		Assert.Empty( Stored( plan, MbrDiskId.ToString() ) );
 
 		command = new DeleteDiskImageCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-IbbDateOption", first.ToString( System.Globalization.CultureInfo.InvariantCulture ) } );
 		Assert.Contains( "Specified image based backup is not found", Output );
 	}
@@ -339,7 +339,7 @@ public class DiskImageTests : DiskImageTest
 		PlanManager.RunJob( plan, true );
 		string export = Folder( "export" );
 		var command = new DiskImageBackupJob();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( new[] { "-Bg", export } );
 
 		string disk = Path.Combine( export, "local", "TorbeRo_host1_", DiskImageStore.Root, plan.ID.ToString(), MbrDiskId.ToString() );
@@ -366,7 +366,7 @@ public class DiskImageTests : DiskImageTest
 		storage.History.GetFileVersions( storage.DestinationId ).ToList().ForEach( version => storage.History.DeleteFileVersion( storage.DestinationId, version.StorageKey ) );
 		string export = Folder( "export" );
 		var command = new DiskImageBackupJob();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( new[] { "-Bg", export } );
 
 		Assert.Contains( "CachedString691", Output );
@@ -422,7 +422,7 @@ public class DiskImageTests : DiskImageTest
 	public void TheDiskDiagnosticIsOfferedUnlicensedAndReportsEveryDisk()
 	{
 		var dispatcher = new CommandDispatcher();
-		dispatcher.GetDefaultAccount();
+		dispatcher.CreateCommandWord();
 		dispatcher.Dispatch( string.Empty, new[] { "hW" } );
 
 		string[] lines = Output.Split( '\n' ).Select( line => line.Trim() ).ToArray();
@@ -437,7 +437,7 @@ public class DiskImageTests : DiskImageTest
 		string media = Path.Combine( DataFolder, "media" ), drivers = Folder( "drivers" );
 		File.WriteAllText( Path.Combine( drivers, "net.inf" ), "driver" );
 		var command = new RecoveryCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-DestinationOptionName", media, "-PasswordOptionLongName", "pw", "-CachedString709", "256", "-CachedString716", drivers } );
 
 		if ( !command.AddDefaultOptions() )
@@ -453,7 +453,7 @@ public class DiskImageTests : DiskImageTest
 		Assert.True( File.Exists( Path.Combine( media, "Drivers", "net.inf" ) ) );
 
 		command = new RecoveryCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-DestinationOptionName", media, "-CachedString709", "100" } );
 		Assert.Contains( "CachedString720", Output );
 	}
@@ -513,7 +513,7 @@ public class EncryptedFileSplitTests : BackupTest
 		string stored = Path.Combine( Store, Versions( Store, "TorbeRo_host1", "a.txt" ).Single() );
 		string data = Path.Combine( DataFolder, "a.data" );
 		var command = new SimpleCommandBase();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString397", stored, "-TargetOptionName", data } );
 
 		ChunkHeader header;
@@ -537,7 +537,7 @@ public class EncryptedFileSplitTests : BackupTest
 		string plain = Path.Combine( DataFolder, "plain.bin" );
 		File.WriteAllText( plain, "not encrypted" );
 		var command = new SimpleCommandBase();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 
 		Exception refused = Assert.Throws<Exception>( () => command.Run( new[] { "-CachedString397", plain, "-TargetOptionName", plain + ".data" } ) );
 		Assert.Equal( "InvalidHeaderMessage", refused.Message );

@@ -12,14 +12,14 @@ public class LicenseTests : CommandTest
 	private void Dispatch( params string[] args )
 	{
 		var dispatcher = new CommandDispatcher();
-		dispatcher.GetDefaultAccount();
+		dispatcher.CreateCommandWord();
 		dispatcher.Dispatch( null, args );
 	}
 
 	private void Activate( params string[] args )
 	{
 		var command = new ListPathsCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
@@ -29,7 +29,7 @@ public class LicenseTests : CommandTest
 	public void LicenceInfoReportsTheUnlicensedState()
 	{
 		var info = new LicenseInfoCommand();
-		info.GetDefaultAccount();
+		info.CreateCommandWord();
 		info.Run( new string[0] );
 		Assert.Contains( Resources.strNotLicensed, Output );
 	}
@@ -47,7 +47,7 @@ public class LicenseTests : CommandTest
 	public void ResetLicenceNeedsALicence()
 	{
 		var reset = new ResetLicenseCommand();
-		reset.GetDefaultAccount();
+		reset.CreateCommandWord();
 		reset.Run( new string[0] );
 		Assert.Contains( "ResetRequiresLicense", Output );
 		Assert.DoesNotContain( Resources.strResettingLicense, Output );
@@ -57,7 +57,7 @@ public class LicenseTests : CommandTest
 	public void RemoveStoresTheTrialActivationCode()
 	{
 		var remove = new RemoveCommand();
-		remove.GetDefaultAccount();
+		remove.CreateCommandWord();
 		remove.Run( new[] { "-Mo", "TRIAL-42" } );
 		Assert.Contains( "<TrialActivationCode>TRIAL-42</TrialActivationCode>", File.ReadAllText( LicenceFile ) );
 		Assert.False( LicenseService<LicenseProduct>.IsLicensed() );

@@ -21,7 +21,7 @@ public class ManagedAccountTests : CommandTest
 	private void Edit( params string[] args )
 	{
 		var command = new EditMbsAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
@@ -47,9 +47,9 @@ public class ManagedAccountTests : CommandTest
 	[Fact]
 	public void TheManagedEditorIsTypedWithTheEditAccountWordThatNoEarlierCommandTakes()
 	{
-		CommandOption word = new EditMbsAccountCommand().GetDefaultAccount();
-		Assert.True( word.IsCommand( new EditAccountCommand().GetDefaultAccount().Name ) );
-		Assert.False( new RestorePlanCommand().CreateOptions().IsCommand( word.Name ) );
+		CommandOption word = new EditMbsAccountCommand().CreateCommandWord();
+		Assert.True( word.IsCommand( new EditAccountCommand().CreateCommandWord().Name ) );
+		Assert.False( new RestorePlanCommand().CreateCommandWord().IsCommand( word.Name ) );
 	}
 
 	[Fact]
@@ -69,10 +69,10 @@ public class ManagedAccountTests : CommandTest
 	public void AddOffersTheManagedStorageAndFoldersOnly()
 	{
 		var command = new AddAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString122", "u@x.example", "-CachedString123", "pw" } );
 		command = new AddAccountCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString121", "CachedString82", "-CachedString117", "Az", "-CachedString147", "c" } );
 
 		Assert.Contains( Resources.Account_is_successfully_created, Output );
@@ -84,7 +84,7 @@ public class ManagedAccountTests : CommandTest
 	public void AccountUpdateStopsUnlicensedAndTheUninstallNoticeReachesTheService()
 	{
 		var command = new AccountUpdateCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.ParseArguments( new string[0] );
 		Assert.Contains( "NotActivated", Output );
 

@@ -14,14 +14,14 @@ public class NetworkCredentialsTests : CommandTest
 	private void Add( params string[] args )
 	{
 		var command = new AddNetworkCredentialsCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
 	private void Delete( params string[] args )
 	{
 		var command = new DeleteNetworkCredentialsCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 	}
 
@@ -72,7 +72,7 @@ public class NetworkCredentialsTests : CommandTest
 		EngineSettings.Save( false );
 
 		var command = new NetworkCredentialsListCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-MN" } );
 
 		var lines = Output.Split( '\n' );
@@ -92,7 +92,7 @@ public class NetworkCredentialsTests : CommandTest
 		Func<string[], string> run = args =>
 		{
 			var command = new MachineNameMigrationJob();
-			command.GetDefaultAccount();
+			command.CreateCommandWord();
 			command.Run( args );
 			return File.ReadAllText( file );
 		};

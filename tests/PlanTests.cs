@@ -53,7 +53,7 @@ public abstract class PlanTest : CommandTest
 	{
 		Fresh();
 		var command = new PlanCommandBase();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -62,7 +62,7 @@ public abstract class PlanTest : CommandTest
 	{
 		Fresh();
 		var command = new SavePlanCommand();
-		command.CreateOptionSet();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -71,7 +71,7 @@ public abstract class PlanTest : CommandTest
 	{
 		Fresh();
 		var command = new PlanDetailsWriter();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -205,7 +205,7 @@ public class PlanTests : PlanTest
 		{
 			Fresh();
 			var command = new BackupPlanCommand();
-			command.GetDefaultAccount();
+			command.CreateCommandWord();
 			command.Run( new[] { "-plan", name } );
 		}
 		Assert.Contains( "Not a backup plan: Back", Output );
@@ -218,7 +218,7 @@ public class PlanTests : PlanTest
 		EngineSettings.Instance.Accounts.Clear();
 		Fresh();
 		var command = new BackupPlanCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( new[] { "-plan", "Docs" } );
 
 		Assert.Contains( "The run of backup plan Docs has ended: 0 files backed up", Output );
@@ -236,7 +236,7 @@ public class PlanTests : PlanTest
 		{
 			Fresh();
 			var command = new DeleteBackupPlanCommand();
-			command.GetPlan();
+			command.CreateCommandWord();
 			command.Run( args );
 			output += Output;
 		}
@@ -257,7 +257,7 @@ public class PlanTests : PlanTest
 		{
 			Fresh();
 			var command = new PlanManagementCommand();
-			command.GetDefaultAccount();
+			command.CreateCommandWord();
 			command.Run( args );
 			output += Output;
 		}
@@ -276,7 +276,7 @@ public class PlanTests : PlanTest
 		{
 			Fresh();
 			var command = new SavePlansTask();
-			command.GetDefaultAccount();
+			command.CreateCommandWord();
 			command.Run( args );
 		}
 		Assert.Contains( "PJ", Output );

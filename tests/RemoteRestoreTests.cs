@@ -72,7 +72,7 @@ public class RemoteRestoreTests : BackupTest
 	internal static string RemoteRestore( string serviceFolder, string address, Guid planId, params string[] more )
 	{
 		var command = new VersionCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.ParseArguments( new[] { "-PlanIdOption", planId.ToString(), "-UserOption", "u@x.example", "-PasswordOption", "pw", "-ServiceOption", address }.Concat( more ).ToArray() );
 		string calls = Path.Combine( serviceFolder, planId + ".calls" );
 		return File.Exists( calls ) ? File.ReadAllText( calls ) : string.Empty;

@@ -14,7 +14,7 @@ public class RestoreTests : BackupTest
 	{
 		Console_.GetStringBuilder().Clear();
 		var command = new RestoreFilesCommand();
-		command.GetDefaultAccount();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -83,7 +83,7 @@ public class RestoreTests : BackupTest
 		File.WriteAllText( Path.Combine( Source, "a.txt" ), "changed" );
 
 		var command = new RestoreCommand();
-		command.CreateOptions();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "back", "-CachedString397", Source, "-CachedString660", "secret" } );
 
 		Assert.Equal( Source, ( (RestorePlan)PlanManager.FindPlan( "back" ) ).Items.Single().Path );
@@ -91,7 +91,7 @@ public class RestoreTests : BackupTest
 		Assert.False( File.Exists( Path.Combine( Source, "sub", "d.txt" ) ) );
 
 		command = new RestoreCommand();
-		command.CreateOptions();
+		command.CreateCommandWord();
 		command.Run( new[] { "-VerifyOptionName", "local", "-CachedString169", "deleted", "-CachedString397", Source, "-CachedString660", "secret", "-CachedString585", "yes", "-CachedString595" } );
 		Assert.Equal( "delta", File.ReadAllText( Path.Combine( Source, "sub", "d.txt" ) ) );
 		Assert.True( ( (RestorePlan)PlanManager.FindPlan( "deleted" ) ).LimitRestore );
@@ -107,7 +107,7 @@ public class RestoreTests : BackupTest
 		string target = Path.Combine( DataFolder, "restored" );
 
 		var command = new RestorePlanCommand();
-		command.CreateOptions();
+		command.CreateCommandWord();
 		command.Run( new[] { "-CachedString169", "back", "-VerifyOptionName", "local", "-CachedString397", Path.Combine( Source, "a.txt" ),
 			"-CachedString575", target, "-CachedString512", "2021-03-04 05:06", "-CachedString588", "-CachedString591" } );
 

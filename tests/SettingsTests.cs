@@ -14,14 +14,14 @@ public class SettingsTests : CommandTest
 	private void Settings( bool advanced, params string[] args )
 	{
 		var page = new SettingsPage();
-		page.GetDefaultAccount();
+		page.CreateCommandWord();
 		page.ApplyAdvancedMode( advanced, args );
 	}
 
 	private void Notification( params string[] args )
 	{
 		var page = new SettingsPage();
-		page.AddDefaultOptions();
+		page.CreateAdvancedCommandWord();
 		page.ParseArguments( args );
 	}
 
@@ -173,7 +173,7 @@ public class SettingsTests : CommandTest
 		TordaFenLogger.LogFileName = EngineSettings.Instance.CommandLineLogFilePath;
 		TordaFenLogger.Start( -1 );
 		var reset = new ResetSettingsCommand();
-		reset.GetDefaultAccount();
+		reset.CreateCommandWord();
 		reset.ParseArguments( new[] { "-nosuch" } );
 		Assert.True( File.Exists( db ) );
 		reset = new ResetSettingsCommand();
@@ -198,7 +198,7 @@ public class SettingsTests : CommandTest
 		}
 		long before = new FileInfo( file ).Length;
 		var database = new DatabaseCommand();
-		database.GetDefaultAccount();
+		database.CreateCommandWord();
 		database.Run( new[] { "-ShrinkOptionName" } );
 		Assert.True( new FileInfo( file ).Length < before / 10 );
 		Assert.Contains( "The history database is shrunk from " + before, Output );
@@ -208,7 +208,7 @@ public class SettingsTests : CommandTest
 	public void ShrinkWithoutADatabaseSaysSo()
 	{
 		var database = new DatabaseCommand();
-		database.GetDefaultAccount();
+		database.CreateCommandWord();
 		database.Run( new[] { "-ShrinkOptionName" } );
 		Assert.Contains( "There is no history database", Output );
 		Assert.False( File.Exists( EngineSettings.CurrentDatabaseFilePath ) );
