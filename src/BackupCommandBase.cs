@@ -70,7 +70,7 @@ public class BackupCommandBase : PlanSettingsBase
     /// AddEncryptionAndStorageOptions must run first so the shared option fields exist before the rest are
     /// added.
     /// </summary>
-    public void AddDefaultOptions()
+    public void AddBackupPlanOptions()
     {
         AddEncryptionAndStorageOptions();
 
@@ -114,7 +114,7 @@ public class BackupCommandBase : PlanSettingsBase
     // ===============================================
     // READ VALUES/ACTIONS FROM INPUTS
     // ===============================================
-    public bool GetCommandOption()
+    public bool ValidateStorageClassOptions()
     {
         // standard-IA
         if (StandardIaToggle.IsSpecified() && !StandardIaToggle.IsBooleanValue())
@@ -129,7 +129,7 @@ public class BackupCommandBase : PlanSettingsBase
             return false;
         }
         // This only fails when both toggles are yes. Any other pair is allowed and settled by the
-        // order in IsCommandSelected.
+        // order in ApplyEncryptionAndStorageSettings.
         if (StandardIaToggle.IsSpecified() && OneZoneIaToggle.IsSpecified() &&
             StandardIaToggle.GetBoolValue() == OneZoneIaToggle.GetBoolValue() && StandardIaToggle.GetBoolValue())
         {
@@ -181,7 +181,7 @@ public class BackupCommandBase : PlanSettingsBase
     /// Applies encryption, server-side encryption, storage class and compression to the plan. Only
     /// bad encryption input returns false.
     /// </summary>
-    public bool IsCommandSelected()
+    public bool ApplyEncryptionAndStorageSettings()
     {
         BaseBackupPlan plan = (BaseBackupPlan)Plan;
 
@@ -240,9 +240,9 @@ public class BackupCommandBase : PlanSettingsBase
         }
 
         // This must stay after the encryption block so that, when both conditions hold, encryption
-        // is switched off even if it was just enabled. If base.GetCommandOption() returns false,
+        // is switched off even if it was just enabled. If IsEditMode() returns false,
         // DestinationSetting is not checked.
-        if (base.GetCommandOption() && DestinationSetting.IsSpecified())
+        if (IsEditMode() && DestinationSetting.IsSpecified())
         {
             Plan.UseEncryption = false;
             WriteMessage(StringTable.LogEncryptionDisabled());
@@ -274,7 +274,7 @@ public class BackupCommandBase : PlanSettingsBase
         // storage class by name
         if (StorageClassChoice.IsSpecified())
         {
-            // This relies on GetCommandOption having already accepted the name. An unmatched name
+            // This relies on ValidateStorageClassOptions having already accepted the name. An unmatched name
             // gives the enum's zero value, and the indexer below throws if that key is not in the
             // table.
             var storageClass = StorageClassNames.FirstOrDefault(cls => cls.Value.ToLower() == StorageClassChoice.GetValue().ToLower());
@@ -293,16 +293,16 @@ public class BackupCommandBase : PlanSettingsBase
         return true;
     }
 
-    protected bool GetAccountMode()
+    protected bool ApplyActionSettings()
     {
-        if (RetentionSetting.IsSpecified() && base.AddDefaultOptions())
+        if (RetentionSetting.IsSpecified() && IsCreateMode())
         {
             Plan.SyncBeforeRun = true;
         }
 
         // When both conditions hold, this second assignment replaces the unconditional true set
         // above.
-        if (RetentionSetting.IsSpecified() && base.GetCommandOption())
+        if (RetentionSetting.IsSpecified() && IsEditMode())
         {
             Plan.SyncBeforeRun = RetentionSetting.GetBoolValue();
         }
@@ -348,7 +348,7 @@ public class BackupCommandBase : PlanSettingsBase
         else if (Plan.Actions.Post != null)
             Plan.Actions.Post.Enabled = false;
 
-        base.GetAccountMode();
+        ApplyNotificationSettings();
 
         return true;
     }
@@ -357,7 +357,7 @@ public class BackupCommandBase : PlanSettingsBase
     /// Applies retention settings. Returns false only when there is no plan, and invalid values
     /// never fail the command.
     /// </summary>
-    public bool WriteUsage()
+    public bool ApplyRetentionSettings()
     {
         BaseBackupPlan plan = (BaseBackupPlan)Plan;
         // A null Plan passes the cast and returns false. A plan of any other type throws

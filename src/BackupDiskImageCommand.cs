@@ -130,7 +130,7 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
 
         // &= evaluates its right side even after a failure, so every check still runs and reports
         // its own problems.
-        succeeded &= ((BackupCommandBase)this).IsCommandSelected();
+        succeeded &= ApplyEncryptionAndStorageSettings();
 
         if (SourceSetting.IsSpecified())
         {
@@ -148,7 +148,7 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
 
         // Unlike the &= checks, a false result here or from ApplySchedule stops the remaining
         // steps at once.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
         {
             return false;
         }
@@ -163,9 +163,9 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
             return false;
         }
         
-        succeeded &= ((BackupCommandBase)this).WriteUsage();
-        succeeded &= ((BackupCommandBase)this).GetAccountMode();
-        succeeded &= IsCommandSelected();
+        succeeded &= ApplyRetentionSettings();
+        succeeded &= ApplyNotificationSettings();
+        succeeded &= ApplyEncryptionAndStorageSettings();
 
         // A summary is printed only for a schedule that is still enabled after the edits.
         if (((BasePlan)curPlan).Schedule.Enabled)

@@ -139,7 +139,7 @@ public class BackupTask : BackupCommandBase
 
     protected override void InitializeCommand()
     {
-        base.AddEncryptionAndStorageOptions();
+        AddEncryptionAndStorageOptions();
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
@@ -238,7 +238,7 @@ public class BackupTask : BackupCommandBase
             return false;
         }
 
-        return this.GetCommandOption();
+        return this.ValidateStorageClassOptions();
     }
 
     /// <summary>

@@ -35,8 +35,8 @@ public class CreateImagePlanCommand : BackupPlanHolder
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).AddPlanOptions();
-        base.AddDefaultOptions();
+        AddPlanOptions();
+        AddBackupPlanOptions();
         ((CommandBase)this).AddDefaultOptions();
         // The force-full schedule, as the file plans have it.
         // AddReportSettings hands its options out in another order than ApplySchedule takes them (see
@@ -52,12 +52,12 @@ public class CreateImagePlanCommand : BackupPlanHolder
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
         {
             return false;
         }
 
-        if (!((BackupCommandBase)this).GetCommandOption())
+        if (!ValidateStorageClassOptions())
         {
             return false;
         }
@@ -128,7 +128,7 @@ public class CreateImagePlanCommand : BackupPlanHolder
             plan.Tag = NoCacheOption.GetValue();
         }
 
-        if (!((BackupCommandBase)this).IsCommandSelected() || !((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyEncryptionAndStorageSettings() || !ApplyScheduleSettings())
         {
             return false;
         }
@@ -142,7 +142,7 @@ public class CreateImagePlanCommand : BackupPlanHolder
             return false;
         }
 
-        if (!((BackupCommandBase)this).WriteUsage() || !((BackupCommandBase)this).GetAccountMode())
+        if (!ApplyRetentionSettings() || !ApplyNotificationSettings())
         {
             return false;
         }

@@ -197,12 +197,12 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	/// </summary>
 	protected override bool CanExecute()
 	{
-		if (!((PlanSettingsBase)this).IsCommandSelected())
+		if (!ValidatePlanTarget())
 		{
 			return false;
 		}
 
-		if (!this.GetCommandOption())
+		if (!this.ValidateStorageClassOptions())
 		{
 			return false;
 		}
@@ -214,7 +214,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	{
 		BackupDatabasePlan sqlPlan = (BackupDatabasePlan)this.Plan;
 
-	    if (((PlanSettingsBase)this).AddDefaultOptions())
+	    if (IsCreateMode())
 	    {
 	        // The connection ID is taken from the account found in OnExecute, so TargetAccount
 	        // must not be null at this point.
@@ -283,9 +283,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	        sqlPlan.Verify = verifyOption.IsEnabled();
 	    }
 
-		this.IsCommandSelected();
+		this.ApplyEncryptionAndStorageSettings();
 
-		if (!((PlanSettingsBase)this).WriteUsage())
+		if (!ApplyScheduleSettings())
 		{
 			return false;
 		}
@@ -324,9 +324,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
 			MessageLog.WriteError(StringTable.TLogScheduleDisabled(), new string[0]);
         }
 
-		this.WriteUsage();
+		this.ApplyRetentionSettings();
 
-		this.GetAccountMode();
+		this.ApplyActionSettings();
 
 		// Each schedule is printed only if it is still enabled after the checks above, so a
 		// differential or log schedule turned off there is not shown.
@@ -358,9 +358,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
     
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).AddPlanOptions();
+        AddPlanOptions();
 
-        this.AddDefaultOptions();
+        this.AddBackupPlanOptions();
 
         //instance
         this.instanceOption = new CommandOption(StringTable.InstanceOption(), StringTable.InstanceOptionDescription());

@@ -2,8 +2,9 @@ using System;
 using App.Resources;
 
 /// <summary>
-/// Base for restore commands. AddDefaultOptions registers the restore options, GetCommandOption
-/// validates them, and IsCommandSelected writes them into the restore plan and logs each one.
+/// Base for restore commands. AddFileRestoreOptions registers the restore options,
+/// ValidateFileRestoreOptions validates them, and ApplyFileRestoreOptions writes them into the
+/// restore plan and logs each one.
 /// </summary>
 public abstract class FileRestoreCommandBase : RestoreCommandBase {
     protected CommandOption DestinationOption;
@@ -27,7 +28,7 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
     /// This must run before the other methods, which dereference these fields and would throw
     /// NullReferenceException on a null one.
     /// </summary>
-    public void AddDefaultOptions() {
+    public void AddFileRestoreOptions() {
         this.DestinationOption = new CommandOption(StringTable.CachedString575(), StringTable.CachedString576(), StringTable.CachedString577());
         this.DestinationOption.GetAliases().Add(StringTable.CachedString578());
         ((CommandBase)this).GetOutputWriter().Add(this.DestinationOption);
@@ -53,28 +54,28 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         this.LimitRestoreOption = new CommandOption(StringTable.CachedString595(), StringTable.CachedString596());
         ((CommandBase)this).GetOutputWriter().Add(this.LimitRestoreOption);
     }
-    protected internal bool GetCommandOption() {
+    protected internal bool ValidateFileRestoreOptions() {
         // Each option is checked only when the base check returns true. The first invalid option
         // shows its error and stops the check with false.
-        if (((PlanSettingsBase)this).GetCommandOption()) {
+        if (IsEditMode()) {
             if (this.SkipExistingOption.IsSpecified() && !this.SkipExistingOption.IsBooleanValue()) {
                 MessageLog.WriteError(StringTable.CachedString597(), new string[0]);
                 return false;
             }
         }
-        if (((PlanSettingsBase)this).GetCommandOption()) {
+        if (IsEditMode()) {
             if (this.RestoreDeletedOption.IsSpecified() && !this.RestoreDeletedOption.IsBooleanValue()) {
                 MessageLog.WriteError(StringTable.CachedString598(), new string[0]);
                 return false;
             }
         }
-        if (((PlanSettingsBase)this).GetCommandOption()) {
+        if (IsEditMode()) {
             if (this.OnlyNewFilesOption.IsSpecified() && !this.OnlyNewFilesOption.IsBooleanValue()) {
                 MessageLog.WriteError(StringTable.CachedString599(), new string[0]);
                 return false;
             }
         }
-        if (((PlanSettingsBase)this).GetCommandOption()) {
+        if (IsEditMode()) {
             if (this.LimitRestoreOption.IsSpecified() && !this.LimitRestoreOption.IsBooleanValue()) {
                 MessageLog.WriteError(StringTable.CachedString600(), new string[0]);
                 return false;
@@ -84,7 +85,7 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         // support, specifying this option always fails.
         if (this.NtfsPermissionsOption.IsSpecified()) {
             if (EditionInfo.SupportsNtfsPermissions()) {
-                if (((PlanSettingsBase)this).GetCommandOption()) {
+                if (IsEditMode()) {
                     if (!this.NtfsPermissionsOption.IsBooleanValue()) {
                         MessageLog.WriteError(StringTable.CachedString601(), new string[0]);
                         return false;
@@ -93,7 +94,7 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
             }
             else {
                 // The specified flag is cleared so that NTFS permissions are not applied if
-                // IsCommandSelected runs despite the false result.
+                // ApplyFileRestoreOptions runs despite the false result.
                 this.NtfsPermissionsOption.SetSpecified(false);
                 MessageLog.WriteError(StringTable.CachedString602(), new string[0]);
                 return false;
@@ -101,7 +102,7 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         }
         return true;
     }
-    public bool IsCommandSelected() {
+    public bool ApplyFileRestoreOptions() {
         if (this.DestinationOption.IsSpecified()) {
             CommandOption r = this.DestinationOption;
             string[] j = new string[2];
@@ -141,13 +142,13 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         if (this.SkipExistingOption.IsSpecified()) {
             // When both base checks hold, the block below overwrites this fixed true, so it must
             // stay after this one. The fixed value remains only when just this check holds.
-            if (((PlanSettingsBase)this).AddDefaultOptions()) {
+            if (IsCreateMode()) {
                 this.GetPlan().SkipExistingFiles = true;
                 this.WriteMessage(StringTable.CachedString607());
             }
         }
         if (this.SkipExistingOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).GetCommandOption()) {
+            if (IsEditMode()) {
                 // The plan value is the option's state, and the log prints it.
                 this.GetPlan().SkipExistingFiles = this.SkipExistingOption.IsEnabled();
                 string x = StringTable.CachedString608();
@@ -157,13 +158,13 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
             }
         }
         if (this.RestoreDeletedOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).AddDefaultOptions()) {
+            if (IsCreateMode()) {
                 this.GetPlan().RestoreDeletedFiles = true;
                 this.WriteMessage(StringTable.CachedString609());
             }
         }
         if (this.RestoreDeletedOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).GetCommandOption()) {
+            if (IsEditMode()) {
                 this.GetPlan().RestoreDeletedFiles = this.RestoreDeletedOption.IsEnabled();
                 string z = StringTable.CachedString610();
                 object[] n = new object[1];
@@ -172,13 +173,13 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
             }
         }
         if (this.OnlyNewFilesOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).AddDefaultOptions()) {
+            if (IsCreateMode()) {
                 this.GetPlan().OnlyNewFiles = true;
                 this.WriteMessage(StringTable.CachedString611());
             }
         }
         if (this.OnlyNewFilesOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).GetCommandOption()) {
+            if (IsEditMode()) {
                 this.GetPlan().OnlyNewFiles = this.OnlyNewFilesOption.IsEnabled();
                 string ab = StringTable.CachedString612();
                 object[] o = new object[1];
@@ -187,13 +188,13 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
             }
         }
         if (this.NtfsPermissionsOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).AddDefaultOptions()) {
+            if (IsCreateMode()) {
                 this.GetPlan().RestoreNTFSPermissions = true;
                 this.WriteMessage(StringTable.CachedString613());
             }
         }
         if (this.NtfsPermissionsOption.IsSpecified()) {
-            if (((PlanSettingsBase)this).GetCommandOption()) {
+            if (IsEditMode()) {
                 this.GetPlan().RestoreNTFSPermissions = this.NtfsPermissionsOption.IsEnabled();
                 string ad = StringTable.CachedString614();
                 object[] p = new object[1];
@@ -203,13 +204,13 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
         }
         // The pattern matches the options above: first a fixed true, then, when the base check
         // holds, the option's own state replaces it.
-        if (((PlanSettingsBase)this).AddDefaultOptions()) {
+        if (IsCreateMode()) {
             if (this.LimitRestoreOption.IsSpecified()) {
                 this.GetPlan().LimitRestore = true;
                 this.WriteMessage(StringTable.CachedString615());
             }
         }
-        if (((PlanSettingsBase)this).GetCommandOption()) {
+        if (IsEditMode()) {
             if (this.LimitRestoreOption.IsSpecified()) {
                 this.GetPlan().LimitRestore = this.LimitRestoreOption.IsEnabled();
                 string af = StringTable.CachedString616();

@@ -118,8 +118,8 @@ public class PlanCommandBase : BackupPlanHolder {
     OutputPlanResult(Plan.ID);
   }
   protected override void InitializeCommand() {
-    ((PlanSettingsBase)this).AddPlanOptions();
-    base.AddDefaultOptions();
+    AddPlanOptions();
+    AddBackupPlanOptions();
     UseRansomwareDetection = new CommandOption(StringTable.CachedString392(), StringTable.CachedString393(), StringTable.CachedString179());
     UseRansomwareDetection.GetAliases().Add(StringTable.CachedString394());
     // Hidden from help but still accepted, including under its alias.
@@ -180,7 +180,7 @@ public class PlanCommandBase : BackupPlanHolder {
     ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
   }
   protected override bool CanExecute() {
-    if(!((PlanSettingsBase)this).IsCommandSelected()) {
+    if(!ValidatePlanTarget()) {
       return false;
     }
     // Include and exclude filters cannot be combined in one plan.
@@ -189,20 +189,20 @@ public class PlanCommandBase : BackupPlanHolder {
       return false;
     }
     // Some source items are required unless a list is already present.
-    if(((PlanSettingsBase)this).AddDefaultOptions() && !ItemsSelector.IsSpecified() && !SourceItems.IsSpecified() && PlanItemList == null) {
+    if(IsCreateMode() && !ItemsSelector.IsSpecified() && !SourceItems.IsSpecified() && PlanItemList == null) {
       MessageLog.WriteError(StringTable.CachedString432());
       return false;
     }
     if(BackupNtfsPermissions.IsSpecified() && !BackupNtfsPermissions.IsBooleanValue(true)) {
       return false;
     }
-    if(!base.GetCommandOption()) {
+    if(!ValidateStorageClassOptions()) {
       return false;
     }
     return base.CanExecute();
   }
   protected bool ValidateDeleteOptions() {
-    GetAccountMode();
+    ApplyActionSettings();
     // h means the option was given at all. i additionally needs it to be available and true, and j
     // needs the local-delete option to be given and enabled.
     bool h = KeepDeletedData != null && KeepDeletedData.IsSpecified();
@@ -229,7 +229,7 @@ public class PlanCommandBase : BackupPlanHolder {
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteIfDeletedLocallyAfter = DeleteCloudVersionOnLocalDelete.GetIntValue();
         // This path is reached when the stored plan already keeps deleted data in the cloud. The
         // local-delete option then wins and a warning is logged.
-        if(((PlanSettingsBase)this).GetCommandOption() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataAllowed && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
+        if(IsEditMode() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataAllowed && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
           ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud = false;
           MessageLog.WriteWarning(StringTable.CachedString436());
         }
@@ -248,12 +248,12 @@ public class PlanCommandBase : BackupPlanHolder {
       // The check at the top rejects both options being set together, so this path is reached only
       // when the stored plan already deletes cloud versions. The explicit keep option wins and a
       // warning is logged.
-      if(((PlanSettingsBase)this).GetCommandOption() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
+      if(IsEditMode() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally = false;
         MessageLog.WriteWarning(StringTable.CachedString438());
       }
     }
-    WriteUsage();
+    ApplyRetentionSettings();
     return true;
   }
   public bool ApplyToPlan() {
@@ -269,7 +269,7 @@ public class PlanCommandBase : BackupPlanHolder {
       return false;
     }
     ApplyPlanOptions();
-    if(!((PlanSettingsBase)this).WriteUsage()) {
+    if(!ApplyScheduleSettings()) {
       return false;
     }
     if(!ApplySchedule(h.ForceFullSchedule, DailySchedule, WeeklySchedule, RetentionDays, RetentionCount, RetentionPeriod, RetentionWeeks, YearlySchedule, RetentionMonths, MonthlySchedule, RetentionYears, RetentionMax)) {
@@ -391,7 +391,7 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteFormatted(StringTable.CachedString458(), new object[] {UseRansomwareDetection.GetBoolValue()} );
       }
     }
-    base.IsCommandSelected();
+    ApplyEncryptionAndStorageSettings();
   }
   public void OutputPlanResult(System.Guid h) {
     // Only structured output is written here; plain output has already been written during the

@@ -106,14 +106,14 @@ public abstract class PlanSettingsBase : CommandBase
         this.ActiveSetting = new CommandOption(Localization.StringTable.CachedString169(), Localization.StringTable.CachedString170());
         base.GetOutputWriter().Add(this.ActiveSetting);
 
-        if (this.AddDefaultOptions())
+        if (this.IsCreateMode())
         {
             this.PlanReference = new CommandOption(Localization.StringTable.CachedString171(), Localization.StringTable.CachedString172());
             this.PlanReference.GetAliases().Add(Localization.StringTable.CachedString173());
             base.GetOutputWriter().Add(this.PlanReference);
         }
 
-        if (this.GetCommandOption())
+        if (this.IsEditMode())
         {
             this.ConnectionSetting = new CommandOption(Localization.StringTable.CachedString174(), Localization.StringTable.CachedString175());
             // The connection option is inserted at position 1 rather than appended, so it is
@@ -138,15 +138,15 @@ public abstract class PlanSettingsBase : CommandBase
     }
 
     /// <summary>
-    /// These mode checks decide which options are created and which checks IsCommandSelected
+    /// These mode checks decide which options are created and which checks ValidatePlanTarget
     /// applies.
     /// </summary>
-    protected internal new bool AddDefaultOptions()
+    protected internal bool IsCreateMode()
     {
         return this.Mode == PlanMode.Backup2;
     }
 
-    protected internal new bool GetCommandOption()
+    protected internal bool IsEditMode()
     {
         return this.Mode == PlanMode.Restore;
     }
@@ -155,15 +155,15 @@ public abstract class PlanSettingsBase : CommandBase
     /// Requires a plan to act on. In Backup2 mode that is ActiveSetting or a plan reference. In
     /// Restore mode it is ActiveSetting or a connection. Each failure shows its own message.
     /// </summary>
-    protected internal new bool IsCommandSelected()
+    protected internal bool ValidatePlanTarget()
     {
-        if (this.AddDefaultOptions() && !this.ActiveSetting.IsSpecified() && !this.PlanReference.IsSpecified())
+        if (this.IsCreateMode() && !this.ActiveSetting.IsSpecified() && !this.PlanReference.IsSpecified())
         {
             MessageLog.WriteError(Localization.StringTable.CachedString182());
             return false;
         }
 
-        if (this.GetCommandOption() && !this.ActiveSetting.IsSpecified() && !this.ConnectionSetting.IsSpecified())
+        if (this.IsEditMode() && !this.ActiveSetting.IsSpecified() && !this.ConnectionSetting.IsSpecified())
         {
             MessageLog.WriteError(Localization.StringTable.CachedString183());
             return false;
@@ -268,7 +268,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// settings objects with new ones. It returns false before touching Plan when notifications are
     /// requested but the mail settings they need are empty.
     /// </summary>
-    protected internal new bool GetAccountMode()
+    protected internal bool ApplyNotificationSettings()
     {
         bool sendNotification = false;
         bool onlyOnFailure = false;
@@ -815,7 +815,7 @@ public abstract class PlanSettingsBase : CommandBase
     /// Applies the schedule options stored in fields to Plan.Schedule. Plan must be set before this
     /// runs.
     /// </summary>
-    protected internal new bool WriteUsage()
+    protected internal bool ApplyScheduleSettings()
     {
         bool result = this.ApplySchedule(this.Plan.Schedule, this.ScheduleTypeSetting, this.DailyTimeSetting, this.DailyRecurrenceSetting,
             this.DailyPeriodSetting, this.DailyFromSetting, this.DailyTillSetting, this.WeekDaysSetting, this.WeekNumberSetting,

@@ -69,9 +69,9 @@ public class RestoreCommand : FileRestoreCommandBase
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).AddPlanOptions();
-        ((RestoreCommandBase)this).AddDefaultOptions();
-        base.AddDefaultOptions();
+        AddPlanOptions();
+        AddRestorePlanOptions();
+        AddFileRestoreOptions();
         PlanFactory factory = new PlanFactory();
         DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         DisplayOption.SetMasked(true);
@@ -97,16 +97,16 @@ public class RestoreCommand : FileRestoreCommandBase
         // &= runs every check even after one fails, so all problems are reported in a single pass.
         bool isValid = true;
         isValid &= LoadRestorePlan();
-        isValid &= ((RestoreCommandBase)this).GetCommandOption();
-        isValid &= base.IsCommandSelected();
-        isValid &= GetAccountMode();
-        isValid &= WriteUsage();
+        isValid &= ApplyRestorePlanOptions();
+        isValid &= ApplyFileRestoreOptions();
+        isValid &= ApplyDecryptionPassword();
+        isValid &= ApplyPrePostActions();
         // A failure here stops validation at once and skips applying restore items.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
         {
             return false;
         }
-        isValid &= ((PlanSettingsBase)this).GetAccountMode();
+        isValid &= ApplyNotificationSettings();
         ApplyRestoreItems();
         return isValid;
     }
@@ -117,7 +117,7 @@ public class RestoreCommand : FileRestoreCommandBase
     /// </summary>
     protected bool LoadRestorePlan()
     {
-        if (((PlanSettingsBase)this).AddDefaultOptions())
+        if (IsCreateMode())
         {
             Plan = new RestorePlan();
             if (PlanReference.IsSpecified())
@@ -141,7 +141,7 @@ public class RestoreCommand : FileRestoreCommandBase
             }
         }
         // The name is applied after any load, so a given name overrides the loaded plan's name.
-        if (((PlanSettingsBase)this).GetCommandOption() && CredentialSetting.IsSpecified())
+        if (IsEditMode() && CredentialSetting.IsSpecified())
         {
             GetPlan().Name = CredentialSetting.GetValue();
         }
@@ -154,7 +154,7 @@ public class RestoreCommand : FileRestoreCommandBase
         {
             return false;
         }
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
         {
             return false;
         }
@@ -162,7 +162,7 @@ public class RestoreCommand : FileRestoreCommandBase
         {
             return false;
         }
-        if (!base.GetCommandOption())
+        if (!ValidateFileRestoreOptions())
         {
             return false;
         }
@@ -175,7 +175,7 @@ public class RestoreCommand : FileRestoreCommandBase
     /// </summary>
     private void ApplyRestoreItems()
     {
-        if (((PlanSettingsBase)this).GetCommandOption())
+        if (IsEditMode())
         {
             return;
         }

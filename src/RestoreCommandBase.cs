@@ -18,7 +18,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         return (BaseRestorePlan) Plan;
     }
 
-    public void AddDefaultOptions()
+    public void AddRestorePlanOptions()
     {
         // The third argument is formatted with the local time at the moment options are built, not
         // when the value is parsed.
@@ -35,7 +35,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
     }
 
 
-    public bool GetCommandOption()
+    public bool ApplyRestorePlanOptions()
     {
         // The path prefix is applied whether or not either branch below runs.
         if (PathOption.IsSpecified())
@@ -45,7 +45,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
 
         // Options that are not set get fixed defaults here: no sync before run and no plan
         // deletion.
-        if (base.AddDefaultOptions())
+        if (IsCreateMode())
         {
             if (ActiveSetting.IsSpecified())
             {
@@ -73,7 +73,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
 
         // Only options actually given are applied here, so unset ones keep the plan's current
         // values; both branches may run.
-        if (base.GetCommandOption())
+        if (IsEditMode())
         {
             if (RetentionSetting.IsSpecified())
             {
@@ -89,15 +89,15 @@ public abstract class RestoreCommandBase : PlanSettingsBase
             }
         }
 
-        return IsCommandSelected();
+        return ApplyPointInTime();
     }
 
     /// <summary>
     /// Keywords are checked before date parsing. An unset point in time leaves RestoreType
-    /// unchanged unless base.AddDefaultOptions() is true, and only an unparseable value returns
+    /// unchanged unless IsCreateMode() is true, and only an unparseable value returns
     /// false.
     /// </summary>
-    protected internal bool IsCommandSelected()
+    protected internal bool ApplyPointInTime()
     {
         if (pointInTime.IsSpecified())
         {
@@ -121,7 +121,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
 
             return false;
         }
-        else if (base.AddDefaultOptions())
+        else if (IsCreateMode())
         {
             GetRestorePlan().RestoreType = RestoreType.Latest;
             WriteMessage(StringTable.CachedString523());
@@ -131,7 +131,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         return true;
     }
 
-    protected bool GetAccountMode()
+    protected bool ApplyDecryptionPassword()
     {
         // DisplayOption may be null; when it is absent or unset, the existing encryption settings
         // are kept.
@@ -145,7 +145,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         return true;
     }
 
-    protected bool WriteUsage()
+    protected bool ApplyPrePostActions()
     {
         if (SuccessLogSetting.IsSpecified())
         {
@@ -198,7 +198,7 @@ public abstract class RestoreCommandBase : PlanSettingsBase
     {
         if (pointInTime.IsSpecified())
         {
-            // This uses the same acceptance rule as IsCommandSelected, so a value that passes here
+            // This uses the same acceptance rule as ApplyPointInTime, so a value that passes here
             // also selects a restore type there.
             if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value, out _))
             {

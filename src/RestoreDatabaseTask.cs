@@ -94,7 +94,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
         helper.DatabaseRestores = restoreDatabases;
 
         // Must run before the option checks below, which read the option fields directly.
-        GetCommandOption();
+        ApplyRestorePlanOptions();
         if (destinationInstanceOption.IsSpecified())
             helper.DestinationInstanceName = destinationInstanceOption.GetValue();
         // Each setting is copied only when its option was given, so unset options keep the plan's
@@ -124,9 +124,9 @@ public class RestoreDatabaseTask : RestoreCommandBase
         if (closeConnectionOption.IsSpecified())
             helper.CloseConnection = closeConnectionOption.GetBoolValue();
 
-        GetAccountMode();
+        ApplyDecryptionPassword();
         // Runs after every field is set, so its check sees the finished plan.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
             return false;
         return true;
     }
@@ -135,7 +135,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
     /// </summary>
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).AddPlanOptions();
+        AddPlanOptions();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
         ((CommandBase)this).GetOutputWriter().Add(destinationInstanceOption);
@@ -176,7 +176,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.
-        base.AddDefaultOptions();
+        AddRestorePlanOptions();
         AddReportSettings(out ScheduleTypeSetting,
             out DailyTimeSetting,
             out DayOfMonthSetting,
@@ -207,7 +207,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
         // unset.
         if (!base.CanExecute())
             return false;
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
             return false;
         if (!ValidatePointInTime())
             return false;

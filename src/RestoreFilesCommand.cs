@@ -44,7 +44,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
 
     /// <summary>
     /// The early returns below (connection error, nothing found, destination not created, bad point
-    /// in time) skip AddDefaultOptions at the end, so no JSON/XML summary is written in those
+    /// in time) skip WriteRestoreSummary at the end, so no JSON/XML summary is written in those
     /// cases.
     /// </summary>
     protected override void OnExecute() {
@@ -166,7 +166,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
             this.RestoreOutput.DownloadResult.FailedFileCount = job.GetStatus().FailedFileCount; 
         }
         // Writes the summary; reached only when every step above completed.
-        AddDefaultOptions();
+        WriteRestoreSummary();
     }
 
     /// <summary>
@@ -180,10 +180,10 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         ((CommandBase)this).GetOutputWriter().Add(this.PasswordOption); 
         this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
         ((CommandBase)this).GetOutputWriter().Add(this.UserOption); 
-        ((RestoreCommandBase)this).AddDefaultOptions(); 
+        AddRestorePlanOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
-        base.AddDefaultOptions(); 
+        AddFileRestoreOptions(); 
         this.VersionOption.SetEnabled(false);
         this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
         this.DisplayOption.SetMasked(true); 
@@ -233,7 +233,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
     /// Does nothing unless output is enabled. It fills the result, errors and warnings, prints a
     /// content-type line and then the body, and clears the object.
     /// </summary>
-    public void AddDefaultOptions()
+    public void WriteRestoreSummary()
     {
         if (CommandContext.IsStructuredOutput)
         {

@@ -41,7 +41,7 @@ public class RestorePlanCommand : RestoreCommand
         }
 
         // Saved only when EditPlan succeeds. A failed validation leaves the plan unsaved.
-        PlanManager.SetPlan((BasePlan)((FileRestoreCommandBase)this).GetPlan(), true);
+        PlanManager.SetPlan((BasePlan)GetPlan(), true);
     }
 
     protected override void InitializeCommand()
@@ -57,7 +57,7 @@ public class RestorePlanCommand : RestoreCommand
         // unsaved.
         if (SourceSetting.IsSpecified())
         {
-            ((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule.Enabled = false;
+            ((BasePlan)GetPlan()).Schedule.Enabled = false;
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
@@ -70,9 +70,9 @@ public class RestorePlanCommand : RestoreCommand
         // remove ends up removed.
         UpdatePlanItems();
 
-        if (((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule.Enabled)
+        if (((BasePlan)GetPlan()).Schedule.Enabled)
         {
-            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((FileRestoreCommandBase)this).GetPlan()).Schedule });
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)GetPlan()).Schedule });
         }
 
         return true;
@@ -134,11 +134,11 @@ public class RestorePlanCommand : RestoreCommand
         if (SelectionOption.IsSpecified())
         {
             WriteMessage(StringTable.PlanItemsReplacedMessage());
-            ((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Clear();
+            ((List<PlanItem>)GetPlan().Items).Clear();
 
             foreach (string value in SelectionOption.GetValues())
             {
-                ((FileRestoreCommandBase)this).GetPlan().Items.Add(value);
+                GetPlan().Items.Add(value);
                 WriteFormatted(StringTable.CachedString622(), new object[] { value });
             }
         }
@@ -159,13 +159,13 @@ public class RestorePlanCommand : RestoreCommand
                 item = new PlanItem(value);
                 // Contains is called on a new PlanItem, so duplicates are found only if PlanItem
                 // equality compares values rather than references.
-                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Contains(item))
+                if (((List<PlanItem>)GetPlan().Items).Contains(item))
                 {
                     WriteFormatted(StringTable.PlanItemAlreadyAddedMessage(), new object[] { value });
                 }
                 else
                 {
-                    ((FileRestoreCommandBase)this).GetPlan().Items.Add(value);
+                    GetPlan().Items.Add(value);
                     WriteFormatted(StringTable.CachedString622(), new object[] { value });
                 }
             }
@@ -184,9 +184,9 @@ public class RestorePlanCommand : RestoreCommand
             foreach (string value in option.GetValues())
             {
                 item = new PlanItem(value);
-                if (((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Contains(item))
+                if (((List<PlanItem>)GetPlan().Items).Contains(item))
                 {
-                    ((List<PlanItem>)((FileRestoreCommandBase)this).GetPlan().Items).Remove(item);
+                    ((List<PlanItem>)GetPlan().Items).Remove(item);
                     WriteFormatted(StringTable.PlanItemRemovedMessage(), new object[] { value });
                 }
                 else

@@ -152,7 +152,7 @@ public class SavePlanCommand : PlanCommandBase
 			}
 		}
 
-		IsCommandSelected();
+		ApplyEncryptionAndStorageSettings();
 
 		if (SourceSetting.IsSpecified())
 		{
@@ -166,7 +166,7 @@ public class SavePlanCommand : PlanCommandBase
 			WriteMessage(Resources.strFullBackupScheduleDisabled);
 		}
 
-		if (!((PlanSettingsBase)this).WriteUsage())
+		if (!ApplyScheduleSettings())
 			return false;
 
 		if (!ApplySchedule(Plan.ForceFullSchedule, DailySchedule, WeeklySchedule, RetentionDays, RetentionCount, RetentionPeriod, RetentionWeeks, YearlySchedule, RetentionMonths, MonthlySchedule, RetentionYears, RetentionMax))
