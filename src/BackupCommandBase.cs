@@ -38,10 +38,10 @@ public class BackupCommandBase : PlanSettingsBase
         EncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Default);
         ((CommandBase)this).GetOutputWriter().Add(EncryptionToggle);
 
-        DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         // The encryption password is masked when entered.
-        DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
+        EncryptionPasswordOption.SetMasked(true);
+        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
         // All options are created whether or not they are added, so the IsSpecified checks later never
@@ -141,12 +141,12 @@ public class BackupCommandBase : PlanSettingsBase
         if (StorageClassChoice.IsSpecified())
         {
             BaseConnection account = null;
-            if (PasswordOption.IsSpecified())
-                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.DisplayName.Equals(PasswordOption.GetValue()));
+            if (AccountNameOption.IsSpecified())
+                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.DisplayName.Equals(AccountNameOption.GetValue()));
             // If both options are set, the lookup by account ID replaces the lookup by display
             // name. If neither is set, the account stays null and the method fails.
-            if (UserOption.IsSpecified())
-                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.AccountID.Equals(UserOption.GetValue()));
+            if (AccountIdOption.IsSpecified())
+                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.AccountID.Equals(AccountIdOption.GetValue()));
 
             if (account == null)
             {
@@ -210,14 +210,14 @@ public class BackupCommandBase : PlanSettingsBase
                             WriteFormatted(StringTable.LogEncryptionAlgorithm(), plan.EncryptionAlgorithm, plan.EncryptionKeySize);
 
                             // password
-                            if (DisplayOption.IsSpecified())
+                            if (EncryptionPasswordOption.IsSpecified())
                             {
-                                if (string.IsNullOrEmpty(DisplayOption.GetValue()))
+                                if (string.IsNullOrEmpty(EncryptionPasswordOption.GetValue()))
                                 {
                                     MessageLog.WriteError(StringTable.EmptyEncryptionPassword());
                                     return false;
                                 }
-                                Plan.EncryptionPassword = DisplayOption.GetValue();
+                                Plan.EncryptionPassword = EncryptionPasswordOption.GetValue();
                                 Plan.UseEncryption = true;
                                 WriteMessage(StringTable.LogEncryptionPasswordSet());
                                 // Leaves the loop after the first matching algorithm. If no

@@ -112,14 +112,14 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
             WriteMessage(string.Format(Resources.strSetPlanNameSatement, Plan.Name));
         }
 
-        if (NoCacheOption.IsSpecified())
+        if (PlanTagOption.IsSpecified())
         {
-            Plan.Tag = NoCacheOption.GetValue();
+            Plan.Tag = PlanTagOption.GetValue();
 
             WriteMessage(string.Format(Resources.strSetPlanTagStatement, Plan.Tag));
         }
 
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
         if (TargetAccount != null)
         {

@@ -29,8 +29,8 @@ public class BackupListCommand : CommandBase {
 
 	protected override void InitializeCommand() {
 		PlanFactory factory = new PlanFactory();
-		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetOutputWriter().Add(PasswordOption);
+		AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+		base.GetOutputWriter().Add(AccountNameOption);
 
 		m_objectsArg = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
 		m_objectsArg.GetAliases().Add(StringTable.CachedString580());
@@ -72,7 +72,7 @@ public class BackupListCommand : CommandBase {
 		// The proxy is applied before any connection is opened below.
 		EngineSettings.Instance.Proxer.ApplyProxy();
 
-		TargetAccount = FindAccountByName(PasswordOption);
+		TargetAccount = FindAccountByName(AccountNameOption);
 
 		if (TargetAccount == null) {
 			FlushOutput();

@@ -21,10 +21,10 @@ public class BackupPrefixesCommand : CommandBase
 	protected override void InitializeCommand()
 	{
 		PlanFactory factory = new PlanFactory();
-		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetOutputWriter().Add(PasswordOption);
-		UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-		base.GetOutputWriter().Add(UserOption);
+		AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+		base.GetOutputWriter().Add(AccountNameOption);
+		AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+		base.GetOutputWriter().Add(AccountIdOption);
 		base.AddDefaultOptions();
 		base.InitializeCommand();
 	}
@@ -39,7 +39,7 @@ public class BackupPrefixesCommand : CommandBase
 		EngineSettings.Instance.Proxer.ApplyProxy();
 		// A null account means the lookup found no match; whatever output was gathered so far is
 		// flushed before stopping.
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
 
 		if (null == TargetAccount)
 		{

@@ -336,9 +336,9 @@ public class BackupTask : BackupCommandBase
                             }
                             var passwordAlgoritmSizeMsg = StringTable.cX();
                             WriteFormatted(passwordAlgoritmSizeMsg, settings.EncryptionAlgorithm, settings.EncryptionKeySize);
-                            if (DisplayOption.IsSpecified())
+                            if (EncryptionPasswordOption.IsSpecified())
                             {
-                                settings.EncryptionPassword = DisplayOption.GetValue();
+                                settings.EncryptionPassword = EncryptionPasswordOption.GetValue();
                                 // Encryption is switched on only when an algorithm, a numeric key
                                 // size and a password are all given; any missing piece leaves
                                 // UseEncryption as it was.

@@ -493,24 +493,24 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected CommandOption YesOption;
 
-	protected CommandOption NoCacheOption;
+	protected CommandOption PlanTagOption;
 
 	protected CommandOption MasterPasswordOption;
 
-	protected CommandOption PasswordOption;
+	protected CommandOption AccountNameOption;
 
-	protected CommandOption UserOption;
+	protected CommandOption AccountIdOption;
 
-	protected CommandOption DisplayOption;
+	protected CommandOption EncryptionPasswordOption;
 
 	protected CommandOption PathOption;
 
-	protected CommandOption SslOption;
+	protected CommandOption ShareLoginOption;
 
-	protected CommandOption ProxyOption;
+	protected CommandOption SharePasswordOption;
 
 
-	protected BackupSession OutputSink;
+	protected BackupSession StorageSession;
 
 	protected TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection TargetAccount;
 
@@ -543,9 +543,9 @@ public abstract class CommandBase : ConnectionResolver
 		YesOption.SetVisible( false );
 		GetOutputWriter().Add( YesOption );
 
-		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
-		NoCacheOption.SetVisible( false );
-		GetOutputWriter().Add( NoCacheOption );
+		PlanTagOption = new CommandOption( StringTable.k(), StringTable.L() );
+		PlanTagOption.SetVisible( false );
+		GetOutputWriter().Add( PlanTagOption );
 	}
 
 	protected bool ParseArguments( string[] args )

@@ -87,7 +87,7 @@ public class CreateImagePlanCommand : BackupPlanHolder
         }
         SetPlan(plan);
 
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
         if (TargetAccount == null)
         {
             FlushOutput();
@@ -123,9 +123,9 @@ public class CreateImagePlanCommand : BackupPlanHolder
             plan.Name = ActiveSetting.GetValue();
         }
 
-        if (NoCacheOption.IsSpecified())
+        if (PlanTagOption.IsSpecified())
         {
-            plan.Tag = NoCacheOption.GetValue();
+            plan.Tag = PlanTagOption.GetValue();
         }
 
         if (!ApplyEncryptionAndStorageSettings() || !ApplyScheduleSettings())

@@ -157,7 +157,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
 		// A null account ends the command here, after flushing whatever messages the lookup
 		// produced; nothing is saved and no structured output is written.
-		this.TargetAccount = this.FindAccountByNameOrId(this.PasswordOption, this.UserOption, false);
+		this.TargetAccount = this.FindAccountByNameOrId(this.AccountNameOption, this.AccountIdOption, false);
 
 		if (this.TargetAccount == null)
 		{
@@ -348,9 +348,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
 		                        new object[] { sqlPlan.ScheduleTLog });
 		}
 
-        if (this.NoCacheOption.HasValue())
+        if (this.PlanTagOption.HasValue())
         {
-			sqlPlan.Tag = this.NoCacheOption.Value;
+			sqlPlan.Tag = this.PlanTagOption.Value;
         }
 
 		return true;

@@ -141,12 +141,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			WriteMessage(string.Format(StringTable.PlanNameSet(), Plan.Name));
 		}
 
-		if (NoCacheOption.IsSpecified()) {
-			Plan.Tag = NoCacheOption.GetValue();
+		if (PlanTagOption.IsSpecified()) {
+			Plan.Tag = PlanTagOption.GetValue();
 			WriteMessage(string.Format(StringTable.PlanTagSet(), Plan.Tag));
 		}
 
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
 		// With no account found, the plan keeps its current ConnectionID.
 		if (TargetAccount != null) {

@@ -88,8 +88,8 @@ public class DeleteAccountCommand : CommandBase
         var factory = new PlanFactory();
         // The account option comes from the Verify plan template, and its value is matched against
         // account display names.
-        PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetOutputWriter().Add(PasswordOption);
+        AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
         base.GetOutputWriter().SetRequiredList(false);
         base.OnBeforeExecute();
     }
@@ -108,7 +108,7 @@ public class DeleteAccountCommand : CommandBase
     /// <returns></returns>
     protected override bool CanExecute()
     {
-        if (!PasswordOption.IsSpecified())
+        if (!AccountNameOption.IsSpecified())
         {
             MessageLog.WriteError(Localization.StringTable.AccountRequiredMessage(), new string[0]);
             return false;
@@ -123,7 +123,7 @@ public class DeleteAccountCommand : CommandBase
     {
         try
         {
-            string id = PasswordOption.Value;
+            string id = AccountNameOption.Value;
             EngineSettings.Instance.Proxer.ApplyProxy();
             // The match is exact and case-sensitive. If several accounts share a display name,
             // only the first is deleted.

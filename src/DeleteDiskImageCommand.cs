@@ -35,29 +35,29 @@ public class DeleteDiskImageCommand : CommandBase
         // The share is connected when a path override is given or the account or connection is
         // restore-only, and m_disconnectSharedDrive records that so the share is dropped again at
         // the end.
-        if (PathOption.IsSpecified() || TargetAccount.IsRestoreOnly || OutputSink.Connection.IsRestoreOnly)
+        if (PathOption.IsSpecified() || TargetAccount.IsRestoreOnly || StorageSession.Connection.IsRestoreOnly)
         {
-            var shareName = ShareResolver.GetShareNameInUrl(OutputSink.Connection);
+            var shareName = ShareResolver.GetShareNameInUrl(StorageSession.Connection);
 
             m_disconnectSharedDrive = true;
 
             // The credentials are added to NetworkShares before FindShareAndConnect runs, so the
             // connect step can use them. Without a password option,
             // StringTable.DefaultSharePassword() is used.
-            if (SslOption.IsSpecified())
+            if (ShareLoginOption.IsSpecified())
             {
-                var password = ProxyOption.IsSpecified() ? ProxyOption.GetValue() : StringTable.DefaultSharePassword();
+                var password = SharePasswordOption.IsSpecified() ? SharePasswordOption.GetValue() : StringTable.DefaultSharePassword();
                 var share = new TorbeRo.Client.Options.NetworkCredentialsSettings
                                 {
                                     Share = shareName,
-                                    Login = SslOption.GetValue(),
+                                    Login = ShareLoginOption.GetValue(),
                                     Password = password
                                 };
 
                 EngineSettings.Instance.NetworkShares.Add(share);
             }
 
-            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(OutputSink.Connection));
+            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(StorageSession.Connection));
         }
 
         DiskImageBackup backup = FindBackup(m_backupDatePDT);
@@ -68,7 +68,7 @@ public class DeleteDiskImageCommand : CommandBase
             var logItems = new List<BackupItem> {};
 
             logItems.AddRange(backup.StartDelete());
-            using (var factory = new DeleteTask(OutputSink))
+            using (var factory = new DeleteTask(StorageSession))
             {
                 factory.NotifyProgressChanged += OnNotifyProgressChanged;
                 factory.CreateCommands(logItems);  
@@ -109,23 +109,23 @@ public class DeleteDiskImageCommand : CommandBase
     {
         var planFactory = new PlanFactory();
 
-        PasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetOutputWriter().Add(PasswordOption);
+        AccountNameOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
 
-        UserOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetOutputWriter().Add(UserOption);
+        AccountIdOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(AccountIdOption);
 
         PathOption = new CommandOption(StringTable.SharedDiskPathOption(), StringTable.CachedString516());
         base.GetOutputWriter().Add(PathOption);
 
-        SslOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
-        SslOption.GetAliases().Add(StringTable.CachedString510());
-        base.GetOutputWriter().Add(SslOption);
+        ShareLoginOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
+        ShareLoginOption.GetAliases().Add(StringTable.CachedString510());
+        base.GetOutputWriter().Add(ShareLoginOption);
 
-        ProxyOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
-        ProxyOption.GetAliases().Add(StringTable.SharedDiskPasswordAlias());
-        ProxyOption.SetMasked(true);
-        base.GetOutputWriter().Add(ProxyOption);
+        SharePasswordOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
+        SharePasswordOption.GetAliases().Add(StringTable.SharedDiskPasswordAlias());
+        SharePasswordOption.SetMasked(true);
+        base.GetOutputWriter().Add(SharePasswordOption);
 
         m_backupDate = new CommandOption(StringTable.IbbDateOption(), StringTable.IbbDateDescription());
         base.GetOutputWriter().Add(m_backupDate);
@@ -141,14 +141,14 @@ public class DeleteDiskImageCommand : CommandBase
             return false;
 
         // At least one of the two account-selecting options is required.
-        if (!PasswordOption.IsSpecified() && !UserOption.IsSpecified())
+        if (!AccountNameOption.IsSpecified() && !AccountIdOption.IsSpecified())
         {
             var taskInfo = new PlanFactory();
             MessageLog.WriteError(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
             return false;
         }
 
-        var backupConnection = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        var backupConnection = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
         if (backupConnection == null)
         {
             MessageLog.WriteError(Resources.strSelectedConnectionIsNotValid);
@@ -199,22 +199,22 @@ public class DeleteDiskImageCommand : CommandBase
 
     private void SetSource(TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection backupAccountInfo, bool isWritable)
     {
-        OutputSink = new BackupSession(backupAccountInfo, isWritable, false);
-        OutputSink.ActionMetadata = false;
-        OutputSink.DefaultDrive = EditionInfo.GetDefaultDrive();
-        OutputSink.DeleteMetadata = false;
-        OutputSink.DeleteVssData = false;
-        OutputSink.IncludeMountedDriveVolumes = false;
-        OutputSink.GetMetadata = false;
-        OutputSink.VerifyMetadata = false;
-        OutputSink.CompressMetadata = EditionInfo.GetCompressProtocol();
-        OutputSink.MetadataCompressMode = EditionInfo.GetCompressLevel();
+        StorageSession = new BackupSession(backupAccountInfo, isWritable, false);
+        StorageSession.ActionMetadata = false;
+        StorageSession.DefaultDrive = EditionInfo.GetDefaultDrive();
+        StorageSession.DeleteMetadata = false;
+        StorageSession.DeleteVssData = false;
+        StorageSession.IncludeMountedDriveVolumes = false;
+        StorageSession.GetMetadata = false;
+        StorageSession.VerifyMetadata = false;
+        StorageSession.CompressMetadata = EditionInfo.GetCompressProtocol();
+        StorageSession.MetadataCompressMode = EditionInfo.GetCompressLevel();
     }
 
     private DiskImageBackup FindBackup(DateTime backupdate)
     {
         // ActionMetadata is set to false in SetSource, so true is passed here.
-        var factory = BackupBrowserFactory.Create(OutputSink.Connection, OutputSink.BackupPolicy, !OutputSink.ActionMetadata);
+        var factory = BackupBrowserFactory.Create(StorageSession.Connection, StorageSession.BackupPolicy, !StorageSession.ActionMetadata);
         DiskImageBackup backup = factory.FindBackupForBackupDate(backupdate);
 
         return backup;

@@ -23,8 +23,8 @@ public class DeleteFilesCommand : CommandBase
         var factory = new PlanFactory();
         // The account option comes from the Verify plan template. Its value selects the account
         // looked up at the start of OnExecute.
-        PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetOutputWriter().Add(PasswordOption);
+        AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
 
         m_paths = new CommandOption(Resources.strPath, Resources.strDeleteFilesAndFolders_Argument_Path);
         m_paths.GetAliases().Add(Resources.strPath);
@@ -49,7 +49,7 @@ public class DeleteFilesCommand : CommandBase
         // The proxy is applied before any storage access below.
         TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.ApplyProxy();
 
-        TargetAccount = FindAccountByName(PasswordOption);
+        TargetAccount = FindAccountByName(AccountNameOption);
         if (TargetAccount == null)
         {
             FlushOutput();

@@ -84,7 +84,7 @@ public class PlanCommandBase : BackupPlanHolder {
       // A new plan starts with encryption set to None.
       base.GetPlan().EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.None;
     }
-    TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+    TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
     if(TargetAccount == null) {
       CommandBase.FlushOutput();
       return;
@@ -377,8 +377,8 @@ public class PlanCommandBase : BackupPlanHolder {
     if(BackupNtfsPermissions.IsSpecified()) {
       h.BackupNTFSPermissions = BackupNtfsPermissions.GetBoolValue();
     }
-    if(NoCacheOption.IsSpecified()) {
-      ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Tag = NoCacheOption.GetValue();
+    if(PlanTagOption.IsSpecified()) {
+      ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Tag = PlanTagOption.GetValue();
     }
     if(UseRansomwareDetection.IsSpecified()) {
       // Like differential upload, an unavailable option is forced off and logged without stopping

@@ -164,7 +164,7 @@ public class PlanCopyCommand : CommandBase
 
         try
         {
-            this.TargetAccount = this.FindAccountByNameOrId(this.PasswordOption, this.UserOption, false);
+            this.TargetAccount = this.FindAccountByNameOrId(this.AccountNameOption, this.AccountIdOption, false);
             if (this.TargetAccount == null)
             {
                 CommandBase.FlushOutput();
@@ -172,7 +172,7 @@ public class PlanCopyCommand : CommandBase
             }
             string destinationPath = this.destinationOption.GetValue();
             string bucket = this.bucketOption.GetValue();
-            string displayValue = this.DisplayOption.GetValue();
+            string displayValue = this.EncryptionPasswordOption.GetValue();
             // Encrypted-name items are kept unless the option is given with a true value.
             bool skipEncrypted = this.skipEncryptedOption.HasValue() ? this.skipEncryptedOption.GetBoolValue() : false;
             var dictionary = new Dictionary<string, PlanItemMigration>();
@@ -383,19 +383,19 @@ public class PlanCopyCommand : CommandBase
     protected override void InitializeCommand()
     {
         PlanFactory factory = new PlanFactory();
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetOutputWriter().Add(this.PasswordOption);
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetOutputWriter().Add(this.UserOption);
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(this.AccountNameOption);
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(this.AccountIdOption);
 
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
         base.GetOutputWriter().Add(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
         this.bucketOption.GetAliases().Add(StringTable.nd());
         base.GetOutputWriter().Add(this.bucketOption);
-        this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        this.DisplayOption.SetMasked(true);
-        base.GetOutputWriter().Add(this.DisplayOption);
+        this.EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        this.EncryptionPasswordOption.SetMasked(true);
+        base.GetOutputWriter().Add(this.EncryptionPasswordOption);
 
         this.skipEncryptedOption = new CommandOption(StringTable.nE(), StringTable.ne(), StringTable.bl());
         base.GetOutputWriter().Add(this.skipEncryptedOption);

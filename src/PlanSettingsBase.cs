@@ -97,11 +97,11 @@ public abstract class PlanSettingsBase : CommandBase
     {
         PlanFactory factory = new PlanFactory();
 
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetOutputWriter().Add(this.PasswordOption);
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(this.AccountNameOption);
 
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetOutputWriter().Add(this.UserOption);
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(this.AccountIdOption);
 
         this.ActiveSetting = new CommandOption(Localization.StringTable.CachedString169(), Localization.StringTable.CachedString170());
         base.GetOutputWriter().Add(this.ActiveSetting);

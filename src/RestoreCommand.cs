@@ -73,9 +73,9 @@ public class RestoreCommand : FileRestoreCommandBase
         AddRestorePlanOptions();
         AddFileRestoreOptions();
         PlanFactory factory = new PlanFactory();
-        DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
+        EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        EncryptionPasswordOption.SetMasked(true);
+        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
         AddReportLogSettings(ToggleState.Enabled);
         // Report settings are registered above, but the report itself starts disabled.
         ReportEnabled = false;
@@ -89,7 +89,7 @@ public class RestoreCommand : FileRestoreCommandBase
 
     protected bool Validate()
     {
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, TargetAccount != null);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, TargetAccount != null);
         if (TargetAccount == null)
         {
             return false;

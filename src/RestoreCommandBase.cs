@@ -133,11 +133,11 @@ public abstract class RestoreCommandBase : PlanSettingsBase
 
     protected bool ApplyDecryptionPassword()
     {
-        // DisplayOption may be null; when it is absent or unset, the existing encryption settings
+        // EncryptionPasswordOption may be null; when it is absent or unset, the existing encryption settings
         // are kept.
-        if (DisplayOption != null && DisplayOption.IsSpecified())
+        if (EncryptionPasswordOption != null && EncryptionPasswordOption.IsSpecified())
         {
-            GetRestorePlan().EncryptionPassword = DisplayOption.Value;
+            GetRestorePlan().EncryptionPassword = EncryptionPasswordOption.Value;
             GetRestorePlan().UseEncryption = true;
 
             WriteMessage(StringTable.CachedString525());

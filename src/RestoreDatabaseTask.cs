@@ -81,7 +81,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
     {
         // Returns null when no account matches, which stops the build before any plan field is
         // set.
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, TargetAccount != null);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, TargetAccount != null);
         if (TargetAccount == null)
         {
             return false;
@@ -170,9 +170,9 @@ public class RestoreDatabaseTask : RestoreCommandBase
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
-        DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        (DisplayOption).SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(DisplayOption);
+        EncryptionPasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        (EncryptionPasswordOption).SetMasked(true);
+        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.

@@ -34,7 +34,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         // The proxy is applied before the account lookup, so the lookup and everything after it
         // run with it.
         EngineSettings.Instance.Proxer.ApplyProxy(); 
-        this.TargetAccount = ((ConnectionResolver)this).FindAccountByName(this.PasswordOption); 
+        this.TargetAccount = ((ConnectionResolver)this).FindAccountByName(this.AccountNameOption); 
         // No matching account ends the command here, before the base checks; buffered output is
         // flushed so the error is shown.
         if (this.TargetAccount == null) { CommandBase.FlushOutput(); return false; }
@@ -115,8 +115,8 @@ public class RestoreFilesCommand : FileRestoreCommandBase
             this.RestoreOutput.Properties.SkipExistingFiles = false; 
             this.RestoreOutput.Properties.RestoreOnlyNewFiles = true; 
             } 
-            if (this.DisplayOption.IsSpecified()) { 
-                job.SetDecryptionPassword(this.DisplayOption.GetValue()); WriteMessage(StringTable.CachedString525()); 
+            if (this.EncryptionPasswordOption.IsSpecified()) { 
+                job.SetDecryptionPassword(this.EncryptionPasswordOption.GetValue()); WriteMessage(StringTable.CachedString525()); 
                 // The summary receives a mask, never the password itself.
                 this.RestoreOutput.Properties.DecryptionPassword = StringTable.DecryptionPasswordMask(); 
             } 
@@ -170,24 +170,24 @@ public class RestoreFilesCommand : FileRestoreCommandBase
     }
 
     /// <summary>
-    /// Registers the plan-template options on the default account option; DisplayOption carries the
+    /// Registers the plan-template options on the default account option; EncryptionPasswordOption carries the
     /// decryption password and is masked.
     /// </summary>
     protected override void InitializeCommand()
     {
         PlanFactory factory = new PlanFactory(); 
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
-        ((CommandBase)this).GetOutputWriter().Add(this.PasswordOption); 
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetOutputWriter().Add(this.UserOption); 
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
+        ((CommandBase)this).GetOutputWriter().Add(this.AccountNameOption); 
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        ((CommandBase)this).GetOutputWriter().Add(this.AccountIdOption); 
         AddRestorePlanOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
         AddFileRestoreOptions(); 
         this.VersionOption.SetEnabled(false);
-        this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
-        this.DisplayOption.SetMasked(true); 
-        ((CommandBase)this).GetOutputWriter().Add(this.DisplayOption); 
+        this.EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
+        this.EncryptionPasswordOption.SetMasked(true); 
+        ((CommandBase)this).GetOutputWriter().Add(this.EncryptionPasswordOption); 
         ((CommandBase)this).AddDefaultOptions(); 
         base.InitializeCommand();
     }

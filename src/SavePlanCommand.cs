@@ -92,13 +92,13 @@ public class SavePlanCommand : PlanCommandBase
 			WriteMessage(string.Format(Resources.strPlanNameWillBeSetTo, Plan.Name));
 		}
 
-		if (NoCacheOption.IsSpecified())
+		if (PlanTagOption.IsSpecified())
 		{
-			Plan.Tag = NoCacheOption.Value;
+			Plan.Tag = PlanTagOption.Value;
 			WriteMessage(string.Format(Resources.strPlanTagWillBeSetTo, Plan.Tag));
 		}
 
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
 		if (TargetAccount != null)
 		{
