@@ -133,8 +133,8 @@ public abstract class RestoreCommandBase : PlanSettingsBase
 
     protected bool ApplyDecryptionPassword()
     {
-        // EncryptionPasswordOption may be null; when it is absent or unset, the existing encryption settings
-        // are kept.
+        // EncryptionPasswordOption may be null; when it is absent or unset, the existing encryption
+        // settings are kept.
         if (EncryptionPasswordOption != null && EncryptionPasswordOption.IsSpecified())
         {
             GetRestorePlan().EncryptionPassword = EncryptionPasswordOption.Value;

@@ -170,8 +170,8 @@ public class RestoreFilesCommand : FileRestoreCommandBase
     }
 
     /// <summary>
-    /// Registers the plan-template options on the default account option; EncryptionPasswordOption carries the
-    /// decryption password and is masked.
+    /// Registers the plan-template options on the option writer; EncryptionPasswordOption carries
+    /// the decryption password and is masked.
     /// </summary>
     protected override void InitializeCommand()
     {
