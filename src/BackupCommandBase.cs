@@ -33,37 +33,37 @@ public class BackupCommandBase : PlanSettingsBase
         PlanFactory factory = new PlanFactory();
 
         CompressionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Copy);
-        ((CommandBase)this).GetOutputWriter().Add(CompressionToggle);
+        GetOutputWriter().Add(CompressionToggle);
 
         EncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Default);
-        ((CommandBase)this).GetOutputWriter().Add(EncryptionToggle);
+        GetOutputWriter().Add(EncryptionToggle);
 
         EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         // The encryption password is masked when entered.
         EncryptionPasswordOption.SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
+        GetOutputWriter().Add(EncryptionPasswordOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
         // All options are created whether or not they are added, so the IsSpecified checks later never
         // meet a null field. They are added only when the product allows them and the account mode
         // is Mbs.
-        if (TorbeRo.Backup.Product.Resources.AllowSSE && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetOutputWriter().Add(ServerSideEncryptionToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowSSE && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(ServerSideEncryptionToggle);
 
         StandardIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Archive);
         // These toggles are hidden, while the storage class option remains listed.
         StandardIaToggle.SetVisible(false);
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetOutputWriter().Add(StandardIaToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(StandardIaToggle);
 
         OneZoneIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Scheduled);
         OneZoneIaToggle.SetVisible(false);
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetOutputWriter().Add(OneZoneIaToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(OneZoneIaToggle);
 
         StorageClassChoice = new CommandOption(StringTable.StorageClassOptionName(), StringTable.StorageClassOptionDescription(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value)));
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetOutputWriter().Add(StorageClassChoice);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(StorageClassChoice);
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public class BackupCommandBase : PlanSettingsBase
         AddEncryptionAndStorageOptions();
 
         SavePlanInCloudToggle = new CommandOption(StringTable.SavePlanInCloudOptionName(), StringTable.SavePlanInCloudDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetOutputWriter().Add(SavePlanInCloudToggle);
+        GetOutputWriter().Add(SavePlanInCloudToggle);
 
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
                           out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
@@ -87,24 +87,24 @@ public class BackupCommandBase : PlanSettingsBase
 
         // retention policy
         useDefaultRetentionToggle = new CommandOption(StringTable.UseDefaultRetentionOptionName(), StringTable.UseDefaultRetentionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetOutputWriter().Add(useDefaultRetentionToggle);
+        GetOutputWriter().Add(useDefaultRetentionToggle);
 
         retentionByAgeOption = new CommandOption(StringTable.RetentionByAgeOptionName(), StringTable.RetentionByAgeDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetOutputWriter().Add(retentionByAgeOption);
+        GetOutputWriter().Add(retentionByAgeOption);
 
         retentionVersionsOption = new CommandOption(StringTable.RetentionVersionsOptionName(), StringTable.RetentionVersionsDescription(), StringTable.RetentionVersionsValues());
-        ((CommandBase)this).GetOutputWriter().Add(retentionVersionsOption);
+        GetOutputWriter().Add(retentionVersionsOption);
 
         deleteLastVersionToggle = new CommandOption(StringTable.DeleteLastVersionOptionName(), StringTable.DeleteLastVersionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetOutputWriter().Add(deleteLastVersionToggle);
+        GetOutputWriter().Add(deleteLastVersionToggle);
 
         retentionDelayOption = new CommandOption(StringTable.RetentionDelayOptionName(), StringTable.RetentionDelayDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetOutputWriter().Add(retentionDelayOption);
+        GetOutputWriter().Add(retentionDelayOption);
 
-        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
+        GetOutputWriter().SetRequiredList(false);
 
         ForceMissedScheduleSetting = new CommandOption(StringTable.ForceMissedScheduleOptionName(), StringTable.ForceMissedScheduleDescription(), StringTable.ForceMissedScheduleValues());
-        ((CommandBase)this).GetOutputWriter().Add(ForceMissedScheduleSetting);
+        GetOutputWriter().Add(ForceMissedScheduleSetting);
     }
     // ===============================================
     //  END CONTROLS CREATION

@@ -26,9 +26,9 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
 
     protected override void OnBeforeExecute()
     {
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
+        GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
             "Use Windows Volume Shadow Copy service while doing backup ('true' by default)"));
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
+        GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
             "Exclude detached volumes ('true' by default)"));
     }
 
@@ -203,6 +203,6 @@ public class BackupDiskImageCommand : CreateImagePlanCommand
         base.InitializeCommand();
 
         SourceFolderSetting = new CommandOption(ConstParameter_Strings.strDisableFullScheduleParameterName, Resources.BackupPlanBaseDisableFullScheduleParameterDescription, true);
-        ((CommandBase)this).GetOutputWriter().Add(SourceFolderSetting);
+        GetOutputWriter().Add(SourceFolderSetting);
     }
 }

@@ -33,7 +33,7 @@ public class BackupTask : BackupCommandBase
 
     protected override string GetCommandName()
     {
-            var allowExtendedStorageClasses = ((CommandBase)this).GetAccountMode() == AccountMode.Mbs;
+            var allowExtendedStorageClasses = GetAccountMode() == AccountMode.Mbs;
             var allowSSE = allowExtendedStorageClasses && TorbeRo.Backup.Product.Resources.AllowSSE
                 ? StringTable.CachedString386()
                 : StringTable.m();
@@ -143,44 +143,44 @@ public class BackupTask : BackupCommandBase
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        ((CommandBase)this).GetOutputWriter().Add(SourcePathItem);
+        GetOutputWriter().Add(SourcePathItem);
         DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetOutputWriter().Add(DestinationPathItem);
+        GetOutputWriter().Add(DestinationPathItem);
 
         // Simple mode and custom path exist only when this edition check is false; ApplySettings
         // guards their use with the same check.
         if (!EditionInfo.ad())
         {
             SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
-            ((CommandBase)this).GetOutputWriter().Add(SimpleModeItem);
+            GetOutputWriter().Add(SimpleModeItem);
             CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
-            ((CommandBase)this).GetOutputWriter().Add(CustomPathItem);
+            GetOutputWriter().Add(CustomPathItem);
         }
 
         IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-        ((CommandBase)this).GetOutputWriter().Add(IncludeFolderItem);
+        GetOutputWriter().Add(IncludeFolderItem);
         IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
-        ((CommandBase)this).GetOutputWriter().Add(IncludeFilterItem);
+        GetOutputWriter().Add(IncludeFilterItem);
         FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-        ((CommandBase)this).GetOutputWriter().Add(FilterTypeItem);
+        GetOutputWriter().Add(FilterTypeItem);
         ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-        ((CommandBase)this).GetOutputWriter().Add(ExcludeFilterItem);
+        GetOutputWriter().Add(ExcludeFilterItem);
         SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-        ((CommandBase)this).GetOutputWriter().Add(SystemAndHiddenItem);
+        GetOutputWriter().Add(SystemAndHiddenItem);
         ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-        ((CommandBase)this).GetOutputWriter().Add(ExcludeFoldersItem);
+        GetOutputWriter().Add(ExcludeFoldersItem);
         EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
-        ((CommandBase)this).GetOutputWriter().Add(EmptyFoldersItem);
+        GetOutputWriter().Add(EmptyFoldersItem);
         AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
-        ((CommandBase)this).GetOutputWriter().Add(AlwaysUseVssItem);
+        GetOutputWriter().Add(AlwaysUseVssItem);
         FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
-        ((CommandBase)this).GetOutputWriter().Add(FastNtfsScanItem);
+        GetOutputWriter().Add(FastNtfsScanItem);
         ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
-        ((CommandBase)this).GetOutputWriter().Add(ShareReadWriteItem);
+        GetOutputWriter().Add(ShareReadWriteItem);
         // The help text shows the current date and time as an example of the expected format.
         BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
-        ((CommandBase)this).GetOutputWriter().Add(BackupAfterDateItem);
-        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
+        GetOutputWriter().Add(BackupAfterDateItem);
+        GetOutputWriter().SetRequiredList(false);
 
         // The base initialization runs last so that the options added here are registered first.
         base.InitializeCommand();
@@ -194,7 +194,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QI()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QI()));
 
         text = StringTable.Qi();
         if (EditionInfo.ad())
@@ -202,7 +202,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
     }
 
     protected override bool CanExecute()

@@ -37,7 +37,7 @@ public class CreateImagePlanCommand : BackupPlanHolder
     {
         AddPlanOptions();
         AddBackupPlanOptions();
-        ((CommandBase)this).AddDefaultOptions();
+        AddDefaultOptions();
         // The force-full schedule, as the file plans have it.
         // AddReportSettings hands its options out in another order than ApplySchedule takes them (see
         // PlanCommandBase); these fields follow the order BackupDiskImageCommand passes to ApplySchedule.

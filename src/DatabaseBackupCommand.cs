@@ -364,43 +364,43 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
         //instance
         this.instanceOption = new CommandOption(StringTable.InstanceOption(), StringTable.InstanceOptionDescription());
-		((CommandBase)this).GetOutputWriter().Add(this.instanceOption);
+		GetOutputWriter().Add(this.instanceOption);
 
         //use secured connection
         this.useSecuredConnectionOption = new CommandOption(StringTable.UseSecuredConnectionOption(), StringTable.UseSecuredConnectionOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetOutputWriter().Add(this.useSecuredConnectionOption);
+		GetOutputWriter().Add(this.useSecuredConnectionOption);
 
 		//use windows authentication
 		this.useWindowsAuthenticationOption = new CommandOption(StringTable.UseWindowsAuthenticationOption(),
 		                                                        StringTable.UseWindowsAuthenticationOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetOutputWriter().Add(this.useWindowsAuthenticationOption);
+		GetOutputWriter().Add(this.useWindowsAuthenticationOption);
 
         //user
         this.userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionDescription());
-		((CommandBase)this).GetOutputWriter().Add(this.userOption);
+		GetOutputWriter().Add(this.userOption);
 
         //password
         this.passwordOptions = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionDescription());
         // Marked secret so the password value is handled as sensitive by the option parser.
         this.passwordOptions.SetMasked(true);
-		((CommandBase)this).GetOutputWriter().Add(this.passwordOptions);
+		GetOutputWriter().Add(this.passwordOptions);
 
         //databases selection type
         this.databasesSelectionTypeOption = new CommandOption(StringTable.DatabasesSelectionTypeOption(), StringTable.DatabasesSelectionTypeOptionDescription(), StringTable.SelectionTypeArgument());
-		((CommandBase)this).GetOutputWriter().Add(this.databasesSelectionTypeOption);
+		GetOutputWriter().Add(this.databasesSelectionTypeOption);
 
         //databases
 		this.databasesOption = new CommandOption(StringTable.DatabasesOption(), StringTable.CachedString375());
-		((CommandBase)this).GetOutputWriter().Add(this.databasesOption);
+		GetOutputWriter().Add(this.databasesOption);
 
 		// Copy-only and verify are switches, so only their presence or enabled state is read.
 		this.copyOnlyOption = new CommandOption(StringTable.CachedString376(), StringTable.CachedString377(), StringTable.SwitchArgument());
-		((CommandBase)this).GetOutputWriter().Add(this.copyOnlyOption);
+		GetOutputWriter().Add(this.copyOnlyOption);
 
 		this.verifyOption = new CommandOption(StringTable.CachedString378(), StringTable.CachedString379(), StringTable.SwitchArgument());
-		((CommandBase)this).GetOutputWriter().Add(this.verifyOption);
+		GetOutputWriter().Add(this.verifyOption);
 
-        ((CommandBase)this).AddDefaultOptions();
+        AddDefaultOptions();
 
         //schedule diff
         this.AddReportSettings(out this.diffFrequencyModeOption, out this.diffStartDateOption, out this.diffRetryIntervalOption,
@@ -423,6 +423,6 @@ public class DatabaseBackupCommand : BackupPlanHolder
     protected override void OnBeforeExecute()
     {
         string noteTitle = StringTable.CachedString382();
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
     }
 }

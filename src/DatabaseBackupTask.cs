@@ -31,7 +31,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 
 	protected override void OnBeforeExecute() {
 		string note = StringTable.DBBackupNote();
-		((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
 	}
 
 	protected override void OnExecute() {
@@ -82,20 +82,20 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 	protected override void InitializeCommand() {
 		base.InitializeCommand();
 
-		int idx = ((CommandBase)this).GetOutputWriter().IndexOf(((CommandBase)this).GetCommandOption());
+		int idx = GetOutputWriter().IndexOf(GetCommandOption());
 
 		DiffScheduleOption = new CommandOption(StringTable.DBDiffSwitch(), StringTable.CachedString671(), true);
 		LogScheduleOption = new CommandOption(StringTable.DBTLogSwitch(), StringTable.CachedString671(), true);
 
 		// If the reference option is not listed, both schedule options go at the end.
 		if (idx < 0) {
-			idx = ((CommandBase)this).GetOutputWriter().Options.Count;
+			idx = GetOutputWriter().Options.Count;
 		}
 
 		// Both options go in at the same index, so LogScheduleOption ends up ahead of
 		// DiffScheduleOption.
-		((CommandBase)this).GetOutputWriter().Insert(idx, DiffScheduleOption);
-		((CommandBase)this).GetOutputWriter().Insert(idx, LogScheduleOption);
+		GetOutputWriter().Insert(idx, DiffScheduleOption);
+		GetOutputWriter().Insert(idx, LogScheduleOption);
 	}
 
 	protected override bool CanExecute() {

@@ -41,14 +41,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     {
         m_byName = new CommandOption(Resources.strDeleteBackupPlanBy, Resources.strDeleteBackupPlanBy_Help);
         m_byName.GetAliases().Add(Resources.strName);
-        ((CommandBase)this).GetOutputWriter().Add(m_byName);
+        GetOutputWriter().Add(m_byName);
 
         m_byID = new CommandOption(Resources.strDeleteBackupPlanByID, Resources.strDeleteBackupPlanByID_Help);
         m_byID.GetAliases().Add(Resources.strID);
-        ((CommandBase)this).GetOutputWriter().Add(m_byID);
+        GetOutputWriter().Add(m_byID);
 
-        ((CommandBase)this).AddDefaultOptions();
-        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
+        AddDefaultOptions();
+        GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

@@ -141,7 +141,7 @@ class  DiskImageBackupJob : BackupPlanHolder
     {
       this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
       this._input.GetAliases().Add(StringTable.CachedString687());
-      ((CommandBase)this).GetOutputWriter().Add(this._input);
+      GetOutputWriter().Add(this._input);
       base.InitializeCommand();
     }
 

@@ -31,28 +31,28 @@ public abstract class FileRestoreCommandBase : RestoreCommandBase {
     public void AddFileRestoreOptions() {
         this.DestinationOption = new CommandOption(StringTable.CachedString575(), StringTable.CachedString576(), StringTable.CachedString577());
         this.DestinationOption.GetAliases().Add(StringTable.CachedString578());
-        ((CommandBase)this).GetOutputWriter().Add(this.DestinationOption);
+        GetOutputWriter().Add(this.DestinationOption);
         this.SelectionOption = new CommandOption(StringTable.CachedString397(), StringTable.CachedString579());
         this.SelectionOption.GetAliases().Add(StringTable.CachedString580());
         this.SelectionOption.GetAliases().Add(StringTable.Bg());
         this.SelectionOption.GetAliases().Add(StringTable.CachedString581());
-        ((CommandBase)this).GetOutputWriter().Add(this.SelectionOption);
+        GetOutputWriter().Add(this.SelectionOption);
         this.VersionOption = new CommandOption(StringTable.CachedString582(), StringTable.CachedString583());
         this.VersionOption.GetAliases().Add(StringTable.CachedString584());
-        ((CommandBase)this).GetOutputWriter().Add(this.VersionOption);
+        GetOutputWriter().Add(this.VersionOption);
         this.RestoreDeletedOption = new CommandOption(StringTable.CachedString585(), StringTable.CachedString586());
         this.RestoreDeletedOption.GetAliases().Add(StringTable.CachedString587());
-        ((CommandBase)this).GetOutputWriter().Add(this.RestoreDeletedOption);
+        GetOutputWriter().Add(this.RestoreDeletedOption);
         this.SkipExistingOption = new CommandOption(StringTable.CachedString588(), StringTable.CachedString589(), true);
         this.SkipExistingOption.GetAliases().Add(StringTable.CachedString590());
-        ((CommandBase)this).GetOutputWriter().Add(this.SkipExistingOption);
+        GetOutputWriter().Add(this.SkipExistingOption);
         this.OnlyNewFilesOption = new CommandOption(StringTable.CachedString591(), StringTable.CachedString592(), true);
         this.OnlyNewFilesOption.GetAliases().Add(StringTable.CachedString593());
-        ((CommandBase)this).GetOutputWriter().Add(this.OnlyNewFilesOption);
+        GetOutputWriter().Add(this.OnlyNewFilesOption);
         this.NtfsPermissionsOption = new CommandOption(StringTable.CachedString402(), StringTable.CachedString594());
-        ((CommandBase)this).GetOutputWriter().Add(this.NtfsPermissionsOption);
+        GetOutputWriter().Add(this.NtfsPermissionsOption);
         this.LimitRestoreOption = new CommandOption(StringTable.CachedString595(), StringTable.CachedString596());
-        ((CommandBase)this).GetOutputWriter().Add(this.LimitRestoreOption);
+        GetOutputWriter().Add(this.LimitRestoreOption);
     }
     protected internal bool ValidateFileRestoreOptions() {
         // Each option is checked only when the base check returns true. The first invalid option

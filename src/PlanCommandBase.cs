@@ -44,7 +44,7 @@ public class PlanCommandBase : BackupPlanHolder {
   protected override string GetCommandName() {
     // The optional description parts appear only in Mbs account mode with the matching product
     // flag.
-    bool h = ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs;
+    bool h = GetAccountMode() == CommandBase.AccountMode.Mbs;
     string i = h && TorbeRo.Backup.Product.Resources.AllowSSE ? StringTable.CachedString386() : StringTable.CachedString25();
     string j = h && TorbeRo.Backup.Product.Resources.AllowStandardIA ? StringTable.CachedString387() : StringTable.CachedString25();
     return StringTable.CachedString388() + System.Environment.NewLine + System.Environment.NewLine + StringTable.CachedString389() + i + j + StringTable.CachedString390() + System.Environment.NewLine;
@@ -124,51 +124,51 @@ public class PlanCommandBase : BackupPlanHolder {
     UseRansomwareDetection.GetAliases().Add(StringTable.CachedString394());
     // Hidden from help but still accepted, including under its alias.
     UseRansomwareDetection.SetVisible(false);
-    ((CommandBase)this).GetOutputWriter().Add(UseRansomwareDetection);
-    ((CommandBase)this).AddDefaultOptions();
+    GetOutputWriter().Add(UseRansomwareDetection);
+    AddDefaultOptions();
     // SimpleMode and CustomPath exist only outside the limited edition. ApplyPlanOptions checks
     // the same condition before touching them, because they are null otherwise.
     if(!EditionInfo.IsLimitedEdition()) {
       SimpleMode = new CommandOption(StringTable.CachedString58(), StringTable.CachedString395(), StringTable.CachedString179());
-      ((CommandBase)this).GetOutputWriter().Add(SimpleMode);
+      GetOutputWriter().Add(SimpleMode);
       CustomPath = new CommandOption(StringTable.CachedString70(), StringTable.CachedString396());
-      ((CommandBase)this).GetOutputWriter().Add(CustomPath);
+      GetOutputWriter().Add(CustomPath);
     }
     SourceItems = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-    ((CommandBase)this).GetOutputWriter().Add(SourceItems);
+    GetOutputWriter().Add(SourceItems);
     ItemsSelector = new CommandOption(StringTable.CachedString117(), StringTable.CachedString399());
-    ((CommandBase)this).GetOutputWriter().Add(ItemsSelector);
+    GetOutputWriter().Add(ItemsSelector);
     DifferentialUpload = new CommandOption(StringTable.CachedString400(), StringTable.CachedString401(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(DifferentialUpload);
+    GetOutputWriter().Add(DifferentialUpload);
     BackupNtfsPermissions = new CommandOption(StringTable.CachedString402(), StringTable.CachedString403());
-    ((CommandBase)this).GetOutputWriter().Add(BackupNtfsPermissions);
+    GetOutputWriter().Add(BackupNtfsPermissions);
     AlwaysUseVss = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(AlwaysUseVss);
+    GetOutputWriter().Add(AlwaysUseVss);
     ShareReadWriteOnError = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(ShareReadWriteOnError);
+    GetOutputWriter().Add(ShareReadWriteOnError);
     DeleteCloudVersionOnLocalDelete = new CommandOption(StringTable.CachedString408(), StringTable.CachedString409());
-    ((CommandBase)this).GetOutputWriter().Add(DeleteCloudVersionOnLocalDelete);
+    GetOutputWriter().Add(DeleteCloudVersionOnLocalDelete);
     PlanSource = new CommandOption(StringTable.CachedString410(), StringTable.CachedString411());
     // Hidden from help; only checked after saving, to decide whether to start the plan.
     PlanSource.SetVisible(false);
-    ((CommandBase)this).GetOutputWriter().Add(PlanSource);
+    GetOutputWriter().Add(PlanSource);
     BackupEmptyFolders = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(BackupEmptyFolders);
+    GetOutputWriter().Add(BackupEmptyFolders);
     // The help text shows the current local date and time as an example of the expected format.
     BackupAfterDate = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.CachedString257() + System.DateTime.Now.ToShortTimeString()));
-    ((CommandBase)this).GetOutputWriter().Add(BackupAfterDate);
+    GetOutputWriter().Add(BackupAfterDate);
     SaveDeletedData = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-    ((CommandBase)this).GetOutputWriter().Add(SaveDeletedData);
+    GetOutputWriter().Add(SaveDeletedData);
     ExcludeFolders = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-    ((CommandBase)this).GetOutputWriter().Add(ExcludeFolders);
+    GetOutputWriter().Add(ExcludeFolders);
     IncludeFilters = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-    ((CommandBase)this).GetOutputWriter().Add(IncludeFilters);
+    GetOutputWriter().Add(IncludeFilters);
     ExcludeFilters = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-    ((CommandBase)this).GetOutputWriter().Add(ExcludeFilters);
+    GetOutputWriter().Add(ExcludeFilters);
     IgnoreErrorsOnPathNotFound = new CommandOption(StringTable.CachedString425(), StringTable.CachedString426(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(IgnoreErrorsOnPathNotFound);
+    GetOutputWriter().Add(IgnoreErrorsOnPathNotFound);
     KeepDeletedData = new CommandOption(StringTable.CachedString427(), StringTable.CachedString428(), StringTable.CachedString179());
-    ((CommandBase)this).GetOutputWriter().Add(KeepDeletedData);
+    GetOutputWriter().Add(KeepDeletedData);
     // The retention outputs are passed in a different order here than in ApplySchedule; each is
     // bound by parameter position.
     AddReportSettings(out DailySchedule, out WeeklySchedule, out MonthlySchedule, out YearlySchedule, out RetentionMonths, out RetentionPeriod, out RetentionWeeks, out RetentionDays, out RetentionCount, out RetentionYears, out RetentionMax, StringTable.CachedString248());
@@ -177,7 +177,7 @@ public class PlanCommandBase : BackupPlanHolder {
   
   protected override void OnBeforeExecute() {
     string h = StringTable.CachedString429();
-    ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
+    GetOutputWriter().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
   }
   protected override bool CanExecute() {
     if(!ValidatePlanTarget()) {

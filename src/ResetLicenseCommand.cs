@@ -18,7 +18,7 @@ public class ResetLicenseCommand : LicenseInfoCommand
 
     protected override void InitializeCommand()
     {
-        ((CommandBase)this).GetOutputWriter().SetRequiredList(false);
+        GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 

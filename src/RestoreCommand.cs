@@ -75,12 +75,12 @@ public class RestoreCommand : FileRestoreCommandBase
         PlanFactory factory = new PlanFactory();
         EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         EncryptionPasswordOption.SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
+        GetOutputWriter().Add(EncryptionPasswordOption);
         AddReportLogSettings(ToggleState.Enabled);
         // Report settings are registered above, but the report itself starts disabled.
         ReportEnabled = false;
         AddNotificationSettings(ToggleState.Enabled);
-        ((CommandBase)this).AddDefaultOptions();
+        AddDefaultOptions();
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
             out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
             out OnceDateSetting, Localization.StringTable.ScheduleReportTitle());

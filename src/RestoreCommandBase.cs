@@ -24,14 +24,14 @@ public abstract class RestoreCommandBase : PlanSettingsBase
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
         pointInTime.GetAliases().Add(StringTable.CachedString515());
-        ((CommandBase)this).GetOutputWriter().Add(pointInTime);
+        GetOutputWriter().Add(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
-        ((CommandBase)this).GetOutputWriter().Add(PathOption);
+        GetOutputWriter().Add(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
         deletePlan.GetAliases().Add(StringTable.CachedString519());
-        ((CommandBase)this).GetOutputWriter().Add(deletePlan);
+        GetOutputWriter().Add(deletePlan);
     }
 
 

@@ -138,41 +138,41 @@ public class RestoreDatabaseTask : RestoreCommandBase
         AddPlanOptions();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
-        ((CommandBase)this).GetOutputWriter().Add(destinationInstanceOption);
+        GetOutputWriter().Add(destinationInstanceOption);
 
         secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
-        ((CommandBase)this).GetOutputWriter().Add(secureConnectionOption);
+        GetOutputWriter().Add(secureConnectionOption);
         windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
-        ((CommandBase)this).GetOutputWriter().Add(windowsAuthenticationOption);
+        GetOutputWriter().Add(windowsAuthenticationOption);
 
         userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
-        ((CommandBase)this).GetOutputWriter().Add(userNameOption);
+        GetOutputWriter().Add(userNameOption);
         passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
-        ((CommandBase)this).GetOutputWriter().Add(passwordOption);
+        GetOutputWriter().Add(passwordOption);
 
         dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
-        ((CommandBase)this).GetOutputWriter().Add(dataPathOption);
+        GetOutputWriter().Add(dataPathOption);
         logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
-        ((CommandBase)this).GetOutputWriter().Add(logPathOption);
+        GetOutputWriter().Add(logPathOption);
         fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
-        ((CommandBase)this).GetOutputWriter().Add(fileMaskOption);
+        GetOutputWriter().Add(fileMaskOption);
         overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
-        ((CommandBase)this).GetOutputWriter().Add(overwriteOption);
+        GetOutputWriter().Add(overwriteOption);
         closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
-        ((CommandBase)this).GetOutputWriter().Add(closeConnectionOption);
+        GetOutputWriter().Add(closeConnectionOption);
 
         instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
-        ((CommandBase)this).GetOutputWriter().Add(instanceNameOption);
+        GetOutputWriter().Add(instanceNameOption);
         databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
-        ((CommandBase)this).GetOutputWriter().Add(databaseNameOption);
+        GetOutputWriter().Add(databaseNameOption);
         newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
-        ((CommandBase)this).GetOutputWriter().Add(newDatabaseNameOption);
+        GetOutputWriter().Add(newDatabaseNameOption);
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
         EncryptionPasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         (EncryptionPasswordOption).SetMasked(true);
-        ((CommandBase)this).GetOutputWriter().Add(EncryptionPasswordOption);
+        GetOutputWriter().Add(EncryptionPasswordOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.
@@ -196,7 +196,7 @@ public class RestoreDatabaseTask : RestoreCommandBase
     protected override void OnBeforeExecute()
     {
         string setting = StringTable.Pd();
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
     }
     /// <summary>
     /// Checks arguments

@@ -34,7 +34,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         // The proxy is applied before the account lookup, so the lookup and everything after it
         // run with it.
         EngineSettings.Instance.Proxer.ApplyProxy(); 
-        this.TargetAccount = ((ConnectionResolver)this).FindAccountByName(this.AccountNameOption); 
+        this.TargetAccount = FindAccountByName(this.AccountNameOption); 
         // No matching account ends the command here, before the base checks; buffered output is
         // flushed so the error is shown.
         if (this.TargetAccount == null) { CommandBase.FlushOutput(); return false; }
@@ -177,9 +177,9 @@ public class RestoreFilesCommand : FileRestoreCommandBase
     {
         PlanFactory factory = new PlanFactory(); 
         this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
-        ((CommandBase)this).GetOutputWriter().Add(this.AccountNameOption); 
+        GetOutputWriter().Add(this.AccountNameOption); 
         this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetOutputWriter().Add(this.AccountIdOption); 
+        GetOutputWriter().Add(this.AccountIdOption); 
         AddRestorePlanOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
@@ -187,8 +187,8 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         this.VersionOption.SetEnabled(false);
         this.EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
         this.EncryptionPasswordOption.SetMasked(true); 
-        ((CommandBase)this).GetOutputWriter().Add(this.EncryptionPasswordOption); 
-        ((CommandBase)this).AddDefaultOptions(); 
+        GetOutputWriter().Add(this.EncryptionPasswordOption); 
+        AddDefaultOptions(); 
         base.InitializeCommand();
     }
 
@@ -203,13 +203,13 @@ public class RestoreFilesCommand : FileRestoreCommandBase
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
         usage = StringTable.UsageExample2();
         if (EditionInfo.IsCustomBranded())
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public class RestorePlanCommand : RestoreCommand
     protected override void InitializeCommand()
     {
         base.InitializeCommand();
-        ((PlanSettingsBase)this).AddLogSettings(CommandBase.ToggleState.Enabled);
+        AddLogSettings(CommandBase.ToggleState.Enabled);
         RemoveUsedOptions();
     }
 

@@ -45,13 +45,13 @@ public class SavePlanCommand : PlanCommandBase
 		base.InitializeCommand();
 
 		SourceFolderSetting = new CommandOption(@"/disableForceFullSchedule", Resources.strEditPlanDisablePeriodDesciption, true);
-		((CommandBase)this).GetOutputWriter().Add(SourceFolderSetting);
+		GetOutputWriter().Add(SourceFolderSetting);
 
 		AddLogSettings(ToggleState.Disabled);
 
 		// The help text embeds the current local date and time as a sample value for the option.
 		ReBackupModifiedSince = new CommandOption(@"/ReBackupSinceDate", string.Format(Resources.strEditPlanSinceParameterDescription, DateTime.Now.ToShortDateString() + StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString()));
-		((CommandBase)this).GetOutputWriter().Insert(((CommandBase)this).GetOutputWriter().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
+		GetOutputWriter().Insert(GetOutputWriter().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
 
 		RemoveUsedOptions();
 	}
@@ -59,10 +59,10 @@ public class SavePlanCommand : PlanCommandBase
 	protected override void OnBeforeExecute()
 	{
 		string example = StringTable.EditPlanExample();
-		((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
 
 		example = StringTable.EditPlanSecondExample();
-		((CommandBase)this).GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
 	}
 
 	protected override bool CanExecute()
@@ -114,7 +114,7 @@ public class SavePlanCommand : PlanCommandBase
 			foreach (PlanItem item in PlanItemList)
 				WriteMessage(StringTable.ItemLinePrefix() + item.Path);
 
-			((CommandBase)this).WriteUsage();
+			WriteUsage();
 
 			WriteMessage(StringTable.ExcludedItemsHeader());
 			foreach (PlanItem item in Plan.ExcludedItems)
@@ -186,7 +186,7 @@ public class SavePlanCommand : PlanCommandBase
 
 	protected override string GetCommandName()
 	{
-		bool isMbs = ((CommandBase)this).GetAccountMode() == AccountMode.Mbs;
+		bool isMbs = GetAccountMode() == AccountMode.Mbs;
 		string sseHelp = isMbs && ProductResources.AllowSSE ? StringTable.CachedString386() : StringTable.EmptyHelpLine();
 		string standardIaHelp = isMbs && ProductResources.AllowStandardIA ? StringTable.CachedString387() : StringTable.EmptyHelpLine();
 
