@@ -526,7 +526,6 @@ public abstract class CommandBase : ConnectionResolver
 	/// <summary>
 	/// The command's option writer (its options, parser and help), created on first use.
 	/// </summary>
-	[System.Runtime.CompilerServices.SpecialName]
 	protected internal OutputWriter GetOutputWriter()
 	{
 		return outputWriter ?? ( outputWriter = new OutputWriter() );
@@ -562,14 +561,12 @@ public abstract class CommandBase : ConnectionResolver
 		return true;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected internal CommandOption GetCommandOption()
 	{
 		return
 			commandOption;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected internal bool IsCommandSelected()
 	{
 		if ( !commandOption.IsSpecified() )
@@ -578,7 +575,6 @@ public abstract class CommandBase : ConnectionResolver
 		return commandOption.GetValue().Equals( StringTable.M(), StringComparison.InvariantCultureIgnoreCase );
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	public AccountMode GetAccountMode()
 	{
 		// Computed once per instance. The result is Mbs if any stored account has the s3 cloud
@@ -702,13 +698,11 @@ public abstract class CommandBase : ConnectionResolver
 
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected virtual bool UsesMasterPasswordOption()
 	{
 		return true;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected virtual bool AllowsEmptyArgs()
 	{
 		return false;
@@ -759,7 +753,6 @@ public abstract class CommandBase : ConnectionResolver
 		OnExecute();
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected virtual string GetCommandName()
 	{
 		return StringTable.r();

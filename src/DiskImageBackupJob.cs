@@ -73,15 +73,15 @@ class  DiskImageBackupJob : BackupPlanHolder
           BackupSession engine = new BackupSession(account, true, false);
           // The same file can appear in several backups; Distinct makes each history path get
           // exported once per backup path.
-          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.CreateForExport(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
+          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.CreateForExport(account, true, false).GetDiskImageBackups().Select(j => j.Data()).SelectMany(itemData => itemData.Files).Distinct().ToList())
           {
             List<BackupVersion> list = (from j in engine.FindFile(diskImageFile.HistoryPath).GetVersions()
                       where j.IsBlockLevel && !j.IsBroken
-                      select j).ToList<BackupVersion>();
+                      select j).ToList();
             // A file is exported only if at least one of its versions is not a full version; a
             // file holding only full versions is skipped. A null full-version flag counts as not
             // full.
-            if (list.Where<BackupVersion>((Func<BackupVersion, bool>) (j => !j.IsBlockLevelFullVersion.GetValueOrDefault(false))).Count<BackupVersion>() != 0)
+            if (list.Where(j => !j.IsBlockLevelFullVersion.GetValueOrDefault(false)).Count() != 0)
             {
               this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
               // Account name and prefix go through SanitizeFileName so characters rejected in

@@ -97,8 +97,8 @@ public class  MachineNameMigrationJob : CommandBase
             EngineSettings.Save(false);
             this.WriteFormatted(StringTable.CachedString735(), new object[2]
                    {
-                     (object) Environment.MachineName,
-                     (object) string.Join(StringTable.Bh(), (IEnumerable<string>) stringList)
+                     Environment.MachineName,
+                     string.Join(StringTable.Bh(), stringList)
                    });
           }
         }
@@ -107,7 +107,7 @@ public class  MachineNameMigrationJob : CommandBase
           // In this branch no BackupPath was changed, so the file is left as it was.
           this.WriteFormatted(StringTable.CachedString736(), new object[1]
                  {
-                   (object) string.Join(StringTable.Bh(), (IEnumerable<string>) stringList)
+                   string.Join(StringTable.Bh(), stringList)
                  });
         }
         this.WriteMessage(StringTable.CachedString737());

@@ -95,7 +95,7 @@ public class RestoreFilesCommand : FileRestoreCommandBase
             return; 
         } 
         RestoreJob job = new RestoreJob(); 
-        job.AddFolders((IEnumerable<FolderItem>) folders); job.AddFiles((IEnumerable<FileItem>) files); 
+        job.AddFolders(folders); job.AddFiles(files); 
         // The job is disposed when the block ends, including on the early returns inside it.
         using (job)
         {
