@@ -45,12 +45,12 @@ class  DiskImageBackupJob : BackupPlanHolder
     }
 
     /// <summary>
-    /// flag1 becomes true once the user enters an empty password at the prompt; after that,
+    /// skipEncrypted becomes true once the user enters an empty password at the prompt; after that,
     /// encrypted versions are skipped without another attempt.
     /// </summary>
     protected override void OnExecute()
     {
-      bool flag1 = false;
+      bool skipEncrypted = false;
       string pwd = StringTable.m();
       // The decryption password is set before the first export, so the first attempt at an
       // encrypted version always runs with this value.
@@ -86,26 +86,26 @@ class  DiskImageBackupJob : BackupPlanHolder
               this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
               // Account name and prefix go through SanitizeFileName so characters rejected in
               // paths become '_' before the folder is created.
-              string path2 = PathCombiner.Combine(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
-              DirectoryHelper.Create(path2, false);
+              string targetFolder = PathCombiner.Combine(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
+              DirectoryHelper.Create(targetFolder, false);
               foreach (BackupVersion backup in list)
               {
-                if (!flag1 || !backup.IsEncrypted.GetValueOrDefault())
+                if (!skipEncrypted || !backup.IsEncrypted.GetValueOrDefault())
                 {
-                  bool flag2 = false;
-                  // The same version is retried only while flag2 is true. That happens when a
+                  bool retry = false;
+                  // The same version is retried only while retry is true. That happens when a
                   // newly entered password differs from the previous value; otherwise the loop
                   // exits after a single failed attempt.
                   do
                   {
                     try
                     {
-                      this.ExportVersion(backup, engine, account, path2);
+                      this.ExportVersion(backup, engine, account, targetFolder);
                       break;
                     }
                     catch (InvalidKeyException ex)
                     {
-                      if (!flag1)
+                      if (!skipEncrypted)
                       {
                         this.WriteMessage(StringTable.m());
                         this.WriteMessage(backup.HistoryPath);
@@ -115,20 +115,20 @@ class  DiskImageBackupJob : BackupPlanHolder
                         AppSettingsProvider.GetInstance().GetSettings().AdvancedOptions.DecryptionPassword = pwd;
                         // An unchanged password would fail the same way again, so no retry is made
                         // for it.
-                        flag2 = pwd != previousPwd;
-                        flag1 = string.IsNullOrEmpty(pwd);
+                        retry = pwd != previousPwd;
+                        skipEncrypted = string.IsNullOrEmpty(pwd);
                       }
                       else
-                        flag2 = false;
+                        retry = false;
                     }
                     catch (Exception ex)
                     {
                       Log.Error((object)StringTable.CachedString684(), ex);
                       MessageLog.WriteError(string.Format(StringTable.CachedString685(), (object) ex.GetType(), (object) ex.Message), new string[0]);
-                      flag2 = false;
+                      retry = false;
                     }
                   }
-                  while (flag2);
+                  while (retry);
                 }
               }
             }
@@ -198,15 +198,15 @@ class  DiskImageBackupJob : BackupPlanHolder
         this.WriteMessage(StringTable.CachedString691());
         fileStream = VersionDownloader.OpenVersion((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (DownloadProgress) null, true);
       }
-      string path1 = PathCombiner.Combine(basePath, FilterFormatter.FormatFolderDate(((BackupVersion) backupInfo).ModifyDateUTC));
-      DirectoryHelper.Create(path1, false);
-      string path2_1 = PathCombiner.Combine(path1, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
-      File.WriteAllText(path2_1, StringTable.CachedString693());
-      string path2_2 = PathCombiner.Combine(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
-      this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) path2_2 });
+      string versionFolder = PathCombiner.Combine(basePath, FilterFormatter.FormatFolderDate(((BackupVersion) backupInfo).ModifyDateUTC));
+      DirectoryHelper.Create(versionFolder, false);
+      string revisionFile = PathCombiner.Combine(versionFolder, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
+      File.WriteAllText(revisionFile, StringTable.CachedString693());
+      string dataFile = PathCombiner.Combine(versionFolder, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
+      this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) dataFile });
       // FileMode.Create overwrites an earlier export of the same version.
       using (fileStream)
-      using (FileHandle local = new FileHandle(path2_2, FileMode.Create))
+      using (FileHandle local = new FileHandle(dataFile, FileMode.Create))
         fileStream.CopyTo((Stream) local);
     }
 	}

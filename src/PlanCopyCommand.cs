@@ -300,12 +300,12 @@ public class PlanCopyCommand : CommandBase
             else
             {
                 var items = new PlanItems();
-                using (Dictionary<string, PlanItemMigration>.ValueCollection.Enumerator enumerator2 =
+                using (Dictionary<string, PlanItemMigration>.ValueCollection.Enumerator enumerator =
                     dictionary.Values.GetEnumerator())
                 {
-                    while (enumerator2.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        PlanItemMigration current = enumerator2.Current;
+                        PlanItemMigration current = enumerator.Current;
                         items.Add(current);
                     }
                 }

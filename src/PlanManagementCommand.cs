@@ -118,14 +118,14 @@ public class PlanManagementCommand : CommandBase
             }
             if (this.stopPlanOption.IsSpecified())
             {
-                BasePlan plan2 = this.FindPlan(this.stopPlanOption);
-                if (plan2 == null)
+                BasePlan planToStop = this.FindPlan(this.stopPlanOption);
+                if (planToStop == null)
                 {
                     MessageLog.WriteError(StringTable.nT(), new string[] {this.stopPlanOption.GetValue()});
                     CommandBase.FlushOutput();
                     return;
                 }
-                plan2.Stop(false);
+                planToStop.Stop(false);
                 base.WriteMessage(StringTable.nt());
             }
         }
@@ -148,16 +148,16 @@ public class PlanManagementCommand : CommandBase
         {
         }
         BasePlan plan = null;
-        foreach (BasePlan plan2 in PlanManager.GetAllPlans())
+        foreach (BasePlan candidate in PlanManager.GetAllPlans())
         {
-            if (plan2.ID.Equals(empty))
+            if (candidate.ID.Equals(empty))
             {
-                plan = plan2;
+                plan = candidate;
                 break;
             }
-            if (string.CompareOrdinal(plan2.Name, option.GetValue()) == 0)
+            if (string.CompareOrdinal(candidate.Name, option.GetValue()) == 0)
             {
-                plan = plan2;
+                plan = candidate;
                 break;
             }
         }

@@ -251,9 +251,9 @@ public class SavePlanCommand : PlanCommandBase
 				//now make sure excluded items are subset of included
 				string path = item.ComparablePath.TrimEnd('\\');
 				// Both the current list and the freshly given items count as scopes.
-				foreach (var plan1 in PlanItemList.Union(includedItems))
+				foreach (var scopeItem in PlanItemList.Union(includedItems))
 				{ 
-					string scope = plan1.ComparablePath.TrimEnd('\\');
+					string scope = scopeItem.ComparablePath.TrimEnd('\\');
 					int index = path.IndexOf(scope, StringComparison.OrdinalIgnoreCase);
 					if (index != -1)
 					{
