@@ -12,17 +12,17 @@ using TorbeRo.Base.IO;
 
 public class AccountUpdateCommand : CommandBase
 {
-	public CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
-		AccountOption.Values().Add(StringTable.ConnectionValue1());
-		AccountOption.Values().Add(StringTable.ConnectionValue2());
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.ConnectionOptionName(), StringTable.ConnectionOptionDescription());
+		CommandWord.GetAliases().Add(StringTable.ConnectionValue1());
+		CommandWord.GetAliases().Add(StringTable.ConnectionValue2());
+		return CommandWord;
 	}
-	public CommandOption AddDefaultOptions()
+	public CommandOption CreateArgumentsCommandWord()
 	{
 		CommandOption account = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription(), true);
-		account.IsSecure = false;
+		account.SetVisible(false);
 		return account;
 	}
 	/// <summary>
@@ -31,8 +31,8 @@ public class AccountUpdateCommand : CommandBase
 	/// <param name="_args"></param>
 	public void ParseArguments(string[] _args)
 	{
-		base.GetDefaultAccount().SetDescription(StringTable.MbsCommandName());
-		SetCommandOption(StringTable.MbsOptionNames());
+		base.GetOutputWriter().SetDescription(StringTable.MbsCommandName());
+		AddHelpOption(StringTable.MbsOptionNames());
 		base.AddDefaultOptions();
 		// When argument parsing fails, buffered output is flushed and nothing else runs, so no
 		// account update is attempted.
@@ -88,16 +88,16 @@ public class AccountUpdateCommand : CommandBase
 
 	public void GetCommandOption()
 	{
-		if (CommandContext.IsUseTableFormat)
+		if (CommandContext.IsStructuredOutput)
 		{
 			Output.Result = GetResultMessage();
 			Output.Errors = CommandContext.ErrorOutput.Errors;
 			Output.Warnings = CommandContext.ErrorOutput.Warnings;
-			CommandContext.ResultText = OutputFormatter<OutputObjectBase>.GetString(Output, CommandContext.OutputFormat);
-			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat,
+			CommandContext.OutputText = OutputFormatter<OutputObjectBase>.GetString(Output, CommandContext.IsJsonFormat);
+			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat,
 				TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ResultText,
-				CommandContext.OutputFormat,
+			TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText,
+				CommandContext.IsJsonFormat,
 				TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
 			// Output is cleared after writing so a later call does not repeat this result.
 			Output.Clear();

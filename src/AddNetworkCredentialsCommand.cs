@@ -16,29 +16,29 @@ public class AddNetworkCredentialsCommand : CommandBase
     #endregion
 
     #region methods
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        return AccountOption = new CommandOption(StringTable.CachedString508(), Resources.strAddNetworkCredentials_GetParameter_Add_network_credentials);
+        return CommandWord = new CommandOption(StringTable.CachedString508(), Resources.strAddNetworkCredentials_GetParameter_Add_network_credentials);
     }
 
     protected override void InitializeCommand()
     {
         sharePathOption = new CommandOption(StringTable.NetworkPathName(), Resources.strAddNetworkCredentials_Argument_Specify_share_path);
-        sharePathOption.Aliases.Add(StringTable.CachedString509());
-        base.GetDefaultAccount().AddOption(sharePathOption);
+        sharePathOption.GetAliases().Add(StringTable.CachedString509());
+        base.GetOutputWriter().Add(sharePathOption);
 
         loginOption = new CommandOption(StringTable.LoginName(), Resources.strAddNetworkCredentials_Argument_Specify_share_login);
-        loginOption.Aliases.Add(StringTable.CachedString510());
-        base.GetDefaultAccount().AddOption(loginOption);
+        loginOption.GetAliases().Add(StringTable.CachedString510());
+        base.GetOutputWriter().Add(loginOption);
 
         passwordOption = new CommandOption(StringTable.PasswordName(), Resources.strAddNetworkCredentials_Argument_Specify_share_password);
-        passwordOption.Aliases.Add(StringTable.PasswordAlias());
-        passwordOption.SetHidden(true);
-        base.GetDefaultAccount().AddOption(passwordOption);
+        passwordOption.GetAliases().Add(StringTable.PasswordAlias());
+        passwordOption.SetMasked(true);
+        base.GetOutputWriter().Add(passwordOption);
 
         base.AddDefaultOptions();
 
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -102,7 +102,7 @@ public class AddNetworkCredentialsCommand : CommandBase
         {
             // Errors are logged and not rethrown, and no structured result is written on this
             // path.
-            MessageLog.Error(exception.Message);
+            MessageLog.WriteError(exception.Message);
             CommandBase.FlushOutput();
         }
     }
@@ -111,21 +111,21 @@ public class AddNetworkCredentialsCommand : CommandBase
     {
         // Checks run in order and stop at the first missing value; an empty value counts as
         // missing.
-        if (!sharePathOption.IsSet() || string.IsNullOrEmpty(sharePathOption.Value))
+        if (!sharePathOption.IsSpecified() || string.IsNullOrEmpty(sharePathOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_name);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_name);
             return false;
         }
 
-        if (!loginOption.IsSet() || string.IsNullOrEmpty(loginOption.Value))
+        if (!loginOption.IsSpecified() || string.IsNullOrEmpty(loginOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_login);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_login);
             return false;
         }
 
-        if (!passwordOption.IsSet() || string.IsNullOrEmpty(passwordOption.Value))
+        if (!passwordOption.IsSpecified() || string.IsNullOrEmpty(passwordOption.Value))
         {
-            MessageLog.Error(Resources.strAddNetworkCredentials_Argument_Validation_password);
+            MessageLog.WriteError(Resources.strAddNetworkCredentials_Argument_Validation_password);
             return false;
         }
 
@@ -135,16 +135,16 @@ public class AddNetworkCredentialsCommand : CommandBase
     public void AddDefaultOptions()
     {
         // When output is disabled nothing is written and ShareEdit is not cleared.
-        if (CommandContext.IsOutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             ShareEdit.Result = GetResultMessage();
-            ShareEdit.Errors = CommandContext.OutputResult.Errors;
-            ShareEdit.Warnings = CommandContext.OutputResult.Warnings;
+            ShareEdit.Errors = CommandContext.ErrorOutput.Errors;
+            ShareEdit.Warnings = CommandContext.ErrorOutput.Warnings;
 
-            CommandContext.OutputText = OutputFormatter<NetWorkShareEdit>.GetString(ShareEdit, CommandContext.OutputFormat);
+            CommandContext.OutputText = OutputFormatter<NetWorkShareEdit>.GetString(ShareEdit, CommandContext.IsJsonFormat);
 
-            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             // Cleared after writing so a later result does not carry these values.
             ShareEdit.Clear();
         }

@@ -28,54 +28,54 @@ public class BackupCommandBase : PlanSettingsBase
     // ===============================================
     //  CONTROLS CREATION
     // ===============================================
-    public void GetDefaultAccount()
+    public void AddEncryptionAndStorageOptions()
     {
         PlanFactory factory = new PlanFactory();
 
         CompressionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Copy);
-        ((CommandBase)this).GetDefaultAccount().AddOption(CompressionToggle);
+        GetOutputWriter().Add(CompressionToggle);
 
         EncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Default);
-        ((CommandBase)this).GetDefaultAccount().AddOption(EncryptionToggle);
+        GetOutputWriter().Add(EncryptionToggle);
 
-        DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
         // The encryption password is masked when entered.
-        DisplayOption.SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
+        EncryptionPasswordOption.SetMasked(true);
+        GetOutputWriter().Add(EncryptionPasswordOption);
 
         ServerSideEncryptionToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Sync);
-        // All options are created whether or not they are added, so the IsSet checks later never
+        // All options are created whether or not they are added, so the IsSpecified checks later never
         // meet a null field. They are added only when the product allows them and the account mode
         // is Mbs.
-        if (TorbeRo.Backup.Product.Resources.AllowSSE && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(ServerSideEncryptionToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowSSE && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(ServerSideEncryptionToggle);
 
         StandardIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Archive);
         // These toggles are hidden, while the storage class option remains listed.
         StandardIaToggle.SetVisible(false);
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(StandardIaToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(StandardIaToggle);
 
         OneZoneIaToggle = factory.GetPlanTemplate(PlanFactory.PlanKind.Scheduled);
         OneZoneIaToggle.SetVisible(false);
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(OneZoneIaToggle);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(OneZoneIaToggle);
 
         StorageClassChoice = new CommandOption(StringTable.StorageClassOptionName(), StringTable.StorageClassOptionDescription(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value)));
-        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs)
-            ((CommandBase)this).GetDefaultAccount().AddOption(StorageClassChoice);
+        if (TorbeRo.Backup.Product.Resources.AllowStandardIA && GetAccountMode() == CommandBase.AccountMode.Mbs)
+            GetOutputWriter().Add(StorageClassChoice);
     }
 
     /// <summary>
-    /// GetDefaultAccount must run first so the shared option fields exist before the rest are
+    /// AddEncryptionAndStorageOptions must run first so the shared option fields exist before the rest are
     /// added.
     /// </summary>
-    public void AddDefaultOptions()
+    public void AddBackupPlanOptions()
     {
-        GetDefaultAccount();
+        AddEncryptionAndStorageOptions();
 
         SavePlanInCloudToggle = new CommandOption(StringTable.SavePlanInCloudOptionName(), StringTable.SavePlanInCloudDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(SavePlanInCloudToggle);
+        GetOutputWriter().Add(SavePlanInCloudToggle);
 
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
                           out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
@@ -87,24 +87,24 @@ public class BackupCommandBase : PlanSettingsBase
 
         // retention policy
         useDefaultRetentionToggle = new CommandOption(StringTable.UseDefaultRetentionOptionName(), StringTable.UseDefaultRetentionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(useDefaultRetentionToggle);
+        GetOutputWriter().Add(useDefaultRetentionToggle);
 
         retentionByAgeOption = new CommandOption(StringTable.RetentionByAgeOptionName(), StringTable.RetentionByAgeDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionByAgeOption);
+        GetOutputWriter().Add(retentionByAgeOption);
 
         retentionVersionsOption = new CommandOption(StringTable.RetentionVersionsOptionName(), StringTable.RetentionVersionsDescription(), StringTable.RetentionVersionsValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionVersionsOption);
+        GetOutputWriter().Add(retentionVersionsOption);
 
         deleteLastVersionToggle = new CommandOption(StringTable.DeleteLastVersionOptionName(), StringTable.DeleteLastVersionDescription(), StringTable.YesNoValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(deleteLastVersionToggle);
+        GetOutputWriter().Add(deleteLastVersionToggle);
 
         retentionDelayOption = new CommandOption(StringTable.RetentionDelayOptionName(), StringTable.RetentionDelayDescription(), StringTable.PeriodValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(retentionDelayOption);
+        GetOutputWriter().Add(retentionDelayOption);
 
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        GetOutputWriter().SetRequiredList(false);
 
         ForceMissedScheduleSetting = new CommandOption(StringTable.ForceMissedScheduleOptionName(), StringTable.ForceMissedScheduleDescription(), StringTable.ForceMissedScheduleValues());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ForceMissedScheduleSetting);
+        GetOutputWriter().Add(ForceMissedScheduleSetting);
     }
     // ===============================================
     //  END CONTROLS CREATION
@@ -114,43 +114,43 @@ public class BackupCommandBase : PlanSettingsBase
     // ===============================================
     // READ VALUES/ACTIONS FROM INPUTS
     // ===============================================
-    public bool GetCommandOption()
+    public bool ValidateStorageClassOptions()
     {
         // standard-IA
-        if (StandardIaToggle.IsSet() && !StandardIaToggle.IsValidToggle())
+        if (StandardIaToggle.IsSpecified() && !StandardIaToggle.IsBooleanValue())
         {
-            MessageLog.Error(StringTable.InvalidStandardIaValue());
+            MessageLog.WriteError(StringTable.InvalidStandardIaValue());
             return false;
         }
         // one zone-IA
-        if (OneZoneIaToggle.IsSet() && !OneZoneIaToggle.IsValidToggle())
+        if (OneZoneIaToggle.IsSpecified() && !OneZoneIaToggle.IsBooleanValue())
         {
-            MessageLog.Error(StringTable.InvalidOneZoneIaValue());
+            MessageLog.WriteError(StringTable.InvalidOneZoneIaValue());
             return false;
         }
         // This only fails when both toggles are yes. Any other pair is allowed and settled by the
-        // order in IsCommandSelected.
-        if (StandardIaToggle.IsSet() && OneZoneIaToggle.IsSet() &&
-            StandardIaToggle.IsYes() == OneZoneIaToggle.IsYes() && StandardIaToggle.IsYes())
+        // order in ApplyEncryptionAndStorageSettings.
+        if (StandardIaToggle.IsSpecified() && OneZoneIaToggle.IsSpecified() &&
+            StandardIaToggle.GetBoolValue() == OneZoneIaToggle.GetBoolValue() && StandardIaToggle.GetBoolValue())
         {
-            MessageLog.Error(StringTable.StorageClassConflict());
+            MessageLog.WriteError(StringTable.StorageClassConflict());
             return false;
         }
 
         // storage class
-        if (StorageClassChoice.IsSet())
+        if (StorageClassChoice.IsSpecified())
         {
             BaseConnection account = null;
-            if (PasswordOption.IsSet())
-                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.DisplayName.Equals(PasswordOption.GetValue()));
+            if (AccountNameOption.IsSpecified())
+                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.DisplayName.Equals(AccountNameOption.GetValue()));
             // If both options are set, the lookup by account ID replaces the lookup by display
             // name. If neither is set, the account stays null and the method fails.
-            if (UserOption.IsSet())
-                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.AccountID.Equals(UserOption.GetValue()));
+            if (AccountIdOption.IsSpecified())
+                account = EngineSettings.Instance.Accounts.FirstOrDefault(acc => acc.AccountID.Equals(AccountIdOption.GetValue()));
 
             if (account == null)
             {
-                MessageLog.Error(StringTable.AccountNotFound());
+                MessageLog.WriteError(StringTable.AccountNotFound());
                 return false;
             }
 
@@ -165,12 +165,12 @@ public class BackupCommandBase : PlanSettingsBase
                     // the enum's zero value. That key is treated as unrecognised.
                     if (storageClass.Key == default(StorageClass))
                     {
-                        MessageLog.Error(string.Format(StringTable.UnsupportedStorageClass(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value))));
+                        MessageLog.WriteError(string.Format(StringTable.UnsupportedStorageClass(), string.Join(StringTable.ListSeparator(), StorageClassNames.Select(cls => cls.Value))));
                         return false;
                     }
                     break;
                 default:
-                    MessageLog.Error(StringTable.StorageClassNotSupported());
+                    MessageLog.WriteError(StringTable.StorageClassNotSupported());
                     return false;
             }
         }
@@ -181,12 +181,12 @@ public class BackupCommandBase : PlanSettingsBase
     /// Applies encryption, server-side encryption, storage class and compression to the plan. Only
     /// bad encryption input returns false.
     /// </summary>
-    public bool IsCommandSelected()
+    public bool ApplyEncryptionAndStorageSettings()
     {
         BaseBackupPlan plan = (BaseBackupPlan)Plan;
 
         // encryption algorithm
-        if (EncryptionToggle.IsSet())
+        if (EncryptionToggle.IsSpecified())
         {
             if (EncryptionToggle.IsOneOf(EncryptionNames, true))
             {
@@ -210,71 +210,71 @@ public class BackupCommandBase : PlanSettingsBase
                             WriteFormatted(StringTable.LogEncryptionAlgorithm(), plan.EncryptionAlgorithm, plan.EncryptionKeySize);
 
                             // password
-                            if (DisplayOption.IsSet())
+                            if (EncryptionPasswordOption.IsSpecified())
                             {
-                                if (string.IsNullOrEmpty(DisplayOption.GetValue()))
+                                if (string.IsNullOrEmpty(EncryptionPasswordOption.GetValue()))
                                 {
-                                    MessageLog.Error(StringTable.EmptyEncryptionPassword());
+                                    MessageLog.WriteError(StringTable.EmptyEncryptionPassword());
                                     return false;
                                 }
-                                Plan.EncryptionPassword = DisplayOption.GetValue();
+                                Plan.EncryptionPassword = EncryptionPasswordOption.GetValue();
                                 Plan.UseEncryption = true;
                                 WriteMessage(StringTable.LogEncryptionPasswordSet());
                                 // Leaves the loop after the first matching algorithm. If no
                                 // algorithm matches, nothing is set and the method carries on.
                                 break;
                             }
-                            MessageLog.Error(StringTable.EncryptionPasswordRequired());
+                            MessageLog.WriteError(StringTable.EncryptionPasswordRequired());
                             return false;
                         }
-                        MessageLog.Error(StringTable.InvalidEncryptionKeyLength(), EncryptionToggle.GetValue());
+                        MessageLog.WriteError(StringTable.InvalidEncryptionKeyLength(), EncryptionToggle.GetValue());
                         return false;
                     }
                 }
             }
             else
             {
-                MessageLog.Error(StringTable.InvalidEncryptionAlgorithm(), EncryptionToggle.GetValue());
+                MessageLog.WriteError(StringTable.InvalidEncryptionAlgorithm(), EncryptionToggle.GetValue());
                 return false;
             }
         }
 
         // This must stay after the encryption block so that, when both conditions hold, encryption
-        // is switched off even if it was just enabled. If base.GetCommandOption() returns false,
+        // is switched off even if it was just enabled. If IsEditMode() returns false,
         // DestinationSetting is not checked.
-        if (base.GetCommandOption() && DestinationSetting.IsSet())
+        if (IsEditMode() && DestinationSetting.IsSpecified())
         {
             Plan.UseEncryption = false;
             WriteMessage(StringTable.LogEncryptionDisabled());
         }
 
         // use SSE
-        if (ServerSideEncryptionToggle.IsSet())
+        if (ServerSideEncryptionToggle.IsSpecified())
         {
-            plan.UseServerSideEncryption = ServerSideEncryptionToggle.IsYes();
+            plan.UseServerSideEncryption = ServerSideEncryptionToggle.GetBoolValue();
             WriteFormatted(StringTable.LogServerSideEncryption(), plan.UseServerSideEncryption.ToString());
         }
 
         // use Standard-Infrequent Access
-        if (StandardIaToggle.IsSet())
+        if (StandardIaToggle.IsSpecified())
         {
             // The storage class blocks run in order, and each one overwrites the class set by the
             // one before. The named storage class runs last, so it always wins.
-            plan.StorageClass = StandardIaToggle.IsYes() ? StorageClass.STANDARD_IA : StorageClass.STANDARD;
+            plan.StorageClass = StandardIaToggle.GetBoolValue() ? StorageClass.STANDARD_IA : StorageClass.STANDARD;
             WriteFormatted(StringTable.LogStorageClass(), plan.StorageClass == StorageClass.STANDARD_IA ? StringTable.StandardIaLabel() : StringTable.StandardName());
         }
 
         // use One Zone-Infrequent Access
-        if (OneZoneIaToggle.IsSet())
+        if (OneZoneIaToggle.IsSpecified())
         {
-            plan.StorageClass = OneZoneIaToggle.IsYes() ? StorageClass.ONEZONE_IA : StorageClass.STANDARD;
+            plan.StorageClass = OneZoneIaToggle.GetBoolValue() ? StorageClass.ONEZONE_IA : StorageClass.STANDARD;
             WriteFormatted(StringTable.LogStorageClass(), plan.StorageClass == StorageClass.ONEZONE_IA ? StringTable.OneZoneIaLabel() : StringTable.StandardName());
         }
 
         // storage class by name
-        if (StorageClassChoice.IsSet())
+        if (StorageClassChoice.IsSpecified())
         {
-            // This relies on GetCommandOption having already accepted the name. An unmatched name
+            // This relies on ValidateStorageClassOptions having already accepted the name. An unmatched name
             // gives the enum's zero value, and the indexer below throws if that key is not in the
             // table.
             var storageClass = StorageClassNames.FirstOrDefault(cls => cls.Value.ToLower() == StorageClassChoice.GetValue().ToLower());
@@ -284,36 +284,36 @@ public class BackupCommandBase : PlanSettingsBase
         }
 
         // use compression
-        if (CompressionToggle.IsSet())
+        if (CompressionToggle.IsSpecified())
         {
-            plan.UseCompression = CompressionToggle.IsYes();
+            plan.UseCompression = CompressionToggle.GetBoolValue();
             WriteMessage(string.Format(StringTable.LogCompression(), plan.UseCompression));
         }
 
         return true;
     }
 
-    protected bool GetAccountMode()
+    protected bool ApplyActionSettings()
     {
-        if (RetentionSetting.IsSet() && base.AddDefaultOptions())
+        if (RetentionSetting.IsSpecified() && IsCreateMode())
         {
             Plan.SyncBeforeRun = true;
         }
 
         // When both conditions hold, this second assignment replaces the unconditional true set
         // above.
-        if (RetentionSetting.IsSet() && base.GetCommandOption())
+        if (RetentionSetting.IsSpecified() && IsEditMode())
         {
-            Plan.SyncBeforeRun = RetentionSetting.IsYes();
+            Plan.SyncBeforeRun = RetentionSetting.GetBoolValue();
         }
 
-        if (SavePlanInCloudToggle.IsSet())
+        if (SavePlanInCloudToggle.IsSpecified())
         {
-            Plan.SavePlanInCloud = SavePlanInCloudToggle.IsYes();
+            Plan.SavePlanInCloud = SavePlanInCloudToggle.GetBoolValue();
         }
 
         // PRE-COMMAND
-        if (SuccessLogSetting.IsSet())
+        if (SuccessLogSetting.IsSpecified())
         {
             // A new action replaces any existing one. When the option is absent, an existing
             // action is disabled rather than removed.
@@ -324,15 +324,15 @@ public class BackupCommandBase : PlanSettingsBase
             // The pre-command stops the backup on failure by default. A yes on
             // SuccessLogPathSetting turns this off.
             bool terminateValue = true;
-            if (SuccessLogPathSetting.IsSet())
-                terminateValue = !SuccessLogPathSetting.IsYes();
+            if (SuccessLogPathSetting.IsSpecified())
+                terminateValue = !SuccessLogPathSetting.GetBoolValue();
             Plan.Actions.Pre.TerminateOnFailure = terminateValue;
         }
         else if (Plan.Actions.Pre != null)
             Plan.Actions.Pre.Enabled = false;
 
         // POST-COMMAND
-        if (ErrorLogSetting.IsSet())
+        if (ErrorLogSetting.IsSpecified())
         {
             Plan.Actions.Post = new BackupActionPost();
             Plan.Actions.Post.Enabled = true;
@@ -341,14 +341,14 @@ public class BackupCommandBase : PlanSettingsBase
             // The post-command runs after a failed backup only when ErrorLogPathSetting is
             // explicitly yes.
             bool runOnFailValue = false;
-            if (ErrorLogPathSetting.IsSet())
-                runOnFailValue = ErrorLogPathSetting.IsYes();
+            if (ErrorLogPathSetting.IsSpecified())
+                runOnFailValue = ErrorLogPathSetting.GetBoolValue();
             Plan.Actions.Post.RunOnBackupFailure = runOnFailValue;
         }
         else if (Plan.Actions.Post != null)
             Plan.Actions.Post.Enabled = false;
 
-        base.GetAccountMode();
+        ApplyNotificationSettings();
 
         return true;
     }
@@ -357,7 +357,7 @@ public class BackupCommandBase : PlanSettingsBase
     /// Applies retention settings. Returns false only when there is no plan, and invalid values
     /// never fail the command.
     /// </summary>
-    public bool WriteUsage()
+    public bool ApplyRetentionSettings()
     {
         BaseBackupPlan plan = (BaseBackupPlan)Plan;
         // A null Plan passes the cast and returns false. A plan of any other type throws
@@ -365,7 +365,7 @@ public class BackupCommandBase : PlanSettingsBase
         if (plan == null)
             return false;
 
-        if (retentionByAgeOption.IsSet())
+        if (retentionByAgeOption.IsSpecified())
         {
             // A value that does not parse is skipped here without an error, and the plan keeps its
             // previous retention time.
@@ -374,23 +374,23 @@ public class BackupCommandBase : PlanSettingsBase
                 plan.RetentionTime = retentionByAgeOption.GetTimeSpan();
                 WriteFormatted(StringTable.LogRetentionByAge(), plan.RetentionTime == TimeSpan.MaxValue ? StringTable.RetentionForever() : plan.RetentionTime.ToString());
             }
-            if (deleteLastVersionToggle.IsSet())
+            if (deleteLastVersionToggle.IsSpecified())
             {
                 // The plan stores the opposite of the toggle. This is read only when the retention
                 // age is set.
-                plan.RetentionDeleteLastVersion = !deleteLastVersionToggle.IsYes();
+                plan.RetentionDeleteLastVersion = !deleteLastVersionToggle.GetBoolValue();
             }
         }
 
         // retention delay
-        if (retentionDelayOption.IsSet() && retentionDelayOption.TryParseTimeSpan(true))
+        if (retentionDelayOption.IsSpecified() && retentionDelayOption.TryParseTimeSpan(true))
         {
             plan.RetentionDelay = retentionDelayOption.GetTimeSpan();
             WriteFormatted(StringTable.LogRetentionDelay(), plan.RetentionDelay == TimeSpan.MaxValue ? StringTable.RetentionDelayForever() : plan.RetentionDelay.ToString());
         }
 
         // number of versions
-        if (retentionVersionsOption.IsSet())
+        if (retentionVersionsOption.IsSpecified())
         {
             if (string.Compare(retentionVersionsOption.GetValue(), StringTable.NoDeleteValue(), true) == 0)
             {
@@ -400,22 +400,22 @@ public class BackupCommandBase : PlanSettingsBase
             }
             else if (retentionVersionsOption.TryParseInt())
             {
-                plan.RetentionNumberOfVersions = retentionVersionsOption.GetInt();
+                plan.RetentionNumberOfVersions = retentionVersionsOption.GetIntValue();
                 WriteFormatted(StringTable.LogRetentionVersions(), plan.RetentionNumberOfVersions);
             }
             else
                 retentionVersionsOption.ReportInvalid();
         }
 
-        if (!useDefaultRetentionToggle.IsSet())
+        if (!useDefaultRetentionToggle.IsSpecified())
         {
             // Without the explicit toggle, the default retention is used only when neither age nor
             // version count was given. The retention delay does not affect this.
-            plan.RetentionUseDefaultSettings = !retentionByAgeOption.IsSet() && !retentionVersionsOption.IsSet();
+            plan.RetentionUseDefaultSettings = !retentionByAgeOption.IsSpecified() && !retentionVersionsOption.IsSpecified();
         }
         else
         {
-            plan.RetentionUseDefaultSettings = useDefaultRetentionToggle.IsYes();
+            plan.RetentionUseDefaultSettings = useDefaultRetentionToggle.GetBoolValue();
         }
 
         return true;
@@ -424,7 +424,7 @@ public class BackupCommandBase : PlanSettingsBase
     public void StartPlanIfEnabled(CommandOption option)
     {
         // Only whether the option is present matters; its value is never read.
-        if (option.IsSet())
+        if (option.IsSpecified())
         {
             Plan.Start(false, false);
             WriteMessage(StringTable.LogPlanSaved());

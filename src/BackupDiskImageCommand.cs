@@ -8,27 +8,27 @@ using TorbeRo.Backup.Engine.Plan;
 /// Finds one disk image backup plan by ID or by name, applies the edits given on the command line,
 /// then saves and starts it.
 /// </summary>
-public class BackupDiskImageCommand : CommandBase3
+public class BackupDiskImageCommand : CreateImagePlanCommand
 {
     public BackupDiskImageCommand()
     {
         Mode = PlanSettingsBase.PlanMode.Windows;
     }
 
-    public CommandOption BuildOptions()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(
+        CommandWord = new CommandOption(
             ConstParameter_Strings.strEncryptionFileparameterName,
             Resources.BackupEncryptionParameterDescription);
 
-        return AccountOption;
+        return CommandWord;
     }
 
     protected override void OnBeforeExecute()
     {
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
+        GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strUseVssparameterName,
             "Use Windows Volume Shadow Copy service while doing backup ('true' by default)"));
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
+        GetOutputWriter().GetNotes().Add(new CommandNote(ConstParameter_Strings.strExcludedetachedparameterName,
             "Exclude detached volumes ('true' by default)"));
     }
 
@@ -45,7 +45,7 @@ public class BackupDiskImageCommand : CommandBase3
         {
             if (t is BackupDiskImagePlan)
             {
-                if (ConnectionSetting.IsExists)
+                if (ConnectionSetting.IsSpecified())
                 {
                     // A malformed ID matches no plan, so it is reported as not found below.
                     Guid id;
@@ -66,7 +66,7 @@ public class BackupDiskImageCommand : CommandBase3
         if (Plan == null)
         {
             // The error names whichever value was used for the lookup, the ID or the name.
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteError(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             FlushOutput();
             return;
         }
@@ -83,7 +83,7 @@ public class BackupDiskImageCommand : CommandBase3
         }
         catch (Exception ex)
         {
-            MessageLog.WriteLine(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             FlushOutput();
             return;
         }
@@ -105,21 +105,21 @@ public class BackupDiskImageCommand : CommandBase3
 
         var succeeded = true;
 
-        if (CredentialSetting.IsExists)
+        if (CredentialSetting.IsSpecified())
         {
             Plan.Name = CredentialSetting.GetValue();
 
             WriteMessage(string.Format(Resources.strSetPlanNameSatement, Plan.Name));
         }
 
-        if (NoCacheOption.IsExists)
+        if (PlanTagOption.IsSpecified())
         {
-            Plan.Tag = NoCacheOption.GetValue();
+            Plan.Tag = PlanTagOption.GetValue();
 
             WriteMessage(string.Format(Resources.strSetPlanTagStatement, Plan.Tag));
         }
 
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
         if (TargetAccount != null)
         {
@@ -130,16 +130,16 @@ public class BackupDiskImageCommand : CommandBase3
 
         // &= evaluates its right side even after a failure, so every check still runs and reports
         // its own problems.
-        succeeded &= ((BackupCommandBase)this).IsCommandSelected();
+        succeeded &= ApplyEncryptionAndStorageSettings();
 
-        if (SourceSetting.IsExists)
+        if (SourceSetting.IsSpecified())
         {
             ((BasePlan)curPlan).Schedule.Enabled = false;
 
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
-        if (SourceFolderSetting.IsExists)
+        if (SourceFolderSetting.IsSpecified())
         {
             curPlan.ForceFullSchedule.Enabled = false;
 
@@ -148,7 +148,7 @@ public class BackupDiskImageCommand : CommandBase3
 
         // Unlike the &= checks, a false result here or from ApplySchedule stops the remaining
         // steps at once.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
         {
             return false;
         }
@@ -163,9 +163,9 @@ public class BackupDiskImageCommand : CommandBase3
             return false;
         }
         
-        succeeded &= ((BackupCommandBase)this).WriteUsage();
-        succeeded &= ((BackupCommandBase)this).GetAccountMode();
-        succeeded &= IsCommandSelected();
+        succeeded &= ApplyRetentionSettings();
+        succeeded &= ApplyNotificationSettings();
+        succeeded &= ApplyEncryptionAndStorageSettings();
 
         // A summary is printed only for a schedule that is still enabled after the edits.
         if (((BasePlan)curPlan).Schedule.Enabled)
@@ -183,15 +183,15 @@ public class BackupDiskImageCommand : CommandBase3
     /// </summary>
     protected override bool CanExecute()
     {
-        if (ActiveSetting.IsExists && ConnectionSetting.IsExists)
+        if (ActiveSetting.IsSpecified() && ConnectionSetting.IsSpecified())
         {
-            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
+            MessageLog.WriteError(Resources.strErrorNameAndIdParametersUsedBoth, new string[0]);
             return false;
         }
 
-        if (!ActiveSetting.IsExists && !ConnectionSetting.IsExists)
+        if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
         {
-            MessageLog.WriteLine(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
+            MessageLog.WriteError(Resources.strErrorNameAndIdParametersNotSet, new string[0]);
             return false;
         }
 
@@ -203,6 +203,6 @@ public class BackupDiskImageCommand : CommandBase3
         base.InitializeCommand();
 
         SourceFolderSetting = new CommandOption(ConstParameter_Strings.strDisableFullScheduleParameterName, Resources.BackupPlanBaseDisableFullScheduleParameterDescription, true);
-        ((CommandBase)this).GetDefaultAccount().Add(SourceFolderSetting);
+        GetOutputWriter().Add(SourceFolderSetting);
     }
 }

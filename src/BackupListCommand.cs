@@ -9,7 +9,7 @@ using TorbeRo.Client.Options;
 
 /// <summary>
 /// Lists files, folders, versions or public folders of the selected account's storage. In
-/// TordaFenMode it also fills ListOutput for structured output.
+/// structured output mode it also fills ListOutput.
 /// </summary>
 public class BackupListCommand : CommandBase {
 	private bool connected = false;
@@ -22,43 +22,43 @@ public class BackupListCommand : CommandBase {
 
 	#region CommandBase abstract overridings
 
-	public CommandOption GetDefaultAccount() {
-		AccountOption = new CommandOption(StringTable.GetListArgKey(), StringTable.GetListDescription());
-		return AccountOption;
+	public CommandOption CreateCommandWord() {
+		CommandWord = new CommandOption(StringTable.GetListArgKey(), StringTable.GetListDescription());
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand() {
 		PlanFactory factory = new PlanFactory();
-		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetDefaultAccount().Add(PasswordOption);
+		AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+		base.GetOutputWriter().Add(AccountNameOption);
 
 		m_objectsArg = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-		m_objectsArg.GetValueNames().Add(StringTable.CachedString580());
-		base.GetDefaultAccount().Add(m_objectsArg);
+		m_objectsArg.GetAliases().Add(StringTable.CachedString580());
+		base.GetOutputWriter().Add(m_objectsArg);
 
 		m_foldersArg = new CommandOption(StringTable.GetFilterArgKey(), StringTable.CachedString399());
-		m_foldersArg.GetValueNames().Add(StringTable.CachedString581());
-		base.GetDefaultAccount().Add(m_foldersArg);
+		m_foldersArg.GetAliases().Add(StringTable.CachedString581());
+		base.GetOutputWriter().Add(m_foldersArg);
 
 		m_accessKeyArg = new CommandOption(StringTable.CachedString410(), StringTable.GetPublicUrlDescription());
-		m_accessKeyArg.GetValueNames().Add(StringTable.GetPublicUrlValue());
-		base.GetDefaultAccount().Add(m_accessKeyArg);
+		m_accessKeyArg.GetAliases().Add(StringTable.GetPublicUrlValue());
+		base.GetOutputWriter().Add(m_accessKeyArg);
 
 		m_remotePathArg = new CommandOption(StringTable.GetRemotePathArgKey(), StringTable.GetRemotePathDescription());
-		m_remotePathArg.GetValueNames().Add(StringTable.GetRemotePathValue());
-		base.GetDefaultAccount().Add(m_remotePathArg);
+		m_remotePathArg.GetAliases().Add(StringTable.GetRemotePathValue());
+		base.GetOutputWriter().Add(m_remotePathArg);
 
 		m_browseShare = new CommandOption(StringTable.GetShareLoginArgKey(), StringTable.GetShareLoginDescription());
-		m_browseShare.GetValueNames().Add(StringTable.CachedString510());
-		m_browseShare.SetShowingValuesNeeded(false);
-		base.GetDefaultAccount().Add(m_browseShare);
+		m_browseShare.GetAliases().Add(StringTable.CachedString510());
+		m_browseShare.SetVisible(false);
+		base.GetOutputWriter().Add(m_browseShare);
 
 		m_browseSharePassword = new CommandOption(StringTable.GetSharePasswordArgKey(), StringTable.GetSharePasswordDescription());
-		m_browseSharePassword.GetValueNames().Add(StringTable.GetSharePasswordValue());
-		m_browseSharePassword.SetShowingValuesNeeded(false);
+		m_browseSharePassword.GetAliases().Add(StringTable.GetSharePasswordValue());
+		m_browseSharePassword.SetVisible(false);
 		// The share password option requires a value when given.
-		m_browseSharePassword.SetValueNeeded(true);
-		base.GetDefaultAccount().Add(m_browseSharePassword);
+		m_browseSharePassword.SetMasked(true);
+		base.GetOutputWriter().Add(m_browseSharePassword);
 
 		base.AddDefaultOptions();
 		base.InitializeCommand();
@@ -72,7 +72,7 @@ public class BackupListCommand : CommandBase {
 		// The proxy is applied before any connection is opened below.
 		EngineSettings.Instance.Proxer.ApplyProxy();
 
-		TargetAccount = FindAccountByName(PasswordOption);
+		TargetAccount = FindAccountByName(AccountNameOption);
 
 		if (TargetAccount == null) {
 			FlushOutput();
@@ -88,7 +88,7 @@ public class BackupListCommand : CommandBase {
 		BaseConnection connection = TargetAccount.Clone();
 		bool isRestoreOnly = true;
 
-		if (m_remotePathArg.IsDefined() && m_remotePathArg.GetValue() != StringTable.GetDefaultText() && m_remotePathArg.GetValue() != connection.BackupPath) {
+		if (m_remotePathArg.IsSpecified() && m_remotePathArg.GetValue() != StringTable.GetDefaultText() && m_remotePathArg.GetValue() != connection.BackupPath) {
 			connection.BackupPath = m_remotePathArg.GetValue();
 			isRestoreOnly = false;
 		}
@@ -111,12 +111,12 @@ public class BackupListCommand : CommandBase {
 		// connected is set before connecting, so every later exit disconnects shares. Login
 		// credentials are registered before FindShareAndConnect so that call can find them.
 		// Without a password option the default text is used.
-		if (m_remotePathArg.IsDefined() || TargetAccount.IsRestoreOnly || fileManager.GetConnection().IsRestoreOnly)  {
+		if (m_remotePathArg.IsSpecified() || TargetAccount.IsRestoreOnly || fileManager.GetConnection().IsRestoreOnly)  {
 			var bucket = ShareResolver.GetNetworkShare(fileManager.GetConnection());
 			connected = true;
 
-			if (m_browseShare.IsDefined()) {
-				var password = m_browseSharePassword.IsDefined() ? m_browseSharePassword.GetValue() : StringTable.GetDefaultText();
+			if (m_browseShare.IsSpecified()) {
+				var password = m_browseSharePassword.IsSpecified() ? m_browseSharePassword.GetValue() : StringTable.GetDefaultText();
 
 				NetworkCredentialsSettings credSettings = new NetworkCredentialsSettings {
 					Share = bucket,
@@ -132,7 +132,7 @@ public class BackupListCommand : CommandBase {
 
 		// Public folder listing replaces the object and folder listing: it returns early in every
 		// case. Both a failure and a null result disconnect before returning.
-		if (m_accessKeyArg.IsDefined()) {
+		if (m_accessKeyArg.IsSpecified()) {
 			FolderItem[] files = null;
 
 			try {
@@ -155,7 +155,7 @@ public class BackupListCommand : CommandBase {
 			}
 
 			WriteMessage(StringTable.GetPublicUrlHeader());
-			if (CommandContext.TordaFenMode) {
+			if (CommandContext.IsStructuredOutput) {
 				// A single DirectoryInfo collects all public folders; later writes address the
 				// last entry.
 				ListOutput.Directories.Add(new DirectoryInfo());
@@ -169,13 +169,13 @@ public class BackupListCommand : CommandBase {
 				}
 
 				count++;
-				if (CommandContext.TordaFenMode) {
+				if (CommandContext.IsStructuredOutput) {
 					ListOutput.Directories[ListOutput.Directories.Count - 1].Folders.Add(new FolderInfo(f.GetPath()));
 				}
 				WriteFormatted(StringTable.GetObjectPathFormat(), new object[] { StringTable.GetPublicUrlLabel(), f.GetPath() });
 			}
 
-			if (CommandContext.TordaFenMode) {
+			if (CommandContext.IsStructuredOutput) {
 				ListOutput.Directories[ListOutput.Directories.Count - 1].Info = StringTable.GetFoldersCountLabel() + count;
 			}
 
@@ -188,14 +188,14 @@ public class BackupListCommand : CommandBase {
 		// add a warning and a not-found entry.
 		var commonPrefixes = new List<DeletableItem>();
 
-		if (m_objectsArg.IsDefined()) {
+		if (m_objectsArg.IsSpecified()) {
 			foreach (string m in m_objectsArg.GetValues()) {
 				var remoteFile = fileManager.GetFile(m);
 
 				if (remoteFile != null) {
 					commonPrefixes.Add(remoteFile);
 				} else {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(m, StringTable.GetNotFoundLabel()));
 					}
 					MessageLog.WriteWarning(StringTable.GetFileNotFoundMessage(), new[] { m });
@@ -204,14 +204,14 @@ public class BackupListCommand : CommandBase {
 		}
 
 
-		if (m_foldersArg.IsDefined()) {
+		if (m_foldersArg.IsSpecified()) {
 			foreach (string m in m_foldersArg.GetValues()) {
 				var remoteFile = fileManager.GetFolder(m);
 
 				if (remoteFile != null) {
 					commonPrefixes.Add(remoteFile);
 				} else {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(m, StringTable.GetNotFoundLabel()));
 					}
 					MessageLog.WriteWarning(StringTable.GetFolderNotFoundMessage(), new[] { m });
@@ -226,13 +226,13 @@ public class BackupListCommand : CommandBase {
 			if (dir != null) {
 				var folder = dir;
 				if (folder.GetFiles().Length + folder.GetFolders().Length == 0) {
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(folder.GetPath(), StringTable.GetEmptyLabel()));
 					}
 					WriteFormatted(StringTable.GetEmptyFolderMessage(), new object[] { folder.GetPath() });
 				} else {
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories.Add(new DirectoryInfo(folder.GetPath(), null));
 					}
 					WriteFormatted(StringTable.GetFolderContentMessage(), new object[] { folder.GetPath() });
@@ -243,12 +243,12 @@ public class BackupListCommand : CommandBase {
 					int count = 0;
 					foreach (var subFolder in dir.GetFolders()) {
 						count++;
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.Directories[ListOutput.Directories.Count - 1].Folders.Add(new FolderInfo(subFolder.GetName()));
 						}
 						WriteFormatted(StringTable.GetObjectPathFormat(), new object[] { StringTable.GetSubFolderLabel(), subFolder.GetName() });
 					}
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories[ListOutput.Directories.Count - 1].Info = StringTable.GetFoldersCountLabel() + count;
 					}
 
@@ -257,14 +257,14 @@ public class BackupListCommand : CommandBase {
 						countFiles++;
 						var remoteFile = folderFile.GetLatestVersion();
 
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.Directories[ListOutput.Directories.Count - 1].Files.Add(remoteFile == null ? new FileInfo(folderFile.GetName()) : new FileInfo(remoteFile.ModifyDateUTC, remoteFile.CompressedSize, remoteFile.GetName(), remoteFile.IsCompressed, remoteFile.IsEncrypted));
 						}
 
 						DumpFileInfo(folderFile.GetName(), remoteFile);
 					}
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.Directories[ListOutput.Directories.Count - 1].Info += StringTable.GetFilesCountLabel() + countFiles;
 					}
 				}
@@ -276,24 +276,24 @@ public class BackupListCommand : CommandBase {
 
 				if (file.GetVersions().Count > 0) {
 
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(file.GetPath(), null));
 					}
 					int count = 0;
 					foreach (var version in file.GetVersions()) {
 						count++;
-						if (CommandContext.TordaFenMode) {
+						if (CommandContext.IsStructuredOutput) {
 							ListOutput.FileVersions[ListOutput.FileVersions.Count - 1].Versions.Add(new VersionInfo(version.ModifyDateUTC, version.CompressedSize, version.IsCompressed, version.IsEncrypted));
 						}
 						DumpFileInfo(version.GetName(), version);
 					}
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions[ListOutput.FileVersions.Count - 1].Info = StringTable.GetVersionsCountLabel() + count;
 					}
 				} else {
 
 					// A file with no versions is both printed and logged as an error.
-					if (CommandContext.TordaFenMode) {
+					if (CommandContext.IsStructuredOutput) {
 						ListOutput.FileVersions.Add(new FileVersionInfo(file.GetPath(), StringTable.GetNoVersionsLabel()));
 					}
 					WriteFormatted(StringTable.GetNoVersionsMessage(), new object[] { file.GetPath() });
@@ -348,17 +348,17 @@ public class BackupListCommand : CommandBase {
 	}
 
 	/// <summary>
-	/// Only in TordaFenMode: serialises the result, errors and warnings to stdout. It then clears
+	/// Only with structured output: serialises the result, errors and warnings to stdout. It then clears
 	/// ListOutput so the next run starts empty.
 	/// </summary>
 	public void AddDefaultOptions() {
-		if (CommandContext.TordaFenMode) {
+		if (CommandContext.IsStructuredOutput) {
 			ListOutput.Result = GetResultMessage();
-			ListOutput.Errors = CommandContext.Feedback.Errors;
-			ListOutput.Warnings = CommandContext.Feedback.Warnings;
-			CommandContext.LastOutput = OutputFormatter<ListInfo>.GetString(ListOutput, CommandContext.OutType);
-			CommandOutput.ToOutputContentType(CommandContext.OutType, OutputType.StdOut);
-			CommandOutput.ToOutput(CommandContext.LastOutput, CommandContext.OutType, OutputType.StdOut);
+			ListOutput.Errors = CommandContext.ErrorOutput.Errors;
+			ListOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+			CommandContext.OutputText = OutputFormatter<ListInfo>.GetString(ListOutput, CommandContext.IsJsonFormat);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 			ListOutput.Clear();
 		}
 	}

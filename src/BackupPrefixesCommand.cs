@@ -12,19 +12,19 @@ public class BackupPrefixesCommand : CommandBase
 {
 	public PrefixesInfo PrefixesOutput = new PrefixesInfo();
 
-	public new CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.No(), StringTable.NP());
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.No(), StringTable.NP());
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand()
 	{
 		PlanFactory factory = new PlanFactory();
-		PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-		base.GetDefaultAccount().Add(PasswordOption);
-		UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-		base.GetDefaultAccount().Add(UserOption);
+		AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+		base.GetOutputWriter().Add(AccountNameOption);
+		AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+		base.GetOutputWriter().Add(AccountIdOption);
 		base.AddDefaultOptions();
 		base.InitializeCommand();
 	}
@@ -39,7 +39,7 @@ public class BackupPrefixesCommand : CommandBase
 		EngineSettings.Instance.Proxer.ApplyProxy();
 		// A null account means the lookup found no match; whatever output was gathered so far is
 		// flushed before stopping.
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
 
 		if (null == TargetAccount)
 		{
@@ -65,7 +65,7 @@ public class BackupPrefixesCommand : CommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.AddError(StringTable.Z(), ex.Message);
+			MessageLog.WriteError(StringTable.Z(), ex.Message);
 			FlushOutput(); return;
 		}
 
@@ -77,7 +77,7 @@ public class BackupPrefixesCommand : CommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.AddError(StringTable.NQ(), ex.Message);
+			MessageLog.WriteError(StringTable.NQ(), ex.Message);
 			FlushOutput(); return;
 		}
 
@@ -90,7 +90,7 @@ public class BackupPrefixesCommand : CommandBase
 		{
 			enumerator++;
 
-			if(CommandContext.IsDevMode)
+			if(CommandContext.IsStructuredOutput)
 			{
 				PrefixesOutput.Prefixes.Add(new PrefixInfo(prefix,prefix == session.GetBucketList().BackupPath));
 			}
@@ -102,7 +102,7 @@ public class BackupPrefixesCommand : CommandBase
 		// bucket is restore-only.
 		if (enumerator == 0 && !session.GetBucketList().IsRestoreOnly)
 		{
-			if (CommandContext.IsDevMode)
+			if (CommandContext.IsStructuredOutput)
 			{
 				PrefixesOutput.Prefixes.Add(new PrefixInfo(session.GetBucketList().BackupPath, true));
 			}
@@ -117,17 +117,17 @@ public class BackupPrefixesCommand : CommandBase
 
 	public new void AddDefaultOptions()
 	{
-		if (CommandContext.IsDevMode)
+		if (CommandContext.IsStructuredOutput)
 		{
 			this.PrefixesOutput.Result = GetResultMessage();
-			this.PrefixesOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-			this.PrefixesOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+			this.PrefixesOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+			this.PrefixesOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
-			CommandContext.OutputText = OutputFormatter<PrefixesInfo>.GetString(this.PrefixesOutput, CommandContext.OutputFormat);
+			CommandContext.OutputText = OutputFormatter<PrefixesInfo>.GetString(this.PrefixesOutput, CommandContext.IsJsonFormat);
 
-			CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
 
-			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
 			// Clearing after writing stops a later call from sending the same entries twice.
 			this.PrefixesOutput.Clear();

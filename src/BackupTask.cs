@@ -23,17 +23,17 @@ public class BackupTask : BackupCommandBase
     protected IBackupFileSettings settings;
     protected PlanItems planItems;
 
-    public CommandOption CreateInfoItem()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.bb(), StringTable.QD());
-        AccountOption.Aliases.Add(StringTable.nc());
-        AccountOption.Aliases.Add(StringTable.Qd());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.bb(), StringTable.QD());
+        CommandWord.GetAliases().Add(StringTable.nc());
+        CommandWord.GetAliases().Add(StringTable.Qd());
+        return CommandWord;
     }
 
     protected override string GetCommandName()
     {
-            var allowExtendedStorageClasses = ((CommandBase)this).GetAccountMode() == AccountMode.Mbs;
+            var allowExtendedStorageClasses = GetAccountMode() == AccountMode.Mbs;
             var allowSSE = allowExtendedStorageClasses && TorbeRo.Backup.Product.Resources.AllowSSE
                 ? StringTable.CachedString386()
                 : StringTable.m();
@@ -72,12 +72,12 @@ public class BackupTask : BackupCommandBase
         var profile = new BackupSession(TargetAccount, true, false);
         System.Guid token = System.Guid.Empty;
         var cancelable = new CancellationFlag();
-        var scaner = new BackupSession2(settings, profile, token, cancelable);
+        var scaner = new BackupScanner(settings, profile, token, cancelable);
         BackupRunner runner = new ParallelBackupRunner(settings, profile, scaner, token, false, cancelable, null, null);
         // The handler must be attached before the runner starts, since every file the scan reports
         // is queued through it.
-        runner.A(new System.EventHandler<TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem>>(scaner_OnCustomFile));
-        runner.A(planItems);
+        runner.AddFileFoundHandler(new System.EventHandler<TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem>>(scaner_OnCustomFile));
+        runner.RunItems(planItems);
 
         // An empty queue after scanning means no file qualified, so no copy job is started and
         // only a notice is printed.
@@ -87,24 +87,24 @@ public class BackupTask : BackupCommandBase
             foreach (var item in pendingItems)
             {
                 // Sizes are summed as long so that large file sets do not overflow.
-                totalSize += item.c();
+                totalSize += item.GetSize();
             }
             WriteFormatted(StringTable.NZ(), pendingItems.Count, FilterFormatter.Format(totalSize));
             var status = new PlanStatus();
-            using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).B(), status, false))
+            using (var copyPath = new CopyJob(System.Guid.Empty, ((BackupTarget)profile).GetStorage(), status, false))
             {
-                ((ICopyJob)copyPath).A(new System.EventHandler<ItemEventArgs>(copyPath_OnCopyEvent));
-                ((ICopyJob)copyPath).A(new CopyEventHandler(copyPath_OnError));
+                ((ICopyJob)copyPath).AddItemCopiedHandler(new System.EventHandler<ItemEventArgs>(copyPath_OnCopyEvent));
+                ((ICopyJob)copyPath).AddItemFailedHandler(new CopyEventHandler(copyPath_OnError));
                 // The queue is drained fully before the job is finalized, so every pending item is
                 // submitted before the closing calls.
                 while (pendingItems.Count > 0)
                 {
                     var task = pendingItems.Dequeue();
-                    ((ICopyJob)copyPath).fG(task);
+                    ((ICopyJob)copyPath).Enqueue(task);
                 }
 
-                ((ICopyJob)copyPath).fg();
-                ((ICopyJob)copyPath).l();
+                ((ICopyJob)copyPath).CompleteAdding();
+                ((ICopyJob)copyPath).WaitForCompletion();
             }
             // The counts are read after the using block, when the job has finished and the status
             // is complete.
@@ -123,7 +123,7 @@ public class BackupTask : BackupCommandBase
 
     void copyPath_OnCopyEvent(object sender, ItemEventArgs e)
     {
-        WriteFormatted(StringTable.Dh(), ((BackupItem)e.A()).GetName());
+        WriteFormatted(StringTable.Dh(), ((BackupItem)e.GetItem()).GetName());
     }
 
     void scaner_OnCustomFile(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
@@ -139,48 +139,48 @@ public class BackupTask : BackupCommandBase
 
     protected override void InitializeCommand()
     {
-        base.GetDefaultAccount();
+        AddEncryptionAndStorageOptions();
 
         var sf = new PlanFactory();
         SourcePathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        ((CommandBase)this).GetDefaultAccount().AddOption(SourcePathItem);
+        GetOutputWriter().Add(SourcePathItem);
         DestinationPathItem = sf.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DestinationPathItem);
+        GetOutputWriter().Add(DestinationPathItem);
 
         // Simple mode and custom path exist only when this edition check is false; ApplySettings
         // guards their use with the same check.
         if (!EditionInfo.ad())
         {
             SimpleModeItem = new CommandOption(StringTable.aD(), StringTable.CachedString395(), StringTable.bl());
-            ((CommandBase)this).GetDefaultAccount().AddOption(SimpleModeItem);
+            GetOutputWriter().Add(SimpleModeItem);
             CustomPathItem = new CommandOption(StringTable.aJ(), StringTable.CachedString396());
-            ((CommandBase)this).GetDefaultAccount().AddOption(CustomPathItem);
+            GetOutputWriter().Add(CustomPathItem);
         }
 
         IncludeFolderItem = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFolderItem);
+        GetOutputWriter().Add(IncludeFolderItem);
         IncludeFilterItem = new CommandOption(StringTable.Bg(), StringTable.CachedString399());
-        ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFilterItem);
+        GetOutputWriter().Add(IncludeFilterItem);
         FilterTypeItem = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-        ((CommandBase)this).GetDefaultAccount().AddOption(FilterTypeItem);
+        GetOutputWriter().Add(FilterTypeItem);
         ExcludeFilterItem = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFilterItem);
+        GetOutputWriter().Add(ExcludeFilterItem);
         SystemAndHiddenItem = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-        ((CommandBase)this).GetDefaultAccount().AddOption(SystemAndHiddenItem);
+        GetOutputWriter().Add(SystemAndHiddenItem);
         ExcludeFoldersItem = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFoldersItem);
+        GetOutputWriter().Add(ExcludeFoldersItem);
         EmptyFoldersItem = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(EmptyFoldersItem);
+        GetOutputWriter().Add(EmptyFoldersItem);
         AlwaysUseVssItem = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(AlwaysUseVssItem);
+        GetOutputWriter().Add(AlwaysUseVssItem);
         FastNtfsScanItem = new CommandOption(StringTable.QG(), StringTable.Qg());
-        ((CommandBase)this).GetDefaultAccount().AddOption(FastNtfsScanItem);
+        GetOutputWriter().Add(FastNtfsScanItem);
         ShareReadWriteItem = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.bl());
-        ((CommandBase)this).GetDefaultAccount().AddOption(ShareReadWriteItem);
+        GetOutputWriter().Add(ShareReadWriteItem);
         // The help text shows the current date and time as an example of the expected format.
         BackupAfterDateItem = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.Cy() + System.DateTime.Now.ToShortTimeString()));
-        ((CommandBase)this).GetDefaultAccount().AddOption(BackupAfterDateItem);
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        GetOutputWriter().Add(BackupAfterDateItem);
+        GetOutputWriter().SetRequiredList(false);
 
         // The base initialization runs last so that the options added here are registered first.
         base.InitializeCommand();
@@ -194,7 +194,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QI()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QI()));
 
         text = StringTable.Qi();
         if (EditionInfo.ad())
@@ -202,7 +202,7 @@ public class BackupTask : BackupCommandBase
             text = text.Replace(StringTable.Qh(), StringTable.Cy());
         }
 
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(text, StringTable.QJ()));
     }
 
     protected override bool CanExecute()
@@ -238,7 +238,7 @@ public class BackupTask : BackupCommandBase
             return false;
         }
 
-        return this.GetCommandOption();
+        return this.ValidateStorageClassOptions();
     }
 
     /// <summary>
@@ -336,9 +336,9 @@ public class BackupTask : BackupCommandBase
                             }
                             var passwordAlgoritmSizeMsg = StringTable.cX();
                             WriteFormatted(passwordAlgoritmSizeMsg, settings.EncryptionAlgorithm, settings.EncryptionKeySize);
-                            if (DisplayOption.IsSpecified())
+                            if (EncryptionPasswordOption.IsSpecified())
                             {
-                                settings.EncryptionPassword = DisplayOption.GetValue();
+                                settings.EncryptionPassword = EncryptionPasswordOption.GetValue();
                                 // Encryption is switched on only when an algorithm, a numeric key
                                 // size and a password are all given; any missing piece leaves
                                 // UseEncryption as it was.
@@ -480,8 +480,8 @@ public class BackupTask : BackupCommandBase
     private void copyPath_OnError(object sender, ErrorEventArgs e)
     {
         var errorMessage = StringTable.DH();
-        WriteFormatted(errorMessage, e.A().Message);
+        WriteFormatted(errorMessage, e.GetError().Message);
         var notCriticalMessage = StringTable.DH();
-        MessageLog.WriteError(notCriticalMessage, e.A().Message);
+        MessageLog.WriteError(notCriticalMessage, e.GetError().Message);
     }
 }

@@ -16,14 +16,14 @@ public class ConnectionLookup : CommandBase
     private CommandOption filterOption;
 
     /// <summary>
-    /// Hides the base member and replaces AccountOption on every call.
+    /// Hides the base member and replaces CommandWord on every call.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.v(), StringTable.W());
-        AccountOption.Aliases.Add(StringTable.w());
-        AccountOption.Aliases.Add(StringTable.X());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.v(), StringTable.W());
+        CommandWord.GetAliases().Add(StringTable.w());
+        CommandWord.GetAliases().Add(StringTable.X());
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -75,7 +75,7 @@ public class ConnectionLookup : CommandBase
                 try
                 {
                     // A quota failure only replaces the quota text. It does not change validity.
-                    quota = session.H(false).ToString();
+                    quota = session.GetUsedSpace(false).ToString();
                 }
                 catch (Exception ex)
                 {
@@ -131,8 +131,8 @@ public class ConnectionLookup : CommandBase
                 JobRunner seedingJob = new SeedingJob(connection, filterOption.GetValues());
                 // Job progress is echoed to the console. Details are shown after the job call
                 // returns.
-                seedingJob.A((sender, args) => Console.WriteLine(args.Params));
-                seedingJob.a();
+                seedingJob.AddProgressHandler((sender, args) => Console.WriteLine(args.Params));
+                seedingJob.Run();
                 ShowAccountDetails(filterOption, connection);
                 return;
             }
@@ -152,8 +152,8 @@ public class ConnectionLookup : CommandBase
                 }
 
                 JobRunner renameJob = new CloudRenameJob(connection, filterOption.GetValues());
-                renameJob.A((sender, args) => Console.WriteLine(args.Params));
-                renameJob.a();
+                renameJob.AddProgressHandler((sender, args) => Console.WriteLine(args.Params));
+                renameJob.Run();
                 ShowAccountDetails(filterOption, connection);
             }
         }
@@ -162,26 +162,25 @@ public class ConnectionLookup : CommandBase
     protected override void InitializeCommand()
     {
         listOption = new CommandOption(StringTable.ab(), StringTable.aC());
-        listOption.Aliases.Add(StringTable.ac());
-        // Options are attached through the base GetDefaultAccount, not the hiding method above.
+        listOption.GetAliases().Add(StringTable.ac());
         // Base initialization runs only after all of them are registered.
-        base.GetDefaultAccount().AddOption(listOption);
+        base.GetOutputWriter().Add(listOption);
         AddDefaultOptions();
         detailsOption = new CommandOption(StringTable.aD(), StringTable.ad());
-        detailsOption.Aliases.Add(StringTable.aE());
-        base.GetDefaultAccount().AddOption(detailsOption);
+        detailsOption.GetAliases().Add(StringTable.aE());
+        base.GetOutputWriter().Add(detailsOption);
         seedOption = new CommandOption(StringTable.ae(), StringTable.aF());
         seedOption.SetVisible(EditionInfo.aN());
-        base.GetDefaultAccount().AddOption(seedOption);
+        base.GetOutputWriter().Add(seedOption);
         renameOption = new CommandOption(StringTable.af(), StringTable.aG());
-        base.GetDefaultAccount().AddOption(renameOption);
+        base.GetOutputWriter().Add(renameOption);
         consoleOption = new CommandOption(StringTable.ag(), StringTable.aH());
-        consoleOption.Aliases.Add(StringTable.ah());
+        consoleOption.GetAliases().Add(StringTable.ah());
         consoleOption.SetMasked(true);
-        base.GetDefaultAccount().AddOption(consoleOption);
+        base.GetOutputWriter().Add(consoleOption);
         filterOption = new CommandOption(StringTable.aI(), StringTable.ai());
-        filterOption.Aliases.Add(StringTable.aJ());
-        base.GetDefaultAccount().AddOption(filterOption);
+        filterOption.GetAliases().Add(StringTable.aJ());
+        base.GetOutputWriter().Add(filterOption);
         base.InitializeCommand();
     }
 
@@ -192,7 +191,7 @@ public class ConnectionLookup : CommandBase
         EngineSettings.Instance.Proxer.ApplyProxy();
         // When ConnectionTester.a() is true, only a message is logged. Nothing is tested and no
         // quota is read.
-        if (ConnectionTester.a())
+        if (ConnectionTester.IsTestRunningElsewhere())
         {
             MessageLog.WriteNotice(StringTable.aK(), new string[0]);
             return;
@@ -200,7 +199,7 @@ public class ConnectionLookup : CommandBase
         var tester = new ConnectionTester(connection, null);
         tester.Run(null, option.GetValues(), true);
         var session = new BackupSession(connection, true, false);
-        WriteFormatted(StringTable.ak(), new object[] { tester.GetResult(), FilterFormatter.Format(session.H(false)) });
+        WriteFormatted(StringTable.ak(), new object[] { tester.GetResult(), FilterFormatter.Format(session.GetUsedSpace(false)) });
     }
 
     /// <summary>

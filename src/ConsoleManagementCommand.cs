@@ -21,18 +21,18 @@ public class ConsoleManagementCommand : CommandBase
     /// Command parameter
     /// </summary>
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.CachedString739(), Localization.StringTable.CachedString740());
+        CommandWord = new CommandOption(Localization.StringTable.CachedString739(), Localization.StringTable.CachedString740());
         // The command is hidden from the command listing.
-        AccountOption.SetListed(false);
-        return AccountOption;
+        CommandWord.SetVisible(false);
+        return CommandWord;
     }
 
     /// <summary>
     /// The command has no help option
     /// </summary>
-    protected override bool UsesHelpOption()
+    protected override bool UsesMasterPasswordOption()
     {
         return false;
     }
@@ -51,27 +51,27 @@ public class ConsoleManagementCommand : CommandBase
     protected override void InitializeCommand()
     {
         consoleOnArg = new CommandOption(Localization.StringTable.CachedString742(), Localization.StringTable.CachedString743(), Localization.StringTable.BooleanValueHint());
-        consoleOnArg.Aliases.Add(Localization.StringTable.AllowConsoleAlias());
-        base.GetDefaultAccount().Add(consoleOnArg);
+        consoleOnArg.GetAliases().Add(Localization.StringTable.AllowConsoleAlias());
+        base.GetOutputWriter().Add(consoleOnArg);
 
         passwordArg = new CommandOption(Localization.StringTable.CachedString744(), Localization.StringTable.CachedString745());
-        passwordArg.Aliases.Add(Localization.StringTable.CachedString588());
+        passwordArg.GetAliases().Add(Localization.StringTable.CachedString588());
         passwordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(passwordArg);
+        base.GetOutputWriter().Add(passwordArg);
 
         newPasswordArg = new CommandOption(Localization.StringTable.PasswordOptionShortName(), Localization.StringTable.CachedString746());
-        newPasswordArg.Aliases.Add(Localization.StringTable.PasswordOptionLongName());
+        newPasswordArg.GetAliases().Add(Localization.StringTable.PasswordOptionLongName());
         newPasswordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(newPasswordArg);
+        base.GetOutputWriter().Add(newPasswordArg);
 
         confirmPasswordArg = new CommandOption(Localization.StringTable.CachedString747(), Localization.StringTable.CachedString748());
-        confirmPasswordArg.Aliases.Add(Localization.StringTable.TargetOptionName());
+        confirmPasswordArg.GetAliases().Add(Localization.StringTable.TargetOptionName());
         confirmPasswordArg.SetMasked(true);
-        base.GetDefaultAccount().Add(confirmPasswordArg);
+        base.GetOutputWriter().Add(confirmPasswordArg);
 
         removePasswordArg = new CommandOption(Localization.StringTable.RemovePasswordOptionName(), Localization.StringTable.RemovePasswordOptionDescription());
-        removePasswordArg.Aliases.Add(Localization.StringTable.RemovePasswordOptionAlias());
-        base.GetDefaultAccount().Add(removePasswordArg);
+        removePasswordArg.GetAliases().Add(Localization.StringTable.RemovePasswordOptionAlias());
+        base.GetOutputWriter().Add(removePasswordArg);
 
         base.AddDefaultOptions();
         base.InitializeCommand();
@@ -103,9 +103,9 @@ public class ConsoleManagementCommand : CommandBase
         // The steps run in a fixed order: console toggle, then set password, then remove password.
         // Any Exit returns before the save and the silent output, so an earlier change made in
         // this run is not saved.
-        if (consoleOnArg.IsPresent)
+        if (consoleOnArg.IsSpecified())
         {
-            bool allowConsole = consoleOnArg.BoolValue();
+            bool allowConsole = consoleOnArg.GetBoolValue();
             try
             {
                 // When the state does not change, the message reports the current state. When it
@@ -127,7 +127,7 @@ public class ConsoleManagementCommand : CommandBase
         }
 
         // set new password
-        if (newPasswordArg.IsPresent && confirmPasswordArg.IsPresent)
+        if (newPasswordArg.IsSpecified() && confirmPasswordArg.IsSpecified())
         {
             if (newPasswordArg.Value == confirmPasswordArg.Value)
             {
@@ -138,7 +138,7 @@ public class ConsoleManagementCommand : CommandBase
                     // needed.
                     if (!String.IsNullOrEmpty(EngineSettings.Instance.MasterPassword))
                     {
-                        if (!passwordArg.IsPresent)
+                        if (!passwordArg.IsSpecified())
                         {
                             Exit(Localization.StringTable.PasswordRequiredForChange(), string.Empty);
                             return;
@@ -173,7 +173,7 @@ public class ConsoleManagementCommand : CommandBase
         }
 
         // remove encryption
-        if (removePasswordArg.IsPresent)
+        if (removePasswordArg.IsSpecified())
         {
             try
             {
@@ -181,7 +181,7 @@ public class ConsoleManagementCommand : CommandBase
                 // by the step above, not the earlier one.
                 if (!String.IsNullOrEmpty(EngineSettings.Instance.MasterPassword))
                 {
-                    if (!passwordArg.IsPresent)
+                    if (!passwordArg.IsSpecified())
                     {
                         Exit(Localization.StringTable.PasswordRequiredForRemove(), string.Empty);
                         return;
@@ -239,15 +239,15 @@ public class ConsoleManagementCommand : CommandBase
     /// </summary>
     public void AddDefaultOptions()
     {
-        if (CommandContext.IsSilent)
+        if (CommandContext.IsStructuredOutput)
         {
             ConsoleResult.Result = GetResultMessage();
-            ConsoleResult.Errors = ((OutputObjectBase)CommandContext.ResultOutput).Errors;
-            ConsoleResult.Warnings = ((OutputObjectBase)CommandContext.ResultOutput).Warnings;
-            CommandContext.OutputMessage = OutputFormatter<ConsoleManagementOutputObject>.GetString(ConsoleResult, CommandContext.OutputType);
+            ConsoleResult.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            ConsoleResult.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+            CommandContext.OutputText = OutputFormatter<ConsoleManagementOutputObject>.GetString(ConsoleResult, CommandContext.IsJsonFormat);
 
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputMessage, CommandContext.OutputType, OutputType.StdOut);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
             ConsoleResult.Clear();
         }

@@ -19,9 +19,9 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		Mode = PlanMode.DatabaseBackup;
 	}
 
-	public new CommandOption GetPlan() {
-		AccountOption = new CommandOption(StringTable.DBSwitch(), StringTable.DBSwitchAlias());
-		return AccountOption;
+	public new CommandOption CreateCommandWord() {
+		CommandWord = new CommandOption(StringTable.DBSwitch(), StringTable.DBSwitchAlias());
+		return CommandWord;
 	}
 
 	protected override string GetCommandName() {
@@ -31,7 +31,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 
 	protected override void OnBeforeExecute() {
 		string note = StringTable.DBBackupNote();
-		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(note, StringTable.DBBackupNoteText()));
 	}
 
 	protected override void OnExecute() {
@@ -41,7 +41,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		// database plan wins.
 		foreach (BasePlan plan in PlanManager.GetPlans()) {
 			if (plan is BackupDatabasePlan) {
-				if (ConnectionSetting.IsPresent) {
+				if (ConnectionSetting.IsSpecified()) {
 					if (Guid.TryParse(ConnectionSetting.GetValue(), out Guid id) && plan.ID.Equals(id)) {
 						Plan = (BackupDatabasePlan)plan;
 						break;
@@ -56,7 +56,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		}
 
 		if (Plan == null) {
-			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsPresent ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+			MessageLog.WriteError(StringTable.ErrPlanNotFound(), new string[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
 			FlushOutput();
 			return;
 		}
@@ -82,24 +82,24 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 	protected override void InitializeCommand() {
 		base.InitializeCommand();
 
-		int idx = ((CommandBase)this).GetDefaultAccount().IndexOfOption(((CommandBase)this).GetCommandOption());
+		int idx = GetOutputWriter().IndexOf(GetCommandOption());
 
 		DiffScheduleOption = new CommandOption(StringTable.DBDiffSwitch(), StringTable.CachedString671(), true);
 		LogScheduleOption = new CommandOption(StringTable.DBTLogSwitch(), StringTable.CachedString671(), true);
 
 		// If the reference option is not listed, both schedule options go at the end.
 		if (idx < 0) {
-			idx = ((CommandBase)this).GetDefaultAccount().Options.Count;
+			idx = GetOutputWriter().Options.Count;
 		}
 
 		// Both options go in at the same index, so LogScheduleOption ends up ahead of
 		// DiffScheduleOption.
-		((CommandBase)this).GetDefaultAccount().InsertOption(idx, DiffScheduleOption);
-		((CommandBase)this).GetDefaultAccount().InsertOption(idx, LogScheduleOption);
+		GetOutputWriter().Insert(idx, DiffScheduleOption);
+		GetOutputWriter().Insert(idx, LogScheduleOption);
 	}
 
 	protected override bool CanExecute() {
-		if (!ActiveSetting.IsPresent && !ConnectionSetting.IsPresent) {
+		if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified()) {
 			MessageLog.WriteError(StringTable.ErrInvalidPlanFilter(), new string[0]);
 			return false;
 		}
@@ -111,7 +111,7 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 		// The schedule switches only act when the plan's main schedule is enabled; otherwise the
 		// diff and log flags are ignored.
 		if (Plan.Schedule.Enabled) {
-			if (SourceSetting.IsPresent) {
+			if (SourceSetting.IsSpecified()) {
 				Plan.Schedule.Enabled = false;
 				Plan.ScheduleDiff.Enabled = false;
 				Plan.ScheduleTLog.Enabled = false;
@@ -119,12 +119,12 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 				WriteMessage(StringTable.DisableSchedularMessage());
 			}
 
-			if (DiffScheduleOption.IsPresent) {
+			if (DiffScheduleOption.IsSpecified()) {
 				Plan.ScheduleDiff.Enabled = false;
 				WriteMessage(StringTable.DBDiffScheduleDisabled());
 			}
 
-			if (LogScheduleOption.IsPresent) {
+			if (LogScheduleOption.IsSpecified()) {
 				Plan.ScheduleTLog.Enabled = false;
 				WriteMessage(StringTable.DBTLogScheduleDisabled());
 			}
@@ -136,17 +136,17 @@ public class DatabaseBackupTask : DatabaseBackupCommand {
 			return false;
 		}
 
-		if (CredentialSetting.IsPresent) {
+		if (CredentialSetting.IsSpecified()) {
 			Plan.Name = CredentialSetting.GetValue();
 			WriteMessage(string.Format(StringTable.PlanNameSet(), Plan.Name));
 		}
 
-		if (NoCacheOption.IsPresent) {
-			Plan.Tag = NoCacheOption.GetValue();
+		if (PlanTagOption.IsSpecified()) {
+			Plan.Tag = PlanTagOption.GetValue();
 			WriteMessage(string.Format(StringTable.PlanTagSet(), Plan.Tag));
 		}
 
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
 		// With no account found, the plan keeps its current ConnectionID.
 		if (TargetAccount != null) {

@@ -21,7 +21,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     /// Returns the command option.
     /// </summary>
     /// <returns>Command option with its help text.</returns>
-    public new CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
         var basicHelp = string.Concat(
             Resources.strDeleteBackupPlanCommandHelp,
@@ -30,8 +30,8 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
             Resources.strDeleteBackupPlanCommandHelp2,
             Environment.NewLine);
 
-        AccountOption = new CommandOption(Resources.strDeleteBackupPlanCommand, basicHelp + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteBackupPlanCommand, basicHelp + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -40,15 +40,15 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     protected override void InitializeCommand()
     {
         m_byName = new CommandOption(Resources.strDeleteBackupPlanBy, Resources.strDeleteBackupPlanBy_Help);
-        m_byName.GetArguments().Add(Resources.strName);
-        ((CommandBase)this).GetDefaultAccount().Add(m_byName);
+        m_byName.GetAliases().Add(Resources.strName);
+        GetOutputWriter().Add(m_byName);
 
         m_byID = new CommandOption(Resources.strDeleteBackupPlanByID, Resources.strDeleteBackupPlanByID_Help);
-        m_byID.GetArguments().Add(Resources.strID);
-        ((CommandBase)this).GetDefaultAccount().Add(m_byID);
+        m_byID.GetAliases().Add(Resources.strID);
+        GetOutputWriter().Add(m_byID);
 
-        ((CommandBase)this).AddDefaultOptions();
-        ((CommandBase)this).GetDefaultAccount().SetRequiredList(false);
+        AddDefaultOptions();
+        GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -62,7 +62,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         // base validation is not reached.
         if (!m_byName.IsSpecified() && !m_byID.IsSpecified())
         {
-            MessageLog.AddError(Resources.strDeleteBackupPlanCommand_No_arguments_specified);
+            MessageLog.WriteError(Resources.strDeleteBackupPlanCommand_No_arguments_specified);
             return false;   
         }
 
@@ -107,7 +107,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         {
             // The error reports the value that was actually searched: the name if given, otherwise
             // the ID.
-            MessageLog.AddError(Resources.strDeleteBackupPlanCommand_Plan_not_found, (m_byName.IsSpecified() ? m_byName.GetValue() : m_byID.GetValue()));
+            MessageLog.WriteError(Resources.strDeleteBackupPlanCommand_Plan_not_found, (m_byName.IsSpecified() ? m_byName.GetValue() : m_byID.GetValue()));
             FlushOutput();
             return;
         }
@@ -122,7 +122,7 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.AddError(ex.Message);
+            MessageLog.WriteError(ex.Message);
             FlushOutput();
         }
     }
@@ -131,14 +131,14 @@ public class DeleteBackupPlanCommand : BackupPlanHolder
     {
         // Structured output is written only in non-interactive mode. Interactive runs rely on the
         // text already written through WriteFormatted.
-        if (CommandContext.IsNonInteractiveMode)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.ConsoleOutput.Errors;
-            Output.Warnings = CommandContext.ConsoleOutput.Warnings;
-            CommandContext.ConsoleOutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteBackupPlanOutputObject>.GetString(Output, CommandContext.OutputType);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ConsoleOutputString, CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteBackupPlanOutputObject>.GetString(Output, CommandContext.IsJsonFormat);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
             // The output object is emptied once it is written, so a later write starts with no
             // leftover result, errors or warnings.
             Output.Clear();

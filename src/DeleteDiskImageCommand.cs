@@ -17,13 +17,12 @@ public class DeleteDiskImageCommand : CommandBase
     private DateTime m_backupDatePDT;
 
     /// <summary>
-    /// This hides the base method and creates a new AccountOption on each call. InitializeCommand
-    /// adds its options through base.GetDefaultAccount(), not through this.
+    /// Creates a new CommandWord on each call.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.AccountOptionName(), StringTable.AccountOptionDescription() + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -36,29 +35,29 @@ public class DeleteDiskImageCommand : CommandBase
         // The share is connected when a path override is given or the account or connection is
         // restore-only, and m_disconnectSharedDrive records that so the share is dropped again at
         // the end.
-        if (PathOption.IsNotNull || TargetAccount.IsRestoreOnly || OutputSink.Connection.IsRestoreOnly)
+        if (PathOption.IsSpecified() || TargetAccount.IsRestoreOnly || StorageSession.Connection.IsRestoreOnly)
         {
-            var shareName = ShareResolver.GetShareNameInUrl(OutputSink.Connection);
+            var shareName = ShareResolver.GetShareNameInUrl(StorageSession.Connection);
 
             m_disconnectSharedDrive = true;
 
             // The credentials are added to NetworkShares before FindShareAndConnect runs, so the
             // connect step can use them. Without a password option,
             // StringTable.DefaultSharePassword() is used.
-            if (SslOption.IsNotNull)
+            if (ShareLoginOption.IsSpecified())
             {
-                var password = ProxyOption.IsNotNull ? ProxyOption.Raw : StringTable.DefaultSharePassword();
+                var password = SharePasswordOption.IsSpecified() ? SharePasswordOption.GetValue() : StringTable.DefaultSharePassword();
                 var share = new TorbeRo.Client.Options.NetworkCredentialsSettings
                                 {
                                     Share = shareName,
-                                    Login = SslOption.Raw,
+                                    Login = ShareLoginOption.GetValue(),
                                     Password = password
                                 };
 
                 EngineSettings.Instance.NetworkShares.Add(share);
             }
 
-            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(OutputSink.Connection));
+            EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(StorageSession.Connection));
         }
 
         DiskImageBackup backup = FindBackup(m_backupDatePDT);
@@ -69,7 +68,7 @@ public class DeleteDiskImageCommand : CommandBase
             var logItems = new List<BackupItem> {};
 
             logItems.AddRange(backup.StartDelete());
-            using (var factory = new DeleteTask(OutputSink))
+            using (var factory = new DeleteTask(StorageSession))
             {
                 factory.NotifyProgressChanged += OnNotifyProgressChanged;
                 factory.CreateCommands(logItems);  
@@ -80,7 +79,7 @@ public class DeleteDiskImageCommand : CommandBase
                 // before the formatted result is written.
                 if (factory.GetException() != null)
                 {
-                    MessageLog.Write(factory.GetException().Message);
+                    MessageLog.WriteError(factory.GetException().Message);
                     FlushOutput();
                     DisconnectSharedDrive(m_disconnectSharedDrive);
                     return;
@@ -92,7 +91,7 @@ public class DeleteDiskImageCommand : CommandBase
         }
         else
         {
-            MessageLog.Write(Resources.strSpecifiedImageBasedBackupIsNotFound);
+            MessageLog.WriteError(Resources.strSpecifiedImageBasedBackupIsNotFound);
             FlushOutput();
             DisconnectSharedDrive(m_disconnectSharedDrive);
         }
@@ -110,26 +109,26 @@ public class DeleteDiskImageCommand : CommandBase
     {
         var planFactory = new PlanFactory();
 
-        PasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
+        AccountNameOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
 
-        UserOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(UserOption);
+        AccountIdOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(AccountIdOption);
 
         PathOption = new CommandOption(StringTable.SharedDiskPathOption(), StringTable.CachedString516());
-        base.GetDefaultAccount().Add(PathOption);
+        base.GetOutputWriter().Add(PathOption);
 
-        SslOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
-        SslOption.Aliases.Add(StringTable.CachedString510());
-        base.GetDefaultAccount().Add(SslOption);
+        ShareLoginOption = new CommandOption(StringTable.SharedDiskLoginOption(), StringTable.SharedDiskLoginDescription());
+        ShareLoginOption.GetAliases().Add(StringTable.CachedString510());
+        base.GetOutputWriter().Add(ShareLoginOption);
 
-        ProxyOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
-        ProxyOption.Aliases.Add(StringTable.SharedDiskPasswordAlias());
-        ProxyOption.IsMasked = true;
-        base.GetDefaultAccount().Add(ProxyOption);
+        SharePasswordOption = new CommandOption(StringTable.SharedDiskPasswordOption(), StringTable.SharedDiskPasswordDescription());
+        SharePasswordOption.GetAliases().Add(StringTable.SharedDiskPasswordAlias());
+        SharePasswordOption.SetMasked(true);
+        base.GetOutputWriter().Add(SharePasswordOption);
 
         m_backupDate = new CommandOption(StringTable.IbbDateOption(), StringTable.IbbDateDescription());
-        base.GetDefaultAccount().Add(m_backupDate);
+        base.GetOutputWriter().Add(m_backupDate);
 
         base.AddDefaultOptions();
 
@@ -142,17 +141,17 @@ public class DeleteDiskImageCommand : CommandBase
             return false;
 
         // At least one of the two account-selecting options is required.
-        if (!PasswordOption.IsNotNull && !UserOption.IsNotNull)
+        if (!AccountNameOption.IsSpecified() && !AccountIdOption.IsSpecified())
         {
             var taskInfo = new PlanFactory();
-            MessageLog.Write(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
+            MessageLog.WriteError(Resources.strNoneOfTheseParametersIsNotSet, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, taskInfo.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name);
             return false;
         }
 
-        var backupConnection = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        var backupConnection = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
         if (backupConnection == null)
         {
-            MessageLog.Write(Resources.strSelectedConnectionIsNotValid);
+            MessageLog.WriteError(Resources.strSelectedConnectionIsNotValid);
             return false;
         }
 
@@ -163,13 +162,13 @@ public class DeleteDiskImageCommand : CommandBase
         WriteMessage(string.Format(Resources.strAccountName, TargetAccount.DisplayName));
 
         var isWritable = true;
-        if (PathOption.IsNotNull)
+        if (PathOption.IsSpecified())
         {
             // BackupPath is set on the object returned by Clone(), which then replaces
             // TargetAccount. Output.Account above already holds the ID and name of the account as
             // it was looked up.
             var sharedBackup = TargetAccount.Clone();
-            sharedBackup.BackupPath = PathOption.Raw;
+            sharedBackup.BackupPath = PathOption.GetValue();
             TargetAccount = sharedBackup;
             EngineSettings.Instance.FindShareAndConnect(ShareResolver.GetShareNameInUrl(sharedBackup));
             // A session opened on a path override is not writable.
@@ -180,18 +179,18 @@ public class DeleteDiskImageCommand : CommandBase
 
         // The date is checked only after the session is built, so a missing date is reported after
         // the account lines.
-        if (!m_backupDate.IsNotNull)
+        if (!m_backupDate.IsSpecified())
         {
-            MessageLog.Write(Resources.strBackupDateIsNotSpecified);
+            MessageLog.WriteError(Resources.strBackupDateIsNotSpecified);
             return false;
         }
 
-        backupDate = m_backupDate.Raw;
+        backupDate = m_backupDate.GetValue();
         // Invariant culture reads numeric dates month first, and AssumeLocal treats a value with
         // no offset as local time. Any unparsable value stops the command here.
         if (!DateTime.TryParse(backupDate, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out m_backupDatePDT))
         {
-            MessageLog.Write(Resources.strInvalidValueInParameter, m_backupDate.Name);
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, m_backupDate.Name);
             return false;
         }
 
@@ -200,22 +199,22 @@ public class DeleteDiskImageCommand : CommandBase
 
     private void SetSource(TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection backupAccountInfo, bool isWritable)
     {
-        OutputSink = new BackupSession(backupAccountInfo, isWritable, false);
-        OutputSink.ActionMetadata = false;
-        OutputSink.DefaultDrive = EditionInfo.GetDefaultDrive();
-        OutputSink.DeleteMetadata = false;
-        OutputSink.DeleteVssData = false;
-        OutputSink.IncludeMountedDriveVolumes = false;
-        OutputSink.GetMetadata = false;
-        OutputSink.VerifyMetadata = false;
-        OutputSink.CompressMetadata = EditionInfo.GetCompressProtocol();
-        OutputSink.MetadataCompressMode = EditionInfo.GetCompressLevel();
+        StorageSession = new BackupSession(backupAccountInfo, isWritable, false);
+        StorageSession.ActionMetadata = false;
+        StorageSession.DefaultDrive = EditionInfo.GetDefaultDrive();
+        StorageSession.DeleteMetadata = false;
+        StorageSession.DeleteVssData = false;
+        StorageSession.IncludeMountedDriveVolumes = false;
+        StorageSession.GetMetadata = false;
+        StorageSession.VerifyMetadata = false;
+        StorageSession.CompressMetadata = EditionInfo.GetCompressProtocol();
+        StorageSession.MetadataCompressMode = EditionInfo.GetCompressLevel();
     }
 
     private DiskImageBackup FindBackup(DateTime backupdate)
     {
         // ActionMetadata is set to false in SetSource, so true is passed here.
-        var factory = BackupBrowserFactory.Create(OutputSink.Connection, OutputSink.BackupPolicy, !OutputSink.ActionMetadata);
+        var factory = BackupBrowserFactory.Create(StorageSession.Connection, StorageSession.BackupPolicy, !StorageSession.ActionMetadata);
         DiskImageBackup backup = factory.FindBackupForBackupDate(backupdate);
 
         return backup;
@@ -238,7 +237,7 @@ public class DeleteDiskImageCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.Write(Resources.strInvalidOperationWith, log.Key);
+                    MessageLog.WriteError(Resources.strInvalidOperationWith, log.Key);
                 }
             }
         }
@@ -255,18 +254,18 @@ public class DeleteDiskImageCommand : CommandBase
     /// </summary>
     public new void AddDefaultOptions()
     {
-        if (CommandContext.outputTypeExist)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.commandOutput.Errors;
-            Output.Warnings = CommandContext.commandOutput.Warnings;
-            CommandContext.outputString = OutputFormatter<DeleteIbbInfo>.GetString(Output, CommandContext.outputContentType);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<DeleteIbbInfo>.GetString(Output, CommandContext.IsJsonFormat);
 
             TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType
-                (CommandContext.outputContentType, OutputType.StdOut);
+                (CommandContext.IsJsonFormat, OutputType.StdOut);
 
             TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput
-                (CommandContext.outputString, CommandContext.outputContentType, OutputType.StdOut);
+                (CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             Output.Clear();
         }
     }

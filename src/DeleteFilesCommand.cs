@@ -11,11 +11,11 @@ public class DeleteFilesCommand : CommandBase
 
     private CommandOption m_wildcards;
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var greetings = Resources.strDeleteFilesAndFolders_GetParameter_Delete_files_and_folders_from_storage;
-        AccountOption = new CommandOption(Resources.strDeleteFilesAndFolders, greetings + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteFilesAndFolders, greetings + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
@@ -23,17 +23,17 @@ public class DeleteFilesCommand : CommandBase
         var factory = new PlanFactory();
         // The account option comes from the Verify plan template. Its value selects the account
         // looked up at the start of OnExecute.
-        PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
+        AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
 
         m_paths = new CommandOption(Resources.strPath, Resources.strDeleteFilesAndFolders_Argument_Path);
-        m_paths.GetArguments().Add(Resources.strPath);
-        base.GetDefaultAccount().Add(m_paths);
+        m_paths.GetAliases().Add(Resources.strPath);
+        base.GetOutputWriter().Add(m_paths);
 
         m_wildcards = new CommandOption(Resources.strWildCard, Resources.strFileNameWildCard);
         // "*.ext" is only the argument placeholder shown in help.
-        m_wildcards.GetArguments().Add("*.ext");
-        base.GetDefaultAccount().Add(m_wildcards);
+        m_wildcards.GetAliases().Add("*.ext");
+        base.GetOutputWriter().Add(m_wildcards);
 
         base.AddDefaultOptions();
         base.InitializeCommand();
@@ -49,7 +49,7 @@ public class DeleteFilesCommand : CommandBase
         // The proxy is applied before any storage access below.
         TorbeRo.Backup.Engine.EngineSettings.Instance.Proxer.ApplyProxy();
 
-        TargetAccount = FindAccountByName(PasswordOption);
+        TargetAccount = FindAccountByName(AccountNameOption);
         if (TargetAccount == null)
         {
             FlushOutput();
@@ -80,7 +80,7 @@ public class DeleteFilesCommand : CommandBase
         }
         catch (Exception ex)
         {
-            MessageLog.AddError(Resources.strDeleteFilesAndFolders_Unable_to_connect_to, ex.Message);
+            MessageLog.WriteError(Resources.strDeleteFilesAndFolders_Unable_to_connect_to, ex.Message);
             FlushOutput();
             Disconnect(isNetwork);
             return;
@@ -103,7 +103,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_file_or_directory, path);
+                    MessageLog.WriteWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_file_or_directory, path);
                 }
             }
         }
@@ -121,7 +121,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_wilcard, wildcard);
+                    MessageLog.WriteWarning(Resources.strDeleteFilesAndFolders_Unable_get_of_this_wilcard, wildcard);
                 }
             }
         }
@@ -155,7 +155,7 @@ public class DeleteFilesCommand : CommandBase
                 {
                     // A file with no versions is reported as an error and contributes nothing.
                     var error = string.Format(Resources.strDeleteFilesAndFolders_Empty_path, dequed.GetPath());
-                    MessageLog.AddError(error);
+                    MessageLog.WriteError(error);
                 }
             }
             else if (dequed is FolderItem)
@@ -229,7 +229,7 @@ public class DeleteFilesCommand : CommandBase
                 }
                 else
                 {
-                    MessageLog.AddError(Resources.strDeleteFilesAndFolders_File_deleted_unableto, osr.GetPath());
+                    MessageLog.WriteError(Resources.strDeleteFilesAndFolders_File_deleted_unableto, osr.GetPath());
                 }
             }
         }
@@ -246,14 +246,14 @@ public class DeleteFilesCommand : CommandBase
     /// </summary>
     public new void AddDefaultOptions()
     {
-        if (CommandContext.IsNonInteractiveMode)
+        if (CommandContext.IsStructuredOutput)
         {
             Output.Result = GetResultMessage();
-            Output.Errors = CommandContext.ConsoleOutput.Errors;
-            Output.Warnings = CommandContext.ConsoleOutput.Warnings;
-            CommandContext.ConsoleOutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteFilesAndFoldersInfo>.GetString(Output, CommandContext.OutputType);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.ConsoleOutputString, CommandContext.OutputType, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            Output.Errors = CommandContext.ErrorOutput.Errors;
+            Output.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.DeleteFilesAndFoldersInfo>.GetString(Output, CommandContext.IsJsonFormat);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+            TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
             Output.Clear();
         }
     }

@@ -21,13 +21,13 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     /// Returns the command option.
     /// </summary>
     /// <returns>Command option.</returns>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var greetings = Resources.strDeleteNetworkCredentials_GetParameter_Delete_network_credentials
                         + Environment.NewLine;
 
-        AccountOption = new CommandOption(Resources.strDeleteNetworkCredentials, greetings);
-        return AccountOption;
+        CommandWord = new CommandOption(Resources.strDeleteNetworkCredentials, greetings);
+        return CommandWord;
     }
 
     /// <summary>
@@ -36,25 +36,25 @@ public class DeleteNetworkCredentialsCommand : CommandBase
     protected override void InitializeCommand()
     {
         deleteAll = new CommandOption(Resources.strAll, Resources.strDeleteNetworkCredentials_Argument_Delete_all);
-        deleteAll.GetArguments().Add(Resources.strAllAlias);
-        base.GetDefaultAccount().Add(deleteAll);
+        deleteAll.GetAliases().Add(Resources.strAllAlias);
+        base.GetOutputWriter().Add(deleteAll);
 
         deleteByName = new CommandOption(Resources.strName,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_name);
-        deleteByName.GetArguments().Add(Resources.strPath);
-        base.GetDefaultAccount().Add(deleteByName);
+        deleteByName.GetAliases().Add(Resources.strPath);
+        base.GetOutputWriter().Add(deleteByName);
 
         deleteByLogin = new CommandOption(Resources.strLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_login);
-        deleteByLogin.GetArguments().Add(Resources.strLogin);
-        base.GetDefaultAccount().Add(deleteByLogin);
+        deleteByLogin.GetAliases().Add(Resources.strLogin);
+        base.GetOutputWriter().Add(deleteByLogin);
 
         deleteByNameAndLogin = new CommandOption(Resources.strNameAndLogin,
                                Resources.strDeleteNetworkCredentials_Argument_Delete_nameandlogin);
-        deleteByNameAndLogin.GetArguments().Add(Resources.strNameAndLoginAlias);
-        base.GetDefaultAccount().Add(deleteByNameAndLogin);
+        deleteByNameAndLogin.GetAliases().Add(Resources.strNameAndLoginAlias);
+        base.GetOutputWriter().Add(deleteByNameAndLogin);
 
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -72,7 +72,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
             !deleteByLogin.IsSpecified() &&
             !deleteByNameAndLogin.IsSpecified())
         {
-            MessageLog.AddError(
+            MessageLog.WriteError(
                 Resources.strDeleteNetworkCredentials_Arguments_are_not_specified);
             return false;
         }
@@ -142,7 +142,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                         }
                         else
                         {
-                            MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_path_not_found, v);
+                            MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_path_not_found, v);
                         }
                     }
                 }
@@ -176,7 +176,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                         }
                         else
                         {
-                            MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_login_not_found, v);
+                            MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_login_not_found, v);
                         }
                     }
                 }
@@ -230,7 +230,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
                             }
                             else
                             {
-                                MessageLog.AddError(Resources.strfDeleteNetworkCredentials_Credentials_pair_path_and_login_not_found, name, login);
+                                MessageLog.WriteError(Resources.strfDeleteNetworkCredentials_Credentials_pair_path_and_login_not_found, name, login);
                             }
                         }
                     }
@@ -241,7 +241,7 @@ public class DeleteNetworkCredentialsCommand : CommandBase
         {
             // Any exception ends the command with a logged error. Saves made for earlier values
             // remain in effect.
-            MessageLog.AddError(ex.Message);
+            MessageLog.WriteError(ex.Message);
         }
 
     }

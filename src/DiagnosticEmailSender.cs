@@ -9,20 +9,20 @@ using TorbeRo.Base;
 /// </summary>
 public class DiagnosticEmailSender : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("sendDiagnostic", "Mail the settings and logs to support.");
-        return AccountOption;
+        CommandWord = new CommandOption("sendDiagnostic", "Mail the settings and logs to support.");
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] args)
     {
         GetOutputWriter().SetDescription("Sends the settings and logs to support by e-mail.");
-        SetCommandOption("Prints this help.");
+        AddHelpOption("Prints this help.");
         var email = new CommandOption("email", "The address support answers to; default: the notification address.");
-        GetOutputWriter().AddOption(email);
+        GetOutputWriter().Add(email);
         var message = new CommandOption("message", "What the problem is.");
-        GetOutputWriter().AddOption(message);
+        GetOutputWriter().Add(message);
 
         if (!base.ParseArguments(args))
         {
@@ -35,7 +35,7 @@ public class DiagnosticEmailSender : CommandBase
             return;
         }
 
-        string replyTo = email.IsSet() ? email.GetValue() : EngineSettings.Instance.NotificationSettings.Email;
+        string replyTo = email.IsSpecified() ? email.GetValue() : EngineSettings.Instance.NotificationSettings.Email;
         if (!LicenseService<LicenseProduct>.A(replyTo))
         {
             MessageLog.WriteError("An e-mail address to answer to is needed (-email): '{0}' is none.", replyTo);
@@ -47,7 +47,7 @@ public class DiagnosticEmailSender : CommandBase
         try
         {
             IEmailSender sender = new EmailSender();
-            TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+            TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
             sender.SaveToFile(archive, true);
             var mail = new IEmailSender.EmailMessage();
             mail.SetRecipient(EngineSettings.SupportEmail);

@@ -10,15 +10,15 @@ using DiscUtils.Streams;
 
 internal class DiskDumpCommand : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         var option = new CommandOption(Localization.StringTable.Jc(), Localization.StringTable.JD());
         option.SetVisible(false);
-        AccountOption = option;
-        return AccountOption;
+        CommandWord = option;
+        return CommandWord;
     }
 
-    protected override bool UsesHelpOption()
+    protected override bool UsesMasterPasswordOption()
     {
         return false;
     }
@@ -26,22 +26,22 @@ internal class DiskDumpCommand : CommandBase
 
     public void ParseArguments(string[] args)
     {
-        base.GetDefaultAccount().SetDescription(Localization.StringTable.Jf());
+        base.GetOutputWriter().SetDescription(Localization.StringTable.Jf());
         var optionSource = new CommandOption(Localization.StringTable.CachedString397(), Localization.StringTable.JG());
-        optionSource.Aliases.Add(Localization.StringTable.CachedString580());
-        base.GetDefaultAccount().AddOption(optionSource);
+        optionSource.GetAliases().Add(Localization.StringTable.CachedString580());
+        base.GetOutputWriter().Add(optionSource);
 
         var optionTarget = new CommandOption(Localization.StringTable.Jg(), Localization.StringTable.JH());
-        base.GetDefaultAccount().AddOption(optionTarget);
+        base.GetOutputWriter().Add(optionTarget);
 
         var osName = new CommandOption(Localization.StringTable.CachedString533(), Localization.StringTable.Jh());
-        base.GetDefaultAccount().AddOption(osName);
+        base.GetOutputWriter().Add(osName);
 
         var diskVolume = new CommandOption(Localization.StringTable.JI(), Localization.StringTable.Ji());
-        base.GetDefaultAccount().AddOption(diskVolume);
+        base.GetOutputWriter().Add(diskVolume);
 
         var noRemap = new CommandOption(Localization.StringTable.JJ(), Localization.StringTable.Jj());
-        base.GetDefaultAccount().AddOption(noRemap);
+        base.GetOutputWriter().Add(noRemap);
 
         if (!base.ParseArguments(args))
         {
@@ -67,7 +67,7 @@ internal class DiskDumpCommand : CommandBase
             || !diskVolume.IsSpecified()
             || (!optionSource.IsSpecified() && !noRemap.IsSpecified()))
         {
-            Console.Write(base.GetDefaultAccount().GetHelpText());
+            Console.Write(base.GetOutputWriter().GetHelpText());
             return;
         }
         var recovery = new RecoveryCommand();
@@ -77,24 +77,24 @@ internal class DiskDumpCommand : CommandBase
             return;
         }
 
-        var disks = DiskCatalog.d();
-        var disk = disks.FirstOrDefault(h => h.SZ() == osName.GetGuidValue());
+        var disks = DiskCatalog.ReadDiskLayouts();
+        var disk = disks.FirstOrDefault(h => h.GetDiskId() == osName.GetGuidValue());
         if (disk == null)
         {
             WriteFormatted(Localization.StringTable.JK(), osName.GetGuidValue());
             return;
         }
 
-        var volume = disk.sB().FirstOrDefault(h => h.Identity == diskVolume.GetGuidValue());
+        var volume = disk.GetVolumes().FirstOrDefault(h => h.Identity == diskVolume.GetGuidValue());
         if (volume == null)
         {
             WriteFormatted(Localization.StringTable.Jk(), diskVolume.GetGuidValue());
             return;
         }
 
-        disk.Sy(true);
+        disk.SetEnabled(true);
         // All volumes are disabled first so only the chosen one stays enabled.
-        foreach (var v in disk.sB())
+        foreach (var v in disk.GetVolumes())
         {
             v.Enabled = false;
         }
@@ -110,13 +110,13 @@ internal class DiskDumpCommand : CommandBase
                 sw.WriteLine(Localization.StringTable.Jl());
 
                 var taskId = new Guid(Localization.StringTable.JM());
-                disk.sI(true, false, taskId, false);
+                disk.TakeSnapshot(true, false, taskId, false);
 
                 try
                 {
                     WriteMessage(Localization.StringTable.Jm());
                     sw.WriteLine(Localization.StringTable.Jm());
-                    var stream = disk.sj(volume);
+                    var stream = disk.OpenVolume(volume);
 
                     if (noRemap.IsSpecified())
                     {
@@ -133,7 +133,7 @@ internal class DiskDumpCommand : CommandBase
                 {
                     sw.WriteLine(Localization.StringTable.Jn());
                     WriteMessage(Localization.StringTable.Jn());
-                    disk.sN();
+                    disk.ReleaseSnapshot();
                 }
             }
             catch (Exception e)
@@ -180,7 +180,7 @@ internal class DiskDumpCommand : CommandBase
             WriteMessage(Localization.StringTable.Jo());
             var fs = new NtfsFileSystem(stream);
             WriteMessage(Localization.StringTable.JP());
-            var ntfsFileExtents = ExtentReader.A(fs);
+            var ntfsFileExtents = ExtentReader.GetFileExtents(fs);
             WriteFormatted(Localization.StringTable.hY(), ntfsFileExtents.Count);
 
             // Cleared after ExtentReader.A, so that count uses the default options.
@@ -239,7 +239,7 @@ internal class DiskDumpCommand : CommandBase
             WriteMessage(Localization.StringTable.JP());
 
             // This count is taken before the Hide* options below are cleared.
-            var ntfsFileExtents = ExtentReader.A(fs);
+            var ntfsFileExtents = ExtentReader.GetFileExtents(fs);
 
             WriteFormatted(Localization.StringTable.Jr(), ntfsFileExtents.Count);
             fs.NtfsOptions.HideHiddenFiles = false;

@@ -20,16 +20,16 @@ class  DiskImageBackupJob : BackupPlanHolder
 
 	private CommandOption _input;
 
-    public CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
-      this.AccountOption = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
-      this.AccountOption.SetVisible(false);
-      return this.AccountOption;
+      this.CommandWord = new CommandOption(StringTable.CachedString676(), StringTable.CachedString677());
+      this.CommandWord.SetVisible(false);
+      return this.CommandWord;
     }
 
     public string SanitizeFileName(string directoryName)
     {
-      foreach (char ch in PathCombiner.a())
+      foreach (char ch in PathCombiner.GetInvalidFileNameChars())
         directoryName = directoryName.Contains(ch.ToString()) ? directoryName.Replace(ch, '_') : directoryName;
       return directoryName;
     }
@@ -45,16 +45,16 @@ class  DiskImageBackupJob : BackupPlanHolder
     }
 
     /// <summary>
-    /// flag1 becomes true once the user enters an empty password at the prompt; after that,
+    /// skipEncrypted becomes true once the user enters an empty password at the prompt; after that,
     /// encrypted versions are skipped without another attempt.
     /// </summary>
     protected override void OnExecute()
     {
-      bool flag1 = false;
+      bool skipEncrypted = false;
       string pwd = StringTable.m();
       // The decryption password is set before the first export, so the first attempt at an
       // encrypted version always runs with this value.
-      AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+      AppSettingsProvider.GetInstance().GetSettings().AdvancedOptions.DecryptionPassword = pwd;
       int num = 0;
       foreach (BaseConnection account in EngineSettings.Instance.Accounts)
       {
@@ -73,62 +73,62 @@ class  DiskImageBackupJob : BackupPlanHolder
           BackupSession engine = new BackupSession(account, true, false);
           // The same file can appear in several backups; Distinct makes each history path get
           // exported once per backup path.
-          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.A(account, true, false).GetDiskImageBackups().Select<DiskImageBackup, DiskImageBackupData>((Func<DiskImageBackup, DiskImageBackupData>) (j => j.Data())).SelectMany<DiskImageBackupData, DiskImageFile>((Func<DiskImageBackupData, IEnumerable<DiskImageFile>>) (itemData => itemData.Files)).Distinct<DiskImageFile>().ToList<DiskImageFile>())
+          foreach (DiskImageFile diskImageFile in BackupBrowserFactory.CreateForExport(account, true, false).GetDiskImageBackups().Select(j => j.Data()).SelectMany(itemData => itemData.Files).Distinct().ToList())
           {
             List<BackupVersion> list = (from j in engine.FindFile(diskImageFile.HistoryPath).GetVersions()
-                      where j.IsBlockLevel2 && !j.IsBroken
-                      select j).ToList<BackupVersion>();
+                      where j.IsBlockLevel && !j.IsBroken
+                      select j).ToList();
             // A file is exported only if at least one of its versions is not a full version; a
             // file holding only full versions is skipped. A null full-version flag counts as not
             // full.
-            if (list.Where<BackupVersion>((Func<BackupVersion, bool>) (j => !j.IsBlockLevelFullVersion.GetValueOrDefault(false))).Count<BackupVersion>() != 0)
+            if (list.Where(j => !j.IsBlockLevelFullVersion.GetValueOrDefault(false)).Count() != 0)
             {
               this.WriteFormatted(StringTable.CachedString682(), new object[1]{ (object) diskImageFile.HistoryPath });
               // Account name and prefix go through SanitizeFileName so characters rejected in
               // paths become '_' before the folder is created.
-              string path2 = PathCombiner.A(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
-              DirectoryHelper.A(path2, false);
+              string targetFolder = PathCombiner.Combine(this._input.GetValue(), this.SanitizeFileName(account.DisplayName), this.SanitizeFileName(account.BackupPrefix), diskImageFile.HistoryPath);
+              DirectoryHelper.Create(targetFolder, false);
               foreach (BackupVersion backup in list)
               {
-                if (!flag1 || !backup.IsEncrypted.GetValueOrDefault())
+                if (!skipEncrypted || !backup.IsEncrypted.GetValueOrDefault())
                 {
-                  bool flag2 = false;
-                  // The same version is retried only while flag2 is true. That happens when a
+                  bool retry = false;
+                  // The same version is retried only while retry is true. That happens when a
                   // newly entered password differs from the previous value; otherwise the loop
                   // exits after a single failed attempt.
                   do
                   {
                     try
                     {
-                      this.ExportVersion(backup, engine, account, path2);
+                      this.ExportVersion(backup, engine, account, targetFolder);
                       break;
                     }
                     catch (InvalidKeyException ex)
                     {
-                      if (!flag1)
+                      if (!skipEncrypted)
                       {
                         this.WriteMessage(StringTable.m());
                         this.WriteMessage(backup.HistoryPath);
                         this.WriteMessage(StringTable.CachedString683());
                         string previousPwd = pwd;
                         pwd = this.ReadPasswordFromConsole();
-                        AppSettingsProvider.A().a().AdvancedOptions.DecryptionPassword = pwd;
+                        AppSettingsProvider.GetInstance().GetSettings().AdvancedOptions.DecryptionPassword = pwd;
                         // An unchanged password would fail the same way again, so no retry is made
                         // for it.
-                        flag2 = pwd != previousPwd;
-                        flag1 = string.IsNullOrEmpty(pwd);
+                        retry = pwd != previousPwd;
+                        skipEncrypted = string.IsNullOrEmpty(pwd);
                       }
                       else
-                        flag2 = false;
+                        retry = false;
                     }
                     catch (Exception ex)
                     {
                       Log.Error((object)StringTable.CachedString684(), ex);
                       MessageLog.WriteError(string.Format(StringTable.CachedString685(), (object) ex.GetType(), (object) ex.Message), new string[0]);
-                      flag2 = false;
+                      retry = false;
                     }
                   }
-                  while (flag2);
+                  while (retry);
                 }
               }
             }
@@ -140,8 +140,8 @@ class  DiskImageBackupJob : BackupPlanHolder
     protected override void InitializeCommand()
     {
       this._input = new CommandOption(StringTable.Bg(), StringTable.CachedString686());
-      this._input.Aliases.Add(StringTable.CachedString687());
-      ((CommandBase)this).GetDefaultAccount().AddOption(this._input);
+      this._input.GetAliases().Add(StringTable.CachedString687());
+      GetOutputWriter().Add(this._input);
       base.InitializeCommand();
     }
 
@@ -190,23 +190,23 @@ class  DiskImageBackupJob : BackupPlanHolder
     {
       this.WriteFormatted(StringTable.CachedString690(), new object[1]{ (object) item.ModifyDateUTC });
       VersionWrapper backupInfo = (VersionWrapper) item;
-      Stream fileStream = ((BackupTarget) engine).B().n(backupInfo.A().DBId);
+      Stream fileStream = ((BackupTarget) engine).GetStorage().OpenVersion(backupInfo.GetHistoryRecord().DBId);
       // When the session returns no stream for the version's DBId, the data is fetched through the
       // fallback call with the account instead.
       if (fileStream == null)
       {
         this.WriteMessage(StringTable.CachedString691());
-        fileStream = PM.A((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (abD) null, true);
+        fileStream = VersionDownloader.OpenVersion((TorbeRo.Backup.Engine.PlanHistory.IBackupVersion) backupInfo, account, (DownloadProgress) null, true);
       }
-      string path1 = PathCombiner.a(basePath, FilterFormatter.a(((BackupVersion) backupInfo).ModifyDateUTC));
-      DirectoryHelper.A(path1, false);
-      string path2_1 = PathCombiner.a(path1, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
-      File.WriteAllText(path2_1, StringTable.CachedString693());
-      string path2_2 = PathCombiner.a(path1, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
-      this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) path2_2 });
+      string versionFolder = PathCombiner.Combine(basePath, FilterFormatter.FormatFolderDate(((BackupVersion) backupInfo).ModifyDateUTC));
+      DirectoryHelper.Create(versionFolder, false);
+      string revisionFile = PathCombiner.Combine(versionFolder, string.Format(StringTable.CachedString692(), (object) ((BackupVersion) backupInfo).BlockLevelRevision));
+      File.WriteAllText(revisionFile, StringTable.CachedString693());
+      string dataFile = PathCombiner.Combine(versionFolder, ((BackupVersion) backupInfo).IsBlockLevelFullVersion.GetValueOrDefault(false) ? StringTable.CachedString695() : StringTable.CachedString694());
+      this.WriteFormatted(StringTable.CachedString696(), new object[1]{ (object) dataFile });
       // FileMode.Create overwrites an earlier export of the same version.
       using (fileStream)
-      using (FileHandle local = new FileHandle(path2_2, FileMode.Create))
+      using (FileHandle local = new FileHandle(dataFile, FileMode.Create))
         fileStream.CopyTo((Stream) local);
     }
 	}

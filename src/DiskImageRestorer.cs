@@ -17,19 +17,19 @@ using App.Resources;
 /// </summary>
 internal class DiskImageRestorer : CommandBase
 {
-public new CommandOption GetDefaultAccount()
+public CommandOption CreateCommandWord()
 {
            DiskImageRestorer restorer = this;
 
            CommandOption option    = new CommandOption( StringTable.ib() 
        , StringTable.iC());
         option.SetVisible(false);
-        restorer.AccountOption   = option;
+        restorer.CommandWord   = option;
 
-        return AccountOption;
+        return CommandWord;
 }
 
-protected override bool UsesHelpOption()
+protected override bool UsesMasterPasswordOption()
 {
       return false;
 }
@@ -40,22 +40,22 @@ protected override bool UsesHelpOption()
 /// </summary>
 public void ParseArguments( string[] args )
 {
-       base.GetDefaultAccount().SetDescription( StringTable.ic() );
+       base.GetOutputWriter().SetDescription( StringTable.ic() );
 
         CommandOption fileOption = new CommandOption(StringTable.CachedString397()
       , StringTable.iD());
 
-       fileOption.Aliases.Add( StringTable.CachedString580());
-       base.GetDefaultAccount().AddOption(fileOption);
+       fileOption.GetAliases().Add( StringTable.CachedString580());
+       base.GetOutputWriter().Add(fileOption);
 
         CommandOption dataOption = new CommandOption(StringTable.id()
      , StringTable.iE());
-       base.GetDefaultAccount().AddOption(dataOption);
+       base.GetOutputWriter().Add(dataOption);
 
         CommandOption sizeOption = new CommandOption(StringTable.Bv()
        , StringTable.ie());
-       sizeOption.Aliases.Add( StringTable.iF());
-       base.GetDefaultAccount().AddOption(sizeOption);
+       sizeOption.GetAliases().Add( StringTable.iF());
+       base.GetOutputWriter().Add(sizeOption);
 
         // When parsing fails, buffered output is flushed before returning so any messages already
         // written still appear.
@@ -78,7 +78,7 @@ public void ParseArguments( string[] args )
             if (!fileOption.IsSpecified() && !dataOption.IsSpecified()
             || !sizeOption.IsSpecified()) 
             {
-                    WriteOutput(base.GetDefaultAccount().GetHelpText());
+                    WriteOutput(base.GetOutputWriter().GetHelpText());
                     return;
             }
 
@@ -171,7 +171,7 @@ public void ParseArguments( string[] args )
                     }
                     // A single MBR entry of type 0xEE is the GPT protective entry. Only then is
                     // the same stream also read as a GPT.
-                    if (biosTable.Count == 1 && biosTable[0].BiosType == 0xEE)
+                    if (biosTable.Count == 1 && biosTable[0].BiosType == BiosPartitionTypes.GptProtective)
                         {
                         base.WriteMessage(StringTable.iL());
                         GuidPartitionTable guidTable = new GuidPartitionTable(stream, Geometry.FromCapacity(diskSize));
@@ -221,8 +221,8 @@ public void ParseArguments( string[] args )
                         }
 
                     base.WriteFormatted(StringTable.iq(),
-                        (object)MbrPartitionTable.A(stream));
-                    if (MbrPartitionTable.A(stream))
+                        (object)MbrPartitionTable.HasBootSignature(stream));
+                    if (MbrPartitionTable.HasBootSignature(stream))
                         {
                         MbrPartitionTable mbrTable = new MbrPartitionTable(stream, Geometry.FromCapacity(diskSize));
 
@@ -254,7 +254,7 @@ public void ParseArguments( string[] args )
 
                     // This geometry is separate from the ones used to parse the tables above and
                     // for byte figures.
-                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, 512);
+                    Geometry cleanGeometry = Geometry.FromCapacity(diskSize, DiskImageReader.SectorSize);
 
                     // With Ownership.None the Disk leaves the stream open. The finally block below
                     // is what disposes it.
@@ -366,23 +366,23 @@ public void ParseArguments( string[] args )
                             (object)volume.Partition?.TypeAsString);
 
                         base.WriteFormatted(StringTable.ix(), (object)index,
-                            (object)VolumeIdentityHelper.A(volume));
+                            (object)VolumeIdentityHelper.GetVolumeIdentity(volume));
                         base.WriteMessage( StringTable.m() );
                         index ++;
                     }
 
                     base.WriteMessage(StringTable.iV());
 
-                    DiskImageInfo imageInfo = DiskImageReader.A(disk);
+                    DiskImageInfo imageInfo = DiskImageReader.ReadDisk(disk);
                     base.WriteMessage( StringTable.m() );
 
                     base.WriteFormatted(StringTable.iY(),
-                        (object)imageInfo.sE());
+                        (object)imageInfo.GetPartitionTableType());
 
                     // The counter is reset so image volumes are numbered from 0, independent of
                     // the physical volume numbering.
                     index = 0;
-                    foreach (TorbeRo.Backup.DiskImage.data.VolumeInfo imageVolume in imageInfo.sB())
+                    foreach (TorbeRo.Backup.DiskImage.data.VolumeInfo imageVolume in imageInfo.GetVolumes())
                         {
                         base.WriteFormatted(StringTable.iy(),
                         (object)index, (object)imageVolume.BiosIsActive);

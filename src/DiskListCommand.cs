@@ -18,9 +18,9 @@ public class DiskListCommand : CommandBase {
     private CommandOption m_fixedOnly;
     #region CommandBase overrides
 
-    public CommandOption GetDefaultAccount() {
-        AccountOption = new CommandOption(StringTable.GetDiskListArgKey(), StringTable.GetDiskListDescription());
-        return AccountOption;
+    public CommandOption CreateCommandWord() {
+        CommandWord = new CommandOption(StringTable.GetDiskListArgKey(), StringTable.GetDiskListDescription());
+        return CommandWord;
     }
 
     protected override string GetCommandName() {
@@ -69,10 +69,10 @@ public class DiskListCommand : CommandBase {
         bool everyOtherDisk = true;
 
         // A filter value that is not a Guid is reported as invalid, and no disk is listed.
-        if (DiskIdOption.IsDefined()) {
+        if (DiskIdOption.IsSpecified()) {
             Guid guid;
             if (!Guid.TryParse(DiskIdOption.GetValue(), out guid)) {
-                MessageLog.WriteError(Resources.strInvalidValueInParameter, DiskIdOption.GetName());
+                MessageLog.WriteError(Resources.strInvalidValueInParameter, DiskIdOption.Name);
                 return;
             }
             disks = disks.Where(d => d.DiskId == guid);
@@ -91,10 +91,10 @@ public class DiskListCommand : CommandBase {
             // The filters combine. With both options set, a volume must be Supported and
             // RequiredBySystem to be listed.
             // Without the all-volumes option, only Supported volumes are listed.
-            if (m_fixedOnly.IsDefined() || !m_allVolumes.IsDefined())
+            if (m_fixedOnly.IsSpecified() || !m_allVolumes.IsSpecified())
                 vols = vols.Where(v => v.Supported);
 
-            if (SystemVolumesOnly.IsDefined()) {
+            if (SystemVolumesOnly.IsSpecified()) {
                 vols = vols.Where(v => v.RequiredBySystem);
             }
 
@@ -130,20 +130,20 @@ public class DiskListCommand : CommandBase {
 
     protected override void InitializeCommand() {
         m_allVolumes = new CommandOption(StringTable.GetAllArgKey(), StringTable.GetAllArgDescription(), true);
-        m_allVolumes.GetValueNames().Add(StringTable.CachedString467());
-        base.GetDefaultAccount().Add(m_allVolumes);
+        m_allVolumes.GetAliases().Add(StringTable.CachedString467());
+        base.GetOutputWriter().Add(m_allVolumes);
 
         m_fixedOnly = new CommandOption(StringTable.GetFixedArgKey(), StringTable.GetFixedArgDescription(), true);
-        m_fixedOnly.GetValueNames().Add(StringTable.GetFixedArgValue());
-        base.GetDefaultAccount().Add(m_fixedOnly);
+        m_fixedOnly.GetAliases().Add(StringTable.GetFixedArgValue());
+        base.GetOutputWriter().Add(m_fixedOnly);
 
         DiskIdOption = new CommandOption(StringTable.GetFilterArgKey(), StringTable.GetDiskIdDescription());
-        DiskIdOption.GetValueNames().Add(StringTable.CachedString535());
-        base.GetDefaultAccount().Add(DiskIdOption);
+        DiskIdOption.GetAliases().Add(StringTable.CachedString535());
+        base.GetOutputWriter().Add(DiskIdOption);
 
         SystemVolumesOnly = new CommandOption(StringTable.CachedString410(), StringTable.GetSystemArgDescription(), true);
-        SystemVolumesOnly.GetValueNames().Add(StringTable.GetSystemArgValue());
-        base.GetDefaultAccount().Add(SystemVolumesOnly);
+        SystemVolumesOnly.GetAliases().Add(StringTable.GetSystemArgValue());
+        base.GetOutputWriter().Add(SystemVolumesOnly);
 
         base.AddDefaultOptions();
         base.InitializeCommand();
@@ -153,8 +153,8 @@ public class DiskListCommand : CommandBase {
     /// The command is refused only when all three options are set together. Any two of them pass.
     /// </summary>
     protected override bool CanExecute() {
-        if (m_allVolumes.IsDefined() && m_fixedOnly.IsDefined() && SystemVolumesOnly.IsDefined()) {
-            MessageLog.WriteError(StringTable.GetOptionsConflictPrefix() + m_allVolumes.GetName() + string.Format(StringTable.GetOptionsConflictFormat(), m_fixedOnly.GetName(), SystemVolumesOnly.GetName()), new string[0]);
+        if (m_allVolumes.IsSpecified() && m_fixedOnly.IsSpecified() && SystemVolumesOnly.IsSpecified()) {
+            MessageLog.WriteError(StringTable.GetOptionsConflictPrefix() + m_allVolumes.Name + string.Format(StringTable.GetOptionsConflictFormat(), m_fixedOnly.Name, SystemVolumesOnly.Name), new string[0]);
             return false;
         }
 
@@ -166,10 +166,10 @@ public class DiskListCommand : CommandBase {
     /// <summary>
     /// Labels and values pair up by index and must have the same count. Each label is padded to the
     /// longest label plus one space. With labels of length 10 and 6, that adds 1 and 5 spaces, so
-    /// values line up. Nothing is written in TordaFenMode.
+    /// values line up. Nothing is written with structured output.
     /// </summary>
     public void WriteTableRow(string lpszMask, char chSpace, string[] lpszParams, params string[] p_values) {
-        if (CommandContext.TordaFenMode) 
+        if (CommandContext.IsStructuredOutput) 
         {
             return;
         }
@@ -197,17 +197,17 @@ public class DiskListCommand : CommandBase {
     }
 
     /// <summary>
-    /// Only in TordaFenMode: serialises the collected result, errors and warnings to stdout. It
+    /// Only with structured output: serialises the collected result, errors and warnings to stdout. It
     /// then clears DiskListOutput so the next run starts empty.
     /// </summary>
     public void AddDefaultOptions() {
-        if (CommandContext.TordaFenMode) {
+        if (CommandContext.IsStructuredOutput) {
             DiskListOutput.Result = GetResultMessage();
-            DiskListOutput.Errors = CommandContext.Feedback.Errors;
-            DiskListOutput.Warnings = CommandContext.Feedback.Warnings;
-            CommandContext.LastOutput = OutputFormatter<ListDiskInfo>.GetString(DiskListOutput, CommandContext.OutType);
-            CommandOutput.ToOutputContentType(CommandContext.OutType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.LastOutput, CommandContext.OutType, OutputType.StdOut);
+            DiskListOutput.Errors = CommandContext.ErrorOutput.Errors;
+            DiskListOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskListOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             DiskListOutput.Clear();
         }
     }

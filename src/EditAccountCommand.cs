@@ -24,41 +24,41 @@ public class EditAccountCommand : CommandBase
     /// Hides the base method with "new", so calls through a CommandBase reference still reach the
     /// base version, which is what InitializeCommand uses below.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("-x", Resources.EditAccount_GetParameter_Edit_account_command);
-        return AccountOption;
+        CommandWord = new CommandOption("-x", Resources.EditAccount_GetParameter_Edit_account_command);
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         arAccountName = new CommandOption("/accountName", Resources.EditAccount_Run_accountName_Account_name_to_edit);
-        base.GetDefaultAccount().AddArgument(arAccountName);
+        base.GetOutputWriter().Add(arAccountName);
 
         arNewAccountName = new CommandOption("/newAccountName", Resources.EditAccount_Run_newAccountName_Rename_account);
-        base.GetDefaultAccount().AddArgument(arNewAccountName);
+        base.GetOutputWriter().Add(arNewAccountName);
 
         arAccessKey = new CommandOption("/key", Resources.strAccessKeyParameterDescription);
-        base.GetDefaultAccount().AddArgument(arAccessKey);
+        base.GetOutputWriter().Add(arAccessKey);
 
         arSecretKey = new CommandOption("/secretKey", Resources.strSecretKeyParameterDescription);
-        base.GetDefaultAccount().AddArgument(arSecretKey);
+        base.GetOutputWriter().Add(arSecretKey);
 
         arServicePoint = new CommandOption("/servicePoint", Resources.strServicePointParameterDescription);
-        base.GetDefaultAccount().AddArgument(arServicePoint);
+        base.GetOutputWriter().Add(arServicePoint);
 
         arBackupName = new CommandOption("/bucket", Resources.strBackupNameParameterDescription);
-        base.GetDefaultAccount().AddArgument(arBackupName);
+        base.GetOutputWriter().Add(arBackupName);
 
         arBackupPrefix = new CommandOption("/prefix", Resources.strBackupPrefixParameterDescription);
-        base.GetDefaultAccount().AddArgument(arBackupPrefix);
+        base.GetOutputWriter().Add(arBackupPrefix);
 
         arUseSsl = new CommandOption("/ssl", Resources.strSslParameterDescription);
-        base.GetDefaultAccount().AddArgument(arUseSsl);
+        base.GetOutputWriter().Add(arUseSsl);
 
         // Turns off the option set's defaults, so an omitted option stays unspecified and is
         // skipped in OnExecute instead of overwriting a stored field.
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
 
         base.InitializeCommand();
     }
@@ -69,7 +69,7 @@ public class EditAccountCommand : CommandBase
         // base checks run.
         if (!arAccountName.IsSpecified())
         {
-            MessageLog.Error(Resources.strAccountNameIsNotSpecifed);
+            MessageLog.WriteError(Resources.strAccountNameIsNotSpecifed);
             return false;
         }
 
@@ -97,7 +97,7 @@ public class EditAccountCommand : CommandBase
 
             if (currentAccount == null)
             {
-                MessageLog.Error(string.Format(Resources.EditAccount_Run_Account_not_found, arAccountName.Value));
+                MessageLog.WriteError(string.Format(Resources.EditAccount_Run_Account_not_found, arAccountName.Value));
                 FlushOutput();
                 return;
             }
@@ -174,7 +174,7 @@ public class EditAccountCommand : CommandBase
 
             // /ssl is silently ignored for accounts that do not support SSL.
             if (arUseSsl.IsSpecified() && currentAccount.IsSupportSSL)
-                currentAccount.UseSSL = arUseSsl.BoolValue();
+                currentAccount.UseSSL = arUseSsl.GetBoolValue();
 
             // The in-memory list is updated before saving, so Save writes the edited account.
             EngineSettings.Instance.UpdateAccounts(currentAccount, false);
@@ -185,7 +185,7 @@ public class EditAccountCommand : CommandBase
         }
         catch (Exception ex)
         {
-            MessageLog.Error(ex.Message);
+            MessageLog.WriteError(ex.Message);
         }
     }
 }

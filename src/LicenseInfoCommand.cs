@@ -12,7 +12,7 @@ using App.Resources;
 /// </summary>
 public class LicenseInfoCommand : CommandBase
 {
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
         CommandOption option = new CommandOption(StringTable.LicenseCommandName(), StringTable.LicenseCommandDescription() + Environment.NewLine);
         return option;
@@ -32,9 +32,9 @@ public class LicenseInfoCommand : CommandBase
         if (EditionInfo.IsMbsCloud())
         {
             CommandOption option = new CommandOption(StringTable.CloudOptionName(), StringTable.CloudOptionDescription());
-            base.GetDefaultAccount().AddOption(option);
+            base.GetOutputWriter().Add(option);
             base.AddDefaultOptions();
-            base.GetDefaultAccount().SetRequiredList(false);
+            base.GetOutputWriter().SetRequiredList(false);
         }
         base.InitializeCommand();
     }
@@ -85,7 +85,7 @@ public class LicenseInfoCommand : CommandBase
                 // Any failure of the check is logged and reported as an error rather than ending
                 // the command.
                 Log.ErrorFormat(StringTable.LicenseCheckError(), ex);
-                MessageLog.AddError(String.Format(StringTable.LicenseCheckError(), ex.Message), new string[0]);
+                MessageLog.WriteError(String.Format(StringTable.LicenseCheckError(), ex.Message), new string[0]);
                 FlushOutput();
             }
 
@@ -137,17 +137,17 @@ public class LicenseInfoCommand : CommandBase
     /// </summary>
     public new void GetCommandOption()
     {
-        if (CommandContext.IsOutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             LicenseInfo.Result = GetResultMessage();
-            LicenseInfo.Errors = ((OutputObjectBase)CommandContext.OutputState).Errors;
-            LicenseInfo.Warnings = ((OutputObjectBase)CommandContext.OutputState).Warnings;
+            LicenseInfo.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            LicenseInfo.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
             // The result, errors and warnings must be set first, since they are serialised here in
             // the requested format.
-            CommandContext.DataString = OutputFormatter<LicenseInfo>.GetString(LicenseInfo, CommandContext.OutputFormat);
-            CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.DataString, CommandContext.OutputFormat, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<LicenseInfo>.GetString(LicenseInfo, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             // Cleared after writing so data from one run does not carry into the next.
             LicenseInfo.Clear();
         }

@@ -33,13 +33,13 @@ public class ListBackupsCommand : CommandBase
     private bool _connected;
 
     /// <summary>
-    /// Each call replaces AccountOption with a new option, so earlier references to it are not
-    /// updated. InitializeCommand calls base.GetDefaultAccount, not this method.
+    /// Each call replaces CommandWord with a new option, so earlier references to it are not
+    /// updated.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.ListBackupsAccountName(), Localization.StringTable.ListBackupsAccountDescription() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.ListBackupsAccountName(), Localization.StringTable.ListBackupsAccountDescription() + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -57,14 +57,14 @@ public class ListBackupsCommand : CommandBase
     {
         // A share is connected when a path override is given or either connection is restore-only.
         // _connected makes both exit paths disconnect all shares afterwards.
-        if (PathOption.IsDefined() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
+        if (PathOption.IsSpecified() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
         {
             _connected = true;
-            if (loginOption.IsDefined())
+            if (loginOption.IsSpecified())
             {
                 var networkShare = ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection());
                 // Without the password option, a default string from the table is used.
-                var password = passwordOption.IsDefined() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
+                var password = passwordOption.IsSpecified() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
                 var settings = new TorbeRo.Client.Options.NetworkCredentialsSettings()
                                    {
                                        Share = networkShare,
@@ -85,7 +85,7 @@ public class ListBackupsCommand : CommandBase
             // all-disks and to-disk values, so ImagesAsVhd is reached only for the all-disks value and
             // yields just the last complete image.
             var restoreType = RestoreType.ImagesByDiskId;
-            if (restoreTypeOption.IsDefined())
+            if (restoreTypeOption.IsSpecified())
             {
                 if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
                     restoreType = RestoreType.ImagesToDisk;
@@ -155,7 +155,7 @@ public class ListBackupsCommand : CommandBase
 
         var strBackupType = isFull ? Localization.StringTable.FullBackupType() : Localization.StringTable.IncrementalBackupType();
 
-        if (diskIdOption.IsDefined())
+        if (diskIdOption.IsSpecified())
         {
             // CanExecute has refused a value that is not a GUID. If no disk matches, the header
             // and an ImageBackup with no disks are still produced.
@@ -182,7 +182,7 @@ public class ListBackupsCommand : CommandBase
             IEnumerable<VolumeInfoCommunication> volumes = disk.Volumes;
             // This filter combines with the Enabled check further down, so only volumes that are
             // both required by the system and enabled are shown.
-            if (requiredVolumesOnly.IsDefined())
+            if (requiredVolumesOnly.IsSpecified())
                 volumes = volumes.Where(x => x.RequiredBySystem);
 
             var volumesToDisplay = volumes.ToList();      
@@ -194,7 +194,7 @@ public class ListBackupsCommand : CommandBase
                                                             (disk.DiskNumber, disk.DriveType, disk.Capacity,
                                                              disk.Model, disk.DiskId));
 
-            if (arg_Folder.IsDefined())
+            if (arg_Folder.IsSpecified())
             {
                 foreach (var volumeInfoCommunication in volumesToDisplay)
                 {
@@ -230,46 +230,46 @@ public class ListBackupsCommand : CommandBase
     }
 
     /// <summary>
-    /// base. is needed here: this class declares its own GetDefaultAccount and AddDefaultOptions,
-    /// which build a new account option and write the structured result instead.
+    /// base. is needed here: this class declares its own AddDefaultOptions, which writes the
+    /// structured result instead.
     /// </summary>
     protected override void InitializeCommand()
     {
         var factory = new PlanFactory();
 
         sourceOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(sourceOption);
+        base.GetOutputWriter().Add(sourceOption);
         targetOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(targetOption);
+        base.GetOutputWriter().Add(targetOption);
 
-        AddOptions(base.GetDefaultAccount());
+        AddOptions(base.GetOutputWriter());
 
         PathOption = new CommandOption(Localization.StringTable.FullPathOptionName(), Localization.StringTable.CachedString516());
-        base.GetDefaultAccount().Add(PathOption);
+        base.GetOutputWriter().Add(PathOption);
 
         arg_Folder = new CommandOption(Localization.StringTable.VolumesOptionName(), Localization.StringTable.VolumesOptionDescription());
-        base.GetDefaultAccount().Add(arg_Folder);
+        base.GetOutputWriter().Add(arg_Folder);
 
         diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdOptionDescription());
-        diskIdOption.GetAllowedValues().Add(Localization.StringTable.CachedString535());
-        base.GetDefaultAccount().Add(diskIdOption);
+        diskIdOption.GetAliases().Add(Localization.StringTable.CachedString535());
+        base.GetOutputWriter().Add(diskIdOption);
 
         requiredVolumesOnly =
             new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
-        requiredVolumesOnly.GetAllowedValues().Add(Localization.StringTable.RequiredVolumesValue());
-        base.GetDefaultAccount().Add(requiredVolumesOnly);
+        requiredVolumesOnly.GetAliases().Add(Localization.StringTable.RequiredVolumesValue());
+        base.GetOutputWriter().Add(requiredVolumesOnly);
 
         loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
-        loginOption.GetAllowedValues().Add(Localization.StringTable.CachedString510());
+        loginOption.GetAliases().Add(Localization.StringTable.CachedString510());
         // Hidden from help; the password option is also marked secret.
         loginOption.SetVisible(false);
-        base.GetDefaultAccount().Add(loginOption);
+        base.GetOutputWriter().Add(loginOption);
 
         passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
-        passwordOption.GetAllowedValues().Add(Localization.StringTable.PasswordValueTip());
+        passwordOption.GetAliases().Add(Localization.StringTable.PasswordValueTip());
         passwordOption.SetVisible(false);
-        passwordOption.SetSecret(true);
-        base.GetDefaultAccount().Add(passwordOption);
+        passwordOption.SetMasked(true);
+        base.GetOutputWriter().Add(passwordOption);
 
         base.AddDefaultOptions();
         base.InitializeCommand();
@@ -281,22 +281,22 @@ public class ListBackupsCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!sourceOption.IsDefined() && !targetOption.IsDefined())
+        if (!sourceOption.IsSpecified() && !targetOption.IsSpecified())
         {
             var factory = new PlanFactory();
             var message = Localization.StringTable.SourceRequiredMessage();
-            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).GetName(), factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).GetName() };
+            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name };
             MessageLog.WriteError(message, requiredArguments);
             return false;
         }
 
         // The all-disks value needs nothing more. To-disk needs a backup version that is both
         // given and non-empty. Any other value is rejected with the VHD message.
-        if (restoreTypeOption.IsDefined() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
+        if (restoreTypeOption.IsSpecified() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
         {
             if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
             {
-                if (!backupNameOption.IsDefined())
+                if (!backupNameOption.IsSpecified())
                 {
                     MessageLog.WriteError(Localization.StringTable.BackupVersionRequiredMessage(), new string[0]);
                     return false;
@@ -315,9 +315,9 @@ public class ListBackupsCommand : CommandBase
         }
 
         Guid diskId;
-        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        if (diskIdOption.IsSpecified() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
         {
-            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.Name);
             return false;
         }
 
@@ -334,7 +334,7 @@ public class ListBackupsCommand : CommandBase
             // With a path override, the share is connected here and the session skips its own
             // share check. OnExecute connects again because the path option is defined, and sets
             // _connected so the shares are disconnected at the end.
-            if (PathOption.IsDefined())
+            if (PathOption.IsSpecified())
             {
                 var fullPathConnection = m_source.Clone();
                 fullPathConnection.BackupPath = PathOption.GetValue();
@@ -383,7 +383,7 @@ public class ListBackupsCommand : CommandBase
             case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
             case  RestoreType.ImagesToDisk:
                 var backupsToRestore = new List<DiskImageBackup>();
-                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.RawValue());
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetValue());
                 if (ibbBackup != null)
                     backupsToRestore.Add(ibbBackup);
                 return backupsToRestore;
@@ -449,11 +449,11 @@ public class ListBackupsCommand : CommandBase
             return;
 
         BackupOutput.Result = GetResultMessage();
-        BackupOutput.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
-        BackupOutput.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
-        CommandContext.OutputText = OutputFormatter<BackupIbbInfo>.GetString(BackupOutput, CommandContext.OutputFormat);
-        CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+        BackupOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+        BackupOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+        CommandContext.OutputText = OutputFormatter<BackupIbbInfo>.GetString(BackupOutput, CommandContext.IsJsonFormat);
+        CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
         BackupOutput.Clear();
     }
 }

@@ -32,13 +32,12 @@ public class ListDisksCommand : CommandBase
     private bool _connected;
 
     /// <summary>
-    /// Each call replaces AccountOption with a new option. InitializeCommand uses
-    /// base.GetDefaultAccount instead.
+    /// Each call replaces CommandWord with a new option.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.ListDisksAccountName(), Localization.StringTable.ListDisksAccountDescription() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.ListDisksAccountName(), Localization.StringTable.ListDisksAccountDescription() + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -56,11 +55,11 @@ public class ListDisksCommand : CommandBase
         // Unlike the backups listing, credentials are registered whenever a share is connected,
         // using the login value even when the login option is not given. Without the password
         // option, a default string from the table is used.
-        if (PathOption.IsDefined() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
+        if (PathOption.IsSpecified() || m_source.IsRestoreOnly || m_connectionHandler.GetConnection().IsRestoreOnly)
         {
             _connected = true;
             var networkShare = ShareResolver.GetNetworkShare(m_connectionHandler.GetConnection());
-            var password = passwordOption.IsDefined() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
+            var password = passwordOption.IsSpecified() ? passwordOption.GetValue() : Localization.StringTable.DefaultSharePassword();
             var settings = new TorbeRo.Client.Options.NetworkCredentialsSettings()
                                {
                                    Share = networkShare,
@@ -80,7 +79,7 @@ public class ListDisksCommand : CommandBase
             // and to-disk values, so ImagesAsVhd is reached only for the all-disks value and yields
             // the last complete image.
             var restoreType = RestoreType.ImagesByDiskId;
-            if (restoreTypeOption.IsDefined())
+            if (restoreTypeOption.IsSpecified())
             {
                 if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
                     restoreType = RestoreType.ImagesToDisk;
@@ -146,7 +145,7 @@ public class ListDisksCommand : CommandBase
         var shortInfo = true;
         var strBackupType = isFull ? Localization.StringTable.FullBackupType() : Localization.StringTable.IncrementalBackupType();
 
-        if (diskIdOption.IsDefined())
+        if (diskIdOption.IsSpecified())
         {
             // CanExecute has refused a value that is not a GUID. If no disk matches, only the
             // header line is written.
@@ -170,7 +169,7 @@ public class ListDisksCommand : CommandBase
             IEnumerable<VolumeInfoCommunication> volumes = disk.Volumes;
             // This filter combines with the Enabled check further down, so only volumes that are
             // required and enabled are shown.
-            if (requiredVolumesOnly.IsDefined())
+            if (requiredVolumesOnly.IsSpecified())
                 volumes = volumes.Where(x => x.RequiredBySystem);
 
             var volumesToDisplay = volumes.ToList();            
@@ -182,7 +181,7 @@ public class ListDisksCommand : CommandBase
             DiskOutput.Disks.Add(new ListDiskInfo.Disk(disk.DiskNumber,disk.DriveType,disk.Capacity, disk.Model,disk.DiskId, strBackupType, backupDate.ToString()));
 
 
-            if (arg_Folder.IsDefined())
+            if (arg_Folder.IsSpecified())
             {
                 foreach (var volumeInfoCommunication in volumesToDisplay)
                 {
@@ -218,46 +217,46 @@ public class ListDisksCommand : CommandBase
     }
 
     /// <summary>
-    /// base. is needed here: this class's own GetDefaultAccount and AddDefaultOptions build a new
-    /// account option and write the structured result instead.
+    /// base. is needed here: this class's own AddDefaultOptions writes the structured result
+    /// instead.
     /// </summary>
     protected override void InitializeCommand()
     {
         var factory = new PlanFactory();
 
         sourceOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(sourceOption);
+        base.GetOutputWriter().Add(sourceOption);
         targetOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().Add(targetOption);
+        base.GetOutputWriter().Add(targetOption);
 
-        AddOptions(base.GetDefaultAccount());
+        AddOptions(base.GetOutputWriter());
 
         PathOption = new CommandOption(Localization.StringTable.FullPathOptionName(), Localization.StringTable.CachedString516());
-        base.GetDefaultAccount().Add(PathOption);
+        base.GetOutputWriter().Add(PathOption);
 
         arg_Folder = new CommandOption(Localization.StringTable.VolumesOptionName(), Localization.StringTable.VolumesOptionDescription());
-        base.GetDefaultAccount().Add(arg_Folder);
+        base.GetOutputWriter().Add(arg_Folder);
 
         diskIdOption = new CommandOption(Localization.StringTable.DiskIdOptionName(), Localization.StringTable.DiskIdListOptionDescription());
-        diskIdOption.GetAllowedValues().Add(Localization.StringTable.CachedString535());
-        base.GetDefaultAccount().Add(diskIdOption);
+        diskIdOption.GetAliases().Add(Localization.StringTable.CachedString535());
+        base.GetOutputWriter().Add(diskIdOption);
 
         requiredVolumesOnly =
             new CommandOption(Localization.StringTable.CachedString410(), Localization.StringTable.RequiredVolumesDescription(), true);
-        requiredVolumesOnly.GetAllowedValues().Add(Localization.StringTable.RequiredVolumesValue());
-        base.GetDefaultAccount().Add(requiredVolumesOnly);
+        requiredVolumesOnly.GetAliases().Add(Localization.StringTable.RequiredVolumesValue());
+        base.GetOutputWriter().Add(requiredVolumesOnly);
 
         loginOption = new CommandOption(Localization.StringTable.LoginOptionName(), Localization.StringTable.LoginOptionDescription());
-        loginOption.GetAllowedValues().Add(Localization.StringTable.CachedString510());
+        loginOption.GetAliases().Add(Localization.StringTable.CachedString510());
         // Hidden from help; the password option is also marked secret.
         loginOption.SetVisible(false);
-        base.GetDefaultAccount().Add(loginOption);
+        base.GetOutputWriter().Add(loginOption);
 
         passwordOption = new CommandOption(Localization.StringTable.PasswordOptionName(), Localization.StringTable.PasswordOptionDescription());
-        passwordOption.GetAllowedValues().Add(Localization.StringTable.PasswordValueTip());
+        passwordOption.GetAliases().Add(Localization.StringTable.PasswordValueTip());
         passwordOption.SetVisible(false);
-        passwordOption.SetSecret(true);
-        base.GetDefaultAccount().Add(passwordOption);
+        passwordOption.SetMasked(true);
+        base.GetOutputWriter().Add(passwordOption);
 
         base.AddDefaultOptions();
     }
@@ -268,22 +267,22 @@ public class ListDisksCommand : CommandBase
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!sourceOption.IsDefined() && !targetOption.IsDefined())
+        if (!sourceOption.IsSpecified() && !targetOption.IsSpecified())
         {
             var factory = new PlanFactory();
             var message = Localization.StringTable.SourceRequiredMessage();
-            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).GetName(), factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).GetName() };
+            var requiredArguments = new string[] { factory.GetPlanTemplate(PlanFactory.PlanKind.Verify).Name, factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup).Name };
             MessageLog.WriteError(message, requiredArguments);
             return false;
         }
 
         // The all-disks value needs nothing more. To-disk needs a backup version that is both
         // given and non-empty. Any other value is rejected.
-        if (restoreTypeOption.IsDefined() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
+        if (restoreTypeOption.IsSpecified() && restoreTypeOption.GetValue() != Localization.StringTable.RestoreAllDisksValue())
         {
             if (restoreTypeOption.GetValue() == Localization.StringTable.RestoreToDiskValue())
             {
-                if (!backupNameOption.IsDefined())
+                if (!backupNameOption.IsSpecified())
                 {
                     MessageLog.WriteError(Localization.StringTable.BackupVersionRequiredMessage(), new string[0]);
                     return false;
@@ -302,9 +301,9 @@ public class ListDisksCommand : CommandBase
         }
 
         Guid diskId;
-        if (diskIdOption.IsDefined() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
+        if (diskIdOption.IsSpecified() && !Guid.TryParse(diskIdOption.GetValue(), out diskId))
         {
-            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.GetName());
+            MessageLog.WriteError(Resources.strInvalidValueInParameter, diskIdOption.Name);
             return false;
         }
 
@@ -320,7 +319,7 @@ public class ListDisksCommand : CommandBase
             var checkNetworkShare = true;
             // With a path override, the share is connected here and the session skips its own
             // share check. OnExecute connects again and sets _connected for the final disconnect.
-            if (PathOption.IsDefined())
+            if (PathOption.IsSpecified())
             {
                 var fullPathConnection = m_source.Clone();
                 fullPathConnection.BackupPath = PathOption.GetValue();
@@ -368,7 +367,7 @@ public class ListDisksCommand : CommandBase
             case  RestoreType.ImagesByDiskId: return backupBrowser.GetDiskImageBackups();
             case  RestoreType.ImagesToDisk:
                 var backupsToRestore = new List<DiskImageBackup>();
-                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.RawValue());
+                var ibbBackup = backupBrowser.GetDiskImageByVersion(backupNameOption.GetValue());
                 if (ibbBackup != null)
                     backupsToRestore.Add(ibbBackup);
                 return backupsToRestore;
@@ -432,11 +431,11 @@ public class ListDisksCommand : CommandBase
             return;
 
         DiskOutput.Result = GetResultMessage();
-        DiskOutput.Errors = ((OutputObjectBase)CommandContext.Output).Errors;
-        DiskOutput.Warnings = ((OutputObjectBase)CommandContext.Output).Warnings;
-        CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskOutput, CommandContext.OutputFormat);
-        CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
-        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+        DiskOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+        DiskOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
+        CommandContext.OutputText = OutputFormatter<ListDiskInfo>.GetString(DiskOutput, CommandContext.IsJsonFormat);
+        CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+        CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
         DiskOutput.Clear();
     }
 }

@@ -13,10 +13,10 @@ public class  MachineNameMigrationJob : CommandBase
 	private CommandOption _confPathUi;
 	private CommandOption _renameMachineQuestion;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-      this.AccountOption = new CommandOption(StringTable.CachedString723(), StringTable.CachedString724() + Environment.NewLine);
-      return this.AccountOption;
+      this.CommandWord = new CommandOption(StringTable.CachedString723(), StringTable.CachedString724() + Environment.NewLine);
+      return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -27,9 +27,9 @@ public class  MachineNameMigrationJob : CommandBase
     protected override void InitializeCommand()
     {
       this._confPathUi = new CommandOption(StringTable.CachedString397(), StringTable.CachedString728());
-      base.GetDefaultAccount().AddOption(this._confPathUi);
+      base.GetOutputWriter().Add(this._confPathUi);
       this._renameMachineQuestion = new CommandOption(StringTable.CachedString729(), StringTable.CachedString730());
-      base.GetDefaultAccount().AddOption(this._renameMachineQuestion);
+      base.GetOutputWriter().Add(this._renameMachineQuestion);
       base.InitializeCommand();
     }
 
@@ -97,8 +97,8 @@ public class  MachineNameMigrationJob : CommandBase
             EngineSettings.Save(false);
             this.WriteFormatted(StringTable.CachedString735(), new object[2]
                    {
-                     (object) Environment.MachineName,
-                     (object) string.Join(StringTable.Bh(), (IEnumerable<string>) stringList)
+                     Environment.MachineName,
+                     string.Join(StringTable.Bh(), stringList)
                    });
           }
         }
@@ -107,7 +107,7 @@ public class  MachineNameMigrationJob : CommandBase
           // In this branch no BackupPath was changed, so the file is left as it was.
           this.WriteFormatted(StringTable.CachedString736(), new object[1]
                  {
-                   (object) string.Join(StringTable.Bh(), (IEnumerable<string>) stringList)
+                   string.Join(StringTable.Bh(), stringList)
                  });
         }
         this.WriteMessage(StringTable.CachedString737());

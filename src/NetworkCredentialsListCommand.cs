@@ -17,26 +17,26 @@ public class NetworkCredentialsListCommand : CommandBase
 
 	public NetWorkShareList SharesOutput = new NetWorkShareList();
 
-	public new CommandOption GetDefaultAccount()
+	public CommandOption CreateCommandWord()
 	{
-		AccountOption = new CommandOption(StringTable.nh(), Resources.strListNetworkCredentials_GetParameter_List_network_credentials);
-		return AccountOption;
+		CommandWord = new CommandOption(StringTable.nh(), Resources.strListNetworkCredentials_GetParameter_List_network_credentials);
+		return CommandWord;
 	}
 
 	protected override void InitializeCommand()
 	{
 		_simple = new CommandOption(StringTable.aD(), Resources.strListNetworkCredentials_Argument_Simple);
-		_simple.GetSynonyms().Add(StringTable.nI());
-		base.GetDefaultAccount().Add(_simple);
+		_simple.GetAliases().Add(StringTable.nI());
+		base.GetOutputWriter().Add(_simple);
 
 		_compatibility = new CommandOption(StringTable.MN(), Resources.strListNetworkCredentials_Argument_Test);
-		_compatibility.GetSynonyms().Add(StringTable.ni());
-		base.GetDefaultAccount().Add(_compatibility);
+		_compatibility.GetAliases().Add(StringTable.ni());
+		base.GetOutputWriter().Add(_compatibility);
 
 		base.AddDefaultOptions();
 
 		//	No Required arguments list
-		base.GetDefaultAccount().SetRequiredList(false);
+		base.GetOutputWriter().SetRequiredList(false);
 
 		base.InitializeCommand();
 	}
@@ -45,10 +45,10 @@ public class NetworkCredentialsListCommand : CommandBase
 	{
 		// With neither switch present, the error and the usage text are printed and the command
 		// does not run.
-		if (false == _simple.WasReceived() && false == _compatibility.WasReceived())
+		if (false == _simple.IsSpecified() && false == _compatibility.IsSpecified())
 		{
-			MessageLog.AddError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
-			WriteMessage(base.GetDefaultAccount().GetHelpText()); FlushOutput();
+			MessageLog.WriteError(Resources.strListNetworkCredentials_Arguments_are_not_specified);
+			WriteMessage(base.GetOutputWriter().GetHelpText()); FlushOutput();
 			return false;
 		}
 
@@ -77,7 +77,7 @@ public class NetworkCredentialsListCommand : CommandBase
 
 			// The test switch adds a live connection attempt for each share, which can make
 			// listing slow.
-			if (_compatibility.WasReceived())
+			if (_compatibility.IsSpecified())
 			{
 				WriteOutput(Resources.strListNetworkCredentials_Credentials_test);
 
@@ -95,12 +95,12 @@ public class NetworkCredentialsListCommand : CommandBase
 
 					if (hasError)
 					{
-						MessageLog.AddWarning(networkErrror);
+						MessageLog.WriteWarning(networkErrror);
 					}
 				}
 				catch (Exception ex)
 				{
-					MessageLog.AddError(ex.Message);
+					MessageLog.WriteError(ex.Message);
 					FlushOutput();
 					return;
 				}
@@ -126,17 +126,17 @@ public class NetworkCredentialsListCommand : CommandBase
 
 	public new void AddDefaultOptions()
 	{
-		if (CommandContext.IsDevMode)
+		if (CommandContext.IsStructuredOutput)
 		{
 			this.SharesOutput.Result = GetResultMessage();
-			this.SharesOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-			this.SharesOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+			this.SharesOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+			this.SharesOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
 
-			CommandContext.OutputText = OutputFormatter<NetWorkShareList>.GetString(this.SharesOutput, CommandContext.OutputFormat);
+			CommandContext.OutputText = OutputFormatter<NetWorkShareList>.GetString(this.SharesOutput, CommandContext.IsJsonFormat);
 
-			CommandOutput.ToOutputContentType(CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
 
-			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, OutputType.StdOut);
+			CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
 			this.SharesOutput.Clear();
 		}

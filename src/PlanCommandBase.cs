@@ -36,15 +36,15 @@ public class PlanCommandBase : BackupPlanHolder {
   public PlanCommandBase() {
     Mode = PlanSettingsBase.PlanMode.FileBackup;
   }
-  public CommandOption GetPlan() {
-    AccountOption = new CommandOption(StringTable.CachedString384(), StringTable.CachedString385());
-    return AccountOption;
+  public CommandOption CreateCommandWord() {
+    CommandWord = new CommandOption(StringTable.CachedString384(), StringTable.CachedString385());
+    return CommandWord;
   }
 
   protected override string GetCommandName() {
     // The optional description parts appear only in Mbs account mode with the matching product
     // flag.
-    bool h = ((CommandBase)this).GetAccountMode() == CommandBase.AccountMode.Mbs;
+    bool h = GetAccountMode() == CommandBase.AccountMode.Mbs;
     string i = h && TorbeRo.Backup.Product.Resources.AllowSSE ? StringTable.CachedString386() : StringTable.CachedString25();
     string j = h && TorbeRo.Backup.Product.Resources.AllowStandardIA ? StringTable.CachedString387() : StringTable.CachedString25();
     return StringTable.CachedString388() + System.Environment.NewLine + System.Environment.NewLine + StringTable.CachedString389() + i + j + StringTable.CachedString390() + System.Environment.NewLine;
@@ -59,7 +59,7 @@ public class PlanCommandBase : BackupPlanHolder {
     } else {
       PlanItemList = h;
     }
-    if(PlanReference.IsSet()) {
+    if(PlanReference.IsSpecified()) {
       TorbeRo.Backup.Engine.Plan.BasePlan i = PlanManager.FindPlan(PlanReference.GetValue());
       if(i == null) {
         MessageLog.WriteError(StringTable.CachedString356(), new string[] {PlanReference.GetValue()});
@@ -84,7 +84,7 @@ public class PlanCommandBase : BackupPlanHolder {
       // A new plan starts with encryption set to None.
       base.GetPlan().EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.None;
     }
-    TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+    TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
     if(TargetAccount == null) {
       CommandBase.FlushOutput();
       return;
@@ -104,7 +104,7 @@ public class PlanCommandBase : BackupPlanHolder {
     PlanManager.SavePlan((TorbeRo.Backup.Engine.Plan.Plan)(Plan), true);
     WriteMessage(StringTable.CachedString357());
     // The found plan is only checked for existence; the plan started is the one just saved.
-    if(PlanSource.IsSet()) {
+    if(PlanSource.IsSpecified()) {
       TorbeRo.Backup.Engine.Plan.BasePlan k = PlanManager.FindPlan(PlanSource.GetValue());
       if(k == null) {
         MessageLog.WriteError(StringTable.CachedString329(), new string[] {PlanSource.GetValue()});
@@ -118,57 +118,57 @@ public class PlanCommandBase : BackupPlanHolder {
     OutputPlanResult(Plan.ID);
   }
   protected override void InitializeCommand() {
-    ((PlanSettingsBase)this).GetDefaultAccount();
-    base.AddDefaultOptions();
+    AddPlanOptions();
+    AddBackupPlanOptions();
     UseRansomwareDetection = new CommandOption(StringTable.CachedString392(), StringTable.CachedString393(), StringTable.CachedString179());
     UseRansomwareDetection.GetAliases().Add(StringTable.CachedString394());
     // Hidden from help but still accepted, including under its alias.
     UseRansomwareDetection.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().AddOption(UseRansomwareDetection);
-    ((CommandBase)this).AddDefaultOptions();
+    GetOutputWriter().Add(UseRansomwareDetection);
+    AddDefaultOptions();
     // SimpleMode and CustomPath exist only outside the limited edition. ApplyPlanOptions checks
     // the same condition before touching them, because they are null otherwise.
     if(!EditionInfo.IsLimitedEdition()) {
       SimpleMode = new CommandOption(StringTable.CachedString58(), StringTable.CachedString395(), StringTable.CachedString179());
-      ((CommandBase)this).GetDefaultAccount().AddOption(SimpleMode);
+      GetOutputWriter().Add(SimpleMode);
       CustomPath = new CommandOption(StringTable.CachedString70(), StringTable.CachedString396());
-      ((CommandBase)this).GetDefaultAccount().AddOption(CustomPath);
+      GetOutputWriter().Add(CustomPath);
     }
     SourceItems = new CommandOption(StringTable.CachedString397(), StringTable.CachedString398());
-    ((CommandBase)this).GetDefaultAccount().AddOption(SourceItems);
+    GetOutputWriter().Add(SourceItems);
     ItemsSelector = new CommandOption(StringTable.CachedString117(), StringTable.CachedString399());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ItemsSelector);
+    GetOutputWriter().Add(ItemsSelector);
     DifferentialUpload = new CommandOption(StringTable.CachedString400(), StringTable.CachedString401(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(DifferentialUpload);
+    GetOutputWriter().Add(DifferentialUpload);
     BackupNtfsPermissions = new CommandOption(StringTable.CachedString402(), StringTable.CachedString403());
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupNtfsPermissions);
+    GetOutputWriter().Add(BackupNtfsPermissions);
     AlwaysUseVss = new CommandOption(StringTable.CachedString404(), StringTable.CachedString405(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(AlwaysUseVss);
+    GetOutputWriter().Add(AlwaysUseVss);
     ShareReadWriteOnError = new CommandOption(StringTable.CachedString406(), StringTable.CachedString407(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ShareReadWriteOnError);
+    GetOutputWriter().Add(ShareReadWriteOnError);
     DeleteCloudVersionOnLocalDelete = new CommandOption(StringTable.CachedString408(), StringTable.CachedString409());
-    ((CommandBase)this).GetDefaultAccount().AddOption(DeleteCloudVersionOnLocalDelete);
+    GetOutputWriter().Add(DeleteCloudVersionOnLocalDelete);
     PlanSource = new CommandOption(StringTable.CachedString410(), StringTable.CachedString411());
     // Hidden from help; only checked after saving, to decide whether to start the plan.
     PlanSource.SetVisible(false);
-    ((CommandBase)this).GetDefaultAccount().AddOption(PlanSource);
+    GetOutputWriter().Add(PlanSource);
     BackupEmptyFolders = new CommandOption(StringTable.CachedString412(), StringTable.CachedString413(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupEmptyFolders);
+    GetOutputWriter().Add(BackupEmptyFolders);
     // The help text shows the current local date and time as an example of the expected format.
     BackupAfterDate = new CommandOption(StringTable.CachedString414(), string.Format(StringTable.CachedString415(), System.DateTime.Now.ToShortDateString() + StringTable.CachedString257() + System.DateTime.Now.ToShortTimeString()));
-    ((CommandBase)this).GetDefaultAccount().AddOption(BackupAfterDate);
+    GetOutputWriter().Add(BackupAfterDate);
     SaveDeletedData = new CommandOption(StringTable.CachedString416(), StringTable.CachedString417(), StringTable.CachedString418());
-    ((CommandBase)this).GetDefaultAccount().AddOption(SaveDeletedData);
+    GetOutputWriter().Add(SaveDeletedData);
     ExcludeFolders = new CommandOption(StringTable.CachedString419(), StringTable.CachedString420());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFolders);
+    GetOutputWriter().Add(ExcludeFolders);
     IncludeFilters = new CommandOption(StringTable.CachedString421(), StringTable.CachedString422());
-    ((CommandBase)this).GetDefaultAccount().AddOption(IncludeFilters);
+    GetOutputWriter().Add(IncludeFilters);
     ExcludeFilters = new CommandOption(StringTable.CachedString423(), StringTable.CachedString424());
-    ((CommandBase)this).GetDefaultAccount().AddOption(ExcludeFilters);
+    GetOutputWriter().Add(ExcludeFilters);
     IgnoreErrorsOnPathNotFound = new CommandOption(StringTable.CachedString425(), StringTable.CachedString426(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(IgnoreErrorsOnPathNotFound);
+    GetOutputWriter().Add(IgnoreErrorsOnPathNotFound);
     KeepDeletedData = new CommandOption(StringTable.CachedString427(), StringTable.CachedString428(), StringTable.CachedString179());
-    ((CommandBase)this).GetDefaultAccount().AddOption(KeepDeletedData);
+    GetOutputWriter().Add(KeepDeletedData);
     // The retention outputs are passed in a different order here than in ApplySchedule; each is
     // bound by parameter position.
     AddReportSettings(out DailySchedule, out WeeklySchedule, out MonthlySchedule, out YearlySchedule, out RetentionMonths, out RetentionPeriod, out RetentionWeeks, out RetentionDays, out RetentionCount, out RetentionYears, out RetentionMax, StringTable.CachedString248());
@@ -177,37 +177,37 @@ public class PlanCommandBase : BackupPlanHolder {
   
   protected override void OnBeforeExecute() {
     string h = StringTable.CachedString429();
-    ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
+    GetOutputWriter().GetNotes().Add(new CommandNote(h, StringTable.CachedString430()));
   }
   protected override bool CanExecute() {
-    if(!((PlanSettingsBase)this).IsCommandSelected()) {
+    if(!ValidatePlanTarget()) {
       return false;
     }
     // Include and exclude filters cannot be combined in one plan.
-    if(IncludeFilters.IsSet() &&  ExcludeFilters.IsSet()) {
+    if(IncludeFilters.IsSpecified() &&  ExcludeFilters.IsSpecified()) {
       MessageLog.WriteError(StringTable.CachedString431());
       return false;
     }
     // Some source items are required unless a list is already present.
-    if(((PlanSettingsBase)this).AddDefaultOptions() && !ItemsSelector.IsSet() && !SourceItems.IsSet() && PlanItemList == null) {
+    if(IsCreateMode() && !ItemsSelector.IsSpecified() && !SourceItems.IsSpecified() && PlanItemList == null) {
       MessageLog.WriteError(StringTable.CachedString432());
       return false;
     }
-    if(BackupNtfsPermissions.IsSet() && !BackupNtfsPermissions.Validate(true)) {
+    if(BackupNtfsPermissions.IsSpecified() && !BackupNtfsPermissions.IsBooleanValue(true)) {
       return false;
     }
-    if(!base.GetCommandOption()) {
+    if(!ValidateStorageClassOptions()) {
       return false;
     }
     return base.CanExecute();
   }
   protected bool ValidateDeleteOptions() {
-    GetAccountMode();
+    ApplyActionSettings();
     // h means the option was given at all. i additionally needs it to be available and true, and j
     // needs the local-delete option to be given and enabled.
-    bool h = KeepDeletedData != null && KeepDeletedData.IsSet();
-    bool i = h && KeepDeletedData.IsAvailable() && KeepDeletedData.GetBoolValue();
-    bool j = DeleteCloudVersionOnLocalDelete.IsSet() && DeleteCloudVersionOnLocalDelete.IsEnabled();
+    bool h = KeepDeletedData != null && KeepDeletedData.IsSpecified();
+    bool i = h && KeepDeletedData.IsBooleanValue() && KeepDeletedData.GetBoolValue();
+    bool j = DeleteCloudVersionOnLocalDelete.IsSpecified() && DeleteCloudVersionOnLocalDelete.IsEnabled();
     // Keeping deleted data and deleting cloud versions of locally deleted files contradict each
     // other.
     if(i && j) {
@@ -223,13 +223,13 @@ public class PlanCommandBase : BackupPlanHolder {
       MessageLog.WriteError(StringTable.CachedString435());
       return false;
     }
-    if(DeleteCloudVersionOnLocalDelete.IsSet()) {
+    if(DeleteCloudVersionOnLocalDelete.IsSpecified()) {
       if(DeleteCloudVersionOnLocalDelete.IsEnabled()) {
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally = true;
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteIfDeletedLocallyAfter = DeleteCloudVersionOnLocalDelete.GetIntValue();
         // This path is reached when the stored plan already keeps deleted data in the cloud. The
         // local-delete option then wins and a warning is logged.
-        if(((PlanSettingsBase)this).GetCommandOption() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataAllowed && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
+        if(IsEditMode() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataAllowed && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
           ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud = false;
           MessageLog.WriteWarning(StringTable.CachedString436());
         }
@@ -248,17 +248,17 @@ public class PlanCommandBase : BackupPlanHolder {
       // The check at the top rejects both options being set together, so this path is reached only
       // when the stored plan already deletes cloud versions. The explicit keep option wins and a
       // warning is logged.
-      if(((PlanSettingsBase)this).GetCommandOption() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
+      if(IsEditMode() && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally && ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).SaveDeletedDataInCloud) {
         ((TorbeRo.Backup.Engine.Plan.Plan)(Plan)).DeleteCloudVersionIfDeletedLocally = false;
         MessageLog.WriteWarning(StringTable.CachedString438());
       }
     }
-    WriteUsage();
+    ApplyRetentionSettings();
     return true;
   }
   public bool ApplyToPlan() {
     TorbeRo.Backup.Engine.Plan.Plan h = (TorbeRo.Backup.Engine.Plan.Plan)(Plan);
-    if(ActiveSetting.IsSet()) {
+    if(ActiveSetting.IsSpecified()) {
       ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Name = ActiveSetting.GetValue();
     }
     ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).ConnectionID = TargetAccount.ID;
@@ -269,7 +269,7 @@ public class PlanCommandBase : BackupPlanHolder {
       return false;
     }
     ApplyPlanOptions();
-    if(!((PlanSettingsBase)this).WriteUsage()) {
+    if(!ApplyScheduleSettings()) {
       return false;
     }
     if(!ApplySchedule(h.ForceFullSchedule, DailySchedule, WeeklySchedule, RetentionDays, RetentionCount, RetentionPeriod, RetentionWeeks, YearlySchedule, RetentionMonths, MonthlySchedule, RetentionYears, RetentionMax)) {
@@ -286,28 +286,28 @@ public class PlanCommandBase : BackupPlanHolder {
   }
   protected void ApplyPlanOptions() {
     TorbeRo.Backup.Engine.Plan.Plan h = (TorbeRo.Backup.Engine.Plan.Plan)(Plan);
-    if(IncludeFilters.IsSet()) {
+    if(IncludeFilters.IsSpecified()) {
       // Filters are appended to the plan's existing filter list. The excluded-folder list below is
       // cleared first instead.
       h.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Include;
       string[] i = IncludeFilters.GetValues();
       h.BackupFilter.Filters.AddRange((System.Collections.Generic.IEnumerable<string>)i);
       WriteFormatted(StringTable.CachedString441(), new string[] {string.Join(StringTable.CachedString81(), i)});
-    } else if(ExcludeFilters.IsSet()) {
+    } else if(ExcludeFilters.IsSpecified()) {
       h.BackupFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.Exclude;
       string[] j = ExcludeFilters.GetValues();
       h.BackupFilter.Filters.AddRange((System.Collections.Generic.IEnumerable<string>)j);
       WriteFormatted(StringTable.CachedString442(), new string[] {string.Join(StringTable.CachedString81(), j)});
     }
-    if(ExcludeFolders.IsSet()) {
+    if(ExcludeFolders.IsSpecified()) {
       h.ExcludeFodlerList.Clear();
       h.ExcludeFodlerList.AddRange((System.Collections.Generic.IEnumerable<string>)ExcludeFolders.GetValues());
       WriteFormatted(StringTable.CachedString443(), new string[] {string.Join(StringTable.CachedString81(), ExcludeFolders.GetValues())});
     }
-    if(DifferentialUpload.IsSet()) {
+    if(DifferentialUpload.IsSpecified()) {
       // An unavailable option forces the setting off and logs an error. It does not stop the plan
       // from being saved.
-      if(!DifferentialUpload.IsAvailable()) {
+      if(!DifferentialUpload.IsBooleanValue()) {
         h.UseDifferentialUpload = false;
         MessageLog.WriteError(StringTable.CachedString444());
       } else {
@@ -315,47 +315,47 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteFormatted(StringTable.CachedString445(), new object[] {DifferentialUpload.GetBoolValue()} );
       }
     }
-    if(SaveDeletedData.IsSet() && SaveDeletedData.Validate(true)) {
+    if(SaveDeletedData.IsSpecified() && SaveDeletedData.IsBooleanValue(true)) {
       h.BackupFilter.IncludeSystemAndHidden = !SaveDeletedData.GetBoolValue();
       WriteFormatted(StringTable.CachedString446(), new object[] {!h.BackupFilter.IncludeSystemAndHidden} );
     }
-    if(CompressionToggle.IsSet()) {
+    if(CompressionToggle.IsSpecified()) {
       // Any compression option clears the compression filter type to None.
       h.CompressionFilter.FilterType = TorbeRo.Backup.Engine.Utils.FilterTypes.None;
     }
-    if(ShareReadWriteOnError.IsSet()) {
+    if(ShareReadWriteOnError.IsSpecified()) {
       h.UseShareReadWriteModeOnError = ShareReadWriteOnError.GetBoolValue();
       WriteFormatted(StringTable.CachedString447(), new string[] {h.UseShareReadWriteModeOnError.ToString()});
     }
-    if(BackupEmptyFolders.IsSet()) {
+    if(BackupEmptyFolders.IsSpecified()) {
       h.BackupEmptyFolders = BackupEmptyFolders.GetBoolValue();
       WriteFormatted(StringTable.CachedString448(), new string[] {h.BackupEmptyFolders.ToString()});
     }
     if(!EditionInfo.IsLimitedEdition()) {
-      if(SimpleMode.IsSet()) {
+      if(SimpleMode.IsSpecified()) {
         h.IsSimple = SimpleMode.GetBoolValue();
         WriteFormatted(StringTable.CachedString449(), new string[] {h.IsSimple.ToString()});
       }
-      if(CustomPath.IsSet()) {
+      if(CustomPath.IsSpecified()) {
         // A custom path always turns simple mode on. This overrides an explicit false given just
         // above, and that conflict is logged.
         h.IsSimple = true;
         h.CustomPath = CustomPath.GetValue();
         WriteFormatted(StringTable.CachedString450(), new string[] {h.CustomPath});
-        if(SimpleMode.IsSet() && !SimpleMode.GetBoolValue()) {
+        if(SimpleMode.IsSpecified() && !SimpleMode.GetBoolValue()) {
           MessageLog.WriteError(StringTable.CachedString451());
         }
       }
       // Encryption with simple mode is logged as an error but does not stop the save.
-      if(h.IsSimple && EncryptionToggle.IsSet()) {
+      if(h.IsSimple && EncryptionToggle.IsSpecified()) {
         MessageLog.WriteError(StringTable.CachedString452());
       }
     }
-    if(AlwaysUseVss.IsSet()) {
+    if(AlwaysUseVss.IsSpecified()) {
       h.AlwaysUseVSS = AlwaysUseVss.GetBoolValue();
       WriteFormatted(StringTable.CachedString453(), new string[] {h.AlwaysUseVSS.ToString()});
     }
-    if(BackupAfterDate.IsSet()) {
+    if(BackupAfterDate.IsSpecified()) {
       System.DateTime j;
       // The date is read in the current culture, and local time is assumed when no zone is given.
       // It is stored as UTC, so 10:00 entered at UTC+2 becomes 08:00 UTC.
@@ -369,21 +369,21 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteMessage(StringTable.CachedString403());
       }
     }
-    if(IgnoreErrorsOnPathNotFound.IsSet()) {
+    if(IgnoreErrorsOnPathNotFound.IsSpecified()) {
       h.UseIgnoreErrorsOnPathNotFound = IgnoreErrorsOnPathNotFound.GetBoolValue();
       WriteFormatted(StringTable.CachedString456(), new string[] {h.UseIgnoreErrorsOnPathNotFound.ToString()});
     }
     WriteMessage(StringTable.CachedString25());
-    if(BackupNtfsPermissions.IsSet()) {
+    if(BackupNtfsPermissions.IsSpecified()) {
       h.BackupNTFSPermissions = BackupNtfsPermissions.GetBoolValue();
     }
-    if(NoCacheOption.IsSet()) {
-      ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Tag = NoCacheOption.GetValue();
+    if(PlanTagOption.IsSpecified()) {
+      ((TorbeRo.Backup.Engine.Plan.BasePlan)(h)).Tag = PlanTagOption.GetValue();
     }
-    if(UseRansomwareDetection.IsSet()) {
+    if(UseRansomwareDetection.IsSpecified()) {
       // Like differential upload, an unavailable option is forced off and logged without stopping
       // the save.
-      if(!UseRansomwareDetection.IsAvailable()) {
+      if(!UseRansomwareDetection.IsBooleanValue()) {
         ((TorbeRo.Backup.Engine.Plan.BaseBackupPlan)(h)).UseRansomwareDetection = false;
         MessageLog.WriteError(StringTable.CachedString457());
       } else {
@@ -391,19 +391,19 @@ public class PlanCommandBase : BackupPlanHolder {
         WriteFormatted(StringTable.CachedString458(), new object[] {UseRansomwareDetection.GetBoolValue()} );
       }
     }
-    base.IsCommandSelected();
+    ApplyEncryptionAndStorageSettings();
   }
   public void OutputPlanResult(System.Guid h) {
     // Only structured output is written here; plain output has already been written during the
     // run.
     if(CommandContext.IsStructuredOutput) {
       PlanOutput.Result = GetResultMessage();
-      PlanOutput.Errors = CommandContext.Result.Errors;
-      PlanOutput.Warnings = CommandContext.Result.Warnings;
+      PlanOutput.Errors = CommandContext.ErrorOutput.Errors;
+      PlanOutput.Warnings = CommandContext.ErrorOutput.Warnings;
       PlanOutput.Id = h;
-      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.OutputFormat);
-      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
-      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.OutputFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+      CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(PlanOutput, CommandContext.IsJsonFormat);
+      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
+      TorbeRo.Backup.CommandLine.Output.CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, TorbeRo.Backup.CommandLine.Output.OutputType.StdOut);
       // Cleared after writing so a reused instance does not carry the previous result, errors or
       // warnings.
       PlanOutput.Clear();

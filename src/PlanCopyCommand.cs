@@ -31,10 +31,10 @@ public class PlanCopyCommand : CommandBase
     private CommandOption bucketOption;
     private CommandOption skipEncryptedOption;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.NS(), StringTable.Ns());
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.NS(), StringTable.Ns());
+        return this.CommandWord;
     }
 
     /// <summary>
@@ -70,13 +70,13 @@ public class PlanCopyCommand : CommandBase
     private void OnCopyError(object sender, ErrorEventArgs e)
     {
         Interlocked.Increment(ref this.processedItems);
-        this.ReportProgress(string.Format(StringTable.DH(), e.A().Message));
+        this.ReportProgress(string.Format(StringTable.DH(), e.GetError().Message));
     }
 
     private void OnItemCopied(object sender, ItemEventArgs e)
     {
         Interlocked.Increment(ref this.processedItems);
-        this.ReportProgress(((BackupItem) e.A()).GetName());
+        this.ReportProgress(((BackupItem) e.GetItem()).GetName());
     }
 
     /// <summary>
@@ -93,11 +93,11 @@ public class PlanCopyCommand : CommandBase
             // totalItems is set from a non-empty item list before the first call, so the
             // percentage never divides by zero.
             Monitor.Enter(syncObject = this.syncRoot, ref lockTaken);
-            base.SetProgress(this.cursorColumn, this.cursorRow);
+            base.SetCursorPosition(this.cursorColumn, this.cursorRow);
             // Blanks the previous progress text from the saved cursor position before the new line
             // is written there.
             base.WriteOutput(StringTable.Cy().PadRight(this.lastLineLength, ' '));
-            base.SetProgress(this.cursorColumn, this.cursorRow);
+            base.SetCursorPosition(this.cursorColumn, this.cursorRow);
             string line = string.Format(this.progressFormat, new object[]
             {
                 this.processedItems * 100L / this.totalItems,
@@ -136,15 +136,15 @@ public class PlanCopyCommand : CommandBase
         planItemsFilter.UseFastNtfsScan = default(bool);
         planItemsFilter.UseCompression = default(bool);
         planItemsFilter.UseEncryption = default(bool);
-        planItemsFilter.EncryptionAlgorithm = default(EncryptionAlgorithm);
+        planItemsFilter.EncryptionAlgorithm = EncryptionAlgorithm.None;
         // The source connection takes these neutral settings before any session is built on it.
         source.SetBackupOptions(true, (IBackupFileSettings) planItemsFilter);
-        BackupSession2 g =
-            new BackupSession2((IBackupFileSettings) planItemsFilter, (BackupTarget) o, Guid.Empty, (ICancelable) cancellation);
-        BackupSession2 p =
+        BackupScanner g =
+            new BackupScanner((IBackupFileSettings) planItemsFilter, (BackupTarget) o, Guid.Empty, (ICancelable) cancellation);
+        BackupScanner p =
             new FolderBackupTask(
                 (IBackupFileSettings) planItemsFilter, (BackupTarget) n, Guid.Empty, (ICancelable) cancellation);
-        ((BackupTarget) o).en();
+        ((BackupTarget) o).OpenStorage();
         PlanStatus ps = new PlanStatus();
         BackupRunner fh =
             new PlanCopyTask(
@@ -160,11 +160,11 @@ public class PlanCopyCommand : CommandBase
     /// </summary>
     protected override void OnExecute()
     {
-        bool forceSharing = AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing;
+        bool forceSharing = AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing;
 
         try
         {
-            this.TargetAccount = this.FindAccountByNameOrId(this.PasswordOption, this.UserOption, false);
+            this.TargetAccount = this.FindAccountByNameOrId(this.AccountNameOption, this.AccountIdOption, false);
             if (this.TargetAccount == null)
             {
                 CommandBase.FlushOutput();
@@ -172,24 +172,24 @@ public class PlanCopyCommand : CommandBase
             }
             string destinationPath = this.destinationOption.GetValue();
             string bucket = this.bucketOption.GetValue();
-            string displayValue = this.DisplayOption.GetValue();
+            string displayValue = this.EncryptionPasswordOption.GetValue();
             // Encrypted-name items are kept unless the option is given with a true value.
             bool skipEncrypted = this.skipEncryptedOption.HasValue() ? this.skipEncryptedOption.GetBoolValue() : false;
             var dictionary = new Dictionary<string, PlanItemMigration>();
             var d = SqliteDatabaseAccessor.GetDatabaseUtil(this.TargetAccount, false);
-            int planId = d.a(this.TargetAccount);
+            int planId = d.GetDestinationId(this.TargetAccount);
             BackupSession pp = new BackupSession(this.TargetAccount, true, false);
             // Cloud file containers and decompression/decryption are switched off before paths are
             // resolved, so items are read in their stored form.
-            this.TargetAccount.GetServer().A().SupportsCbFileContainers = false;
+            this.TargetAccount.GetServer().GetFeatures().SupportsCbFileContainers = false;
             AdvancedOptions.Instance.DoNotDecompressDecrypt = true;
-            long totalVersions = d.G(planId);
+            long totalVersions = d.GetFileVersionCount(planId);
             string format = StringTable.Nu();
-            int row = this.GetExitCode();
-            int column = this.GetStatusCode();
+            int row = this.GetCursorTop();
+            int column = this.GetCursorLeft();
             long processed = 0L;
             long totalSize = 0L;
-            foreach (FileVersion version in d.f(planId))
+            foreach (FileVersion version in d.GetFileVersions(planId))
             {
                 processed += 1L;
                 // Versions whose history path starts with the NV string are skipped. They still
@@ -208,11 +208,11 @@ public class PlanCopyCommand : CommandBase
                     // A differential version needs its parent version to resolve its cloud path.
                     if (version.IsDifferential)
                     {
-                        diskImageForDiff = d.g(version.DBDifferentialParentID);
+                        diskImageForDiff = d.GetFileVersion(version.DBDifferentialParentID);
                     }
                     CloudFileContext context = new CloudFileContext(version, displayValue, diskImageForDiff);
-                    context.b(backupRoot);
-                    string path = this.TargetAccount.GetCloudPath(context).B();
+                    context.SetBackupRoot(backupRoot);
+                    string path = this.TargetAccount.GetCloudPath(context).GetPath();
                     // Dropping the differential data file name or the block-level revision suffix
                     // maps every version of one file to the same path. That path is the dedup key.
                     if (version.IsDifferential)
@@ -220,7 +220,7 @@ public class PlanCopyCommand : CommandBase
                         path = path.Substring(0,
                             path.LastIndexOf(BaseConnection.DifferentialDataFileName, StringComparison.OrdinalIgnoreCase));
                     }
-                    else if (version.IsBlockLevel2)
+                    else if (version.IsBlockLevel)
                     {
                         string revisionSuffix = string.Format(StringTable.CachedString692(), version.BlockLevelRevision);
                         path = path.Substring(0, path.LastIndexOf(revisionSuffix, StringComparison.OrdinalIgnoreCase));
@@ -241,7 +241,7 @@ public class PlanCopyCommand : CommandBase
                     }
                     // The size total includes versions that are later skipped as duplicates.
                     totalSize += version.CompressedSize;
-                    Log.InfoFormat(StringTable.NX(), new object[] { version.HistoryPath, path, context.a(), version.IsBroken });
+                    Log.InfoFormat(StringTable.NX(), new object[] { version.HistoryPath, path, context.GetStorageKey(), version.IsBroken });
                     // The first version seen for a path wins. Later ones with the same path are
                     // only logged.
                     if (dictionary.ContainsKey(path))
@@ -257,20 +257,20 @@ public class PlanCopyCommand : CommandBase
                         // Containers are stored under a longer name than their dedup key.
                         // Small-files containers add the data file name, and index containers add
                         // their revision suffix.
-                        if (context.D() == ItemType.SmallFilesContainer)
+                        if (context.GetItemType() == ItemType.SmallFilesContainer)
                         {
                             storagePath = path + BaseConnection.DifferentialDataFileName;
                         }
-                        else if (context.D() == ItemType.IndexFilesContainer)
+                        else if (context.GetItemType() == ItemType.IndexFilesContainer)
                         {
-                            string indexSuffix = string.Format(StringTable.CachedString692(), context.e());
+                            string indexSuffix = string.Format(StringTable.CachedString692(), context.GetContainerRevision());
                             storagePath = storagePath + indexSuffix;
                         }
-                        FileSource entry = this.TargetAccount.GetServer().a(storagePath, true);
+                        FileSource entry = this.TargetAccount.GetServer().GetFile(storagePath, true);
                         // The stored (compressed) size is used, not the original size.
-                        entry.A(version.CompressedSize);
-                        context.A(historyFullPath);
-                        context.C(true);
+                        entry.SetSize(version.CompressedSize);
+                        context.SetHistoryFullPath(historyFullPath);
+                        context.SetMarkedForCopy(true);
                         dictionary.Add(path,
                             new PlanItemMigration(path)
                             {
@@ -285,12 +285,12 @@ public class PlanCopyCommand : CommandBase
                                 File = entry
                             });
                     }
-                    base.SetProgress(column, row);
+                    base.SetCursorPosition(column, row);
                     // Example: 150 of 600 versions prints 25; integer division truncates.
                     base.WriteOutput(string.Format(format, processed * 100L / totalVersions));
                 }
             }
-            base.SetProgress(column, row);
+            base.SetCursorPosition(column, row);
             // Zero versions reports 100 instead of dividing by zero.
             base.WriteOutput(string.Format(format, totalVersions > 0 ? processed * 100L / totalVersions : 100L));
             if (dictionary.Count == 0)
@@ -300,18 +300,18 @@ public class PlanCopyCommand : CommandBase
             else
             {
                 var items = new PlanItems();
-                using (Dictionary<string, PlanItemMigration>.ValueCollection.Enumerator enumerator2 =
+                using (Dictionary<string, PlanItemMigration>.ValueCollection.Enumerator enumerator =
                     dictionary.Values.GetEnumerator())
                 {
-                    while (enumerator2.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        PlanItemMigration current = enumerator2.Current;
+                        PlanItemMigration current = enumerator.Current;
                         items.Add(current);
                     }
                 }
                 // Forced on only for the duration of the copy; the finally block puts back the
                 // saved value.
-                AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing = true;
+                AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing = true;
                 this.WriteUsage();
                 base.WriteFormatted(StringTable.NZ(), new object[] { items.Count, FilterFormatter.Format(totalSize) });
                 var statsDummy = new CancellationFlag();
@@ -327,26 +327,26 @@ public class PlanCopyCommand : CommandBase
                     connectionCopy.Bucket = bucket;
                 }
                 // The cursor is captured once so every progress report overwrites the same line.
-                this.cursorRow = this.GetExitCode();
-                this.cursorColumn = this.GetStatusCode();
+                this.cursorRow = this.GetCursorTop();
+                this.cursorColumn = this.GetCursorLeft();
                 this.totalItems = items.Count;
                 this.ReportProgress(StringTable.m());
                 var ps = new PlanStatus();
                 // Handlers are attached before the runner starts, so no copied item goes
                 // uncounted.
-                this.copyJob = new CopyJob(Guid.Empty, ((BackupTarget) pp).B(), ps, false);
-                ((ICopyJob) this.copyJob).A(new EventHandler<ItemEventArgs>(this.OnItemCopied));
-                ((ICopyJob) this.copyJob).A(new CopyEventHandler(this.OnCopyError));
+                this.copyJob = new CopyJob(Guid.Empty, ((BackupTarget) pp).GetStorage(), ps, false);
+                ((ICopyJob) this.copyJob).AddItemCopiedHandler(new EventHandler<ItemEventArgs>(this.OnItemCopied));
+                ((ICopyJob) this.copyJob).AddItemFailedHandler(new CopyEventHandler(this.OnCopyError));
                 this.itemCount = items.Count;
                 var engine = this.CreateCopyRunner(this.TargetAccount, connectionCopy, items, statsDummy);
                 // Each item the runner produces is handed to the copy job.
-                engine.A(delegate(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
+                engine.AddFileFoundHandler(delegate(object sender, TorbeRo.Backup.Engine.Utils.EventArgs<BackupItem> e)
                 {
-                    ((ICopyJob) this.copyJob).fG(e.Params);
+                    ((ICopyJob) this.copyJob).Enqueue(e.Params);
                 });
-                engine.A(items);
-                ((ICopyJob) this.copyJob).fg();
-                ((ICopyJob) this.copyJob).l();
+                engine.RunItems(items);
+                ((ICopyJob) this.copyJob).CompleteAdding();
+                ((ICopyJob) this.copyJob).WaitForCompletion();
 
                 this.WriteUsage();
                 base.WriteFormatted(StringTable.na(), new object[] { ps.UploadedFileCount });
@@ -366,7 +366,7 @@ public class PlanCopyCommand : CommandBase
             {
                 ((ICopyJob) this.copyJob).Dispose();
             }
-            AppSettingsProvider.A().a().CopyMoveOptions.ForceSharing = forceSharing;
+            AppSettingsProvider.GetInstance().GetSettings().CopyMoveOptions.ForceSharing = forceSharing;
         }
     }
 
@@ -383,22 +383,22 @@ public class PlanCopyCommand : CommandBase
     protected override void InitializeCommand()
     {
         PlanFactory factory = new PlanFactory();
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().AddOption(this.PasswordOption);
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().AddOption(this.UserOption);
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(this.AccountNameOption);
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(this.AccountIdOption);
 
         this.destinationOption = new CommandOption(StringTable.nb(), StringTable.nC());
-        base.GetDefaultAccount().AddOption(this.destinationOption);
+        base.GetOutputWriter().Add(this.destinationOption);
         this.bucketOption = new CommandOption(StringTable.nc(), StringTable.nD());
-        this.bucketOption.Aliases.Add(StringTable.nd());
-        base.GetDefaultAccount().AddOption(this.bucketOption);
-        this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        this.DisplayOption.SetMasked(true);
-        base.GetDefaultAccount().AddOption(this.DisplayOption);
+        this.bucketOption.GetAliases().Add(StringTable.nd());
+        base.GetOutputWriter().Add(this.bucketOption);
+        this.EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        this.EncryptionPasswordOption.SetMasked(true);
+        base.GetOutputWriter().Add(this.EncryptionPasswordOption);
 
         this.skipEncryptedOption = new CommandOption(StringTable.nE(), StringTable.ne(), StringTable.bl());
-        base.GetDefaultAccount().AddOption(this.skipEncryptedOption);
+        base.GetOutputWriter().Add(this.skipEncryptedOption);
         // Base initialization runs after all options are registered.
         base.InitializeCommand();
     }
@@ -407,9 +407,9 @@ public class PlanCopyCommand : CommandBase
     {
         string input = StringTable.nF();
         string s = StringTable.Ns();
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(input, s));
         input = StringTable.nf();
         s = StringTable.nG();
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(input, s));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(input, s));
     }
 }

@@ -21,23 +21,23 @@ public class PlanDetailsWriter : CommandBase
     /// This hides the base member with new rather than overriding it; a call through a CommandBase
     /// reference still reaches the base version.
     /// </summary>
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.InfoCommandName(), StringTable.InfoCommandDescription());
-        AccountOption.GetAliases().Add(StringTable.InfoCommandAlias());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.InfoCommandName(), StringTable.InfoCommandDescription());
+        CommandWord.GetAliases().Add(StringTable.InfoCommandAlias());
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         planNameOption = new CommandOption(StringTable.PlanNameOption(), StringTable.PlanNameOptionDescription());
-        base.GetDefaultAccount().AddOption(planNameOption);
+        base.GetOutputWriter().Add(planNameOption);
         planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionDescription());
-        base.GetDefaultAccount().AddOption(planIdOption);
+        base.GetOutputWriter().Add(planIdOption);
         AddDefaultOptions();
         // The account option is made optional here, after the default options are added;
         // AddDefaultOptions runs first so this setting is not undone by it.
-        base.GetDefaultAccount().SetRequiredList(false);
+        base.GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
 
@@ -45,7 +45,7 @@ public class PlanDetailsWriter : CommandBase
     {
         // At least one of name or id is required; OnExecute relies on this to know the name option
         // is set whenever no id is given.
-        if (!planNameOption.IsSet() && !planIdOption.IsSet())
+        if (!planNameOption.IsSpecified() && !planIdOption.IsSpecified())
         {
             MessageLog.WriteError(StringTable.PlanNameOrIdRequired(), new string[0]);
             // Output is flushed before returning false so the error is visible even though the
@@ -65,7 +65,7 @@ public class PlanDetailsWriter : CommandBase
     {
         EngineSettings.Instance.Proxer.ApplyProxy();
         Guid? planId = null;
-        if (planIdOption.IsSet())
+        if (planIdOption.IsSpecified())
         {
             // A value that is not a valid GUID matches no plan, so it is reported as not found.
             planId = Guid.TryParse(planIdOption.GetValue(), out Guid id) ? id : Guid.Empty;
@@ -96,31 +96,31 @@ public class PlanDetailsWriter : CommandBase
         string output;
         if (plan == null)
         {
-            if (CommandContext.IsJsonOutput)
+            if (CommandContext.IsStructuredOutput)
             {
                 // The error text names whichever option the lookup used, the id taking precedence,
                 // so the message matches the search that failed.
-                string errorMessage = string.Format(StringTable.PlanNotFound(), planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue());
+                string errorMessage = string.Format(StringTable.PlanNotFound(), planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue());
                 var errorOutput = new JsonOutputError(errorMessage);
-                output = OutputFormatter<JsonOutputError>.GetString(errorOutput, CommandContext.ContentType);
+                output = OutputFormatter<JsonOutputError>.GetString(errorOutput, CommandContext.IsJsonFormat);
                 // The content type is emitted before the body so JSON consumers receive the error
                 // as a normal JSON payload on stdout rather than as a log error.
-                CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-                CommandOutput.ToOutput(output, CommandContext.ContentType, OutputType.StdOut);
+                CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+                CommandOutput.ToOutput(output, CommandContext.IsJsonFormat, OutputType.StdOut);
                 return;
             }
-            MessageLog.WriteError(StringTable.PlanNotFound(), new[] { planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue() });
+            MessageLog.WriteError(StringTable.PlanNotFound(), new[] { planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue() });
             return;
         }
 
-        if (CommandContext.IsJsonOutput)
+        if (CommandContext.IsStructuredOutput)
         {
             // The runtime type name, not the declared BasePlan type, is passed so the formatter
             // can label the JSON with the concrete plan kind.
             var planType = plan.GetType().Name;
-            output = OutputFormatter<BasePlan>.Format(plan, planType, CommandContext.ContentType);
-            CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-            CommandOutput.ToOutput(output, CommandContext.ContentType, OutputType.StdOut);
+            output = OutputFormatter<BasePlan>.Format(plan, planType, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(output, CommandContext.IsJsonFormat, OutputType.StdOut);
             return;
         }
         // The order of these type checks matters when one plan type derives from another: a base
@@ -189,7 +189,7 @@ public class PlanDetailsWriter : CommandBase
         }
         else
         {
-            MessageLog.WriteError(StringTable.UnsupportedPlanKind(), new[] { planIdOption.IsSet() ? planIdOption.GetValue() : planNameOption.GetValue() });
+            MessageLog.WriteError(StringTable.UnsupportedPlanKind(), new[] { planIdOption.IsSpecified() ? planIdOption.GetValue() : planNameOption.GetValue() });
             return;
         }
 

@@ -14,28 +14,28 @@ public class PlanManagementCommand : CommandBase
     private CommandOption listPlansOption;
     private CommandOption stopPlanOption;
 
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.nK(), StringTable.nk() + Environment.NewLine);
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.nK(), StringTable.nk() + Environment.NewLine);
+        return this.CommandWord;
     }
 
     protected override void InitializeCommand()
     {
         this.startPlanOption = new CommandOption(StringTable.CachedString410(), StringTable.nL());
-        this.startPlanOption.Aliases.Add(StringTable.nl());
-        base.GetDefaultAccount().AddOption(this.startPlanOption);
+        this.startPlanOption.GetAliases().Add(StringTable.nl());
+        base.GetOutputWriter().Add(this.startPlanOption);
         this.startModeOption = new CommandOption(StringTable.CachedString397(), StringTable.nM(), true);
-        this.startModeOption.Aliases.Add(StringTable.nm());
-        this.startModeOption.Aliases.Add(StringTable.nN());
-        base.GetDefaultAccount().AddOption(this.startModeOption);
+        this.startModeOption.GetAliases().Add(StringTable.nm());
+        this.startModeOption.GetAliases().Add(StringTable.nN());
+        base.GetOutputWriter().Add(this.startModeOption);
         this.listPlansOption = new CommandOption(StringTable.ab(), StringTable.nn());
-        this.listPlansOption.Aliases.Add(StringTable.ac());
-        base.GetDefaultAccount().AddOption(this.listPlansOption);
+        this.listPlansOption.GetAliases().Add(StringTable.ac());
+        base.GetOutputWriter().Add(this.listPlansOption);
         this.AddDefaultOptions();
         this.stopPlanOption = new CommandOption(StringTable.aD(), StringTable.nO());
-        this.stopPlanOption.Aliases.Add(StringTable.no());
-        base.GetDefaultAccount().AddOption(this.stopPlanOption);
+        this.stopPlanOption.GetAliases().Add(StringTable.no());
+        base.GetOutputWriter().Add(this.stopPlanOption);
         base.InitializeCommand();
     }
 
@@ -46,7 +46,7 @@ public class PlanManagementCommand : CommandBase
 
     protected override void OnBeforeExecute()
     {
-        base.GetDefaultAccount().GetNotes().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
+        base.GetOutputWriter().GetNotes().Add(new CommandNote(StringTable.np(), StringTable.nQ()));
         base.OnBeforeExecute();
     }
 
@@ -118,14 +118,14 @@ public class PlanManagementCommand : CommandBase
             }
             if (this.stopPlanOption.IsSpecified())
             {
-                BasePlan plan2 = this.FindPlan(this.stopPlanOption);
-                if (plan2 == null)
+                BasePlan planToStop = this.FindPlan(this.stopPlanOption);
+                if (planToStop == null)
                 {
                     MessageLog.WriteError(StringTable.nT(), new string[] {this.stopPlanOption.GetValue()});
                     CommandBase.FlushOutput();
                     return;
                 }
-                plan2.Stop(false);
+                planToStop.Stop(false);
                 base.WriteMessage(StringTable.nt());
             }
         }
@@ -148,16 +148,16 @@ public class PlanManagementCommand : CommandBase
         {
         }
         BasePlan plan = null;
-        foreach (BasePlan plan2 in PlanManager.GetAllPlans())
+        foreach (BasePlan candidate in PlanManager.GetAllPlans())
         {
-            if (plan2.ID.Equals(empty))
+            if (candidate.ID.Equals(empty))
             {
-                plan = plan2;
+                plan = candidate;
                 break;
             }
-            if (string.CompareOrdinal(plan2.Name, option.GetValue()) == 0)
+            if (string.CompareOrdinal(candidate.Name, option.GetValue()) == 0)
             {
-                plan = plan2;
+                plan = candidate;
                 break;
             }
         }

@@ -74,79 +74,79 @@ public abstract class PlanSettingsBase : CommandBase
     protected internal void AddLogSettings(ToggleState state)
     {
         // The choice between the two names depends only on whether state is its default value.
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.LogFileSetting = new CommandOption(Localization.StringTable.CachedString160(), Localization.StringTable.CachedString161() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().AddItem(this.LogFileSetting);
+        base.GetOutputWriter().Add(this.LogFileSetting);
 
         this.LogFolderSetting = new CommandOption(Localization.StringTable.CachedString163(), Localization.StringTable.CachedString164() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().AddItem(this.LogFolderSetting);
+        base.GetOutputWriter().Add(this.LogFolderSetting);
 
         this.StatusSetting = new CommandOption(Localization.StringTable.CachedString165(), Localization.StringTable.CachedString166() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().AddItem(this.StatusSetting);
+        base.GetOutputWriter().Add(this.StatusSetting);
 
         this.HistorySetting = new CommandOption(Localization.StringTable.CachedString167(), Localization.StringTable.CachedString168() + planTypeName + Localization.StringTable.CachedString162());
-        base.GetDefaultAccount().AddItem(this.HistorySetting);
+        base.GetOutputWriter().Add(this.HistorySetting);
     }
 
     /// <summary>
     /// Registers the common options. Which extra options exist depends on Mode, so Mode must be set
     /// before this runs. Fields for the other mode stay null.
     /// </summary>
-    protected internal new void GetDefaultAccount()
+    protected internal void AddPlanOptions()
     {
         PlanFactory factory = new PlanFactory();
 
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().AddItem(this.PasswordOption);
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(this.AccountNameOption);
 
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        base.GetDefaultAccount().AddItem(this.UserOption);
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        base.GetOutputWriter().Add(this.AccountIdOption);
 
         this.ActiveSetting = new CommandOption(Localization.StringTable.CachedString169(), Localization.StringTable.CachedString170());
-        base.GetDefaultAccount().AddItem(this.ActiveSetting);
+        base.GetOutputWriter().Add(this.ActiveSetting);
 
-        if (this.AddDefaultOptions())
+        if (this.IsCreateMode())
         {
             this.PlanReference = new CommandOption(Localization.StringTable.CachedString171(), Localization.StringTable.CachedString172());
-            this.PlanReference.Aliases.Add(Localization.StringTable.CachedString173());
-            base.GetDefaultAccount().AddItem(this.PlanReference);
+            this.PlanReference.GetAliases().Add(Localization.StringTable.CachedString173());
+            base.GetOutputWriter().Add(this.PlanReference);
         }
 
-        if (this.GetCommandOption())
+        if (this.IsEditMode())
         {
             this.ConnectionSetting = new CommandOption(Localization.StringTable.CachedString174(), Localization.StringTable.CachedString175());
             // The connection option is inserted at position 1 rather than appended, so it is
             // listed near the top.
-            base.GetDefaultAccount().InsertOption(1, this.ConnectionSetting);
+            base.GetOutputWriter().Insert(1, this.ConnectionSetting);
 
             this.CredentialSetting = new CommandOption(Localization.StringTable.CachedString176(), Localization.StringTable.CachedString177());
-            base.GetDefaultAccount().AddItem(this.CredentialSetting);
+            base.GetOutputWriter().Add(this.CredentialSetting);
 
             this.DestinationSetting = factory.GetPlanTemplate(PlanFactory.PlanKind.Compressed);
-            base.GetDefaultAccount().AddItem(this.DestinationSetting);
+            base.GetOutputWriter().Add(this.DestinationSetting);
 
             this.SourceSetting = factory.GetPlanTemplate(PlanFactory.PlanKind.Encrypted);
-            base.GetDefaultAccount().AddItem(this.SourceSetting);
+            base.GetOutputWriter().Add(this.SourceSetting);
         }
 
         this.RetentionSetting = new CommandOption(Localization.StringTable.CachedString60(), Localization.StringTable.CachedString178(), Localization.StringTable.CachedString179());
-        base.GetDefaultAccount().AddItem(this.RetentionSetting);
+        base.GetOutputWriter().Add(this.RetentionSetting);
 
         this.StopAfterSetting = new CommandOption(Localization.StringTable.CachedString180(), Localization.StringTable.CachedString181());
-        base.GetDefaultAccount().AddItem(this.StopAfterSetting);
+        base.GetOutputWriter().Add(this.StopAfterSetting);
     }
 
     /// <summary>
-    /// These mode checks decide which options are created and which checks IsCommandSelected
+    /// These mode checks decide which options are created and which checks ValidatePlanTarget
     /// applies.
     /// </summary>
-    protected internal new bool AddDefaultOptions()
+    protected internal bool IsCreateMode()
     {
         return this.Mode == PlanMode.Backup2;
     }
 
-    protected internal new bool GetCommandOption()
+    protected internal bool IsEditMode()
     {
         return this.Mode == PlanMode.Restore;
     }
@@ -155,17 +155,17 @@ public abstract class PlanSettingsBase : CommandBase
     /// Requires a plan to act on. In Backup2 mode that is ActiveSetting or a plan reference. In
     /// Restore mode it is ActiveSetting or a connection. Each failure shows its own message.
     /// </summary>
-    protected internal new bool IsCommandSelected()
+    protected internal bool ValidatePlanTarget()
     {
-        if (this.AddDefaultOptions() && !this.ActiveSetting.IsExists && !this.PlanReference.IsExists)
+        if (this.IsCreateMode() && !this.ActiveSetting.IsSpecified() && !this.PlanReference.IsSpecified())
         {
-            MessageLog.ShowError(Localization.StringTable.CachedString182());
+            MessageLog.WriteError(Localization.StringTable.CachedString182());
             return false;
         }
 
-        if (this.GetCommandOption() && !this.ActiveSetting.IsExists && !this.ConnectionSetting.IsExists)
+        if (this.IsEditMode() && !this.ActiveSetting.IsSpecified() && !this.ConnectionSetting.IsSpecified())
         {
-            MessageLog.ShowError(Localization.StringTable.CachedString183());
+            MessageLog.WriteError(Localization.StringTable.CachedString183());
             return false;
         }
 
@@ -174,54 +174,54 @@ public abstract class PlanSettingsBase : CommandBase
 
     protected void AddReportLogSettings(ToggleState state)
     {
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.SuccessLogSetting = new CommandOption(Localization.StringTable.CachedString184(), Localization.StringTable.CachedString185() + planTypeName + Localization.StringTable.CachedString186());
-        base.GetDefaultAccount().AddItem(this.SuccessLogSetting);
+        base.GetOutputWriter().Add(this.SuccessLogSetting);
 
         this.SuccessLogPathSetting = new CommandOption(Localization.StringTable.CachedString187(),
             Localization.StringTable.CachedString188() + planTypeName + Localization.StringTable.CachedString189() + planTypeName + Localization.StringTable.CachedString190(),
             Localization.StringTable.CachedString150());
-        base.GetDefaultAccount().AddItem(this.SuccessLogPathSetting);
+        base.GetOutputWriter().Add(this.SuccessLogPathSetting);
 
         this.ErrorLogSetting = new CommandOption(Localization.StringTable.CachedString191(), Localization.StringTable.CachedString192() + planTypeName + Localization.StringTable.CachedString193());
-        base.GetDefaultAccount().AddItem(this.ErrorLogSetting);
+        base.GetOutputWriter().Add(this.ErrorLogSetting);
 
         this.ErrorLogPathSetting = new CommandOption(Localization.StringTable.CachedString194(),
             Localization.StringTable.CachedString195() + planTypeName + Localization.StringTable.CachedString196() + planTypeName + Localization.StringTable.CachedString197(),
             Localization.StringTable.CachedString150());
-        base.GetDefaultAccount().AddItem(this.ErrorLogPathSetting);
+        base.GetOutputWriter().Add(this.ErrorLogPathSetting);
     }
 
     public void AddNotificationSettings(ToggleState state)
     {
-        string planTypeName = (state == default(ToggleState)) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
+        string planTypeName = (state == ToggleState.Disabled) ? Localization.StringTable.CachedString159() : Localization.StringTable.CachedString158();
 
         this.NotificationModeSetting = new CommandOption(Localization.StringTable.CachedString198(),
             Localization.StringTable.CachedString199() + planTypeName + Localization.StringTable.CachedString200(),
             Localization.StringTable.CachedString201());
-        base.GetDefaultAccount().AddItem(this.NotificationModeSetting);
+        base.GetOutputWriter().Add(this.NotificationModeSetting);
 
         // The subject option is registered only when the edition is not in offline mode. It stays
         // null otherwise, and later code checks for null.
         if (!EditionInfo.IsOfflineMode())
         {
             this.NotificationSubjectSetting = new CommandOption(Localization.StringTable.CachedString202(), Localization.StringTable.CachedString203());
-            this.NotificationSubjectSetting.Aliases.Add(Localization.StringTable.CachedString204());
-            base.GetDefaultAccount().AddItem(this.NotificationSubjectSetting);
+            this.NotificationSubjectSetting.GetAliases().Add(Localization.StringTable.CachedString204());
+            base.GetOutputWriter().Add(this.NotificationSubjectSetting);
         }
 
         // ReportEnabled must be set before this call. When false, ReportSetting stays null.
         if (this.ReportEnabled)
         {
             this.ReportSetting = new CommandOption(Localization.StringTable.CachedString205(), Localization.StringTable.CachedString206(), Localization.StringTable.CachedString150());
-            base.GetDefaultAccount().AddItem(this.ReportSetting);
+            base.GetOutputWriter().Add(this.ReportSetting);
         }
 
         this.EventLogModeSetting = new CommandOption(Localization.StringTable.CachedString207(),
             Localization.StringTable.CachedString208() + planTypeName + Localization.StringTable.CachedString209(),
             Localization.StringTable.CachedString201());
-        base.GetDefaultAccount().AddItem(this.EventLogModeSetting);
+        base.GetOutputWriter().Add(this.EventLogModeSetting);
     }
 
     /// <summary>
@@ -235,18 +235,18 @@ public abstract class PlanSettingsBase : CommandBase
         T plan;
         // PlanReference is created only in Backup2 mode. In Restore mode this access needs the
         // field to have been set elsewhere.
-        if (this.PlanReference.IsExists)
+        if (this.PlanReference.IsSpecified())
         {
             BasePlan cloningPlan = PlanManager.FindPlan(this.PlanReference.Value);
             if (cloningPlan == null)
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString210(), this.PlanReference.Value);
+                MessageLog.WriteError(Localization.StringTable.CachedString210(), this.PlanReference.Value);
                 return null;
             }
 
             if (!(cloningPlan is T))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString211());
+                MessageLog.WriteError(Localization.StringTable.CachedString211());
                 return null;
             }
 
@@ -268,12 +268,12 @@ public abstract class PlanSettingsBase : CommandBase
     /// settings objects with new ones. It returns false before touching Plan when notifications are
     /// requested but the mail settings they need are empty.
     /// </summary>
-    protected internal new bool GetAccountMode()
+    protected internal bool ApplyNotificationSettings()
     {
         bool sendNotification = false;
         bool onlyOnFailure = false;
 
-        if (this.NotificationModeSetting.IsExists)
+        if (this.NotificationModeSetting.IsSpecified())
         {
             string notificationMode = this.NotificationModeSetting.Value;
             // An unknown mode turns email notification off, because both flags start false and
@@ -296,14 +296,14 @@ public abstract class PlanSettingsBase : CommandBase
             if (!EditionInfo.IsOfflineMode() &&
                 string.IsNullOrEmpty(TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Email))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString214());
+                MessageLog.WriteError(Localization.StringTable.CachedString214());
                 return false;
             }
 
             if (EditionInfo.UsesSmtpServer() &&
                 string.IsNullOrEmpty(TorbeRo.Backup.Engine.EngineSettings.Instance.NotificationSettings.Server))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString215());
+                MessageLog.WriteError(Localization.StringTable.CachedString215());
                 return false;
             }
         }
@@ -313,7 +313,7 @@ public abstract class PlanSettingsBase : CommandBase
             this.Plan.Notification = new NotificationSettings();
         }
 
-        if (this.NotificationModeSetting.IsExists)
+        if (this.NotificationModeSetting.IsSpecified())
         {
             this.Plan.Notification.SendNotification = sendNotification;
             this.Plan.Notification.OnlyOnFailure = onlyOnFailure;
@@ -321,17 +321,17 @@ public abstract class PlanSettingsBase : CommandBase
 
         // These options exist only when created by AddNotificationSettings under the matching
         // conditions, hence the null checks.
-        if (this.NotificationSubjectSetting != null && this.NotificationSubjectSetting.IsExists)
+        if (this.NotificationSubjectSetting != null && this.NotificationSubjectSetting.IsSpecified())
         {
             this.Plan.Notification.Subject = this.NotificationSubjectSetting.Value;
         }
 
         // GenerateReport is written only when the option's value reads as yes or no; any other
         // value is reported and leaves it as it was.
-        if (this.ReportSetting != null && this.ReportSetting.IsExists
-            && this.ReportSetting.ToBool(true))
+        if (this.ReportSetting != null && this.ReportSetting.IsSpecified()
+            && this.ReportSetting.IsBooleanValue(true))
         {
-            this.Plan.Notification.GenerateReport = this.ReportSetting.ToBool();
+            this.Plan.Notification.GenerateReport = this.ReportSetting.GetBoolValue();
         }
 
         if (this.Plan.WindowsEventLogNotification == null)
@@ -341,7 +341,7 @@ public abstract class PlanSettingsBase : CommandBase
 
         // Unlike email, an unknown event log mode leaves the existing event log settings as they
         // are. The "off" keyword changes only SendNotification and keeps OnlyOnFailure.
-        if (this.EventLogModeSetting.IsExists)
+        if (this.EventLogModeSetting.IsSpecified())
         {
             string eventLogMode = this.EventLogModeSetting.Value;
             if (eventLogMode == Localization.StringTable.CachedString212())
@@ -360,9 +360,9 @@ public abstract class PlanSettingsBase : CommandBase
             }
         }
 
-        if (this.ForceMissedScheduleSetting != null && this.ForceMissedScheduleSetting.IsExists)
+        if (this.ForceMissedScheduleSetting != null && this.ForceMissedScheduleSetting.IsSpecified())
         {
-            this.Plan.ForceMissedSchedule = this.ForceMissedScheduleSetting.ToBool();
+            this.Plan.ForceMissedSchedule = this.ForceMissedScheduleSetting.GetBoolValue();
         }
 
         return true;
@@ -379,9 +379,9 @@ public abstract class PlanSettingsBase : CommandBase
     {
         // The schedule is enabled when a type is given or when only a start date is given. If
         // neither is present, the schedule is left as it was, and only StopAfter may still change.
-        if (scheduleType.IsExists)
+        if (scheduleType.IsSpecified())
         {
-            if (onceScheduleStartDate.IsExists)
+            if (onceScheduleStartDate.IsSpecified())
             {
                 schedule.DailyRecurrence = false;
                 // Only hour and minute are taken from the start date. Seconds are reset to zero.
@@ -390,37 +390,37 @@ public abstract class PlanSettingsBase : CommandBase
                 schedule.Minutes = time.Minute;
                 schedule.Seconds = 0;
             }
-            else if (!everyHoursFromCmbItem.IsExists &&
+            else if (!everyHoursFromCmbItem.IsSpecified() &&
                 scheduleType.Value != Localization.StringTable.CachedString217() &&
                 scheduleType.Value != Localization.StringTable.CachedString218())
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString219(), onceScheduleStartDate.Name);
+                MessageLog.WriteError(Localization.StringTable.CachedString219(), onceScheduleStartDate.Name);
                 return false;
             }
 
             // The intraday settings are read only when no one-time start is given. A start time
             // always wins, and it turns DailyRecurrence off.
-            if (!onceScheduleStartDate.IsExists && everyHoursFromCmbItem.IsExists)
+            if (!onceScheduleStartDate.IsSpecified() && everyHoursFromCmbItem.IsSpecified())
             {
-                if (everyMinutesFromHour.IsExists)
+                if (everyMinutesFromHour.IsSpecified())
                 {
                     string repeatUnit = everyHoursFromCmbItem.Value;
                     if (repeatUnit == Localization.StringTable.CachedString220())
                     {
                         int hour = 0;
-                        hour = everyMinutesFromHour.ToInt();
+                        hour = everyMinutesFromHour.GetIntValue();
                         // DailyRecurrencePeriod is kept in minutes, so an hour count is scaled by
                         // 60. For example, an input of 2 stores 120.
                         schedule.DailyRecurrencePeriod = 60 * hour;
                     }
                     else if (repeatUnit == Localization.StringTable.CachedString221())
                     {
-                        int minute = everyMinutesFromHour.ToInt();
+                        int minute = everyMinutesFromHour.GetIntValue();
                         schedule.DailyRecurrencePeriod = minute;
                     }
                     else
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString222());
+                        MessageLog.WriteError(Localization.StringTable.CachedString222());
                         return false;
                     }
                     schedule.DailyRecurrence = true;
@@ -434,7 +434,7 @@ public abstract class PlanSettingsBase : CommandBase
                 // schedule would be saved with a period of zero minutes.
                 if (schedule.DailyRecurrence == true && schedule.DailyRecurrencePeriod == 0)
                 {
-                    MessageLog.ShowError(Localization.StringTable.CachedString223());
+                    MessageLog.WriteError(Localization.StringTable.CachedString223());
                     return false;
                 }
 
@@ -443,12 +443,12 @@ public abstract class PlanSettingsBase : CommandBase
                 TimeSpan from = new TimeSpan(0, 0, 0, 0);
                 TimeSpan till = new TimeSpan(0, 23, 59, 59);
 
-                if (everyHoursFromHour.IsExists)
+                if (everyHoursFromHour.IsSpecified())
                 {
                     from = TimeSpan.Parse(everyHoursFromHour.Value);
                 }
 
-                if (eachHours.IsExists)
+                if (eachHours.IsSpecified())
                 {
                     till = TimeSpan.Parse(eachHours.Value);
                 }
@@ -473,7 +473,7 @@ public abstract class PlanSettingsBase : CommandBase
 
                 // Several days can be given in one value, and each day is matched by substring.
                 // With no days given, the weekly schedule runs on all seven days.
-                if (scheduleWeeklyDay.IsExists)
+                if (scheduleWeeklyDay.IsSpecified())
                 {
                     if (scheduleWeeklyDay.Value.Contains(Localization.StringTable.CachedString229()))
                     {
@@ -529,7 +529,7 @@ public abstract class PlanSettingsBase : CommandBase
 
                 // A monthly schedule keeps a single weekday. The checks run from Sunday to
                 // Saturday, so the first match wins when the value names several days.
-                if (scheduleWeeklyDay.IsExists)
+                if (scheduleWeeklyDay.IsSpecified())
                 {
                     if (scheduleWeeklyDay.Value.Contains(Localization.StringTable.CachedString229()))
                     {
@@ -561,7 +561,7 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                 }
 
-                if (scheduleWeekNumberCmbItem.IsExists)
+                if (scheduleWeekNumberCmbItem.IsSpecified())
                 {
                     // Week ordinals are compared without regard to case. A value that matches none
                     // of them leaves WeekNumber unchanged.
@@ -591,9 +591,9 @@ public abstract class PlanSettingsBase : CommandBase
                     }
                 }
 
-                if (scheduleDayOfMonthItem.IsExists)
+                if (scheduleDayOfMonthItem.IsSpecified())
                 {
-                    schedule.DayOfMonth = scheduleDayOfMonthItem.ToInt();
+                    schedule.DayOfMonth = scheduleDayOfMonthItem.GetIntValue();
                 }
             }
             else if (scheduleTypeValue == Localization.StringTable.CachedString227())
@@ -603,9 +603,9 @@ public abstract class PlanSettingsBase : CommandBase
             else if (scheduleTypeValue == Localization.StringTable.CachedString228())
             {
                 schedule.RecurType = RecurType.DayOfMonth;
-                if (!scheduleDayOfMonthItem.IsExists)
+                if (!scheduleDayOfMonthItem.IsSpecified())
                 {
-                    MessageLog.ShowError(Localization.StringTable.CachedString242());
+                    MessageLog.WriteError(Localization.StringTable.CachedString242());
                     return false;
                 }
 
@@ -626,11 +626,11 @@ public abstract class PlanSettingsBase : CommandBase
                 {
                     try
                     {
-                        monthlyDayOfMonth = scheduleDayOfMonthItem.ToInt();
+                        monthlyDayOfMonth = scheduleDayOfMonthItem.GetIntValue();
                     }
                     catch (Exception)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString245());
+                        MessageLog.WriteError(Localization.StringTable.CachedString245());
                         return false;
                     }
                 }
@@ -642,7 +642,7 @@ public abstract class PlanSettingsBase : CommandBase
                 {
                     if (monthlyDayOfMonth != int.MaxValue)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString245());
+                        MessageLog.WriteError(Localization.StringTable.CachedString245());
                         return false;
                     }
                 }
@@ -663,17 +663,17 @@ public abstract class PlanSettingsBase : CommandBase
                 scheduleTypeValue == Localization.StringTable.CachedString227() ||
                 scheduleTypeValue == Localization.StringTable.CachedString228())
             {
-                if (repeatEveryItem.IsExists)
+                if (repeatEveryItem.IsSpecified())
                 {
                     int repeatInt;
 
                     try
                     {
-                        repeatInt = repeatEveryItem.ToInt();
+                        repeatInt = repeatEveryItem.GetIntValue();
                     }
                     catch (Exception)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString246());
+                        MessageLog.WriteError(Localization.StringTable.CachedString246());
                         return false;
                     }
 
@@ -681,14 +681,14 @@ public abstract class PlanSettingsBase : CommandBase
                     // or a negative value is refused rather than stored.
                     if (repeatInt < 1 || repeatInt > 31)
                     {
-                        MessageLog.ShowError(Localization.StringTable.CachedString246());
+                        MessageLog.WriteError(Localization.StringTable.CachedString246());
                         return false;
                     }
 
                     schedule.RepeatEvery = repeatInt;
                 }
 
-                if (onceDateOnlyItem.IsExists)
+                if (onceDateOnlyItem.IsSpecified())
                 {
                     schedule.OnceDate = onceDateOnlyItem.ToDate();
                 }
@@ -696,14 +696,14 @@ public abstract class PlanSettingsBase : CommandBase
 
             schedule.Enabled = true;
         }
-        else if (onceScheduleStartDate.IsExists)
+        else if (onceScheduleStartDate.IsSpecified())
         {
             schedule.RecurType = RecurType.Once;
             schedule.OnceDate = onceScheduleStartDate.ToDate();
             schedule.Enabled = true;
         }
 
-        if (this.StopAfterSetting != null && this.StopAfterSetting.IsExists)
+        if (this.StopAfterSetting != null && this.StopAfterSetting.IsSpecified())
         {
             // Input is expected as hours:minutes. For example, "2:30" becomes 2 hours 30 minutes.
             // Any tokens after the second are ignored. Fewer than two tokens, or a token that is
@@ -711,21 +711,21 @@ public abstract class PlanSettingsBase : CommandBase
             string[] tokens = this.StopAfterSetting.Value.Split(':');
             if (tokens.Count() < 2)
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 
             int hours;
             if (!int.TryParse(tokens[0], out hours))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 
             int minutes;
             if (!int.TryParse(tokens[1], out minutes))
             {
-                MessageLog.ShowError(Localization.StringTable.CachedString247());
+                MessageLog.WriteError(Localization.StringTable.CachedString247());
                 return false;
             }
 
@@ -762,7 +762,7 @@ public abstract class PlanSettingsBase : CommandBase
         scheduleType = new CommandOption(String.Format(Localization.StringTable.CachedString251(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString253(),
             Localization.StringTable.CachedString254());
-        base.GetDefaultAccount().AddItem(scheduleType);
+        base.GetOutputWriter().Add(scheduleType);
 
         // The help text shows the current date and time as an example of the expected format. It
         // is taken when the option is built.
@@ -770,52 +770,52 @@ public abstract class PlanSettingsBase : CommandBase
             String.Format(Localization.StringTable.CachedString256(), fileTimeDescription, actionName,
                 DateTime.Now.ToShortDateString() + Localization.StringTable.CachedString257() + DateTime.Now.ToShortTimeString(),
                 DateTime.Now.ToShortTimeString()));
-        base.GetDefaultAccount().AddItem(onceScheduleStartDate);
+        base.GetOutputWriter().Add(onceScheduleStartDate);
 
         everyMinutesFromHour = new CommandOption(String.Format(Localization.StringTable.CachedString258(), actionName),
             Localization.StringTable.CachedString259() + fileTimeDescription + Localization.StringTable.CachedString260());
-        base.GetDefaultAccount().AddItem(everyMinutesFromHour);
+        base.GetOutputWriter().Add(everyMinutesFromHour);
 
         everyHoursFromCmbItem = new CommandOption(String.Format(Localization.StringTable.CachedString261(), actionName),
             String.Format(Localization.StringTable.CachedString262(), fileTimeDescription));
-        base.GetDefaultAccount().AddItem(everyHoursFromCmbItem);
+        base.GetOutputWriter().Add(everyHoursFromCmbItem);
 
         everyHoursFromHour = new CommandOption(String.Format(Localization.StringTable.CachedString263(), actionName),
             Localization.StringTable.CachedString264(), Localization.StringTable.CachedString265());
-        base.GetDefaultAccount().AddItem(everyHoursFromHour);
+        base.GetOutputWriter().Add(everyHoursFromHour);
 
         eachHours = new CommandOption(String.Format(Localization.StringTable.CachedString266(), actionName),
             Localization.StringTable.CachedString267() + fileTimeDescription + Localization.StringTable.CachedString268());
-        base.GetDefaultAccount().AddItem(eachHours);
+        base.GetOutputWriter().Add(eachHours);
 
         everyDayOfWeek = new CommandOption(String.Format(Localization.StringTable.CachedString269(), actionName),
             Localization.StringTable.CachedString267() + fileTimeDescription + Localization.StringTable.CachedString270());
-        base.GetDefaultAccount().AddItem(everyDayOfWeek);
+        base.GetOutputWriter().Add(everyDayOfWeek);
 
         scheduleWeeklyDay = new CommandOption(String.Format(Localization.StringTable.CachedString271(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString272(),
             Localization.StringTable.CachedString273());
-        base.GetDefaultAccount().AddItem(scheduleWeeklyDay);
+        base.GetOutputWriter().Add(scheduleWeeklyDay);
 
         scheduleWeekNumberCmbItem = new CommandOption(String.Format(Localization.StringTable.CachedString274(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString275());
-        base.GetDefaultAccount().AddItem(scheduleWeekNumberCmbItem);
+        base.GetOutputWriter().Add(scheduleWeekNumberCmbItem);
 
         scheduleDayOfMonthItem = new CommandOption(String.Format(Localization.StringTable.CachedString276(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString277(),
             Localization.StringTable.CachedString278());
-        base.GetDefaultAccount().AddItem(scheduleDayOfMonthItem);
+        base.GetOutputWriter().Add(scheduleDayOfMonthItem);
 
         repeatEveryItem = new CommandOption(String.Format(Localization.StringTable.CachedString279(), actionName),
             Localization.StringTable.CachedString252() + fileTimeDescription + Localization.StringTable.CachedString280());
-        base.GetDefaultAccount().AddItem(repeatEveryItem);
+        base.GetOutputWriter().Add(repeatEveryItem);
     }
 
     /// <summary>
     /// Applies the schedule options stored in fields to Plan.Schedule. Plan must be set before this
     /// runs.
     /// </summary>
-    protected internal new bool WriteUsage()
+    protected internal bool ApplyScheduleSettings()
     {
         bool result = this.ApplySchedule(this.Plan.Schedule, this.ScheduleTypeSetting, this.DailyTimeSetting, this.DailyRecurrenceSetting,
             this.DailyPeriodSetting, this.DailyFromSetting, this.DailyTillSetting, this.WeekDaysSetting, this.WeekNumberSetting,

@@ -8,10 +8,10 @@ using System.Reflection;
 public class RestartAppCommand : CommandBase
 {
     private CommandOption _backupStatusFile;
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.RestartAccountAlias(), StringTable.RestartAccountHelp() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.RestartAccountAlias(), StringTable.RestartAccountHelp() + Environment.NewLine);
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -26,7 +26,7 @@ public class RestartAppCommand : CommandBase
     protected override void InitializeCommand()
     {
         _backupStatusFile = new CommandOption(StringTable.RestartServiceAlias(), StringTable.RestartServiceHelp());
-        GetOutputWriter().AddOption(_backupStatusFile);
+        GetOutputWriter().Add(_backupStatusFile);
         GetOutputWriter().SetRequiredList(false);
         base.InitializeCommand();
     }
@@ -38,7 +38,7 @@ public class RestartAppCommand : CommandBase
     protected override void OnExecute()
     {
         EngineSettings.Instance.Proxer.ApplyProxy();
-        string exeFile = FileDialogHelper.GetPath(!_backupStatusFile.IsSet());
+        string exeFile = FileDialogHelper.GetPath(!_backupStatusFile.IsSpecified());
 
         // No path means nothing to start; return without a message.
         if (string.IsNullOrEmpty(exeFile))

@@ -5,7 +5,7 @@ using TorbeRo.Backup.Engine;
 using TorbeRo.Backup.Engine.Plan;
 using PlanOutputObject = TorbeRo.Backup.CommandLine.Output.PlanOutputObject;
 
-public class RestoreCommand : CommandBase2
+public class RestoreCommand : FileRestoreCommandBase
 {
     public PlanOutputObject PlanOutput = new PlanOutputObject();
 
@@ -17,10 +17,10 @@ public class RestoreCommand : CommandBase2
         Mode = PlanMode.Create;
     }
 
-    public CommandOption CreateOptions()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.CachedString617(), Localization.StringTable.CachedString618());
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.CachedString617(), Localization.StringTable.CachedString618());
+        return CommandWord;
     }
 
     /// <summary>
@@ -29,17 +29,17 @@ public class RestoreCommand : CommandBase2
     /// </summary>
     public void WritePlanOutput(Guid planId)
     {
-        if (CommandContext.PlanObjectFlag)
+        if (CommandContext.IsStructuredOutput)
         {
             PlanOutput.Result = GetResultMessage();
-            PlanOutput.Errors = CommandContext.Parameters.Errors;
-            PlanOutput.Warnings = CommandContext.Parameters.Warnings;
+            PlanOutput.Errors = CommandContext.ErrorOutput.Errors;
+            PlanOutput.Warnings = CommandContext.ErrorOutput.Warnings;
 
             PlanOutput.Id = planId;
 
-            CommandContext.PlanAsCharArray = OutputFormatter<PlanOutputObject>.GetString(PlanOutput, CommandContext.ContentType);
-            CommandOutput.ToOutputContentType(CommandContext.ContentType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.PlanAsCharArray, CommandContext.ContentType, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<PlanOutputObject>.GetString(PlanOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
 
             PlanOutput.Clear();
         }
@@ -69,18 +69,18 @@ public class RestoreCommand : CommandBase2
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
-        ((PlanCommandBase2)this).AddDefaultOptions();
-        base.AddDefaultOptions();
+        AddPlanOptions();
+        AddRestorePlanOptions();
+        AddFileRestoreOptions();
         PlanFactory factory = new PlanFactory();
-        DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        DisplayOption.SetRequired(true);
-        ((CommandBase)this).GetDefaultAccount().Add(DisplayOption);
+        EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        EncryptionPasswordOption.SetMasked(true);
+        GetOutputWriter().Add(EncryptionPasswordOption);
         AddReportLogSettings(ToggleState.Enabled);
         // Report settings are registered above, but the report itself starts disabled.
         ReportEnabled = false;
         AddNotificationSettings(ToggleState.Enabled);
-        ((CommandBase)this).AddDefaultOptions();
+        AddDefaultOptions();
         AddReportSettings(out ScheduleTypeSetting, out DailyTimeSetting, out DayOfMonthSetting, out WeekDaysSetting, out WeekNumberSetting,
             out DailyFromSetting, out DailyTillSetting, out DailyRecurrenceSetting, out DailyPeriodSetting, out RepeatEverySetting,
             out OnceDateSetting, Localization.StringTable.ScheduleReportTitle());
@@ -89,7 +89,7 @@ public class RestoreCommand : CommandBase2
 
     protected bool Validate()
     {
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, TargetAccount != null);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, TargetAccount != null);
         if (TargetAccount == null)
         {
             return false;
@@ -97,16 +97,16 @@ public class RestoreCommand : CommandBase2
         // &= runs every check even after one fails, so all problems are reported in a single pass.
         bool isValid = true;
         isValid &= LoadRestorePlan();
-        isValid &= ((PlanCommandBase2)this).GetCommandOption();
-        isValid &= base.IsCommandSelected();
-        isValid &= GetAccountMode();
-        isValid &= WriteUsage();
+        isValid &= ApplyRestorePlanOptions();
+        isValid &= ApplyFileRestoreOptions();
+        isValid &= ApplyDecryptionPassword();
+        isValid &= ApplyPrePostActions();
         // A failure here stops validation at once and skips applying restore items.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
         {
             return false;
         }
-        isValid &= ((PlanSettingsBase)this).GetAccountMode();
+        isValid &= ApplyNotificationSettings();
         ApplyRestoreItems();
         return isValid;
     }
@@ -117,10 +117,10 @@ public class RestoreCommand : CommandBase2
     /// </summary>
     protected bool LoadRestorePlan()
     {
-        if (((PlanSettingsBase)this).AddDefaultOptions())
+        if (IsCreateMode())
         {
             Plan = new RestorePlan();
-            if (PlanReference.IsSet())
+            if (PlanReference.IsSpecified())
             {
                 BasePlan plan = PlanManager.FindPlan(PlanReference.GetValue());
                 if (plan == null)
@@ -141,7 +141,7 @@ public class RestoreCommand : CommandBase2
             }
         }
         // The name is applied after any load, so a given name overrides the loaded plan's name.
-        if (((PlanSettingsBase)this).GetCommandOption() && CredentialSetting.IsSet())
+        if (IsEditMode() && CredentialSetting.IsSpecified())
         {
             GetPlan().Name = CredentialSetting.GetValue();
         }
@@ -154,7 +154,7 @@ public class RestoreCommand : CommandBase2
         {
             return false;
         }
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
         {
             return false;
         }
@@ -162,7 +162,7 @@ public class RestoreCommand : CommandBase2
         {
             return false;
         }
-        if (!base.GetCommandOption())
+        if (!ValidateFileRestoreOptions())
         {
             return false;
         }
@@ -175,11 +175,11 @@ public class RestoreCommand : CommandBase2
     /// </summary>
     private void ApplyRestoreItems()
     {
-        if (((PlanSettingsBase)this).GetCommandOption())
+        if (IsEditMode())
         {
             return;
         }
-        if (SelectionOption.IsSet())
+        if (SelectionOption.IsSpecified())
         {
             foreach (string item in SelectionOption.GetValues())
             {
@@ -192,7 +192,7 @@ public class RestoreCommand : CommandBase2
             WriteMessage(Localization.StringTable.CachedString623());
         }
         GetPlan().ConnectionID = TargetAccount.ID;
-        // The restore type is always reset to the enum's default value.
-        GetPlan().RestorePlanType = default(RestorePlanType);
+        // The restore type is always reset to Files.
+        GetPlan().RestorePlanType = RestorePlanType.Files;
     }
 }

@@ -7,7 +7,7 @@ using TorbeRo.Backup.Engine.Plan;
 /// Command that builds a restore-database plan from command-line options and saves it through
 /// PlanManager.
 /// </summary>
-public class RestoreDatabaseTask : PlanCommandBase2
+public class RestoreDatabaseTask : RestoreCommandBase
 {
 
     private CommandOption destinationInstanceOption;
@@ -30,10 +30,10 @@ public class RestoreDatabaseTask : PlanCommandBase2
     /// Creates the account option.
     /// </summary>
     /// <returns></returns>
-    public CommandOption CreateConnectionOption()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.oQ(), StringTable.oq() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.oQ(), StringTable.oq() + Environment.NewLine);
+        return CommandWord;
     }
     /// <summary>
     /// Gets the description of the plan.
@@ -81,7 +81,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
     {
         // Returns null when no account matches, which stops the build before any plan field is
         // set.
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, TargetAccount != null);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, TargetAccount != null);
         if (TargetAccount == null)
         {
             return false;
@@ -94,7 +94,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
         helper.DatabaseRestores = restoreDatabases;
 
         // Must run before the option checks below, which read the option fields directly.
-        GetCommandOption();
+        ApplyRestorePlanOptions();
         if (destinationInstanceOption.IsSpecified())
             helper.DestinationInstanceName = destinationInstanceOption.GetValue();
         // Each setting is copied only when its option was given, so unset options keep the plan's
@@ -124,9 +124,9 @@ public class RestoreDatabaseTask : PlanCommandBase2
         if (closeConnectionOption.IsSpecified())
             helper.CloseConnection = closeConnectionOption.GetBoolValue();
 
-        GetAccountMode();
+        ApplyDecryptionPassword();
         // Runs after every field is set, so its check sees the finished plan.
-        if (!((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyScheduleSettings())
             return false;
         return true;
     }
@@ -135,48 +135,48 @@ public class RestoreDatabaseTask : PlanCommandBase2
     /// </summary>
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        AddPlanOptions();
         // Options are registered in this order, which is the order they are added to the command.
         destinationInstanceOption = new CommandOption(StringTable.Dz(), StringTable.oT());
-        ((CommandBase)this).GetDefaultAccount().AddOption(destinationInstanceOption);
+        GetOutputWriter().Add(destinationInstanceOption);
 
         secureConnectionOption = new CommandOption(StringTable.da(), StringTable.dB(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(secureConnectionOption);
+        GetOutputWriter().Add(secureConnectionOption);
         windowsAuthenticationOption = new CommandOption(StringTable.A(), StringTable.ot(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(windowsAuthenticationOption);
+        GetOutputWriter().Add(windowsAuthenticationOption);
 
         userNameOption = new CommandOption(StringTable.dC(), StringTable.oU());
-        ((CommandBase)this).GetDefaultAccount().AddOption(userNameOption);
+        GetOutputWriter().Add(userNameOption);
         passwordOption = new CommandOption(StringTable.ah(), StringTable.ou());
-        ((CommandBase)this).GetDefaultAccount().AddOption(passwordOption);
+        GetOutputWriter().Add(passwordOption);
 
         dataPathOption = new CommandOption(StringTable.oV(), StringTable.ov());
-        ((CommandBase)this).GetDefaultAccount().AddOption(dataPathOption);
+        GetOutputWriter().Add(dataPathOption);
         logPathOption = new CommandOption(StringTable.oW(), StringTable.ow());
-        ((CommandBase)this).GetDefaultAccount().AddOption(logPathOption);
+        GetOutputWriter().Add(logPathOption);
         fileMaskOption = new CommandOption(StringTable.oX(), StringTable.ox(), StringTable.oY());
-        ((CommandBase)this).GetDefaultAccount().AddOption(fileMaskOption);
+        GetOutputWriter().Add(fileMaskOption);
         overwriteOption = new CommandOption(StringTable.oy(), StringTable.oZ(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(overwriteOption);
+        GetOutputWriter().Add(overwriteOption);
         closeConnectionOption = new CommandOption(StringTable.oz(), StringTable.PA(), StringTable.BX());
-        ((CommandBase)this).GetDefaultAccount().AddOption(closeConnectionOption);
+        GetOutputWriter().Add(closeConnectionOption);
 
         instanceNameOption = new CommandOption(StringTable.Pa(), StringTable.PB());
-        ((CommandBase)this).GetDefaultAccount().AddOption(instanceNameOption);
+        GetOutputWriter().Add(instanceNameOption);
         databaseNameOption = new CommandOption(StringTable.Pb(), StringTable.PC());
-        ((CommandBase)this).GetDefaultAccount().AddOption(databaseNameOption);
+        GetOutputWriter().Add(databaseNameOption);
         newDatabaseNameOption = new CommandOption(StringTable.Pc(), StringTable.PD());
-        ((CommandBase)this).GetDefaultAccount().AddOption(newDatabaseNameOption);
+        GetOutputWriter().Add(newDatabaseNameOption);
 
         PlanFactory planFactory = new PlanFactory();
         // The restore template is added as one more option alongside the fixed ones.
-        DisplayOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
-        (DisplayOption).SetMasked(true);
-        ((CommandBase)this).GetDefaultAccount().AddOption(DisplayOption);
+        EncryptionPasswordOption = planFactory.GetPlanTemplate(PlanFactory.PlanKind.Restore);
+        (EncryptionPasswordOption).SetMasked(true);
+        GetOutputWriter().Add(EncryptionPasswordOption);
 
         // Schedule settings are added after the default options and before the common options from
         // the base class.
-        base.AddDefaultOptions();
+        AddRestorePlanOptions();
         AddReportSettings(out ScheduleTypeSetting,
             out DailyTimeSetting,
             out DayOfMonthSetting,
@@ -196,7 +196,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
     protected override void OnBeforeExecute()
     {
         string setting = StringTable.Pd();
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(setting, StringTable.PE()));
     }
     /// <summary>
     /// Checks arguments
@@ -207,7 +207,7 @@ public class RestoreDatabaseTask : PlanCommandBase2
         // unset.
         if (!base.CanExecute())
             return false;
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
             return false;
         if (!ValidatePointInTime())
             return false;

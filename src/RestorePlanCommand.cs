@@ -17,12 +17,12 @@ public class RestorePlanCommand : RestoreCommand
         Mode = PlanSettingsBase.PlanMode.Windows;
     }
 
-    public new CommandOption CreateOptions()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(ConstParameter_Strings.strNameParameterName,
+        CommandWord = new CommandOption(ConstParameter_Strings.strNameParameterName,
             Resources.EditRestoreFilesPlan_Run_Plan_name_is_not_specified + Environment.NewLine);
 
-        return AccountOption;
+        return CommandWord;
     }
 
     protected override string GetCommandName()
@@ -41,13 +41,13 @@ public class RestorePlanCommand : RestoreCommand
         }
 
         // Saved only when EditPlan succeeds. A failed validation leaves the plan unsaved.
-        PlanManager.SetPlan((BasePlan)((CommandBase2)this).GetDefaultAccount(), true);
+        PlanManager.SetPlan((BasePlan)GetPlan(), true);
     }
 
     protected override void InitializeCommand()
     {
         base.InitializeCommand();
-        ((PlanSettingsBase)this).AddLogSettings(CommandBase.ToggleState.Enabled);
+        AddLogSettings(CommandBase.ToggleState.Enabled);
         RemoveUsedOptions();
     }
 
@@ -55,9 +55,9 @@ public class RestorePlanCommand : RestoreCommand
     {
         // The schedule is disabled before validation. If validation fails, this change stays
         // unsaved.
-        if (SourceSetting.IsExists)
+        if (SourceSetting.IsSpecified())
         {
-            ((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule.Enabled = false;
+            ((BasePlan)GetPlan()).Schedule.Enabled = false;
             WriteMessage(Resources.strSucceedBackupDisablingSchedule);
         }
 
@@ -70,9 +70,9 @@ public class RestorePlanCommand : RestoreCommand
         // remove ends up removed.
         UpdatePlanItems();
 
-        if (((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule.Enabled)
+        if (((BasePlan)GetPlan()).Schedule.Enabled)
         {
-            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)((CommandBase2)this).GetDefaultAccount()).Schedule });
+            WriteFormatted(Resources.strBackupPlanScheduleAdvanceSummaryFormat, new object[] { ((BasePlan)GetPlan()).Schedule });
         }
 
         return true;
@@ -102,7 +102,7 @@ public class RestorePlanCommand : RestoreCommand
         {
             if (item is RestorePlan)
             {
-                if (ConnectionSetting.IsExists)
+                if (ConnectionSetting.IsSpecified())
                 {
                     if (item.ID.Equals(new Guid(ConnectionSetting.GetValue())))
                     {
@@ -120,7 +120,7 @@ public class RestorePlanCommand : RestoreCommand
 
         if (Plan == null)
         {
-            MessageLog.WriteLine(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsExists ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
+            MessageLog.WriteError(Resources.strErrorPlanNotFound, new[] { ConnectionSetting.IsSpecified() ? ConnectionSetting.GetValue() : ActiveSetting.GetValue() });
             return false;
         }
 
@@ -131,14 +131,14 @@ public class RestorePlanCommand : RestoreCommand
     {
         // The selection replaces the whole item list. Values here skip the duplicate check that
         // AddPlanItems makes, so a repeated value is added twice.
-        if (SelectionOption.IsExists)
+        if (SelectionOption.IsSpecified())
         {
             WriteMessage(StringTable.PlanItemsReplacedMessage());
-            ((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Clear();
+            ((List<PlanItem>)GetPlan().Items).Clear();
 
             foreach (string value in SelectionOption.GetValues())
             {
-                ((CommandBase2)this).GetDefaultAccount().Items.Add(value);
+                GetPlan().Items.Add(value);
                 WriteFormatted(StringTable.CachedString622(), new object[] { value });
             }
         }
@@ -151,7 +151,7 @@ public class RestorePlanCommand : RestoreCommand
 
     private void AddPlanItems(CommandOption option)
     {
-        if (option.IsExists)
+        if (option.IsSpecified())
         {
             PlanItem item;
             foreach (string value in option.GetValues())
@@ -159,13 +159,13 @@ public class RestorePlanCommand : RestoreCommand
                 item = new PlanItem(value);
                 // Contains is called on a new PlanItem, so duplicates are found only if PlanItem
                 // equality compares values rather than references.
-                if (((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)GetPlan().Items).Contains(item))
                 {
                     WriteFormatted(StringTable.PlanItemAlreadyAddedMessage(), new object[] { value });
                 }
                 else
                 {
-                    ((CommandBase2)this).GetDefaultAccount().Items.Add(value);
+                    GetPlan().Items.Add(value);
                     WriteFormatted(StringTable.CachedString622(), new object[] { value });
                 }
             }
@@ -178,15 +178,15 @@ public class RestorePlanCommand : RestoreCommand
     /// </summary>
     private void RemovePlanItems(CommandOption option)
     {
-        if (option.IsExists)
+        if (option.IsSpecified())
         {
             PlanItem item;
             foreach (string value in option.GetValues())
             {
                 item = new PlanItem(value);
-                if (((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Contains(item))
+                if (((List<PlanItem>)GetPlan().Items).Contains(item))
                 {
-                    ((List<PlanItem>)((CommandBase2)this).GetDefaultAccount().Items).Remove(item);
+                    ((List<PlanItem>)GetPlan().Items).Remove(item);
                     WriteFormatted(StringTable.PlanItemRemovedMessage(), new object[] { value });
                 }
                 else

@@ -34,10 +34,10 @@ public class SavePlanCommand : PlanCommandBase
         Mode = PlanMode.Edit;
     }
 
-    public CommandOption CreateOptionSet()
+    public new CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(CommandLiteral, Resources.EditPlanParameter);
-        return AccountOption;
+        CommandWord = new CommandOption(CommandLiteral, Resources.EditPlanParameter);
+        return CommandWord;
     }
 
 	protected override void InitializeCommand()
@@ -45,13 +45,13 @@ public class SavePlanCommand : PlanCommandBase
 		base.InitializeCommand();
 
 		SourceFolderSetting = new CommandOption(@"/disableForceFullSchedule", Resources.strEditPlanDisablePeriodDesciption, true);
-		((CommandBase)this).GetDefaultAccount().AddArgument(SourceFolderSetting);
+		GetOutputWriter().Add(SourceFolderSetting);
 
 		AddLogSettings(ToggleState.Disabled);
 
 		// The help text embeds the current local date and time as a sample value for the option.
 		ReBackupModifiedSince = new CommandOption(@"/ReBackupSinceDate", string.Format(Resources.strEditPlanSinceParameterDescription, DateTime.Now.ToShortDateString() + StringTable.DateTimeSeparator() + DateTime.Now.ToShortTimeString()));
-		((CommandBase)this).GetDefaultAccount().InsertOption(((CommandBase)this).GetDefaultAccount().IndexOfOption(SourceFolderSetting), ReBackupModifiedSince);
+		GetOutputWriter().Insert(GetOutputWriter().IndexOf(SourceFolderSetting), ReBackupModifiedSince);
 
 		RemoveUsedOptions();
 	}
@@ -59,17 +59,17 @@ public class SavePlanCommand : PlanCommandBase
 	protected override void OnBeforeExecute()
 	{
 		string example = StringTable.EditPlanExample();
-		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanExampleDescription()));
 
 		example = StringTable.EditPlanSecondExample();
-		((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
+		GetOutputWriter().GetNotes().Add(new CommandNote(example, StringTable.EditPlanSecondExampleDescription()));
 	}
 
 	protected override bool CanExecute()
 	{
 		if (!ActiveSetting.IsSpecified() && !ConnectionSetting.IsSpecified())
 		{
-			MessageLog.Error(Resources.strplanNameIsNotSpecifed);
+			MessageLog.WriteError(Resources.strplanNameIsNotSpecifed);
 			return false;
 		}
 
@@ -92,13 +92,13 @@ public class SavePlanCommand : PlanCommandBase
 			WriteMessage(string.Format(Resources.strPlanNameWillBeSetTo, Plan.Name));
 		}
 
-		if (NoCacheOption.IsSpecified())
+		if (PlanTagOption.IsSpecified())
 		{
-			Plan.Tag = NoCacheOption.Value;
+			Plan.Tag = PlanTagOption.Value;
 			WriteMessage(string.Format(Resources.strPlanTagWillBeSetTo, Plan.Tag));
 		}
 
-		TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, true);
+		TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, true);
 
 		if (TargetAccount != null)
 		{
@@ -114,7 +114,7 @@ public class SavePlanCommand : PlanCommandBase
 			foreach (PlanItem item in PlanItemList)
 				WriteMessage(StringTable.ItemLinePrefix() + item.Path);
 
-			((CommandBase)this).WriteUsage();
+			WriteUsage();
 
 			WriteMessage(StringTable.ExcludedItemsHeader());
 			foreach (PlanItem item in Plan.ExcludedItems)
@@ -148,11 +148,11 @@ public class SavePlanCommand : PlanCommandBase
 			}
 			else
 			{
-				MessageLog.Error(Resources.strIncorrectDateTime, ReBackupModifiedSince.Value);
+				MessageLog.WriteError(Resources.strIncorrectDateTime, ReBackupModifiedSince.Value);
 			}
 		}
 
-		IsCommandSelected();
+		ApplyEncryptionAndStorageSettings();
 
 		if (SourceSetting.IsSpecified())
 		{
@@ -166,7 +166,7 @@ public class SavePlanCommand : PlanCommandBase
 			WriteMessage(Resources.strFullBackupScheduleDisabled);
 		}
 
-		if (!((PlanSettingsBase)this).WriteUsage())
+		if (!ApplyScheduleSettings())
 			return false;
 
 		if (!ApplySchedule(Plan.ForceFullSchedule, DailySchedule, WeeklySchedule, RetentionDays, RetentionCount, RetentionPeriod, RetentionWeeks, YearlySchedule, RetentionMonths, MonthlySchedule, RetentionYears, RetentionMax))
@@ -186,7 +186,7 @@ public class SavePlanCommand : PlanCommandBase
 
 	protected override string GetCommandName()
 	{
-		bool isMbs = ((CommandBase)this).GetAccountMode() == AccountMode.Mbs;
+		bool isMbs = GetAccountMode() == AccountMode.Mbs;
 		string sseHelp = isMbs && ProductResources.AllowSSE ? StringTable.CachedString386() : StringTable.EmptyHelpLine();
 		string standardIaHelp = isMbs && ProductResources.AllowStandardIA ? StringTable.CachedString387() : StringTable.EmptyHelpLine();
 
@@ -217,7 +217,7 @@ public class SavePlanCommand : PlanCommandBase
 		}
 		catch (Exception ex)
 		{
-			MessageLog.Error(ex.Message);
+			MessageLog.WriteError(ex.Message);
 			FlushOutput();
 			return;
 		}
@@ -251,9 +251,9 @@ public class SavePlanCommand : PlanCommandBase
 				//now make sure excluded items are subset of included
 				string path = item.ComparablePath.TrimEnd('\\');
 				// Both the current list and the freshly given items count as scopes.
-				foreach (var plan1 in PlanItemList.Union(includedItems))
+				foreach (var scopeItem in PlanItemList.Union(includedItems))
 				{ 
-					string scope = plan1.ComparablePath.TrimEnd('\\');
+					string scope = scopeItem.ComparablePath.TrimEnd('\\');
 					int index = path.IndexOf(scope, StringComparison.OrdinalIgnoreCase);
 					if (index != -1)
 					{
@@ -316,7 +316,7 @@ public class SavePlanCommand : PlanCommandBase
 
         if (Plan == null)
         {
-            MessageLog.Error(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified() ? ConnectionSetting.Value : ActiveSetting.Value);
+            MessageLog.WriteError(Resources.strUplugPlanIsNotFound, ConnectionSetting.IsSpecified() ? ConnectionSetting.Value : ActiveSetting.Value);
             return false;
         }
 

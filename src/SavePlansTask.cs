@@ -16,10 +16,10 @@ public class SavePlansTask : CommandBase
     /// Creates the account option.
     /// </summary>
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.Pf(), StringTable.PG());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.Pf(), StringTable.PG());
+        return CommandWord;
     }
     /// <summary>
     /// Gets the description of the plan.
@@ -37,9 +37,9 @@ public class SavePlansTask : CommandBase
     protected override void InitializeCommand()
     {
         scriptPathOption = new CommandOption(StringTable.CachedString397(), StringTable.Ph());
-        base.GetDefaultAccount().AddOption(scriptPathOption);
+        base.GetOutputWriter().Add(scriptPathOption);
         closeConnectionOption = new CommandOption(StringTable.PI(), StringTable.Pi());
-        base.GetDefaultAccount().AddOption(closeConnectionOption);
+        base.GetOutputWriter().Add(closeConnectionOption);
         base.InitializeCommand();  //common options
     }
     /// <summary>
@@ -105,20 +105,20 @@ public class SavePlansTask : CommandBase
         {
             // With no path given, the file name and folder come from the tail plan, and the
             // existence checks above are skipped.
-            scriptPath = PathCombiner.a(Sql2008RestoreDatabaseTailPlan.c(), Sql2008RestoreDatabaseTailPlan.C());
+            scriptPath = PathCombiner.Combine(Sql2008RestoreDatabaseTailPlan.GetDefaultFolder(), Sql2008RestoreDatabaseTailPlan.GetDefaultFileName());
         }
         try
         {
             tailPlan = new Sql2008RestoreDatabaseTailPlan();
             // The flag is true only when the option appears on the command line; its value is not
             // read.
-            tailPlan.A(closeConnectionOption.IsSpecified());
+            tailPlan.SetCloseConnections(closeConnectionOption.IsSpecified());
             // Every plan PlanManager returns is added, whatever its kind.
             foreach (BasePlan plan in PlanManager.GetAllPlans())
             {
-                tailPlan.A().Add(plan);
+                tailPlan.GetPlans().Add(plan);
             }
-            tailPlan.A(scriptPath);
+            tailPlan.Save(scriptPath);
             // Reports the absolute path, so a relative path argument is shown in resolved form.
             WriteFormatted(StringTable.PK(), new object[] { Path.GetFullPath(scriptPath) });
 

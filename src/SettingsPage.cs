@@ -46,14 +46,14 @@ public class SettingsPage : CommandBase
     private bool advancedMode;
 
     /// <summary>
-    /// Builds a new option on every call and replaces AccountOption with it.
+    /// Builds a new option on every call and replaces CommandWord with it.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.Qk(), StringTable.QL());
-        AccountOption.Aliases.Add(StringTable.CachedString588());
-        AccountOption.Aliases.Add(StringTable.Ql());
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.Qk(), StringTable.QL());
+        CommandWord.GetAliases().Add(StringTable.CachedString588());
+        CommandWord.GetAliases().Add(StringTable.Ql());
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
@@ -68,37 +68,37 @@ public class SettingsPage : CommandBase
                 var rtlistTrimmed = rtllist.Select((ProductItem p) => (p.b())).ToList();
 
                 editionOption = new CommandOption(StringTable.Mq(), StringTable.QM(), string.Join(StringTable.Bh(), rtlistTrimmed));
-                base.GetDefaultAccount().AddOption(editionOption);
+                base.GetOutputWriter().Add(editionOption);
             }
         }
 
         if (advancedMode)
         {
             bandwidthOption = new CommandOption(StringTable.Qm(), StringTable.QN(), StringTable.Qn());
-            bandwidthOption.Aliases.Add(StringTable.QO());
-            base.GetDefaultAccount().AddOption(bandwidthOption);
+            bandwidthOption.GetAliases().Add(StringTable.QO());
+            base.GetOutputWriter().Add(bandwidthOption);
         }
 
         proxyTypeOption = new CommandOption(StringTable.Qo(), StringTable.QP(), StringTable.Qp());
-        base.GetDefaultAccount().AddOption(proxyTypeOption);
+        base.GetOutputWriter().Add(proxyTypeOption);
 
         proxyAddressOption = new CommandOption(StringTable.QQ(), StringTable.Qq());
-        base.GetDefaultAccount().AddOption(proxyAddressOption);
+        base.GetOutputWriter().Add(proxyAddressOption);
 
         proxyPortOption = new CommandOption(StringTable.QR(), StringTable.Qr());
-        base.GetDefaultAccount().AddOption(proxyPortOption);
+        base.GetOutputWriter().Add(proxyPortOption);
 
         proxyAuthOption = new CommandOption(StringTable.QS(), StringTable.Qs(), StringTable.BX());
-        base.GetDefaultAccount().AddOption(proxyAuthOption);
+        base.GetOutputWriter().Add(proxyAuthOption);
 
         proxyDomainOption = new CommandOption(StringTable.CachedString540(), StringTable.QT());
-        base.GetDefaultAccount().AddOption(proxyDomainOption);
+        base.GetOutputWriter().Add(proxyDomainOption);
 
         proxyUserOption = new CommandOption(StringTable.Qt(), StringTable.QU());
-        base.GetDefaultAccount().AddOption(proxyUserOption);
+        base.GetOutputWriter().Add(proxyUserOption);
 
         proxyPasswordOption = new CommandOption(StringTable.Qu(), StringTable.QV());
-        base.GetDefaultAccount().AddOption(proxyPasswordOption);
+        base.GetOutputWriter().Add(proxyPasswordOption);
 
         // These options stay null when advancedMode is false. Every use in OnExecute is therefore
         // guarded by advancedMode, and that flag must not change between initialization and
@@ -106,39 +106,39 @@ public class SettingsPage : CommandBase
         if (advancedMode)
         {
             chunkSizeOption = new CommandOption(StringTable.Qv(), StringTable.QW(), StringTable.Qw());
-            base.GetDefaultAccount().AddOption(chunkSizeOption);
+            base.GetOutputWriter().Add(chunkSizeOption);
 
             simultaneousTransfersOption = new CommandOption(StringTable.MN(), StringTable.QX(), StringTable.Qx());
-            simultaneousTransfersOption.Aliases.Add(StringTable.QY());
-            base.GetDefaultAccount().AddOption(simultaneousTransfersOption);
+            simultaneousTransfersOption.GetAliases().Add(StringTable.QY());
+            base.GetOutputWriter().Add(simultaneousTransfersOption);
 
             retentionTimeOption = new CommandOption(StringTable.cN(), StringTable.cn(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(retentionTimeOption);
+            base.GetOutputWriter().Add(retentionTimeOption);
 
             retentionDelayOption = new CommandOption(StringTable.cR(), StringTable.cr(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(retentionDelayOption);
+            base.GetOutputWriter().Add(retentionDelayOption);
 
             retentionVersionsOption = new CommandOption(StringTable.co(), StringTable.cP(), StringTable.cp());
-            base.GetDefaultAccount().AddOption(retentionVersionsOption);
+            base.GetOutputWriter().Add(retentionVersionsOption);
 
             historyRetentionTimeOption = new CommandOption(StringTable.Qy(), StringTable.QZ(), StringTable.cO());
-            base.GetDefaultAccount().AddOption(historyRetentionTimeOption);
+            base.GetOutputWriter().Add(historyRetentionTimeOption);
 
             historyRecordsOption = new CommandOption(StringTable.Qz(), StringTable.qA(), StringTable.cp());
-            base.GetDefaultAccount().AddOption(historyRecordsOption);
+            base.GetOutputWriter().Add(historyRecordsOption);
         }
 
         loggingOption = new CommandOption(StringTable.ab(), StringTable.qa(), StringTable.qB());
-        loggingOption.Aliases.Add(StringTable.qb());
-        base.GetDefaultAccount().AddOption(loggingOption);
+        loggingOption.GetAliases().Add(StringTable.qb());
+        base.GetOutputWriter().Add(loggingOption);
 
         userModeOption = new CommandOption(StringTable.qC(), StringTable.qc(), StringTable.qD());
         userModeOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(userModeOption);
+        base.GetOutputWriter().Add(userModeOption);
 
         databaseFolderOption = new CommandOption(StringTable.qd(), StringTable.qE());
-        databaseFolderOption.Aliases.Add(StringTable.qe());
-        base.GetDefaultAccount().AddOption(databaseFolderOption);
+        databaseFolderOption.GetAliases().Add(StringTable.qe());
+        base.GetOutputWriter().Add(databaseFolderOption);
 
         // The option is always constructed, even when it is not registered, so OnExecute can use
         // it without a null check.
@@ -146,32 +146,32 @@ public class SettingsPage : CommandBase
 
         if (EditionInfo.aC())
         {
-            base.GetDefaultAccount().AddOption(mssqlFolderOption);
+            base.GetOutputWriter().Add(mssqlFolderOption);
         }
 
         // Registered with c(false), like the other options that follow it.
         reservedOption = new CommandOption(StringTable.qG(), StringTable.qg(), true);
         reservedOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(reservedOption);
+        base.GetOutputWriter().Add(reservedOption);
 
         settingsFolderOption = new CommandOption(StringTable.qH(), StringTable.qh());
         settingsFolderOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(settingsFolderOption);
+        base.GetOutputWriter().Add(settingsFolderOption);
 
         loadEngineOption = new CommandOption(StringTable.qI(), StringTable.qi());
         loadEngineOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(loadEngineOption);
+        base.GetOutputWriter().Add(loadEngineOption);
 
         defaultProductOption = new CommandOption(StringTable.qJ(), StringTable.qj());
         defaultProductOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(defaultProductOption);
+        base.GetOutputWriter().Add(defaultProductOption);
 
         ignoreSslOption = new CommandOption(StringTable.qK(), StringTable.qk(), StringTable.bl());
-        base.GetDefaultAccount().AddOption(ignoreSslOption);
+        base.GetOutputWriter().Add(ignoreSslOption);
 
         licenseInfoOption = new CommandOption(StringTable.qL(), StringTable.ql());
         licenseInfoOption.SetVisible(false);
-        base.GetDefaultAccount().AddOption(licenseInfoOption);
+        base.GetOutputWriter().Add(licenseInfoOption);
 
         base.InitializeCommand();
     }
@@ -196,7 +196,7 @@ public class SettingsPage : CommandBase
     {
         if (advancedMode)
         {
-            base.GetDefaultAccount().GetNotes().Add(
+            base.GetOutputWriter().GetNotes().Add(
                 new CommandNote(StringTable.qm(), StringTable.qN()));
         }
     }
@@ -240,7 +240,7 @@ public class SettingsPage : CommandBase
                 }
                 else
                 {
-                    WriteFormatted(StringTable.qp(), userModeOption.RawValue());
+                    WriteFormatted(StringTable.qp(), userModeOption.GetValue());
                 }
 
             // isCommonUserMode stays null when the requested mode is already active or the value
@@ -588,7 +588,7 @@ public class SettingsPage : CommandBase
                 {
                     // Paired with the call in the finally block below, so that second call runs
                     // even when a copy step throws.
-                    DatabaseLock.B(false, null);
+                    DatabaseLock.StopService(false, null);
 
                     bool copiedSuccessfully = true;
 
@@ -600,7 +600,7 @@ public class SettingsPage : CommandBase
                             // call throws matters. A throw clears copiedSuccessfully, so the copy
                             // and the follow-up step below are skipped and the stored database
                             // path stays unchanged.
-                            using (FileHandle handle = FileHelper.A(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write))
+                            using (FileHandle handle = FileHelper.Open(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write))
                             {
                             }
                         }
@@ -615,9 +615,9 @@ public class SettingsPage : CommandBase
                         {
                             try
                             {
-                                DirectoryHelper.A(databaseFolderOption.GetValue(), true);
-                                FileHelper.A(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath,
-                                    PathCombiner.a(databaseFolderOption.GetValue(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
+                                DirectoryHelper.Create(databaseFolderOption.GetValue(), true);
+                                FileHelper.Copy(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath,
+                                    PathCombiner.Combine(databaseFolderOption.GetValue(), TorbeRo.Backup.Engine.EngineSettings.DATABASE_FILENAME), true);
                             }
                             catch (Exception ex)
                             {
@@ -634,7 +634,7 @@ public class SettingsPage : CommandBase
                         {
                             try
                             {
-                                FileHelper.b(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath);
+                                FileHelper.Delete(TorbeRo.Backup.Engine.EngineSettings.CurrentDatabaseFilePath);
                             }
                             catch (Exception ex)
                             {
@@ -657,7 +657,7 @@ public class SettingsPage : CommandBase
                 }
                 finally
                 {
-                    DatabaseLock.a(false, null);
+                    DatabaseLock.StartService(false, null);
                 }
             }
         }
@@ -702,7 +702,7 @@ public class SettingsPage : CommandBase
 
         // Warnings are counted after every option has been processed. They are reported, but the
         // save below still runs.
-        int warnings = base.GetDefaultAccount().ErrorCount;
+        int warnings = base.GetOutputWriter().ErrorCount;
         if (warnings > 0)
         {
             WriteFormatted(StringTable.l(), warnings);
@@ -734,7 +734,7 @@ public class SettingsPage : CommandBase
         Run(args);
     }
 
-    public CommandOption AddDefaultOptions()
+    public CommandOption CreateAdvancedCommandWord()
     {
         // Returns a new option on every call. Its second argument ends with a line break.
         return new CommandOption(StringTable.RN(), StringTable.Rn() + Environment.NewLine);
@@ -749,37 +749,37 @@ public class SettingsPage : CommandBase
 
         //Notification engine settings
         var email = new CommandOption(StringTable.ML(), StringTable.Ro());
-        writer.AddOption(email);
+        writer.Add(email);
 
         var notificationUser = new CommandOption(StringTable.dC(), StringTable.RP());
-        writer.AddOption(notificationUser);
+        writer.Add(notificationUser);
 
         var notificationUseSMTPServer = new CommandOption(StringTable.Rp(), StringTable.RQ(), StringTable.BX());
-        writer.AddOption(notificationUseSMTPServer);
+        writer.Add(notificationUseSMTPServer);
 
         var notificationServer = new CommandOption(StringTable.Rq(), StringTable.RR());
-        writer.AddOption(notificationServer);
+        writer.Add(notificationServer);
 
         var notificationServerPort = new CommandOption(StringTable.Rr(), StringTable.RS());
-        writer.AddOption(notificationServerPort);
+        writer.Add(notificationServerPort);
 
         var notificationServerSender = new CommandOption(StringTable.Rs(), StringTable.RT());
-        writer.AddOption(notificationServerSender);
+        writer.Add(notificationServerSender);
 
         var notificationServerUseSSL = new CommandOption(StringTable.Rt(), StringTable.RU(), StringTable.bl());
-        writer.AddOption(notificationServerUseSSL);
+        writer.Add(notificationServerUseSSL);
 
         var notificationServerRequiresAuthentication = new CommandOption(StringTable.Ru(), StringTable.RV(), StringTable.bl());
-        writer.AddOption(notificationServerRequiresAuthentication);
+        writer.Add(notificationServerRequiresAuthentication);
 
         var notificationServerUser = new CommandOption(StringTable.Rv(), StringTable.RW());
-        writer.AddOption(notificationServerUser);
+        writer.Add(notificationServerUser);
 
         var notificationServerPassword = new CommandOption(StringTable.Rw(), StringTable.RX());
-        writer.AddOption(notificationServerPassword);
+        writer.Add(notificationServerPassword);
 
-        SetCommandOption(StringTable.Rx());
-        writer.AddOption(PrimaryOption);
+        AddHelpOption(StringTable.Rx());
+        writer.Add(HelpOption);
 
         writer.Parse(args);
 

@@ -6,20 +6,20 @@ using System.IO;
 public class StatusCommand : CommandBase
 {
     private CommandOption _uploadPath;
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.StatusAccountAlias(), StringTable.StatusAccountHelp() + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.StatusAccountAlias(), StringTable.StatusAccountHelp() + Environment.NewLine);
+        return CommandWord;
     }
 
     public void ParseArguments(string[] args)
     {
         OutputWriter help = GetOutputWriter();
         help.SetDescription((StringTable.StatusUsage() + Environment.NewLine + Environment.NewLine + StringTable.StatusUsageDetails() + Environment.NewLine));
-        SetCommandOption(StringTable.StatusCommandName());
+        AddHelpOption(StringTable.StatusCommandName());
         _uploadPath = new CommandOption(StringTable.OutputAlias(), StringTable.StatusOutputHelp());
         _uploadPath.GetAliases().Add(StringTable.StatusOutputShortAlias());
-        GetOutputWriter().AddOption(_uploadPath);
+        GetOutputWriter().Add(_uploadPath);
 
         if (!base.ParseArguments(args))
         {
@@ -39,7 +39,7 @@ public class StatusCommand : CommandBase
         }
 
         string path;
-        if (_uploadPath.IsSet())
+        if (_uploadPath.IsSpecified())
         {
             path = _uploadPath.GetValue();
             // The clash check uses the name with the archive extension swapped in, since that is
@@ -49,7 +49,7 @@ public class StatusCommand : CommandBase
 
             if (File.Exists(archivePath))
             {
-                MessageLog.ShowError(StringTable.FileAlreadyExistsError(), new string[] { path });
+                MessageLog.WriteError(StringTable.FileAlreadyExistsError(), new string[] { path });
                 FlushOutput();
                 return;
             }
@@ -68,7 +68,7 @@ public class StatusCommand : CommandBase
                 // file name.
                 if (path.EndsWith(StringTable.DirectorySeparator()))
                 {
-                    MessageLog.ShowError(StringTable.DirectoryNotFoundError(), new string[] { path });
+                    MessageLog.WriteError(StringTable.DirectoryNotFoundError(), new string[] { path });
                     FlushOutput();
                     return;
                 }
@@ -78,7 +78,7 @@ public class StatusCommand : CommandBase
                 string directory = Path.GetDirectoryName(path);
                 if (directory.Length > 0 && !Directory.Exists(directory))
                 {
-                    MessageLog.ShowError(StringTable.DirectoryNotFoundError(), new string[] { directory });
+                    MessageLog.WriteError(StringTable.DirectoryNotFoundError(), new string[] { directory });
                     FlushOutput();
                     return;
                 }
@@ -93,21 +93,21 @@ public class StatusCommand : CommandBase
 
         EmailSender sender = new EmailSender();
         // In-memory events are written out first so the archive contains them.
-        TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+        TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
         ((IEmailSender)sender).SaveToFile(path, true);
         WriteFormatted(StringTable.StatusSavedMessage(), new object[] { Path.GetFullPath(path) });
     }
 
     public bool AddDefaultOptions()
     {
-        if (!_uploadPath.IsSet())
+        if (!_uploadPath.IsSpecified())
         {
             return true;
         }
 
         if (string.IsNullOrWhiteSpace(_uploadPath.GetValue()))
         {
-            MessageLog.ShowError(StringTable.OutputPathEmptyError(), new string[0]);
+            MessageLog.WriteError(StringTable.OutputPathEmptyError(), new string[0]);
             return false;
         }
 
@@ -118,7 +118,7 @@ public class StatusCommand : CommandBase
         }
         catch
         {
-            MessageLog.ShowError(StringTable.OutputPathInvalidError(), new string[0]);
+            MessageLog.WriteError(StringTable.OutputPathInvalidError(), new string[0]);
             return false;
         }
         return true;

@@ -8,18 +8,18 @@ using TorbeRo.Base;
 /// </summary>
 public class SupportLogUploader : CommandBase
 {
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("uploadLogs", "Upload the settings and logs to support.");
-        return AccountOption;
+        CommandWord = new CommandOption("uploadLogs", "Upload the settings and logs to support.");
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] args)
     {
         GetOutputWriter().SetDescription("Uploads the settings and logs to support.");
-        SetCommandOption("Prints this help.");
+        AddHelpOption("Prints this help.");
         var ticket = new CommandOption("ticket", "The support case the logs belong to.", "number");
-        GetOutputWriter().AddOption(ticket);
+        GetOutputWriter().Add(ticket);
 
         if (!base.ParseArguments(args))
         {
@@ -35,7 +35,7 @@ public class SupportLogUploader : CommandBase
         string archive = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-            TordaFenLogger.SaveInMemoryEvents(default(LoggingLevel));
+            TordaFenLogger.SaveInMemoryEvents(LoggingLevel.Debug);
             ((IEmailSender)new EmailSender()).SaveToFile(archive, true);
             WriteFormatted("The settings and logs are uploaded as {0}.", SupportUpload.Upload(archive, ticket.GetValue()));
         }

@@ -43,7 +43,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new DatabaseBackupCommand();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -52,7 +52,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new DatabaseBackupTask();
-		command.GetPlan();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -61,7 +61,7 @@ public class DatabasePlanTests : PlanTest
 	{
 		Fresh();
 		var command = new RestoreDatabaseTask();
-		command.CreateConnectionOption();
+		command.CreateCommandWord();
 		command.Run( args );
 		return Output;
 	}
@@ -305,7 +305,7 @@ public class DatabasePlanTests : PlanTest
 		Assert.Equal( 2, Versions().Length );
 		Assert.Empty( Versions().Intersect( first ) );
 		var storage = Storage();
-		Assert.Equal( 2, storage.History.G( storage.DestinationId ) );
+		Assert.Equal( 2, storage.History.GetFileVersionCount( storage.DestinationId ) );
 	}
 
 	[Fact]

@@ -19,10 +19,10 @@ public class OptionRulesTests : IDisposable
 		Console.SetOut( console );
 		CommandContext.IsStructuredOutput = false;
 		CommandContext.ErrorOutput.Clear();
-		name.Aliases.Add( "n" );
-		writer.AddOption( name );
-		writer.AddOption( flag );
-		writer.AddOption( count );
+		name.GetAliases().Add( "n" );
+		writer.Add( name );
+		writer.Add( flag );
+		writer.Add( count );
 	}
 
 	public void Dispose()

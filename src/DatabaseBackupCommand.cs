@@ -31,18 +31,18 @@ public abstract class BackupPlanHolder : BackupCommandBase
     /// </summary>
     public void WritePlanOutput(Guid id)
     {
-        if (CommandContext.OutputRequested)
+        if (CommandContext.IsStructuredOutput)
         {
             planOutput.Result = this.GetResultMessage();
-            planOutput.Errors = ((OutputObjectBase)CommandContext.OutputObject).Errors;
-            planOutput.Warnings = ((OutputObjectBase)CommandContext.OutputObject).Warnings;
+            planOutput.Errors = ((OutputObjectBase)CommandContext.ErrorOutput).Errors;
+            planOutput.Warnings = ((OutputObjectBase)CommandContext.ErrorOutput).Warnings;
             planOutput.Id = id;
 
             // The output type chooses both the formatter and the content-type header written to
             // standard output.
-            CommandContext.OutputString = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.OutputType);
-            CommandOutput.ToOutputContentType(CommandContext.OutputType, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputString, CommandContext.OutputType, OutputType.StdOut);
+            CommandContext.OutputText = OutputFormatter<TorbeRo.Backup.CommandLine.Output.PlanOutputObject>.GetString(planOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             planOutput.Clear();
         }
     }
@@ -99,10 +99,10 @@ public class DatabaseBackupCommand : BackupPlanHolder
         this.Mode = PlanSettingsBase.PlanMode.Create;
     }
 
-    public new CommandOption GetPlan()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.CreateOptions(), StringTable.CreateOptionsDescription());
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.CreateOptions(), StringTable.CreateOptionsDescription());
+        return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -125,7 +125,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 			// without creating anything.
 			if (copyPlan == null)
 			{
-				MessageLog.ShowOutput(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value });
+				MessageLog.WriteError(StringTable.PlanNotFoundById(), new string[] { this.PlanReference.Value });
 				CommandBase.FlushOutput();
 
 				return;
@@ -135,7 +135,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 			// BackupDatabasePlan.
 			if (!(copyPlan is BackupDatabasePlan))
 			{
-				MessageLog.ShowOutput(StringTable.UnexpectedPlanType(), new string[0]);
+				MessageLog.WriteError(StringTable.UnexpectedPlanType(), new string[0]);
 				CommandBase.FlushOutput();
 
 				return;
@@ -157,7 +157,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 
 		// A null account ends the command here, after flushing whatever messages the lookup
 		// produced; nothing is saved and no structured output is written.
-		this.TargetAccount = this.FindAccountByNameOrId(this.PasswordOption, this.UserOption, false);
+		this.TargetAccount = this.FindAccountByNameOrId(this.AccountNameOption, this.AccountIdOption, false);
 
 		if (this.TargetAccount == null)
 		{
@@ -177,7 +177,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.ShowOutput(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             CommandBase.FlushOutput();
             return;
         }
@@ -197,12 +197,12 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	/// </summary>
 	protected override bool CanExecute()
 	{
-		if (!((PlanSettingsBase)this).IsCommandSelected())
+		if (!ValidatePlanTarget())
 		{
 			return false;
 		}
 
-		if (!this.GetCommandOption())
+		if (!this.ValidateStorageClassOptions())
 		{
 			return false;
 		}
@@ -214,7 +214,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	{
 		BackupDatabasePlan sqlPlan = (BackupDatabasePlan)this.Plan;
 
-	    if (((PlanSettingsBase)this).AddDefaultOptions())
+	    if (IsCreateMode())
 	    {
 	        // The connection ID is taken from the account found in OnExecute, so TargetAccount
 	        // must not be null at this point.
@@ -283,9 +283,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
 	        sqlPlan.Verify = verifyOption.IsEnabled();
 	    }
 
-		this.IsCommandSelected();
+		this.ApplyEncryptionAndStorageSettings();
 
-		if (!((PlanSettingsBase)this).WriteUsage())
+		if (!ApplyScheduleSettings())
 		{
 			return false;
 		}
@@ -304,7 +304,7 @@ public class DatabaseBackupCommand : BackupPlanHolder
         if (!((BackupDatabasePlan)this.Plan).Schedule.Enabled && ((BackupDatabasePlan)this.Plan).ScheduleDiff.Enabled)
         {
             ((BackupDatabasePlan) this.Plan).ScheduleDiff.Enabled = false;
-			MessageLog.ShowOutput(StringTable.DifferentialScheduleDisabled(), new string[0]);
+			MessageLog.WriteError(StringTable.DifferentialScheduleDisabled(), new string[0]);
         }
 
         // The log schedule follows the same order as the differential one: apply the options
@@ -321,12 +321,12 @@ public class DatabaseBackupCommand : BackupPlanHolder
         if (!((BackupDatabasePlan)this.Plan).Schedule.Enabled && ((BackupDatabasePlan)this.Plan).ScheduleTLog.Enabled)
         {
             ((BackupDatabasePlan) this.Plan).ScheduleTLog.Enabled = false;
-			MessageLog.ShowOutput(StringTable.TLogScheduleDisabled(), new string[0]);
+			MessageLog.WriteError(StringTable.TLogScheduleDisabled(), new string[0]);
         }
 
-		this.WriteUsage();
+		this.ApplyRetentionSettings();
 
-		this.GetAccountMode();
+		this.ApplyActionSettings();
 
 		// Each schedule is printed only if it is still enabled after the checks above, so a
 		// differential or log schedule turned off there is not shown.
@@ -348,9 +348,9 @@ public class DatabaseBackupCommand : BackupPlanHolder
 		                        new object[] { sqlPlan.ScheduleTLog });
 		}
 
-        if (this.NoCacheOption.HasValue())
+        if (this.PlanTagOption.HasValue())
         {
-			sqlPlan.Tag = this.NoCacheOption.Value;
+			sqlPlan.Tag = this.PlanTagOption.Value;
         }
 
 		return true;
@@ -358,49 +358,49 @@ public class DatabaseBackupCommand : BackupPlanHolder
     
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
+        AddPlanOptions();
 
-        this.AddDefaultOptions();
+        this.AddBackupPlanOptions();
 
         //instance
         this.instanceOption = new CommandOption(StringTable.InstanceOption(), StringTable.InstanceOptionDescription());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.instanceOption);
+		GetOutputWriter().Add(this.instanceOption);
 
         //use secured connection
         this.useSecuredConnectionOption = new CommandOption(StringTable.UseSecuredConnectionOption(), StringTable.UseSecuredConnectionOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.useSecuredConnectionOption);
+		GetOutputWriter().Add(this.useSecuredConnectionOption);
 
 		//use windows authentication
 		this.useWindowsAuthenticationOption = new CommandOption(StringTable.UseWindowsAuthenticationOption(),
 		                                                        StringTable.UseWindowsAuthenticationOptionDescription(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.useWindowsAuthenticationOption);
+		GetOutputWriter().Add(this.useWindowsAuthenticationOption);
 
         //user
         this.userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionDescription());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.userOption);
+		GetOutputWriter().Add(this.userOption);
 
         //password
         this.passwordOptions = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionDescription());
         // Marked secret so the password value is handled as sensitive by the option parser.
-        this.passwordOptions.SetSecret(true);
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.passwordOptions);
+        this.passwordOptions.SetMasked(true);
+		GetOutputWriter().Add(this.passwordOptions);
 
         //databases selection type
         this.databasesSelectionTypeOption = new CommandOption(StringTable.DatabasesSelectionTypeOption(), StringTable.DatabasesSelectionTypeOptionDescription(), StringTable.SelectionTypeArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.databasesSelectionTypeOption);
+		GetOutputWriter().Add(this.databasesSelectionTypeOption);
 
         //databases
 		this.databasesOption = new CommandOption(StringTable.DatabasesOption(), StringTable.CachedString375());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.databasesOption);
+		GetOutputWriter().Add(this.databasesOption);
 
 		// Copy-only and verify are switches, so only their presence or enabled state is read.
 		this.copyOnlyOption = new CommandOption(StringTable.CachedString376(), StringTable.CachedString377(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.copyOnlyOption);
+		GetOutputWriter().Add(this.copyOnlyOption);
 
 		this.verifyOption = new CommandOption(StringTable.CachedString378(), StringTable.CachedString379(), StringTable.SwitchArgument());
-		((CommandBase)this).GetDefaultAccount().AddSubOption(this.verifyOption);
+		GetOutputWriter().Add(this.verifyOption);
 
-        ((CommandBase)this).AddDefaultOptions();
+        AddDefaultOptions();
 
         //schedule diff
         this.AddReportSettings(out this.diffFrequencyModeOption, out this.diffStartDateOption, out this.diffRetryIntervalOption,
@@ -423,6 +423,6 @@ public class DatabaseBackupCommand : BackupPlanHolder
     protected override void OnBeforeExecute()
     {
         string noteTitle = StringTable.CachedString382();
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(noteTitle, StringTable.CachedString383()));
     }
 }

@@ -10,18 +10,18 @@ using TorbeRo.Backup.Engine.Cloud.Connection;
 /// Restore command: connects to the account, resolves the selected paths, configures a RestoreJob
 /// from the options, runs it and reports the result as text and as a JSON or XML summary.
 /// </summary>
-public class RestoreCommand2 : CommandBase2
+public class RestoreFilesCommand : FileRestoreCommandBase
 {
     /// <summary>
     /// Each call builds a new option, with two extra aliases, and replaces the one stored in
-    /// AccountOption.
+    /// CommandWord.
     /// </summary>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        this.AccountOption = new CommandOption(StringTable.AccountSwitch(), StringTable.RestoreAccountDescription()); 
-        this.AccountOption.GetAliases().Add(StringTable.CachedString410()); 
-        this.AccountOption.GetAliases().Add(StringTable.AccountSwitchLongForm()); 
-        return this.AccountOption;
+        this.CommandWord = new CommandOption(StringTable.AccountSwitch(), StringTable.RestoreAccountDescription()); 
+        this.CommandWord.GetAliases().Add(StringTable.CachedString410()); 
+        this.CommandWord.GetAliases().Add(StringTable.AccountSwitchLongForm()); 
+        return this.CommandWord;
     }
 
     protected override string GetCommandName()
@@ -34,7 +34,7 @@ public class RestoreCommand2 : CommandBase2
         // The proxy is applied before the account lookup, so the lookup and everything after it
         // run with it.
         EngineSettings.Instance.Proxer.ApplyProxy(); 
-        this.TargetAccount = ((ConnectionResolver)this).FindAccountByName(this.PasswordOption); 
+        this.TargetAccount = FindAccountByName(this.AccountNameOption); 
         // No matching account ends the command here, before the base checks; buffered output is
         // flushed so the error is shown.
         if (this.TargetAccount == null) { CommandBase.FlushOutput(); return false; }
@@ -44,7 +44,7 @@ public class RestoreCommand2 : CommandBase2
 
     /// <summary>
     /// The early returns below (connection error, nothing found, destination not created, bad point
-    /// in time) skip AddDefaultOptions at the end, so no JSON/XML summary is written in those
+    /// in time) skip WriteRestoreSummary at the end, so no JSON/XML summary is written in those
     /// cases.
     /// </summary>
     protected override void OnExecute() {
@@ -54,7 +54,7 @@ public class RestoreCommand2 : CommandBase2
         this.RestoreOutput.Account.ID = this.TargetAccount.ID; 
         // The path override is set on a clone, not on the resolved account object, and the clone
         // replaces TargetAccount.
-        if (this.PathOption.IsSet()) { BaseConnection baseConnection = this.TargetAccount.Clone(); baseConnection.BackupPath = this.PathOption.GetValue(); 
+        if (this.PathOption.IsSpecified()) { BaseConnection baseConnection = this.TargetAccount.Clone(); baseConnection.BackupPath = this.PathOption.GetValue(); 
         this.TargetAccount = baseConnection; } 
         BackupSession session = new BackupSession(this.TargetAccount, true, false);
         try {
@@ -74,7 +74,7 @@ public class RestoreCommand2 : CommandBase2
         List<FileItem> files = new List<FileItem>(); List<FolderItem> folders = new List<FolderItem>(); 
         // When no selection is given, both lists stay empty and the command ends with the
         // nothing-to-restore error below.
-        if (this.SelectionOption.IsSet())
+        if (this.SelectionOption.IsSpecified())
             foreach (string path in this.SelectionOption.GetValues())
             {
                 FileItem file = session.FindFile(path); 
@@ -95,7 +95,7 @@ public class RestoreCommand2 : CommandBase2
             return; 
         } 
         RestoreJob job = new RestoreJob(); 
-        job.AddFolders((IEnumerable<FolderItem>) folders); job.AddFiles((IEnumerable<FileItem>) files); 
+        job.AddFolders(folders); job.AddFiles(files); 
         // The job is disposed when the block ends, including on the early returns inside it.
         using (job)
         {
@@ -104,30 +104,30 @@ public class RestoreCommand2 : CommandBase2
             // Overwrite is on unless a skip option is given. OnlyNewFiles is handled second, so
             // with both options set the summary shows only RestoreOnlyNewFiles.
             job.SetOverwrite(true); 
-            if (this.SkipExistingOption.IsSet()) { job.SetOverwrite(false); 
+            if (this.SkipExistingOption.IsSpecified()) { job.SetOverwrite(false); 
             // Prints the negation of the overwrite flag, which is true at this point.
             base.WriteFormatted(StringTable.CachedString608(), new object[1] { 
             (object) !job.GetOverwrite() }); 
             this.RestoreOutput.Properties.SkipExistingFiles = true; } 
-            if (this.OnlyNewFilesOption.IsSet()) { job.SetOverwrite(false); 
+            if (this.OnlyNewFilesOption.IsSpecified()) { job.SetOverwrite(false); 
             job.SetOnlyNewFiles(true); 
             WriteMessage(StringTable.CachedString611()); 
             this.RestoreOutput.Properties.SkipExistingFiles = false; 
             this.RestoreOutput.Properties.RestoreOnlyNewFiles = true; 
             } 
-            if (this.DisplayOption.IsSet()) { 
-                job.SetDecryptionPassword(this.DisplayOption.GetValue()); WriteMessage(StringTable.CachedString525()); 
+            if (this.EncryptionPasswordOption.IsSpecified()) { 
+                job.SetDecryptionPassword(this.EncryptionPasswordOption.GetValue()); WriteMessage(StringTable.CachedString525()); 
                 // The summary receives a mask, never the password itself.
                 this.RestoreOutput.Properties.DecryptionPassword = StringTable.DecryptionPasswordMask(); 
             } 
-            if (this.NtfsPermissionsOption.IsSet()) { job.SetRestoreNtfsPermissions(this.NtfsPermissionsOption.GetBool());
+            if (this.NtfsPermissionsOption.IsSpecified()) { job.SetRestoreNtfsPermissions(this.NtfsPermissionsOption.GetBoolValue());
              // Read back from the job, so the summary shows the value the job holds.
              this.RestoreOutput.Properties.RestoreNTFSPermission = job.GetRestoreNtfsPermissions(); } 
             // Original location is the default; a destination that is not one of the keywords
             // below overrides it.
             job.SetRestoreToOriginalLocation(true); this.RestoreOutput.Properties.RestoreToOriginalLocation = true; 
-            if (this.DestinationOption.IsSet())
-                if (this.DestinationOption.Matches(new string[] { StringTable.CachedString603(), StringTable.CachedString522() })) { 
+            if (this.DestinationOption.IsSpecified())
+                if (this.DestinationOption.IsOneOf(new string[] { StringTable.CachedString603(), StringTable.CachedString522() })) { 
                 WriteMessage(StringTable.CachedString604()); } 
                 else { 
                     // A missing destination folder is created; if that fails, the command ends
@@ -140,12 +140,12 @@ public class RestoreCommand2 : CommandBase2
             // DateTime.MaxValue is the default, and it is also the value the keyword options
             // select.
             job.SetPointInTime(DateTime.MaxValue); this.RestoreOutput.Properties.RestoreToPointInTime = DateTime.MaxValue;
-            if (this.pointInTime.IsSet())
-                if (this.pointInTime.Matches(new string[] { StringTable.CachedString520(), StringTable.CachedString522() })) { job.SetPointInTime(DateTime.MaxValue); 
+            if (this.pointInTime.IsSpecified())
+                if (this.pointInTime.IsOneOf(new string[] { StringTable.CachedString520(), StringTable.CachedString522() })) { job.SetPointInTime(DateTime.MaxValue); 
                 this.RestoreOutput.Properties.RestoreToPointInTime = DateTime.MaxValue; }
                 else if (DateTime.TryParse(this.pointInTime.GetValue(), out DateTime result)) { job.SetPointInTime(result); 
                 this.RestoreOutput.Properties.RestoreToPointInTime = result; }
-                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.RawValue(), new string[0]); 
+                else { MessageLog.WriteError(StringTable.InvalidPointInTimeMessage() + this.pointInTime.GetValue(), new string[0]); 
                 CommandBase.FlushOutput(); 
                 return; }
             // All statistics below are read from the job status after Run returns.
@@ -166,29 +166,29 @@ public class RestoreCommand2 : CommandBase2
             this.RestoreOutput.DownloadResult.FailedFileCount = job.GetStatus().FailedFileCount; 
         }
         // Writes the summary; reached only when every step above completed.
-        AddDefaultOptions();
+        WriteRestoreSummary();
     }
 
     /// <summary>
-    /// Registers the plan-template options on the default account option; DisplayOption carries the
-    /// decryption password and is masked.
+    /// Registers the plan-template options on the option writer; EncryptionPasswordOption carries
+    /// the decryption password and is masked.
     /// </summary>
     protected override void InitializeCommand()
     {
         PlanFactory factory = new PlanFactory(); 
-        this.PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.PasswordOption); 
-        this.UserOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.UserOption); 
-        ((PlanCommandBase2)this).AddDefaultOptions(); 
+        this.AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify); 
+        GetOutputWriter().Add(this.AccountNameOption); 
+        this.AccountIdOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Cleanup);
+        GetOutputWriter().Add(this.AccountIdOption); 
+        AddRestorePlanOptions(); 
         // These two options are disabled for this command after the default options are added.
         this.deletePlan.SetEnabled(false); 
-        base.AddDefaultOptions(); 
+        AddFileRestoreOptions(); 
         this.VersionOption.SetEnabled(false);
-        this.DisplayOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
-        this.DisplayOption.SetMasked(true); 
-        ((CommandBase)this).GetDefaultAccount().AddOption(this.DisplayOption); 
-        ((CommandBase)this).AddDefaultOptions(); 
+        this.EncryptionPasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Restore); 
+        this.EncryptionPasswordOption.SetMasked(true); 
+        GetOutputWriter().Add(this.EncryptionPasswordOption); 
+        AddDefaultOptions(); 
         base.InitializeCommand();
     }
 
@@ -203,13 +203,13 @@ public class RestoreCommand2 : CommandBase2
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample1Description()));
         usage = StringTable.UsageExample2();
         if (EditionInfo.IsCustomBranded())
         {
             usage = usage.Replace(StringTable.DefaultExeName(), StringTable.BrandedExeName());
         }
-        ((CommandBase)this).GetDefaultAccount().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
+        GetOutputWriter().GetNotes().Add(new CommandNote(usage, StringTable.UsageExample2Description()));
     }
 
     /// <summary>
@@ -233,16 +233,16 @@ public class RestoreCommand2 : CommandBase2
     /// Does nothing unless output is enabled. It fills the result, errors and warnings, prints a
     /// content-type line and then the body, and clears the object.
     /// </summary>
-    public void AddDefaultOptions()
+    public void WriteRestoreSummary()
     {
-        if (CommandContext.OutputEnabled)
+        if (CommandContext.IsStructuredOutput)
         {
             this.RestoreOutput.Result = GetResultMessage();
-            this.RestoreOutput.Errors = CommandContext.Output.Errors;
-            this.RestoreOutput.Warnings = CommandContext.Output.Warnings;
-            CommandContext.OutputText = OutputFormatter<RestoreInfo>.GetString(RestoreOutput, CommandContext.UseJson);
-            CommandOutput.ToOutputContentType(CommandContext.UseJson, OutputType.StdOut);
-            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.UseJson, OutputType.StdOut);
+            this.RestoreOutput.Errors = CommandContext.ErrorOutput.Errors;
+            this.RestoreOutput.Warnings = CommandContext.ErrorOutput.Warnings;
+            CommandContext.OutputText = OutputFormatter<RestoreInfo>.GetString(RestoreOutput, CommandContext.IsJsonFormat);
+            CommandOutput.ToOutputContentType(CommandContext.IsJsonFormat, OutputType.StdOut);
+            CommandOutput.ToOutput(CommandContext.OutputText, CommandContext.IsJsonFormat, OutputType.StdOut);
             this.RestoreOutput.Clear();
         }
     }

@@ -3,7 +3,7 @@ using App.Resources;
 using TorbeRo.Backup.CommandLine.Properties;
 using TorbeRo.Backup.Engine.Plan;
 
-public abstract class PlanCommandBase2 : PlanSettingsBase
+public abstract class RestoreCommandBase : PlanSettingsBase
 {
     #region methods
 
@@ -13,97 +13,97 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
     /// <summary>
     /// Plan must be a BaseRestorePlan; any other type makes this cast throw InvalidCastException.
     /// </summary>
-    protected internal BaseRestorePlan GetDefaultAccount()
+    protected internal BaseRestorePlan GetRestorePlan()
     {
         return (BaseRestorePlan) Plan;
     }
 
-    public void AddDefaultOptions()
+    public void AddRestorePlanOptions()
     {
         // The third argument is formatted with the local time at the moment options are built, not
         // when the value is parsed.
         pointInTime = new CommandOption(StringTable.CachedString512(), StringTable.CachedString513(), string.Format(StringTable.CachedString514(), DateTime.Now));
-        pointInTime.Aliases.Add(StringTable.CachedString515());
-        ((CommandBase)this).GetDefaultAccount().AddOption(pointInTime);
+        pointInTime.GetAliases().Add(StringTable.CachedString515());
+        GetOutputWriter().Add(pointInTime);
 
         PathOption = new CommandOption(StringTable.PathName(), StringTable.CachedString516());
-        ((CommandBase)this).GetDefaultAccount().AddOption(PathOption);
+        GetOutputWriter().Add(PathOption);
 
         deletePlan = new CommandOption(StringTable.CachedString517(), StringTable.CachedString518(), StringTable.CachedString418());
-        deletePlan.Aliases.Add(StringTable.CachedString519());
-        ((CommandBase)this).GetDefaultAccount().AddOption(deletePlan);
+        deletePlan.GetAliases().Add(StringTable.CachedString519());
+        GetOutputWriter().Add(deletePlan);
     }
 
 
-    public bool GetCommandOption()
+    public bool ApplyRestorePlanOptions()
     {
         // The path prefix is applied whether or not either branch below runs.
-        if (PathOption.IsSet())
+        if (PathOption.IsSpecified())
         {
-            GetDefaultAccount().RestoreSourcePrefix = PathOption.Value;
+            GetRestorePlan().RestoreSourcePrefix = PathOption.Value;
         }
 
         // Options that are not set get fixed defaults here: no sync before run and no plan
         // deletion.
-        if (base.AddDefaultOptions())
+        if (IsCreateMode())
         {
-            if (ActiveSetting.IsSet())
+            if (ActiveSetting.IsSpecified())
             {
-                GetDefaultAccount().Name = ActiveSetting.Value;
+                GetRestorePlan().Name = ActiveSetting.Value;
             }
 
-            if (!RetentionSetting.IsSet())
+            if (!RetentionSetting.IsSpecified())
             {
-                GetDefaultAccount().SyncBeforeRun = false;
+                GetRestorePlan().SyncBeforeRun = false;
             }
             else
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+                GetRestorePlan().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
 
-            if (!deletePlan.IsSet())
+            if (!deletePlan.IsSpecified())
             {
-                GetDefaultAccount().DeletePlan = DeletePlan.None;
+                GetRestorePlan().DeletePlan = DeletePlan.None;
             }
             else
             {
-                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetRestorePlan().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
         }
 
         // Only options actually given are applied here, so unset ones keep the plan's current
         // values; both branches may run.
-        if (base.GetCommandOption())
+        if (IsEditMode())
         {
-            if (RetentionSetting.IsSet())
+            if (RetentionSetting.IsSpecified())
             {
-                GetDefaultAccount().SyncBeforeRun = RetentionSetting.BoolValue();
+                GetRestorePlan().SyncBeforeRun = RetentionSetting.GetBoolValue();
             }
-            if (deletePlan.IsSet())
+            if (deletePlan.IsSpecified())
             {
-                GetDefaultAccount().DeletePlan = deletePlan.BoolValue() ? DeletePlan.Purge : DeletePlan.None;
+                GetRestorePlan().DeletePlan = deletePlan.GetBoolValue() ? DeletePlan.Purge : DeletePlan.None;
             }
-            if (DestinationSetting.IsSet())
+            if (DestinationSetting.IsSpecified())
             {
                 Plan.UseEncryption = false;
             }
         }
 
-        return IsCommandSelected();
+        return ApplyPointInTime();
     }
 
     /// <summary>
     /// Keywords are checked before date parsing. An unset point in time leaves RestoreType
-    /// unchanged unless base.AddDefaultOptions() is true, and only an unparseable value returns
+    /// unchanged unless IsCreateMode() is true, and only an unparseable value returns
     /// false.
     /// </summary>
-    protected internal bool IsCommandSelected()
+    protected internal bool ApplyPointInTime()
     {
-        if (pointInTime.IsSet())
+        if (pointInTime.IsSpecified())
         {
             if (pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522()))
             {
-                GetDefaultAccount().RestoreType = RestoreType.Latest;
+                GetRestorePlan().RestoreType = RestoreType.Latest;
                 WriteMessage(StringTable.CachedString523());
                 return true;
             }
@@ -113,17 +113,17 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             // printed.
             if (DateTime.TryParse(pointInTime.Value, out dt))
             {
-                GetDefaultAccount().RestoreType = RestoreType.CustomPoint;
-                GetDefaultAccount().PointInTime = dt;
-                WriteFormatted(StringTable.CachedString524(), GetDefaultAccount().PointInTime.ToShortDateString());
+                GetRestorePlan().RestoreType = RestoreType.CustomPoint;
+                GetRestorePlan().PointInTime = dt;
+                WriteFormatted(StringTable.CachedString524(), GetRestorePlan().PointInTime.ToShortDateString());
                 return true;
             }
 
             return false;
         }
-        else if (base.AddDefaultOptions())
+        else if (IsCreateMode())
         {
-            GetDefaultAccount().RestoreType = RestoreType.Latest;
+            GetRestorePlan().RestoreType = RestoreType.Latest;
             WriteMessage(StringTable.CachedString523());
             return true;
         }
@@ -131,25 +131,25 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
         return true;
     }
 
-    protected bool GetAccountMode()
+    protected bool ApplyDecryptionPassword()
     {
-        // DisplayOption may be null; when it is absent or unset, the existing encryption settings
-        // are kept.
-        if (DisplayOption != null && DisplayOption.IsSet())
+        // EncryptionPasswordOption may be null; when it is absent or unset, the existing encryption
+        // settings are kept.
+        if (EncryptionPasswordOption != null && EncryptionPasswordOption.IsSpecified())
         {
-            GetDefaultAccount().EncryptionPassword = DisplayOption.Value;
-            GetDefaultAccount().UseEncryption = true;
+            GetRestorePlan().EncryptionPassword = EncryptionPasswordOption.Value;
+            GetRestorePlan().UseEncryption = true;
 
             WriteMessage(StringTable.CachedString525());
         }
         return true;
     }
 
-    protected bool WriteUsage()
+    protected bool ApplyPrePostActions()
     {
-        if (SuccessLogSetting.IsSet())
+        if (SuccessLogSetting.IsSpecified())
         {
-            GetDefaultAccount().Actions.Pre = new BackupActionPre
+            GetRestorePlan().Actions.Pre = new BackupActionPre
                                       {
                                           Enabled = true,
                                           FullCommandLine = SuccessLogSetting.Value
@@ -158,37 +158,37 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
             // By default a failing pre action stops the run; passing true for
             // SuccessLogPathSetting lets the run continue.
             bool terminateOnFailuare = true;
-            if (SuccessLogPathSetting.IsSet())
+            if (SuccessLogPathSetting.IsSpecified())
             {
-                terminateOnFailuare = !SuccessLogPathSetting.BoolValue();
+                terminateOnFailuare = !SuccessLogPathSetting.GetBoolValue();
             }
-            GetDefaultAccount().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
+            GetRestorePlan().Actions.Pre.TerminateOnFailure = terminateOnFailuare;
         }
-        else if (GetDefaultAccount().Actions.Pre != null)
+        else if (GetRestorePlan().Actions.Pre != null)
         {
             // Without the option an existing pre action is disabled but not removed, so its
             // command line is kept.
-            GetDefaultAccount().Actions.Pre.Enabled = false;
+            GetRestorePlan().Actions.Pre.Enabled = false;
         }
 
-        if (ErrorLogSetting.IsSet())
+        if (ErrorLogSetting.IsSpecified())
         {
-            GetDefaultAccount().Actions.Post = new BackupActionPost
+            GetRestorePlan().Actions.Post = new BackupActionPost
                                         {
                                             Enabled = true,
                                             FullCommandLine = ErrorLogSetting.Value
                                         };
             // By default the post action does not run after a failed backup.
             bool runOnBackupFail = false;
-            if (ErrorLogPathSetting.IsSet())
+            if (ErrorLogPathSetting.IsSpecified())
             {
-                runOnBackupFail = ErrorLogPathSetting.BoolValue();
+                runOnBackupFail = ErrorLogPathSetting.GetBoolValue();
             }
-            GetDefaultAccount().Actions.Post.RunOnBackupFailure = runOnBackupFail;
+            GetRestorePlan().Actions.Post.RunOnBackupFailure = runOnBackupFail;
         }
-        else if (GetDefaultAccount().Actions.Post != null)
+        else if (GetRestorePlan().Actions.Post != null)
         {
-            GetDefaultAccount().Actions.Post.Enabled = false;
+            GetRestorePlan().Actions.Post.Enabled = false;
         }
 
         return true;
@@ -196,13 +196,13 @@ public abstract class PlanCommandBase2 : PlanSettingsBase
 
     protected bool ValidatePointInTime()
     {
-        if (pointInTime.IsSet())
+        if (pointInTime.IsSpecified())
         {
-            // This uses the same acceptance rule as IsCommandSelected, so a value that passes here
+            // This uses the same acceptance rule as ApplyPointInTime, so a value that passes here
             // also selects a restore type there.
             if (!(pointInTime.IsOneOf(StringTable.CachedString520(), StringTable.CachedString521(), StringTable.CachedString522())) && !DateTime.TryParse(pointInTime.Value, out _))
             {
-                MessageLog.Error(StringTable.CachedString526(), pointInTime.RawValue());
+                MessageLog.WriteError(StringTable.CachedString526(), pointInTime.GetValue());
                 return false;
             }
         }

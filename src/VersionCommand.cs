@@ -23,31 +23,31 @@ internal class VersionCommand : CommandBase
 {
     private BasePlan _plan;
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(StringTable.RemoteRestoreCommand(), StringTable.RemoteRestoreCommandHelp());
-        AccountOption.SetVisible(false);
-        return AccountOption;
+        CommandWord = new CommandOption(StringTable.RemoteRestoreCommand(), StringTable.RemoteRestoreCommandHelp());
+        CommandWord.SetVisible(false);
+        return CommandWord;
     }
 
     public new void ParseArguments(string[] argvs)
     {
-        base.GetDefaultAccount().SetDescription(StringTable.RemoteRestoreUsage());
+        base.GetOutputWriter().SetDescription(StringTable.RemoteRestoreUsage());
         var planIdOption = new CommandOption(StringTable.PlanIdOption(), StringTable.PlanIdOptionHelp());
-        base.GetDefaultAccount().AddOption(planIdOption);
+        base.GetOutputWriter().Add(planIdOption);
         var userOption = new CommandOption(StringTable.UserOption(), StringTable.UserOptionHelp());
-        userOption.Aliases.Add(StringTable.UserOptionAlias());
-        base.GetDefaultAccount().AddOption(userOption);
+        userOption.GetAliases().Add(StringTable.UserOptionAlias());
+        base.GetOutputWriter().Add(userOption);
         var passwordOption = new CommandOption(StringTable.PasswordOption(), StringTable.PasswordOptionHelp());
-        passwordOption.Aliases.Add(StringTable.PasswordOptionAlias());
-        base.GetDefaultAccount().AddOption(passwordOption);
+        passwordOption.GetAliases().Add(StringTable.PasswordOptionAlias());
+        base.GetOutputWriter().Add(passwordOption);
         var serviceOption = new CommandOption(StringTable.ServiceOption(), StringTable.ServiceOptionHelp());
-        serviceOption.Aliases.Add(StringTable.ServiceOptionAlias());
-        base.GetDefaultAccount().AddOption(serviceOption);
+        serviceOption.GetAliases().Add(StringTable.ServiceOptionAlias());
+        base.GetOutputWriter().Add(serviceOption);
         var endpointOption = new CommandOption(StringTable.MbsEndpointOption(), StringTable.MbsEndpointOptionHelp());
-        base.GetDefaultAccount().AddOption(endpointOption);
+        base.GetOutputWriter().Add(endpointOption);
         var accountListOption = new CommandOption(StringTable.AccountListOption(), StringTable.AccountListOptionHelp());
-        base.GetDefaultAccount().AddOption(accountListOption);
+        base.GetOutputWriter().Add(accountListOption);
 
         if (!base.ParseArguments(argvs))
         {
@@ -59,7 +59,7 @@ internal class VersionCommand : CommandBase
         // edition. A missing option writes the option value and exits without running.
         if (!planIdOption.IsSpecified() || (EditionInfo.IsMbs() && (!userOption.IsSpecified() || !passwordOption.IsSpecified())) || !serviceOption.IsSpecified())
         {
-            WriteOutput(base.GetDefaultAccount().GetHelpText());
+            WriteOutput(base.GetOutputWriter().GetHelpText());
             return;
         }
 
@@ -117,7 +117,7 @@ internal class VersionCommand : CommandBase
         // int.MaxValue so that large plan text can be received.
         var wcfBinding = new System.ServiceModel.BasicHttpBinding(isSecure ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None)
         {
-            MaxReceivedMessageSize = 2147483647
+            MaxReceivedMessageSize = int.MaxValue
         };
         RMPlanStatusClient planStatusClient = new RMPlanStatusClient(wcfBinding, new System.ServiceModel.EndpointAddress(service.GetValue()));
         try
@@ -391,7 +391,7 @@ internal class VersionCommand : CommandBase
         }
         catch (Exception error)
         {
-            MessageLog.Write(error.Message, new string[0]);
+            MessageLog.WriteError(error.Message, new string[0]);
         }
     }
 

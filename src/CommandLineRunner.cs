@@ -37,8 +37,8 @@ internal class CommandLineRunner
             }
             catch (Exception ex)
             {
-                MessageLog.Warning("CmdLine.Warning.ReadingProvided", new[] { ex.Message });
-                MessageLog.Warning("CmdLine.RawCommandLine", new[] { Environment.CommandLine });
+                MessageLog.WriteWarning("CmdLine.Warning.ReadingProvided", new[] { ex.Message });
+                MessageLog.WriteWarning("CmdLine.RawCommandLine", new[] { Environment.CommandLine });
             }
 
             // The -engineconfigfile pair is taken only when it is not the first argument and a
@@ -143,7 +143,7 @@ internal class CommandLineRunner
                 {
                     var dispatcher = new CommandDispatcher();
 
-                    dispatcher.GetDefaultAccount();
+                    dispatcher.CreateCommandWord();
 
                     dispatcher.Dispatch(serviceName, args);
                     return 1;
@@ -157,55 +157,55 @@ internal class CommandLineRunner
             commands.SetDescription(string.Format(Resources.strCommandsHelp, EngineSettings.ProductName));
 
             var backupTask = new BackupTask();
-            var backupTaskItem = backupTask.CreateInfoItem();
-            commands.AddCommand(backupTaskItem);
+            var backupTaskItem = backupTask.CreateCommandWord();
+            commands.Add(backupTaskItem);
 
             var backupListCommand = new BackupListCommand();
-            var backupList = backupListCommand.GetDefaultAccount();
-            commands.AddCommand(backupList);
+            var backupList = backupListCommand.CreateCommandWord();
+            commands.Add(backupList);
 
-            var restoreCommand2 = new RestoreCommand2();
-            var restore2 = restoreCommand2.GetDefaultAccount();
-            commands.AddCommand(restore2);
+            var restoreFilesCommand = new RestoreFilesCommand();
+            var restoreFiles = restoreFilesCommand.CreateCommandWord();
+            commands.Add(restoreFiles);
 
             var deleteFilesCommand = new DeleteFilesCommand();
-            var deleteFiles = deleteFilesCommand.GetDefaultAccount();
-            commands.AddCommand(deleteFiles);
+            var deleteFiles = deleteFilesCommand.CreateCommandWord();
+            commands.Add(deleteFiles);
 
             var planCommand = new PlanCommandBase();
-            var plan = planCommand.GetPlan();
-            commands.AddCommand(plan);
+            var plan = planCommand.CreateCommandWord();
+            commands.Add(plan);
 
             var savePlanCommand = new SavePlanCommand();
-            var savePlan = savePlanCommand.CreateOptionSet();
-            commands.AddCommand(savePlan);
+            var savePlan = savePlanCommand.CreateCommandWord();
+            commands.Add(savePlan);
 
             var restoreCommand = new RestoreCommand();
-            var restore = restoreCommand.CreateOptions();
-            commands.AddCommand(restore);
+            var restore = restoreCommand.CreateCommandWord();
+            commands.Add(restore);
 
             var restorePlanCommand = new RestorePlanCommand();
-            var restorePlan = restorePlanCommand.CreateOptions();
-            commands.AddCommand(restorePlan);
+            var restorePlan = restorePlanCommand.CreateCommandWord();
+            commands.Add(restorePlan);
 
-            var commandBase3 = new CommandBase3();
-            var command3 = commandBase3.GetDefaultAccount();
+            var createImagePlanCommand = new CreateImagePlanCommand();
+            var createImagePlan = createImagePlanCommand.CreateCommandWord();
             var backupDiskImageCommand = new BackupDiskImageCommand();
-            var backupDiskImage = backupDiskImageCommand.BuildOptions();
+            var backupDiskImage = backupDiskImageCommand.CreateCommandWord();
             // Image-based commands are registered only in editions that support them. The options
             // themselves are built either way.
             if (EditionInfo.SupportsImageBased())
             {
-                commands.AddCommand(command3);
-                commands.AddCommand(backupDiskImage);
+                commands.Add(createImagePlan);
+                commands.Add(backupDiskImage);
             }
 
             var simpleCommand = new SimpleCommandBase();
             CommandOption simple = null;
             if (EditionInfo.SupportsImageBased())
             {
-                simple = simpleCommand.GetDefaultAccount();
-                commands.AddCommand(simple);
+                simple = simpleCommand.CreateCommandWord();
+                commands.Add(simple);
             }
 
             var databaseBackupCommand = new DatabaseBackupCommand();
@@ -216,72 +216,72 @@ internal class CommandLineRunner
             CommandOption restoreDatabase = null;
             if (EditionInfo.SupportsDatabase())
             {
-                databaseBackup = databaseBackupCommand.GetPlan();
-                commands.AddCommand(databaseBackup);
-                databaseTask = databaseBackupTask.GetPlan();
-                commands.AddCommand(databaseTask);
-                restoreDatabase = restoreDatabaseTask.CreateConnectionOption();
-                commands.AddCommand(restoreDatabase);
+                databaseBackup = databaseBackupCommand.CreateCommandWord();
+                commands.Add(databaseBackup);
+                databaseTask = databaseBackupTask.CreateCommandWord();
+                commands.Add(databaseTask);
+                restoreDatabase = restoreDatabaseTask.CreateCommandWord();
+                commands.Add(restoreDatabase);
             }
 
             var deleteBackupPlanCommand = new DeleteBackupPlanCommand();
-            var deleteBackupPlan = deleteBackupPlanCommand.GetPlan();
-            commands.AddCommand(deleteBackupPlan);
+            var deleteBackupPlan = deleteBackupPlanCommand.CreateCommandWord();
+            commands.Add(deleteBackupPlan);
 
             var planDetailsWriter = new PlanDetailsWriter();
-            var planDetails = planDetailsWriter.GetDefaultAccount();
-            commands.AddCommand(planDetails);
+            var planDetails = planDetailsWriter.CreateCommandWord();
+            commands.Add(planDetails);
 
             var planManagementCommand = new PlanManagementCommand();
-            var planManagement = planManagementCommand.GetDefaultAccount();
-            commands.AddCommand(planManagement);
+            var planManagement = planManagementCommand.CreateCommandWord();
+            commands.Add(planManagement);
 
             var settingsPage = new SettingsPage();
-            var settings = settingsPage.GetDefaultAccount();
-            commands.AddCommand(settings);
+            var settings = settingsPage.CreateCommandWord();
+            commands.Add(settings);
 
             var advancedSettingsPage = new SettingsPage();
-            var advancedSettings = advancedSettingsPage.AddDefaultOptions();
+            var advancedSettings = advancedSettingsPage.CreateAdvancedCommandWord();
             if (EditionInfo.SupportsSettings())
             {
-                commands.AddCommand(advancedSettings);
+                commands.Add(advancedSettings);
             }
 
             var adminCommandRunner = new AdminCommandRunner();
-            var admin = adminCommandRunner.AddDefaultOptions();
-            commands.AddCommand(admin);
+            var admin = adminCommandRunner.CreateCommandWord();
+            commands.Add(admin);
 
             var backupPlanCommand = new BackupPlanCommand();
-            var backupPlan = backupPlanCommand.GetDefaultAccount();
-            commands.AddCommand(backupPlan);
+            var backupPlan = backupPlanCommand.CreateCommandWord();
+            commands.Add(backupPlan);
 
             var resetSettingsCommand = new ResetSettingsCommand();
-            var resetSettings = resetSettingsCommand.GetDefaultAccount();
-            commands.AddCommand(resetSettings);
+            var resetSettings = resetSettingsCommand.CreateCommandWord();
+            commands.Add(resetSettings);
 
             var backupPrefixesCommand = new BackupPrefixesCommand();
-            var backupPrefixes = backupPrefixesCommand.GetDefaultAccount();
-            commands.AddCommand(backupPrefixes);
+            var backupPrefixes = backupPrefixesCommand.CreateCommandWord();
+            commands.Add(backupPrefixes);
 
             var consoleManagementCommand = new ConsoleManagementCommand();
-            var consoleManagement = consoleManagementCommand.GetDefaultAccount();
-            commands.AddCommand(consoleManagement);
+            var consoleManagement = consoleManagementCommand.CreateCommandWord();
+            commands.Add(consoleManagement);
 
             var networkCredentialsListCommand = new NetworkCredentialsListCommand();
-            var networkCredentialsList = networkCredentialsListCommand.GetDefaultAccount();
-            commands.AddCommand(networkCredentialsList);
+            var networkCredentialsList = networkCredentialsListCommand.CreateCommandWord();
+            commands.Add(networkCredentialsList);
 
             var addNetworkCredentialsCommand = new AddNetworkCredentialsCommand();
-            var addNetworkCredentials = addNetworkCredentialsCommand.GetDefaultAccount();
-            commands.AddCommand(addNetworkCredentials);
+            var addNetworkCredentials = addNetworkCredentialsCommand.CreateCommandWord();
+            commands.Add(addNetworkCredentials);
 
             var deleteNetworkCredentialsCommand = new DeleteNetworkCredentialsCommand();
-            var deleteNetworkCredentials = deleteNetworkCredentialsCommand.GetDefaultAccount();
-            commands.AddCommand(deleteNetworkCredentials);
+            var deleteNetworkCredentials = deleteNetworkCredentialsCommand.CreateCommandWord();
+            commands.Add(deleteNetworkCredentials);
 
             var connectionLookup = new ConnectionLookup();
-            var connection = connectionLookup.GetDefaultAccount();
-            commands.AddCommand(connection);
+            var connection = connectionLookup.CreateCommandWord();
+            commands.Add(connection);
 
             CommandOption addAccount = null;
             var addAccountCommand = new AddAccountCommand();
@@ -289,8 +289,8 @@ internal class CommandLineRunner
             // it.
             if (!EditionInfo.IsManaged() || EditionInfo.AllowsAccountCreation())
             {
-                addAccount = addAccountCommand.GetDefaultAccount();
-                commands.AddCommand(addAccount);
+                addAccount = addAccountCommand.CreateCommandWord();
+                commands.Add(addAccount);
             }
 
             var editMbsAccountCommand = new EditMbsAccountCommand();
@@ -298,42 +298,42 @@ internal class CommandLineRunner
             // Managed editions use the Mbs editor. Dispatch repeats the same IsManaged test, so
             // the registered option and the runner always agree.
             var editAccount = EditionInfo.IsManaged()
-                ? editMbsAccountCommand.GetDefaultAccount()
-                : editAccountCommand.GetDefaultAccount();
-            commands.AddCommand(editAccount);
+                ? editMbsAccountCommand.CreateCommandWord()
+                : editAccountCommand.CreateCommandWord();
+            commands.Add(editAccount);
 
             var deleteAccountCommand = new DeleteAccountCommand();
-            var deleteAccount = deleteAccountCommand.GetDefaultAccount();
+            var deleteAccount = deleteAccountCommand.CreateCommandWord();
             if (!EditionInfo.IsManaged())
             {
-                commands.AddCommand(deleteAccount);
+                commands.Add(deleteAccount);
             }
 
             var listPathsCommand = new ListPathsCommand();
-            var listPaths = listPathsCommand.GetDefaultAccount();
+            var listPaths = listPathsCommand.CreateCommandWord();
             var resetLicenseCommand = new ResetLicenseCommand();
-            var resetLicense = resetLicenseCommand.GetDefaultAccount();
+            var resetLicense = resetLicenseCommand.CreateCommandWord();
             var licenseInfoCommand = new LicenseInfoCommand();
-            var licenseInfo = licenseInfoCommand.GetDefaultAccount();
+            var licenseInfo = licenseInfoCommand.CreateCommandWord();
             // The paths and license-reset commands need licensing. Dispatch also requires an
             // unmanaged edition, so a managed edition registers them but never runs them.
             if (EditionInfo.HasLicensing())
             {
-                commands.AddCommand(listPaths);
-                commands.AddCommand(resetLicense);
+                commands.Add(listPaths);
+                commands.Add(resetLicense);
             }
             // License info is registered in every edition.
-            commands.AddCommand(licenseInfo);
+            commands.Add(licenseInfo);
 
             var removeCommand = new RemoveCommand();
-            var remove = removeCommand.GetDefaultAccount();
-            commands.AddCommand(remove);
+            var remove = removeCommand.CreateCommandWord();
+            commands.Add(remove);
 
             var restartAppCommand = new RestartAppCommand();
-            var restartApp = restartAppCommand.GetDefaultAccount();
+            var restartApp = restartAppCommand.CreateCommandWord();
             if (!EditionInfo.IsManaged())
             {
-                commands.AddCommand(restartApp);
+                commands.Add(restartApp);
             }
 
             CommandOption recovery = null;
@@ -346,19 +346,19 @@ internal class CommandLineRunner
             var diskDumpCommand = new DiskDumpCommand();
             if (EditionInfo.SupportsImageBased())
             {
-                recovery = recoveryCommand.GetDefaultAccount();
-                commands.AddCommand(recovery);
-                backup = backupCommand.GetDefaultAccount();
-                commands.AddCommand(backup);
-                diskImageRestore = diskImageRestorer.GetDefaultAccount();
-                commands.AddCommand(diskImageRestore);
-                diskDump = diskDumpCommand.GetDefaultAccount();
-                commands.AddCommand(diskDump);
+                recovery = recoveryCommand.CreateCommandWord();
+                commands.Add(recovery);
+                backup = backupCommand.CreateCommandWord();
+                commands.Add(backup);
+                diskImageRestore = diskImageRestorer.CreateCommandWord();
+                commands.Add(diskImageRestore);
+                diskDump = diskDumpCommand.CreateCommandWord();
+                commands.Add(diskDump);
             }
 
             var versionCommand = new VersionCommand();
-            var version = versionCommand.GetDefaultAccount();
-            commands.AddCommand(version);
+            var version = versionCommand.CreateCommandWord();
+            commands.Add(version);
 
             CommandOption diskList = null;
             var diskListCommand = new DiskListCommand();
@@ -372,69 +372,69 @@ internal class CommandLineRunner
             var diskImageBackupJob = new DiskImageBackupJob();
             if (EditionInfo.SupportsImageBased())
             {
-                diskList = diskListCommand.GetDefaultAccount();
-                commands.AddCommand(diskList);
-                listDisks = listDisksCommand.GetDefaultAccount();
-                commands.AddCommand(listDisks);
-                listBackups = listBackupsCommand.GetDefaultAccount();
-                commands.AddCommand(listBackups);
-                deleteDiskImage = deleteDiskImageCommand.GetDefaultAccount();
-                commands.AddCommand(deleteDiskImage);
-                diskImageBackup = diskImageBackupJob.GetPlan();
-                commands.AddCommand(diskImageBackup);
+                diskList = diskListCommand.CreateCommandWord();
+                commands.Add(diskList);
+                listDisks = listDisksCommand.CreateCommandWord();
+                commands.Add(listDisks);
+                listBackups = listBackupsCommand.CreateCommandWord();
+                commands.Add(listBackups);
+                deleteDiskImage = deleteDiskImageCommand.CreateCommandWord();
+                commands.Add(deleteDiskImage);
+                diskImageBackup = diskImageBackupJob.CreateCommandWord();
+                commands.Add(diskImageBackup);
             }
 
             var databaseCommand = new DatabaseCommand();
-            var database = databaseCommand.GetDefaultAccount();
-            commands.AddCommand(database);
+            var database = databaseCommand.CreateCommandWord();
+            commands.Add(database);
 
             var planCopyCommand = new PlanCopyCommand();
-            var planCopy = planCopyCommand.GetDefaultAccount();
-            commands.AddCommand(planCopy);
+            var planCopy = planCopyCommand.CreateCommandWord();
+            commands.Add(planCopy);
 
             var accountUpdateCommand = new AccountUpdateCommand();
-            var accountUpdate = accountUpdateCommand.GetDefaultAccount();
-            commands.AddCommand(accountUpdate);
+            var accountUpdate = accountUpdateCommand.CreateCommandWord();
+            commands.Add(accountUpdate);
 
             var diagnosticEmailSender = new DiagnosticEmailSender();
-            var diagnosticEmail = diagnosticEmailSender.GetDefaultAccount();
-            commands.AddCommand(diagnosticEmail);
+            var diagnosticEmail = diagnosticEmailSender.CreateCommandWord();
+            commands.Add(diagnosticEmail);
 
             var supportLogUploader = new SupportLogUploader();
-            var supportLog = supportLogUploader.GetDefaultAccount();
-            commands.AddCommand(supportLog);
+            var supportLog = supportLogUploader.CreateCommandWord();
+            commands.Add(supportLog);
 
             var statusCommand = new StatusCommand();
-            var status = statusCommand.GetDefaultAccount();
-            commands.AddCommand(status);
+            var status = statusCommand.CreateCommandWord();
+            commands.Add(status);
 
             var savePlansTask = new SavePlansTask();
-            var savePlans = savePlansTask.GetDefaultAccount();
-            commands.AddCommand(savePlans);
+            var savePlans = savePlansTask.CreateCommandWord();
+            commands.Add(savePlans);
 
             var machineNameMigrationJob = new MachineNameMigrationJob();
-            var machineNameMigration = machineNameMigrationJob.GetDefaultAccount();
-            commands.AddCommand(machineNameMigration);
+            var machineNameMigration = machineNameMigrationJob.CreateCommandWord();
+            commands.Add(machineNameMigration);
 
             var appCommandHandler = new AppCommandHandler();
-            var appCommand = appCommandHandler.GetDefaultAccount();
-            commands.AddCommand(appCommand);
-            var appArguments = appCommandHandler.AddDefaultOptions();
-            commands.AddCommand(appArguments);
-            var restartRm = appCommandHandler.GetCommandOption();
-            commands.AddCommand(restartRm);
+            var appCommand = appCommandHandler.CreateCommandWord();
+            commands.Add(appCommand);
+            var appArguments = appCommandHandler.CreateArgumentsCommandWord();
+            commands.Add(appArguments);
+            var restartRm = appCommandHandler.CreateRestartRmCommandWord();
+            commands.Add(restartRm);
 
-            var accountUpdateHandler = accountUpdateCommand.AddDefaultOptions();
-            commands.AddCommand(accountUpdateHandler);
+            var accountUpdateHandler = accountUpdateCommand.CreateArgumentsCommandWord();
+            commands.Add(accountUpdateHandler);
 
             var engineInfoCommand = new EngineInfoCommand();
-            var engineInfo = engineInfoCommand.GetDefaultAccount();
-            commands.AddCommand(engineInfo);
+            var engineInfo = engineInfoCommand.CreateCommandWord();
+            commands.Add(engineInfo);
 
             // Help is registered last. Its name comes from StringTable, so the check below matches
             // whatever that returns.
-            var help = CommandBase.CreateCommandOption(StringTable.HelpCommandName());
-            commands.AddCommand(help);
+            var help = CommandBase.CreateHelpOption(StringTable.HelpCommandName());
+            commands.Add(help);
 
             commands.SetShowCommandWithoutHelp(false);
 
@@ -500,9 +500,9 @@ internal class CommandLineRunner
             {
                 savePlanCommand.Run(arguments.ToArray());
             }
-            else if (command3 != null && command3.IsCommand(args[0]))
+            else if (createImagePlan != null && createImagePlan.IsCommand(args[0]))
             {
-                commandBase3.Run(arguments.ToArray());
+                createImagePlanCommand.Run(arguments.ToArray());
             }
             else if (backupDiskImage != null && backupDiskImage.IsCommand(args[0]))
             {
@@ -566,9 +566,9 @@ internal class CommandLineRunner
             {
                 backupTask.Run(arguments.ToArray());
             }
-            else if (restore2.IsCommand(args[0]))
+            else if (restoreFiles.IsCommand(args[0]))
             {
-                restoreCommand2.Run(arguments.ToArray());
+                restoreFilesCommand.Run(arguments.ToArray());
             }
             else if (resetSettings != null && resetSettings.IsCommand(args[0]))
             {
@@ -729,7 +729,7 @@ internal class CommandLineRunner
             // The error goes to both the log and the message log. Buffered command output is
             // flushed before exiting with 1, the same code used when no backup is present.
             Log.ErrorFormat(StringTable.UnhandledErrorMessage(), ex);
-            MessageLog.Error(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
+            MessageLog.WriteError(StringTable.UnhandledErrorMessage(), new[] { ex.Message });
             CommandBase.FlushOutput();
             return 1;
         }

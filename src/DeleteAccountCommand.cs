@@ -15,10 +15,10 @@ public class DatabaseCommand : CommandBase
     CommandOption shrinkValue;
 
     /// <returns></returns>
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.DatabaseCommandName(), Resources.DatabaseSectionDescription + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.DatabaseCommandName(), Resources.DatabaseSectionDescription + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ public class DatabaseCommand : CommandBase
         // The shrink option is registered here, before base.OnBeforeExecute, and not in
         // InitializeCommand.
         shrinkValue = new CommandOption(Localization.StringTable.ShrinkOptionName(), Resources.ShrinkParameterDescription);
-        base.GetDefaultAccount().Add(shrinkValue);
+        base.GetOutputWriter().Add(shrinkValue);
         base.OnBeforeExecute();
     }
 
@@ -55,7 +55,7 @@ public class DatabaseCommand : CommandBase
     protected override void OnExecute()
     {
         // Without the shrink option the command does nothing.
-        if (shrinkValue.IsPresent)
+        if (shrinkValue.IsSpecified())
         {
             // Progress messages from the shrink are passed through HandleDatabaseMessage to the
             // console.
@@ -74,10 +74,10 @@ public class DeleteAccountCommand : CommandBase
     /// Get usage string of the parameter
     /// Parameter = Delete account
     /// </summary>        
-    public CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption(Localization.StringTable.DeleteAccountCommandName(), Resources.DeleteAccount_GetParameter_Delete_account_command + Environment.NewLine);
-        return AccountOption;
+        CommandWord = new CommandOption(Localization.StringTable.DeleteAccountCommandName(), Resources.DeleteAccount_GetParameter_Delete_account_command + Environment.NewLine);
+        return CommandWord;
     }
 
     /// <summary>
@@ -88,9 +88,9 @@ public class DeleteAccountCommand : CommandBase
         var factory = new PlanFactory();
         // The account option comes from the Verify plan template, and its value is matched against
         // account display names.
-        PasswordOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
-        base.GetDefaultAccount().Add(PasswordOption);
-        base.GetDefaultAccount().SetRequiredList(false);
+        AccountNameOption = factory.GetPlanTemplate(PlanFactory.PlanKind.Verify);
+        base.GetOutputWriter().Add(AccountNameOption);
+        base.GetOutputWriter().SetRequiredList(false);
         base.OnBeforeExecute();
     }
 
@@ -108,7 +108,7 @@ public class DeleteAccountCommand : CommandBase
     /// <returns></returns>
     protected override bool CanExecute()
     {
-        if (!PasswordOption.IsPresent)
+        if (!AccountNameOption.IsSpecified())
         {
             MessageLog.WriteError(Localization.StringTable.AccountRequiredMessage(), new string[0]);
             return false;
@@ -123,7 +123,7 @@ public class DeleteAccountCommand : CommandBase
     {
         try
         {
-            string id = PasswordOption.Value;
+            string id = AccountNameOption.Value;
             EngineSettings.Instance.Proxer.ApplyProxy();
             // The match is exact and case-sensitive. If several accounts share a display name,
             // only the first is deleted.

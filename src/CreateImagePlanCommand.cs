@@ -8,7 +8,7 @@ using TorbeRo.Backup.Engine.Plan;
 /// <summary>
 /// Creates an image-based backup plan; BackupDiskImageCommand edits one with the same options.
 /// </summary>
-public class CommandBase3 : BackupPlanHolder
+public class CreateImagePlanCommand : BackupPlanHolder
 {
     protected CommandOption _cbPeriodFullTypes;
     protected CommandOption _cbSubPeriodPartFullTypes;
@@ -22,22 +22,22 @@ public class CommandBase3 : BackupPlanHolder
     protected CommandOption _tbStartTimeFull;
     protected CommandOption _cbCancelScheduledBackupFullTypes;
 
-    public CommandBase3()
+    public CreateImagePlanCommand()
     {
         Mode = PlanMode.Create;
     }
 
-    public new CommandOption GetDefaultAccount()
+    public CommandOption CreateCommandWord()
     {
-        AccountOption = new CommandOption("createImagePlan", "Create an image-based backup plan");
-        return AccountOption;
+        CommandWord = new CommandOption("createImagePlan", "Create an image-based backup plan");
+        return CommandWord;
     }
 
     protected override void InitializeCommand()
     {
-        ((PlanSettingsBase)this).GetDefaultAccount();
-        base.AddDefaultOptions();
-        ((CommandBase)this).AddDefaultOptions();
+        AddPlanOptions();
+        AddBackupPlanOptions();
+        AddDefaultOptions();
         // The force-full schedule, as the file plans have it.
         // AddReportSettings hands its options out in another order than ApplySchedule takes them (see
         // PlanCommandBase); these fields follow the order BackupDiskImageCommand passes to ApplySchedule.
@@ -52,12 +52,12 @@ public class CommandBase3 : BackupPlanHolder
     /// </summary>
     protected override bool CanExecute()
     {
-        if (!((PlanSettingsBase)this).IsCommandSelected())
+        if (!ValidatePlanTarget())
         {
             return false;
         }
 
-        if (!((BackupCommandBase)this).GetCommandOption())
+        if (!ValidateStorageClassOptions())
         {
             return false;
         }
@@ -79,7 +79,7 @@ public class CommandBase3 : BackupPlanHolder
             return;
         }
 
-        if (!PlanReference.IsExists)
+        if (!PlanReference.IsSpecified())
         {
             plan.EncryptionAlgorithm = TorbeRo.Base.Encryption.EncryptionAlgorithm.None;
             plan.DiskInfo.AddRange(new DiskInfoProvider().GetDisks(null));
@@ -87,7 +87,7 @@ public class CommandBase3 : BackupPlanHolder
         }
         SetPlan(plan);
 
-        TargetAccount = FindAccountByNameOrId(PasswordOption, UserOption, false);
+        TargetAccount = FindAccountByNameOrId(AccountNameOption, AccountIdOption, false);
         if (TargetAccount == null)
         {
             FlushOutput();
@@ -104,7 +104,7 @@ public class CommandBase3 : BackupPlanHolder
         }
         catch (Exception ex)
         {
-            MessageLog.ShowOutput(ex.Message, new string[0]);
+            MessageLog.WriteError(ex.Message, new string[0]);
             FlushOutput();
             return;
         }
@@ -118,17 +118,17 @@ public class CommandBase3 : BackupPlanHolder
     {
         plan.ConnectionID = TargetAccount.ID;
 
-        if (ActiveSetting.IsExists)
+        if (ActiveSetting.IsSpecified())
         {
             plan.Name = ActiveSetting.GetValue();
         }
 
-        if (NoCacheOption.IsExists)
+        if (PlanTagOption.IsSpecified())
         {
-            plan.Tag = NoCacheOption.GetValue();
+            plan.Tag = PlanTagOption.GetValue();
         }
 
-        if (!((BackupCommandBase)this).IsCommandSelected() || !((PlanSettingsBase)this).WriteUsage())
+        if (!ApplyEncryptionAndStorageSettings() || !ApplyScheduleSettings())
         {
             return false;
         }
@@ -142,7 +142,7 @@ public class CommandBase3 : BackupPlanHolder
             return false;
         }
 
-        if (!((BackupCommandBase)this).WriteUsage() || !((BackupCommandBase)this).GetAccountMode())
+        if (!ApplyRetentionSettings() || !ApplyNotificationSettings())
         {
             return false;
         }

@@ -38,24 +38,24 @@ public static class MbsAccountHelper
 		if ( EditionInfo.c() )
 		{
 			adBridgeOption = new CommandOption( StringTable.A(), StringTable.a(), true );
-			writer.AddOption( adBridgeOption );
+			writer.Add( adBridgeOption );
 		}
 
 		if ( EditionInfo.D() )
 		{
 			adBridgeLessOption = new CommandOption( StringTable.B(), StringTable.b(), true );
-			writer.AddOption( adBridgeLessOption );
+			writer.Add( adBridgeLessOption );
 		}
 
 		if ( EditionInfo.c() )
 		{
 			endpointOption = new CommandOption( StringTable.C(), Resources.strAdBridgeEndpointParameterDescription );
-			writer.AddOption( endpointOption );
+			writer.Add( endpointOption );
 		}
 
 		forceOption = new CommandOption( StringTable.c(), StringTable.D(), true );
 		forceOption.SetVisible( false );
-		writer.AddOption( forceOption );
+		writer.Add( forceOption );
 	}
 
 	public static string ResolveEndpointAndToken( CommandOption endpointOption, out string login, out string password )
@@ -69,7 +69,7 @@ public static class MbsAccountHelper
 				// Without an endpoint option, the endpoint is looked up from the owner ID in upper
 				// case. A lookup failure is logged and rethrown with its stack intact.
 				var remoteEndpoint = string.Format( StringTable.d(), EngineSettings.SGOwnerID.ToString().ToUpper() );
-				endPoint = yc.D( remoteEndpoint );
+				endPoint = ADBridgeEndpointLookup.GetEndpoint( remoteEndpoint );
 			}
 			catch
 			{
@@ -221,10 +221,10 @@ public static class MbsAccountHelper
 
 			if ( !isLocalDefined )
 			{
-				Vh.C();
+				FirstAccountNotifier.Notify();
 			}
 
-			OutputWriter2.WriteMessage( Resources.Account_is_successfully_modified );
+			CommandConsole.WriteMessage( Resources.Account_is_successfully_modified );
 		}
 		catch ( SoapException ex )
 		{
@@ -279,7 +279,7 @@ public static class MbsAccountHelper
 			// Only the bridge-less helper's own exception becomes a message and a false result.
 			// License and web-service failures still propagate. On every failure path no setting
 			// has been written yet.
-			OutputWriter2.WriteMessage( e.Message );
+			CommandConsole.WriteMessage( e.Message );
 
 			return false;
 		}
@@ -392,7 +392,7 @@ public class ConnectionResolver
 		return account;
 	}
 
-	public BaseConnection GetDefaultAccount()
+	public BaseConnection GetFirstAccount()
 	{
 		if ( !EditionInfo.ad() )
 			throw new NotSupportedException();
@@ -486,31 +486,31 @@ public abstract class CommandBase : ConnectionResolver
 		Standard
 	}
 
-	protected CommandOption AccountOption;
-	protected CommandOption PrimaryOption;
+	protected CommandOption CommandWord;
+	protected CommandOption HelpOption;
 
-	protected CommandOption SilentOption;
+	protected CommandOption OutputFormatOption;
 
 	protected CommandOption YesOption;
 
-	protected CommandOption NoCacheOption;
+	protected CommandOption PlanTagOption;
 
 	protected CommandOption MasterPasswordOption;
 
-	protected CommandOption PasswordOption;
+	protected CommandOption AccountNameOption;
 
-	protected CommandOption UserOption;
+	protected CommandOption AccountIdOption;
 
-	protected CommandOption DisplayOption;
+	protected CommandOption EncryptionPasswordOption;
 
 	protected CommandOption PathOption;
 
-	protected CommandOption SslOption;
+	protected CommandOption ShareLoginOption;
 
-	protected CommandOption ProxyOption;
+	protected CommandOption SharePasswordOption;
 
 
-	protected BackupSession OutputSink;
+	protected BackupSession StorageSession;
 
 	protected TorbeRo.Backup.Engine.Cloud.Connection.BaseConnection TargetAccount;
 
@@ -524,41 +524,34 @@ public abstract class CommandBase : ConnectionResolver
 
 
 	/// <summary>
-	/// Hides the base GetDefaultAccount and returns the option writer instead, created on first
-	/// use.
+	/// The command's option writer (its options, parser and help), created on first use.
 	/// </summary>
-	[System.Runtime.CompilerServices.SpecialName]
-	protected internal new OutputWriter GetDefaultAccount()
+	protected internal OutputWriter GetOutputWriter()
 	{
 		return outputWriter ?? ( outputWriter = new OutputWriter() );
 	}
 
-	protected OutputWriter GetOutputWriter()
-	{
-		return GetDefaultAccount();
-	}
-
 	protected internal void AddDefaultOptions()
 	{
-		GetDefaultAccount().SetRequiredList( true );
-		SilentOption = new CommandOption( StringTable.i(), StringTable.J() );
-		SilentOption.SetVisible( false );
-		GetDefaultAccount().AddOption( SilentOption );
+		GetOutputWriter().SetRequiredList( true );
+		OutputFormatOption = new CommandOption( StringTable.i(), StringTable.J() );
+		OutputFormatOption.SetVisible( false );
+		GetOutputWriter().Add( OutputFormatOption );
 
 		YesOption = new CommandOption( StringTable.j(), StringTable.K() );
 		YesOption.SetVisible( false );
-		GetDefaultAccount().AddOption( YesOption );
+		GetOutputWriter().Add( YesOption );
 
-		NoCacheOption = new CommandOption( StringTable.k(), StringTable.L() );
-		NoCacheOption.SetVisible( false );
-		GetDefaultAccount().AddOption( NoCacheOption );
+		PlanTagOption = new CommandOption( StringTable.k(), StringTable.L() );
+		PlanTagOption.SetVisible( false );
+		GetOutputWriter().Add( PlanTagOption );
 	}
 
 	protected bool ParseArguments( string[] args )
 	{
-		GetDefaultAccount().FormatOption = SilentOption;
-		GetDefaultAccount().Parse( args );
-		if ( GetDefaultAccount().ErrorCount > 0 )
+		GetOutputWriter().FormatOption = OutputFormatOption;
+		GetOutputWriter().Parse( args );
+		if ( GetOutputWriter().ErrorCount > 0 )
 		{
 			// The field is read directly; the call above has already created the writer.
 			string sHelpText = string.Format( StringTable.l(), outputWriter.ErrorCount );
@@ -568,14 +561,12 @@ public abstract class CommandBase : ConnectionResolver
 		return true;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected internal CommandOption GetCommandOption()
 	{
 		return
 			commandOption;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected internal bool IsCommandSelected()
 	{
 		if ( !commandOption.IsSpecified() )
@@ -584,7 +575,6 @@ public abstract class CommandBase : ConnectionResolver
 		return commandOption.GetValue().Equals( StringTable.M(), StringComparison.InvariantCultureIgnoreCase );
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	public AccountMode GetAccountMode()
 	{
 		// Computed once per instance. The result is Mbs if any stored account has the s3 cloud
@@ -613,12 +603,12 @@ public abstract class CommandBase : ConnectionResolver
 	}
 	public void WriteMessage( string message )
 	{
-		OutputWriter2.WriteMessage( IsCommandSelected(), message );
+		CommandConsole.WriteMessage( IsCommandSelected(), message );
 	}
 
 	public void WriteUsage()
 	{
-		OutputWriter2.WriteMessage( StringTable.m() );
+		CommandConsole.WriteMessage( StringTable.m() );
 	}
 
 	public void WriteOutput( string text )
@@ -626,27 +616,27 @@ public abstract class CommandBase : ConnectionResolver
 		if ( CommandContext.IsStructuredOutput )
 			return;
 
-		OutputWriter2.WriteText( text );
+		CommandConsole.WriteText( text );
 	}
 
-	public int GetExitCode()
+	public int GetCursorTop()
 	{
-		return OutputWriter2.CursorTop();
+		return CommandConsole.CursorTop();
 	}
 
-	public int GetStatusCode()
+	public int GetCursorLeft()
 	{
-		return OutputWriter2.CursorLeft();
+		return CommandConsole.CursorLeft();
 	}
 
-	public void SetProgress( int current, int total )
+	public void SetCursorPosition( int left, int top )
 	{
-		OutputWriter2.SetCursorPosition( current, total );
+		CommandConsole.SetCursorPosition( left, top );
 	}
 
-	public void ResetOutput()
+	public void ResetColor()
 	{
-		OutputWriter2.ResetColor();
+		CommandConsole.ResetColor();
 	}
 
 	public string GetResultMessage()
@@ -675,27 +665,27 @@ public abstract class CommandBase : ConnectionResolver
 
 	protected virtual void InitializeCommand()
 	{
-		GetDefaultAccount().AddOption( this.GetCommandOption() );
-		if ( UsesHelpOption() == true )
-			AddHelpOption();
+		GetOutputWriter().Add( this.GetCommandOption() );
+		if ( UsesMasterPasswordOption() == true )
+			AddMasterPasswordOption();
 
-		SetCommandOption( StringTable.o() );
+		AddHelpOption( StringTable.o() );
 	}
 
-	public static CommandOption CreateCommandOption( string description )
+	public static CommandOption CreateHelpOption( string description )
 	{
 		CommandOption option = new CommandOption( StringTable.P(), description );
-		option.Aliases.Add( StringTable.p() );
-		option.Aliases.Add( StringTable.Q() );
-		option.Aliases.Add( StringTable.q() );
-		option.Aliases.Add( StringTable.R() );
+		option.GetAliases().Add( StringTable.p() );
+		option.GetAliases().Add( StringTable.Q() );
+		option.GetAliases().Add( StringTable.q() );
+		option.GetAliases().Add( StringTable.R() );
 		return option;
 	}
 
-	public void SetCommandOption( string description )
+	public void AddHelpOption( string description )
 	{
-		PrimaryOption = CreateCommandOption( description );
-		GetDefaultAccount().AddOption( PrimaryOption );
+		HelpOption = CreateHelpOption( description );
+		GetOutputWriter().Add( HelpOption );
 	}
 
 	protected virtual bool CanExecute()
@@ -708,34 +698,32 @@ public abstract class CommandBase : ConnectionResolver
 
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
-	protected virtual bool UsesHelpOption()
+	protected virtual bool UsesMasterPasswordOption()
 	{
 		return true;
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected virtual bool AllowsEmptyArgs()
 	{
 		return false;
 	}
 	protected void RemoveUsedOptions()
 	{
-		if ( GetDefaultAccount().Options.Contains( this.GetCommandOption() ) )
+		if ( GetOutputWriter().Options.Contains( this.GetCommandOption() ) )
 		{
-			GetDefaultAccount().RemoveOption( this.GetCommandOption() );
-			GetDefaultAccount().AddOption( this.GetCommandOption() );
+			GetOutputWriter().Remove( this.GetCommandOption() );
+			GetOutputWriter().Add( this.GetCommandOption() );
 		}
-		if ( GetDefaultAccount().Options.Contains( MasterPasswordOption ) )
+		if ( GetOutputWriter().Options.Contains( MasterPasswordOption ) )
 		{
-			GetDefaultAccount().RemoveOption( MasterPasswordOption );
-			GetDefaultAccount().AddOption( MasterPasswordOption );
+			GetOutputWriter().Remove( MasterPasswordOption );
+			GetOutputWriter().Add( MasterPasswordOption );
 		}
 
-		if ( GetDefaultAccount().Options.Contains( PrimaryOption ) )
+		if ( GetOutputWriter().Options.Contains( HelpOption ) )
 		{
-			GetDefaultAccount().RemoveOption( PrimaryOption );
-			GetDefaultAccount().AddOption( PrimaryOption );
+			GetOutputWriter().Remove( HelpOption );
+			GetOutputWriter().Add( HelpOption );
 		}
 	}
 
@@ -744,7 +732,7 @@ public abstract class CommandBase : ConnectionResolver
 		// Options are registered and the pre-execute hook runs before parsing, so both take part
 		// in it. Usage output ends the run before the master password check. A failed parse or
 		// check flushes pending output.
-		GetDefaultAccount().SetDescription( GetCommandName() );
+		GetOutputWriter().SetDescription( GetCommandName() );
 		InitializeCommand();
 		OnBeforeExecute();
 		if ( !ParseArguments( args ) )
@@ -765,7 +753,6 @@ public abstract class CommandBase : ConnectionResolver
 		OnExecute();
 	}
 
-	[System.Runtime.CompilerServices.SpecialName]
 	protected virtual string GetCommandName()
 	{
 		return StringTable.r();
@@ -776,10 +763,10 @@ public abstract class CommandBase : ConnectionResolver
 
 	}
 
-	public void AddHelpOption()
+	public void AddMasterPasswordOption()
 	{
 		MasterPasswordOption = new CommandOption( StringTable.S(), StringTable.s() );
-		GetDefaultAccount().AddOption( MasterPasswordOption );
+		GetOutputWriter().Add( MasterPasswordOption );
 	}
 
 	public bool VerifyMasterPassword()
@@ -814,7 +801,7 @@ public abstract class CommandBase : ConnectionResolver
 	{
 		// Returning true means the run is handled. Usage is printed for empty arguments unless the
 		// command allows them, or whenever the primary option is given.
-		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( PrimaryOption != null && PrimaryOption.IsSpecified() ) )
+		if ( ( AllowsEmptyArgs() == false && args.Length == 0 && checkEmpty != false ) || ( HelpOption != null && HelpOption.IsSpecified() ) )
 		{
 			WriteOutput( outputWriter.GetHelpText() );
 			return true;
